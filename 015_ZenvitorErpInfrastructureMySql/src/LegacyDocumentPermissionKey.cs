@@ -1,0 +1,2 @@
+namespace Zenvitor.Erp.Infrastructure.MySql;
+internal static partial class LegacyDocumentPermissionKey{internal static bool MatchesAction(string key,int typeId,string code,string action,int minimumSegments=4){var p=key.Split(';');return p.Length>=minimumSegments&&p[0].Equals("DocTipo",StringComparison.OrdinalIgnoreCase)&&p[1].Equals(code,StringComparison.OrdinalIgnoreCase)&&p[2].Equals(action,StringComparison.OrdinalIgnoreCase)&&TryReadScope(p,out int?scope)&&(scope is null||scope==typeId);}}
