@@ -30,7 +30,7 @@ public static class IrpsPreview
     private const decimal AnnualSmallBusinessTurnover = 6_000_000m;
 
     /// <summary>
-    /// Rate is in percentage points (6.5 means 6.5%) and is passed as a Percentage value. BaseShare
+    /// Rate is in percentage points (6.5 means 6.5%) and is passed as a Percent value. BaseShare
     /// is a fraction of the amount entered.
     /// </summary>
     public static IReadOnlyList<IrpsScenario> Scenarios { get; } =
@@ -92,11 +92,11 @@ public static class IrpsPreview
         {
             return new IrpsEstimate(incomeBase, null, "Sem retenção neste cenário. Liquidação anual por determinar.");
         }
-        var rule = new FiscalRule(kind.ToString(), Edition, rate, FiscalValueKind.Percentage,
-            requiresIncidence: false, scenario.Withheld);
+        var rule = new FiscalRule(kind.ToString(), Edition, rate, FiscalValueKind.Percent,
+            IncludedInPrice: false, scenario.Withheld);
         var calculator = new FiscalCalculator();
         var context = new FiscalContext("simulacao", "AO-IRPS", Edition, date);
-        var line = new FiscalLineInput("1", 1, incomeBase, Taxes: [rule]);
+        var line = new FiscalLineInput("1", 1, incomeBase, 0, Rules: [rule]);
         // Exactly one line carrying one rule is sent, so the result has one line with one tax.
         var result = calculator.Calculate(new FiscalDocumentInput(context, [line])).Lines.Single().Taxes.Single();
         return new IrpsEstimate(result.Base, result.Amount,

@@ -14,8 +14,8 @@ public sealed class DocumentCalculationService
         var result = new FiscalCalculator().Calculate(new FiscalDocumentInput(
             new FiscalContext(companyKey, "legacy-preview", ruleSetVersion, DateOnly.FromDateTime(draft.Header.Date), decimals),
             lines.Select(line => new FiscalLineInput(line.Key.ToString("D"), line.Quantity, line.UnitPrice, line.DiscountPercent,
-                [new FiscalRule(line.TaxDefinitionId ?? "unconfigured", "legacy-preview", line.PreviewTaxRate ?? 0m, FiscalValueKind.Ratio, draft.Header.PricesIncludeTax),
-                    .. line.WithholdingPercent == 0m ? Array.Empty<FiscalRule>() : [new FiscalRule("withholding", "legacy-preview", line.WithholdingPercent, FiscalValueKind.Ratio, false, true)]],
+                [new FiscalRule(line.TaxDefinitionId ?? "unconfigured", "legacy-preview", line.PreviewTaxRate ?? 0m, FiscalValueKind.Percent, draft.Header.PricesIncludeTax),
+                    .. line.WithholdingPercent == 0m ? Array.Empty<FiscalRule>() : [new FiscalRule("withholding", "legacy-preview", line.WithholdingPercent, FiscalValueKind.Percent, false, true)]],
                 line.DiscountAmount)).ToArray(),
             draft.Header.GlobalDiscountPercent, draft.Header.Freight + draft.Header.OtherCharges));
         var warnings = new List<string> { "Prévia técnica com parâmetros do legado; nenhum pacote fiscal de jurisdição foi validado. A emissão fiscal permanece bloqueada." };

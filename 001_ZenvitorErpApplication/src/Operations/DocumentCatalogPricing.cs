@@ -20,7 +20,7 @@ public static class DocumentCatalogPricing
         // decimals, and its total becomes the entry price.
         var result = new FiscalCalculator().Calculate(new FiscalDocumentInput(
             new FiscalContext("catalogue-selection", "neutral", "catalogue-price-v1", new DateOnly(2000, 1, 1), 8),
-            [new FiscalLineInput("unit", 1m, netPrice, 0m, [new FiscalRule("catalogue-tax", "catalogue-price-v1", taxRate, FiscalValueKind.Ratio, false)])], 0m, 0m));
+            [new FiscalLineInput("unit", 1m, netPrice, 0m, [new FiscalRule("catalogue-tax", "catalogue-price-v1", taxRate, FiscalValueKind.Percent, false)])], 0m, 0m));
         // Also flags rounding when any unrounded trace amount carries more than 8 decimals.
         return new DocumentCatalogEntryPrice(result.Total,
             boundaryPrice != netPrice || result.Trace.Any(trace => Decimal.Round(trace.UnroundedAmount, 8, MidpointRounding.AwayFromZero) != trace.UnroundedAmount));
