@@ -1,5 +1,4 @@
 using Zenvitor.Erp.Application;
-using Zenvitor.Erp.Application.BusinessSettings;
 using Zenvitor.Erp.Application.Operations;
 
 namespace Zenvitor.Erp.Application.Accounting;

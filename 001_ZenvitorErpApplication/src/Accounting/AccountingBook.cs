@@ -188,7 +188,7 @@ public sealed class AccountingBook
         // case. The id is taken only after every check has passed, so a rejected draft consumes no
         // id.
         return Add(new AccountingEntry(++_lastId, date, selectedJournal!.Code, reference, description, party.Trim(), costCenter,
-            Array.AsReadOnly(normalized.Select(line => line with { Account = Account(line.Account).Code }).ToArray())));
+            Array.AsReadOnly(normalized.Select(line => line with { Account = Account(line.Account).Code }).ToArray()), false));
     }
 
     public AccountingEntry Confirm(int id)

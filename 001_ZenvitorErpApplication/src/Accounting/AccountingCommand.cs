@@ -1,6 +1,5 @@
 using System;
 
-using Zenvitor.Erp.Domain.Accounting;
 
 namespace Zenvitor.Erp.Application.Accounting;
 

@@ -1,4 +1,3 @@
-using Zenvitor.Erp.Application.Accounting.DoubleEntry;
 
 namespace Zenvitor.Erp.Application.Accounting;
 

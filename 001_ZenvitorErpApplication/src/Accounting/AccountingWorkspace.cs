@@ -1,5 +1,3 @@
-using Zenvitor.Erp.Application.Common;
-using Zenvitor.Erp.Domain.Accounting;
 
 namespace Zenvitor.Erp.Application.Accounting;
 

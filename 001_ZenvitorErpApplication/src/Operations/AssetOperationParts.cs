@@ -1,6 +1,5 @@
 namespace Zenvitor.Erp.Application.Operations;
 
-public enum AssetKind { Vehicle, Generator, Equipment }
 public enum AssetMeterKind { Hours, Kilometres }
 public enum AssetSaveStatus { Saved, Conflict, ValidationFailed, NotAuthorized, Unavailable }
 /// <summary>

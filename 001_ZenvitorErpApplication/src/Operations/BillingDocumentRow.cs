@@ -40,5 +40,5 @@ public sealed record BillingDocumentRow
     /// Drafts map to draft storage and every other source maps to final storage, the same split as
     /// the label.
     /// </summary>
-    public DocumentKey Key => new(Source == BillingSource.Drafts ? DocumentStorageKind.Draft : DocumentStorageKind.Final, Id);
+    public DocumentKey Key => new(Source == BillingSource.Drafts ? DocumentStorageKind.Draft : DocumentStorageKind.Legacy, Id);
 }

@@ -27,7 +27,7 @@ public sealed record DocumentDeliveryHistory
     /// </summary>
     public string WarehouseName { get; init; } = "";
 
-    public DeliveryRecipientRole RecipientRole { get; init; } = DeliveryRecipientRole.Unspecified;
+    public DeliveryRecipientRole RecipientRole { get; init; } = DeliveryRecipientRole.BillingEntity;
 
     public int? RecipientEntityId { get; init; }
 

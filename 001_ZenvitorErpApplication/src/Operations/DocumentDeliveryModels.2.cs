@@ -1,5 +1,3 @@
-using Zenvitor.Erp.Application.Customers;
-using Zenvitor.Erp.Application.Documents;
 
 namespace Zenvitor.Erp.Application.Operations;
 

@@ -1,4 +1,3 @@
-using Zenvitor.Fiscal.Core.Common;
 
 namespace Zenvitor.Erp.Application.Operations;
 

@@ -1,4 +1,3 @@
-using Zenvitor.Erp.Domain;
 
 namespace Zenvitor.Erp.Application.Operations;
 

@@ -1,4 +1,3 @@
-using Zenvitor.Core.Domain;
 
 namespace Zenvitor.Erp.Application.Operations;
 

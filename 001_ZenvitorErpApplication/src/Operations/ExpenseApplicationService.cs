@@ -1,21 +1,5 @@
 using Zenvitor.Fiscal.Core;
-using static Zenvitor.Erp.Application.Operations.EntryWorkflowContracts;
 namespace Zenvitor.Erp.Application.Operations;
-
-public sealed record ExpenseKey(string FiscalYear, string SeriesCode, long Number);
-
-public sealed record ExpenseDraft(
-    string Kind,
-    int DocumentTypeId,
-    DateOnly AccountingDate,
-    DateOnly DocumentDate,
-    string SupplierName,
-    string? Description,
-    int LineCount,
-    decimal? NetAmount = null,
-    decimal? TaxAmount = null,
-    decimal? TotalAmount = null,
-    decimal? WithholdingAmount = null);
 
 /// <summary>
 /// IsValid checks only Errors, so a preview that has warnings but no errors still counts as valid.

@@ -24,3 +24,9 @@ public sealed class ExpenseDocumentReadException : InvalidOperationException
     {
     }
 }
+
+/// <summary>One line of text read from the document, with the page it stands on.</summary>
+public sealed record ExpenseRecognizedLine(int Page, string Text);
+
+/// <summary>A value proposed for one field, with the page and text it was read from.</summary>
+public sealed record ExpenseDocumentSuggestion(ExpenseDocumentField Field, string Value, int Page, string Evidence);

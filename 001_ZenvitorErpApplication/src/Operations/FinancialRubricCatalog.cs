@@ -1,4 +1,3 @@
-using Zenvitor.Erp.Application.Data;
 
 namespace Zenvitor.Erp.Application.Operations;
 

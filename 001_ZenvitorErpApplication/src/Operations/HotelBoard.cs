@@ -1,5 +1,3 @@
-using Zenvitor.Erp.Domain.Hotel;
-using Zenvitor.Erp.Domain.Sales;
 
 namespace Zenvitor.Erp.Application.Operations;
 

@@ -1,9 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using Zenvitor.Fiscal.Core;
-using Zenvitor.Erp.Application.Invoicing;
-using Zenvitor.Erp.Application.Agt;
-using Zenvitor.Erp.Application.Receipts;
 
 namespace Zenvitor.Erp.Application.Operations;
 

@@ -60,7 +60,7 @@ public sealed record HotelStay
     public int InvoiceId { get; init; }
     public bool Transfer { get; init; }
     public bool ExtraBed { get; init; }
-    public HotelBookingChannel BookingChannel { get; init; } = HotelBookingChannel.Direct;
+    public HotelBookingChannel BookingChannel { get; init; } = HotelBookingChannel.Unspecified;
     public string OriginReference { get; init; } = "";
     public int AgencyId { get; init; }
     public string Agency { get; init; } = "";

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Linq;
-using Zenvitor.Erp.Domain.Hr;
 using Microsoft.VisualBasic.FileIO;
 
 namespace Zenvitor.Erp.Application.Operations;

@@ -1,4 +1,3 @@
-using Zenvitor.Erp.Domain.Hr;
 
 namespace Zenvitor.Erp.Application.Operations;
 

@@ -1,4 +1,3 @@
-using Zenvitor.Fiscal.Core.Integrations;
 
 namespace Zenvitor.Erp.Application.Operations;
 

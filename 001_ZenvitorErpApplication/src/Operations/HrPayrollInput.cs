@@ -1,4 +1,3 @@
-using Zenvitor.Fiscal.Core.Calculation;
 
 namespace Zenvitor.Erp.Application.Operations;
 

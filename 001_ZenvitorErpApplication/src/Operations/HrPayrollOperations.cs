@@ -1,4 +1,3 @@
-using Zenvitor.Fiscal.Core.Rules;
 
 namespace Zenvitor.Erp.Application.Operations;
 

@@ -1,8 +1,3 @@
-using Zenvitor.Erp.Domain.People;
-using Zenvitor.Erp.Domain.Contracts;
-using Zenvitor.Erp.Domain.Time;
-using Zenvitor.Erp.Domain.Hr;
-using Zenvitor.Erp.Domain.Hr.Payroll;
 
 namespace Zenvitor.Erp.Application.Operations;
 

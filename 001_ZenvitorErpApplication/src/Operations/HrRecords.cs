@@ -1,15 +1,5 @@
 namespace Zenvitor.Erp.Application.Operations;
 
-public sealed record HrContractType(
-    long Id,
-    string Code,
-    string Name,
-    int NoticeDays,
-    int FixedTermMaximumDays,
-    int ProbationMaximumDays,
-    bool Active = true
-) : HrRecord;
-
 public sealed record HrAllowanceType(
     long Id,
     string Code,
@@ -79,14 +69,6 @@ public sealed record HrCareerLevelRule(
     decimal Value
 ) : HrRecord;
 
-public sealed record HrHoliday(
-    long Id,
-    DateOnly HolidayDate,
-    string Name,
-    HrHolidayKind Kind,
-    bool Active = true
-) : HrRecord;
-
 public sealed record HrPenaltyScale(
     long Id,
     string Code,
@@ -149,13 +131,6 @@ public sealed record HrClockEvent(
     decimal? Longitude
 ) : HrRecord;
 
-public sealed record HrBracket(
-    decimal From,
-    decimal To,
-    decimal Rate,
-    decimal Deduction
-);
-
 public sealed record HrFiscalPolicy(
     string Country,
     string Group,
@@ -217,13 +192,6 @@ public sealed record HrFiscalPolicy(
 
         PayrollCalculation.ValidateBrackets(Brackets);
     }
-}
-
-public enum HrFiscalPolicyImportStatus
-{
-    New,
-    Changed,
-    Unchanged
 }
 
 public sealed record HrFiscalPolicyImportEntry(

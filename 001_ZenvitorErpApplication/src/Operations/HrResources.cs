@@ -1,5 +1,3 @@
-using Zenvitor.Fiscal.Core.Payroll;
-using Zenvitor.Fiscal.Core.Payroll.Compensation;
 
 namespace Zenvitor.Erp.Application.Operations;
 

@@ -1,5 +1,3 @@
-using Zenvitor.Erp.Domain;
-using Zenvitor.Erp.Infrastructure.Operations;
 
 namespace Zenvitor.Erp.Application.Operations;
 

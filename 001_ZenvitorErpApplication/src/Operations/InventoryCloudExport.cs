@@ -1,4 +1,3 @@
-using Zenvitor.Fiscal.Core.Documents;
 using System.Collections.Generic;
 
 namespace Zenvitor.Erp.Application.Operations;

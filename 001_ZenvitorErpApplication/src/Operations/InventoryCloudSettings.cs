@@ -28,3 +28,9 @@ public sealed record InventoryCloudSettings
     public int CountWindowDays { get; init; } = 1;
     public string ClientVersion { get; init; } = "";
 }
+
+public static class InventoryCloudCountProtocol
+{
+    /// <summary>The only settings version the cloud transport accepts.</summary>
+    public const int SchemaVersion = 1;
+}

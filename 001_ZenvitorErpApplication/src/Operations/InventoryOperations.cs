@@ -1,14 +1,4 @@
 using System;
-using Zenvitor.Erp.Diagnostics;
-using Zenvitor.Erp.Exceptions;
-using Zenvitor.Erp.Domain.Common;
-using Zenvitor.Erp.Domain.Inventory;
-using Zenvitor.Erp.Domain.Inventory.Valuation;
-using Zenvitor.Erp.Domain.Security;
-using Zenvitor.Erp.Services.Inventory;
-using Zenvitor.Erp.Services.Security;
-using Zenvitor.Erp.Services.StockLedger;
-using Zenvitor.Erp.Storage.Repositories;
 
 namespace Zenvitor.Erp.Application.Operations;
 

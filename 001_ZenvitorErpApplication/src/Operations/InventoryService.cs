@@ -1,4 +1,3 @@
-using Zenvitor.Erp.Domain.Operations;
 
 namespace Zenvitor.Erp.Application.Operations;
 

@@ -1,9 +1,6 @@
-using Zenvitor.Fiscal.Core.Arithmetic;
 using System.Data;
 
 namespace Zenvitor.Erp.Application.Operations;
-
-public enum MasterKind { Articles, Entities, Customers, Suppliers, Warehouses }
 
 /// <summary>Total de existência reportado pelo motor para um artigo.</summary>
 public sealed record ArticleStockBalance

@@ -62,7 +62,7 @@ public static class PayrollCalculation
 
     private static readonly HrRubric BaseSalary = new(
         "VENCIMENTO", "Vencimento base", HrRubricKind.Earning,
-        AppliesIrt: true, AppliesInss: true, IrtExemption: 0m, Formula: "", ExemptsSalary: true);
+        AppliesIrt: true, AppliesInss: true, IrtExemption: 0m, Formula: "") { ExemptsSalary = true };
 
     public static HrPayslip Calculate(HrPayrollInput input)
     {
@@ -236,7 +236,7 @@ public static class PayrollCalculation
             // Benefits come only from the latest contract. Terminations also pay pending Christmas
             // and holiday supplements.
             if (contract.Id == latest.Id) foreach (var benefit in contract.Benefits.Where(item => item.Kind == run.Kind
-                || (termination && item.Kind is HrRunKind.ChristmasSupplement or HrRunKind.HolidaySupplement)))
+                || (termination && item.Kind is HrRunKind.Thirteenth or HrRunKind.VacationPay)))
             {
                 var todate = termination ? contract.EffectiveEnd ?? calculationDate : calculationDate;
                 var firstWork = input.FirstEmployment ?? contract.Start;
@@ -404,13 +404,13 @@ public static class PayrollCalculation
                         : PayrollFormula.Evaluate(rubric.Formula, variables);
             // Exemption and note rubrics still produce entries (with zero amounts), which is how
             // exemptions are detected later.
-            if (rubric.Kind is HrRubricKind.Exemption or HrRubricKind.Note) computed = 0;
+            if (rubric.Kind is HrRubricKind.Exemption or HrRubricKind.Information) computed = 0;
             else if (!usesVisualFormula && rubric.LegacyId is not null && rubric.Kind == HrRubricKind.Deduction)
                 computed = Math.Abs(computed);
-            // Amounts must stay within one trillion, and only Reference rubrics may be negative
+            // Amounts must stay within one trillion, and only Information rubrics may be negative
             // before the deduction sign is applied.
             Require(Math.Abs(computed) <= 1_000_000_000_000m
-                && (rubric.Kind == HrRubricKind.Reference || computed >= 0),
+                && (rubric.Kind == HrRubricKind.Information || computed >= 0),
                 $"A rubrica {rubric.Code} produziu um valor inválido.");
             var amount = Money(rubric.Kind == HrRubricKind.Deduction ? -computed : computed);
             // Exact-value entries show the prorated quantity. For example, 1 × 0.5 factor is shown
@@ -543,7 +543,7 @@ public static class PayrollCalculation
             }
             if (record is null && scheduled > 0 && contract.RequiresAttendance)
                 throw new HrException($"Falta registar o ponto em {day:dd/MM/yyyy}.");
-            var worked = record?.Status == HrAttendanceKind.Present
+            var worked = record?.Status == HrAttendanceKind.Presence
                 ? AttendanceHours(record) : record is null ? scheduled : 0m;
             if (worked > 0) totals.WorkedDays++;
             totals.WorkedHours += worked;

@@ -251,7 +251,7 @@ public static class PayrollFormulaComposition
 			// After the first error, the remaining steps are recorded as skipped, with no values.
 			if (error.Length > 0)
 			{
-				results.Add(new HrFormulaStepResult(index + 1, null, null, null, "", Skipped: true));
+				results.Add(new HrFormulaStepResult(index + 1, null, null, null, "", Blocked: true));
 				continue;
 			}
 			decimal? operand = null;
@@ -294,9 +294,11 @@ public static class PayrollFormulaComposition
 				results.Add(new HrFormulaStepResult(index + 1, current, operand, null, error, false));
 			}
 		}
-		var outcome = new HrFormulaEvaluationResult(initial, results.AsReadOnly());
-		outcome.Result = error.Length != 0 ? null : current.Value;
-		outcome.Error = error;
+		var outcome = new HrFormulaEvaluationResult(initial, results.AsReadOnly())
+		{
+			Result = error.Length != 0 ? null : current.Value,
+			Error = error
+		};
 		return outcome;
 	}
 
