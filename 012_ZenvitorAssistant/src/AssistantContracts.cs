@@ -1,3 +1,5 @@
+using Zenvitor.Erp.Application.Context;
+
 namespace Zenvitor.Assistant;
 
 public sealed record AssistantProviderRequest(
@@ -46,3 +48,28 @@ public sealed record AssistantTelemetryRecord(
     long DurationMilliseconds,
     string Outcome,
     string CorrelationId);
+
+/// <summary>The ERP context a request runs in; permissions are checked against it.</summary>
+public sealed record AssistantRequestContext(ErpExecutionContext ErpContext);
+
+/// <summary>
+/// What governance checks before a tool prepares anything: the tool's own permission, its risk
+/// class and the most records one request may touch (inclusive).
+/// </summary>
+public sealed record AssistantToolDescriptor(
+    string RequiredPermission,
+    AssistantOperationRisk Risk,
+    int MaximumRecords);
+
+/// <summary>
+/// The effect a tool prepared, held for preview, approval and execution. Nothing reads its
+/// contents yet, so it declares none.
+/// </summary>
+public sealed record AssistantPreparedAction;
+
+/// <summary>Redacted status shown to the user; provider and model are null while none is in use.</summary>
+public sealed record AssistantStatus(
+    AssistantAvailability Availability,
+    string Message,
+    string? ProviderCode,
+    string? ModelCode);
