@@ -35,7 +35,7 @@ public sealed record DocumentLine
     public decimal UnitPrice { get; init; }
     public decimal DiscountPercent { get; init; }
     public decimal? DiscountAmount { get; init; }
-    public string TaxDefinitionId { get; init; } = "";
+    public string? TaxDefinitionId { get; init; }
     public decimal? PreviewTaxRate { get; init; }
     public decimal WithholdingPercent { get; init; }
     public int? WarehouseId { get; init; }
