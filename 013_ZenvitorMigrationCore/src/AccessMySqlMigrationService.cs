@@ -45,9 +45,11 @@ public sealed class AccessMySqlMigrationService
         MigrationMetadata.Identifier(target.Database);
         await using var stream = typeof(AccessMySqlMigrationService).Assembly.GetManifestResourceStream(ModelResource) ?? throw new InvalidOperationException("O modelo ERP não está incluído nesta instalação.");
         var sql = await new StreamReader(stream).ReadToEndAsync(token);
-        if (await TableCountAsync(target, token) > 0) throw new InvalidOperationException("A base de destino não está vazia.");
+        var count = await TableCountAsync(target, token);
+        if (count > 0) throw new InvalidOperationException("A base de destino não está vazia.");
         await using var cn = await OpenAsync(target, "", token);
-        await using (var c = new MySqlCommand($"CREATE DATABASE IF NOT EXISTS {MigrationMetadata.Q(target.Database)} CHARACTER SET utf8mb4 COLLATE utf8mb4_0900_ai_ci", cn)) await c.ExecuteNonQueryAsync(token);
+        if (count < 0)
+            await using (var c = new MySqlCommand($"CREATE DATABASE {MigrationMetadata.Q(target.Database)} CHARACTER SET utf8mb4 COLLATE utf8mb4_0900_ai_ci", cn)) await c.ExecuteNonQueryAsync(token);
         await cn.ChangeDatabaseAsync(target.Database, token);
         progress?.Report(new("model", "A criar o modelo ERP em " + target.Database + "…"));
         await using (var c = new MySqlCommand(sql, cn)) await c.ExecuteNonQueryAsync(token);
@@ -267,8 +269,8 @@ public sealed class AccessMySqlMigrationService
         foreach (var row in rows)
         {
             lines.Add(JsonSerializer.Serialize(row));
-            var key = currency < 0 || row[currency] == "null" ? "—" : row[currency]["string:".Length..];
-            foreach (var i in money) if (row[i] != "null") totals[key] = totals.GetValueOrDefault(key) + ExactNumber.Parse(row[i]["decimal:".Length..]);
+            var key = currency < 0 || row[currency] == "null" ? "—" : row[currency][(row[currency].IndexOf(':') + 1)..];
+            foreach (var i in money) if (row[i] != "null") totals[key] = totals.GetValueOrDefault(key) + ExactNumber.Parse(row[i][(row[i].IndexOf(':') + 1)..]);
         }
         lines.Sort(StringComparer.Ordinal);
         return (new(lines.Count, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("\n", lines))))), totals);
