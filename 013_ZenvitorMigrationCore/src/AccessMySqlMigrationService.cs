@@ -75,7 +75,7 @@ public sealed class AccessMySqlMigrationService
         var count = await TableCountAsync(request.Target, token);
         if (count <= 0 && request.CreateTargetIfMissing)
         {
-            try { await ModelAsync(request.Target, progress, token); count = 1; }
+            try { await ModelAsync(request.Target, progress, token); }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
                 // The unfinished model must reach the caller even when cancelled, so the rest (local files only) runs to its end.
@@ -110,10 +110,10 @@ public sealed class AccessMySqlMigrationService
                     if (match is null) diagnostics.Add(new("TARGET_COLUMN_MISSING", MigrationSeverity.Error, "Campo sem correspondente no destino: " + column.Name + ".", source.Name));
                     else { MigrationValueCodec.ValidateShape(column, match); columns.Add(match); }
                 }
-                if (target is not null && schema!.TriggerTables.Contains(target.Name, StringComparer.OrdinalIgnoreCase))
-                    diagnostics.Add(new("TARGET_TRIGGERS", MigrationSeverity.Error, "A tabela de destino tem triggers que alterariam a importação.", source.Name));
                 if (target is not null)
                 {
+                    if (schema!.TriggerTables.Contains(target.Name, StringComparer.OrdinalIgnoreCase))
+                        diagnostics.Add(new("TARGET_TRIGGERS", MigrationSeverity.Error, "A tabela de destino tem triggers que alterariam a importação.", source.Name));
                     await using var c = new MySqlCommand("SELECT COUNT(*) FROM " + MigrationMetadata.Q(target.Name), cn);
                     if (Convert.ToInt64(await c.ExecuteScalarAsync(token)) > 0) diagnostics.Add(new("TARGET_TABLE_NOT_EMPTY", MigrationSeverity.Error, "A tabela de destino já contém registos.", source.Name));
                 }
