@@ -14,8 +14,6 @@ public sealed class MigrationServiceTests : IAsyncLifetime
     readonly string _work = Directory.CreateTempSubdirectory("zt-mig-").FullName;
     readonly AccessMySqlMigrationService _service = new();
 
-    static readonly (string, int)[] FacturaColumns = [("ID", 3), ("MOEDA", 202), ("TOTAL", 6), ("DATA", 7), ("PAGA", 11)];
-
     MigrationTarget Target(string database, string password = "")
     {
         var server = Environment.GetEnvironmentVariable("ZENVITOR_TEST_MYSQL") ?? throw new InvalidOperationException("ZENVITOR_TEST_MYSQL is not set.");
@@ -23,7 +21,7 @@ public sealed class MigrationServiceTests : IAsyncLifetime
     }
 
     /// <summary>Writes the stand-in's data file (the .mdb) and a request for a fresh target database.</summary>
-    MigrationRequest Request(string database, object tables, string password = "")
+    MigrationRequest Request(string database, object tables, string password)
     {
         var run = Path.Combine(_work, database);
         var source = Path.Combine(run, "empresa.mdb");
@@ -39,7 +37,7 @@ public sealed class MigrationServiceTests : IAsyncLifetime
     static object Source(string code = "AOA") => new[]
     {
         Table("moedas", [("CODIGO", 202), ("MOEDA", 202)], [code, "Kwanza"], ["USD", "Dólar"]),
-        Table("facturas", FacturaColumns, [1, "AOA", 1250.50m, "2024-03-01T10:30:00", true], [2, "AOA", 100.25m, "2024-03-02T00:00:00", false], [3, "USD", 10m, null, 0]),
+        Table("facturas", [("ID", 3), ("MOEDA_CODIGO", 202), ("TOTAL", 6), ("DATA", 7), ("ANULADA", 11)], [1, "AOA", 1250.50m, "2024-03-01T10:30:00", true], [2, "AOA", 100.25m, "2024-03-02T00:00:00", false], [3, "USD", 10m, null, 0]),
         new { Name = "MSysObjects", Type = "SYSTEM TABLE", Columns = Array.Empty<object>(), Rows = Array.Empty<object>() },
     };
 
@@ -91,11 +89,11 @@ public sealed class MigrationServiceTests : IAsyncLifetime
         Assert.All(result.FinancialTotals, total => Assert.Equal(("0", total.SourceTotal), (total.Difference, total.TargetTotal)));
         await using var cn = new MySqlConnection($"Server={request.Target.Host};Port={request.Target.Port};User ID=root;Database={request.Target.Database}");
         await cn.OpenAsync();
-        await using var read = new MySqlCommand("SELECT CONCAT_WS('|', ID, MOEDA, TOTAL, DATA, PAGA) FROM facturas ORDER BY ID", cn);
+        await using var read = new MySqlCommand("SELECT CONCAT_WS('|', ID, MOEDA_CODIGO, TOTAL, DATA, ANULADA) FROM facturas ORDER BY ID", cn);
         await using var rows = await read.ExecuteReaderAsync();
         var lines = new List<string>();
         while (await rows.ReadAsync()) lines.Add(rows.GetString(0));
-        Assert.Equal(["1|AOA|1250.50|2024-03-01 10:30:00|-1", "2|AOA|100.25|2024-03-02 00:00:00|0", "3|USD|10.00|0"], lines);
+        Assert.Equal(["1|AOA|1250.5000|2024-03-01 10:30:00|-1", "2|AOA|100.2500|2024-03-02 00:00:00|0", "3|USD|10.0000|0"], lines);
     }
 
     [Fact]
