@@ -83,3 +83,6 @@ internal sealed record LocalLicense(
     private static DateTime Date(string value) => DateTime.TryParseExact(value, ["yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss", "dd/MM/yyyy", "dd-MM-yyyy"], CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime result)
         ? result : throw new InvalidOperationException("A licença contém uma data inválida.");
 }
+
+/// <summary>A licensed module: its id and the hash the licence gives it.</summary>
+internal sealed record LicenseModule(int Id, string Hash);

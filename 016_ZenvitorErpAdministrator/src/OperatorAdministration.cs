@@ -218,7 +218,7 @@ internal sealed class OperatorAdministration
         {
             return null;
         }
-        return userId is not { } id ? [] : await LegacyProfileAssignments.ReadAdditionalAsync(cn, null, id);
+        return userId is not { } id ? [] : await LegacyProfileAssignments.ReadAdditionalAsync(cn, null, id, false);
     }
 
     internal async Task<IReadOnlyList<ProfileRow>> ProfilesAsync()

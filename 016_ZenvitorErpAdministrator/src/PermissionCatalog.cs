@@ -93,12 +93,12 @@ internal static class PermissionCatalog
             // navigator node.
             var (groupName, groupOrder) = permission == AccountingPermission.Configure
                 ? ("Configuração", 1)
-                : permission is AccountingPermission.ViewPeriods or AccountingPermission.ManagePeriods
+                : permission is AccountingPermission.Close or AccountingPermission.Reopen
                     ? ("Períodos", 2)
                     : ("Lançamentos e apuramentos", 0);
             Add(entries, AccountingCatalog.PermissionKey(permission), AccountingCatalog.PermissionName(permission),
                 "Contabilidade", Module(navigator, "Contabilidade").Append(groupName, groupName, navigator.Count + groupOrder),
-                order: (int)permission);
+                actionOrder: (int)permission);
         }
 
         var treasuryModuleLocation = Module(navigator, "Tesouraria");
