@@ -14,11 +14,11 @@ namespace Zenvitor.Erp.Infrastructure.MySql.Identity;
 /// </summary>
 public sealed class MySqlLegacyOperatorService(IDbConnectionFactory connections) : IOperatorSelfServiceService
 {
-    private const string PasswordChangeAction = "Alterar senha";
-    private const string ProfileSql = $"""
+    private const string ProfileSql = """
         SELECT u.ID Id,TRIM(u.LOGIN_NOME) Login,COALESCE(u.NOME,'') DisplayName,COALESCE(u.EMail,'') Email,
             COALESCE(p.NOME,'') ProfileName,
-            (SELECT MAX(h.DATA) FROM utilizador_historico h WHERE h.USER_ID=u.ID AND h.ACCAO='{PasswordChangeAction}') ChangedAt
+            (SELECT MAX(c.changed_at_utc) FROM zenvitor_operator_password_changes c
+                WHERE c.operator_id=u.ID AND c.login=TRIM(u.LOGIN_NOME)) ChangedAt
         FROM utilizador u JOIN utilizador_perfil p ON p.ID=u.PERFIL AND p.ID<>0
         WHERE u.ID>0 AND u.LOGIN_TIPO=0 AND u.OPTACESSO IN (0,1,2) AND UPPER(TRIM(u.LOGIN_NOME))=@login
         """;
@@ -87,10 +87,9 @@ public sealed class MySqlLegacyOperatorService(IDbConnectionFactory connections)
     /// </summary>
     public static Task RecordPasswordChangeAsync(DbConnection connection, DbTransaction? transaction, int operatorId, string login) =>
         connection.ExecuteAsync("""
-            INSERT INTO utilizador_historico (USER_ID,DATA,ACCAO,DESCRICAO,PC)
-            VALUES (@operatorId,UTC_TIMESTAMP(),@action,@description,@computer)
-            """, new { operatorId, action = PasswordChangeAction, description = "Login " + login.Trim(),
-                computer = Environment.MachineName }, transaction);
+            INSERT INTO zenvitor_operator_password_changes (operator_id,login,changed_at_utc)
+            VALUES (@operatorId,@login,UTC_TIMESTAMP(6))
+            """, new { operatorId, login = login.Trim() }, transaction);
 
     /// <summary>The stored password is the uppercase hex MD5 of its UTF-8 text, as the Administrator writes it.</summary>
     private static string Hash(string password) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(password)));
