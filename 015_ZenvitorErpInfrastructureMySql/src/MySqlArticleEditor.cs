@@ -8,6 +8,7 @@ using Zenvitor.Erp.Application.Abstractions;
 using Zenvitor.Erp.Application.Operations;
 using Zenvitor.Erp.Security;
 using Dapper;
+using MySqlConnector;
 namespace Zenvitor.Erp.Infrastructure.MySql;
 /// <summary>Catalog-backed article header and price editing.</summary>
 public sealed partial class MySqlArticleEditor : IArticleEditor
@@ -50,6 +51,104 @@ public sealed partial class MySqlArticleEditor : IArticleEditor
         await tx.CommitAsync(cancellationToken);
         return read.Snapshot with {CanEdit=!financial&&CanEditArticles&&grant.CanEdit,CanEditPrices=!financial&&CanEditArticles&&grant.CanPrice,CanEditUnits=!financial&&canUnits,
             PermissionMessage=financial?"Esta é uma rubrica financeira. Utilize a ficha própria de rubrica e orçamento.":CanEditArticles&&grant.CanEdit?"":"A alteração de artigos requer a permissão própria do operador no Administrador."};
+    }
+    public async Task<ArticleSaveResult> SaveArticleAsync(int? articleId,ArticleEditSnapshot? original,ArticleEditValues values,CancellationToken cancellationToken=default)
+    {
+        ArgumentNullException.ThrowIfNull(values);
+        if(!CanEditArticles)return new(ArticleSaveStatus.NotAuthorized,"A alteração de artigos requer a permissão própria do operador no Administrador.");
+        // A new article comes with neither id nor snapshot; an existing one with the snapshot of that id.
+        if(articleId is not null&&(articleId<=0||original?.Id!=articleId)||articleId is null&&original is not null)return new(ArticleSaveStatus.ValidationFailed,"A ficha não corresponde ao artigo. Reabra o artigo.");
+        if(ArticleEditValidation.Validate(original,values)is string invalid)return new(ArticleSaveStatus.ValidationFailed,invalid);
+        // The request hash covers the target, the snapshot the edit started from and every value, so
+        // a repeat of the same operation is recognised and its reuse with other data refused.
+        var requestHash=Hash(new{articleId,Token=original?.ConcurrencyToken,values});
+        var operation=values.OperationId.ToString("D");
+        var committed=false;
+        try
+        {
+            await using var cn=await factory.OpenConnectionAsync(cancellationToken);
+            await using var tx=await cn.BeginTransactionAsync(IsolationLevel.RepeatableRead,cancellationToken);
+            var retry=await cn.QuerySingleOrDefaultAsync<AuditRetry>(new CommandDefinition("SELECT article_id ArticleId,request_sha256 RequestHash,after_json SnapshotJson FROM zenvitor_article_audit WHERE operation_id=@operation",new{operation},tx,cancellationToken:cancellationToken));
+            if(retry!=null)
+            {
+                if(retry.RequestHash!=requestHash)return new(ArticleSaveStatus.ValidationFailed,"A identificação desta operação já foi utilizada com outros dados. Reabra a ficha.");
+                // The earlier attempt committed. Its snapshot is handed back only while the article is
+                // still as that save left it; otherwise the card must be reloaded before another save.
+                var now=await ReadAsync(cn,tx,retry.ArticleId,false,cancellationToken);
+                var unchanged=now!=null&&AuditJson(now)==retry.SnapshotJson;
+                await tx.CommitAsync(cancellationToken);
+                return new(ArticleSaveStatus.Saved,"A gravação já tinha sido concluída; não foi repetida.",retry.ArticleId,unchanged?await GetArticleForEditAsync(retry.ArticleId,cancellationToken):null);
+            }
+            var actor=await operatorProvider!(cancellationToken);
+            var grant=await ReadGrantAsync(cn,tx,actor,true,cancellationToken);
+            if(original==null?!grant.CanAdd:!grant.CanEdit)return new(ArticleSaveStatus.NotAuthorized,original==null?"A criação de artigos requer a permissão própria do operador no Administrador.":"A alteração de artigos requer a permissão própria do operador no Administrador.");
+            ReadArticle? current=null;
+            if(articleId is int existingId)
+            {
+                // FOR UPDATE holds the header and its prices until commit, so the comparison, the
+                // writes and the read-back all see one state.
+                current=await ReadAsync(cn,tx,existingId,true,cancellationToken);
+                if(current==null)return new(ArticleSaveStatus.Conflict,"O artigo deixou de existir. Actualize a listagem antes de continuar.");
+                if(current.Snapshot.ConcurrencyToken!=original!.ConcurrencyToken)return new(ArticleSaveStatus.Conflict,"O artigo foi alterado noutro posto. Reabra a ficha antes de voltar a guardar.");
+                if(await IsFinancialTypeAsync(cn,tx,current.Snapshot.Values.ArticleTypeId,true,cancellationToken))return new(ArticleSaveStatus.NotAuthorized,"Esta é uma rubrica financeira. Utilize a ficha própria de rubrica e orçamento.");
+            }
+            var before=current?.Snapshot.Values;
+            var pricesChanged=!PricesEqual(before?.Prices??[],values.Prices);
+            if(pricesChanged&&!grant.CanPrice)return new(ArticleSaveStatus.NotAuthorized,"A alteração de preços requer a permissão própria do operador no Administrador.");
+            var catalogs=await ReadCatalogsAsync(cn,tx,cancellationToken);
+            if(ValidateCatalogs(before,values,catalogs)is string catalogError)return new(ArticleSaveStatus.ValidationFailed,catalogError);
+            var unitsChanged=before==null||values.BaseUnitId!=before.BaseUnitId||values.WholesaleUnitId!=before.WholesaleUnitId||values.RetailUnitId!=before.RetailUnitId;
+            if(before!=null&&unitsChanged&&await HasHistoryAsync(cn,tx,before.Code,cancellationToken))return new(ArticleSaveStatus.ValidationFailed,"As unidades só podem ser alteradas enquanto o artigo não tiver stock nem documentos.");
+            var(wholesaleFactor,retailFactor,unitError)=UnitFactors(values,catalogs);
+            if(unitsChanged&&unitError!=null)return new(ArticleSaveStatus.ValidationFailed,unitError);
+            if(before==null&&await cn.ExecuteScalarAsync<int?>(new CommandDefinition("SELECT ID FROM produtos WHERE CODIGO=@Code LIMIT 1 FOR UPDATE",new{values.Code},tx,cancellationToken:cancellationToken))!=null)return new(ArticleSaveStatus.ValidationFailed,"Já existe um artigo com este código.");
+            if(await ValidateBarcodesAsync(cn,tx,articleId,before,values,cancellationToken)is string barcodeError)return new(ArticleSaveStatus.ValidationFailed,barcodeError);
+            var metadata=await ReadColumnMetadataAsync(cn,tx,cancellationToken);
+            // Only changed columns are written to an existing article; a new one gets every given value
+            // and the column defaults for the rest. The code of an existing article never changes.
+            var changes=new List<(string Column,object? Value)>();
+            foreach(var(p,c)in Fields)
+            {
+                if(before!=null&&p=="Code")continue;
+                var value=Properties[p].GetValue(values);
+                if(p=="PreparationTime"&&string.IsNullOrWhiteSpace((string?)value))value=null;
+                if(before!=null?Equals(value,Properties[p].GetValue(before)):value==null)continue;
+                if(ValidateStorage(metadata["produtos."+c],value,p)is string storageError)return new(ArticleSaveStatus.ValidationFailed,storageError);
+                changes.Add((c,value));
+            }
+            // The purchase and sale factors follow the chosen units from the catalog.
+            if(unitsChanged){changes.Add(("UnidadeCompraF",wholesaleFactor));changes.Add(("UnidadeVendaF",retailFactor));}
+            if(before!=null&&changes.Count==0&&!pricesChanged)return new(ArticleSaveStatus.Saved,"Não existem alterações para guardar.",articleId,original);
+            var id=articleId??await AllocateIdAsync(cn,tx,cancellationToken);
+            var parameters=new DynamicParameters();parameters.Add("id",id);
+            for(var i=0;i<changes.Count;i++)parameters.Add("v"+i.ToString(CultureInfo.InvariantCulture),changes[i].Value);
+            // Column names come only from the fixed Fields list; the values travel as parameters.
+            if(before==null)await cn.ExecuteAsync(new CommandDefinition("INSERT INTO produtos(ID,"+string.Join(",",changes.Select(c=>$"`{c.Column}`"))+",updated_at) VALUES(@id,"+string.Join(",",changes.Select((_,i)=>"@v"+i.ToString(CultureInfo.InvariantCulture)))+",NOW(6))",parameters,tx,cancellationToken:cancellationToken));
+            else if(changes.Count>0)await cn.ExecuteAsync(new CommandDefinition("UPDATE produtos SET "+string.Join(",",changes.Select((c,i)=>$"`{c.Column}`=@v"+i.ToString(CultureInfo.InvariantCulture)))+",updated_at=NOW(6) WHERE ID=@id",parameters,tx,cancellationToken:cancellationToken));
+            if(await WritePricesAsync(cn,tx,before,values,metadata,actor!.Id,cancellationToken)is string priceError)return new(ArticleSaveStatus.ValidationFailed,priceError);
+            var stored=await ReadAsync(cn,tx,id,false,cancellationToken)??throw new InvalidOperationException("Article disappeared within its locked transaction.");
+            if(ValidateReadback(before,values,stored.Snapshot.Values)is string readbackError)return new(ArticleSaveStatus.ValidationFailed,readbackError);
+            await cn.ExecuteAsync(new CommandDefinition("INSERT INTO zenvitor_article_audit(operation_id,article_id,action,request_sha256,before_json,after_json,actor_operator_id,actor_login,terminal,recorded_at_utc)\nVALUES(@operation,@id,@action,@requestHash,@before,@after,@actorId,@login,@terminal,UTC_TIMESTAMP(6))",
+                new{operation,id,action=before==null?"create":"update",requestHash,before=current==null?null:AuditJson(current),after=AuditJson(stored),actorId=actor.Id,login=Limit(actor.Login,80),terminal=Limit(Environment.MachineName,128)},tx,cancellationToken:cancellationToken));
+            // Once the commit is sent its outcome may be unknown; cancellation no longer applies.
+            committed=true;
+            await tx.CommitAsync(CancellationToken.None);
+            return new(ArticleSaveStatus.Saved,before==null?"Artigo criado com sucesso.":"Alterações guardadas com sucesso.",id,await GetArticleForEditAsync(id,CancellationToken.None));
+        }
+        catch(MySqlException ex)when(!committed&&ex.Number is 1044 or 1045 or 1142 or 1143 or 1370)
+        {
+            return new(ArticleSaveStatus.NotAuthorized,"A conta deste posto não tem autorização para gravar o artigo e a auditoria. Contacte o Administrador.");
+        }
+        catch(DbException)when(!committed)
+        {
+            return new(ArticleSaveStatus.Unavailable,"Não foi possível gravar o artigo; nenhuma alteração foi guardada. Tente novamente.");
+        }
+        catch(DbException)
+        {
+            // The failure came with or after the commit, so whether the save applied is unknown; the
+            // same operation repeated finds its audit row and settles it.
+            return new(ArticleSaveStatus.OutcomeUnknown,"Não foi possível confirmar a gravação.");
+        }
     }
     private sealed class PriceListCurrency{public int Id{get;set;}public string? CurrencyCode{get;set;}}
     private sealed class AuditRetry{public int ArticleId{get;set;}public string RequestHash{get;set;}="";public string SnapshotJson{get;set;}="";}

@@ -84,16 +84,16 @@ FROM clientes WHERE ID=@entityId
         ArgumentNullException.ThrowIfNull(values);
         cancellationToken.ThrowIfCancellationRequested();
         if (!CanEditEntities) {
-            return new(EntitySaveStatus.Denied, "A edição de entidades não está autorizada neste posto. Contacte o Administrador.");
+            return new(EntitySaveStatus.NotAuthorized, "A edição de entidades não está autorizada neste posto. Contacte o Administrador.");
         }
         if (entityId <= 0) {
-            return new(EntitySaveStatus.Invalid, "A entidade seleccionada não é válida para edição.");
+            return new(EntitySaveStatus.ValidationFailed, "A entidade seleccionada não é válida para edição.");
         }
         // Checks the input alone before any connection is opened; catalog checks follow once the
         // row is locked.
         var validation = EntityEditValidation.Validate(original, values);
         if (validation is not null) {
-            return new(EntitySaveStatus.Invalid, validation);
+            return new(EntitySaveStatus.ValidationFailed, validation);
         }
         try {
             await using var connection = await factory.OpenConnectionAsync(cancellationToken);
@@ -110,7 +110,7 @@ FROM clientes WHERE ID=@entityId
                 "SELECT CASE WHEN ClienteAnulado=0 THEN 1 ELSE 0 END FROM clientes WHERE ID=@entityId;",
                 new { entityId }, transaction, cancellationToken: cancellationToken));
             if (active != 1) {
-                return new(EntitySaveStatus.Denied, "Esta entidade não está activa e não pode ser alterada.");
+                return new(EntitySaveStatus.NotAuthorized, "Esta entidade não está activa e não pode ser alterada.");
             }
             // Records compare field by field, so a difference in any column, even one the user did
             // not touch, counts as an edit made elsewhere and rejects the whole save.
@@ -128,7 +128,7 @@ FROM clientes WHERE ID=@entityId
             var catalogs = await ReadCatalogsAsync(connection, transaction, cancellationToken);
             validation = ValidateCatalogs(current, values, catalogs);
             if (validation is not null) {
-                return new(EntitySaveStatus.Invalid, validation);
+                return new(EntitySaveStatus.ValidationFailed, validation);
             }
             var parameters = new DynamicParameters();
             parameters.Add("entityId", entityId);
@@ -163,12 +163,12 @@ VALUES (@entityId,DATABASE(),@actor,@terminal,CURRENT_USER(),UTC_TIMESTAMP(6),@b
             return new(EntitySaveStatus.Saved, "Alterações guardadas com sucesso.");
         }
         catch (MySqlException ex) when (ex.Number is 1044 or 1045 or 1142 or 1143 or 1370) {
-            return new(EntitySaveStatus.Denied, "A conta deste posto não tem autorização para gravar a entidade e a auditoria. Contacte o Administrador.");
+            return new(EntitySaveStatus.NotAuthorized, "A conta deste posto não tem autorização para gravar a entidade e a auditoria. Contacte o Administrador.");
         }
         catch (DbException) {
             // The failure may come during commit, so whether the change was stored is unknown, and
             // the user is told to reload.
-            return new(EntitySaveStatus.Indeterminate, "Não foi possível confirmar a gravação. Actualize a ficha para verificar os dados e tente novamente.");
+            return new(EntitySaveStatus.Unavailable, "Não foi possível confirmar a gravação. Actualize a ficha para verificar os dados e tente novamente.");
         }
     }
 

@@ -106,7 +106,7 @@ FROM clienteshistoricotipo WHERE id=0
         ArgumentNullException.ThrowIfNull(draft);
         cancellationToken.ThrowIfCancellationRequested();
         // Adding is off unless the constructor enables it.
-        if (!CanAddHistory) return new(EntityHistorySaveStatus.Forbidden, "O registo de ocorrências não está autorizado neste posto. Contacte o Administrador.");
+        if (!CanAddHistory) return new(EntityHistorySaveStatus.NotAuthorized, "O registo de ocorrências não está autorizado neste posto. Contacte o Administrador.");
         var validation = EntityHistoryValidation.Validate(entityId, draft);
         if (validation is not null) return new(EntityHistorySaveStatus.ValidationFailed, validation);
 
@@ -135,7 +135,7 @@ FROM clienteshistoricotipo WHERE id=0
             await using var connection = await factory.OpenConnectionAsync(cancellationToken);
             await using var transaction = await connection.BeginTransactionAsync(IsolationLevel.ReadCommitted, cancellationToken);
             if ((await ReadScopePolicyAsync(connection, transaction, cancellationToken)).IsProtected)
-                return new(EntityHistorySaveStatus.Forbidden, "Este histórico exige uma autorização específica. Não foi criado qualquer registo.");
+                return new(EntityHistorySaveStatus.NotAuthorized, "Este histórico exige uma autorização específica. Não foi criado qualquer registo.");
 
             // Run before any insert, so a resend returns the stored history id instead of writing
             // again.
@@ -147,7 +147,7 @@ FROM clienteshistoricotipo WHERE id=0
             var isActive = await connection.QuerySingleOrDefaultAsync<int?>(new CommandDefinition(
                 "SELECT CASE WHEN ClienteAnulado=0 THEN 1 ELSE 0 END FROM clientes WHERE ID=@entityId FOR SHARE;",
                 new { entityId }, transaction, flags: CommandFlags.Buffered, cancellationToken: cancellationToken));
-            if (isActive != 1) return new(EntityHistorySaveStatus.NotFound, "A entidade já não está disponível ou activa para acrescentar ocorrências.");
+            if (isActive != 1) return new(EntityHistorySaveStatus.EntityUnavailable, "A entidade já não está disponível ou activa para acrescentar ocorrências.");
 
             await connection.ExecuteAsync(new CommandDefinition(
                 """
@@ -192,15 +192,15 @@ VALUES (@operationId,@historyId,@entityId,DATABASE(),@actor,@terminal,CURRENT_US
             }
             // Reached when the lookup finds nothing or fails. The message asks for a retry with
             // the same operation, so the idempotency check can settle it.
-            return new(EntityHistorySaveStatus.StoreUnavailable, "Não foi possível confirmar o registo. Tente novamente mantendo a mesma ocorrência.");
+            return new(EntityHistorySaveStatus.Unavailable, "Não foi possível confirmar o registo. Tente novamente mantendo a mesma ocorrência.");
         }
         catch (MySqlException exception) when (exception.Number is 1044 or 1045 or 1142 or 1143)
         {
-            return new(EntityHistorySaveStatus.Forbidden, "O perfil da base de dados não permite registar ocorrências. Contacte o Administrador.");
+            return new(EntityHistorySaveStatus.NotAuthorized, "O perfil da base de dados não permite registar ocorrências. Contacte o Administrador.");
         }
         catch (DbException)
         {
-            return new(EntityHistorySaveStatus.StoreUnavailable, "Não foi possível confirmar a gravação do histórico. Confirme a ligação e a actualização da base no Administrador.");
+            return new(EntityHistorySaveStatus.Unavailable, "Não foi possível confirmar a gravação do histórico. Confirme a ligação e a actualização da base no Administrador.");
         }
     }
 

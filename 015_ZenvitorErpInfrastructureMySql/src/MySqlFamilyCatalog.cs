@@ -326,5 +326,5 @@ internal sealed class MySqlFamilyCatalog
     /// </summary>
     private static CommandDefinition Command(string sql, CancellationToken ct,
         object? parameters = null, DbTransaction? transaction = null) =>
-        new(sql, parameters, transaction, commandFlags: CommandFlags.Buffered, cancellationToken: ct);
+        new(sql, parameters, transaction, flags: CommandFlags.Buffered, cancellationToken: ct);
 }
