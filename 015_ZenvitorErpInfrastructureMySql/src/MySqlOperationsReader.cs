@@ -11,7 +11,16 @@ public sealed class MySqlOperationsReader(
     IDbConnectionFactory factory,
     bool editingEnabled = false,
     Func<CancellationToken,Task<Application.Operations.OperatorProfile?>>? operatorProvider = null)
-    : IOperationsReader,IEntityEditor,IEntityHistoryService,IAssetOperationsService, IArticleEditor, IArticleMovementsReader, IFinancialRubricService, IFamilyCatalogService
+    : IOperationsReader
+#if AREA_ARTICLES
+    ,IEntityEditor,IEntityHistoryService, IArticleEditor, IArticleMovementsReader, IFamilyCatalogService
+#endif
+#if AREA_STOCK
+    ,IAssetOperationsService
+#endif
+#if AREA_TREASURY
+    , IFinancialRubricService
+#endif
 {
     /// <summary>
     /// The same value sets Take, drives the Skip computation, and is reported back in MasterPage.
@@ -21,6 +30,7 @@ public sealed class MySqlOperationsReader(
     /// Holds the SQL fragments that Describe supplies for each master kind.
     /// </summary>
     private sealed record Query(string From,string Columns,string Filter,string Search,string Order);
+#if AREA_ARTICLES
     /// <summary>
     /// Each call builds a new service from the same factory and settings, so no state is carried
     /// between calls.
@@ -33,6 +43,8 @@ public sealed class MySqlOperationsReader(
         =>new MySqlFamilyCatalog(factory, editingEnabled, operatorProvider).SaveAsync(original,parentId,name,description,cancellationToken);
     public Task DeleteFamilyAsync(FamilyCatalogEntry original,CancellationToken cancellationToken=default)
         =>new MySqlFamilyCatalog(factory, editingEnabled, operatorProvider).DeleteAsync(original,cancellationToken);
+#endif
+#if AREA_TREASURY
     /// <summary>
     /// Financial rubric editing needs both the editing flag and an operator provider, while
     /// entities, history and assets need only the flag.
@@ -56,6 +68,8 @@ public sealed class MySqlOperationsReader(
         =>new MySqlFinancialRubricService(factory,editingEnabled,operatorProvider).SaveFinancialRubricAsync(
             articleId,original,values,budget,cancellationToken);
 
+#endif
+#if AREA_ARTICLES
     public Task<ArticleMovementArticle?> ResolveArticleAsync(int? articleId,string? articleCode,CancellationToken cancellationToken=default)
         =>new MySqlArticleMovementsReader(factory,operatorProvider).ResolveArticleAsync(articleId,articleCode,cancellationToken);
     public Task<ArticleMovementCatalog> GetArticleMovementCatalogAsync(int articleId,CancellationToken cancellationToken=default)
@@ -86,6 +100,8 @@ public sealed class MySqlOperationsReader(
     public Task<EntityHistorySaveResult> AddHistoryAsync(int entityId,EntityHistoryDraft draft,CancellationToken cancellationToken=default)
         =>new MySqlEntityHistoryService(factory,editingEnabled).AddHistoryAsync(entityId,draft,cancellationToken);
 
+#endif
+#if AREA_STOCK
     public bool CanEditAssets=>editingEnabled;
     public Task<IReadOnlyList<AssetRecord>> GetAssetsAsync(string? search,CancellationToken cancellationToken=default)
         =>new MySqlAssetService(factory,editingEnabled).GetAssetsAsync(search,cancellationToken);
@@ -104,6 +120,8 @@ public sealed class MySqlOperationsReader(
     public Task<AssetSaveResult> AddMaintenanceAsync(int assetId,AssetMaintenanceDraft draft,CancellationToken cancellationToken=default)
         =>new MySqlAssetService(factory,editingEnabled).AddMaintenanceAsync(assetId,draft,cancellationToken);
 
+#endif
+
     /// <summary>Escapes characters with special meaning in `LIKE` and adds wildcards only on search ends.</summary>
     public static string SearchPattern(string search)
         =>"%" + search.Trim()
@@ -118,9 +136,9 @@ public sealed class MySqlOperationsReader(
         // switches must list the same kinds.
         var key=kind switch{
         MasterKind.Articles=>"p.ID",
-        MasterKind.Customers or MasterKind.Suppliers or MasterKind.ThirdParties or MasterKind.BusinessEntities=>"c.ID",
+        MasterKind.Customers or MasterKind.Suppliers or MasterKind.ThirdParties or MasterKind.Entities=>"c.ID",
         MasterKind.Warehouses=>"a.ID",
-        MasterKind.ProductGroups=>"g.ID",
+        MasterKind.Families=>"g.ID",
         MasterKind.Brands=>"m.ID",
         MasterKind.Documents=>"f.ID",
         _=>throw new ArgumentOutOfRangeException(nameof(kind))};
@@ -411,8 +429,10 @@ WHERE c.ID=@entityId;
         var detail=await connection.QuerySingleOrDefaultAsync<EntityDetail>(new CommandDefinition(sql,new{entityId},transaction,cancellationToken:cancellationToken));
         // Edit values are read only when the entity exists, and in the same snapshot, so they
         // match the detail shown.
+#if AREA_ARTICLES
         if(detail is not null)
             detail=detail with{EditValues=await MySqlEntityEditor.ReadValuesAsync(connection,transaction,entityId,false,cancellationToken)};
+#endif
         await transaction.CommitAsync(cancellationToken);
         return detail;
     }
@@ -485,11 +505,11 @@ WHERE f.CLIENTE_ID=@entityId AND f.TIPO_ID IN @VisibleTypeIds ORDER BY f.DATA DE
         MasterKind.Articles=>new("produtos p LEFT JOIN produtos_grupos g ON g.ID=p.GRUPO_ID LEFT JOIN produtos_marcas m ON m.ID=p.MARCA_ID",
             "p.ID, p.CODIGO AS Código, p.NOME AS Designação, p.EAN, g.NOME AS Família, m.NOME AS Marca, IF(COALESCE(p.DESCONTINUADO,0)=0,'Activo','Descontinuado') AS Estado, p.DESCRICAO AS Descrição, p.Referencias AS Referências, p.PartNumber AS ReferênciaFabricante, IF(COALESCE(p.MOVIMENTA_STOCK,0)<>0,'Sim','Não') AS MovimentaStock",
             "1=1","p.CODIGO LIKE @Search ESCAPE '!' OR p.NOME LIKE @Search ESCAPE '!' OR p.EAN LIKE @Search ESCAPE '!'","p.NOME,p.ID"),
-        MasterKind.Customers or MasterKind.Suppliers or MasterKind.ThirdParties or MasterKind.BusinessEntities=>new("clientes c",
+        MasterKind.Customers or MasterKind.Suppliers or MasterKind.ThirdParties or MasterKind.Entities=>new("clientes c",
          "c.ID, c.CODIGO AS Código, c.NOME AS Nome, c.NIF, c.M_Telefone AS Telefone, c.M_Email AS Email, CONCAT_WS(' / ',IF(c.TIPO_CLIENTE<>0,'Cliente',NULL),IF(c.TIPO_FORNECEDOR<>0,'Fornecedor',NULL),IF(c.TIPO_TERCEIRO<>0,'Terceiro',NULL)) AS Tipo, IF(COALESCE(c.ClienteAnulado,0)=0,'Activo','Anulado') AS Estado, c.M_Morada AS Morada, c.M_Bairro AS Bairro, c.Moeda",
             kind==MasterKind.ThirdParties?"c.TIPO_TERCEIRO<>0":kind==MasterKind.Suppliers?"c.TIPO_FORNECEDOR<>0":kind==MasterKind.Customers?"c.TIPO_CLIENTE<>0":"1=1","c.NOME LIKE @Search ESCAPE '!' OR c.CODIGO LIKE @Search ESCAPE '!' OR c.NIF LIKE @Search ESCAPE '!' OR c.M_Telefone LIKE @Search ESCAPE '!'","c.NOME,c.ID"),
         MasterKind.Warehouses=>new("armazens a","a.id AS ID,a.ARMAZEM AS Nome,a.EMPRESA AS Empresa,a.nif AS NIF,a.moeda_codigo AS Moeda,a.m_morada AS Morada,a.m_telefone AS Telefone","1=1","a.ARMAZEM LIKE @Search ESCAPE '!' OR a.EMPRESA LIKE @Search ESCAPE '!'","a.ARMAZEM,a.id"),
-        MasterKind.ProductGroups=>new("produtos_grupos g","g.ID,g.NOME AS Nome,g.DESCRICAO AS Descrição","1=1","g.NOME LIKE @Search ESCAPE '!'","g.NOME,g.ID"),
+        MasterKind.Families=>new("produtos_grupos g","g.ID,g.NOME AS Nome,g.DESCRICAO AS Descrição","1=1","g.NOME LIKE @Search ESCAPE '!'","g.NOME,g.ID"),
         MasterKind.Brands=>new("produtos_marcas m","m.ID,m.NOME AS Nome,m.DESCRICAO AS Descrição","1=1","m.NOME LIKE @Search ESCAPE '!'","m.NOME,m.ID"),
         // Fiscal document type, number, date and total.
         MasterKind.Documents=>new("facturas f LEFT JOIN facturas_tipo t ON t.ID=f.TIPO_ID","f.ID,t.TIPO AS Tipo,f.NUMERO AS Número,CAST(f.DATA AS CHAR) AS Data,f.C_Nome AS Entidade,f.C_NIF AS NIF,f.MOEDA_CODIGO AS Moeda,CAST(f.TOTAL AS DECIMAL(20,2)) AS Total,IF(COALESCE(f.ANULADA,0)<>0,'Anulado','Registado') AS Estado","1=1","f.C_Nome LIKE @Search ESCAPE '!' OR f.C_NIF LIKE @Search ESCAPE '!' OR CAST(f.NUMERO AS CHAR) LIKE @Search ESCAPE '!'","f.DATA DESC,f.ID DESC"),
