@@ -12,9 +12,7 @@ public sealed class MySqlOperationsReader(
     bool editingEnabled = false,
     Func<CancellationToken,Task<Application.Operations.OperatorProfile?>>? operatorProvider = null)
     : IOperationsReader
-#if AREA_ARTICLES
     ,IEntityEditor,IEntityHistoryService, IArticleEditor, IArticleMovementsReader, IFamilyCatalogService
-#endif
 #if AREA_STOCK
     ,IAssetOperationsService
 #endif
@@ -30,7 +28,6 @@ public sealed class MySqlOperationsReader(
     /// Holds the SQL fragments that Describe supplies for each master kind.
     /// </summary>
     private sealed record Query(string From,string Columns,string Filter,string Search,string Order);
-#if AREA_ARTICLES
     /// <summary>
     /// Each call builds a new service from the same factory and settings, so no state is carried
     /// between calls.
@@ -43,7 +40,6 @@ public sealed class MySqlOperationsReader(
         =>new MySqlFamilyCatalog(factory, editingEnabled, operatorProvider).SaveAsync(original,parentId,name,description,cancellationToken);
     public Task DeleteFamilyAsync(FamilyCatalogEntry original,CancellationToken cancellationToken=default)
         =>new MySqlFamilyCatalog(factory, editingEnabled, operatorProvider).DeleteAsync(original,cancellationToken);
-#endif
 #if AREA_TREASURY
     /// <summary>
     /// Financial rubric editing needs both the editing flag and an operator provider, while
@@ -69,7 +65,6 @@ public sealed class MySqlOperationsReader(
             articleId,original,values,budget,cancellationToken);
 
 #endif
-#if AREA_ARTICLES
     public Task<ArticleMovementArticle?> ResolveArticleAsync(int? articleId,string? articleCode,CancellationToken cancellationToken=default)
         =>new MySqlArticleMovementsReader(factory,operatorProvider).ResolveArticleAsync(articleId,articleCode,cancellationToken);
     public Task<ArticleMovementCatalog> GetArticleMovementCatalogAsync(int articleId,CancellationToken cancellationToken=default)
@@ -100,7 +95,6 @@ public sealed class MySqlOperationsReader(
     public Task<EntityHistorySaveResult> AddHistoryAsync(int entityId,EntityHistoryDraft draft,CancellationToken cancellationToken=default)
         =>new MySqlEntityHistoryService(factory,editingEnabled).AddHistoryAsync(entityId,draft,cancellationToken);
 
-#endif
 #if AREA_STOCK
     public bool CanEditAssets=>editingEnabled;
     public Task<IReadOnlyList<AssetRecord>> GetAssetsAsync(string? search,CancellationToken cancellationToken=default)
@@ -429,10 +423,8 @@ WHERE c.ID=@entityId;
         var detail=await connection.QuerySingleOrDefaultAsync<EntityDetail>(new CommandDefinition(sql,new{entityId},transaction,cancellationToken:cancellationToken));
         // Edit values are read only when the entity exists, and in the same snapshot, so they
         // match the detail shown.
-#if AREA_ARTICLES
         if(detail is not null)
             detail=detail with{EditValues=await MySqlEntityEditor.ReadValuesAsync(connection,transaction,entityId,false,cancellationToken)};
-#endif
         await transaction.CommitAsync(cancellationToken);
         return detail;
     }
