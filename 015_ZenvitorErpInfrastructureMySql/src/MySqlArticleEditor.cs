@@ -113,6 +113,8 @@ public sealed partial class MySqlArticleEditor : IArticleEditor
                 var value=Properties[p].GetValue(values);
                 if(p=="PreparationTime"&&string.IsNullOrWhiteSpace((string?)value))value=null;
                 if(before!=null?Equals(value,Properties[p].GetValue(before)):value==null)continue;
+                // tempoPreparacao is a DATETIME that holds only a time of day on the legacy zero date.
+                if(p=="PreparationTime"&&value is string time)value=new DateTime(1899,12,30).Add(TimeSpan.Parse(time,CultureInfo.InvariantCulture));
                 if(ValidateStorage(metadata["produtos."+c],value,p)is string storageError)return new(ArticleSaveStatus.ValidationFailed,storageError);
                 changes.Add((c,value));
             }
@@ -129,7 +131,7 @@ public sealed partial class MySqlArticleEditor : IArticleEditor
             var stored=await ReadAsync(cn,tx,id,false,cancellationToken)??throw new InvalidOperationException("Article disappeared within its locked transaction.");
             if(ValidateReadback(before,values,stored.Snapshot.Values)is string readbackError)return new(ArticleSaveStatus.ValidationFailed,readbackError);
             await cn.ExecuteAsync(new CommandDefinition("INSERT INTO zenvitor_article_audit(operation_id,article_id,action,request_sha256,before_json,after_json,actor_operator_id,actor_login,terminal,recorded_at_utc)\nVALUES(@operation,@id,@action,@requestHash,@before,@after,@actorId,@login,@terminal,UTC_TIMESTAMP(6))",
-                new{operation,id,action=before==null?"create":"update",requestHash,before=current==null?null:AuditJson(current),after=AuditJson(stored),actorId=actor.Id,login=Limit(actor.Login,80),terminal=Limit(Environment.MachineName,128)},tx,cancellationToken:cancellationToken));
+                new{operation,id,action=before==null?"create":"update",requestHash,before=current==null?null:AuditJson(current),after=AuditJson(stored),actorId=actor.Id,login=Limit(actor.Login,50),terminal=Limit(Environment.MachineName,128)},tx,cancellationToken:cancellationToken));
             // Once the commit is sent its outcome may be unknown; cancellation no longer applies.
             committed=true;
             await tx.CommitAsync(CancellationToken.None);

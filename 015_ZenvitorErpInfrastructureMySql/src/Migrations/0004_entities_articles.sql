@@ -64,3 +64,22 @@ CREATE TABLE zenvitor_article_id_allocator (
   next_id BIGINT NOT NULL,
   PRIMARY KEY (allocator_key)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_0900_ai_ci;
+
+-- One row per committed article save; operation_id makes a repeated save of the same operation
+-- find its earlier outcome.
+CREATE TABLE zenvitor_article_audit (
+  id BIGINT NOT NULL AUTO_INCREMENT,
+  operation_id VARCHAR(36) NOT NULL,
+  article_id INT NOT NULL,
+  action VARCHAR(16) NOT NULL,
+  request_sha256 CHAR(64) NOT NULL,
+  before_json LONGTEXT NULL,
+  after_json LONGTEXT NOT NULL,
+  actor_operator_id INT NOT NULL,
+  actor_login VARCHAR(50) NOT NULL,
+  terminal VARCHAR(128) NOT NULL,
+  recorded_at_utc DATETIME(6) NOT NULL,
+  PRIMARY KEY (id),
+  UNIQUE KEY ux_article_audit_operation (operation_id),
+  KEY ix_article_audit_article (article_id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_0900_ai_ci;
