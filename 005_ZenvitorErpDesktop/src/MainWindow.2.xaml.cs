@@ -238,17 +238,27 @@ public partial class MainWindow : Window
     /// </summary>
     private bool HasSavingOperations() => ViewModel.Tabs.Any(tab => tab.DetailContent switch
     {
+#if AREA_DOCUMENTS
         DocumentDetailView view => view.IsSaving,
-        InventoryDetailView view => view.IsSaving,
         DocumentDeliveriesView view => view.IsSaving,
         DocumentReturnsView view => view.IsSaving,
+#endif
+#if AREA_STOCK
+        InventoryDetailView view => view.IsSaving,
         AssetDetailView view => view.IsSaving,
-        ArticleDetailView view => view.IsSaving,
-        HotelOperationsView view => view.IsSaving,
-        RubricDetailView view => view.IsSaving,
         ExpensesView view => view.IsSaving,
+#endif
+#if AREA_ARTICLES
+        ArticleDetailView view => view.IsSaving,
         EntityDetailView entity => entity.ViewModel.IsSaving
             || Descendants<EntityHistoryView>(entity).Any(history => history.IsSaving),
+#endif
+#if AREA_HOTEL
+        HotelOperationsView view => view.IsSaving,
+#endif
+#if AREA_TREASURY
+        RubricDetailView view => view.IsSaving,
+#endif
         _ => false
     });
 
@@ -407,9 +417,12 @@ public partial class MainWindow : Window
                 "A criação de rubricas não está disponível nesta ligação. Confirme o acesso no Administrador.");
             return;
         }
+#if AREA_TREASURY
         await OpenFinancialRubricAsync(ViewModel.Reader, service, null);
+#endif
     }
 
+#if AREA_TREASURY
     private async Task OpenFinancialRubricAsync(
         IOperationsReader reader, IFinancialRubricService service, int? id)
     {
@@ -434,7 +447,7 @@ public partial class MainWindow : Window
             ?? "New:" + Guid.NewGuid().ToString("N"));
         var view = new RubricDetailView(service, id);
         view.NewRequested += (_, _) => _ = OpenNewFinancialRubricAsync();
-        view.SearchRequested += (_, _) => _ = OpenSectionAsync("Expenses");
+        view.SearchRequested += (_, _) => _ = NavigateTargetAsync("Expenses");
         view.CloseRequested += (_, _) => ViewModel.Close(target);
         view.Saved += (_, _) => ViewModel.RefreshReferenceData(ViewModel.SelectedTarget);
         await ViewModel.OpenDetailTabAsync(
@@ -446,7 +459,9 @@ public partial class MainWindow : Window
             view.Dispose,
             view.RequestRefreshAsync);
     }
+#endif
 
+#if AREA_TREASURY && AREA_DOCUMENTS && AREA_HOTEL
     private async Task PrepareTreasuryNoteAsync(string kind, int? origin, int version)
     {
         if (version != ViewModel.ContextVersion ||
@@ -481,4 +496,5 @@ public partial class MainWindow : Window
             version == ViewModel.ContextVersion)
             await OpenDocumentEditorAsync(documents, null, selected.Id, original?.Header);
     }
+#endif
 }

@@ -60,7 +60,7 @@ public partial class MainWindow : Window
                 ("Entidades", "Entities"),
                 ("Fornecedores", "Suppliers"),
                 ("Terceiros", nameof(MasterKind.ThirdParties)),
-                ("Veículos e equipamentos", nameof(MasterKind.Assets)));
+                ("Veículos e equipamentos", "Assets"));
                 break;
             case "Billing":
                 await ShowBillingMenuAsync(sender as Button);
@@ -202,7 +202,7 @@ public partial class MainWindow : Window
         ShowMenu(sender as FrameworkElement,
             ("Clientes", "Customers"), ("Artigos", "Articles"),
             ("Entidades", "Entities"), ("Faturas", "Documents"),
-            ("Fornecedores", "Suppliers"), ("Terceiros", nameof(MasterKind.ThirdParties)), ("Veículos e equipamentos", nameof(MasterKind.Assets)),
+            ("Fornecedores", "Suppliers"), ("Terceiros", nameof(MasterKind.ThirdParties)), ("Veículos e equipamentos", "Assets"),
             ("Armazéns", "Warehouses"), ("Famílias", "Families"), ("Marcas", "Brands"),
             ("Inventários", "Inventories"), ("Resumo de facturação", "BillingSummary"), ("Recursos Humanos", "RH"));
     }
@@ -255,9 +255,11 @@ public partial class MainWindow : Window
                 // inside the master workspace when no tab is selected. A save in an entity detail
                 // is narrowed to that view's save scope.
                 var scope = selectedTab?.DetailContent as DependencyObject ?? MasterWorkspace;
+#if AREA_ARTICLES
                 if (ShortcutPreferences.Current.Find(ShortcutKey.Read(e)) == ShortcutAction.Save &&
                     scope is EntityDetailView entityDetail)
                     scope = entityDetail.SaveShortcutScope;
+#endif
                 // While busy, Handled stays unset and the key continues to other handlers.
                 if (!ViewModel.IsBusy)
                     e.Handled = DesktopShortcuts.TryHandleButtons(scope, e);
@@ -296,7 +298,7 @@ public partial class MainWindow : Window
             "fornecedores" => "Suppliers",
             "armazéns" or "armazens" => "Warehouses",
             "terceiros" => nameof(MasterKind.ThirdParties),
-            "veículos" or "veiculos" or "geradores" or "equipamentos" => nameof(MasterKind.Assets),
+            "veículos" or "veiculos" or "geradores" or "equipamentos" => "Assets",
             "inventário" or "inventario" or "inventários" or "inventarios" => "Inventories",
             "resumo" or "resumo de facturação" => "BillingSummary",
             "lista abc" or "apoio a encomenda" or "apoio à encomenda" or "apoio a encomendas" => "PurchasePlanning",
@@ -344,19 +346,24 @@ public partial class MainWindow : Window
             return;
         if (ViewModel.CurrentKind == MasterKind.Articles)
         {
+#if AREA_ARTICLES
             await OpenArticleAsync(ViewModel.Reader, selected.Row);
+#endif
         }
         else if (ViewModel.CurrentKind == MasterKind.Documents &&
             _operatorConnection?.Documents is { } documentOperations)
         {
             // Without document operations on the operator connection, a document row falls through
             // to the generic record view in the last branch.
+#if AREA_DOCUMENTS
             await OpenDocumentEditorAsync(
                 documentOperations, DocumentKey.Legacy(
                     Convert.ToInt32(selected.Row["ID"], CultureInfo.InvariantCulture)));
+#endif
         }
         else if (ViewModel.CurrentKind is MasterKind.Entities or MasterKind.Suppliers or MasterKind.Customers or MasterKind.ThirdParties)
         {
+#if AREA_ARTICLES
             // The key holds the raw ID and not the kind. A given ID opens one shared tab whether
             // it was reached from Entities, Suppliers, Customers or ThirdParties.
             var key = "Record:Entity:" + selected.Row["ID"];
@@ -383,9 +390,11 @@ public partial class MainWindow : Window
             await ViewModel.OpenDetailTabAsync(key, "Entidade · " + detail.ViewModel.EntityName, "Users",
                 detail, detail.ConfirmClose, () => detail.ViewModel.PropertyChanged -= rename,
                 detail.RequestRefreshAsync);
+#endif
         }
         else
         {
+#if AREA_ARTICLES
             var kind = ViewModel.CurrentKind;
             var id = Convert.ToInt32(selected.Row["ID"], CultureInfo.InvariantCulture);
             var key = "Record:" + kind + ":" + id;
@@ -398,12 +407,13 @@ public partial class MainWindow : Window
             // current when it opened.
             var reader = ViewModel.Reader;
             var detail = new MasterRecordView(selected.Row, kind);
-            detail.RefreshRequested += () => reader.GetRecordAsync(kind, id);
+            detail.RefreshRequested += () => reader.GetMasterRecordAsync(kind, id);
             detail.CloseRequested += (_, _) => CloseDetail(key);
             detail.SearchRequested += (_, _) => NavigateTargetAsync(kind.ToString());
             await ViewModel.OpenDetailTabAsync(key, detail.Heading + " · " + detail.RecordName,
                 detail.RecordIcon, detail, () => true, detail.Dispose,
                 detail.RequestRefreshAsync);
+#endif
         }
     }
 
@@ -417,15 +427,15 @@ public partial class MainWindow : Window
     async Task NavigateTargetAsync(string target)
     {
         // Only Assets needs special handling here. Its catalog tab is created once, keyed by
-        // nameof(MasterKind.Assets), and later requests focus that tab.
-        if (target != nameof(MasterKind.Assets))
+        // "Assets", and later requests focus that tab.
+        if (target != "Assets")
         {
             await ViewModel.NavigateToAsync(target);
             return;
         }
-        if (ViewModel.Tabs.Any(tab => tab.Target == nameof(MasterKind.Assets)))
+        if (ViewModel.Tabs.Any(tab => tab.Target == "Assets"))
         {
-            await ViewModel.NavigateToAsync(nameof(MasterKind.Assets));
+            await ViewModel.NavigateToAsync("Assets");
             return;
         }
         // The asset catalog requires the reader to implement IAssetOperationsService. Any other
@@ -437,6 +447,7 @@ public partial class MainWindow : Window
                 "Veículos e equipamentos");
             return;
         }
+#if AREA_STOCK
         var catalog = new AssetCatalogView(service);
         var contextVersion = ViewModel.ContextVersion;
         // Open requests from a catalog created under an earlier ViewModel.ContextVersion are
@@ -447,10 +458,12 @@ public partial class MainWindow : Window
                 await OpenAssetAsync(service, id);
         };
         await ViewModel.OpenDetailTabAsync(
-            nameof(MasterKind.Assets), "Veículos e equipamentos", "Box", catalog,
+            "Assets", "Veículos e equipamentos", "Box", catalog,
             () => true, catalog.Dispose, catalog.RefreshAsync);
+#endif
     }
 
+#if AREA_STOCK
     async Task OpenAssetAsync(IAssetOperationsService service, int? id)
     {
         var contextVersion = ViewModel.ContextVersion;
@@ -488,6 +501,7 @@ public partial class MainWindow : Window
             key, id is null ? "Novo equipamento" : "Equipamento · " + id, "Box",
             detail, detail.ConfirmClose, detail.Dispose, detail.RequestRefreshAsync);
     }
+#endif
 
     private void FocusMasterSearch(object sender, EventArgs e)
     {

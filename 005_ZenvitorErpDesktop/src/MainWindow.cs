@@ -2,7 +2,9 @@ using System.Windows;
 using System.Windows.Controls;
 using Zenvitor.Erp.Application.Operations;
 using Zenvitor.Erp.Desktop.Controls;
+#if AREA_STOCK
 using Zenvitor.Erp.Desktop.Recognition;
+#endif
 using Zenvitor.Erp.Desktop.ViewModels;
 using Zenvitor.Erp.Infrastructure.Configuration;
 
@@ -17,6 +19,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<bool> TryNavigateOperationsAsync(string target)
     {
+#if AREA_TREASURY && AREA_DOCUMENTS
         if (target == "Accounting")
         {
             var accounting = _operatorConnection?.Accounting;
@@ -39,6 +42,7 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
+#endif
         // Captured before any await. The Hotelaria close predicate and the catalog summary handler
         // compare against it to detect a context change.
         int version = ViewModel.ContextVersion;
@@ -52,6 +56,7 @@ public partial class MainWindow : Window
             await OpenNewFinancialRubricAsync();
             return true;
         }
+#if AREA_TREASURY && AREA_DOCUMENTS
         if (target == "Treasury" && _operatorConnection?.Treasury is { } treasury)
         {
             TreasuryView view = new(treasury)
@@ -75,6 +80,8 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
+#endif
+#if AREA_STOCK && AREA_DOCUMENTS && AREA_ARTICLES
         if (target == "Expenses" && _operatorConnection?.Expenses is { } expenses)
         {
             ExpensesView view = new(expenses, new WindowsExpenseDocumentReader());
@@ -86,6 +93,8 @@ public partial class MainWindow : Window
                 view.RequestRefreshAsync);
             return true;
         }
+#endif
+#if AREA_STOCK
         if (target == "PurchasePlanning" && _operatorConnection?.PurchasePlanning is { } planning)
         {
             PurchasePlanningView view = new(planning);
@@ -95,6 +104,8 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
+#endif
+#if AREA_HR
         if (target == "RH" && _operatorConnection?.HumanResources is { } hr)
         {
             HumanResourcesView view = new(hr);
@@ -104,6 +115,8 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
+#endif
+#if AREA_HOTEL && AREA_DOCUMENTS
         if (target == "Hotelaria" && _operatorConnection?.Hotel is { } hotel)
         {
             HotelOperationsView view = new(hotel, ViewModel.Source) { PrintStore = ActivePrintStore };
@@ -131,6 +144,8 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
+#endif
+#if AREA_DOCUMENTS
         // The type pattern binds before &&, so both targets require the Documents service.
         if (target is "Documents" or "NewDocument" && _operatorConnection?.Documents is { } documents)
         {
@@ -168,6 +183,8 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
+#endif
+#if AREA_STOCK && AREA_DOCUMENTS
         if (target == "Inventories" && _operatorConnection?.Inventory is { } inventory)
         {
             InventoryCatalogView view = new(inventory, _operatorConnection.Cloud);
@@ -178,9 +195,11 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
+#endif
         return false;
     }
 
+#if AREA_DOCUMENTS
     /// <summary>
     /// A null key creates a new document. Before opening, it checks that the connection can edit
     /// drafts and that at least one creatable series exists.
@@ -415,6 +434,9 @@ public partial class MainWindow : Window
         }
     }
 
+#endif
+
+#if AREA_STOCK && AREA_DOCUMENTS
     private async Task OpenInventoryAsync(IInventoryService service, long? id)
     {
         // Only a saved inventory can match an open tab. A new one (null id) always gets a fresh
@@ -469,6 +491,8 @@ public partial class MainWindow : Window
             id is null ? "Preparar inventário" : "Inventário · " + id,
             "Box", view, view.ConfirmClose, view.Dispose, view.RequestRefreshAsync);
     }
+
+#endif
 
     /// <summary>
     /// Sets up the window before any operator is verified. The profile is cleared, so the menu

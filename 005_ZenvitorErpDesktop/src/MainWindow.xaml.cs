@@ -51,9 +51,12 @@ public partial class MainWindow : Window
             return;
         }
 
+#if AREA_ARTICLES
         await OpenArticleAsync(reader, null);
+#endif
     }
 
+#if AREA_ARTICLES
     private async Task OpenArticleAsync(IOperationsReader reader, System.Data.DataRow? row, Func<bool>? canNavigate = null)
     {
         var expectedVersion = ViewModel.ContextVersion;
@@ -80,7 +83,7 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            if (kind == FinancialRubricKind.Unavailable)
+            if (kind == FinancialRubricKind.NotFound)
             {
                 ViewModel.ReportNavigationError("O registo deixou de estar disponível nesta empresa.");
                 return;
@@ -88,9 +91,11 @@ public partial class MainWindow : Window
 
             // Clears an earlier navigation error before opening either kind of record.
             ViewModel.ReportNavigationError("");
-            if (kind == FinancialRubricKind.Rubric)
+            if (kind == FinancialRubricKind.FinancialRubric)
             {
+#if AREA_TREASURY
                 await OpenFinancialRubricAsync(reader, rubricQuery, id);
+#endif
                 return;
             }
         }
@@ -130,10 +135,10 @@ public partial class MainWindow : Window
             }
         };
         detail.CloseRequested += (_, _) => _ = ViewModel.CloseTabAsync(key);
-        detail.Saved += (savedId, summary) => _ = ViewModel.RefreshAfterMasterSaveAsync(MasterKind.Article, savedId, summary);
+        detail.Saved += (savedId, summary) => _ = ViewModel.RefreshAfterMasterSaveAsync(MasterKind.Articles, savedId, summary);
         await ViewModel.OpenDetailTabAsync(key,
             id > 0 ? "Artigo · " + detail.ViewModel.Code : "Novo artigo", "Box",
-            detail, detail.ConfirmClose, detail.Dispose,
+            detail, detail.ConfirmClose, () => { _articleLayout = detail.SelectedLayout; detail.Dispose(); },
             detail.RequestRefreshAsync);
 
         // The version is captured before any await, so a company or operator switch during a
@@ -143,6 +148,9 @@ public partial class MainWindow : Window
             (canNavigate?.Invoke() ?? true);
     }
 
+#endif
+
+#if AREA_DOCUMENTS && AREA_ARTICLES
     private async Task OpenDocumentArticleShortcutAsync(DocumentDetailView source, DocumentArticleShortcut shortcut)
     {
         var expectedVersion = ViewModel.ContextVersion;
@@ -187,14 +195,16 @@ public partial class MainWindow : Window
                     {
                         return;
                     }
-                    if (kind == FinancialRubricKind.Unavailable)
+                    if (kind == FinancialRubricKind.NotFound)
                     {
                         source.SetQuickAccessFeedback("A rubrica ou artigo deixou de estar disponível nesta empresa.");
                         return;
                     }
-                    if (kind == FinancialRubricKind.Rubric)
+                    if (kind == FinancialRubricKind.FinancialRubric)
                     {
+#if AREA_TREASURY
                         await OpenFinancialRubricAsync(reader, movementRubricQuery, article.Id);
+#endif
                         return;
                     }
                 }
@@ -202,7 +212,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            var row = await reader.GetMasterRecordAsync(MasterKind.Article, article.Id);
+            var row = await reader.GetMasterRecordAsync(MasterKind.Articles, article.Id);
             if (!IsCurrentNavigation())
             {
                 return;
@@ -244,6 +254,9 @@ public partial class MainWindow : Window
         }
     }
 
+#endif
+
+#if AREA_ARTICLES
     private async Task OpenArticleMovementsAsync(
         IOperationsReader reader,
         IArticleMovementsReader service,
@@ -272,6 +285,8 @@ public partial class MainWindow : Window
         await ViewModel.OpenDetailTabAsync(key, "Extracto · " + article.Code, "Chart",
             view, static () => true, view.Dispose, view.RequestRefreshAsync);
     }
+
+#endif
 
     private async Task ShowBillingMenuAsync(FrameworkElement anchor)
     {
@@ -339,7 +354,9 @@ public partial class MainWindow : Window
                         Header = type.DisplayName,
                         Padding = new Thickness(12, 7, 12, 7)
                     };
+#if AREA_DOCUMENTS
                     item.Click += async (_, _) => await CreateDocumentDraftAsync(type);
+#endif
                     groupMenu.Items.Add(item);
                 }
 
@@ -367,6 +384,17 @@ public partial class MainWindow : Window
                 create.ToolTip = "Não foi possível consultar os tipos. Volte a abrir o menu após confirmar a ligação.";
             }
         }
+    }
+
+    private void AddTargetItem(ItemCollection items, string title, string target)
+    {
+        var item = new MenuItem
+        {
+            Header = title,
+            Padding = new Thickness(12, 7, 12, 7)
+        };
+        item.Click += async (_, _) => await NavigateTargetAsync(target);
+        items.Add(item);
     }
 
     private void ShowReportsMenu(FrameworkElement anchor)
@@ -399,8 +427,10 @@ public partial class MainWindow : Window
         menu.IsOpen = true;
     }
 
+#if AREA_DOCUMENTS
     private DocumentPrintStore? ActivePrintStore =>
         _activeCompany is { } company ? DocumentPrintStore.ForCompany(company) : null;
+#endif
 
     private MenuItem CreatePrintManagerMenuItem()
     {
@@ -442,8 +472,10 @@ public partial class MainWindow : Window
                 : Array.Empty<DocumentTypeOption>();
             if (ownerVersion == ViewModel.ContextVersion)
             {
+#if AREA_DOCUMENTS
                 new DocumentPrintManagerWindow(this, DocumentPrintStore.ForCompany(company), company.DisplayName, types)
                     .ShowDialog();
+#endif
             }
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)

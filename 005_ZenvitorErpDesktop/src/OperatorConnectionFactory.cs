@@ -27,15 +27,28 @@ public static class OperatorConnectionFactory
         var options = await ConnectionOptionsAsync(profile, secrets, token);
         var connectionFactory = new MySqlConnectionFactory(options);
         var identity = new MySqlLegacyOperatorService(connectionFactory);
+#if AREA_DOCUMENTS
         var documents = new MySqlDocumentOperationsService(connectionFactory, profile.AllowEntityEditing,
             identity.GetProfileAsync);
+#else
+        IDocumentOperationsService? documents = null;
+#endif
+#if AREA_STOCK
         var inventory = new MySqlInventoryService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync);
         // The cloud profile and secrets are passed as delegates, so they load when the transport
         // invokes them, not here.
         var cloud = new LegacyInventoryCloudTransport(ct => InventoryCloudProfile.LoadAsync(profile, ct),
             (reference, ct) => secrets.GetAsync(reference, ct).AsTask());
         var cloudService = new MySqlInventoryCloudService(inventory, cloud);
+#else
+        IInventoryService? inventory = null;
+        IInventoryCloudService? cloudService = null;
+#endif
+#if AREA_STOCK && AREA_DOCUMENTS
         var adjustmentDrafts = new InventoryAdjustmentDraftService(inventory, documents);
+#else
+        IInventoryAdjustmentDraftService? adjustmentDrafts = null;
+#endif
         // Accounting inherits AllowEntityEditing only when AllowAccountingEditing is null. An
         // explicit false stays false even when entity editing is allowed.
         return new(
@@ -43,21 +56,40 @@ public static class OperatorConnectionFactory
             identity,
             documents,
             inventory,
+#if AREA_DOCUMENTS
             new MySqlBillingSummaryReader(connectionFactory, identity.GetProfileAsync), cloudService,
             adjustmentDrafts,
             new MySqlDocumentDeliveryService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
             new MySqlDocumentReturnService(connectionFactory, documents, profile.AllowEntityEditing, identity.GetProfileAsync),
+#else
+            null, cloudService, adjustmentDrafts, null, null,
+#endif
+#if AREA_HOTEL
             new MySqlHotelService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
+#else
+            null,
+#endif
+#if AREA_HR
             new MySqlHumanResourcesService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
+#else
+            null,
+#endif
+#if AREA_STOCK
             new MySqlPurchasePlanningService(connectionFactory))
         {
             Expenses = new MySqlExpenseService(connectionFactory, profile.AllowEntityEditing,
                 identity.GetProfileAsync),
+#else
+            null)
+        {
+#endif
+#if AREA_TREASURY
             Treasury = new MySqlTreasuryService(connectionFactory, profile.AllowEntityEditing,
                 identity.GetProfileAsync),
             // Accounting is intentionally independent of operational entity edits.
             Accounting = new MySqlAccountingService(connectionFactory, profile.AllowAccountingEditing ?? profile.AllowEntityEditing,
                 identity.GetProfileAsync)
+#endif
         };
     }
 
@@ -69,6 +101,14 @@ public static class OperatorConnectionFactory
         var options = await ConnectionOptionsAsync(profile, SecretStore(), token) with { Database = "information_schema" };
         return await new MySqlCompanyDiscovery(new MySqlConnectionFactory(options)).ListAsync(token);
     }
+
+    /// <summary>
+    /// The text shown to the operator when opening a company fails: the product's own messages
+    /// (profile, session, MySQL availability) as they are, anything else as a generic notice.
+    /// </summary>
+    internal static string Message(Exception exception) => exception is InvalidOperationException or MySqlStartupException
+        ? exception.Message
+        : "Não foi possível abrir a empresa. Confirme a ligação e os acessos no Administrador.";
 
     /// <summary>
     /// DPAPI with CurrentUser scope means only the same Windows user can decrypt the stored

@@ -9,7 +9,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using Zenvitor.Erp.Desktop.Services;
 
 /// <summary>
 /// Presentation-layer routing only. Actions are resolved in the active window and then invoke

@@ -10,3 +10,6 @@ public enum DocumentArticleQuickAccess
     Prices = 2,
     Purchases = 3,
 }
+
+/// <summary>A document line's article, captured for one of the quick accesses.</summary>
+public sealed record DocumentArticleShortcut(Guid LineKey, int? ArticleId, string ArticleCode, DocumentArticleQuickAccess Target);

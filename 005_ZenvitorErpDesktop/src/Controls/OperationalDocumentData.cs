@@ -176,3 +176,9 @@ public static class OperationalDocumentData
         return decimal.TryParse(text, NumberStyles.Number, culture, out var number) ? number : null;
     }
 }
+
+/// <summary>
+/// The document grid's filter: free text over every column, and an exact type and state, between
+/// two dates, when given.
+/// </summary>
+public sealed record OperationalDocumentFilter(string Search, string? Type, string? State, DateTime? From, DateTime? Through);

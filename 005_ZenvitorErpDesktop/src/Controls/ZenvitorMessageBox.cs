@@ -3,7 +3,6 @@ namespace Zenvitor.Erp.Desktop.Controls;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Zenvitor.Erp.Desktop.Services;
 
 /// <summary>
 /// Branded replacement for native message boxes used by the desktop shell.

@@ -127,8 +127,8 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IDisposable
     }
     public bool IsDetail => Tabs.Any(tab => tab.IsSelected && tab.DetailContent != null);
     public bool IsList => !IsHome && !IsUnavailable && !IsDetail;
-    public bool IsFamilyCatalog => IsList && _kind == MasterKind.FamilyCatalog;
-    public bool IsRecordList => IsList && _kind != MasterKind.FamilyCatalog;
+    public bool IsFamilyCatalog => IsList && _kind == MasterKind.Families;
+    public bool IsRecordList => IsList && _kind != MasterKind.Families;
     public bool IsDocumentList => IsList && _kind == MasterKind.Documents;
     public bool IsPlainMasterList => IsRecordList && !IsDocumentList;
     public bool IsArticleList => IsRecordList && _kind == MasterKind.Articles;
@@ -432,8 +432,10 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IDisposable
         SelectTab("Unavailable:" + title, title);
     }
     public void UpdateClock() { foreach (var name in new[]{nameof(Today),nameof(FiscalYear),nameof(CurrentDate),nameof(CurrentTime)}) OnChanged(name); RefreshPasswordReminder(); }
-    private async Task CloseTabAsync(object? value)
+    public async Task CloseTabAsync(object? value)
     {
+        // A target string closes the tab opened under it.
+        if (value is string target) value = Tabs.FirstOrDefault(tab => tab.Target == target);
         // The confirmation runs before the index lookup. A context switch during the prompt may
         // already have removed the tab, and the IndexOf check below covers that case.
         if (value is not ShellTab tab || !tab.CanClose) return;
@@ -446,6 +448,19 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IDisposable
         tab.Release?.Invoke();
         if (wasSelected)
             await NavigateToAsync(Tabs[Math.Max(0, removedIndex - 1)].Target);
+    }
+    public void Close(string target) => _ = CloseTabAsync(target);
+    public ShellTab? ActiveTab => Tabs.FirstOrDefault(tab => tab.IsSelected);
+    /// <summary>
+    /// A saved master record changes the counts, and the page when a list is showing.
+    /// </summary>
+    public Task RefreshAfterMasterSaveAsync(MasterKind kind, int id, string title) => RefreshAsync();
+    /// <summary>
+    /// Rereads the data behind the given target when it is still the one showing.
+    /// </summary>
+    public void RefreshReferenceData(string target)
+    {
+        if (target == SelectedTarget) _ = RefreshAsync();
     }
     public async Task OpenDetailTabAsync(string target, string title, string icon, object content,
         Func<bool> confirmClose, Action release, Func<Task> refresh)

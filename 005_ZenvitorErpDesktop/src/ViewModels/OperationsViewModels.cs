@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using Zenvitor.Erp.Application.Operations;
-using AppFaturacao = Zenvitor.Erp.Application.Faturacao;
 
 namespace Zenvitor.Erp.Desktop.ViewModels;
 
