@@ -158,8 +158,10 @@ public partial class LoginWindow : Window
         _initial = initial;
         // The server company list, the MySQL availability check and the default administrator
         // fallback apply only when no factory is given or it is the default factory. Delegate
-        // equality compares the target and the method.
-        _useServerCompanyList = factory is null || factory.Equals(OperatorConnectionFactory.CreateAsync);
+        // equality compares the delegate type, the target and the method, so the default factory
+        // is taken as the same delegate type.
+        _useServerCompanyList = factory is null || factory.Equals(
+            (Func<OperationalCompanyProfile, CancellationToken, Task<OperatorWorkspaceConnection>>)OperatorConnectionFactory.CreateAsync);
         _administratorFallback = administratorFallback ?? (_useServerCompanyList
             ? reason => AdministratorLauncher.OpenOrNotify(this, reason)
             : null);
@@ -264,7 +266,7 @@ public partial class LoginWindow : Window
         // closed.
         if (_closed || _administratorOpened || _administratorFallback is null) return;
         _administratorOpened = true;
-        ViewModel.SetFeedback("Não foi possível preparar a ligação. A abrir o Administrador Zenvitor C#…", busy: true);
+        ViewModel.SetFeedback("Não foi possível preparar a ligação. A abrir o Administrador Zenvitor C#…", error: true);
         _administratorFallback("Não foi possível ligar ao MySQL da empresa seleccionada.");
     }
 
@@ -512,7 +514,7 @@ public partial class LoginWindow : Window
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            ViewModel.SetFeedback("O teclado no ecrã não ficou disponível. Utilize o teclado do posto.", busy: true);
+            ViewModel.SetFeedback("O teclado no ecrã não ficou disponível. Utilize o teclado do posto.", error: true);
         }
     }
 

@@ -27,7 +27,7 @@ public static class DesktopShortcuts
     /// button routing.
     /// </summary>
     public static readonly DependencyProperty UseCustomRoutingProperty = DependencyProperty.RegisterAttached(
-        nameof(UseCustomRouting),
+        "UseCustomRouting",
         typeof(bool),
         typeof(DesktopShortcuts),
         new PropertyMetadata(false));

@@ -277,7 +277,7 @@ internal sealed class OperationsPicker<T> : Window
         Closed += (_, _) => { _lifetime.Cancel(); _lifetime.Dispose(); };
         // The placement is remembered per row type, so each kind of picker keeps its own size and
         // position.
-        WindowPlacement.Attach(this, "Picker." + typeof(T).Name, showMaximized: false);
+        WindowPlacement.Attach(this, "Picker." + typeof(T).Name);
     }
 
     /// <summary>
