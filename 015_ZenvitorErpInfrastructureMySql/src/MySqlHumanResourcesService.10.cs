@@ -14,10 +14,10 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
         var people = (await Load<HrEmployee>(db, tx, null, null, null, token)).ToDictionary(row => row.Id);
         var processed = (await Rows<DateTime>(db, tx, "SELECT DISTINCT period_month FROM zenvitor_hr_periods WHERE status=1", null, token))
             .Select(DateOnly.FromDateTime).ToArray();
-        HrRecord[] rows = kind == HrCalendarKind.Vacations
-            ? (await Load<HrVacation>(db, tx, null, yearStart, yearEnd, token)).Where(item => item.Status != HrVacationStatus.Authorized).Cast<HrRecord>().ToArray()
+        HrRecord[] rows = kind == HrCalendarKind.Vacation
+            ? (await Load<HrVacation>(db, tx, null, yearStart, yearEnd, token)).Where(item => item.Status != HrVacationStatus.Cancelled).Cast<HrRecord>().ToArray()
             : (await Load<HrAdjustment>(db, tx, null, yearStart, yearEnd, token)).Where(item => !item.Cancelled).Cast<HrRecord>().ToArray();
-        var rubricById = kind == HrCalendarKind.Monthly
+        var rubricById = kind == HrCalendarKind.Adjustment
             ? (await Load<HrRubric>(db, tx, null, null, null, token)).ToDictionary(row => row.Id)
             : new Dictionary<long, HrRubric>();
         var events = new List<HrCalendarEvent>();
@@ -174,5 +174,28 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
         internal bool IsValidType(int id) => !badTypeIds.Contains(id);
 
         internal bool IsCurrent(HrLegacyFormulaStep step) => step.Through is not { } through || through >= today;
+
+        /// <summary>
+        /// A record already linked in the map is reused as it stands; a link whose record is gone
+        /// is reported and nothing is recreated. Otherwise the record is staged under a provisional
+        /// id, once per source.
+        /// </summary>
+        internal Task<T?> ResolveOrStageAsync<T>(string kind, int sourceId, T record, Dictionary<long, T> targets) where T : HrRecord
+        {
+            if (stages.TryGetValue((kind, sourceId), out var staged)) return Task.FromResult((T?)staged.Record);
+            if (links.TryGetValue((kind, sourceId), out var linkedId))
+            {
+                if (!targets.TryGetValue(linkedId, out var existing))
+                {
+                    issues.Add(new HrLegacyMigrationIssue(kind, sourceId, "O mapa VB6 aponta para um registo C# indisponível. Não foi criada outra versão."));
+                    return Task.FromResult<T?>(null);
+                }
+                stages[(kind, sourceId)] = new(kind, sourceId, existing, false);
+                return Task.FromResult<T?>(existing);
+            }
+            var next = (T)((HrRecord)record with { Id = virtualId++ });
+            stages[(kind, sourceId)] = new(kind, sourceId, next);
+            return Task.FromResult<T?>(next);
+        }
     }
 }

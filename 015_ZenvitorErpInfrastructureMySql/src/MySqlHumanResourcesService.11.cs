@@ -3,21 +3,26 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Data.Common;
 using Zenvitor.Erp.Application.Operations;
 
 namespace Zenvitor.Erp.Infrastructure.MySql;
 
 public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
 {
-    public async Task<long> RegisterPayment(long periodId, long employeeId, DateOnly date, string reference, bool reverse,
+    public Task SetPaymentAsync(long periodId, long employeeId, DateOnly date, string reference, bool reverse, CancellationToken token = default)
+        => SetPayment(periodId, employeeId, date, reference, reverse, null, false, token);
+    Task SetPayment(long periodId, long employeeId, DateOnly date, string reference, bool reverse, int? accountId, bool bankingRequested, CancellationToken token)
+        => WriteAsync((db, tx, actor, access) => RegisterPayment(db, tx, access, periodId, employeeId, date, reference, reverse, actor, token, accountId, bankingRequested), token);
+
+    async Task<long> RegisterPayment(DbConnection db, DbTransaction tx, HrAccess access, long periodId, long employeeId, DateOnly date, string reference, bool reverse,
         OperatorProfile actor, CancellationToken token, int? accountId = null, bool bankingRequested = false)
     {
-        var (db, tx, access) = await Open(actor, token);
         Require(access.RegisterPayments, "Sem permissão para registar pagamentos.");
         var period = await ById(db, tx, periodId, token);
-        // A payment can only be recorded against a paid period, for an employee who has a slip in
+        // A payment can only be recorded against a closed period, for an employee who has a slip in
         // it, dated from the period month up to today.
-        var validDate = period.Status == HrPeriodStatus.Paid && period.Slips.Any(slip => slip.EmployeeId == employeeId)
+        var validDate = period.Status == HrPeriodStatus.Closed && period.Slips.Any(slip => slip.EmployeeId == employeeId)
             && date >= period.Month && date <= PayrollCalculation.Today;
         Require(validDate && ValidText(reference, 120), "Confira a folha, a data do movimento e a referência do pagamento ou estorno.");
         var existing = period.Payments.SingleOrDefault(item => item.EmployeeId == employeeId);
@@ -64,9 +69,11 @@ VALUES (@periodId,@employeeId,@bank,@movementId,@reversalOf)",
         return periodId;
     }
 
-    public async Task<HrReconciliation> Open(HrRun run, OperatorProfile actor, CancellationToken token)
+    public Task<HrReconciliation?> ReconcileAsync(HrRun run, CancellationToken token = default)
+        => ReadAsync<HrReconciliation?>(async (db, tx, access) => await Reconcile(db, tx, access, run, token), token);
+
+    async Task<HrReconciliation> Reconcile(DbConnection db, DbTransaction tx, HrAccess access, HrRun run, CancellationToken token)
     {
-        var (db, tx, access) = await Open(actor, token);
         Require(access.Payroll, "Sem permissão para conferir a folha VB6.");
         ValidateRun(run);
         // The window ends at End+1 exclusive, so the whole last day is included. Gross falls back
@@ -115,8 +122,8 @@ WHERE p.Anulado=0 AND COALESCE(p.idTipoProcessamento,0)=@kind AND p.idFuncionari
             new { kind = (int)run.Kind, from = SqlDate(run.Start), until = SqlDate(run.End.AddDays(1)) }, token))
                 .GroupBy(item => item.Employee).Where(group => group.Select(item => item.Id).Distinct().Count() == 1)
                 .ToDictionary(group => group.Key, group => group.First());
-        var draft = await Draft(db, tx, run, true, token, historicalContracts: replayContracts,
-            historicalSeeds: legacy);
+        var draft = await PreviewPayrollAsync(run, db, tx, token, true, recordedContracts: replayContracts,
+            recordedRuns: legacy);
         var current = draft.Slips.ToDictionary(item => item.EmployeeId);
         // Two employees with the same LegacyId make this throw.
         var byLegacyId = employees.Where(item => item.LegacyId.HasValue).ToDictionary(item => item.LegacyId!.Value);
@@ -131,7 +138,7 @@ WHERE p.Anulado=0 AND COALESCE(p.idTipoProcessamento,0)=@kind AND p.idFuncionari
                 // Matching figures produce no line. Only differences and one-sided values are
                 // reported.
                 if (expected is null || actual is null || difference != 0)
-                    lines.Add(new HrReconciliationLine(code, name, label, expected, actual, difference, $"CMP-{code}-{label}"));
+                    MySqlHumanResourcesService.Add(lines, code, name, old, label, expected, actual);
             }
             // When a slip exists but has no VENCIMENTO lines, the sum is 0, not null.
             Compare("Vencimento", old?.Salary, slip?.Lines.Where(item => item.Code == "VENCIMENTO").Sum(item => item.Amount));

@@ -67,7 +67,7 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
     /// </summary>
     private static bool CoveredByContract(IReadOnlyList<HrContract> contracts, DateOnly day) => contracts.Any(contract => PayrollCalculation.Covers(contract, day));
 
-    private static bool IsOtherMarkedVacation(HrVacation vacation, HrVacation item) => item.Id != vacation.Id && item.Status == HrVacationStatus.Marked;
+    private static bool IsOtherMarkedVacation(HrVacation vacation, HrVacation item) => item.Id != vacation.Id && item.Status == HrVacationStatus.Planned;
 
     /// <summary>
     /// A null EffectiveEnd means the contract has no end. Both bounds are inclusive.
@@ -88,8 +88,6 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
         // Other record kinds fall back to CanRead.
         var allowed = kind switch
         {
-            HrRecordKind.Position => access.Settings || access.Employees,
-            HrRecordKind.WorkSchedule => access.Settings || access.Time,
             HrRecordKind.Holiday => access.Settings || access.Time || access.Employees,
             HrRecordKind.Contract => access.Employees,
             _ => CanRead(kind, access)

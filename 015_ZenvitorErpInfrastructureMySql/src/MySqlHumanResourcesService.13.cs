@@ -1,7 +1,6 @@
 using System.Data;
 using System.Data.Common;
 using Zenvitor.Erp.Application.Operations;
-using Zenvitor.Erp.Modules.Identity;
 using Dapper;
 using MySqlConnector;
 
@@ -9,8 +8,8 @@ namespace Zenvitor.Erp.Infrastructure.MySql;
 
 public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
 {
-    public Task<IReadOnlyList<HrLegacyEmployee>> SearchLegacyEmployeesAsync(
-        string? search, CancellationToken cancellationToken)
+    public Task<IReadOnlyList<HrLegacyEmployee>> FindLegacyEmployeesAsync(
+        string search, CancellationToken cancellationToken = default)
     {
         async Task<IReadOnlyList<HrLegacyEmployee>> Action(
             DbConnection db, DbTransaction? tx, HrAccess access)
@@ -21,11 +20,11 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
                   WHERE r.id>0 AND (r.Nome LIKE @pattern ESCAPE '!' OR r.Numero LIKE @pattern ESCAPE '!' OR r.NIF LIKE @pattern ESCAPE '!')
                  ORDER BY r.Nome,r.id LIMIT 1000
                  """, new { pattern = Pattern(search) }, cancellationToken);
-            // An employee counts as imported only if it links through the "Rh" table and its
-            // stored id value equals its legacy id.
+            // An employee counts as imported when its legacy id, which always names an
+            // rhfuncionarios row, is this record's.
             var linked = (await Load<HrEmployee>(
                     db, tx, token: cancellationToken))
-                .Where(e => e.LegacyTableId == "Rh" && e.LegacyTableIdValue == e.LegacyId)
+                .Where(e => e.LegacyId is not null)
                     .ToLookup(e => e.LegacyId);
             // A linked entity counts only if it is not annulled and is flagged as staff or a third
             // party. Non-positive ids are never queried.

@@ -8,6 +8,16 @@ namespace Zenvitor.Erp.Infrastructure.MySql;
 
 public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
 {
+    public Task<HrPayrollDraft> PreviewAsync(DateOnly month, CancellationToken token = default)
+        => PreviewAsync(new HrRun(HrRunKind.Monthly, month), token);
+    public Task<HrPayrollDraft> PreviewAsync(HrRun run, CancellationToken token = default)
+        => ReadAsync((db, tx, access) =>
+        {
+            Require(access.Payroll, "Sem permissão para calcular a folha.");
+            ValidateRun(run);
+            return PreviewPayrollAsync(run, db, tx, token);
+        }, token);
+
     private static async Task<HrPayrollDraft> PreviewPayrollAsync(HrRun run, DbConnection db, DbTransaction tx, CancellationToken token, bool reconciliation = false,
         IReadOnlyDictionary<int, ReplayContract>? recordedContracts = null, IReadOnlyDictionary<int, Vb6Totals>? recordedRuns = null)
     {
@@ -43,9 +53,9 @@ SELECT COUNT(*) FROM rhprocessamentos WHERE Anulado=0 AND
         {
             token.ThrowIfCancellationRequested();
             var prior = priorRuns[employee.Id].ToArray();
-            // An employee with a posted regular or complement slip in this year's posted periods
-            // up to this month is skipped from a new regular or complement run.
-            if (prior.Any(item => item.Kind is HrRunKind.Regular or HrRunKind.Complement) && run.Kind is HrRunKind.Regular or HrRunKind.Complement) continue;
+            // An employee with a posted monthly or supplements slip for this month is skipped from a
+            // new monthly or supplements run.
+            if (prior.Any(item => item.Month == month && item.Kind is HrRunKind.Monthly or HrRunKind.Supplements) && run.Kind is HrRunKind.Monthly or HrRunKind.Supplements) continue;
             var selected = contracts[employee.Id].Where(contract => contract.FiscalGroup != HrDefaults.InformalGroup).ToArray();
             if (run.Kind == HrRunKind.Termination) selected = selected.Where(contract => contract.MigrationReview.Length == 0).ToArray();
             // The historical contract replaces the current one only when there is exactly one
@@ -56,9 +66,9 @@ SELECT COUNT(*) FROM rhprocessamentos WHERE Anulado=0 AND
                 selected[0] = ApplyHistoricalContract(selected[0], recorded);
             if (selected.Length == 0)
             {
-                // Without a contract, the employee is skipped quietly unless a regular run finds
+                // Without a contract, the employee is skipped quietly unless a monthly run finds
                 // live adjustments, attendance or approved vacations.
-                if (run.Kind != HrRunKind.Regular ||
+                if (run.Kind != HrRunKind.Monthly ||
                     (!adjustments[employee.Id].Any(item => !item.Cancelled) &&
                      !attendances[employee.Id].Any(item => !item.Cancelled) &&
                      !vacations[employee.Id].Any(item => item.Status == HrVacationStatus.Approved)))
@@ -73,7 +83,7 @@ SELECT COUNT(*) FROM rhprocessamentos WHERE Anulado=0 AND
                 if (!reconciliation) foreach (var contract in selected) Require(contract.MigrationReview.Length == 0, contract.MigrationReview);
                 var current = selected[^1];
                 var commissions = new List<HrCommission>();
-                foreach (var contract in selected.Where(item => item.Category == 3))
+                foreach (var contract in selected.Where(item => item.CommissionRubricId is not null))
                 {
                     Require(employee.SellerId is > 0, "Associe a ficha de vendedor ao funcionário.");
                     var commissionStart = contract.Start > month ? contract.Start : month;
@@ -84,19 +94,19 @@ SELECT COUNT(*) FROM rhprocessamentos WHERE Anulado=0 AND
                     var selectedRows = await Commissions(db, tx, employee.SellerId.Value, commissionStart, commissionEnd.AddDays(1), token);
                     Require(selectedRows.All(item => string.Equals(item.Currency, contract.Currency, StringComparison.OrdinalIgnoreCase)), "Há vendas em moeda diferente do contrato. Confira os objectivos e a moeda do processamento.");
                     Require(selectedRows.All(item => { var v = item.Percent; return v > 0 && v <= 100; }), "Há um objectivo de vendedor com taxa de comissão inválida.");
-                    commissions.AddRange(selectedRows.Select(item => item with { MinimumOverride = contract.CommissionMinimum }));
+                    commissions.AddRange(selectedRows.Select(item => item with { ContractId = contract.Id }));
                 }
                 var legacyPayroll = employee.LegacyId is { } legacyRunKey && recordedRuns?.GetValueOrDefault(legacyRunKey) is { } legacyRun ? legacyRun : null;
                 var referenceDate = legacyPayroll?.ReferenceDate is { } end ? DateOnly.FromDateTime(end) : (DateOnly?)null;
-                // The legacy reference date wins. Otherwise a regular run uses its end and other
+                // The legacy reference date wins. Otherwise a monthly run uses its end and other
                 // runs use their date.
-                var historyEnd = referenceDate ?? (run.Kind == HrRunKind.Regular ? run.End : run.Date);
+                var historyEnd = referenceDate ?? (run.Kind == HrRunKind.Monthly ? run.End : run.Date);
                 var history = employee.LegacyId is { } historyEmployee
                     ? await SalaryHistory(db, tx, historyEmployee, historyEnd, token)
                     : Array.Empty<HrSalaryHistory>();
                 if (rubrics.Any(item => item.LegacyFormula.Count > 0))
                     history = history.Concat(await CurrentSalaryHistory(db, tx, employee.Id, run.Date, token)).ToArray();
-                var priorBenefits = employee.LegacyId is { } legacyEmployee && run.Kind is HrRunKind.VacationPay or HrRunKind.VacationBonus or HrRunKind.Christmas or HrRunKind.Termination
+                var priorBenefits = employee.LegacyId is { } legacyEmployee && run.Kind is HrRunKind.VacationPay or HrRunKind.Thirteenth or HrRunKind.Fourteenth or HrRunKind.Termination
                     ? await LegacyBenefitBalances(db, tx, legacyEmployee, historyEnd, token)
                     : new Dictionary<HrRunKind, int>();
                 // The tax carry is read only when the legacy payroll has exactly one record.
@@ -106,9 +116,9 @@ SELECT COUNT(*) FROM rhprocessamentos WHERE Anulado=0 AND
                 // here because selected is non-empty.
                 var slip = PayrollCalculation.Calculate(new(month, employee, selected, attendances[employee.Id].ToArray(), vacations[employee.Id].ToArray(), dependents[employee.Id].ToArray(), adjustments[employee.Id].ToArray(), holidays, rubrics, policies[current.FiscalGroup].FirstOrDefault(), commissions)
                 { Run = run, Prior = prior, History = history, FirstEmployment = contracts[employee.Id].Min(item => item.Start), LegacyBenefitDaysUsed = priorBenefits, ReferenceDate = referenceDate, TaxCarry = priorTax });
-                // Non-regular runs keep a slip only if some amount is nonzero. Regular runs keep
+                // Non-monthly runs keep a slip only if some amount is nonzero. Monthly runs keep
                 // every slip.
-                if (run.Kind == HrRunKind.Regular || slip.Gross != 0 || slip.OtherDeductions != 0 || slip.Irt != 0 || slip.EmployeeInss != 0 || slip.AdvanceApplied != 0) drafts.Add(slip);
+                if (run.Kind == HrRunKind.Monthly || slip.Gross != 0 || slip.OtherDeductions != 0 || slip.Irt != 0 || slip.EmployeeInss != 0 || slip.AdvanceApplied != 0) drafts.Add(slip);
             }
             catch (HrException exception) { warnings.Add(new HrPayrollIssue(employee.Name, exception.Message)); }
         }
@@ -119,4 +129,89 @@ SELECT COUNT(*) FROM rhprocessamentos WHERE Anulado=0 AND
         var fingerprint = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new { run, slips = drafts, issues = warnings }, Json)));
         return new(month, drafts, warnings, fingerprint) { Kind = run.Kind, RunDate = run.Date };
     }
+
+    /// <summary>
+    /// Contracts of this fiscal group stay out of the payroll. No table or contract type sets it;
+    /// an operator marks a contract with it.
+    /// </summary>
+    private static class HrDefaults
+    {
+        public const string InformalGroup = "INFORMAL";
+    }
+
+    /// <summary>
+    /// The VB6 contract that the reconciled run used, replayed onto the migrated one: its salary and
+    /// the amounts behind the negative legacy operands, which the recurring items carry.
+    /// </summary>
+    private static HrContract ApplyHistoricalContract(HrContract contract, ReplayContract recorded)
+    {
+        var values = new Dictionary<int, decimal>(contract.LegacyValues)
+        {
+            [-23] = recorded.NetSalary, [-40] = recorded.Food, [-41] = recorded.Transport, [-42] = recorded.RoleAllowance,
+            [-43] = recorded.CashAllowance, [-44] = recorded.Bonus, [-45] = recorded.Retainer
+        };
+        return contract with
+        {
+            LegacyId = recorded.Id, MonthlySalary = recorded.Salary, LegacyValues = values,
+            Recurring = contract.Recurring.Select(item => item.LegacyOperand is { } operand && values.TryGetValue(operand, out var value)
+                ? item with { Value = value } : item).ToArray()
+        };
+    }
+
+    /// <summary>
+    /// The VB6 monthly salaries up to the date, each with the unjustified absence days of its month
+    /// (rubrics flagged FALTA and not FERIAS), as the migration reads them.
+    /// </summary>
+    private static async Task<IReadOnlyList<HrSalaryHistory>> SalaryHistory(DbConnection db, DbTransaction tx, int employee, DateOnly through, CancellationToken token)
+        => (await Rows<SalaryHistoryRow>(db, tx, """
+SELECT COALESCE(p.Data,p.DataPagamento) AS Date,CAST(COALESCE(p.Vencimentos,0) AS DECIMAL(20,2)) AS Salary,
+    CAST(COALESCE((SELECT SUM(a.Quant) FROM rhAlteracoesMensais a JOIN rh_rubricas r ON r.ID=a.idRubrica
+        WHERE a.idFuncionario=p.idFuncionario AND a.Justificada=0 AND r.FALTA<>0 AND r.FERIAS=0
+          AND a.Data>=DATE_FORMAT(COALESCE(p.Data,p.DataPagamento),'%Y-%m-01')
+          AND a.Data<DATE_ADD(DATE_FORMAT(COALESCE(p.Data,p.DataPagamento),'%Y-%m-01'),INTERVAL 1 MONTH)),0) AS SIGNED) AS AbsentDays
+FROM rhprocessamentos p WHERE p.Anulado=0 AND COALESCE(p.idTipoProcessamento,0)=0 AND p.idFuncionario=@employee
+  AND COALESCE(p.Data,p.DataPagamento)<=@through ORDER BY Date,p.id
+""", new { employee, through = SqlDate(through) }, token))
+            .Select(row => new HrSalaryHistory(DateOnly.FromDateTime(row.Date), row.Salary, (int)row.AbsentDays)).ToArray();
+
+    /// <summary>
+    /// The base salary of the employee's closed monthly slips before the date.
+    /// </summary>
+    private static async Task<IReadOnlyList<HrSalaryHistory>> CurrentSalaryHistory(DbConnection db, DbTransaction tx, long employeeId, DateOnly before, CancellationToken token)
+        => (await Rows<PeriodRow>(db, tx, PeriodSql + " WHERE status=1 AND run_kind=0 AND period_month<@before ORDER BY period_month",
+                new { before = SqlDate(before) }, token))
+            .SelectMany(row => (JsonSerializer.Deserialize<HrPayslip[]>(row.Data, Json) ?? []).Where(slip => slip.EmployeeId == employeeId)
+                .Select(slip => new HrSalaryHistory(DateOnly.FromDateTime(row.Month), slip.Lines.Where(line => line.Code == "VENCIMENTO").Sum(line => line.Amount))))
+            .ToArray();
+
+    /// <summary>
+    /// VB6 keeps no benefit days, so a VB6 run of a benefit kind earlier in the year counts as the
+    /// year's whole entitlement (no contract grants more than 366 days).
+    /// </summary>
+    private static async Task<Dictionary<HrRunKind, int>> LegacyBenefitBalances(DbConnection db, DbTransaction tx, int employee, DateOnly through, CancellationToken token)
+    {
+        var row = (await Rows<BenefitHistoryRow>(db, tx, """
+SELECT CAST(COUNT(CASE WHEN idTipoProcessamento=@vacation THEN 1 END) AS SIGNED) AS Vacation,
+    CAST(COUNT(CASE WHEN idTipoProcessamento=@thirteenth THEN 1 END) AS SIGNED) AS Thirteenth,
+    CAST(COUNT(CASE WHEN idTipoProcessamento=@fourteenth THEN 1 END) AS SIGNED) AS Fourteenth
+FROM rhprocessamentos WHERE Anulado=0 AND idFuncionario=@employee
+  AND COALESCE(Data,DataPagamento)>=@first AND COALESCE(Data,DataPagamento)<=@through
+""", new { employee, vacation = (int)HrRunKind.VacationPay, thirteenth = (int)HrRunKind.Thirteenth, fourteenth = (int)HrRunKind.Fourteenth,
+            first = SqlDate(new DateOnly(through.Year, 1, 1)), through = SqlDate(through) }, token)).Single();
+        return new() { [HrRunKind.VacationPay] = row.Vacation > 0 ? 366 : 0, [HrRunKind.Thirteenth] = row.Thirteenth > 0 ? 366 : 0,
+            [HrRunKind.Fourteenth] = row.Fourteenth > 0 ? 366 : 0 };
+    }
+
+    /// <summary>
+    /// What the employee's earlier VB6 runs of the same month already taxed, carried into the
+    /// replayed run.
+    /// </summary>
+    private static async Task<HrTaxCarry> PriorLegacyTax(DbConnection db, DbTransaction tx, Vb6Totals legacy, HrRun run, CancellationToken token)
+        => (await Rows<HrTaxCarry>(db, tx, """
+SELECT CAST(COALESCE(SUM(SalarioIliquido),0) AS DECIMAL(20,2)) AS IrtBase,CAST(COALESCE(SUM(ABS(IRT)),0) AS DECIMAL(20,2)) AS Irt,
+    CAST(COALESCE(SUM(SalarioIliquido),0) AS DECIMAL(20,2)) AS InssBase,CAST(COALESCE(SUM(ABS(INSS)),0) AS DECIMAL(20,2)) AS WorkerInss,
+    CAST(COALESCE(SUM(ABS(INSSe)),0) AS DECIMAL(20,2)) AS EmployerInss
+FROM rhprocessamentos WHERE Anulado=0 AND idFuncionario=@employee AND id<@first
+  AND COALESCE(Data,DataPagamento)>=@from AND COALESCE(Data,DataPagamento)<@until
+""", new { employee = legacy.Employee, first = legacy.FirstId, from = SqlDate(run.Month), until = SqlDate(run.Month.AddMonths(1)) }, token)).Single();
 }

@@ -15,10 +15,10 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
         // End may equal Start and lie at most 365 days after it.
         Require(ValidDate(vacation.Start) && ValidDate(vacation.End) && vacation.End.DayNumber - vacation.Start.DayNumber is >= 0 and <= 365 && Enum.IsDefined(vacation.Status) && vacation.Notes.Length <= 255,
             "Confira as datas e o estado das férias.");
-        // Rejected bookings skip the overlap and allowance checks.
-        if (vacation.Status == HrVacationStatus.Rejected) return;
+        // Cancelled bookings skip the overlap and allowance checks.
+        if (vacation.Status == HrVacationStatus.Cancelled) return;
         var existing = await Load<HrVacation>(db, tx, vacation.EmployeeId, default, default, token);
-        Require(!existing.Any(item => Overlap(item, vacation) && item.Status != HrVacationStatus.Rejected && (item.Status != HrVacationStatus.Approved || vacation.Status != HrVacationStatus.Rejected)), "Há uma marcação de férias sobreposta.");
+        Require(!existing.Any(item => OverlapsActiveVacation(vacation, item)), "Há uma marcação de férias sobreposta.");
         if (vacation.Status == HrVacationStatus.Approved)
         {
             var attendance = await Load<HrAttendance>(db, tx, vacation.EmployeeId, vacation.Start, vacation.End, token);
@@ -44,11 +44,11 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
 
     private async Task<T> Change<T>(Func<DbConnection, DbTransaction, OperatorProfile, HrAccess, Task<T>> work, CancellationToken token)
     {
-        Require(writable, "A ligação a esta empresa está em modo de leitura.");
+        Require(editingEnabled, "A ligação a esta empresa está em modo de leitura.");
         var actor = await Actor(token);
         try
         {
-            await using var db = await dataSource.OpenConnectionAsync(token);
+            await using var db = await connections.OpenConnectionAsync(token);
             // The lock name is the prefix plus 48 hex digits of the database hash (58 characters),
             // within MySQL's 64-character limit. It serialises HR changes per database and waits
             // up to 15 seconds.

@@ -189,35 +189,8 @@ VALUES(@source,@employee,@data,'Histórico laboral mínimo para apuramento de di
         return new(contractsCreated, absencesCreated, absencesUpdated);
     }
 
-    public async Task<HrEmploymentHistoryResult> GetEmploymentHistoryAsync(long employeeId, DateOnly? asOf = null, CancellationToken token = default)
-        => await ReadAsync(async (db, _, access) =>
-        {
-            RequireEmployeePermission(access, "hr.staff.history", "hr.staff.salary");
-            HrEmployee employee = (await Employees(db, access, employeeId, token)).SingleOrDefault()
-                ?? throw new InvalidOperationException("O funcionário solicitado não está na sua área de acesso.");
-            IReadOnlyList<LaborContractSnapshot> snapshots = await Rows<LaborContractSnapshot>(db, null, """
-SELECT employee_source_id LegacyEmployeeId,source_id SourceId,source_data Data
-FROM zenvitor_hr_legacy_contract_history WHERE employee_source_id=@source
-ORDER BY CAST(NULLIF(start_date,'0000-00-00') AS DATE),source_id
-""", new { source = employee.LegacyId }, token);
-            HrEmploymentHistoryPeriod[] periods = snapshots.Select(item => item.Data).ToArray();
-            HrEmploymentHistoryResult result = EmploymentHistory.Build(employee, periods, asOf);
-            IReadOnlyList<LaborAbsenceSnapshot> absences = await Rows<LaborAbsenceSnapshot>(db, null, """
-SELECT kind Kind,record_key `Key`,CAST(data AS CHAR) Data FROM zenvitor_hr_records WHERE kind=12 AND employee_id=@employee
-""", new { employee = employeeId }, token);
-            // Only snapshots passing validation and belonging to this employee's legacy id are
-            // counted.
-            LaborAbsenceSnapshot[] valid = absences.Select(ReadAbsenceSnapshot).Where(item => item is not null && item.LegacyEmployeeId == employee.LegacyId).Cast<LaborAbsenceSnapshot>().ToArray();
-            return result with
-            {
-                ContractsRegistered = true,
-                SalaryRecords = await Count(db, "SELECT (SELECT COUNT(*) FROM payroll_contract_items WHERE employee_id=@employee)+(SELECT COUNT(*) FROM zenvitor_hr_employee_salary_items WHERE employee_ref=@employee)", new { employee = employeeId }, token),
-                MonthlyChanges = valid.Count(item => item.IsUnjustified),
-                ReviewAbsences = valid is [] || valid.All(item => item.IsUnjustified) ? [] : valid.Where(item => item.IsUnjustified is false).Select(ToEmploymentAbsence).ToList(),
-                ContractReview = periods.SelectMany(item => new[] { item.RawStart, item.RawHiring, item.RawEnd, item.RawTermination }.Where(value => value.Length > 0 && value is not "0000-00-00" && DateOnly.TryParse(value, CultureInfo.InvariantCulture, out _) is false)).Distinct(StringComparer.OrdinalIgnoreCase).Take(6).Select(value => $"A origem contém uma data inválida: {value}. Não será inventada; confirme o vínculo antes de o usar.")
-                    .Concat(employee.Status is HrRecordStatus.Terminated && employee.EndDate is null ? ["Existe fim de colaboração noutro vínculo; a data de término fica por confirmar no contrato ou na cessação, sem inventar uma data."] : []).ToList()
-            };
-        }, token);
+    public Task<HrEmploymentHistoryResult> GetEmploymentHistoryAsync(long employeeId, DateOnly? asOf = null, CancellationToken token = default)
+        => ReadAsync((db, tx, access) => GetEmploymentHistoryAsync(db, tx, employeeId, access, asOf, token), token);
 
     /// <summary>
     /// The hiring date is used only when DataInicio is empty. A present but invalid DataInicio does

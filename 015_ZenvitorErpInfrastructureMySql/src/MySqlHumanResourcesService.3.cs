@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Text.Json;
 using Zenvitor.Erp.Application;
 using Zenvitor.Erp.Application.Operations;
-using Zenvitor.Erp.Modules.Identity;
 using Dapper;
 using MySqlConnector;
 
@@ -142,13 +141,13 @@ public sealed partial class MySqlHumanResourcesService
     {
         // Falha antes de qualquer gravação.
 
-        var conflict = plan.FirstOrDefault(item => item.Status == HrFiscalPolicyImportStatus.DifferentExisting);
+        var conflict = plan.FirstOrDefault(item => item.Status == HrFiscalPolicyImportStatus.Conflict);
         if (conflict is not null)
             throw new HrException(
                 $"Já existe uma tabela diferente para {FiscalPolicyLabel(conflict.Policy)}. Reveja essa vigência antes de importar.");
-        // AlreadyInstalled entries are skipped, so repeating an import only saves what is still
+        // Existing entries are skipped, so repeating an import only saves what is still
         // missing.
-        foreach (var item in plan.Where(item => item.Status == HrFiscalPolicyImportStatus.Missing))
+        foreach (var item in plan.Where(item => item.Status == HrFiscalPolicyImportStatus.New))
             await Save(db, tx, actor, access, item.Policy, token);
     }
 
@@ -177,11 +176,11 @@ public sealed partial class MySqlHumanResourcesService
             // Two tables with the same country, group and start date in one file are rejected,
             // even if they are identical.
             Require(seen.Add(key), $"O ficheiro contém tabelas repetidas para {FiscalPolicyLabel(policy)}.");
-            var status = HrFiscalPolicyImportStatus.Missing;
+            var status = HrFiscalPolicyImportStatus.New;
             if (existing.TryGetValue(key, out var stored))
                 status = SameFiscalPolicy(stored, policy)
-                    ? HrFiscalPolicyImportStatus.AlreadyInstalled
-                    : HrFiscalPolicyImportStatus.DifferentExisting;
+                    ? HrFiscalPolicyImportStatus.Existing
+                    : HrFiscalPolicyImportStatus.Conflict;
             entries.Add(new(policy, status));
         }
         return entries;
@@ -214,19 +213,19 @@ public sealed partial class MySqlHumanResourcesService
 
     /// <summary>
     /// The output follows the fixed order of this list, not the column order. For example,
-    /// ProcessaVencimento and Processa13 set gives [PAYROLL, SUBSIDY_13].
+    /// ProcessaVencimento and Processa13 set gives [Monthly, Thirteenth].
     /// </summary>
     private static HrRunKind[] RunKinds(LegacyRow row) =>
     [
         .. new[]
             {
-                ("ProcessaVencimento", HrRunKind.PAYROLL),
-                ("ProcessaSubs", HrRunKind.SUBSIDY),
-                ("ProcessaFerias", HrRunKind.VACATION),
-                ("Processa13", HrRunKind.SUBSIDY_13),
-                ("Processa14", HrRunKind.SUBSIDY_14),
-                ("ProcessaFimContrato", HrRunKind.TERMINATION),
-                ("ProcessaSemanal", HrRunKind.WEEKLY)
+                ("ProcessaVencimento", HrRunKind.Monthly),
+                ("ProcessaSubs", HrRunKind.Supplements),
+                ("ProcessaFerias", HrRunKind.VacationPay),
+                ("Processa13", HrRunKind.Thirteenth),
+                ("Processa14", HrRunKind.Fourteenth),
+                ("ProcessaFimContrato", HrRunKind.Termination),
+                ("ProcessaSemanal", HrRunKind.Weekly)
             }
             .Where(item => row.Flag(item.Item1))
             .Select(item => item.Item2)
@@ -336,22 +335,5 @@ public sealed partial class MySqlHumanResourcesService
             // The month is a half-open window, from the given day up to the same day one month
             // later.
             return await Commissions(db, tx, sellerId, month, month.AddMonths(1), token);
-        }, token);
-
-    public Task<IReadOnlyList<HrLegacyEmployee>> FindLegacyEmployeesAsync(
-        string? search, CancellationToken token = default) =>
-        ReadAsync((db, tx, access) =>
-        {
-            Require(access.Employees || access.Payroll,
-                "Sem permissão para consultar os funcionários.");
-            // This is capped at 200 rows. A missing hiring date comes back as an empty string, not
-            // null.
-            return Rows<HrLegacyEmployee>(db, tx, """
-                SELECT ID AS Id,COALESCE(CODIGO,'') AS Code,COALESCE(NOME,'') AS Name,
-                COALESCE(DATA_CONTRATACAO,'') AS HiringDate
-                FROM funcionarios WHERE COALESCE(FuncionarioAnulado,0)=0
-                AND (CODIGO LIKE @pattern ESCAPE '!' OR NOME LIKE @pattern ESCAPE '!')
-                ORDER BY NOME,ID LIMIT 200
-                """, new { pattern = Pattern(search) }, token);
         }, token);
 }

@@ -90,7 +90,13 @@ FROM matched GROUP BY RuleId,Scope,Currency,Percent ORDER BY RuleId,Currency
     {
         var value = search.Trim();
         // The trimmed search is capped at 120 characters before the pattern is built.
+#if AREA_DESKTOP
         return MySqlOperationsReader.SearchPattern(value[..Math.Min(value.Length, 120)]);
+#else
+        // MySqlOperationsReader is out of the build until issue 7 [desktop]; this is its
+        // SearchPattern, which escapes '!', '%' and '_' with '!' and adds wildcards at both ends.
+        return "%" + value[..Math.Min(value.Length, 120)].Trim().Replace("!", "!!").Replace("%", "!%").Replace("_", "!_") + "%";
+#endif
     }
 
     private static HrContract BuildOperationalContract(
@@ -160,14 +166,14 @@ FROM matched GROUP BY RuleId,Scope,Currency,Percent ORDER BY RuleId,Currency
         // when the rubric does not resolve.
         if (rubric(definition.Str("RubSubsNatal")) is { } christmas)
         {
-            benefits.Add(new(HrRunKind.ChristmasAllowance, christmas,
+            benefits.Add(new(HrRunKind.Thirteenth, christmas,
                 definition.Value("PercentSubsNatal"), definition.Value("PercentSubsNatalLiquido"), 0));
-            benefits.Add(new(HrRunKind.ChristmasBonus, christmas,
+            benefits.Add(new(HrRunKind.Fourteenth, christmas,
                 definition.Value("PercentSubsNatal"), definition.Value("PercentSubsNatalLiquido"), 0));
         }
         if (rubric(definition.Str("RubSubsFerias")) is { } vacation)
         {
-            benefits.Add(new(HrRunKind.Vacation, vacation,
+            benefits.Add(new(HrRunKind.VacationPay, vacation,
                 definition.Value("PercentSubsFerias"), definition.Value("PercentSubsFeriasLiquido"), 0));
         }
         var familyCode = definition.Str("RubAbonoFamilia");

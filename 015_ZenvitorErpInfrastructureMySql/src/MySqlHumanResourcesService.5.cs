@@ -60,7 +60,7 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
                 await ValidatePoint(db, tx, attendance, token);
                 break;
             case HrVacation vacation:
-                await ValidateVacation(db, tx, vacation, token);
+                await ValidateVacation(vacation, db, tx, token);
                 break;
             case HrAdjustment adjustment:
                 Require(
@@ -151,10 +151,10 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
         // Rechecks every composite rubric that depends on the candidate, so an edit cannot break a
         // formula that includes it.
         foreach (var rubric in catalog.Values
-            .Where(item => item.Formula.Type==PayrollFormulaType.Composite))
+            .Where(item => HasOtherFormula(candidate, item)))
         {
-            if (PayrollFormulaComposition.DependsOn(
-                    rubric, candidate.Id, [])) {
+            if (ReferencesRubric(
+                    catalog, rubric, candidate.Id, [])) {
                 PayrollFormulaComposition.ValidateConfiguration(
                     rubric, catalog);
             }
@@ -239,6 +239,13 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
             contract, old, type, employee, related, rubrics, predecessor);
     }
 
+    /// <summary>
+    /// Every rubric a contract names: its fixed items, benefits and recurring items.
+    /// </summary>
+    private static IEnumerable<long> ContractRubricIds(HrContract contract)
+        => new[] { contract.FamilyRubricId, contract.CommissionRubricId, contract.OvertimeRubricId }.OfType<long>()
+            .Concat(contract.Benefits.Select(item => item.RubricId)).Concat(contract.Recurring.Select(item => item.RubricId));
+
     private static void ValidateContractSnapshot(
         HrContract contract,
         HrContract? old,
@@ -306,15 +313,15 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
             && contract.VacationDays is >= 0 and <= 366
             && contract.PaymentMethod.Length <= 60 && contract.BankAccount.Length <= 120
             && contract.Benefits.All(item =>
-                item.Kind is HrRunKind.Reimbursement or HrRunKind.TaxableBenefit
-                    or HrRunKind.Donation or HrRunKind.Subsidy
+                item.Kind is HrRunKind.Supplements or HrRunKind.VacationPay
+                    or HrRunKind.Thirteenth or HrRunKind.Fourteenth or HrRunKind.Termination
                 && item.RubricId > 0
                 && item.BasePercent is >= 0 and <= 1000
                 && item.NetPercent is >= 0 and <= 1000
                 && ValueAllowed(item.FixedValue))
             && contract.Recurring.Count <= 100
             && contract.Recurring.All(item =>
-                item.Month is >= 0 and <= EmploymentAbsenceRecordKind && item.Quantity > 0
+                item.Month is >= 0 and <= 12 && item.Quantity > 0
                 && ValueAllowed(item.Quantity) && ValueAllowed(item.Value)),
             "Confira a remuneração, o horário e as rubricas do contrato.");
         // Both ranges include their end days, and an open end counts as DateOnly.MaxValue. A

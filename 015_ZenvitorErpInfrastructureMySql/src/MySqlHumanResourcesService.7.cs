@@ -5,9 +5,7 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Zenvitor.Assistant;
-using Zenvitor.Erp.Application.Common;
 using Zenvitor.Erp.Application.Operations;
-using Zenvitor.Erp.Modules.Identity;
 using Dapper;
 using MySqlConnector;
 
@@ -18,9 +16,8 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
 {
 
     sealed record OperationalSource(HrEmployee Employee, LegacyRow Contract);
-    sealed record LaborAbsenceRow(long Id, long? EmployeeId, string Key, string Data);
     sealed record LegacyLink(string Kind, int SourceId, long RecordId);
-    sealed record MigrationRecord(string Kind, int SourceId, HrRecord Record);
+    sealed record MigrationRecord(string Kind, int SourceId, HrRecord Record, bool IsNew = true);
     sealed record MigrationFiscalPlan(IReadOnlyList<HrFiscalPolicy> New, int Total);
     sealed record LegacyPayrollRow(
         int Id,

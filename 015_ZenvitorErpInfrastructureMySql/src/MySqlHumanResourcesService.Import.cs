@@ -24,7 +24,7 @@ public sealed partial class MySqlHumanResourcesService
             {
                 // Each employee goes through its own WriteAsync call, so one failing record adds a
                 // Failed item and the loop moves on to the next ID.
-                result.Add(await WriteAsync((db, tx, actor, _) => ImportEmployeeAsync(db, tx, actor, id, sellerPolicy, token), token));
+                result.Add(await WriteAsync((db, tx, actor, access) => ImportVb6EmployeeAsync(db, tx, actor, access, id, sellerPolicy, token), token));
             }
             catch (OperationCanceledException) { throw; }
             catch (SellerAssociationFailure ex)
@@ -96,9 +96,9 @@ public sealed partial class MySqlHumanResourcesService
                 var linked = (await ImportSellers(db, tx, "ID=@id", new { id = source.LegacyEntityId }, token)).SingleOrDefault();
                 if (linked is not null) { CheckImportSeller(linked, employees); return new ImportSeller(linked.Id, false, ""); }
             }
-            // Any policy other than CreateDedicatedWhenMissing stops here, so
-            // ImportEmployeeOnlyWhenSellerConflicts never reaches seller creation.
-            if (policy != HrLegacySellerPolicy.CreateDedicatedWhenMissing) throw new SellerAssociationFailure("A ficha VB6 não tem uma associação disponível a um vendedor activo.");
+            // Any policy other than CreateIfMissing stops here, so
+            // IgnoreAssociationErrors never reaches seller creation.
+            if (policy != HrLegacySellerPolicy.CreateIfMissing) throw new SellerAssociationFailure("A ficha VB6 não tem uma associação disponível a um vendedor activo.");
             var taxId = source.TaxId.Trim();
             if (taxId.Length > 0)
             {
@@ -117,7 +117,7 @@ public sealed partial class MySqlHumanResourcesService
                 throw new SellerAssociationFailure("Já existe uma entidade com este nome e falta o NIF para identificar inequivocamente o vendedor. Não foi criada uma cópia.");
             return await CreateImportSeller(db, tx, source, actor, token);
         }
-        catch (SellerAssociationFailure ex) when (policy == HrLegacySellerPolicy.ImportEmployeeOnlyWhenSellerConflicts)
+        catch (SellerAssociationFailure ex) when (policy == HrLegacySellerPolicy.IgnoreAssociationErrors)
         {
             return new ImportSeller(null, false, "Associação ao vendedor ignorada: " + ex.Message + " A referência à entidade VB6 foi preservada.");
         }

@@ -16,8 +16,8 @@ public sealed partial class MySqlHumanResourcesService
     /// fingerprint is computed either way, so a dry run and a later write over unchanged data
     /// should give the same value.
     /// </summary>
-    public async Task<HrLegacyMigrationResult> ImportLegacyAsync(DbConnection db, DbTransaction? tx, OperatorProfile? actor,
-        HrAccess access, CancellationToken token)
+    private async Task<HrLegacyMigrationResult> MigrateOperationalLegacy(DbConnection db, DbTransaction tx, HrAccess access,
+        OperatorProfile? actor, CancellationToken token)
     {
         // Both permissions are needed because the run can create contract types, rubrics and
         // fiscal tables as well as contracts.
@@ -186,14 +186,16 @@ public sealed partial class MySqlHumanResourcesService
             SELECT id,idRubrica,Operacao1,Operacao2,Valor1,Valor2,CAST(DataIni AS CHAR) DataIni,CAST(DataFim AS CHAR) DataFim
             FROM rhrubricasformulas ORDER BY id
             """, token);
+        var scope = new LegacyMigrationScope { today = today, links = links, issues = issues, targetTypes = targetTypes, targetRubrics = targetRubrics,
+            targetContracts = targetContracts, employees = employees, rawRubrics = rawRubrics, db = db, tx = tx, token = token };
         // Formula rows whose rubric id is absent from rh_rubricas are dropped.
-        formulas = rawFormulas.Where(row => rawRubrics.ContainsKey(row.Int("idRubrica"))).ToLookup(row => row.Int("idRubrica"));
+        scope.formulas = rawFormulas.Where(row => rawRubrics.ContainsKey(row.Int("idRubrica"))).ToLookup(row => row.Int("idRubrica"));
         // Rubric codes are matched case-insensitively. Rows with a blank code cannot be found by
         // code.
-        codeLookup = rawRubrics.Values.Where(row => row.Str("RUBRICA").Length > 0)
+        scope.codeLookup = rawRubrics.Values.Where(row => row.Str("RUBRICA").Length > 0)
             .ToLookup(row => row.Str("RUBRICA"), StringComparer.OrdinalIgnoreCase);
-        stages = [];
-        virtualId = long.MaxValue / 2;
+        scope.stages = [];
+        scope.virtualId = long.MaxValue / 2;
         var alreadyImported = new List<HrContract>();
         var pending = new List<OperationalSource>();
         foreach (var key in operationalSources)
@@ -223,12 +225,12 @@ public sealed partial class MySqlHumanResourcesService
         var neededRubricSources = new HashSet<int>();
         // A type is rejected when it is missing, has id 0 or less, or has any rubric field that
         // cannot be read. Its pending contracts are then skipped without a further issue.
-        badTypeIds = [];
+        scope.badTypeIds = [];
         foreach (int typeId in neededTypeSourceIds)
         {
             if (typeId <= 0 || !rawTypes.TryGetValue(typeId, out var rawType))
             {
-                badTypeIds.Add(typeId);
+                scope.badTypeIds.Add(typeId);
                 issues.Add(new("Tipo de contrato", typeId, "O tipo do contrato actual não está disponível."));
                 continue;
             }
@@ -237,14 +239,14 @@ public sealed partial class MySqlHumanResourcesService
             {
                 try
                 {
-                    if (OptionalLegacyId(rawType.Str(field)) is int rubricId)
+                    if (scope.LegacyRubricId(rawType.Str(field)) is int rubricId)
                     {
                         neededRubricSources.Add(rubricId);
                     }
                 }
                 catch (HrException ex)
                 {
-                    badTypeIds.Add(typeId);
+                    scope.badTypeIds.Add(typeId);
                     issues.Add(new("Tipo de contrato", typeId, ex.Message));
                 }
             }
@@ -259,24 +261,24 @@ public sealed partial class MySqlHumanResourcesService
             neededRubricSources.UnionWith(requiredRubrics);
         }
 
-        rubricOrder = [];
-        visited = [];
-        visiting = [];
-        blocked = [];
-        // Sorted so the same legacy data always stages in the same order, which keeps the
+        scope.rubricOrder = [];
+        scope.visited = [];
+        scope.visiting = [];
+        scope.blocked = [];
+        // Sorted so the same legacy data always scope.stages in the same order, which keeps the
         // fingerprint stable.
         foreach (int rubricSource in neededRubricSources.Order())
         {
-            EnsureRubricStage(rubricSource);
+            scope.Visit(rubricSource);
         }
 
-        importedRubrics = [];
-        foreach (int rubricSource in rubricOrder)
+        scope.importedRubrics = [];
+        foreach (int rubricSource in scope.rubricOrder)
         {
-            var imported = ExistingRubric(rubricSource);
+            var imported = scope.LinkedRubric(rubricSource);
             if (imported is not null)
             {
-                importedRubrics.Add(rubricSource, imported);
+                scope.importedRubrics.Add(rubricSource, imported);
                 continue;
             }
 
@@ -292,10 +294,10 @@ public sealed partial class MySqlHumanResourcesService
             string cd = raw.Str("CD").ToUpperInvariant();
             // CD "C" adds to salary, "D" and "A" deduct, "X" is non-discounted. Any other value,
             // including blank, is informational.
-            var kind = cd switch { "C" => HrRubricKind.AddToSalary, "D" or "A" => HrRubricKind.Deduction, "X" => HrRubricKind.NonDiscounted, _ => HrRubricKind.Info };
+            var kind = cd switch { "C" => HrRubricKind.Earning, "D" or "A" => HrRubricKind.Deduction, "X" => HrRubricKind.Exemption, _ => HrRubricKind.Information };
             // IRT and SS flags are kept only for adding or non-discounted rubrics. Deductions and
             // info rubrics never carry them.
-            bool discounted = kind is HrRubricKind.AddToSalary or HrRubricKind.NonDiscounted;
+            bool discounted = kind is HrRubricKind.Earning or HrRubricKind.Exemption;
             var rubric = new HrRubric(
                 code,
                 First(raw.Str("NOME"), raw.Str("DESCRICAO"), code),
@@ -307,24 +309,24 @@ public sealed partial class MySqlHumanResourcesService
                 true)
             {
                 LegacyId = rubricSource,
-                LegacyFormula = formulas[rubricSource].Select(row =>
+                LegacyFormula = scope.formulas[rubricSource].Select(row =>
                     new HrLegacyFormulaStep(row.Int("id"), row.Str("Operacao1"), row.Int("Valor1"),
                         row.Str("Operacao2"), row.Int("Valor2"), row.Day("DataIni"), row.Day("DataFim"))).ToArray(),
                 RunKinds = RunKinds(raw),
                 UsesRunKinds = true,
                 Required = raw.Flag("OBRIGATORIO"),
-                ExemptsSalary = raw.Flag("Salario") && kind == HrRubricKind.NonDiscounted,
+                ExemptsSalary = raw.Flag("Salario") && kind == HrRubricKind.Exemption,
                 FixedValue = raw.Flag("Fixo") ? raw.OptionalValue("ValorFixo") : null
             };
-            var resolved = await ResolveOrStageAsync("Rubrica", rubricSource, rubric, targetRubrics);
+            var resolved = await scope.ResolveOrStageAsync("Rubrica", rubricSource, rubric, targetRubrics);
             if (resolved is not null)
             {
-                importedRubrics.Add(rubricSource, resolved);
+                scope.importedRubrics.Add(rubricSource, resolved);
             }
         }
 
         var targetTypeIdsBySource = new Dictionary<int, HrContractType>();
-        foreach (int typeId in neededTypeSourceIds.Where(id => !badTypeIds.Contains(id)).Order())
+        foreach (int typeId in neededTypeSourceIds.Where(id => !scope.badTypeIds.Contains(id)).Order())
         {
             var row = rawTypes[typeId];
             var type = new HrContractType(
@@ -335,7 +337,7 @@ public sealed partial class MySqlHumanResourcesService
                 ExpiryAlertDays = row.Int("DiasAlertaFim"),
                 TrialDays = row.Int("PeriodoExperiencia")
             };
-            var resolved = await ResolveOrStageAsync("Tipo de contrato", typeId, type, targetTypes);
+            var resolved = await scope.ResolveOrStageAsync("Tipo de contrato", typeId, type, targetTypes);
             if (resolved is not null)
             {
                 targetTypeIdsBySource.Add(typeId, resolved);
@@ -356,10 +358,10 @@ public sealed partial class MySqlHumanResourcesService
             {
                 // This check sits inside the try, so an incomplete required rubric is recorded
                 // against this contract and the loop moves on to the next contract.
-                Require(requiredRubrics.All(importedRubrics.ContainsKey), "Uma rubrica obrigatória ou uma dependência está incompleta. O contrato não foi criado.");
+                Require(requiredRubrics.All(scope.importedRubrics.ContainsKey), "Uma rubrica obrigatória ou uma dependência está incompleta. O contrato não foi criado.");
                 var contract = BuildOperationalContract(pendingContract.Contract, pendingContract.Employee, targetType,
-                    rawTypes[typeId], ResolveLegacyPlaceholder);
-                var resolved = await ResolveOrStageAsync("Contrato", sourceId, contract, targetContracts);
+                    rawTypes[typeId], scope.ImportedRubricId);
+                var resolved = await scope.ResolveOrStageAsync("Contrato", sourceId, contract, targetContracts);
                 if (resolved is not null)
                 {
                     convertedNew.Add((resolved, typeId));
@@ -380,7 +382,7 @@ public sealed partial class MySqlHumanResourcesService
         {
             foreach (int rubricSource in requiredRubrics)
             {
-                if (importedRubrics.TryGetValue(rubricSource, out var required))
+                if (scope.importedRubrics.TryGetValue(rubricSource, out var required))
                 {
                     neededRubricIds.Add(required.Id);
                 }
@@ -390,8 +392,8 @@ public sealed partial class MySqlHumanResourcesService
             {
                 foreach (string field in ContractRubricFields)
                 {
-                    if (OptionalLegacyId(rawTypes[row.TypeSourceId].Str(field)) is int rubricSource &&
-                        importedRubrics.TryGetValue(rubricSource, out var source))
+                    if (scope.LegacyRubricId(rawTypes[row.TypeSourceId].Str(field)) is int rubricSource &&
+                        scope.importedRubrics.TryGetValue(rubricSource, out var source))
                     {
                         neededRubricIds.Add(source.Id);
                     }
@@ -401,7 +403,7 @@ public sealed partial class MySqlHumanResourcesService
 
         // DistinctBy keeps the first row per id, so a rubric already in the target wins over the
         // imported copy.
-        var allRubrics = targetRubrics.Values.Concat(importedRubrics.Values).DistinctBy(row => row.Id).ToDictionary(row => row.Id);
+        var allRubrics = targetRubrics.Values.Concat(scope.importedRubrics.Values).DistinctBy(row => row.Id).ToDictionary(row => row.Id);
         // Adds every rubric reachable through add/subtract formula steps. A dependency counts only
         // when exactly one rubric has that legacy id. Add returns false for ids already seen, so
         // cycles end.
@@ -410,7 +412,7 @@ public sealed partial class MySqlHumanResourcesService
         {
             if (!allRubrics.TryGetValue(rubricId, out var rubric)) continue;
             foreach (int dependency in rubric.LegacyFormula
-                .Where(row => row.Operation1 is LegacyFormulaOperation.AddRubric or LegacyFormulaOperation.SubtractRubric)
+                .Where(row => HrLegacyFormula.Normalize(row.FirstOperation) is "+" or "-")
                 .SelectMany(FormulaDependencies))
             {
                 var source = allRubrics.Values.Where(row => row.LegacyId == dependency).ToArray();
@@ -422,8 +424,8 @@ public sealed partial class MySqlHumanResourcesService
         }
 
         // Only newly staged records are written. Resolved existing ones are only referenced.
-        var staged = stages.Values.Where(row => row.IsNew).ToList();
-        var fiscal = await PrepareOperationalFiscal(db, tx, converted, issues, token);
+        var staged = scope.stages.Values.Where(row => row.IsNew).ToList();
+        var fiscal = await PrepareOperationalFiscal(db, tx, access, converted, issues, token);
         // Fiscal tables use their list position as source id, which is why they are kept out of
         // the legacy map.
         staged.AddRange(fiscal.New.Select((row, index) => new MigrationRecord("Tabela IRT", index, row)));
@@ -497,5 +499,56 @@ public sealed partial class MySqlHumanResourcesService
             UnjustifiedAbsenceEvidenceUpdated = updatedAbsences,
             PlanFingerprint = fingerprint
         };
+    }
+
+    /// <summary>
+    /// A VB6 contract is operational when it has started by today (the hiring date standing in for
+    /// a missing start) and neither its end nor its termination is before today.
+    /// </summary>
+    private static bool OperationalPeriod(LegacyRow row, DateOnly today)
+        => (row.Day("DataInicio") ?? row.Day("DataContratacao")) is { } start && start <= today
+            && (row.Day("DataFim") is not { } end || end >= today) && (row.Day("DataDemissao") is not { } left || left >= today);
+
+    /// <summary>
+    /// The VB6 rubrics a formula step reads: its positive operands (negative ones are variables).
+    /// </summary>
+    private static IEnumerable<int> FormulaDependencies(HrLegacyFormulaStep step)
+        => new[] { step.FirstOperand, step.SecondOperand }.Where(operand => operand > 0).Distinct();
+
+    /// <summary>
+    /// The fiscal tables this year's payroll needs for the groups the migrated contracts withhold
+    /// under. A group without one gets the copy of its latest earlier table, as the yearly copy
+    /// plans it; a group with no table at all is reported.
+    /// </summary>
+    private static async Task<MigrationFiscalPlan> PrepareOperationalFiscal(DbConnection db, DbTransaction tx, HrAccess access,
+        IReadOnlyList<HrContract> contracts, List<HrLegacyMigrationIssue> issues, CancellationToken token)
+    {
+        var year = PayrollCalculation.Today.Year;
+        var groups = contracts.Where(item => item.WithholdIrt || item.WithholdInss).Select(item => item.FiscalGroup).ToHashSet();
+        var copies = (await PlanFiscalPolicyCopy(db, tx, access, year, token)).Select(item => item.Policy)
+            .Where(item => item.Country == HrFiscalPolicy.Angola && groups.Contains(item.Group)).ToArray();
+        var covered = (await Load<HrFiscalPolicy>(db, tx, token: token)).Where(item => item.Country == HrFiscalPolicy.Angola && item.Year == year)
+            .Concat(copies).Select(item => item.Group).ToHashSet();
+        foreach (var group in groups.Where(group => !covered.Contains(group)).Order())
+            issues.Add(new("Tabela IRT", 0, $"Falta a tabela de IRT de {year} do grupo {group}. Importe-a antes de processar."));
+        return new(copies, groups.Count);
+    }
+
+    /// <summary>
+    /// Staged records carry provisional ids; once saved, their references take the real ids.
+    /// </summary>
+    private static HrRecord ResolveMigrationIds(HrRecord record, IReadOnlyDictionary<long, long> localIds)
+    {
+        long Map(long id) => localIds.GetValueOrDefault(id, id);
+        long? Optional(long? id) => id is { } value ? Map(value) : null;
+        return record is HrContract contract
+            ? contract with
+            {
+                Id = 0, TypeId = Map(contract.TypeId), FamilyRubricId = Optional(contract.FamilyRubricId),
+                CommissionRubricId = Optional(contract.CommissionRubricId), OvertimeRubricId = Optional(contract.OvertimeRubricId),
+                Recurring = contract.Recurring.Select(item => item with { RubricId = Map(item.RubricId) }).ToArray(),
+                Benefits = contract.Benefits.Select(item => item with { RubricId = Map(item.RubricId) }).ToArray()
+            }
+            : record with { Id = 0 };
     }
 }

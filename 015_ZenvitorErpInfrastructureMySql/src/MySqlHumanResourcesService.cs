@@ -25,48 +25,13 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
     const string RunFilter = " WHERE period_month=@month AND run_kind=@kind AND COALESCE(run_slot,period_month)=@slot";
 
     public Task<HrYearCalendar> GetYearCalendarAsync(int year, HrCalendarKind kind, CancellationToken token = default)
-        => ReadAsync(async (db, tx, access) =>
-        {
-            // Stored day keys are DayNumber minus one, and reads add the one back. For example, 1
-            // January of year 1 has DayNumber 0 and is stored as -1.
-            long minKey = new DateOnly(year, 1, 1).DayNumber - 1, maxKey = new DateOnly(year, 12, 31).DayNumber - 1;
-            var legalVacation = await Load<HrVacation>(db, tx, from: new DateOnly(year,1,1), through: new DateOnly(year,12,31), token: token);
-            // Kind 12 rows are date ranges. Kind 18 rows are single-day adjustments whose
-            // AdjustmentId is their own id, and that non-null id is what marks them as
-            // adjustments. The overlap test keeps ranges that cross the year boundary.
-            var absences = kind == HrCalendarKind.LegalVacation ? [] : (await Rows<CalendarRow>(db, tx,
-                "SELECT id AS Id,version AS Version,employee_id AS EmployeeId,kind_id AS SecondaryId,start_date AS StartKey,\n" +
-                "    end_date AS EndKey,data AS Data,NULL AS AdjustmentId\n" +
-                "FROM zenvitor_hr_records WHERE kind=12 AND start_date<=@max AND end_date>=@min\n" +
-                "UNION ALL SELECT id AS Id,version AS Version,employee_id AS EmployeeId,kind_id AS SecondaryId,date_key AS StartKey,\n" +
-                "    date_key AS EndKey,data AS Data,id AS AdjustmentId FROM zenvitor_hr_records\n" +
-                "WHERE kind=18 AND date_key BETWEEN @min AND @max", new { min = minKey, max = maxKey }, token)).Select(row => new HrCalendarEvent(
-                    Enum.TryParse(row.Data.Type,true,out HrAbsenceKind parsed) ? parsed : HrAbsenceKind.Other,
-                    row.AdjustmentId is null ? HrCalendarKind.EmploymentAbsence : HrCalendarKind.Adjustment,
-                    row.Id, row.AdjustmentId, row.EmployeeId is { } id ? Employee(row.Name, row.Code) : "Trabalhador removido",
-                    DateOnly.FromDayNumber(row.StartKey+1), DateOnly.FromDayNumber(row.EndKey+1),
-                    row.AdjustmentId is null ? Math.Max(1,row.EndKey-row.StartKey+1) : row.Minutes??0,
-                    row.AdjustmentId is null ? Math.Max(1,row.EndKey-row.StartKey+1) : 1, row.CellLabel, row.Reference, row.Version)).ToArray();
-            var legal = kind == HrCalendarKind.EmploymentAbsence ? [] : (await Rows<CalendarRow>(db, tx,
-                "SELECT id AS Id,version AS Version,employee_id AS EmployeeId,code AS SecondaryId,start_date AS StartKey,\n" +
-                "    end_date AS EndKey,data AS Data,NULL AS AdjustmentId FROM zenvitor_hr_records\n" +
-                "WHERE kind=16 AND start_date<=@max AND end_date>=@min", new { min = minKey, max = maxKey }, token))
-                .Select(row => new HrCalendarEvent(HrAbsenceKind.LegalVacation, HrCalendarKind.LegalVacation, row.Id, null, Employee(row.Name,row.Code),
-                    DateOnly.FromDayNumber(row.StartKey+1), DateOnly.FromDayNumber(row.EndKey+1),
-                    row.EndKey-row.StartKey+1, 1, row.CellLabel, row.Reference, row.Version)).ToArray();
-            // Events tied to an employee are dropped unless the operator has employee access. The
-            // last argument tells the caller the list was restricted.
-            return new HrYearCalendar(year, legalVacation.Select(row => new HrCalendarEvent(HrAbsenceKind.LegalVacation, HrCalendarKind.LegalVacation,
-                row.Id, null, "Planeamento geral", row.Start, row.End, row.Days, 1, "Férias", row.Reason, row.Version)).Concat(absences).Concat(legal)
-                .Where(item => access.Employees || item.EmployeeId is null).OrderBy(item => item.StartDate).ThenBy(item => item.EndDate)
-                .ThenBy(item => item.EmployeeName).ToArray(), !access.Employees);
-        }, token);
+        => ReadAsync((db, tx, access) => LoadYearCalendarAsync(year, kind, db, tx, access, token), token);
 
     public Task MoveCalendarEventAsync(HrCalendarKind kind, long id, int expectedVersion, DateOnly target,
         CancellationToken token = default) => WriteAsync(async (db, tx, actor, access) =>
         {
             Require(access.EditTime && id > 0 && ValidDate(target) && Enum.IsDefined(kind), "Sem permissão ou data válida para mover este registo.");
-            if (kind == HrCalendarKind.LegalVacation)
+            if (kind == HrCalendarKind.Vacation)
             {
                 var vacation = await Get<HrVacation>(db, tx, id, token);
                 // This is an optimistic version check. A cancelled entry can be neither moved nor
@@ -92,7 +57,7 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
         => WriteAsync(async (db, tx, actor, access) =>
         {
             Require(access.EditTime && id > 0 && Enum.IsDefined(kind), "Sem permissão para eliminar este registo.");
-            if (kind == HrCalendarKind.LegalVacation)
+            if (kind == HrCalendarKind.Vacation)
             {
                 var vacation = await Get<HrVacation>(db, tx, id, token);
                 Require(vacation.Version == expectedVersion && vacation.Status != HrVacationStatus.Cancelled, "O registo mudou ou já foi eliminado. Actualize o calendário.");
@@ -199,23 +164,12 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
         { throw new HrException("Não foi possível consultar o RH. Confirme a ligação, a migração 0016 e os acessos MySQL.", error); }
     }
 
-    async Task<T> WriteAsync<T>(Func<DbConnection, DbTransaction, OperatorProfile, HrAccess, Task<T>> work, CancellationToken token)
-    {
-        var actor = await Actor(token);
-        try
-        {
-            await using DbConnection db = await connections.OpenConnectionAsync(token);
-            await using var tx = await db.BeginTransactionAsync(IsolationLevel.RepeatableRead, token);
-            // Writes read the permission rows FOR SHARE, so the access that was checked cannot
-            // change before commit.
-            var access = await Access(db, tx, actor, true, token);
-            var result = await work(db, tx, actor, access);
-            await tx.CommitAsync(token);
-            return result;
-        }
-        catch (DbException error)
-        { throw new HrException("Não foi possível guardar a alteração. Confirme os acessos MySQL e a integridade dos dados.", error); }
-    }
+    /// <summary>
+    /// Writes go through Change, which serialises HR changes per database and re-checks the session
+    /// before commit.
+    /// </summary>
+    Task<T> WriteAsync<T>(Func<DbConnection, DbTransaction, OperatorProfile, HrAccess, Task<T>> work, CancellationToken token)
+        => Change(work, token);
 
     async Task<OperatorProfile> Actor(CancellationToken token)
         => await currentOperator(token) ?? throw new HrException("Autentique o operador para aceder ao RH.");
@@ -252,10 +206,10 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
     /// Kinds not listed fall under the settings permission.
     /// </summary>
     static bool CanRead(HrRecordKind kind, HrAccess access) => kind switch 
-    { HrRecordKind.Employee or HrRecordKind.Contract or HrRecordKind.Payment => access.Employees,
+    { HrRecordKind.Employee or HrRecordKind.Contract => access.Employees,
       HrRecordKind.Attendance or HrRecordKind.Vacation or HrRecordKind.Adjustment => access.Time, _ => access.Settings };
     static bool CanWrite(HrRecordKind kind, HrAccess access) => kind switch 
-    { HrRecordKind.Employee or HrRecordKind.Contract or HrRecordKind.Payment => access.EditEmployees,
+    { HrRecordKind.Employee or HrRecordKind.Contract => access.EditEmployees,
       HrRecordKind.Attendance or HrRecordKind.Vacation or HrRecordKind.Adjustment => access.EditTime, _ => access.EditSettings };
     /// <summary>
     /// The first two characters of the type name are dropped, so HrContract maps to Contract.

@@ -2,7 +2,6 @@ using System.Data.Common;
 using System.Security.Cryptography;
 using Dapper;
 using MySqlConnector;
-using Zenvitor.Erp.Application.Identity;
 using Zenvitor.Erp.Application.Operations;
  
 namespace Zenvitor.Erp.Infrastructure.MySql;
@@ -120,7 +119,7 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
  
         var attendance = await Load<HrAttendance>(db, tx, employeeId, null, referenceDate, token);
         absences.AddRange(attendance
-            .Where(item => item.IsUnjustified && !item.Cancelled && item.Status == HrAttendanceKind.Absent)
+            .Where(item => item.IsUnjustified && !item.Cancelled && item.Status == HrAttendanceKind.UnpaidAbsence)
             .Select(item => new HrEmploymentAbsence(item.Id, item.Date, 1, "D", true, "C#")));
         return HrEmploymentHistoryMath.Calculate(employeeId, legacyId, referenceDate, periods, issues, absences);
     }

@@ -18,21 +18,21 @@ SELECT r.id Id,COALESCE(r.Numero,'') Code,COALESCE(r.Nome,'') Name,COALESCE(r.NI
 FROM rhfuncionarios r
 """;
 static async Task ValidatePoint(System.Data.Common.DbConnection db,System.Data.Common.DbTransaction tx,HrAttendance point,CancellationToken token){
-Require(!point.IsUnjustified||point.Status==HrAttendanceKind.Absence,"Assinale ausência injustificada apenas num registo explícito de falta não paga.");
+Require(!point.IsUnjustified||point.Status==HrAttendanceKind.UnpaidAbsence,"Assinale ausência injustificada apenas num registo explícito de falta não paga.");
 // Non-present statuses must carry no times and no break. A present entry needs distinct times and
 // positive hours after the break.
-Require(ValidDate(point.Date)&&Enum.IsDefined(point.Status)&&point.Notes.Length<=255&&(point.Status!=HrAttendanceKind.Present?point.Entry is null&&point.Exit is null&&point.BreakMinutes==0:point.Entry is not null&&point.Exit is not null&&point.Entry!=point.Exit&&point.BreakMinutes>=0&&PayrollCalculation.AttendanceHours(point)>0),"Confira o ponto. A saída no dia seguinte é aceite quando é anterior à entrada e o intervalo deve ser inferior ao turno.");
+Require(ValidDate(point.Date)&&Enum.IsDefined(point.Status)&&point.Notes.Length<=255&&(point.Status!=HrAttendanceKind.Presence?point.Entry is null&&point.Exit is null&&point.BreakMinutes==0:point.Entry is not null&&point.Exit is not null&&point.Entry!=point.Exit&&point.BreakMinutes>=0&&PayrollCalculation.AttendanceHours(point)>0),"Confira o ponto. A saída no dia seguinte é aceite quando é anterior à entrada e o intervalo deve ser inferior ao turno.");
 // Cancelled entries still pass the format checks but skip contract, leave and overlap checks.
 if(point.Cancelled)return;
 Require((await Load<HrContract>(db,tx,point.EmployeeId,point.Date,point.Date,token)).Count>0,"O ponto está fora da vigência do contrato.");
 Require(!(await Load<HrVacation>(db,tx,point.EmployeeId,point.Date,point.Date,token)).Any(item=>item.Status==HrVacationStatus.Approved),"Há férias aprovadas nesta data.");
-if(point.Status!=HrAttendanceKind.Present)return;
+if(point.Status!=HrAttendanceKind.Presence)return;
 // Loads the day before and after because overnight shifts can reach into a neighbouring date.
 var neighbouring=await Load<HrAttendance>(db,tx,point.EmployeeId,point.Date.AddDays(-1),point.Date.AddDays(1),token);
 var interval=Shift(point);
 // Only entries on other dates are compared. Strict comparisons let one shift end exactly when the
 // next starts.
-Require(!neighbouring.Where(item=>((HrRecord)item).Id!=((HrRecord)point).Id&&!item.Cancelled&&item.Status==HrAttendanceKind.Present&&item.Date!=point.Date).Select(Shift)
+Require(!neighbouring.Where(item=>((HrRecord)item).Id!=((HrRecord)point).Id&&!item.Cancelled&&item.Status==HrAttendanceKind.Presence&&item.Date!=point.Date).Select(Shift)
 .Any(other=>interval.Start<other.End&&interval.End>other.Start),"O turno cruza outro registo de ponto do mesmo funcionário.");
 }
 /// <summary>
@@ -45,10 +45,18 @@ static (DateTime Start,DateTime End) Shift(HrAttendance point){var start=point.D
 /// contract schedules with hours above zero.
 /// </summary>
 private static int WorkingDays(HrVacation item,DateOnly from,DateOnly through,IEnumerable<HrContract> contracts,IReadOnlySet<DateOnly> holidays)=>PayrollCalculation.Days(item.Start>from?item.Start:from,item.End<through?item.End:through).Count(day=>!holidays.Contains(day)&&contracts.Any(contract=>PayrollCalculation.Covers(contract,day)&&contract.HoursOn(day.DayOfWeek)>0));
+public Task<IReadOnlyList<HrVacationMapRow>> GetVacationMapAsync(DateOnly from,DateOnly through,CancellationToken token=default)=>ReadAsync<IReadOnlyList<HrVacationMapRow>>(async(db,tx,access)=>{
+Require(access.Time&&ValidDate(from)&&ValidDate(through)&&from<=through,"Sem permissão ou intervalo válido para o mapa de férias.");
+var contracts=(await Load<HrContract>(db,tx,null,from,through,token)).ToLookup(item=>item.EmployeeId);
+var holidays=(await Load<HrHoliday>(db,tx,null,from,through,token)).Select(item=>item.Date).ToHashSet();
+return(await Load<HrVacation>(db,tx,null,from,through,token)).Where(item=>item.Status!=HrVacationStatus.Cancelled).Select(item=>new HrVacationMapRow(item,WorkingDays(item,from,through,contracts[item.EmployeeId],holidays))).ToArray();},token);
+static DateOnly Max(DateOnly first,DateOnly second)=>first>second?first:second;
+static DateOnly Min(DateOnly first,DateOnly second)=>first<second?first:second;
+static decimal Money(decimal value)=>Math.Round(value,2,MidpointRounding.AwayFromZero);
 static bool ValidText(string value,int max)=>!string.IsNullOrWhiteSpace(value)&&value.Length<=max;
 static bool ValidDate(DateOnly value)=>value.Year is>=1900 and<=2199;
 static bool ValueAllowed(decimal value)=>value is>=0 and<=1000000000;
-readonly record struct RecordRange(long?Employee,string Key,DateOnly?Start,DateOnly?End);
+readonly record struct RecordRange(long?Employee,string?Key,DateOnly?Start,DateOnly?End);
 sealed record RecordRow(long Id,int Version,string Data);
 sealed record PeriodRow(long Id,DateTime Month,long Status,string Data,string Operator,string Reason,long Kind,DateTime?RunDate);
 sealed class EmployeeImportSource{
