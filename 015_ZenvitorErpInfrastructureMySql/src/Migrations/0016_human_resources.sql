@@ -8,13 +8,10 @@ CREATE TABLE zenvitor_hr_records (
   record_key VARCHAR(100) NULL,
   start_date DATE NULL,
   end_date DATE NULL,
-  kind_id INT NULL,
-  code VARCHAR(50) NULL,
-  date_key BIGINT NULL,
   data LONGTEXT NOT NULL,
   PRIMARY KEY (id),
   KEY ix_hr_records_kind_employee (kind, employee_id),
-  KEY ix_hr_records_kind_key (kind, record_key)
+  UNIQUE KEY ux_hr_records_kind_key (kind, record_key)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_0900_ai_ci;
 
 CREATE TABLE zenvitor_hr_periods (
@@ -72,23 +69,14 @@ CREATE TABLE zenvitor_hr_legacy_map (
   PRIMARY KEY (source_kind, source_id)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_0900_ai_ci;
 
--- Archived VB6 contracts (dates and schedule only), one per source contract; start_date keeps
--- the legacy date text, which may be '0000-00-00'.
+-- Archived VB6 contracts (dates and schedule only), one per source contract.
 CREATE TABLE zenvitor_hr_legacy_contract_history (
   source_id INT NOT NULL,
   employee_source_id INT NOT NULL,
   source_data LONGTEXT NOT NULL,
   reason VARCHAR(255) NOT NULL,
-  start_date VARCHAR(32) NULL,
   PRIMARY KEY (source_id),
   KEY ix_hr_legacy_contract_history_employee (employee_source_id)
-) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_0900_ai_ci;
-
-CREATE TABLE zenvitor_hr_employee_salary_items (
-  id BIGINT NOT NULL AUTO_INCREMENT,
-  employee_ref BIGINT NOT NULL,
-  PRIMARY KEY (id),
-  KEY ix_hr_employee_salary_items_employee (employee_ref)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_0900_ai_ci;
 
 -- Day counts are kept as text, as the sales draft check parses them.
