@@ -1,60 +1,54 @@
-using System.Security.Cryptography;
-using System.Text;
 using Dapper;
-using Microsoft.Extensions.Logging.Abstractions;
-using MySqlConnector;
+using Zenvitor.Erp.Administrator;
 using Zenvitor.Erp.Application.Operations;
 using Zenvitor.Erp.Infrastructure.MySql;
-using Zenvitor.Erp.Infrastructure.MySql.Identity;
-using Zenvitor.Migration.Core;
 
 namespace Zenvitor.Tests;
 
 /// <summary>
 /// The HR service against the test database, built as OperatorConnectionFactory builds it and
-/// signed in as "rh" (every HR key); the VB6 rh* rows are seeded with parameterised SQL.
+/// signed in as "RH", an operator whose profile the Administrator gave every HR key; the VB6 rh*
+/// rows are seeded with parameterised SQL.
 /// </summary>
-public sealed class HumanResourcesTests : IAsyncLifetime
+public sealed class HumanResourcesTests(TestDatabase db) : IClassFixture<TestDatabase>, IAsyncLifetime
 {
-    readonly string _database = "zt_hr_" + Guid.NewGuid().ToString("N")[..8];
-    MySqlConnectionFactory _factory = null!;
     MySqlHumanResourcesService _hr = null!;
     static readonly DateOnly March = new(2026, 3, 1);
+    static readonly string[] Keys = ["CSharpRHFuncionarios", "CSharpRHFuncionariosEditar", "CSharpRHPonto", "CSharpRHPontoEditar", "CSharpRHParametros",
+        "CSharpRHParametrosEditar", "CSharpRHFolha", "CSharpRHFecho", "CSharpRHPagamentos", "CSharpRHPagamentosEditar", "EntidadeNovo"];
 
     public async Task InitializeAsync()
     {
-        var server = (Environment.GetEnvironmentVariable("ZENVITOR_TEST_MYSQL") ?? throw new InvalidOperationException("ZENVITOR_TEST_MYSQL is not set.")).Split(':');
-        await new AccessMySqlMigrationService().InitializeNewDatabaseAsync(new(server[0], uint.Parse(server[1]), _database, "root", ""), null);
-        _factory = new(new(server[0], int.Parse(server[1]), _database, "root", "", SslMode: MySqlSslMode.Preferred));
-        await new SqlMigrationRunner(_factory, NullLogger<SqlMigrationRunner>.Instance).ApplyAsync();
-        var keys = new[] { "Funcionarios", "FuncionariosEditar", "Ponto", "PontoEditar", "Parametros", "ParametrosEditar", "Folha", "Fecho", "Pagamentos", "PagamentosEditar" };
-        await Sql("INSERT INTO utilizador_perfil(ID,NOME) VALUES (1,'RH'),(2,'Vendas')");
-        await Sql("INSERT INTO utilizador(ID,NOME,LOGIN_NOME,LOGIN_PASS,LOGIN_TIPO,OPTACESSO,PERFIL) VALUES (1,'RH','rh',@hash,0,0,1),(2,'Vendas','vendas',@hash,0,0,2)",
-            new { hash = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes("senha"))) });
-        await Sql("INSERT INTO navegador_permissoes(UTILIZADOR_PERFIL,CHAVE) VALUES (1,@key)", keys.Select(key => new { key = "YCSharpRH" + key }).Append(new { key = "EntidadeNovo" }));
-        await Sql("INSERT INTO navegador_permissoes(UTILIZADOR_PERFIL,CHAVE) VALUES (2,'YVendas')");
-        _hr = await SignInAsync("rh");
+        if (await Scalar<int>("SELECT COUNT(*) FROM navegador WHERE MODULO='RH'") == 0)
+        {
+            await Sql("INSERT INTO navegador(CHAVE,CODIGO,NOME,PAI,MODULO) VALUES (@key,@code,@key,'Navegador','RH')", Keys.Select((key, index) => new { key, code = $"RH{index:00}" }));
+            var admin = await OperatorAdministration.SignInAsync(db.Target, TestDatabase.AdminLogin, TestDatabase.AdminPin);
+            var blank = await admin.ReadPermissionsAsync(null);
+            await admin.SaveProfileAsync(blank, "Recursos humanos", "",
+                Keys.ToHashSet());
+            await admin.SaveProfileAsync(blank, "Vendas", "", new HashSet<string>());
+            var profiles = (await admin.ProfilesAsync()).ToDictionary(item => item.Name, item => item.Id);
+            foreach (var (login, profile) in new[] { ("RH", "Recursos humanos"), ("VENDAS", "Vendas") })
+                await admin.SaveUserAsync(null, new UserRow(0, "Operador " + login, login, "", "", profiles[profile], 1, 0, 0, 1, false, false, 0), "2468", null, []);
+        }
+        _hr = await SignInAsync("RH");
     }
 
-    public async Task DisposeAsync() => await Sql($"DROP DATABASE IF EXISTS `{_database}`");
+    public Task DisposeAsync() => Task.CompletedTask;
 
-    async Task<MySqlHumanResourcesService> SignInAsync(string login)
-    {
-        var identity = new MySqlLegacyOperatorService(_factory);
-        Assert.True((await identity.AuthenticateAsync(login, "senha")).Succeeded);
-        return new(_factory, true, identity.GetProfileAsync);
-    }
+    async Task<MySqlHumanResourcesService> SignInAsync(string login, bool editing = true)
+        => new(db.Connections, editing, (await db.SignInAsync(login, "2468")).GetProfileAsync);
 
     async Task Sql(string sql, object? args = null)
     {
-        await using var db = await _factory.OpenConnectionAsync();
-        await db.ExecuteAsync(sql, args);
+        await using var cn = await db.OpenRootAsync();
+        await cn.ExecuteAsync(sql, args);
     }
 
     async Task<T> Scalar<T>(string sql, object? args = null)
     {
-        await using var db = await _factory.OpenConnectionAsync();
-        return await db.ExecuteScalarAsync<T>(sql, args) ?? default!;
+        await using var cn = await db.OpenRootAsync();
+        return await cn.ExecuteScalarAsync<T>(sql, args) ?? default!;
     }
 
     /// <summary>An employee under an open-ended AOA contract from January 2026.</summary>
@@ -155,7 +149,7 @@ public sealed class HumanResourcesTests : IAsyncLifetime
     public async Task Fiscal_tables_are_edited_copied_to_the_next_year_and_imported_from_csv()
     {
         await _hr.SaveAsync(Policy(2024, "C"));
-        var stored = (await _hr.ListAsync<HrFiscalPolicy>()).Single();
+        var stored = (await _hr.ListAsync<HrFiscalPolicy>()).Single(item => item.Group == "C");
         await _hr.SaveAsync(stored with { EmployerInssPercent = 9 });
         await Assert.ThrowsAsync<HrException>(() => _hr.SaveAsync(stored with { Version = 1, Group = "A" }));
         var copy = await _hr.CopyFiscalPoliciesAsync(2025);
@@ -247,8 +241,8 @@ public sealed class HumanResourcesTests : IAsyncLifetime
         await Assert.ThrowsAsync<HrException>(() => _hr.VoidAsync(period.Id, "Erro"));
         await _hr.SetBankPaymentAsync(period.Id, id, new(2026, 4, 2), "EST-1", null, true);
         await _hr.VoidAsync(period.Id, "Erro na comissão");
-        await using (var db = await _factory.OpenConnectionAsync())
-            Assert.Equal([("D", -slip.Net, (int?)null), ("C", slip.Net, 1)], (await db.QueryAsync<(string, decimal, int?)>("SELECT CREDEB,VALOR,TipoMovID FROM contas_movimentos ORDER BY ID")).ToArray());
+        await using (var cn = await db.OpenRootAsync())
+            Assert.Equal([("D", -slip.Net, (int?)null), ("C", slip.Net, 1)], (await cn.QueryAsync<(string, decimal, int?)>("SELECT CREDEB,VALOR,TipoMovID FROM contas_movimentos ORDER BY ID")).ToArray());
         var voided = (await _hr.GetPeriodAsync(March))!;
         Assert.Equal((HrPeriodStatus.Voided, "Erro na comissão", true), (voided.Status, voided.Reason, voided.Payments.Single().Reversed));
 
@@ -260,13 +254,11 @@ public sealed class HumanResourcesTests : IAsyncLifetime
     [Fact]
     public async Task An_operator_without_hr_permission_or_editing_is_refused()
     {
-        var sales = await SignInAsync("vendas");
+        var sales = await SignInAsync("VENDAS");
         Assert.Equal(new HrAccess(false, false, false, false, false, false, false, false, false, false), await sales.GetAccessAsync());
         await Assert.ThrowsAsync<HrException>(() => sales.ListAsync<HrEmployee>());
         await Assert.ThrowsAsync<HrException>(() => sales.SaveAsync(new HrEmployee("X1", "Sem acesso")));
-        var identity = new MySqlLegacyOperatorService(_factory);
-        await identity.AuthenticateAsync("rh", "senha");
-        var readOnly = new MySqlHumanResourcesService(_factory, false, identity.GetProfileAsync);
+        var readOnly = await SignInAsync("RH", editing: false);
         Assert.False((await readOnly.GetAccessAsync()).EditEmployees);
         await Assert.ThrowsAsync<HrException>(() => readOnly.SaveAsync(new HrEmployee("X2", "Só leitura")));
     }

@@ -187,8 +187,9 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
             "JOIN navegador_permissoes np ON np.UTILIZADOR_PERFIL=p.ID\n" +
             "WHERE u.ID=@Id AND TRIM(u.LOGIN_NOME)=@Login AND u.LOGIN_TIPO=0 AND u.OPTACESSO IN (0,1,2) AND primary_profile.ID<>0" + (locked ? " FOR SHARE" : ""),
             new { actor.Id, Login = actor.Login.Trim(), additionalProfiles }, token)).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        // Stored keys carry a "Y" prefix and are compared ignoring case.
-        bool Has(params string[] where) => where.Any(key => keys.Contains("Y" + key));
+        // Keys are stored as the Administrator grants them (the navigator keys) and are compared
+        // ignoring case.
+        bool Has(params string[] where) => where.Any(key => keys.Contains(key));
         bool employees = Has("CSharpRHFuncionarios", "CSharpRHFuncionariosEditar", "Funcionario", "FuncionarioNova"),
             time = Has("CSharpRHPonto", "CSharpRHPontoEditar", "MarcacaodeFaltas"),
             settings = Has("CSharpRHParametros", "CSharpRHParametrosEditar", "RHParametros", "RHRubricas"),
