@@ -185,6 +185,7 @@ public sealed class HumanResourcesTests(TestDatabase db) : IClassFixture<TestDat
             INSERT INTO rhAlteracoesMensais(ID,idFuncionario,idRubrica,Data,Quant,Un,Justificada) VALUES (5,7,2,'2021-03-04',1,'D',0);
             """);
         Assert.Null((await _hr.FindLegacyEmployeesAsync("carlos")).Single().ImportedEmployeeId);
+        Assert.Equal([70, 69], (await _hr.GetLegacyContractsAsync(7)).Select(item => item.Id));
         var imported = await _hr.ImportLegacyEmployeesAsync([7, 99], HrLegacySellerPolicy.CreateIfMissing);
         Assert.Equal((1, 1, true), (imported.Imported, imported.Failed, imported.Items[0].SellerCreated));
         Assert.Equal("RH-VB6-7", await Scalar<string>("SELECT CODIGO FROM clientes WHERE ID=@id", new { id = imported.Items[0].SellerId }));
@@ -224,7 +225,9 @@ public sealed class HumanResourcesTests(TestDatabase db) : IClassFixture<TestDat
         await _hr.SaveAsync(Policy(2026));
         var commission = await _hr.SaveAsync(new HrRubric("COMISSAO", "Comissão de vendas", HrRubricKind.Earning, true, true, 0, ""));
         var (id, _) = await HireAsync("F01", employee: item => item with { LegacyId = 50, SellerId = 10 }, contract: item => item with { CommissionRubricId = commission });
-        Assert.Equal((800m, 20m), ((await _hr.GetSellerCommissionsAsync(10, March)).Single().SalesBase, (await _hr.GetSellerCommissionsAsync(10, March)).Single().Amount));
+        var sales = (await _hr.GetSellerCommissionsAsync(10, March)).Single();
+        Assert.Equal((800m, 20m, "V10"), (sales.SalesBase, sales.Amount, (await _hr.FindSellersAsync("paula")).Single().Code));
+        Assert.Equal((200000m, 9000m), ((await _hr.GetLegacyPayrollAsync(50)).Single().Gross, (await _hr.GetLegacyPayrollAsync(50)).Single().Irt));
 
         var draft = await _hr.PreviewAsync(March);
         var slip = draft.Slips.Single(item => item.EmployeeId == id);
@@ -235,6 +238,7 @@ public sealed class HumanResourcesTests(TestDatabase db) : IClassFixture<TestDat
         var period = (await _hr.GetPeriodAsync(March))!;
         Assert.Equal((HrPeriodStatus.Closed, draft.Slips.Count), (period.Status, period.Slips.Count));
         await Assert.ThrowsAsync<HrException>(() => _hr.SaveAsync(new HrAdjustment(id, new(2026, 3, 20), commission, 1, 10m, "")));
+        Assert.Contains((await _hr.PreviewAsync(March.AddMonths(1))).Slips, item => item.EmployeeId == id);
 
         var account = (await _hr.GetBankAccountsAsync("AOA")).Single().Id;
         await _hr.SetBankPaymentAsync(period.Id, id, new(2026, 3, 31), "TRF-1", account, false);

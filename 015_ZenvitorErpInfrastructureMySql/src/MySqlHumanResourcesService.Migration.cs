@@ -265,7 +265,7 @@ public sealed partial class MySqlHumanResourcesService
         scope.visited = [];
         scope.visiting = [];
         scope.blocked = [];
-        // Sorted so the same legacy data always scope.stages in the same order, which keeps the
+        // Sorted so the same legacy data always stages in the same order, which keeps the
         // fingerprint stable.
         foreach (int rubricSource in neededRubricSources.Order())
         {
