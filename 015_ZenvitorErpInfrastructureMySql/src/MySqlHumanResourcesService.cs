@@ -117,8 +117,7 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
 
     public Task<IReadOnlyList<T>> ListAsync<T>(long? employeeId = null, DateOnly? from = null, DateOnly? through = null,
         CancellationToken token = default) where T : HrRecord
-        => ReadAsync((db, tx, access) =>
-        { Require(CanRead(Kind(typeof(T)), access), "Sem permissão para consultar este separador de RH."); return Load<T>(db, tx, employeeId, from, through, token); }, token);
+        => ReadAsync((db, tx, access) => LoadWithAccessAsync<T>(db, tx, access, employeeId, from, through, token), token);
 
     public Task<long> SaveAsync<T>(T record, CancellationToken token = default) where T : HrRecord
         => WriteAsync((db, tx, actor, access) => Save(db, tx, actor, access, record, token), token);
