@@ -43,7 +43,7 @@ public partial class EntityDetailView : UserControl, IDisposable
         WindowHeading.Text = kind switch
         {
             MasterKind.Suppliers => "Ficha de Fornecedor",
-            MasterKind.Thirds => "Ficha de Terceiro",
+            MasterKind.ThirdParties => "Ficha de Terceiro",
             MasterKind.Entities => "Ficha de Entidade",
             _ => "Ficha de Cliente",
         };
