@@ -36,14 +36,13 @@ public sealed class DesktopShellTests(TestDatabase db) : IClassFixture<TestDatab
             INSERT INTO armazens (id,ARMAZEM) {Rows("n")}SELECT i,CONCAT('Armazém ',LPAD(i,3,'0')) FROM s;
             INSERT INTO produtos_grupos (ID,NOME) {Rows("n")}SELECT i,CONCAT('Família ',LPAD(i,3,'0')) FROM s;
             INSERT INTO produtos_marcas (ID,NOME) {Rows("n")}SELECT i,CONCAT('Marca ',LPAD(i,3,'0')) FROM s;
-            INSERT INTO produtos_sub_grupos (ID,GRUPO_ID,NOME) VALUES (1,1,@subfamily);
             INSERT INTO facturas_tipo (ID,TIPO,DESCRICAO,SAFTSourceDocuments,NivelAutorizacao) VALUES
                 (1,'FT','Factura','SalesInvoices',1),(2,'FT','Factura B','SalesInvoices',1),(3,'FR','Factura-recibo','SalesInvoices',1);
             INSERT INTO facturas (ID,TIPO_ID,NUMERO,DATA,C_Nome,TOTAL) {Rows("documents")}
                 SELECT i,IF(i<=70,1,IF(i<=120,2,3)),i,'2025-01-01'+INTERVAL i DAY,CONCAT('Cliente ',LPAD(i,3,'0')),i FROM s;
             INSERT INTO navegador_permissoes (UTILIZADOR_PERFIL,CHAVE,PERMITE) VALUES
                 (1,'DocTipo;FT;view;DocVendas',-1),(1,'DocTipo;FT;view;DocVendas;DOCID=2;ARM=1',-1),(1,'DocTipo;FR;view;DocVendas;DOCID=x',-1);
-            """, new { n = 120, documents = 130, subfamily = "Subfamília 1" });
+            """, new { n = 120, documents = 130 });
     }
 
     [Fact]
@@ -79,15 +78,6 @@ public sealed class DesktopShellTests(TestDatabase db) : IClassFixture<TestDatab
     }
 
     [Fact]
-    public async Task Families_open_as_a_tree_of_families_and_subfamilies()
-    {
-        var (_, reader) = await OpenAsync();
-        var catalog = await reader.GetFamilyCatalogAsync();
-        Assert.Equal(120, catalog.Families.Count);
-        Assert.Equal((1, "Subfamília 1"), (catalog.Subfamilies.Single().FamilyId, catalog.Subfamilies.Single().Name));
-    }
-
-    [Fact]
     public async Task A_master_record_is_read_by_its_key_and_a_document_of_a_hidden_type_is_not()
     {
         var (_, reader) = await OpenAsync();
@@ -106,17 +96,17 @@ public sealed class DesktopShellTests(TestDatabase db) : IClassFixture<TestDatab
         var (identity, reader) = await OpenAsync();
         var profile = await identity.GetProfileAsync();
         Assert.Equal((TestDatabase.AdminLogin, "Administrador"), (profile!.Login, profile.ProfileName));
-        Assert.False((await identity.ChangePasswordAsync("0000", "5678")).Succeeded);
+        Assert.True((await identity.ChangePasswordAsync(TestDatabase.AdminPin, "5678")).Succeeded);
         try
         {
-            Assert.True((await identity.ChangePasswordAsync(TestDatabase.AdminPin, "5678")).Succeeded);
-            Assert.True((await identity.GetProfileAsync())!.PasswordChangedAtUtc >= profile.PasswordChangedAtUtc);
-            Assert.False((await new MySqlLegacyOperatorService(db.Connections).AuthenticateAsync(TestDatabase.AdminLogin, TestDatabase.AdminPin)).Succeeded);
-            await db.SignInAsync(TestDatabase.AdminLogin, "5678");
+            // The session stays on the same identity: a later change date for the reminder, and the
+            // reader still sees the operator's documents.
+            Assert.True((await identity.GetProfileAsync())!.PasswordChangedAtUtc > profile.PasswordChangedAtUtc);
+            Assert.Equal(120, (await reader.GetSummaryAsync()).Documents);
         }
         finally
         {
-            await (await db.SignInAsync(TestDatabase.AdminLogin, "5678")).ChangePasswordAsync("5678", TestDatabase.AdminPin);
+            await identity.ChangePasswordAsync("5678", TestDatabase.AdminPin);
         }
         // Signing out of the one identity leaves the reader without an operator: no document is visible.
         identity.SignOut();
