@@ -1,4 +1,4 @@
-using System.Data; using System.Data.Common; using System.Security.Cryptography; using System.Text; using System.Text.Json; using System.Xml.Linq; using Zenvitor.Erp.Application.Abstractions; using Zenvitor.Erp.Application.Billing; using Zenvitor.Erp.Application.Operations; using Dapper;
+using System.Data; using System.Data.Common; using System.Security.Cryptography; using System.Text; using System.Text.Json; using System.Xml.Linq; using Zenvitor.Erp.Application.Abstractions; using Zenvitor.Erp.Application.Operations; using Dapper;
 namespace Zenvitor.Erp.Infrastructure.MySql;
 public sealed partial class MySqlDocumentOperationsService : IDocumentOperationsService
 {

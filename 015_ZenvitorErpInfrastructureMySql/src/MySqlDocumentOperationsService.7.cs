@@ -1,8 +1,6 @@
 using System.Data;
 using Dapper;
 using Zenvitor.Erp.Application.Operations;
-using Zenvitor.Erp.Security.Security;
-using Zenvitor.Erp.Security.Localization;
 
 namespace Zenvitor.Erp.Infrastructure.MySql;
 

@@ -3,7 +3,6 @@ using System.Data.Common;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Zenvitor.Erp.Application.Common.Localization;
 using Zenvitor.Erp.Application.Operations;
 using Dapper;
 

@@ -320,6 +320,7 @@ public sealed partial class MySqlDocumentReturnService : IDocumentReturnService
             var result=new DocumentReturnResult(DocumentSaveStatus.Saved,"Proposta preparada; as quantidades ficaram reservadas. Ainda não foi emitida uma nota de crédito.",id,1);await Record(cn,tx,command.OperationId,hash,"Prepared",actor,null,proposal,result,cancellationToken);await VerifyActor(actor,cancellationToken);await tx.CommitAsync(cancellationToken);return result;
         }catch(Exception ex) when(ex is ReturnFailure or ArgumentException or DbException or OverflowException){return Failure(ex);}
     }
+    public Task<DocumentReturnResult> CreateDraftAsync(long proposalId,long originalVersion,Guid operationId,CancellationToken cancellationToken=default)=>throw new NotImplementedException();//TODO
     public async Task<DocumentReturnResult> CancelAsync(long proposalId,long originalVersion,string reason,Guid operationId,CancellationToken cancellationToken=default)
     {
         if(!CanPrepareReturns)return new(DocumentSaveStatus.Unauthorized,"Este posto não está autorizado a cancelar propostas.");

@@ -7,7 +7,7 @@ using MySqlConnector;
 namespace Zenvitor.Erp.Infrastructure.MySql;
 
 /// <summary>Reads legacy master data and delegates editing to the specialised MySQL services.</summary>
-public sealed class MySqlOperationsReader(
+public sealed partial class MySqlOperationsReader(
     IDbConnectionFactory factory,
     bool editingEnabled = false,
     Func<CancellationToken,Task<Application.Operations.OperatorProfile?>>? operatorProvider = null)
@@ -103,14 +103,6 @@ public sealed class MySqlOperationsReader(
         =>new MySqlAssetService(factory,editingEnabled).GetMaintenanceAsync(assetId,cancellationToken);
     public Task<AssetSaveResult> AddMaintenanceAsync(int assetId,AssetMaintenanceDraft draft,CancellationToken cancellationToken=default)
         =>new MySqlAssetService(factory,editingEnabled).AddMaintenanceAsync(assetId,draft,cancellationToken);
-
-    /// <summary>Escapes characters with special meaning in `LIKE` and adds wildcards only on search ends.</summary>
-    public static string SearchPattern(string search)
-        =>"%" + search.Trim()
-            .Replace("!","!!",StringComparison.Ordinal)
-            .Replace("%","!%",StringComparison.Ordinal)
-            .Replace("_","!_",StringComparison.Ordinal)
-          + "%";
 
     public async Task<System.Data.DataRow?> GetMasterRecordAsync(MasterKind kind,int recordId,CancellationToken cancellationToken=default)
     {
