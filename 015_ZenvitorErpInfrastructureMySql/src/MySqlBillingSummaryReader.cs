@@ -269,7 +269,7 @@ public sealed class MySqlBillingSummaryReader(IDbConnectionFactory factory,
             messages.Add("O filtro de saldo por liquidar aplica-se aos valores registados dos históricos; rascunhos não têm liquidações.");
         // Drafts are reported as unavailable only when the filter could include them and the table
         // is missing. This keeps a missing draft total from being shown as zero.
-        var unavailable = drafts || filter.Source == BillingSource.Historical ? Array.Empty<BillingSource>() : [BillingSource.Draft];
+        var unavailable = drafts || filter.Source == BillingSource.Historical ? Array.Empty<BillingSource>() : [BillingSource.Drafts];
         if (unavailable.Length > 0)
             messages.Add("Os rascunhos não estão disponíveis nesta base ou nesta ligação. Não foi presumido um total nulo.");
         return new BillingSummaryResult(totals, months, types, detailed, DateTimeOffset.UtcNow, messages) { UnavailableSources = unavailable };

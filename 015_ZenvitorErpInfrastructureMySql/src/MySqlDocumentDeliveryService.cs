@@ -41,7 +41,7 @@ public sealed class MySqlDocumentDeliveryService : IDocumentDeliveryService
     /// serials.
     /// </summary>
     private static string[] Serials(string value)=>value.Split(['\r','\n',';'],StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries);
-    private static DocumentDeliveryResult Invalid(string message)=>new(DocumentDeliveryStatus.Invalid,message);
+    private static DocumentDeliveryResult Invalid(string message)=>new(DocumentDeliveryStatus.ValidationFailed,message);
     /// <summary>
     /// When editing is disabled, the profile is null, so this always throws.
     /// </summary>
@@ -90,7 +90,7 @@ WHERE ID>0 AND COALESCE(ClienteAnulado,0)=0 AND (@empty=1 OR NOME LIKE @search E
         // again.
         var own=eventLines.GroupBy(l=>l.LineKey,StringComparer.Ordinal).ToDictionary(g=>g.Key,g=>g.Sum(l=>l.Quantity),StringComparer.Ordinal);
         var warnings=new List<string>();if(source.Key.Storage==DocumentStorageKind.Draft)warnings.Add("Rascunho não emitido: pode consultar as quantidades, mas não executar entregas reais.");if(source.Header.IsVoided)warnings.Add("Documento anulado: não admite novas entregas.");if(CanEdit&&!permitted)warnings.Add("O perfil actual não tem permissão legada para gerir entregas deste tipo. Confirme o acesso no Administrador.");
-        if(source.Key.Storage==DocumentStorageKind.Emitted&&source.Header.CommercialId is > 0)warnings.Add("Os contactos comerciais provêm do cadastro actual associado a FORNECEDOR_ID; não constituem um snapshot fiscal histórico do documento.");
+        if(source.Key.Storage==DocumentStorageKind.Legacy&&source.Header.CommercialId is > 0)warnings.Add("Os contactos comerciais provêm do cadastro actual associado a FORNECEDOR_ID; não constituem um snapshot fiscal histórico do documento.");
         var lines=new List<DocumentDeliveryLine>();
         foreach(var raw in source.Lines){
             // Ordered base quantity is quantity times factor, rounded to 10 places away from zero.
@@ -113,7 +113,7 @@ WHERE ID>0 AND COALESCE(ClienteAnulado,0)=0 AND (@empty=1 OR NOME LIKE @search E
             if(warning.Length>0)warnings.Add($"Linha {raw.Key}: {warning}");
             // A line can record only when it is permitted, emitted, not voided, not of type -100,
             // not removed, has no warning, and still has a positive remaining quantity.
-            lines.Add(new(){LineKey=raw.Key,LegacyLineId=raw.Id,Code=raw.Code,Description=raw.Description,Unit=raw.Unit,Lot=raw.Lot,Color=raw.Color,WarehouseId=raw.WarehouseId,DocumentQuantity=raw.Quantity,QuantityFactor=factor,OrderedQuantity=ordered,LegacyDeliveredQuantity=delivered,OwnDeliveredQuantity=owned,DeliveredQuantity=total,RemainingQuantity=remaining,TracksStock=raw.TracksStock,IsRemoved=raw.IsRemoved,CanRecord=permitted&&source.Key.Storage==DocumentStorageKind.Emitted&&!source.Header.IsVoided&&source.Header.TypeId!=-100&&!raw.IsRemoved&&warning.Length==0&&remaining>0,Warning=warning,RequiresSerialNumbers=serials.Length>0});
+            lines.Add(new(){LineKey=raw.Key,LegacyLineId=raw.Id,Code=raw.Code,Description=raw.Description,Unit=raw.Unit,Lot=raw.Lot,Color=raw.Color,WarehouseId=raw.WarehouseId,DocumentQuantity=raw.Quantity,QuantityFactor=factor,OrderedQuantity=ordered,LegacyDeliveredQuantity=delivered,OwnDeliveredQuantity=owned,DeliveredQuantity=total,RemainingQuantity=remaining,TracksStock=raw.TracksStock,IsRemoved=raw.IsRemoved,CanRecord=permitted&&source.Key.Storage==DocumentStorageKind.Legacy&&!source.Header.IsVoided&&source.Header.TypeId!=-100&&!raw.IsRemoved&&warning.Length==0&&remaining>0,Warning=warning,RequiresSerialNumbers=serials.Length>0});
         }
         var reversed=events.Where(e=>e.ReversalOfId is not null).Select(e=>e.ReversalOfId!.Value).ToHashSet();
         var history=new List<DocumentDeliveryHistory>();
@@ -134,7 +134,7 @@ WHERE ID>0 AND COALESCE(ClienteAnulado,0)=0 AND (@empty=1 OR NOME LIKE @search E
         // When locked, every source query takes share locks, so the document cannot change until
         // the transaction ends.
         var suffix=locked?" FOR SHARE":"";var legacy=new List<LegacyRow>();Header? header;List<RawLine> lines;
-        if(key.Storage==DocumentStorageKind.Emitted)
+        if(key.Storage==DocumentStorageKind.Legacy)
         {
             header=await cn.QuerySingleOrDefaultAsync<Header>(Cmd(@"SELECT f.TIPO_ID TypeId,CONCAT(COALESCE(t.TIPO,''),' ',COALESCE(CAST(f.NUMERO AS CHAR),'')) Label,COALESCE(f.ANULADA,0)<>0 IsVoided,
 f.CLIENTE_ID BillingId,COALESCE(f.C_Nome,'') BillingName,f.FORNECEDOR_ID CommercialId,COALESCE(c.NOME,'') CommercialName,
@@ -160,7 +160,7 @@ FROM facturas_itens WHERE FACTURA_ID=@id ORDER BY ID LIMIT 20001"+suffix,new{id=
         // In Mutate this becomes an Invalid result. In GetSummaryAsync it propagates to the
         // caller.
         if(lines.Count>MaximumLines||legacy.Count>MaximumLines)throw new DeliveryRuleException("O documento excede20.000 linhas ou entradas de histórico; restrinja a consulta antes de registar entregas.");
-        var recipients=new List<DocumentDeliveryRecipient>();if(header.BillingId is > 0)recipients.Add(new(DeliveryRecipientRole.Billing,header.BillingId,header.BillingName,header.Address,header.Phone));if(header.CommercialId is > 0)recipients.Add(new(DeliveryRecipientRole.Commercial,header.CommercialId,header.CommercialName,header.CommercialAddress,header.CommercialPhone));
+        var recipients=new List<DocumentDeliveryRecipient>();if(header.BillingId is > 0)recipients.Add(new(DeliveryRecipientRole.BillingEntity,header.BillingId,header.BillingName,header.Address,header.Phone));if(header.CommercialId is > 0)recipients.Add(new(DeliveryRecipientRole.CommercialEntity,header.CommercialId,header.CommercialName,header.CommercialAddress,header.CommercialPhone));
         // The hash covers key, header, lines and legacy history. Recipients derive from the header
         // and are not hashed separately. Any change to these rows between reading the summary and
         // submitting produces Conflict.
@@ -255,7 +255,7 @@ FROM facturas_itens WHERE FACTURA_ID=@id ORDER BY ID LIMIT 20001"+suffix,new{id=
         // A source hash must be 64 hex characters, the length of a SHA-256 in hex.
         if(key.Id<=0||!Enum.IsDefined(key.Storage)||originalVersion<0||operation==Guid.Empty||sourceHash is null||sourceHash.Length!=64||sourceHash.Any(c=>!Uri.IsHexDigit(c)))return Invalid("Identificação, versão ou snapshot de origem inválidos.");
         // Drafts are refused before any database access.
-        if(key.Storage!=DocumentStorageKind.Emitted)return Invalid("Rascunhos não emitidos não admitem entregas reais nem reversões de execução.");
+        if(key.Storage!=DocumentStorageKind.Legacy)return Invalid("Rascunhos não emitidos não admitem entregas reais nem reversões de execução.");
         var hash=Sha(payload);
         // One named lock per operation id means two concurrent submissions of the same request run
         // one after the other, so the second finds the stored operation row instead of inserting
@@ -282,7 +282,7 @@ FROM facturas_itens WHERE FACTURA_ID=@id ORDER BY ID LIMIT 20001"+suffix,new{id=
             // A retry with the same hash, document and action returns the stored delivery id and
             // version without writing anything. The operator and grant are still re-checked first.
             // The same key with different content is rejected.
-            if(retry is not null){if(retry.Hash!=hash||retry.Storage!=(int)key.Storage||retry.DocumentId!=key.Id||retry.Action!=action)throw new DeliveryRuleException("A chave de operação já foi utilizada com outro conteúdo.");await ConfirmActor(actor,ct);var confirmed=await LegacyDocumentActionAuthorizer.ReadAsync(cn,tx,actor,operationType,"entregas",true,ct);if(!confirmed.Allowed||confirmed.Stamp!=grant.Stamp)throw new DeliveryAuthorizationException();return new(DocumentDeliveryStatus.Ok,"Operação já registada; não foi duplicada.",retry.DeliveryId,retry.Version);}var storage=(int)key.Storage;
+            if(retry is not null){if(retry.Hash!=hash||retry.Storage!=(int)key.Storage||retry.DocumentId!=key.Id||retry.Action!=action)throw new DeliveryRuleException("A chave de operação já foi utilizada com outro conteúdo.");await ConfirmActor(actor,ct);var confirmed=await LegacyDocumentActionAuthorizer.ReadAsync(cn,tx,actor,operationType,"entregas",true,ct);if(!confirmed.Allowed||confirmed.Stamp!=grant.Stamp)throw new DeliveryAuthorizationException();return new(DocumentDeliveryStatus.Saved,"Operação já registada; não foi duplicada.",retry.DeliveryId,retry.Version);}var storage=(int)key.Storage;
             // Creates the state row at version 0 when missing, so the FOR UPDATE below always has
             // a row to lock. Concurrent mutations of the same document queue on that row lock.
             await cn.ExecuteAsync(Cmd("INSERT IGNORE INTO zenvitor_document_delivery_state(document_storage,document_id,row_version,updated_at_utc) VALUES(@storage,@id,0,UTC_TIMESTAMP(6))",new{storage,id=key.Id},tx,ct));
@@ -304,7 +304,7 @@ FROM facturas_itens WHERE FACTURA_ID=@id ORDER BY ID LIMIT 20001"+suffix,new{id=
             // be active, and permission for the document type must still be allowed with an
             // unchanged stamp. commitAttempted is set before CommitAsync so that a failure during
             // commit reports an unknown outcome rather than a rollback.
-            await ConfirmActor(actor,ct);var decisive=await LegacyDocumentActionAuthorizer.ReadAsync(cn,tx,actor,source.Header.TypeId,"entregas",true,ct);if(!decisive.Allowed||decisive.Stamp!=grant.Stamp)throw new DeliveryAuthorizationException();commitAttempted=true;await tx.CommitAsync(ct);return new(DocumentDeliveryStatus.Ok,action=="reverse"?"Reversão registada; o original foi preservado. Stock e valores financeiros não foram alterados.":"Entrega operacional registada, sem emitir documento nem duplicar movimentos de stock/financeiros.",deliveryId,next);
+            await ConfirmActor(actor,ct);var decisive=await LegacyDocumentActionAuthorizer.ReadAsync(cn,tx,actor,source.Header.TypeId,"entregas",true,ct);if(!decisive.Allowed||decisive.Stamp!=grant.Stamp)throw new DeliveryAuthorizationException();commitAttempted=true;await tx.CommitAsync(ct);return new(DocumentDeliveryStatus.Saved,action=="reverse"?"Reversão registada; o original foi preservado. Stock e valores financeiros não foram alterados.":"Entrega operacional registada, sem emitir documento nem duplicar movimentos de stock/financeiros.",deliveryId,next);
             }
             finally
             {
@@ -316,7 +316,7 @@ FROM facturas_itens WHERE FACTURA_ID=@id ORDER BY ID LIMIT 20001"+suffix,new{id=
         }
         catch(DeliveryAuthorizationException)
         {
-            return new(DocumentDeliveryStatus.Denied,"O operador/perfil actual não tem permissão para gerir entregas deste tipo, ou o acesso mudou. Confirme o acesso no Administrador.");
+            return new(DocumentDeliveryStatus.NotAuthorized,"O operador/perfil actual não tem permissão para gerir entregas deste tipo, ou o acesso mudou. Confirme o acesso no Administrador.");
         }
         catch(DeliveryConflictException)
         {

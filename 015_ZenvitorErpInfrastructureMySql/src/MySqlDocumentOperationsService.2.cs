@@ -20,16 +20,16 @@ public sealed partial class MySqlDocumentOperationsService:IDocumentOperationsSe
         if(visibleTypeIds.Length==0)return null;
         var sql=key.Storage==DocumentStorageKind.Legacy?
           "SELECT TIPO_ID FROM facturas WHERE ID=@id":
-          key.Storage==DocumentStorageKind.WorkingDraft?
+          key.Storage==DocumentStorageKind.Draft?
             "SELECT document_type_id FROM zenvitor_document_drafts WHERE id=@id":null;
-        // A storage kind other than Legacy or WorkingDraft has no table to check, so it reads as
+        // A storage kind other than Legacy or Draft has no table to check, so it reads as
         // not found.
         if(sql is null)return null;
         var actualType=await cn.ExecuteScalarAsync<int?>(new CommandDefinition(sql,new{id=key.Id},tx,cancellationToken:cancellationToken));
         // A missing row and a type outside the visible set both return null, so a caller cannot
         // tell a hidden document from an absent one.
         if(actualType is null||!visibleTypeIds.Contains(actualType.Value))return null;
-        var document=await ReadDocument(cn,tx,key,false,cancellationToken);
+        var document=await FindAsync(key,cn,tx,false,cancellationToken);
         if(document is not null)
         {
             var origins=await ReadOriginsAsync(cn,tx,new[]{key},cancellationToken,visibleTypeIds);
@@ -63,7 +63,7 @@ public sealed partial class MySqlDocumentOperationsService:IDocumentOperationsSe
         var access=await ReadAccess(cn,tx,false,cancellationToken);
         // Without draft editing no creation types are read, so no type ends up with CanCreate.
         var creation=CanEditDrafts
-            ?await LegacyDocumentAccessPolicy.CreationTypesAsync(cn,tx,access,catalogs,AccessToday,cancellationToken:cancellationToken)
+            ?await LegacyDocumentAccessPolicy.CreationTypesAsync(cn,tx,access,catalogs,AccessToday,null,cancellationToken)
             :[];
         // Types the user cannot view are dropped outright. CanEdit needs both draft editing and
         // per-type edit access, and CanCreate needs the type to appear among the creation options.
@@ -156,16 +156,16 @@ public sealed partial class MySqlDocumentOperationsService:IDocumentOperationsSe
         // Per-type IVA_ID definition: IVA_ID>0 → the facturas_iva_isencao row
         // (id IVA_ID) and its Taxa; else/missing → the legacy imposto row (ID IMP_ID) and its Taxa.
         async Task<IEnumerable<ArticleRow>> Query(string taxColumns,string taxJoin)=>(await cn.QueryAsync<ArticleRow>(new CommandDefinition(
-            $"SELECT p.ID Id,COALESCE(p.CODIGO,'') Code,COALESCE(p.DESIGNACAO,'') Name,COALESCE(p.CLASSE_ID,0) ClassId,COALESCE(p.MEDIDA_ID,0) MeasureId,\nCAST(COALESCE(p.NCREFERENCIA,'') AS CHAR) CommodityCode,\nCAST(COALESCE(t.RECEITAS,t.COMPRAS,t.STOCKS,'') AS CHAR) SaftProductTypeCode,\nm.CODIGO MeasureUnit,COALESCE(m.DESCRICAO,'') MeasureName,\nMAX(CAST(COALESCE(s.STOCK,0) AS DECIMAL(14,6))) AvailableStock,COUNT(DISTINCT NULLIF(s.LOTE_ID,0)) DistinctLotCount,\n{taxColumns},\nCAST(COALESCE(NULLIF(COALESCE(q.PRECO,pr.{column}),0),0) AS DECIMAL(14,6)) RequestedPrice,CAST(COALESCE(pr.PVP2,0) AS DECIMAL(14,6)) SecondaryPrice,\nCOALESCE(CAST(pr.PVP AS CHAR),'0000-00-00 00:00:00') PricePeriodStart,COALESCE(CAST(pr.AFINAL AS CHAR),'9999-12-31 00:00:00') PricePeriodEnd,CAST(0 AS DECIMAL(18,6)) AvailableWac,\nCASE WHEN q.ID IS NOT NULL AND COALESCE(q.PRECO,0)<>0 THEN 'quantity' WHEN pr.ID IS NULL THEN 'unavailable' ELSE 'explicit' END PriceSource,\nCASE WHEN q.ID IS NOT NULL AND COALESCE(q.PRECO,0)<>0 THEN 'quantity' WHEN pr.ID IS NULL THEN 'missing' ELSE 'explicit' END PriceState,\n'' PriceWarning\nFROM produtos p INNER JOIN produtos_stocks s ON s.PRODUTO_ID=p.ID LEFT JOIN produtos_precos pr ON pr.PRODUTO_ID=p.ID AND pr.SUB_UNIDADE_ID=@priceList\nLEFT JOIN medidas m ON m.ID=p.MEDIDA_ID {taxJoin}\nLEFT JOIN produtos_preco_quantidade q ON q.PRODUTO_ID=p.ID AND q.SUB_UNIDADE_ID=@priceList AND @lot<>'' AND CAST(COALESCE(q.LOTE,'') AS CHAR)=@lot AND @tier=1\nWHERE p.ID>0 AND COALESCE(p.ARQUIVO,0)=0 AND COALESCE(p.INACTIVO,0)=0 AND s.SUB_UNIDADE_ID=@priceList AND @lot<>'' AND CAST(COALESCE(s.LOTE,'') AS CHAR)=@lot\n  AND COALESCE(s.STOCK,0)>=0.000001 AND (@empty=1 OR p.CODIGO LIKE @search ESCAPE '!' OR p.DESIGNACAO LIKE @search ESCAPE '!' OR CAST(p.ID AS CHAR) LIKE @search ESCAPE '!')\nGROUP BY p.ID,p.CODIGO,p.DESIGNACAO,p.CLASSE_ID,p.MEDIDA_ID,p.NCREFERENCIA,t.RECEITAS,t.COMPRAS,t.STOCKS,m.CODIGO,m.DESCRICAO,\n{(taxColumns.Contains("facturas_iva_isencao",StringComparison.OrdinalIgnoreCase)?"t.IVA_TIPO,t.IVA_ID,t.IMP_ID,v.ID,v.Taxa,i.ID,i.TAXA":"p.IMP_ID,i.ID,i.TAXA")},\n q.ID,q.PRECO,pr.PRECO,pr.PVP2,pr.{column},pr.PVP,pr.AFINAL HAVING AvailableStock>=0.000001 ORDER BY p.CODIGO,p.ID LIMIT 100;",
+            $"SELECT p.ID Id,COALESCE(p.CODIGO,'') Code,COALESCE(p.DESIGNACAO,'') Name,COALESCE(p.CLASSE_ID,0) ClassId,COALESCE(p.MEDIDA_ID,0) MeasureId,\nCAST(COALESCE(p.NCREFERENCIA,'') AS CHAR) CommodityCode,\nCAST(COALESCE(t.RECEITAS,t.COMPRAS,t.STOCKS,'') AS CHAR) SaftProductTypeCode,\nm.CODIGO MeasureUnit,COALESCE(m.DESCRICAO,'') MeasureName,\nMAX(CAST(COALESCE(s.STOCK,0) AS DECIMAL(14,6))) AvailableStock,COUNT(DISTINCT NULLIF(s.LOTE_ID,0)) DistinctLotCount,\n{taxColumns},\nCAST(COALESCE(NULLIF(COALESCE(q.PRECO,pr.{column}),0),0) AS DECIMAL(14,6)) RequestedPrice,CAST(COALESCE(pr.PVP2,0) AS DECIMAL(14,6)) SecondaryPrice,\nCOALESCE(CAST(pr.PVP AS CHAR),'0000-00-00 00:00:00') PricePeriodStart,COALESCE(CAST(pr.AFINAL AS CHAR),'9999-12-31 00:00:00') PricePeriodEnd,CAST(0 AS DECIMAL(18,6)) AvailableWac,\nCASE WHEN q.ID IS NOT NULL AND COALESCE(q.PRECO,0)<>0 THEN 'quantity' WHEN pr.ID IS NULL THEN 'unavailable' ELSE 'explicit' END PriceSource,\nCASE WHEN q.ID IS NOT NULL AND COALESCE(q.PRECO,0)<>0 THEN 'quantity' WHEN pr.ID IS NULL THEN 'missing' ELSE 'explicit' END PriceState,\n'' PriceWarning\nFROM produtos p INNER JOIN produtos_stocks s ON s.PRODUTO_ID=p.ID LEFT JOIN produtos_precos pr ON pr.PRODUTO_ID=p.ID AND pr.SUB_UNIDADE_ID=@priceList\nLEFT JOIN medidas m ON m.ID=p.MEDIDA_ID {taxJoin}\nLEFT JOIN produtos_preco_quantidade q ON q.PRODUTO_ID=p.ID AND q.SUB_UNIDADE_ID=@priceList AND @lot<>'' AND CAST(COALESCE(q.LOTE,'') AS CHAR)=@lot AND @tier=1\nWHERE p.ID>0 AND COALESCE(p.ARQUIVO,0)=0 AND COALESCE(p.INACTIVO,0)=0 AND s.SUB_UNIDADE_ID=@priceList AND (@lot='' OR CAST(COALESCE(s.LOTE,'') AS CHAR)=@lot)\n  AND COALESCE(s.STOCK,0)>=0.000001 AND (@empty=1 OR p.CODIGO LIKE @search ESCAPE '!' OR p.DESIGNACAO LIKE @search ESCAPE '!' OR CAST(p.ID AS CHAR) LIKE @search ESCAPE '!')\nGROUP BY p.ID,p.CODIGO,p.DESIGNACAO,p.CLASSE_ID,p.MEDIDA_ID,p.NCREFERENCIA,t.RECEITAS,t.COMPRAS,t.STOCKS,m.CODIGO,m.DESCRICAO,\n{(taxJoin.Contains("facturas_iva_isencao",StringComparison.OrdinalIgnoreCase)?"t.IVA_TIPO,t.IVA_ID,t.IMP_ID,v.ID,v.Taxa,i.ID,i.TAXA":"p.IMP_ID,i.ID,i.TAXA")},\n q.ID,q.PRECO,pr.PRECO,pr.PVP2,pr.{column},pr.PVP,pr.AFINAL HAVING AvailableStock>=0.000001 ORDER BY p.CODIGO,p.ID LIMIT 100;",
             parameters,tx,cancellationToken:ct)));
         IEnumerable<ArticleRow> rows;
         // The tax is read through the product type; when produtos_tipo cannot be read,
         // fall back to the legacy imposto tax only.
-        try{rows=await Query("CASE WHEN t.IVA_ID IS NOT NULL AND t.IVA_ID<>0 THEN CONCAT('iva:',v.ID)\n     WHEN i.ID IS NOT NULL THEN CONCAT('imposto:',i.ID) END AS TaxDefinitionId,\nCAST(CASE WHEN t.IVA_ID IS NOT NULL AND t.IVA_ID<>0 THEN v.Taxa ELSE i.TAXA END AS DECIMAL(12,6)) AS TaxRate","LEFT JOIN produtos_tipo t ON t.ID=p.TIPO_ID\nLEFT JOIN facturas_iva_isencao v ON v.ID=t.IVA_ID AND v.Taxa>=0");}
+        try{rows=await Query("CASE WHEN t.IVA_ID IS NOT NULL AND t.IVA_ID<>0 THEN CONCAT('iva:',v.ID)\n     WHEN i.ID IS NOT NULL THEN CONCAT('imposto:',i.ID) END AS TaxDefinitionId,\nCAST(CASE WHEN t.IVA_ID IS NOT NULL AND t.IVA_ID<>0 THEN v.Taxa ELSE i.TAXA END AS DECIMAL(12,6)) AS TaxRate","LEFT JOIN produtos_tipo t ON t.ID=p.TIPO_ID\nLEFT JOIN facturas_iva_isencao v ON v.ID=t.IVA_ID AND v.Taxa>=0\nLEFT JOIN impostos i ON i.ID=t.IMP_ID");}
         // Only a denied access to produtos_tipo falls back; other errors deliberately propagate.
         catch(MySqlException x)when(x.Number is 1142 or 1143 && x.Message.Contains("produtos_tipo",StringComparison.OrdinalIgnoreCase))
-        {typeTaxUnavailable=true;rows=await Query("CASE WHEN i.ID IS NOT NULL THEN CONCAT('imposto:',i.ID) END AS TaxDefinitionId,\nCAST(i.TAXA AS DECIMAL(12,6)) AS TaxRate","");}
-        return rows.Select(DocumentArticleMapper.ToArticleOption).ToArray();
+        {typeTaxUnavailable=true;rows=await Query("CASE WHEN i.ID IS NOT NULL THEN CONCAT('imposto:',i.ID) END AS TaxDefinitionId,\nCAST(i.TAXA AS DECIMAL(12,6)) AS TaxRate","LEFT JOIN impostos i ON i.ID=p.IMP_ID\nCROSS JOIN (SELECT NULL RECEITAS,NULL COMPRAS,NULL STOCKS) t");}
+        return rows.Select(row=>DocumentArticleMapper.ToArticleOption(row,warehouse,priceList,tier,pricesIncludeTax)).ToArray();
     }
     public async Task<IReadOnlyList<DocumentDraftListItem>> GetDraftsAsync(string? search,CancellationToken cancellationToken=default)
     {

@@ -8,30 +8,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
  /// </summary>
  public async Task<DocumentPage> SearchDocumentsAsync(DocumentSearchFilter filter,CancellationToken cancellationToken=default)
  { ArgumentNullException.ThrowIfNull(filter); Search(filter.Search); if(filter.Page<0 || filter.Page>1000000 || filter.PageSize is <1 or>200 || filter.DateFrom>filter.DateTo) throw new ArgumentException("Intervalo ou página inválidos.");
-   var parts=new List<string>();
-   // UNION ALL matches columns by position, so both branches must keep the same column order.
-   // CommercialEntityName is forced to utf8mb4_bin in both branches, which keeps the union from
-   // mixing collations.
-   if(filter.IncludeLegacy) parts.Add(@"SELECT 0 AS Storage,f.ID AS Id,f.DATA AS Date,COALESCE(t.TIPO,'') AS TypeCode,COALESCE(t.DESCRICAO,'') AS TypeName,
-       CAST(f.NUMERO AS CHAR) AS Number,COALESCE(f.C_Nome,'') AS EntityName,COALESCE(f.C_NIF,'') AS EntityTaxId,
-       CONVERT(COALESCE((SELECT c.NOME FROM clientes c WHERE c.ID=f.FORNECEDOR_ID AND c.ID>0),'') USING utf8mb4)
-            COLLATE utf8mb4_bin AS CommercialEntityName,
-       COALESCE(f.MOEDA_CODIGO,'') AS CurrencyCode,CAST(f.TOTAL AS DECIMAL(28,8)) AS Total,
-       IF(COALESCE(f.ANULADA,0)<>0,'Anulado','Registado') AS State,f.TIPO_ID AS TypeId,f.CLIENTE_ID AS EntityId,
-       f.SUB_UNIDADE_ID AS WarehouseId,IF(COALESCE(t.ModuloCompras,0)<>0 OR COALESCE(t.TIPO_FORNECEDOR,0)<>0,1,0) AS IsPurchase
-FROM facturas f LEFT JOIN facturas_tipo t ON t.ID=f.TIPO_ID WHERE f.ID>0");
-   // Drafts get the number 'RASC-'+id, so a search can find them by that text. Their state is
-   // always 'Rascunho', so the voided filter never hides them. The WarehouseId comes from header
-   // JSON and is cast to SIGNED.
-   if(filter.IncludeDrafts) parts.Add(@"SELECT 1 AS Storage,d.id AS Id,d.document_date AS Date,COALESCE(t.TIPO,'') AS TypeCode,COALESCE(t.DESCRICAO,'') AS TypeName,
-       CONCAT('RASC-',d.id) AS Number,d.entity_name AS EntityName,COALESCE(JSON_UNQUOTE(JSON_EXTRACT(d.header_json,'$.EntityTaxId')),'') AS EntityTaxId,
-       (CASE WHEN JSON_TYPE(JSON_EXTRACT(d.header_json,'$.CommercialEntityName'))='STRING'
-            THEN JSON_UNQUOTE(JSON_EXTRACT(d.header_json,'$.CommercialEntityName'))
-            ELSE '' END) COLLATE utf8mb4_bin AS CommercialEntityName,
-       d.currency_code AS CurrencyCode,d.total AS Total,'Rascunho' AS State,d.document_type_id AS TypeId,d.entity_id AS EntityId,
-       CAST(JSON_UNQUOTE(JSON_EXTRACT(d.header_json,'$.WarehouseId')) AS SIGNED) AS WarehouseId,
-       IF(COALESCE(t.ModuloCompras,0)<>0 OR COALESCE(t.TIPO_FORNECEDOR,0)<>0,1,0) AS IsPurchase
-FROM zenvitor_document_drafts d LEFT JOIN facturas_tipo t ON t.ID=d.document_type_id");
+   var parts=CatalogParts(filter);
    // When neither source is requested, the method returns an empty page without opening a
    // connection.
    if(parts.Count==0) return new(Array.Empty<DocumentListItem>(),0,filter.Page,filter.PageSize);
@@ -73,6 +50,57 @@ FROM zenvitor_document_drafts d LEFT JOIN facturas_tipo t ON t.ID=d.document_typ
     CommercialEntityName=row.CommercialEntityName,Origins=origins[keys[index]].ToArray(),
     IsCancelledByCreditNote=row.Storage==0&&creditNoted.Contains(row.Id),
     IsElectronicInvoice=status.Item3,AgtState=status.Item1,AgtMessage=status.Item2};}).ToArray(),total,filter.Page,filter.PageSize); }
+ /// <summary>
+ /// The catalogue's sources for a filter: recorded documents, drafts, both or neither.
+ /// </summary>
+ private static List<string> CatalogParts(DocumentSearchFilter filter)
+ {
+   var parts=new List<string>();
+   // UNION ALL matches columns by position, so both branches must keep the same column order.
+   // CommercialEntityName is forced to utf8mb4_bin in both branches, which keeps the union from
+   // mixing collations.
+   if(filter.IncludeLegacy) parts.Add(@"SELECT 0 AS Storage,f.ID AS Id,f.DATA AS Date,COALESCE(t.TIPO,'') AS TypeCode,COALESCE(t.DESCRICAO,'') AS TypeName,
+       CAST(f.NUMERO AS CHAR) AS Number,COALESCE(f.C_Nome,'') AS EntityName,COALESCE(f.C_NIF,'') AS EntityTaxId,
+       CONVERT(COALESCE((SELECT c.NOME FROM clientes c WHERE c.ID=f.FORNECEDOR_ID AND c.ID>0),'') USING utf8mb4)
+            COLLATE utf8mb4_bin AS CommercialEntityName,
+       COALESCE(f.MOEDA_CODIGO,'') AS CurrencyCode,CAST(f.TOTAL AS DECIMAL(28,8)) AS Total,
+       IF(COALESCE(f.ANULADA,0)<>0,'Anulado','Registado') AS State,f.TIPO_ID AS TypeId,f.CLIENTE_ID AS EntityId,
+       f.SUB_UNIDADE_ID AS WarehouseId,IF(COALESCE(t.ModuloCompras,0)<>0 OR COALESCE(t.TIPO_FORNECEDOR,0)<>0,1,0) AS IsPurchase
+FROM facturas f LEFT JOIN facturas_tipo t ON t.ID=f.TIPO_ID WHERE f.ID>0");
+   // Drafts get the number 'RASC-'+id, so a search can find them by that text. Their state is
+   // always 'Rascunho', so the voided filter never hides them. The WarehouseId comes from header
+   // JSON and is cast to SIGNED.
+   if(filter.IncludeDrafts) parts.Add(@"SELECT 1 AS Storage,d.id AS Id,d.document_date AS Date,COALESCE(t.TIPO,'') AS TypeCode,COALESCE(t.DESCRICAO,'') AS TypeName,
+       CONCAT('RASC-',d.id) AS Number,d.entity_name AS EntityName,COALESCE(JSON_UNQUOTE(JSON_EXTRACT(d.header_json,'$.EntityTaxId')),'') AS EntityTaxId,
+       (CASE WHEN JSON_TYPE(JSON_EXTRACT(d.header_json,'$.CommercialEntityName'))='STRING'
+            THEN JSON_UNQUOTE(JSON_EXTRACT(d.header_json,'$.CommercialEntityName'))
+            ELSE '' END) COLLATE utf8mb4_bin AS CommercialEntityName,
+       d.currency_code AS CurrencyCode,d.total AS Total,'Rascunho' AS State,d.document_type_id AS TypeId,d.entity_id AS EntityId,
+       CAST(JSON_UNQUOTE(JSON_EXTRACT(d.header_json,'$.WarehouseId')) AS SIGNED) AS WarehouseId,
+       IF(COALESCE(t.ModuloCompras,0)<>0 OR COALESCE(t.TIPO_FORNECEDOR,0)<>0,1,0) AS IsPurchase
+FROM zenvitor_document_drafts d LEFT JOIN facturas_tipo t ON t.ID=d.document_type_id");
+   return parts;
+ }
+ /// <summary>
+ /// Groups every row the catalogue filter selects, over the same sources, conditions and visible
+ /// types as SearchDocumentsAsync, by type and currency; the page is ignored.
+ /// </summary>
+ public async Task<DocumentCatalogSummary> GetCatalogSummaryAsync(DocumentSearchFilter filter,CancellationToken cancellationToken=default)
+ { ArgumentNullException.ThrowIfNull(filter); Search(filter.Search); if(filter.DateFrom>filter.DateTo) throw new ArgumentException("Intervalo inválido.");
+   var parts=CatalogParts(filter);
+   if(parts.Count==0) return new(Array.Empty<DocumentCatalogSummaryRow>(),0);
+   var source="("+string.Join(" UNION ALL ",parts)+") documents";
+   await using var cn=await _factory.OpenConnectionAsync(cancellationToken); await using var tx=await cn.BeginTransactionAsync(IsolationLevel.RepeatableRead,cancellationToken);
+   var visibleTypeIds=await ReadVisibleDocumentTypesAsync(cn,tx,cancellationToken);
+   var parameters=new{empty=string.IsNullOrWhiteSpace(filter.Search)?1:0,search=MySqlOperationsReader.SearchPattern(filter.Search),dateFrom=filter.DateFrom?.Date,dateUntil=filter.DateTo?.Date.AddDays(1),type=filter.DocumentTypeId,entity=filter.EntityId,warehouse=filter.WarehouseId,currency=string.IsNullOrWhiteSpace(filter.CurrencyCode)?null:filter.CurrencyCode,voided=filter.IncludeVoided?1:0,purchases=filter.PurchasesOnly is null?(int?)null:(filter.PurchasesOnly.Value?1:0),visibleTypeIds};
+   var rows=(await cn.QueryAsync<DocumentCatalogSummaryRow>(new CommandDefinition(@"SELECT TypeCode,TypeName,CurrencyCode,COUNT(*) AS Documents,CAST(SUM(Storage=1) AS SIGNED) AS Drafts,CAST(SUM(State='Anulado') AS SIGNED) AS Voided,
+  IF(SUM(State<>'Anulado' AND Total IS NULL)>0,NULL,COALESCE(SUM(IF(State<>'Anulado',Total,0)),0)) AS Total FROM "+source+@" WHERE (@empty=1 OR EntityName LIKE @search ESCAPE '!' OR EntityTaxId LIKE @search ESCAPE '!' OR Number LIKE @search ESCAPE '!')
+  AND (@dateFrom IS NULL OR Date>=@dateFrom) AND (@dateUntil IS NULL OR Date<@dateUntil)
+  AND (@type IS NULL OR TypeId=@type) AND (@entity IS NULL OR EntityId=@entity)
+  AND (@warehouse IS NULL OR WarehouseId=@warehouse) AND (@currency IS NULL OR CurrencyCode=@currency)
+  AND (@voided=1 OR State<>'Anulado') AND (@purchases IS NULL OR IsPurchase=@purchases)
+  AND TypeId IN @visibleTypeIds GROUP BY TypeId,TypeCode,TypeName,CurrencyCode ORDER BY TypeCode,TypeId,CurrencyCode",parameters,tx,cancellationToken:cancellationToken))).AsList();
+   await tx.CommitAsync(cancellationToken); return new(rows,rows.Sum(row=>row.Documents)); }
  private async Task<int[]> ReadVisibleDocumentTypesAsync(DbConnection cn,DbTransaction tx,CancellationToken ct)
   => await LegacyDocumentAccessPolicy.VisibleTypeIdsAsync(cn,tx,_operatorProvider is null?null:await _operatorProvider(ct),ct);
  /// <summary>

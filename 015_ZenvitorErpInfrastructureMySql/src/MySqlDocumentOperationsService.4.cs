@@ -47,54 +47,6 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
         return new DocumentPrintIssuer(ComposeAddress(units[0]), tax?.TaxId ?? "", contacts?.Telephone ?? "", contacts?.Email ?? "");
     }
 
-    public async Task<DocumentNewDefaults> GetNewDocumentDefaultsAsync(
-        int documentTypeId,
-        CancellationToken cancellationToken = default)
-    {
-        await using var connection = await _factory.OpenConnectionAsync(cancellationToken);
-        // The catalogs are narrowed to the requested type, so RequireEditableType judges only that
-        // type and the defaults carry just that one.
-        var type = await Catalogs(connection, null, cancellationToken);
-        type = type with
-        {
-            DocumentTypes = type.DocumentTypes.Where(value => value.Id == documentTypeId).ToArray()
-        };
-        type.RequireEditableType(documentTypeId);
-        // LIMIT 2 again detects ambiguity. A blank DESATUALIZADO counts as '0', so the client is
-        // active. A payment term or method that is missing from its lookup table falls back to 0.
-        // The discount is clamped to 0..100, so 150 becomes 100 and -5 becomes 0. A blank currency
-        // defaults to 'AOA'.
-        var entityRows = (await connection.QueryAsync<DefaultEntityRow>(new CommandDefinition("""
-            SELECT c.ID Id,COALESCE(c.CODIGO,'') Code,COALESCE(c.NOME,'') Name,
-                   COALESCE(c.CONTRIBUINTE,'') TaxId,
-                   COALESCE(c.M_Cc_Morada,c.M_Morada,'') Address,COALESCE(c.M_Bairro,'') AddressDistrict,
-                   COALESCE(c.M_Cc_CP,c.M_CP,'') PostalCode,
-                   COALESCE(c.M_Cc_Localidade,c.M_Localidade,c.M_CP_Localidade,0) LocalityId,
-                   (SELECT l.DESCRICAO FROM localidades l WHERE l.ID=COALESCE(c.M_Cc_Localidade,c.M_Localidade,c.M_CP_Localidade,0)) LocalityName,
-                   COALESCE(c.M_Cc_Provincia,c.M_Provincia,0) ProvinceId,
-                   (SELECT p.DESCRICAO FROM provincias p WHERE p.ID=COALESCE(c.M_Cc_Provincia,c.M_Provincia,0)) ProvinceName,
-                   COALESCE(c.M_Cc_Pais,c.M_Pais,0) CountryId,
-                   (SELECT p.DESCRICAO FROM paises p WHERE p.ID=COALESCE(c.M_Cc_Pais,c.M_Pais,0)) CountryName,
-                   COALESCE(c.M_Cc_Telefone,c.M_Telefone,c.TELEFONE_T_1,'') Phone,
-                   COALESCE(c.M_Cc_Email,c.M_Email,c.E_MAIL,'') Email,
-                   COALESCE(NULLIF(TRIM(c.MOEDA_CODIGO),''),'AOA') CurrencyCode,
-                   CASE WHEN c.TIPO_ID>0 AND tm.ID>0 THEN c.TIPO_ID ELSE 0 END PaymentTermsId,
-                   CASE WHEN c.FORMA_PAGAMENTO_ID>0 AND fp.ID>0 THEN c.FORMA_PAGAMENTO_ID ELSE 0 END PaymentMethodId,
-                   GREATEST(LEAST(COALESCE(c.DESCONTO_COMERCIAL,0),100),0) DiscountPercent
-            FROM clientes c
-            LEFT JOIN tipos_pagamentos tm ON tm.ID=c.TIPO_ID
-            LEFT JOIN formas_pagamentos fp ON fp.ID=c.FORMA_PAGAMENTO_ID
-            WHERE c.ID>0 AND COALESCE(NULLIF(TRIM(CONVERT(c.DESATUALIZADO USING utf8mb4)),''),'0') IN ('0','N')
-            ORDER BY c.ID LIMIT 2;
-            """, cancellationToken: cancellationToken))).AsList();
-        // A client is preselected only when exactly one active client exists. With none or
-        // several, the list is empty.
-        var entities = entityRows.Count != 1
-            ? Array.Empty<DocumentEntityOption>()
-            : [EntityOption(entityRows[0])];
-        return new DocumentNewDefaults(type, entities);
-    }
-
     /// <summary>
     /// Each part is trimmed and blank parts are skipped. For example, "Rua A", "", " 1000 " gives
     /// "Rua A, 1000".
@@ -243,7 +195,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
             // This returns early rather than querying with an empty id list.
             var keys = links.Keys.Where(key => key.Origin.Storage == storage).Select(key => key.Origin.Id).Distinct().ToArray();
             if (keys.Length == 0) return;
-            foreach (var origin in await connection.QueryAsync<OriginDescriptorRow>(new CommandDefinition(
+            foreach (var origin in await connection.QueryAsync<OriginRow>(new CommandDefinition(
                 sql, new { ids = keys, visibleTypeIds }, transaction: transaction, cancellationToken: cancellationToken)))
             {
                 var key = new DocumentKey(storage, origin.Id);
@@ -360,7 +312,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
             var catalogs = await Catalogs(connection, tx, token);
             // Origin-required routes are not enforced here. Failures keep their message but
             // surface as HotelOperationException.
-            var normalized = await ValidateDraft(connection, tx, Normalize(draft), catalogs, token, requireOriginForRoutes: false);
+            var normalized = await NormalizeDraftAsync(connection, tx, Normalize(draft), catalogs, true, token);
             return (normalized, Calculate(normalized, connection.Database, catalogs));
         }
         catch (DocumentFailure ex) { throw new HotelOperationException(ex.Message); }
@@ -379,7 +331,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
             // save is a conflict.
             if (linkedId is { } id)
             {
-                original = await ReadDocument(connection, tx, DocumentKey.Draft(id), true, token);
+                original = await FindAsync(DocumentKey.Draft(id), connection, tx, true, token);
                 if (original is null || original.Header.HotelReceptionStayId != draft.Header.HotelReceptionStayId)
                     throw Conflict("O vínculo com o rascunho deixou de estar disponível.");
             }
@@ -397,7 +349,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
             // for a new draft.
             var stored = await Store(connection, tx, draft with { Id = linkedId ?? 0 }, calculation, original?.RowVersion, token);
             // The draft is re-read after saving so the audit records the stored state.
-            var document = await ReadDocument(connection, tx, DocumentKey.Draft(stored), false, token) ??
+            var document = await FindAsync(DocumentKey.Draft(stored), connection, tx, false, token) ??
                 throw Invalid("O rascunho de recepção não ficou disponível.");
             await Audit(connection, tx, stored, draft.OperationId,
                 original is null ? "HotelReceptionCreated" : "HotelReceptionUpdated",

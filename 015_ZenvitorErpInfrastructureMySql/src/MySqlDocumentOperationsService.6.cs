@@ -62,7 +62,7 @@ VALUES(@id,@operation,@kind,@actor,@windows,@terminal,CURRENT_USER(),UTC_TIMESTA
     /// </summary>
     private static void Text(string? value, int maximum, string field)
     { if (value is null || value.Length > maximum) throw Invalid("O campo " + field + " excede o limite de " + maximum.ToString(CultureInfo.InvariantCulture) + " caracteres."); }
-    private static DocumentFailure Invalid(string message) => new(DocumentSaveStatus.Invalid, message);
+    private static DocumentFailure Invalid(string message) => new(DocumentSaveStatus.ValidationFailed, message);
     private static DocumentFailure Conflict(string message) => new(DocumentSaveStatus.Conflict, message);
     /// <summary>
     /// Carries the status alongside the message so callers can tell Invalid from Conflict without
@@ -82,7 +82,21 @@ VALUES(@id,@operation,@kind,@actor,@windows,@terminal,CURRENT_USER(),UTC_TIMESTA
     private sealed class TypeRow { public int Id { get; init; } public string Code { get; init; } = ""; public string Name { get; init; } = ""; public long IsPurchase { get; init; } public string SourceDocuments { get; init; } = ""; public string FiscalInvoiceType { get; init; } = ""; public long AllowsNegativeQuantity { get; init; } public int? TransformationTargetId { get; init; } public int? TransformationOriginId { get; init; } public int? TransformationWarehouseId { get; init; } }
     private sealed class CurrencyRow { public string Code { get; init; } = ""; public int Decimals { get; init; } }
     private sealed class DocumentEntityRow { public int Id { get; init; } public string Code { get; init; } = ""; public string Name { get; init; } = ""; public string TaxId { get; init; } = ""; public string Address { get; init; } = ""; public string Phone { get; init; } = ""; public string Email { get; init; } = ""; public string CurrencyCode { get; init; } = ""; public int? PaymentTermsId { get; init; } public int? PaymentMethodId { get; init; } public decimal DiscountPercent { get; init; } }
-    private sealed class ArticleRow { public int Id { get; init; } public string Code { get; init; } = ""; public string Name { get; init; } = ""; public string Unit { get; init; } = ""; public int? UnitId { get; init; } public decimal? UnitFactor { get; init; } public decimal? Price { get; init; } public decimal? OldPrice { get; init; } public decimal? DiscountPercent { get; init; } public string? TaxDefinitionId { get; init; } public decimal? TaxRate { get; init; } }
+    private sealed class ArticleRow { public int Id { get; init; } public string Code { get; init; } = ""; public string Name { get; init; } = ""; public string Unit { get; init; } = ""; public int? UnitId { get; init; } public decimal? UnitFactor { get; init; } public decimal? Price { get; init; } public decimal? OldPrice { get; init; } public decimal? DiscountPercent { get; init; } public string? TaxDefinitionId { get; init; } public decimal? TaxRate { get; init; } public string? MeasureUnit { get; init; } public decimal RequestedPrice { get; init; } public string PriceState { get; init; } = ""; public string PriceWarning { get; init; } = ""; }
+    /// <summary>
+    /// The search reads the catalogue's net price of the list (RequestedPrice). A row with no
+    /// price in the list ("missing") gets no price, so the editor adds no line for it. With prices
+    /// entered with tax, the line price is that net price with the article's tax added.
+    /// </summary>
+    private static class DocumentArticleMapper
+    {
+        public static DocumentArticleOption ToArticleOption(ArticleRow row, int? warehouse, int? priceList, int tier, bool pricesIncludeTax)
+        {
+            decimal? net = row.PriceState == "missing" ? null : row.RequestedPrice;
+            return new(row.Id, row.Code, row.Name, row.MeasureUnit ?? "", net is { } price && pricesIncludeTax ? DocumentCatalogPricing.ToEntryPrice(price, row.TaxRate ?? 0m, true) : net, row.TaxDefinitionId, row.TaxRate, warehouse, 0m)
+            { NetPrice = net, PriceListId = priceList, PriceTier = tier, PricesIncludeTax = pricesIncludeTax, PriceWarning = row.PriceWarning };
+        }
+    }
 
     private sealed class DraftRow { public long Id { get; init; } public long RowVersion { get; init; } public string HeaderJson { get; init; } = ""; public string PreviewJson { get; init; } = ""; public string State { get; init; } = ""; }
     private sealed class StoredDraftLine { public decimal UnitPrice { get; init; } public decimal Quantity { get; init; } public string Json { get; init; } = ""; }

@@ -6,7 +6,7 @@ namespace Zenvitor.Erp.Infrastructure.MySql;
 
 public sealed partial class MySqlDocumentOperationsService : IDocumentOperationsService
 {
-    public async Task<IReadOnlyList<DocumentTypeOption>> GetCreationTypesAsync(
+    public async Task<IReadOnlyList<DocumentTypeOption>> GetTransformationTargetsAsync(
         IReadOnlyList<DocumentKey> sources,
         CancellationToken cancellationToken = default)
     {
@@ -39,7 +39,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
                 return Array.Empty<DocumentTypeOption>();
             }
 
-            var document = await ReadDocument(connection, transaction, sourceKey, false, cancellationToken);
+            var document = await FindAsync(sourceKey, connection, transaction, false, cancellationToken);
             // A source tied to a hotel stay blocks every option.
             if (document is null || document.Header.HotelReceptionStayId is not null)
             {
@@ -60,10 +60,10 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
         // allows nothing empties the list.
         var options = targetTypes.Where(
             targetType => documents.All(
-                document => LegacyDocumentAccessPolicy.CanConvertIsolated(
+                document => AllowsTarget(
                     document,
                     targetType,
-                    catalogs))).ToArray();
+                    catalogs.Types))).ToArray();
         await transaction.CommitAsync(cancellationToken);
         return options;
     }

@@ -45,9 +45,23 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
         // A non-zero ANULADA gives "Anulado". A null date falls back to DateTime.MinValue, and a
         // null rate, discount or charge falls back to 0.
         var stored=new CommercialDocument{Key=key,State=headerRow.IsVoided!=0?"Anulado":"Registado",Header=new DocumentHeader{DocumentTypeId=headerRow.TypeId??0,TypeCode=headerRow.TypeCode,TypeName=headerRow.TypeName,Number=headerRow.Number??"",Date=headerRow.Date??DateTime.MinValue,DueDate=headerRow.DueDate,Installments=headerRow.Installments,EntityId=Positive(headerRow.EntityId),EntityName=headerRow.EntityName,EntityTaxId=headerRow.TaxId,Address=headerRow.Address,AddressDistrict=headerRow.District,PostalCode=headerRow.PostalCode,LocalityId=Positive(headerRow.LocalityId),ProvinceId=Positive(headerRow.ProvinceId),CountryId=Positive(headerRow.CountryId),Phone=headerRow.Phone,Email=headerRow.Email,WarehouseId=Positive(headerRow.WarehouseId),CurrencyCode=headerRow.CurrencyCode,ExchangeRate=headerRow.ExchangeRate??0,LegacyPaymentDays=headerRow.LegacyPaymentDays,PaymentMethodId=headerRow.PaymentMethodId,ProjectId=Positive(headerRow.ProjectId),SalespersonId=Positive(headerRow.SalespersonId),LegacyVehicleId=Positive(headerRow.LegacyVehicleId),ExternalReference=headerRow.ExternalReference,Notes=headerRow.Notes,GlobalDiscountPercent=headerRow.Discount??0,OtherCharges=headerRow.Charges??0,IsVoided=headerRow.IsVoided!=0,LegacyDestinationId=Positive(headerRow.DestinationId),LegacyFiscalModeId=headerRow.FiscalModeId},
-            Lines=lineRows.Select(PreviewLine).ToArray(),StoredTotals=new(headerRow.Total,headerRow.Tax,headerRow.TotalDiscount,headerRow.Paid,headerRow.Charges),LegacyStoredNumbers=raw};
+            Lines=lineRows.Select(row=>PreviewLine(key.Id,row)).ToArray(),StoredTotals=new(headerRow.Total,headerRow.Tax,headerRow.TotalDiscount,headerRow.Paid,headerRow.Charges),LegacyStoredNumbers=raw};
         var legacy=stored with{Header=await ReadLegacyCommercial(cn,tx,stored.Header,headerRow.CommercialEntityId,ct)};raw["FORNECEDOR_ID"]=headerRow.CommercialEntityId?.ToString(CultureInfo.InvariantCulture);
         // The hash covers the header as it stands after the commercial data has been merged in.
         return legacy with{SnapshotSha256=HashText(JsonSerializer.Serialize(legacy,Json))};
     }
+    /// <summary>
+    /// A legacy line as the editor shows it. The key comes from the document and line ids, so the
+    /// snapshot hash is the same on every read. IVA_ID names a facturas_iva_isencao row, listed in
+    /// the catalogue as an "iva:" tax.
+    /// </summary>
+    private static DocumentLine PreviewLine(long documentId, LegacyLineRow row) => new()
+    {
+        Key = LegacyLineKey(documentId, row.Id), LegacyLineId = row.Id, ArticleId = row.ArticleId, Code = row.Code ?? "", Description = row.Description, Unit = row.Unit,
+        UnitId = row.UnitId, UnitFactor = row.UnitFactor, Quantity = row.Quantity ?? 0m, UnitPrice = row.UnitPrice ?? 0m, DiscountPercent = row.Discount ?? 0m,
+        TaxDefinitionId = row.TaxId > 0 ? "iva:" + row.TaxId.Value.ToString(CultureInfo.InvariantCulture) : null, PreviewTaxRate = row.TaxRate, WithholdingPercent = row.Withholding ?? 0m,
+        WarehouseId = Positive(row.WarehouseId), SalespersonId = Positive(row.SalespersonId), DeliveryDate = row.DeliveryDate, Notes = row.Notes, Lot = row.Lot, Color = row.Color,
+        SerialNumber = row.SerialNumber, IsRemoved = row.IsRemoved != 0, StoredLineTotal = row.StoredTotal, StoredTaxAmount = row.StoredTax, StoredDiscountAmount = row.StoredDiscount,
+        DeliveredQuantity = row.DeliveredQuantity
+    };
 }

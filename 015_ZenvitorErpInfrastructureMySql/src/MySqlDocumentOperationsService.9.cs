@@ -50,7 +50,7 @@ LEFT JOIN provincias p ON p.ID=c.M_Provincia_ID LEFT JOIN paises country ON coun
             ?? throw Invalid("Seleccione um tipo de documento configurado.");
         // Every later check reads the header this returns, not the one on the draft.
         header = await ValidateOriginsAsync(cn, tx, draft, type, hasAutomaticOrigin, ct);
-        if (!catalogs.Currencies.Any(o => o.Id == header.CurrencyId))
+        if (!catalogs.Currencies.Any(o => string.Equals(o.Code, header.CurrencyCode, StringComparison.OrdinalIgnoreCase)))
             throw Invalid("Seleccione uma moeda existente.");
         // A null optional id skips the check; the currency is always required.
         if (header.WarehouseId is int warehouse && !catalogs.Warehouses.Any(o => o.Id == warehouse))
@@ -82,7 +82,7 @@ LEFT JOIN provincias p ON p.ID=c.M_Provincia_ID LEFT JOIN paises country ON coun
                     Email = snapshot.Email
                 };
         }
-        header = await ValidateCommercial(cn, tx, header, ct);
+        header = await WithCommercialSnapshotAsync(cn, tx, header, ct);
         if (draft.Lines.Count == 0) throw Invalid("O rascunho deve conter pelo menos uma linha.");
         var normalized = new List<DocumentLine>();
         foreach (var line in draft.Lines)

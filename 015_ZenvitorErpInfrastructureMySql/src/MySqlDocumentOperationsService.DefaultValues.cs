@@ -10,9 +10,9 @@ public sealed partial class MySqlDocumentOperationsService
     /// Configuration problems do not throw. They are collected as user-facing messages and returned
     /// with whatever defaults could be resolved.
     /// </summary>
-    public async Task<DocumentNewDefaults> GetNewDraftDefaultsAsync(
+    public async Task<DocumentNewDefaults> GetNewDocumentDefaultsAsync(
         int documentTypeId,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // Every early return hands back this header with only type and date, plus the type code
         // and name once known.

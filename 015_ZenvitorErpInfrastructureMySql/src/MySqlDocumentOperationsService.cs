@@ -59,7 +59,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
 
     private static DocumentFailure Denied(
         string message = "O perfil actual não autoriza esta operação documental.")
-        => new(DocumentSaveStatus.AuthorizationDenied, message);
+        => new(DocumentSaveStatus.NotAuthorized, message);
 
     private static async Task<int?> ReadDocumentType(
         DbConnection cn,
@@ -69,7 +69,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
     {
         // Official documents come from facturas, where non-positive ids never match. A missing row
         // returns null, which RequireView treats as denied.
-        var sql = key.Storage == DocumentStorageKind.Official
+        var sql = key.Storage == DocumentStorageKind.Legacy
             ? "SELECT TIPO_ID FROM facturas WHERE ID=@id AND ID>0;"
             : "SELECT document_type_id FROM zenvitor_document_drafts WHERE id=@id;";
         return await cn.ExecuteScalarAsync<int?>(new CommandDefinition(sql, new { id = key.Id }, tx, cancellationToken: ct, flags: CommandFlags.Buffered));
@@ -208,9 +208,9 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
     internal static async Task<
         Dictionary<
             long,
-            (DocumentAgtState? state,
-             string message,
-             bool electronicDocument)>>
+            (DocumentAgtState? State,
+             string Message,
+             bool ElectronicInvoice)>>
         ReadAgtStatusesAsync(
             DbConnection connection,
             DbTransaction transaction,
@@ -225,7 +225,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
         try
         {
             var rows = await connection.QueryAsync<AgtStatusRow>(
-                new CommandDefinition(sql:
+                new CommandDefinition(commandText:
                     "SELECT f.ID AS Id,f.IDOriginal AS SyncState,f.CLIENTE_ALIAS AS Response,t.SAFTSourceDocuments AS SourceDocuments\n" +
                     "FROM facturas f LEFT JOIN facturas_tipo t ON t.ID=f.TIPO_ID WHERE f.ID IN @ids;",
                     parameters: new { ids },
@@ -268,7 +268,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
     {
         // Order matters: -99 (modified), null or 0, and 2 win before any response text is read.
         if (row.SyncState == -99)
-            return (DocumentAgtState.NonSynchronized,
+            return (DocumentAgtState.UpdatePending,
                 "Documento modificado. Aguarda nova sincronização.");
         if (row.SyncState is null or 0)
             return (DocumentAgtState.NotSynchronized,
@@ -283,7 +283,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
             ? row.Response ?? ""
             : "";
         // Splits at the first colon. For example " I : NIF inválido " gives decision "I" and text
-        // "NIF inválido". Only exact "V" or "I" are recognised; anything else gives Unknown with a
+        // "NIF inválido". Only exact "V" or "I" are recognised; anything else gives Pending with a
         // null message.
         var colon = p.IndexOf(':');
         if (colon < 0)
@@ -296,7 +296,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
         var text = p[(colon + 1)..].Trim();
         var (state, message) = decision switch
         {
-            "V" => (DocumentAgtState.Valid,
+            "V" => (DocumentAgtState.Validated,
                 string.IsNullOrEmpty(text)
                     ? "Documento válido."
                     : text),
@@ -304,7 +304,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
                 string.IsNullOrEmpty(text)
                     ? "Documento inválido."
                     : text),
-            _ => (DocumentAgtState.Unknown, null),
+            _ => (DocumentAgtState.Pending, null),
         };
         return (state, message);
     }

@@ -142,13 +142,13 @@ public sealed partial class MySqlDocumentReturnService : IDocumentReturnService
     /// A missing operator, a non-positive id or a blank login counts as not signed in.
     /// </summary>
     private async Task<OperatorProfile> Actor(CancellationToken ct)
-    { var actor=_operatorProvider is null?null:await _operatorProvider(ct); if(actor is null||actor.Id<=0||string.IsNullOrWhiteSpace(actor.Login)) throw new ReturnFailure(DocumentSaveStatus.Unauthorized,"Entre novamente com o seu utilizador antes de preparar uma devolução."); return actor; }
+    { var actor=_operatorProvider is null?null:await _operatorProvider(ct); if(actor is null||actor.Id<=0||string.IsNullOrWhiteSpace(actor.Login)) throw new ReturnFailure(DocumentSaveStatus.NotAuthorized,"Entre novamente com o seu utilizador antes de preparar uma devolução."); return actor; }
     /// <summary>
     /// The operator is read again just before commit. If id or login changed, the throw skips the
     /// commit, so nothing from this operation persists.
     /// </summary>
     private async Task VerifyActor(OperatorProfile original,CancellationToken ct)
-    { var actor=await Actor(ct); if(actor.Id!=original.Id||actor.Login!=original.Login) throw new ReturnFailure(DocumentSaveStatus.Unauthorized,"A sessão mudou. A operação não foi confirmada."); }
+    { var actor=await Actor(ct); if(actor.Id!=original.Id||actor.Login!=original.Login) throw new ReturnFailure(DocumentSaveStatus.NotAuthorized,"A sessão mudou. A operação não foi confirmada."); }
     /// <summary>
     /// Convert.ToHexString gives uppercase hex, the same form as MySQL HEX(), so Replay can compare
     /// the two stored hashes ordinally.
@@ -159,8 +159,8 @@ public sealed partial class MySqlDocumentReturnService : IDocumentReturnService
     /// the caller can retry with the same operation id.
     /// </summary>
     private static DocumentReturnResult Failure(Exception ex) => ex switch
-    { ReturnFailure f=>new(f.Status,f.Message), ArgumentException a=>new(DocumentSaveStatus.Rejected,a.Message), MySqlException{Number:1062 or 1205 or 1213}=>new(DocumentSaveStatus.Conflict,"Outra operação utilizou estas quantidades. Releia ou repita com a mesma operação."), OverflowException=>new(DocumentSaveStatus.Rejected,"Os valores excedem a precisão suportada."), _=>new(DocumentSaveStatus.Failed,"Não foi possível confirmar a operação. Verifique a ligação e repita mantendo a mesma operação."), };
-    private static void Require(bool condition,string message){ if(!condition) throw new ReturnFailure(DocumentSaveStatus.Rejected,message); }
+    { ReturnFailure f=>new(f.Status,f.Message), ArgumentException a=>new(DocumentSaveStatus.ValidationFailed,a.Message), MySqlException{Number:1062 or 1205 or 1213}=>new(DocumentSaveStatus.Conflict,"Outra operação utilizou estas quantidades. Releia ou repita com a mesma operação."), OverflowException=>new(DocumentSaveStatus.ValidationFailed,"Os valores excedem a precisão suportada."), _=>new(DocumentSaveStatus.Unavailable,"Não foi possível confirmar a operação. Verifique a ligação e repita mantendo a mesma operação."), };
+    private static void Require(bool condition,string message){ if(!condition) throw new ReturnFailure(DocumentSaveStatus.ValidationFailed,message); }
     public static async Task ValidateLinkedDraftAsync(DbConnection cn,DbTransaction tx,DocumentDraft draft,CancellationToken cancellationToken=default,int? actorId=null)
     {
         long? previous=null; if(draft.Id>0)previous=await cn.ExecuteScalarAsync<long?>(new CommandDefinition("SELECT CAST(JSON_UNQUOTE(JSON_EXTRACT(header_json,'$.ReturnProposalId')) AS SIGNED) FROM zenvitor_document_drafts WHERE id=@id;",new{id=draft.Id},transaction:tx,cancellationToken:cancellationToken));
@@ -252,14 +252,14 @@ public sealed partial class MySqlDocumentReturnService : IDocumentReturnService
         return (await cn.QueryAsync<string>(new CommandDefinition(keysSql,new{profiles=scopes},transaction:tx,cancellationToken:ct))).Any(key=>LegacyDocumentPermissionKey.MatchesAction(key,type.Id,type.Code,"devolucao",4));
     }
     private static async Task RequirePermission(DbConnection cn,DbTransaction tx,OperatorProfile actor,ReturnDocumentType? type,CancellationToken ct)
-    { if(!await Permission(cn,tx,actor.Id,actor.Login,type,ct)) throw new ReturnFailure(DocumentSaveStatus.Unauthorized,"Os seus perfis não têm permissão para gerir devoluções deste tipo de documento. Confirme o acesso no Administrador."); }
+    { if(!await Permission(cn,tx,actor.Id,actor.Login,type,ct)) throw new ReturnFailure(DocumentSaveStatus.NotAuthorized,"Os seus perfis não têm permissão para gerir devoluções deste tipo de documento. Confirme o acesso no Administrador."); }
     /// <summary>
     /// Resolves the type the source document has now, not the one recorded in the proposal.
     /// </summary>
     private static Task<ReturnDocumentType?> CurrentType(DbConnection cn,DbTransaction tx,long source,CancellationToken ct)=>cn.QuerySingleOrDefaultAsync<ReturnDocumentType?>(new CommandDefinition("SELECT t.ID Id,COALESCE(t.TIPO,'') Code FROM facturas f INNER JOIN facturas_tipo t ON t.ID=f.TIPO_ID WHERE f.ID=@source FOR SHARE;",new{source},transaction:tx,cancellationToken:ct));
     public async Task<DocumentReturnResult> PrepareAsync(DocumentReturnPrepareCommand command,CancellationToken cancellationToken=default)
     {
-        if(!CanPrepareReturns)return new(DocumentSaveStatus.Unauthorized,"Este posto não está autorizado a preparar devoluções.");
+        if(!CanPrepareReturns)return new(DocumentSaveStatus.NotAuthorized,"Este posto não está autorizado a preparar devoluções.");
         DocumentReturnTarget? target=null;
         try{
             // Checks run before any database work, so malformed input never takes a lock.
@@ -289,14 +289,14 @@ public sealed partial class MySqlDocumentReturnService : IDocumentReturnService
                 await cn.ExecuteAsync(new CommandDefinition("INSERT INTO zenvitor_document_return_capacity(source_document_id,source_line_id) VALUES(@source,@line) ON DUPLICATE KEY UPDATE source_document_id=source_document_id;",new{source=command.Source.Id,line=selected.SourceLineId},transaction:tx,cancellationToken:cancellationToken));
                 await cn.ExecuteScalarAsync<long>(new CommandDefinition("SELECT source_document_id FROM zenvitor_document_return_capacity WHERE source_document_id=@source AND source_line_id=@line FOR UPDATE;",new{source=command.Source.Id,line=selected.SourceLineId},transaction:tx,cancellationToken:cancellationToken));
             }
-            var source=await ReadSource(cn,tx,command.Source.Id,cancellationToken)??throw new ReturnFailure(DocumentSaveStatus.Rejected,"Documento de origem não encontrado.");
+            var source=await ReadSource(cn,tx,command.Source.Id,cancellationToken)??throw new ReturnFailure(DocumentSaveStatus.ValidationFailed,"Documento de origem não encontrado.");
             // The source snapshot hash must equal the one the user saw; otherwise the user is
             // comparing against stale data.
             await RequirePermission(cn,tx,actor,new ReturnDocumentType(source.Document.Header.DocumentTypeId,source.Document.Header.TypeCode),cancellationToken); if(!string.Equals(source.Document.SnapshotSha256,command.ExpectedSnapshotSha256,StringComparison.Ordinal))throw new ReturnFailure(DocumentSaveStatus.Conflict,"O documento de origem mudou. Releia-o antes de preparar a devolução.");
             // The known operator is passed in so permission is judged for the same actor; the
             // warnings become the rejection text.
             var available=await Availability(cn,tx,source,cancellationToken,actor);Require(available.CanPrepare,string.Join(" ",available.Warnings));
-            target=available.Targets.SingleOrDefault(t=>t.Id==command.TargetTypeId)??throw new ReturnFailure(DocumentSaveStatus.Rejected,"Seleccione a nota de crédito configurada para a origem.");
+            target=available.Targets.SingleOrDefault(t=>t.Id==command.TargetTypeId)??throw new ReturnFailure(DocumentSaveStatus.ValidationFailed,"Seleccione a nota de crédito configurada para a origem.");
             // Each selected line must be returnable and within its available quantity, computed
             // under the capacity locks.
             foreach(var selected in normalized.Lines){var line=available.Lines.SingleOrDefault(l=>l.SourceLineId==selected.SourceLineId);Require(line is not null&&line.CanReturn,line?.UnavailableReason??"Uma linha seleccionada não pertence à origem.");if(selected.Quantity>line!.AvailableQuantity)throw new ReturnFailure(DocumentSaveStatus.Conflict,"Uma quantidade excede o saldo disponível após devoluções e reservas. Releia a origem.");}
@@ -323,7 +323,7 @@ public sealed partial class MySqlDocumentReturnService : IDocumentReturnService
     public Task<DocumentReturnResult> CreateDraftAsync(long proposalId,long originalVersion,Guid operationId,CancellationToken cancellationToken=default)=>throw new NotImplementedException();//TODO
     public async Task<DocumentReturnResult> CancelAsync(long proposalId,long originalVersion,string reason,Guid operationId,CancellationToken cancellationToken=default)
     {
-        if(!CanPrepareReturns)return new(DocumentSaveStatus.Unauthorized,"Este posto não está autorizado a cancelar propostas.");
+        if(!CanPrepareReturns)return new(DocumentSaveStatus.NotAuthorized,"Este posto não está autorizado a cancelar propostas.");
         try{
             reason=reason.Trim();Require(proposalId>0&&originalVersion>0&&operationId!=Guid.Empty&&reason.Length is >0 and <=2000,"Indique a proposta, versão e motivo de cancelamento (até 2.000 caracteres).");
             // The hash includes the kind, so an operation id first used for a prepare conflicts
@@ -342,7 +342,7 @@ public sealed partial class MySqlDocumentReturnService : IDocumentReturnService
                 if(replay is not null){await tx.CommitAsync(cancellationToken);return replay;}
                 // The version is compared only after the row is locked. Only a Prepared proposal
                 // without a draft can be cancelled.
-                var row=await ReadProposal(cn,tx,proposalId,true,cancellationToken)??throw new ReturnFailure(DocumentSaveStatus.Rejected,"Proposta não encontrada.");var before=Proposal(row);await RequirePermission(cn,tx,actor,await CurrentType(cn,tx,before.Source.Id,cancellationToken),cancellationToken);if(row.RowVersion!=originalVersion)throw new ReturnFailure(DocumentSaveStatus.Conflict,"A proposta mudou. Releia-a antes de cancelar.");Require(before.State==DocumentReturnState.Prepared&&row.DraftId is null,"Só pode cancelar uma proposta que ainda não tenha rascunho. Uma nota emitida exige os mecanismos documentais de correcção adequados.");
+                var row=await ReadProposal(cn,tx,proposalId,true,cancellationToken)??throw new ReturnFailure(DocumentSaveStatus.ValidationFailed,"Proposta não encontrada.");var before=Proposal(row);await RequirePermission(cn,tx,actor,await CurrentType(cn,tx,before.Source.Id,cancellationToken),cancellationToken);if(row.RowVersion!=originalVersion)throw new ReturnFailure(DocumentSaveStatus.Conflict,"A proposta mudou. Releia-a antes de cancelar.");Require(before.State==DocumentReturnState.Prepared&&row.DraftId is null,"Só pode cancelar uma proposta que ainda não tenha rascunho. Uma nota emitida exige os mecanismos documentais de correcção adequados.");
                 // A draft may already carry this proposal id in its header while draft_id is still
                 // null. Cancelling then would release quantities that this draft still relies on.
                 Require(await cn.ExecuteScalarAsync<long>(new CommandDefinition("SELECT COUNT(*) FROM zenvitor_document_drafts WHERE JSON_EXTRACT(header_json,'$.ReturnProposalId')=@id;",new{id=proposalId},transaction:tx,cancellationToken:cancellationToken))==0,"Já existe um rascunho desta proposta com ligação pendente. Repita a criação para recuperar o identificador antes de continuar.");

@@ -6,6 +6,11 @@ public interface IDocumentOperationsService
     Task<CommercialDocument?> GetDocumentAsync(DocumentKey key, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<DocumentDraftListItem>> GetDraftsAsync(string? search, CancellationToken cancellationToken = default);
     Task<DocumentPage> SearchDocumentsAsync(DocumentSearchFilter filter, CancellationToken cancellationToken = default);
+    /// <summary>
+    /// Totals per document type and currency of every document the catalogue filter selects, not
+    /// only of the page shown.
+    /// </summary>
+    Task<DocumentCatalogSummary> GetCatalogSummaryAsync(DocumentSearchFilter filter, CancellationToken cancellationToken = default);
     Task<DocumentCatalogs> GetCatalogsAsync(CancellationToken cancellationToken = default);
     /// <summary>
     /// The default loads the full catalogs just to read CreationTypes.
