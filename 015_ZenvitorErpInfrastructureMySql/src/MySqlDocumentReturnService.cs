@@ -320,7 +320,53 @@ public sealed partial class MySqlDocumentReturnService : IDocumentReturnService
             var result=new DocumentReturnResult(DocumentSaveStatus.Saved,"Proposta preparada; as quantidades ficaram reservadas. Ainda não foi emitida uma nota de crédito.",id,1);await Record(cn,tx,command.OperationId,hash,"Prepared",actor,null,proposal,result,cancellationToken);await VerifyActor(actor,cancellationToken);await tx.CommitAsync(cancellationToken);return result;
         }catch(Exception ex) when(ex is ReturnFailure or ArgumentException or DbException or OverflowException){return Failure(ex);}
     }
-    public Task<DocumentReturnResult> CreateDraftAsync(long proposalId,long originalVersion,Guid operationId,CancellationToken cancellationToken=default)=>throw new NotImplementedException();//TODO
+    /// <summary>
+    /// Saves the proposal's draft through the document service, whose save checks it against the
+    /// proposal and its reservations, and then links it to the proposal. A draft left unlinked by
+    /// an earlier attempt is linked instead of saved again. Both steps run under the proposal's
+    /// named lock, the same one cancellation takes.
+    /// </summary>
+    public async Task<DocumentReturnResult> CreateDraftAsync(long proposalId,long originalVersion,Guid operationId,CancellationToken cancellationToken=default)
+    {
+        if(!CanPrepareReturns)return new(DocumentSaveStatus.NotAuthorized,"Este posto não está autorizado a criar rascunhos de devolução.");
+        try{
+            Require(proposalId>0&&originalVersion>0&&operationId!=Guid.Empty,"Indique a proposta, a versão e uma operação válidas.");
+            var actor=await Actor(cancellationToken);var hash=Hash(new{Kind="CreateDraft",proposalId,originalVersion});
+            await using var cn=await _factory.OpenConnectionAsync(cancellationToken);
+            var lockName="ZenvitorReturn:"+Hash(new{cn.Database,proposalId}).Substring(0,40);
+            if(await cn.ExecuteScalarAsync<int>(new CommandDefinition("SELECT GET_LOCK(@name,10);",new{name=lockName},cancellationToken:cancellationToken))!=1)return new(DocumentSaveStatus.Conflict,"A proposta está a ser utilizada. Tente novamente.");
+            try{
+                DocumentReturnProposal before;ProposalRow row;long? draftId;
+                await using(var tx=await cn.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,cancellationToken))
+                {
+                    var replay=await Replay(cn,tx,operationId,hash,cancellationToken);
+                    if(replay is not null){await tx.CommitAsync(cancellationToken);return replay;}
+                    row=await ReadProposal(cn,tx,proposalId,false,cancellationToken)??throw new ReturnFailure(DocumentSaveStatus.ValidationFailed,"Proposta não encontrada.");before=Proposal(row);await RequirePermission(cn,tx,actor,await CurrentType(cn,tx,before.Source.Id,cancellationToken),cancellationToken);if(row.RowVersion!=originalVersion)throw new ReturnFailure(DocumentSaveStatus.Conflict,"A proposta mudou. Releia-a antes de criar o rascunho.");Require(before.State==DocumentReturnState.Prepared&&row.DraftId is null,"Só uma proposta preparada e ainda sem rascunho pode dar origem a um rascunho.");
+                    draftId=await cn.ExecuteScalarAsync<long?>(new CommandDefinition("SELECT MIN(id) FROM zenvitor_document_drafts WHERE JSON_EXTRACT(header_json,'$.ReturnProposalId')=@id;",new{id=proposalId},transaction:tx,cancellationToken:cancellationToken));
+                    await tx.CommitAsync(cancellationToken);
+                }
+                if(draftId is null)
+                {
+                    var draft=JsonSerializer.Deserialize<DocumentDraft>(row.DraftJson,Json)??throw new ReturnFailure(DocumentSaveStatus.ValidationFailed,"O snapshot da devolução está incompleto.");
+                    ValidateHistoricalMoney(draft,before,await _documents.GetCatalogsAsync(cancellationToken),cn.Database);
+                    var saved=await _documents.SaveDraftAsync(draft,null,cancellationToken);
+                    if(saved.Status!=DocumentSaveStatus.Saved||saved.DraftId is null)return new(saved.Status,saved.Message,proposalId,row.RowVersion);
+                    draftId=saved.DraftId;
+                }
+                await using(var tx=await cn.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,cancellationToken))
+                {
+                    var current=await ReadProposal(cn,tx,proposalId,true,cancellationToken)??throw new ReturnFailure(DocumentSaveStatus.ValidationFailed,"Proposta não encontrada.");
+                    if(current.RowVersion!=originalVersion||current.DraftId is not null)throw new ReturnFailure(DocumentSaveStatus.Conflict,"A proposta mudou. Releia-a antes de criar o rascunho.");
+                    var after=before with{State=DocumentReturnState.DraftCreated,RowVersion=row.RowVersion+1,DraftId=draftId};
+                    await cn.ExecuteAsync(new CommandDefinition("UPDATE zenvitor_document_return_proposals SET state='DraftCreated',draft_id=@draft,row_version=row_version+1,proposal_json=@json,updated_at_utc=UTC_TIMESTAMP(6) WHERE id=@id;",new{id=proposalId,draft=draftId,json=JsonSerializer.Serialize(after,Json)},transaction:tx,cancellationToken:cancellationToken));
+                    var result=new DocumentReturnResult(DocumentSaveStatus.Saved,"Rascunho da nota de crédito criado a partir da proposta. Ainda não foi emitida uma nota de crédito.",proposalId,after.RowVersion,draftId);
+                    await Record(cn,tx,operationId,hash,"DraftCreated",actor,before,after,result,cancellationToken);await VerifyActor(actor,cancellationToken);await tx.CommitAsync(cancellationToken);return result;
+                }
+            }finally{
+                await cn.ExecuteScalarAsync<int?>(new CommandDefinition("SELECT RELEASE_LOCK(@name);",new{name=lockName},cancellationToken:CancellationToken.None));
+            }
+        }catch(Exception ex) when(ex is ReturnFailure or ArgumentException or DbException or OverflowException){return Failure(ex);}
+    }
     public async Task<DocumentReturnResult> CancelAsync(long proposalId,long originalVersion,string reason,Guid operationId,CancellationToken cancellationToken=default)
     {
         if(!CanPrepareReturns)return new(DocumentSaveStatus.NotAuthorized,"Este posto não está autorizado a cancelar propostas.");
