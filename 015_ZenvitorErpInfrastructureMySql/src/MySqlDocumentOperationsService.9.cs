@@ -44,9 +44,9 @@ LEFT JOIN provincias p ON p.ID=c.M_Provincia_ID LEFT JOIN paises country ON coun
         bool hasAutomaticOrigin, CancellationToken ct)
     {
         var header = draft.Header;
-        // SingleOrDefault throws if the catalogue holds two types with the same code. The same
-        // applies to tax definitions.
-        var type = catalogs.Types.SingleOrDefault(t => t.Code == header.TypeCode)
+        // The type is the one the draft names by id; two types may share a code. SingleOrDefault
+        // throws if the catalogue holds two tax definitions with the same id.
+        var type = catalogs.Types.SingleOrDefault(t => t.Id == header.DocumentTypeId)
             ?? throw Invalid("Seleccione um tipo de documento configurado.");
         // Every later check reads the header this returns, not the one on the draft.
         header = await ValidateOriginsAsync(cn, tx, draft, type, hasAutomaticOrigin, ct);

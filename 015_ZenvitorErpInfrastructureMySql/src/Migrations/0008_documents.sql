@@ -98,10 +98,14 @@ CREATE TABLE zenvitor_document_transform_lines (
   line_key VARCHAR(36) NULL,
   source_document_id BIGINT NULL,
   source_storage INT NULL,
+  source_line_key VARCHAR(36) NULL,
+  quantity DECIMAL(28,8) NULL,
+  operation_id VARCHAR(36) NULL,
   guard_json LONGTEXT NULL,
   PRIMARY KEY (id),
   KEY ix_document_transform_lines_destination (destination_draft_id),
-  KEY ix_document_transform_lines_line (draft_id, line_key)
+  KEY ix_document_transform_lines_line (draft_id, line_key),
+  KEY ix_document_transform_lines_source (source_document_id, source_storage)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_0900_ai_ci;
 
 CREATE TABLE zenvitor_document_return_proposals (
