@@ -329,6 +329,7 @@ public sealed partial class MySqlDocumentReturnService : IDocumentReturnService
     public async Task<DocumentReturnResult> CreateDraftAsync(long proposalId,long originalVersion,Guid operationId,CancellationToken cancellationToken=default)
     {
         if(!CanPrepareReturns)return new(DocumentSaveStatus.NotAuthorized,"Este posto não está autorizado a criar rascunhos de devolução.");
+        long? draftId=null;
         try{
             Require(proposalId>0&&originalVersion>0&&operationId!=Guid.Empty,"Indique a proposta, a versão e uma operação válidas.");
             var actor=await Actor(cancellationToken);var hash=Hash(new{Kind="CreateDraft",proposalId,originalVersion});
@@ -336,7 +337,7 @@ public sealed partial class MySqlDocumentReturnService : IDocumentReturnService
             var lockName="ZenvitorReturn:"+Hash(new{cn.Database,proposalId}).Substring(0,40);
             if(await cn.ExecuteScalarAsync<int>(new CommandDefinition("SELECT GET_LOCK(@name,10);",new{name=lockName},cancellationToken:cancellationToken))!=1)return new(DocumentSaveStatus.Conflict,"A proposta está a ser utilizada. Tente novamente.");
             try{
-                DocumentReturnProposal before;ProposalRow row;long? draftId;
+                DocumentReturnProposal before;ProposalRow row;
                 await using(var tx=await cn.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,cancellationToken))
                 {
                     var replay=await Replay(cn,tx,operationId,hash,cancellationToken);
@@ -365,7 +366,9 @@ public sealed partial class MySqlDocumentReturnService : IDocumentReturnService
             }finally{
                 await cn.ExecuteScalarAsync<int?>(new CommandDefinition("SELECT RELEASE_LOCK(@name);",new{name=lockName},cancellationToken:CancellationToken.None));
             }
-        }catch(Exception ex) when(ex is ReturnFailure or ArgumentException or DbException or OverflowException){return Failure(ex);}
+        // A draft saved but not linked is still reported, so it can be opened while the link is
+        // repeated.
+        }catch(Exception ex) when(ex is ReturnFailure or ArgumentException or DbException or OverflowException){return Failure(ex) with{DraftId=draftId};}
     }
     public async Task<DocumentReturnResult> CancelAsync(long proposalId,long originalVersion,string reason,Guid operationId,CancellationToken cancellationToken=default)
     {
