@@ -186,7 +186,13 @@ VALUES(@id,@actor,'SaveDocumentDraft','Gravação segura do rascunho',@details,J
                     if (request.ExcludePreviouslyTransformed && done is not null) continue;
                     decimal quantity = request.RemainingQuantitiesOnly ? line.Quantity - (done ?? 0m) : line.Quantity;
                     if (quantity <= 0m && request.RemainingQuantitiesOnly) continue;
-                    lines.Add(new(source, line, CopyLine(line) with { Quantity = quantity, DeliveredQuantity = null }, header, group, rounding));
+                    DocumentLine copy = CopyLine(line) with { Quantity = quantity, DeliveredQuantity = null };
+                    // Current prices come from the header's price list, as the article search
+                    // gives them; an article the list does not price keeps the source price.
+                    if (request.UseCurrentPrices && line.ArticleId is int article && (header.PriceListId ?? (await ResolvePriceContext(cn, tx, header.WarehouseId, cancellationToken)).PriceListId) is int list
+                        && (await Articles(cn, tx, line.Code, header.WarehouseId, header.PriceTier, cancellationToken, priceList: list, pricesIncludeTax: header.PricesIncludeTax)).FirstOrDefault(option => option.Id == article) is { Price: decimal price } current)
+                        copy = copy with { UnitPrice = price, CatalogPriceListId = list, CatalogPriceTier = current.PriceTier, CatalogNetUnitPrice = current.NetPrice };
+                    lines.Add(new(source, line, copy, header, group, rounding));
                 }
             }
             if (lines.Count == 0) throw Invalid("Não restam linhas por transformar nas origens seleccionadas.");
