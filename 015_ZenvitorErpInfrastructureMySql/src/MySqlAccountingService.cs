@@ -1,4 +1,6 @@
 using System.Data.Common;
+using System.Security.Cryptography;
+using System.Text.Json;
 using Zenvitor.Erp.Application.Abstractions;
 using Zenvitor.Erp.Application.Accounting;
 using Zenvitor.Erp.Application.Operations;
@@ -76,6 +78,67 @@ public sealed partial class MySqlAccountingService : IAccountingService
         catch (DbException ex)
         {
             throw new AccountingException("Não foi possível consultar a Contabilidade. Confirme a ligação, a actualização 0022 e os privilégios MySQL.", ex);
+        }
+    }
+    public async Task<int?> ExecuteAsync(Guid requestId, AccountingCommand command, CancellationToken token = default)
+    {
+        ArgumentNullException.ThrowIfNull(command);
+        Require(requestId != Guid.Empty, "Identificador do pedido em falta.");
+        var permission = command.Permission;
+        // The hash covers the command's type and values, so a retry of the same request is
+        // recognised and a request id reused for another command is refused.
+        var hash = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(command, command.GetType())));
+        try
+        {
+            var actor = await ActorAsync(token);
+            await using var db = await factory.OpenConnectionAsync(token);
+            await using var tx = await db.BeginTransactionAsync(System.Data.IsolationLevel.ReadCommitted, token);
+            await VerifyWriteAsync(db, tx, actor, permission, token);
+            int company = await CompanyAsync(db, tx, token);
+            var request = requestId.ToString("D");
+            var replay = await db.QuerySingleOrDefaultAsync<AuditReplay>(new("SELECT actor_id ActorId,actor_login ActorLogin,request_hash Hash,result_id Result FROM zenvitor_accounting_audit WHERE company_id=@company AND request_id=@request FOR UPDATE", new { company, request }, tx, cancellationToken: token));
+            if (replay is not null)
+            {
+                // A request already applied returns its result without applying it again.
+                Require(replay.ActorId == actor.Id && replay.ActorLogin.Equals(actor.Login, StringComparison.OrdinalIgnoreCase) && replay.Hash == hash,
+                    "Este pedido já corresponde a outra operação.");
+                await tx.CommitAsync(token);
+                return replay.Result;
+            }
+            var scope = new LedgerScope(db, tx, company, token);
+            var currency = await scope.CurrencyAsync();
+            // Commands on one entry load that entry alone, whatever its year; the others load the
+            // year they act on.
+            int? entryId = command switch
+            {
+                AccountingCommand.Confirm c => c.Id,
+                AccountingCommand.Discard d => d.Id,
+                AccountingCommand.Reverse r => r.Id,
+                _ => null
+            };
+            var entries = entryId is null ? null : await scope.EntriesAsync(null, entryId);
+            int year = command switch
+            {
+                AccountingCommand.Prepare p => p.Input.Date.Year,
+                AccountingCommand.Manual m => m.Date.Year,
+                AccountingCommand.Reverse r => r.Date.Year,
+                AccountingCommand.Close c => c.Year,
+                AccountingCommand.Reopen r => r.Year,
+                _ => entries?.FirstOrDefault()?.Date.Year ?? DateTime.Today.Year
+            };
+            CheckYear(year);
+            entries ??= await scope.EntriesAsync(year);
+            var book = await scope.BookAsync(year, currency, entries);
+            var result = await scope.PersistAsync(command, book, command.Apply(book));
+            await db.ExecuteAsync(new("INSERT INTO zenvitor_accounting_audit (company_id,request_id,command_kind,request_hash,result_id,actor_id,actor_login,recorded_utc)\nVALUES (@company,@request,@kind,@hash,@result,@Id,@Login,UTC_TIMESTAMP(6))",
+                new { company, request, kind = command.GetType().Name, hash, result, actor.Id, actor.Login }, tx, cancellationToken: token));
+            await VerifySessionAsync(actor, token);
+            await tx.CommitAsync(token);
+            return result;
+        }
+        catch (DbException ex)
+        {
+            throw new AccountingException("Não foi possível gravar na Contabilidade. Actualize os lançamentos e confirme a ligação, a actualização 0022 e os privilégios MySQL.", ex);
         }
     }
     async Task<OperatorProfile> ActorAsync(CancellationToken token)

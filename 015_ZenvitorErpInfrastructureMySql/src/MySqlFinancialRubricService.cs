@@ -22,8 +22,8 @@ public sealed partial class MySqlFinancialRubricService(IDbConnectionFactory fac
     /// <inheritdoc />
     public async Task<FinancialRubricKind> GetRubricKindAsync(int articleId, CancellationToken cancellationToken = default)
     {
-        // Non-positive identifiers return Unknown without opening a connection.
-        if (articleId <= 0) return FinancialRubricKind.Unknown;
+        // Non-positive identifiers return NotFound without opening a connection.
+        if (articleId <= 0) return FinancialRubricKind.NotFound;
         var cn = await factory.OpenConnectionAsync(cancellationToken);
         try
         {
@@ -34,7 +34,7 @@ public sealed partial class MySqlFinancialRubricService(IDbConnectionFactory fac
                   FROM produtos p LEFT JOIN produtos_tipo t ON t.ID=p.TIPO_ID WHERE p.ID=@id
                 """;
             var value = await cn.ExecuteScalarAsync<int?>(Cmd(readKind, new { id = articleId }, null, cancellationToken));
-            return value is null ? FinancialRubricKind.Unknown : (FinancialRubricKind)value.Value;
+            return value is null ? FinancialRubricKind.NotFound : (FinancialRubricKind)value.Value;
         }
         finally { if (cn is not null) await cn.DisposeAsync(); }
     }
@@ -148,6 +148,73 @@ public sealed partial class MySqlFinancialRubricService(IDbConnectionFactory fac
         // already handed out.
         var token = Hash(new { Server = cn.DataSource, cn.Database, articleId, code, year, version, Rows = rows.Select(Raw) });
         return new(new(year, values, rows.Length > 0, rows.Length, token) { CanEdit = rows.Length <= 1, Warnings = warnings }, rows, version);
+    }
+    /// <inheritdoc />
+    public async Task<FinancialRubricSaveResult> SaveFinancialRubricAsync(int? articleId, FinancialRubricSnapshot original, FinancialRubricValues values, FinancialRubricBudgetValues? budget = null, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(values);
+        if (!CanEditFinancialRubrics) return new(FinancialRubricSaveStatus.NotAuthorized, "A gravação de rubricas não está autorizada neste posto.");
+        // A new rubric comes with neither id nor snapshot; an existing one with the snapshot of that id.
+        if (articleId is not null && (articleId <= 0 || original?.Id != articleId) || articleId is null && original is not null)
+            return new(FinancialRubricSaveStatus.ValidationFailed, "A ficha não corresponde à rubrica. Reabra a rubrica.");
+        // The request hash covers the target, the tokens the edit started from and every value, so
+        // a repeat of the same operation is recognised and its reuse with other data refused.
+        var requestHash = Hash(new { articleId, Token = original?.ConcurrencyToken, BudgetToken = original?.Budget.ConcurrencyToken, values, budget });
+        var operation = values.OperationId.ToString("D");
+        var committed = false;
+        try
+        {
+            await using var cn = await factory.OpenConnectionAsync(cancellationToken);
+            var grant = await ReadGrant(cn, null, false, cancellationToken);
+            RequireView(grant);
+            await using var tx = await cn.BeginTransactionAsync(IsolationLevel.RepeatableRead, cancellationToken);
+            var retry = await cn.QuerySingleOrDefaultAsync<AuditRetry>(Cmd("SELECT request_sha256 RequestHash,after_json SnapshotJson FROM zenvitor_financial_rubric_audit WHERE operation_id=@operation", new { operation }, tx, cancellationToken));
+            if (retry is not null)
+            {
+                if (retry.RequestHash != requestHash) return new(FinancialRubricSaveStatus.ValidationFailed, "A identificação desta operação já foi utilizada com outros dados. Reabra a ficha.");
+                // The earlier attempt committed: its result is handed back and nothing is written again.
+                var saved = JsonSerializer.Deserialize<FinancialRubricSnapshot>(retry.SnapshotJson)!;
+                await tx.CommitAsync(cancellationToken);
+                return new(FinancialRubricSaveStatus.Saved, "A gravação já tinha sido concluída; não foi repetida.", saved.Id, saved);
+            }
+            await VerifyGrant(cn, tx, grant, cancellationToken);
+            var catalog = await Catalog(cn, tx, grant, cancellationToken);
+            HeaderRead? current = null;
+            if (articleId is int existing)
+            {
+                current = await ReadHeader(cn, tx, existing, true, grant, cancellationToken);
+                if (current is null) return new(FinancialRubricSaveStatus.Conflict, "A rubrica deixou de existir. Actualize a listagem antes de continuar.");
+                if (current.Token != original!.ConcurrencyToken) return new(FinancialRubricSaveStatus.Conflict, "A rubrica foi alterada noutro posto. Reabra a ficha antes de voltar a guardar.");
+            }
+            ValidateValues(current?.Values, values, catalog);
+            if (current is null && await cn.ExecuteScalarAsync<int?>(Cmd("SELECT ID FROM produtos WHERE CODIGO=@Code LIMIT 1 FOR UPDATE", new { values.Code }, tx, cancellationToken)) is not null)
+                throw new RubricRuleException("Já existe um artigo com este código.");
+            var id = articleId ?? await Allocate(cn, tx, "article", "produtos", cancellationToken);
+            var header = new { id, values.Code, Name = values.Name.Trim(), values.TypeId, values.FamilyId, values.SubfamilyId, values.IsDiscontinued };
+            // A new rubric is open to every authorisation level; an existing one is written only
+            // when a field differs, so an unchanged header keeps its token.
+            if (current is null)
+                await cn.ExecuteAsync(Cmd("INSERT INTO produtos(ID,CODIGO,NOME,TIPO_ID,GRUPO_ID,SUB_GRUPO_ID,DESCONTINUADO,NivelAutorizacao,updated_at) VALUES(@id,@Code,@Name,@TypeId,@FamilyId,@SubfamilyId,@IsDiscontinued,0,NOW(6))", header, tx, cancellationToken));
+            else if (current.Values with { OperationId = values.OperationId } != values with { Name = header.Name })
+                await cn.ExecuteAsync(Cmd("UPDATE produtos SET NOME=@Name,TIPO_ID=@TypeId,GRUPO_ID=@FamilyId,SUB_GRUPO_ID=@SubfamilyId,DESCONTINUADO=@IsDiscontinued,updated_at=NOW(6) WHERE ID=@id", header, tx, cancellationToken));
+            if (budget is not null) await SaveBudget(cn, tx, id, values.Code, original?.Budget, budget, cancellationToken);
+            var stored = await ReadHeader(cn, tx, id, true, grant, cancellationToken) ?? throw new RubricRuleException("A rubrica gravada não pôde ser relida. A transacção foi revertida.");
+            var year = budget?.Year ?? original?.Budget.Year ?? DateTime.Today.Year;
+            var snapshot = Snapshot(stored, await ReadBudget(cn, tx, id, values.Code, year, false, cancellationToken), grant);
+            await cn.ExecuteAsync(Cmd("INSERT INTO zenvitor_financial_rubric_audit(operation_id,article_id,action,request_sha256,before_json,after_json,actor_operator_id,actor_login,terminal,recorded_at_utc)\nVALUES(@operation,@id,@action,@requestHash,@before,@after,@actorId,@login,@terminal,UTC_TIMESTAMP(6))",
+                new { operation, id, action = current is null ? "create" : "update", requestHash, before = original is null ? null : JsonSerializer.Serialize(original), after = JsonSerializer.Serialize(snapshot), actorId = grant.Actor.Id, login = Limit(grant.Actor.Login, 50), terminal = Limit(Environment.MachineName, 128) }, tx, cancellationToken));
+            // Once the commit is sent its outcome may be unknown; cancellation no longer applies.
+            committed = true;
+            await tx.CommitAsync(CancellationToken.None);
+            return new(FinancialRubricSaveStatus.Saved, current is null ? "Rubrica criada com sucesso." : "Alterações guardadas com sucesso.", id, snapshot);
+        }
+        catch (RubricAccessException ex) { return new(FinancialRubricSaveStatus.NotAuthorized, ex.Message); }
+        catch (RubricConflictException ex) { return new(FinancialRubricSaveStatus.Conflict, ex.Message); }
+        catch (RubricRuleException ex) { return new(FinancialRubricSaveStatus.ValidationFailed, ex.Message); }
+        catch (DbException) when (!committed) { return new(FinancialRubricSaveStatus.Unavailable, "Não foi possível gravar a rubrica; nenhuma alteração foi guardada. Tente novamente."); }
+        // The failure came with or after the commit, so whether the save applied is unknown; the
+        // same operation repeated finds its audit row and settles it.
+        catch (DbException) { return new(FinancialRubricSaveStatus.ReconciliationRequired, "Não foi possível confirmar a gravação. Repita para recuperar o resultado da mesma operação."); }
     }
     private static async Task SaveBudget(DbConnection cn, DbTransaction tx, int articleId, string code, FinancialRubricBudgetSnapshot? original, FinancialRubricBudgetValues values, CancellationToken ct)
     {

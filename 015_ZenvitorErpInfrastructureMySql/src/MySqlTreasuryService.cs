@@ -193,7 +193,7 @@ ORDER BY m.DATA DESC,m.ID DESC", new { accountId, From = start, Until = next }, 
         }, token, configure: true);
 
     public Task<IReadOnlyList<string>> GetCurrenciesAsync(CancellationToken token = default) =>
-        Read(async (db, tx, _) => (await Rows<string>(db, tx, "SELECT CODIGO FROM moedas WHERE TRIM(CODIGO)<>'' ORDER BY CODIGO", null, token)).Select(Currency).Distinct().Order().ToArray(), token);
+        Read<IReadOnlyList<string>>(async (db, tx, _) => (await Rows<string>(db, tx, "SELECT CODIGO FROM moedas WHERE TRIM(CODIGO)<>'' ORDER BY CODIGO", null, token)).Select(Currency).Distinct().Order().ToArray(), token);
 
     public Task<int> SaveAccountAsync(TreasuryAccount account, TreasuryAccount original, CancellationToken token = default) =>
         Write(async (db, tx, actor) =>
@@ -202,8 +202,8 @@ ORDER BY m.DATA DESC,m.ID DESC", new { accountId, From = start, Until = next }, 
             var reference = Required(account.Number, 35, "a referência da conta");
             var currency = await ConfiguredCurrency(db, tx, account.Currency, token);
             Require(Enum.IsDefined(account.Kind), "Seleccione o tipo da conta.");
-            var cash = (account.Kind & TreasuryAccountKind.Caixa) != 0;
-            var bank = (account.Kind & TreasuryAccountKind.Banco) != 0;
+            var cash = (account.Kind & TreasuryAccountKind.Cash) != 0;
+            var bank = (account.Kind & TreasuryAccountKind.Bank) != 0;
             Require(!bank || account.BankId is > 0, "Seleccione o banco da conta.");
             Require(account.BankId is null || await Scalar<int>(db, tx, "SELECT COUNT(*) FROM bancos WHERE ID=@id", new { id = account.BankId }, token) == 1, "O banco seleccionado deixou de existir.");
             var stored = account.Id > 0
@@ -305,6 +305,30 @@ GREATEST(CAST(f.TOTAL AS DECIMAL(24,4))-ABS(COALESCE(CAST(f.TOTAL_PAGO AS DECIMA
         }
         catch (DbException exception)
         { throw new TreasuryException("A consulta falhou. Confirme a ligação, a migração 0020 e os acessos MySQL.", exception); }
+    }
+
+    /// <summary>
+    /// Writes run under the permission rows read FOR SHARE, so the right checked here holds until
+    /// commit: posting and reversal need CanPost, catalogue and budget saves CanConfigure.
+    /// </summary>
+    private async Task<T> Write<T>(Func<DbConnection, DbTransaction, OperatorProfile, Task<T>> work, CancellationToken token,
+        bool configure = false)
+    {
+        var actor = await Actor(token);
+        try
+        {
+            await using var db = await factory.OpenConnectionAsync(token);
+            await using var tx = await db.BeginTransactionAsync(IsolationLevel.ReadCommitted, token);
+            var access = await Access(db, tx, actor, locked: true, token);
+            Require(configure ? access.CanConfigure : access.CanPost, configure
+                ? "O perfil do operador não permite configurar a Tesouraria."
+                : "O perfil do operador não permite lançar na Tesouraria.");
+            var result = await work(db, tx, actor);
+            await tx.CommitAsync(token);
+            return result;
+        }
+        catch (DbException exception)
+        { throw new TreasuryException("A gravação falhou. Confirme a ligação, a migração 0020 e os acessos MySQL.", exception); }
     }
 
     private static async Task<string> ConfiguredCurrency(DbConnection db, DbTransaction tx, string input, CancellationToken token)
@@ -432,10 +456,10 @@ WHERE p.business_date>=@From AND p.business_date<@Until ORDER BY p.business_date
             if (retry is not null) return retry.Value;
             // Paired kinds move money between two accounts. Inflows use only a destination,
             // outflows only a source, and receipts and payment notes must settle a document.
-            var paired = kind is TreasuryOperationKind.Transfer or TreasuryOperationKind.Exchange or TreasuryOperationKind.BankCharge or TreasuryOperationKind.Adjustment;
-            var inflow = kind is TreasuryOperationKind.Receipt or TreasuryOperationKind.Opening;
-            var outflow = kind is TreasuryOperationKind.PaymentNote or TreasuryOperationKind.OpeningWithdrawal;
-            var settlement = kind is TreasuryOperationKind.Receipt or TreasuryOperationKind.PaymentNote;
+            var paired = kind is TreasuryOperationKind.Transfer or TreasuryOperationKind.Exchange or TreasuryOperationKind.TerminalClose or TreasuryOperationKind.Deposit;
+            var inflow = kind is TreasuryOperationKind.Receipt or TreasuryOperationKind.Income;
+            var outflow = kind is TreasuryOperationKind.Payment or TreasuryOperationKind.Expense;
+            var settlement = kind is TreasuryOperationKind.Receipt or TreasuryOperationKind.Payment;
             Require(paired || inflow || outflow, "Seleccione uma operação válida.");
             // Paired kinds need two different positive account IDs. Single-sided kinds must leave
             // the unused side null.
@@ -468,12 +492,12 @@ FROM contas WHERE ID>0 AND (MovCaixa<>0 OR MovBanco<>0) AND ID IN @ids ORDER BY 
             // apply only to exchanges. Every other kind must have no rate.
             Require(!exchange ? posting.ExchangeRate is null : posting.ExchangeRate is > 0m and <= 1000000m
                 && decimal.Round(posting.ExchangeRate.Value,8)==posting.ExchangeRate.Value, "Indique a taxa de câmbio com até oito casas decimais.");
-            if (kind is TreasuryOperationKind.Adjustment or TreasuryOperationKind.BankCharge)
+            if (kind is TreasuryOperationKind.Deposit or TreasuryOperationKind.TerminalClose)
             {
                 // HasFlag also accepts accounts marked as both cash and bank (Kind 3).
-                Require(source!.Kind.HasFlag(TreasuryAccountKind.Caixa) && destination!.Kind.HasFlag(TreasuryAccountKind.Banco),
+                Require(source!.Kind.HasFlag(TreasuryAccountKind.Cash) && destination!.Kind.HasFlag(TreasuryAccountKind.Bank),
                     "Seleccione um caixa ou conta de trânsito como origem e um banco como destino.");
-                // For adjustments and bank charges, a reference may appear only once per source
+                // For deposits and terminal closes, a reference may appear only once per source
                 // account among unreversed operations of the same kind. Once an operation is
                 // reversed, its reference can be used again.
                 Require(await Scalar<int>(db,tx,@"SELECT COUNT(*) FROM zenvitor_treasury_operations p
@@ -521,20 +545,20 @@ WHERE p.kind=@kind AND p.reference=@reference
             Require(baseRate > 0, "A taxa de conversão é demasiado pequena para o lançamento.");
             var outgoingType = kind switch
             {
-                TreasuryOperationKind.Adjustment => 4,
-                TreasuryOperationKind.BankCharge => 15,
-                TreasuryOperationKind.PaymentNote => 13,
-                TreasuryOperationKind.OpeningWithdrawal => source!.Kind == TreasuryAccountKind.Banco ? 7 : 4,
+                TreasuryOperationKind.Deposit => 4,
+                TreasuryOperationKind.TerminalClose => 15,
+                TreasuryOperationKind.Payment => 13,
+                TreasuryOperationKind.Expense => source!.Kind == TreasuryAccountKind.Bank ? 7 : 4,
                 _ => TransferType(source, destination)
             };
             // Kinds not listed, namely transfers and exchanges, reuse the outgoing type, so both
             // lines share one type.
             var incomingType = kind switch
             {
-                TreasuryOperationKind.Adjustment => 3,
-                TreasuryOperationKind.BankCharge => 15,
+                TreasuryOperationKind.Deposit => 3,
+                TreasuryOperationKind.TerminalClose => 15,
                 TreasuryOperationKind.Receipt => 12,
-                TreasuryOperationKind.Opening => 5,
+                TreasuryOperationKind.Income => 5,
                 _ => outgoingType
             };
             // The next movement ID is one past the higher of MAX(ID) in contas_movimentos and any
@@ -550,7 +574,7 @@ WHERE p.kind=@kind AND p.reference=@reference
                 last = NextId(last);
                 await InsertLine(db, tx, actor, id, day, reference, description, entity,
                     posting.DocumentId, new(last, source.Id, source.Currency, -posting.Amount, -baseAmount, baseRate, outgoingType,
-                        outflow ? TreasuryFlow.Payment : null), null, token);
+                        outflow ? TreasuryFlow.Outflow : null), null, token);
             }
             if (destination is not null)
             {
@@ -562,7 +586,7 @@ WHERE p.kind=@kind AND p.reference=@reference
                 Require(destinationRate>0,"A taxa de conversão é demasiado pequena para o lançamento.");
                 await InsertLine(db, tx, actor, id, day, reference, description, entity,
                     posting.DocumentId, new(NextId(last), destination.Id, destination.Currency, destinationAmount, baseAmount,
-                        destinationRate, incomingType, inflow ? TreasuryFlow.Receipt : null), null, token);
+                        destinationRate, incomingType, inflow ? TreasuryFlow.Inflow : null), null, token);
             }
             return id;
         }, token);
@@ -595,7 +619,7 @@ WHERE l.operation_id=@operationId ORDER BY l.account_id FOR SHARE", new { operat
             // The join skips annulled movements, so fewer lines than the kind requires (2 for
             // paired kinds, 1 otherwise) means the original journal was changed outside this
             // service.
-            Require(lines.Count == (original.Kind is (int)TreasuryOperationKind.Transfer or (int)TreasuryOperationKind.Exchange or (int)TreasuryOperationKind.BankCharge or (int)TreasuryOperationKind.Adjustment ? 2 : 1),
+            Require(lines.Count == (original.Kind is (int)TreasuryOperationKind.Transfer or (int)TreasuryOperationKind.Exchange or (int)TreasuryOperationKind.TerminalClose or (int)TreasuryOperationKind.Deposit ? 2 : 1),
                 "O diário contém movimentos alterados ou anulados. Confira o lançamento original.");
             var reference = $"EST-{operationId}";
             var id = await InsertOperation(db, tx, actor, requestId, hash, TreasuryOperationKind.Reversal, day, reference, description,

@@ -70,3 +70,16 @@ CREATE TABLE zenvitor_accounting_lines (
   credit DECIMAL(24,4) NOT NULL DEFAULT 0,
   PRIMARY KEY (company_id, entry_id, position_no)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_0900_ai_ci;
+
+-- One row per executed command; request_id makes a replayed request return its first result.
+CREATE TABLE zenvitor_accounting_audit (
+  company_id INT NOT NULL,
+  request_id VARCHAR(36) NOT NULL,
+  command_kind VARCHAR(32) NOT NULL,
+  request_hash CHAR(64) NOT NULL,
+  result_id INT NULL,
+  actor_id INT NOT NULL,
+  actor_login VARCHAR(50) NOT NULL,
+  recorded_utc DATETIME(6) NOT NULL,
+  PRIMARY KEY (company_id, request_id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_0900_ai_ci;
