@@ -163,7 +163,7 @@ public sealed class TreasuryTests(TestDatabase db) : IClassFixture<TestDatabase>
     {
         await using (var cn = await db.OpenRootAsync())
             await cn.ExecuteAsync("INSERT IGNORE INTO produtos_tipo (ID,TIPO,COD_Permissao) VALUES (50,'DESP',1)");
-        var rubrics = new MySqlFinancialRubricService(db.Connections, true, (await db.SignInAsync()).GetProfileAsync);
+        IFinancialRubricService rubrics = new MySqlOperationsReader(db.Connections, true, (await db.SignInAsync()).GetProfileAsync);
         var values = new FinancialRubricValues { Code = "R001", Name = "Combustível", TypeId = 50 };
         var months = Enumerable.Range(1, 12).Select(m => (decimal?)(m * 10)).ToArray();
         var created = await rubrics.SaveFinancialRubricAsync(null, null!, values, new() { Year = 2026, Months = months });
@@ -187,7 +187,7 @@ public sealed class TreasuryTests(TestDatabase db) : IClassFixture<TestDatabase>
         Assert.Equal(60m, (await rubrics.GetFinancialRubricBudgetAsync(id, 2027)).AnnualTotal);
         Assert.Equal(months, (await rubrics.GetFinancialRubricBudgetAsync(id, 2026)).Months);
 
-        var outsider = new MySqlFinancialRubricService(db.Connections, true, (await TestOperators.CreateAsync(db, "SEMRUB", "CSharpTesouraria")).GetProfileAsync);
+        IFinancialRubricService outsider = new MySqlOperationsReader(db.Connections, true, (await TestOperators.CreateAsync(db, "SEMRUB", "CSharpTesouraria")).GetProfileAsync);
         Assert.Equal(FinancialRubricSaveStatus.NotAuthorized, (await outsider.SaveFinancialRubricAsync(null, null!, values with { OperationId = Guid.NewGuid(), Code = "R002" })).Status);
     }
 }
