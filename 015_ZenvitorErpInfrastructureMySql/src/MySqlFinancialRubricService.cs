@@ -190,12 +190,12 @@ public sealed partial class MySqlFinancialRubricService(IDbConnectionFactory fac
             if (current is null && await cn.ExecuteScalarAsync<int?>(Cmd("SELECT ID FROM produtos WHERE CODIGO=@Code LIMIT 1 FOR UPDATE", new { values.Code }, tx, cancellationToken)) is not null)
                 throw new RubricRuleException("Já existe um artigo com este código.");
             var id = articleId ?? await Allocate(cn, tx, "article", "produtos", cancellationToken);
-            var header = new { id, values.Code, Name = values.Name.Trim(), values.TypeId, values.FamilyId, values.SubfamilyId, values.IsDiscontinued };
+            var header = new { id, values.Code, values.Name, values.TypeId, values.FamilyId, values.SubfamilyId, values.IsDiscontinued };
             // A new rubric is open to every authorisation level; an existing one is written only
             // when a field differs, so an unchanged header keeps its token.
             if (current is null)
                 await cn.ExecuteAsync(Cmd("INSERT INTO produtos(ID,CODIGO,NOME,TIPO_ID,GRUPO_ID,SUB_GRUPO_ID,DESCONTINUADO,NivelAutorizacao,updated_at) VALUES(@id,@Code,@Name,@TypeId,@FamilyId,@SubfamilyId,@IsDiscontinued,0,NOW(6))", header, tx, cancellationToken));
-            else if (current.Values with { OperationId = values.OperationId } != values with { Name = header.Name })
+            else if (current.Values with { OperationId = values.OperationId } != values)
                 await cn.ExecuteAsync(Cmd("UPDATE produtos SET NOME=@Name,TIPO_ID=@TypeId,GRUPO_ID=@FamilyId,SUB_GRUPO_ID=@SubfamilyId,DESCONTINUADO=@IsDiscontinued,updated_at=NOW(6) WHERE ID=@id", header, tx, cancellationToken));
             if (budget is not null) await SaveBudget(cn, tx, id, values.Code, original?.Budget, budget, cancellationToken);
             var stored = await ReadHeader(cn, tx, id, true, grant, cancellationToken) ?? throw new RubricRuleException("A rubrica gravada não pôde ser relida. A transacção foi revertida.");
