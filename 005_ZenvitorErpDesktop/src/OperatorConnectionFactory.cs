@@ -83,13 +83,11 @@ public static class OperatorConnectionFactory
             null)
         {
 #endif
-#if AREA_TREASURY
             Treasury = new MySqlTreasuryService(connectionFactory, profile.AllowEntityEditing,
                 identity.GetProfileAsync),
             // Accounting is intentionally independent of operational entity edits.
             Accounting = new MySqlAccountingService(connectionFactory, profile.AllowAccountingEditing ?? profile.AllowEntityEditing,
                 identity.GetProfileAsync)
-#endif
         };
     }
 

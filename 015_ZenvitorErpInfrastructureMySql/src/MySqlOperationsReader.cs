@@ -16,9 +16,7 @@ public sealed class MySqlOperationsReader(
 #if AREA_STOCK
     ,IAssetOperationsService
 #endif
-#if AREA_TREASURY
     , IFinancialRubricService
-#endif
 {
     /// <summary>
     /// The same value sets Take, drives the Skip computation, and is reported back in MasterPage.
@@ -40,7 +38,6 @@ public sealed class MySqlOperationsReader(
         =>new MySqlFamilyCatalog(factory, editingEnabled, operatorProvider).SaveAsync(original,parentId,name,description,cancellationToken);
     public Task DeleteFamilyAsync(FamilyCatalogEntry original,CancellationToken cancellationToken=default)
         =>new MySqlFamilyCatalog(factory, editingEnabled, operatorProvider).DeleteAsync(original,cancellationToken);
-#if AREA_TREASURY
     /// <summary>
     /// Financial rubric editing needs both the editing flag and an operator provider, while
     /// entities, history and assets need only the flag.
@@ -64,7 +61,6 @@ public sealed class MySqlOperationsReader(
         =>new MySqlFinancialRubricService(factory,editingEnabled,operatorProvider).SaveFinancialRubricAsync(
             articleId,original,values,budget,cancellationToken);
 
-#endif
     public Task<ArticleMovementArticle?> ResolveArticleAsync(int? articleId,string? articleCode,CancellationToken cancellationToken=default)
         =>new MySqlArticleMovementsReader(factory,operatorProvider).ResolveArticleAsync(articleId,articleCode,cancellationToken);
     public Task<ArticleMovementCatalog> GetArticleMovementCatalogAsync(int articleId,CancellationToken cancellationToken=default)
