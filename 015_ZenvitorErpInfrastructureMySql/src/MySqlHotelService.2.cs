@@ -133,7 +133,7 @@ VALUES(@ReservationId,@Id,@Date,@articleCode,@description,'D',@units,@price,@dis
                         units, price, discount, taxRate, amount, entry.Notes, actorId = actor.Id, expenseTypeId }, token);
             // This must follow the insert directly and come before the postings insert, or it
             // would return the id of a different row.
-            int sequence = await Scalar<int>(connection, tx, "SELECT LAST_INSERT_ID()", token: token);
+            int sequence = await Scalar<int>(connection, tx, "SELECT LAST_INSERT_ID()", null, token);
             // Credits are stored with a negated id so they share the expense_id column of the
             // postings table with debit lines without clashing; the void path reads the sign to
             // pick the table.
@@ -142,7 +142,7 @@ VALUES(@ReservationId,@Id,@Date,@articleCode,@description,'D',@units,@price,@dis
 VALUES(@expenseId,@Id,@key,@hash,@Kind,@liableNights,@basis)", new { expenseId, stay.Id, key, hash, entry.Kind, liableNights, basis }, token);
             await Audit(connection, tx, actor, tourism ? "Contribuição de turismo lançada" : credit ? "Crédito de hospedagem registado" : "Débito de hospedagem registado", stay.RoomId, stay.Id,
                 $"Movimento #{expenseId} · {amount:0.00}" + (tourism ? $" · {liableNights} noite(s) · base {basis:0.00}" : ""), token);
-        });
+        }, token);
 
     public Task VoidAccountEntryAsync(HotelStay stay, int chargeId, string reason, CancellationToken token = default) =>
         WriteAsync(async (connection, tx, actor, access) =>
@@ -173,7 +173,7 @@ WHERE d.id=@chargeId AND d.idReservaQuarto=@Id FOR UPDATE OF d", new { chargeId,
             await Execute(connection, tx, credit ? "UPDATE zenvitor_hotel_account_credits SET voided=1 WHERE id=-@chargeId AND voided=0"
                 : "UPDATE htreservasquartosdespesas SET Anulado=-1,idFacturaItem=-1 WHERE id=@chargeId AND Anulado=0", new { chargeId }, token);
             await Audit(connection, tx, actor, "Movimento de hospedagem anulado", stay.RoomId, stay.Id, $"Movimento #{chargeId} · {reason.Trim()}", token);
-        });
+        }, token);
     /// <summary>
     /// Throws when the stay is missing, its reservation is deleted, its check-in is not before its
     /// check-out, or its status is 5 or 6.

@@ -4,8 +4,6 @@ using Dapper;
 using MySqlConnector;
 using Zenvitor.Erp.Application.Abstractions;
 using Zenvitor.Erp.Application.Operations;
-using Zenvitor.Erp.Application.Security;
-using Zenvitor.Erp.Modules.Identity.Security;
 
 namespace Zenvitor.Erp.Infrastructure.MySql;
 
@@ -223,11 +221,11 @@ VALUES (@roomId,@stayId,@Id,@Login,@action,@detail,DATE_ADD(UTC_TIMESTAMP(6), IN
 """, new { roomId, stayId, actor.Id, actor.Login, action, detail }, token);
 
     /// <summary>
-    /// Preparing reception billing needs a confirmed, checked-out stay whose check-out is not in
+    /// Preparing reception billing needs a checked-out stay whose check-out is not in
     /// the future and that is neither billed nor locked.
     /// </summary>
     private static bool CanPrepareReception(HotelStay stay, HotelAccess access) =>
-        access.CloseAccounts && stay.Status == HotelStayStatus.ConfirmedCheckedOut && stay.CheckOut <= HotelCalendar.Today && !stay.Billed && !stay.Locked;
+        access.CloseAccounts && stay.Status == HotelStayStatus.CheckedOut && stay.CheckOut <= HotelCalendar.Today && !stay.Billed && !stay.Locked;
 
     /// <summary>
     /// This only reads, so it runs inside ReadAsync and writes nothing.

@@ -142,7 +142,7 @@ public sealed partial class MySqlHotelService : IHotelOperationsService
               TRIM(TIPO)='FR' AS IsStandard
             FROM facturas_tipo WHERE ID<>0 AND SAFTInvoiceType='FR' AND COALESCE(LiquidacaoObrigatoria,0)<>0
               AND COALESCE(IVA,0)<>0 AND COALESCE(ModuloCompras,0)=0 AND COALESCE(TIPO_FORNECEDOR,0)=0
-            """, token: token);
+            """, null, token);
         var named = receptionTypes.Where(row => row.IsReception).ToArray();
         var standard = receptionTypes.Where(row => row.IsStandard).ToArray();
         // Exactly one type whose description contains "recep" wins. If there are none, exactly one
@@ -151,7 +151,7 @@ public sealed partial class MySqlHotelService : IHotelOperationsService
         var type = named.Length == 1 ? named[0] : named.Length == 0 && standard.Length == 1 ? standard[0] : null;
         if (type is null) blocking.Add("Configure um tipo único de Factura/Recibo de Recepção com liquidação obrigatória.");
         var currencies = await Rows<string>(connection, tx,
-            "SELECT DISTINCT TRIM(MOEDA_CODIGO) FROM unidades WHERE ID>0 AND TRIM(COALESCE(MOEDA_CODIGO,''))<>''", token: token);
+            "SELECT DISTINCT TRIM(MOEDA_CODIGO) FROM unidades WHERE ID>0 AND TRIM(COALESCE(MOEDA_CODIGO,''))<>''", null, token);
         // The currency is set only when every unit shares one code. Zero or several distinct codes
         // leave it empty, which blocks.
         var currency = currencies.Count == 1 ? currencies[0] : "";

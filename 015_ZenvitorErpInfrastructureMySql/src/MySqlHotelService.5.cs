@@ -146,6 +146,21 @@ LEFT JOIN clientes h ON h.ID=f.HospedeID LEFT JOIN clientes c ON c.ID=r.ClienteI
 LEFT JOIN clientes a ON a.ID=r.AgenciaID LEFT JOIN zenvitor_hotel_reservation_origin o ON o.reservation_id=r.ID WHERE f.ID=@id
 """, new { id }, token)).Single();
 
+    /// <summary>
+    /// Locks each folio and its reservation, then rereads the folio as the client received it. Any
+    /// change made elsewhere since the client's read makes the comparison fail, and nothing is
+    /// written.
+    /// </summary>
+    private static async Task ConfirmStays(DbConnection connection, DbTransaction tx, IReadOnlyList<HotelStay> stays, CancellationToken token)
+    {
+        foreach (var stay in stays.OrderBy(item => item.Id))
+        {
+            await Rows<int>(connection, tx, "SELECT f.ID FROM htreservasquartos f JOIN htreservas r ON r.ID=f.ReservaID WHERE f.ID=@Id FOR UPDATE", new { stay.Id }, token);
+            Require((await Rows<HotelStay>(connection, tx, StaySelect + " WHERE f.ID=@Id AND r.Deleted=0", new { stay.Id }, token)).SingleOrDefault() == stay,
+                "A reserva foi alterada noutro posto. Actualize o mapa e tente novamente.");
+        }
+    }
+
     private static async Task AuditReservationDetails(DbConnection connection, DbTransaction? tx, OperatorProfile actor, HotelStay stay, HotelReservationDetails before, HotelReservationDetails after, CancellationToken token)
     {
         await AuditChange(connection, tx, actor, stay, "Origem", HotelReservationDetails.ChannelName(before.Channel), HotelReservationDetails.ChannelName(after.Channel), token);

@@ -10,25 +10,24 @@ public sealed partial class MySqlHotelService : IHotelOperationsService
     {
         public ReceptionType() : this(0, "", false, false) { }
     }
-    private sealed record ReceptionArticle(int Id, string Name, int GroupId, decimal? Rate);
     private sealed class HotelArticleTax { public decimal? Rate { get; set; } public string Code { get; set; } = ""; }
 
     public async Task SetStatusAsync(HotelStay stay, HotelStayStatus status, CancellationToken token = default)
         => await WriteAsync(async (c, tx, actor, access) =>
         {
-            Require(stay.Status == HotelStayStatus.ForaDeServico ? access.Block : access.ChangeStatus, "Sem permissão para alterar o estado.");
+            Require(stay.Status == HotelStayStatus.Blocked ? access.Block : access.ChangeStatus, "Sem permissão para alterar o estado.");
             Require(!stay.Locked && !stay.Billed && CanTransition(stay.Status, status), "A mudança de estado não está disponível.");
             await LockRooms(c, tx, token, stay.RoomId);
             await ConfirmStays(c, tx, [stay], token);
             var today = HotelCalendar.Today; var end = stay.CheckOut;
-            if (status == HotelStayStatus.EmCheckIn)
+            if (status == HotelStayStatus.CheckedIn)
             {
                 Require(stay.CheckIn <= today && today < end, "O check-in deve ocorrer dentro das datas da reserva.");
                 Require(stay.Adults + stay.Children > 0 && (stay.GuestId > 0 || !string.IsNullOrWhiteSpace(stay.Guest)), "Indique o hóspede e o número de pessoas antes do check-in.");
                 await RequireUsableRoom(c, tx, stay.RoomId, true, token);
                 await EnsureNoCheckIn(c, tx, stay.RoomId, stay.Id, token);
             }
-            if (status == HotelStayStatus.EmCheckOut)
+            if (status == HotelStayStatus.CheckedOut)
             {
                 Require(today >= stay.CheckIn, "O check-out não pode ser anterior à data de entrada.");
                 // An early check-out moves the end to today, keeping at least one night. For a
@@ -37,7 +36,7 @@ public sealed partial class MySqlHotelService : IHotelOperationsService
                 if (today < end) end = today > stay.CheckIn ? today : stay.CheckIn.AddDays(1);
             }
             // Cancelling frees the room, so it skips the overlap check.
-            if (status != HotelStayStatus.Cancelada) await EnsureFree(c, tx, stay.RoomId, stay.CheckIn, end, [stay.Id], token);
+            if (status != HotelStayStatus.Cancelled) await EnsureFree(c, tx, stay.RoomId, stay.CheckIn, end, [stay.Id], token);
             await Execute(c, tx, """
 UPDATE htreservasquartos SET EstadoID=@status,rDataCheckIn=@CheckIn,rDataCheckOut=@end,rNumNoites=@nights,
   DataEntrada=CASE WHEN @status=2 THEN COALESCE(DataEntrada,DATE_ADD(UTC_TIMESTAMP(), INTERVAL 1 HOUR)) ELSE DataEntrada END
@@ -53,13 +52,13 @@ WHERE r.ID=@ReservationId AND NOT EXISTS(SELECT 1 FROM htreservasquartos f WHERE
 """, new { stay.Id, stay.ReservationId, stay.CheckIn, status, today, end, nights = (end - stay.CheckIn).Days }, token);
             await Audit(c, tx, actor, HotelCalendar.Label(status), stay.RoomId, stay.Id, $"Estado: {stay.StatusName} → {HotelCalendar.Label(status)} · {stay.RoomNumber}", token);
             if (stay.CheckOut != end) await AuditChange(c, tx, actor, stay, "Check-out", $"{stay.CheckOut:dd/MM/yyyy}", $"{end:dd/MM/yyyy}", token);
-            if (status == HotelStayStatus.Confirmada && stay.Confirmation is null)
+            if (status == HotelStayStatus.Confirmed && stay.Confirmation is null)
             {
                 // Re-read because the confirmation date is set by the SQL, not in memory.
                 var confirmed = (await ReadCurrentStay(c, tx, stay.Id, token)).Confirmation;
                 if (confirmed is not null) await AuditChange(c, tx, actor, stay, "Confirmação", "", $"{confirmed:dd/MM/yyyy}", token);
             }
-            if (status == HotelStayStatus.EmCheckOut) await Audit(c, tx, actor, "Limpeza pendente", stay.RoomId, stay.Id, "Saída de hóspede", token);
+            if (status == HotelStayStatus.CheckedOut) await Audit(c, tx, actor, "Limpeza pendente", stay.RoomId, stay.Id, "Saída de hóspede", token);
         }, token);
 
     public async Task MoveAsync(HotelPlacement first, HotelPlacement? second = null, CancellationToken token = default)
@@ -73,7 +72,7 @@ WHERE r.ID=@ReservationId AND NOT EXISTS(SELECT 1 FROM htreservasquartos f WHERE
             Require(changes.All(g => g.CheckIn != g.Original.CheckIn || g.CheckOut != g.Original.CheckOut || g.RoomId != g.Original.RoomId), "As reservas já se encontram nessas posições.");
             // A single move of an open checked-in stay is allowed even when CanMove is false. The
             // stricter rules below then apply.
-            var inHouse = second is null && first.Original.Status == HotelStayStatus.EmCheckIn && !first.Original.Locked && !first.Original.Billed;
+            var inHouse = second is null && first.Original.Status == HotelStayStatus.CheckedIn && !first.Original.Locked && !first.Original.Billed;
             Require(inHouse || changes.All(h => h.Original.CanMove), "A reserva está trancada, facturada ou encerrada.");
             // Both the origin and the destination rooms are locked, so a concurrent move cannot
             // take either one mid-operation.
@@ -221,10 +220,10 @@ ORDER BY f.ID LIMIT 1 FOR UPDATE
     private static bool CanTransition(HotelStayStatus current, HotelStayStatus next)
         => current switch
         {
-            HotelStayStatus.Reservada => next is HotelStayStatus.EmCheckIn or HotelStayStatus.Cancelada or HotelStayStatus.Confirmada,
-            HotelStayStatus.Confirmada => next is HotelStayStatus.Reservada or HotelStayStatus.EmCheckIn or HotelStayStatus.Cancelada,
-            HotelStayStatus.EmCheckIn => next is HotelStayStatus.EmCheckOut,
-            HotelStayStatus.ForaDeServico => next is HotelStayStatus.Cancelada,
+            HotelStayStatus.Reserved => next is HotelStayStatus.CheckedIn or HotelStayStatus.Cancelled or HotelStayStatus.Confirmed,
+            HotelStayStatus.Confirmed => next is HotelStayStatus.Reserved or HotelStayStatus.CheckedIn or HotelStayStatus.Cancelled,
+            HotelStayStatus.CheckedIn => next is HotelStayStatus.CheckedOut,
+            HotelStayStatus.Blocked => next is HotelStayStatus.Cancelled,
             _ => false
         };
 
@@ -251,7 +250,7 @@ ORDER BY f.ID LIMIT 1 FOR UPDATE
             && stay.Notes.Length <= 4000
             && (stay.Confirmation is null || stay.Confirmation.Value.Year >= 1900), "Verifique os dados da ficha.");
         // An out-of-service block needs notes. Any other stay needs a guest or a company.
-        Require(stay.Status == HotelStayStatus.ForaDeServico
+        Require(stay.Status == HotelStayStatus.Blocked
             ? !string.IsNullOrWhiteSpace(stay.Notes)
             : stay.GuestId > 0 || !string.IsNullOrWhiteSpace(stay.Guest) || stay.CompanyId > 0 || !string.IsNullOrWhiteSpace(stay.Company),
             "Indique o hóspede, a empresa ou o motivo do bloqueio.");
@@ -269,7 +268,4 @@ ORDER BY f.ID LIMIT 1 FOR UPDATE
     /// </summary>
     private static bool PriceValid(decimal price) => price >= 0 && price <= 999_999_999_999m && decimal.Round(price, 6) == price;
     private static string Period(DateTime start, DateTime end) => $"{start:dd/MM/yyyy} a {end:dd/MM/yyyy}";
-
-    private bool HasKey(string key, ref zv state) => state.keys.Contains(key);
-    private bool IsKeyEnabled(string key, ref zv state) => cue && HasKey(key, ref state);
 }

@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Text.Json;
 using Zenvitor.Erp.Application.Operations;
 using Dapper;
@@ -7,7 +8,9 @@ namespace Zenvitor.Erp.Infrastructure.MySql;
 
 public sealed partial class MySqlHotelService : IHotelOperationsService
 {
-    public async Task SaveTransferAsync(
+    private static async Task SaveTransferAsync(
+        DbConnection connection,
+        DbTransaction tx,
         HotelAccess access,
         OperatorProfile actor,
         HotelTransfer? original,
@@ -28,9 +31,6 @@ public sealed partial class MySqlHotelService : IHotelOperationsService
             && value.Bags is >= 0 and <= 999
             && PriceValid(value.Weight),
             "Verifique os dados do transfer.");
-
-        await using var connection = (MySqlConnection)await Open(token);
-        await using var tx = await connection.BeginTransactionAsync(token);
 
         var stayRows = await Rows<HotelStay>(connection, tx, """
 SELECT f.ID AS Id,r.ID AS ReservationId,COALESCE(f.QuartoID,0) AS RoomId,
@@ -57,8 +57,8 @@ LEFT JOIN clientes h ON h.ID=f.HospedeID LEFT JOIN clientes c ON c.ID=r.ClienteI
 LEFT JOIN clientes a ON a.ID=r.AgenciaID LEFT JOIN zenvitor_hotel_reservation_origin o ON o.reservation_id=r.ID WHERE f.ID=@StayId AND r.Deleted=0
 """, value, token);
         var stay = stayRows.SingleOrDefault();
-        // A missing stay, a deleted reservation, or a cancelled or no-show stay all end here.
-        Require(stay is not null && stay.Status is not (HotelStayStatus.Cancelled or HotelStayStatus.NoShow),
+        // A missing stay, a deleted reservation, or a cancelled or blocked stay all end here.
+        Require(stay is not null && stay.Status is not (HotelStayStatus.Cancelled or HotelStayStatus.Blocked),
             "O fólio do transfer já não está disponível.");
 
         // The room and stay are locked before the transfer is read. Concurrent saves on the same
@@ -109,8 +109,5 @@ UPDATE htviagenspaxs SET data=@Date,hora=@Time,origem=@Origin,destino=@Destinati
         await Audit(connection, tx, actor,
             normalized.Completed ? "Transfer concluído" : "Transfer guardado",
             stay.RoomId, stay.Id, value.Date.ToString("dd/MM/yyyy"), token);
-        // If any Require fails before this point, the transaction is disposed without committing,
-        // so nothing is written.
-        await tx.CommitAsync(token);
     }
 }

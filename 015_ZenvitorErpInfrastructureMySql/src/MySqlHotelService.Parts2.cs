@@ -8,9 +8,9 @@ public sealed partial class MySqlHotelService : IHotelOperationsService
 	public MySqlHotelService(IDbConnectionFactory factory,
 		bool editingEnabled,Func<CancellationToken,Task<OperatorProfile>> operatorProvider)
 	{
-		cud=factory;
-		cue=editingEnabled;
-		cuf=operatorProvider;
+		this.factory=factory;
+		persistenceIsWritable=editingEnabled;
+		actorProvider=operatorProvider;
 	}
 
 	public Task SaveRoomAsync(HotelRoom room,HotelRoom? original,CancellationToken token=default)
@@ -154,18 +154,7 @@ FROM htquartostiposprecos p LEFT JOIN htquartostipo t ON t.ID=p.QuartoTipoID LEF
 	}
 	public Task SaveTransferAsync(HotelTransfer value,HotelTransfer? original,CancellationToken token=default)
 	{
-		return WriteAsync(async(connection,tx,actor,access)=>{
-			Require(access.EditCatalogs,"Sem permissão para gerir transferências.");
-			// The price must lie between 0 and 9999999.999999.
-			Require(value.Id==(original?.Id??0)&&value.Name.Trim().Length is > 0 and <=50&&(value.Price is >= 0 and <=9999999.999999m),"Verifique a designação e o preço de venda.");
-			if(original!=null)Require(Enumerable.SingleOrDefault(await Rows<HotelTransfer>(connection,tx,"SELECT ID AS Id,COALESCE(Designacao,'') AS Name,CAST(COALESCE(PVP,0) AS DECIMAL(18,6)) AS Price FROM helevadores WHERE ID=@Id FOR UPDATE",value,token))==original,"A transferência foi alterada. Actualize os dados.");
-			else Require(await Scalar<int>(connection,tx,"SELECT COUNT(*) FROM helevadores WHERE Designacao=@name",new{name=value.Name.Trim()},token)==0,"Já existe uma transferência com essa designação.");
-			// The new ID is the highest ID plus one, as for room states.
-			var id=original?.Id??await Scalar<int>(connection,tx,"SELECT COALESCE((SELECT ID FROM helevadores ORDER BY ID DESC LIMIT 1 FOR UPDATE),0)+1",null,token);
-			var name=value.Name.Trim();
-			await Execute(connection,tx,original==null?"INSERT INTO helevadores(ID,Designacao,PVP) VALUES (@id,@name,@Price)":"UPDATE helevadores SET Designacao=@name,PVP=@Price WHERE ID=@id",new{id,name,value.Price},token);
-			await Audit(connection,tx,actor,"Transferência guardada",null,null,name,token);
-		},token);
+		return WriteAsync((connection,tx,actor,access)=>SaveTransferAsync(connection,tx,access,actor,original,value,token),token);
 	}
 
 	/// <summary>

@@ -84,9 +84,9 @@ public sealed partial class MySqlHotelService : IHotelOperationsService
     private const string RoomStateSelect = "SELECT ID AS Id,COALESCE(Descricao,'') AS Name,COALESCE(PermiteReserva,0)<>0 AS CanReserve,\n  COALESCE(PermiteAlojar,0)<>0 AS CanHost,COALESCE(PermiteFacturar,0)<>0 AS CanInvoice FROM htquartosestado";
     private const string PriceSelect = "SELECT p.QuartoTipoID AS TypeId,p.EpocaID AS TariffId,COALESCE(t.Descricao,'') AS TypeName,\n  COALESCE(e.Nome,'') AS TariffName,CAST(COALESCE(p.PVP1,0) AS DECIMAL(18,6)) AS Price1,\n  CAST(COALESCE(p.PVP2,0) AS DECIMAL(18,6)) AS Price2,CAST(COALESCE(p.PVP3,0) AS DECIMAL(18,6)) AS Price3\nFROM htquartostiposprecos p LEFT JOIN htquartostipo t ON t.ID=p.QuartoTipoID LEFT JOIN htepocas e ON e.ID=p.EpocaID";
     private const string TransferSelect = "SELECT v.id AS Id,f.ID AS StayId,COALESCE(q.Numero,'') AS Room,\n  COALESCE(NULLIF(f.HospedeNome,''),h.NOME,r.ClienteNome,'') AS Guest,\n  DATE(v.data) AS Date,v.hora AS Time,COALESCE(v.origem,'') AS Origin,COALESCE(v.destino,'') AS Destination,\n  COALESCE(v.paxs,0) AS Passengers,COALESCE(v.bagagem_quant,0) AS Bags,\n  CAST(COALESCE(v.bagagem_kg,0) AS DECIMAL(18,6)) AS Weight,v.concluida<>0 AS Completed\nFROM htviagenspaxs v JOIN htreservasquartos f ON f.ID=v.reserva_quarto_id JOIN htreservas r ON r.ID=f.ReservaID\nLEFT JOIN htquartos q ON q.ID=f.QuartoID LEFT JOIN clientes h ON h.ID=f.HospedeID WHERE r.Deleted=0";
-    private IDbConnectionFactory connections;
-    private bool directPayments;
-    private Func<CancellationToken, Task<OperatorProfile>> operatorIdentity;
+    private IDbConnectionFactory factory;
+    private bool persistenceIsWritable;
+    private Func<CancellationToken, Task<OperatorProfile>> actorProvider;
     /// <summary>
     /// Builds one stay's account inside a read, after checking that the operator may view accounts.
     /// </summary>
