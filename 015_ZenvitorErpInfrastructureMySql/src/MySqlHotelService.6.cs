@@ -228,12 +228,12 @@ ORDER BY f.ID LIMIT 1 FOR UPDATE
         };
 
     /// <summary>
-    /// An unchanged non-zero id keeps the given name without a lookup. Otherwise the client must be
-    /// active and have a trimmed name of 1 to 100 characters.
+    /// Id 0 (a name typed without a client) and an unchanged id keep the given name without a
+    /// lookup. Otherwise the client must be active and have a trimmed name of 1 to 100 characters.
     /// </summary>
     private static async Task<string> EntityName(DbConnection connection, DbTransaction tx, int id, string name, int? originalId, CancellationToken token)
     {
-        if (id != 0 && id == originalId) return name.Trim();
+        if (id == 0 || id == originalId) return name.Trim();
         var active = await Scalar<string?>(connection, tx, "SELECT TRIM(NOME) FROM clientes WHERE ID=@id AND COALESCE(ClienteAnulado,0)=0 FOR SHARE", new { id }, token);
         Require(active is { Length: > 0 and <= 100 }, "Seleccione uma entidade activa com nome até 100 caracteres.");
         return active;
