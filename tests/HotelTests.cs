@@ -7,12 +7,13 @@ namespace Zenvitor.Tests;
 
 /// <summary>
 /// The test database with the legacy rows the hotel reads and no product path writes: the Hotel
-/// navigator keys granted to the administrator's profile, clients, VAT categories, articles,
+/// navigator keys, clients, VAT categories, articles,
 /// expense types and the reception Factura/Recibo type.
 /// </summary>
 public sealed class HotelDatabase : IAsyncLifetime
 {
     public TestDatabase Db { get; } = new();
+    static readonly DateTime Today = HotelCalendar.Today;
 
     public static readonly string[] Keys = ["Hotel", "HotelMapaLista", "ReservasVisualizar", "ReservasNovo", "ReservasAlterar",
         "ReservasAlterarEstado", "HotelMapaAjustes", "ReservasQuartosTrocar", "HotelMapaBloquear", "QuartosVisualizar", "QuartosNovo",
@@ -22,17 +23,27 @@ public sealed class HotelDatabase : IAsyncLifetime
     {
         await Db.InitializeAsync();
         await using var cn = await Db.OpenRootAsync();
-        await cn.ExecuteAsync("INSERT INTO navegador(CHAVE,NOME,MODULO) VALUES (@key,@key,'Hotel')", Keys.Select(key => new { key }));
-        await cn.ExecuteAsync("INSERT INTO navegador_permissoes(UTILIZADOR_PERFIL,CHAVE,MODULO,PERMITE) VALUES (1,@key,'Hotel',-1)", Keys.Select(key => new { key }));
+        await cn.ExecuteAsync("INSERT INTO navegador(CODIGO,CHAVE,NOME,MODULO) VALUES (@code,@key,@key,'Hotel')", Keys.Select((key, i) => new { code = $"H{i:00}", key }));
         await cn.ExecuteAsync("""
             INSERT INTO clientes(ID,CODIGO,NOME,NIF,ClienteAnulado) VALUES (10,'C10','Ana Hóspede','500100',0),(11,'C11','Empresa Lda','500200',0),(12,'C12','Agência Sol','500300',0);
             INSERT INTO facturas_iva_isencao(ID,Codigo,Taxa,TaxType) VALUES (1,'NOR',14,'IVA'),(2,'ISE',0,'IVA');
             INSERT INTO produtos_tipo(ID,TIPO,IVA_ID) VALUES (1,'Serviços',1),(2,'Isentos',2);
             INSERT INTO produtos(ID,CODIGO,NOME,TIPO_ID,DESCONTINUADO) VALUES (1,'APA','Alojamento',1,0),(2,'TUR','Contribuição turística',2,0),(3,'BAR','Bar',1,0);
             INSERT INTO htdespesastipo(id,descricao,rubrica,pvp_un,cd,origem,stk_controlar) VALUES (1,'Bar','BAR',5,'D',0,0),(2,'Contribuição turística','TUR',0,'D',0,0);
-            INSERT INTO facturas_tipo(ID,TIPO,DESCRICAO,SAFTInvoiceType,LiquidacaoObrigatoria,IVA,ModuloVendas,ModuloCompras,TIPO_CLIENTE,TIPO_FORNECEDOR)
-              VALUES (50,'FR','Factura/Recibo de Recepção','FR',1,1,1,0,1,0);
-            """);
+            INSERT INTO armazens(id,ARMAZEM) VALUES (1,'Armazém Central');
+            INSERT INTO facturas_tipo(ID,TIPO,DESCRICAO,SAFTInvoiceType,SAFTSourceDocuments,LiquidacaoObrigatoria,IVA,ModuloVendas,ModuloCompras,TIPO_CLIENTE,TIPO_FORNECEDOR,NivelAutorizacao,FINANCEIRO_TIPO_ID,ArmazemOrigem)
+              VALUES (50,'FR','Factura/Recibo de Recepção','FR','SalesInvoices',1,1,1,0,1,0,1,1,1);
+            INSERT INTO facturas_numerador(ID,TIPODOC,ANO,ARMAZEMID,POR_ARMAZEM) VALUES (1,50,@year,0,0);
+            """, new { Today.Year });
+        // The administrator grants every key of the catalogue (the Hotel keys, the reception type's) to
+        // profile 1, and makes VENDAS on a profile without them.
+        var admin = await OperatorAdministration.SignInAsync(Db.Target, TestDatabase.AdminLogin, TestDatabase.AdminPin);
+        var permissions = await admin.ReadPermissionsAsync(1);
+        await admin.SaveProfileAsync(permissions, permissions.Profile.Name, permissions.Profile.Description,
+            permissions.Available.Select(p => p.Key).ToHashSet(StringComparer.OrdinalIgnoreCase));
+        await admin.SaveProfileAsync(await admin.ReadPermissionsAsync(null), "Vendas", "", new HashSet<string>());
+        var profile = (await admin.ProfilesAsync()).Single(p => p.Name == "Vendas").Id;
+        await admin.SaveUserAsync(null, new UserRow(0, "Vendedor", "VENDAS", "", "", profile, 1, 0, 0, 1, false, false, 0), "4321", null, []);
     }
 
     public Task DisposeAsync() => Db.DisposeAsync();
@@ -225,15 +236,13 @@ public sealed class HotelTests(HotelDatabase fixture) : IClassFixture<HotelDatab
         var draft = await hotel.PrepareReceptionDraftAsync(stay.Id, preview.Snapshot);
         Assert.Equal(draft, await hotel.PrepareReceptionDraftAsync(stay.Id, preview.Snapshot));
         Assert.Equal(draft, (await hotel.GetReceptionPreviewAsync(stay.Id)).DraftId);
+        await using var cn = await fixture.Db.OpenRootAsync();
+        Assert.Equal((50, 10, 342m), await cn.QuerySingleAsync<(int, int, decimal)>("SELECT document_type_id,entity_id,total FROM zenvitor_document_drafts WHERE id=@draft", new { draft }));
     }
 
     [Fact]
     public async Task An_operator_without_hotel_permission_or_editing_is_refused()
     {
-        var admin = await OperatorAdministration.SignInAsync(fixture.Db.Target, TestDatabase.AdminLogin, TestDatabase.AdminPin);
-        await admin.SaveProfileAsync(await admin.ReadPermissionsAsync(null), "Vendas", "", new HashSet<string>());
-        var profile = (await admin.ProfilesAsync()).Single(p => p.Name == "Vendas").Id;
-        await admin.SaveUserAsync(null, new UserRow(0, "Vendedor", "VENDAS", "", "", profile, 1, 0, 0, 1, false, false, 0), "4321", null, []);
         var sales = await ServiceAsync("VENDAS", "4321");
         Assert.Equal("O perfil do operador não tem acesso à Hotelaria.", (await Assert.ThrowsAsync<HotelOperationException>(() => BoardAsync(sales))).Message);
 

@@ -139,7 +139,7 @@ public sealed partial class MySqlHotelService : IHotelOperationsService
         var receptionTypes = await Rows<ReceptionType>(connection, tx,
             """
             SELECT ID AS Id, COALESCE(DESCRICAO,TIPO,'') AS Name, COALESCE(DESCRICAO,'') LIKE '%recep%' AS IsReception,
-              TRIM(TIPO)='FR' AS IsStandard
+              TRIM(TIPO)='FR' AS IsStandard, NULLIF(ArmazemOrigem,0) AS WarehouseId
             FROM facturas_tipo WHERE ID<>0 AND SAFTInvoiceType='FR' AND COALESCE(LiquidacaoObrigatoria,0)<>0
               AND COALESCE(IVA,0)<>0 AND COALESCE(ModuloCompras,0)=0 AND COALESCE(TIPO_FORNECEDOR,0)=0
             """, null, token);
@@ -259,7 +259,7 @@ public sealed partial class MySqlHotelService : IHotelOperationsService
         {
             var header = new DocumentHeader
             {
-                DocumentTypeId = type.Id, Date = HotelCalendar.Today, EntityId = entityId,
+                DocumentTypeId = type.Id, WarehouseId = type.WarehouseId, Date = HotelCalendar.Today, EntityId = entityId,
                 CurrencyCode = currency, HotelReceptionStayId = stay.Id, ExternalReference = $"Fólio {stayId}",
                 Notes = $"Recepção · Quarto {stay.RoomNumber} · {stay.CheckIn:dd/MM/yyyy} a {stay.CheckOut:dd/MM/yyyy}\n" +
                         FormattableString.Invariant($"Adiantamentos pagos: {advances:0.00} {currency}\nSaldo previsto a receber: {total - advances:0.00} {currency}\n") +

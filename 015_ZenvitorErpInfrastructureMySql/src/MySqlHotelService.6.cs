@@ -6,9 +6,10 @@ namespace Zenvitor.Erp.Infrastructure.MySql;
 
 public sealed partial class MySqlHotelService : IHotelOperationsService
 {
-    private sealed record ReceptionType(int Id, string Name, bool IsReception, bool IsStandard)
+    /// <summary>WarehouseId is the type's own warehouse (ArmazemOrigem), where its series is checked.</summary>
+    private sealed record ReceptionType(int Id, string Name, bool IsReception, bool IsStandard, int? WarehouseId)
     {
-        public ReceptionType() : this(0, "", false, false) { }
+        public ReceptionType() : this(0, "", false, false, null) { }
     }
     private sealed class HotelArticleTax { public decimal? Rate { get; set; } public string Code { get; set; } = ""; }
 
