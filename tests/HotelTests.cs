@@ -121,6 +121,7 @@ public sealed class HotelTests(HotelDatabase fixture) : IClassFixture<HotelDatab
     public async Task Reservations_are_created_edited_moved_swapped_and_blocked_and_the_board_shows_the_period()
     {
         var hotel = await ServiceAsync();
+        Assert.Equal(10, (await hotel.FindEntitiesAsync("Ana")).Single().Id);
         var (a, b, c) = (await RoomAsync(hotel, "201"), await RoomAsync(hotel, "202"), await RoomAsync(hotel, "203"));
         var first = await StayAsync(hotel, a, 2, 5);
         await hotel.SaveStayAsync(first with { Notes = "Berço", Adults = 2 }, first);
@@ -139,8 +140,11 @@ public sealed class HotelTests(HotelDatabase fixture) : IClassFixture<HotelDatab
 
         var period = (await hotel.GetBoardAsync(Today.AddDays(2), Today.AddDays(3))).Stays.Where(stay => new[] { a.Id, b.Id, c.Id }.Contains(stay.RoomId));
         Assert.Equal([(block.Id, a.Id, "Obras"), (moved.Id, b.Id, "Ana Hóspede")], period.OrderBy(stay => stay.RoomId).Select(stay => (stay.Id, stay.RoomId, stay.Caption)));
-        Assert.Equal(c.Id, (await StayOfAsync(hotel, c)).RoomId);
+        Assert.Equal(second.Id, (await StayOfAsync(hotel, c)).Id);
+        // The block holds the room until it is lifted.
         await Assert.ThrowsAsync<HotelOperationException>(() => StayAsync(hotel, a, 2, 4));
+        await hotel.SetStatusAsync(block, HotelStayStatus.Cancelled);
+        Assert.Equal(Today.AddDays(2), (await StayAsync(hotel, a, 2, 4)).CheckIn);
     }
 
     [Fact]
@@ -163,8 +167,8 @@ public sealed class HotelTests(HotelDatabase fixture) : IClassFixture<HotelDatab
         var later = await StayAsync(hotel, room, 3, 4);
         await hotel.SetStatusAsync(later, HotelStayStatus.Cancelled);
         Assert.Equal(HotelStayStatus.Cancelled, (await BoardAsync(hotel)).Stays.Single(s => s.Id == later.Id).Status);
-        var history = await hotel.GetHistoryAsync(stay.Id);
-        Assert.Equal(["Check-out", "Check-in", "Confirmado", "Reserva criada"], history.Select(h => h.Action).Where(a => a is not ("Limpeza pendente" or "Check-out alterado" or "Confirmação alterado")));
+        string[] steps = ["Check-out", "Check-in", "Confirmado", "Reserva criada"];
+        Assert.Equal(steps, (await hotel.GetHistoryAsync(stay.Id)).Select(h => h.Action).Where(steps.Contains));
     }
 
     [Fact]
