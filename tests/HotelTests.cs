@@ -7,15 +7,15 @@ namespace Zenvitor.Tests;
 
 /// <summary>
 /// The test database with the legacy rows the hotel reads and no product path writes: the Hotel
-/// navigator keys, clients, VAT categories, articles,
-/// expense types and the reception Factura/Recibo type.
+/// navigator keys, clients, VAT categories, articles, expense types and the reception
+/// Factura/Recibo type with its warehouse and series.
 /// </summary>
 public sealed class HotelDatabase : IAsyncLifetime
 {
     public TestDatabase Db { get; } = new();
     static readonly DateTime Today = HotelCalendar.Today;
 
-    public static readonly string[] Keys = ["Hotel", "HotelMapaLista", "ReservasVisualizar", "ReservasNovo", "ReservasAlterar",
+    static readonly string[] Keys = ["Hotel", "HotelMapaLista", "ReservasVisualizar", "ReservasNovo", "ReservasAlterar",
         "ReservasAlterarEstado", "HotelMapaAjustes", "ReservasQuartosTrocar", "HotelMapaBloquear", "QuartosVisualizar", "QuartosNovo",
         "QuartosAlterar", "HotelMapaFerramentasAdmin", "ContasFecharContas", "ReservasDebitos", "ReservasCreditos", "ReservasImprimir"];
 
