@@ -64,11 +64,7 @@ public static class OperatorConnectionFactory
 #else
             null, cloudService, adjustmentDrafts, null, null,
 #endif
-#if AREA_HOTEL
             new MySqlHotelService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
-#else
-            null,
-#endif
 #if AREA_HR
             new MySqlHumanResourcesService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
 #else
