@@ -1,5 +1,4 @@
 using System.Data;
-using Zenvitor.Erp.Application.Administration;
 using Zenvitor.Erp.Application.Operations;
 using Dapper;
 using MySqlConnector;

@@ -126,7 +126,7 @@ ORDER BY NOME,ID LIMIT 100;
             // A save with no actual change returns the stored version, without a version bump or
             // an audit entry. This relies on Normalize producing the same shape as the stored row.
             if(current is not null && current.ToDraft()==values)
-                return new AssetSaveResult(AssetSaveStatus.Succeeded,"A ficha já contém estes dados.",current.Id,current.RowVersion);
+                return new AssetSaveResult(AssetSaveStatus.Saved,"A ficha já contém estes dados.",current.Id,current.RowVersion);
             // Guards the increment below from overflowing.
             if(current?.RowVersion == long.MaxValue) return Invalid("A versão deste activo atingiu o limite. Contacte o Administrador.");
             // Must match the row_version written below: 1 on insert, stored+1 on update (7 becomes
@@ -160,7 +160,7 @@ WHERE id=@Id;
                 current is null ? null : JsonSerializer.Serialize(new{Values=current.ToDraft(),RowVersion=current.RowVersion}),
                 JsonSerializer.Serialize(new { Values=values with{Id=id},RowVersion=version }),cancellationToken);
             await transaction.CommitAsync(cancellationToken);
-            return new AssetSaveResult(AssetSaveStatus.Succeeded,"Ficha do activo guardada.",id,version);
+            return new AssetSaveResult(AssetSaveStatus.Saved,"Ficha do activo guardada.",id,version);
         }
         catch(MySqlException exception)when(exception.Number==1062)
         { return new AssetSaveResult(AssetSaveStatus.Conflict,"O código indicado já pertence a outro activo. Pesquise o código ou escolha outro.",null,null); }
@@ -205,7 +205,7 @@ FROM zenvitor_asset_meter_readings WHERE asset_id=@assetId ORDER BY occurred_at 
             if(repeated!=null) return ExistingResult(repeated,assetId,"Meter.Added",requestHash);
             // Also covers a missing asset, because a null IsActive is not true.
             if(current?.IsActive!=true) return Invalid("O activo não está disponível ou está inactivo para novas leituras.");
-            if(draft.Kind==AssetMeterKind.Mileage && current.Kind!=AssetKind.Vehicle) return Invalid("A leitura em quilómetros só está disponível para veículos.");
+            if(draft.Kind==AssetMeterKind.Kilometres && current.Kind!=AssetKind.Vehicle) return Invalid("A leitura em quilómetros só está disponível para veículos.");
             // Only one reading per counter kind and exact timestamp is accepted.
             var sameName=await connection.ExecuteScalarAsync<int>(new CommandDefinition("SELECT COUNT(*) FROM zenvitor_asset_meter_readings WHERE asset_id=@assetId AND meter_kind=@kind AND occurred_at=@occurredAt;",
                 new{assetId,kind=draft.Kind,occurredAt},transaction,null,null,CommandFlags.Buffered,cancellationToken));
@@ -230,7 +230,7 @@ VALUES (@assetId,@kind,@occurredAt,@value,@actor,UTC_TIMESTAMP(6));
             var readingId=await connection.ExecuteScalarAsync<int>(new CommandDefinition("SELECT LAST_INSERT_ID();",null,transaction,null,null,CommandFlags.Buffered,cancellationToken));
             await WriteAuditAsync(connection,transaction,assetId,"Meter.Added",readingId,draft.OperationId,requestHash,null,operation,cancellationToken);
             await transaction.CommitAsync(cancellationToken);
-            return new AssetSaveResult(AssetSaveStatus.Succeeded,"Leitura absoluta registada.",readingId,null);
+            return new AssetSaveResult(AssetSaveStatus.Saved,"Leitura absoluta registada.",readingId,null);
         }
         catch(MySqlException exception)when(exception.Number==1062)
         {
@@ -284,8 +284,8 @@ FROM zenvitor_asset_maintenance WHERE asset_id=@assetId ORDER BY occurred_at DES
             if(current?.IsActive!=true) return Invalid("O activo não está disponível ou está inactivo para novas manutenções.");
             if(draft.NextDueKilometres is not null && current.Kind!=AssetKind.Vehicle)
                 return Invalid("A próxima revisão em quilómetros só está disponível para veículos.");
-            var hours=await CounterAtAsync(connection,transaction,assetId,AssetMeterKind.ServiceHours,occurredAt,true,cancellationToken);
-            var kilometres=await CounterAtAsync(connection,transaction,assetId,AssetMeterKind.Mileage,occurredAt,true,cancellationToken);
+            var hours=await CounterAtAsync(connection,transaction,assetId,AssetMeterKind.Hours,occurredAt,true,cancellationToken);
+            var kilometres=await CounterAtAsync(connection,transaction,assetId,AssetMeterKind.Kilometres,occurredAt,true,cancellationToken);
             // A reading taken at the maintenance instant counts. When either the due value or the
             // reading is null, the lifted comparison is false and nothing is checked.
             if(draft.NextDueHours < hours || draft.NextDueKilometres < kilometres)
@@ -298,7 +298,7 @@ VALUES (@assetId,@occurredAt,@subject,@note,@dueDate,@hours,@kilometres,@actor,U
             var maintenanceId=await connection.ExecuteScalarAsync<int>(new CommandDefinition("SELECT LAST_INSERT_ID();",null,transaction,null,null,CommandFlags.Buffered,cancellationToken));
             await WriteAuditAsync(connection,transaction,assetId,"Maintenance.Added",maintenanceId,draft.OperationId,requestHash,null,operation,cancellationToken);
             await transaction.CommitAsync(cancellationToken);
-            return new AssetSaveResult(AssetSaveStatus.Succeeded,"Manutenção registada.",maintenanceId,null);
+            return new AssetSaveResult(AssetSaveStatus.Saved,"Manutenção registada.",maintenanceId,null);
         }
         catch(MySqlException exception)when(exception.Number==1062)
         {
@@ -358,7 +358,7 @@ VALUES (@assetId,@eventKind,@recordId,@operationId,@requestHash,DATABASE(),@acto
         if(entry.AssetId!=assetId||entry.EventKind!=eventKind||entry.RequestHash!=hash) return Invalid("A identificação desta operação já foi utilizada com outros dados. Inicie um novo registo.");
         // Returns the id of the record from the earlier run; no version is reported for readings
         // or maintenance.
-        return new AssetSaveResult(AssetSaveStatus.Succeeded,"Este registo já tinha sido guardado; não foi criado um duplicado.",entry.RecordId,null);
+        return new AssetSaveResult(AssetSaveStatus.Saved,"Este registo já tinha sido guardado; não foi criado um duplicado.",entry.RecordId,null);
     }
 
     /// <summary>
@@ -388,7 +388,7 @@ VALUES (@assetId,@eventKind,@recordId,@operationId,@requestHash,DATABASE(),@acto
     /// These error numbers are reported as NotAuthorized rather than Unavailable.
     /// </summary>
     private static bool IsDenied(MySqlException exception)=>exception.Number is 1044 or 1045 or 1142 or 1143;
-    private static AssetSaveResult Invalid(string message)=>new(AssetSaveStatus.Invalid,message,null,null);
+    private static AssetSaveResult Invalid(string message)=>new(AssetSaveStatus.ValidationFailed,message,null,null);
     private static AssetSaveResult NotAuthorized()=>new(AssetSaveStatus.NotAuthorized,"A operação não está autorizada neste posto. Contacte o Administrador.",null,null);
     private static AssetSaveResult Unavailable()=>new(AssetSaveStatus.Unavailable,"Não foi possível confirmar a gravação. Confirme a ligação e a actualização da base no Administrador.",null,null);
     /// <summary>

@@ -508,9 +508,9 @@ public sealed class MySqlExpenseService : IExpenseService
         var valid = mediaType switch
         {
             "application/pdf" => content.AsSpan().StartsWith("%PDF-"u8),
-            "image/png" => content.AsSpan().StartsWith([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]),
-            "image/jpeg" => content.AsSpan().StartsWith([0xFF, 0xD8, 0xFF]),
-            "image/tiff" => content.AsSpan().StartsWith([0x49, 0x49, 0x2A, 0x00]) || content.AsSpan().StartsWith([0x4D, 0x4D, 0x00, 0x2A]),
+            "image/png" => content.AsSpan().StartsWith((ReadOnlySpan<byte>)[0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]),
+            "image/jpeg" => content.AsSpan().StartsWith((ReadOnlySpan<byte>)[0xFF, 0xD8, 0xFF]),
+            "image/tiff" => content.AsSpan().StartsWith((ReadOnlySpan<byte>)[0x49, 0x49, 0x2A, 0x00]) || content.AsSpan().StartsWith((ReadOnlySpan<byte>)[0x4D, 0x4D, 0x00, 0x2A]),
             "image/bmp" => content.AsSpan().StartsWith("BM"u8),
             "image/gif" => content.AsSpan().StartsWith("GIF87a"u8) || content.AsSpan().StartsWith("GIF89a"u8),
             "image/webp" => content.Length >= 12 && content.AsSpan(0, 4).SequenceEqual("RIFF"u8) && content.AsSpan(8, 4).SequenceEqual("WEBP"u8),
@@ -611,11 +611,11 @@ public sealed class MySqlExpenseService : IExpenseService
         ArgumentNullException.ThrowIfNull(draft);
         // Oversized content is rejected before it is hashed or serialised into the request hash.
         if (draft.Attachment?.Content?.Length > 20 * 1024 * 1024)
-            return Task.FromResult(new ExpenseSaveResult(ExpenseSaveStatus.Invalid, "O original excede o limite de 20 MiB.", null, null));
+            return Task.FromResult(new ExpenseSaveResult(ExpenseSaveStatus.ValidationFailed, "O original excede o limite de 20 MiB.", null, null));
         // A create passes neither id nor version. An edit passes a positive id together with its
         // version.
         if (id is <= 0 || id is null && originalVersion is not null || id is not null && originalVersion is null)
-            return Task.FromResult(new ExpenseSaveResult(ExpenseSaveStatus.Invalid, "A versão da despesa não corresponde à operação.", null, null));
+            return Task.FromResult(new ExpenseSaveResult(ExpenseSaveStatus.ValidationFailed, "A versão da despesa não corresponde à operação.", null, null));
         // Lines and attachment bytes go into new arrays, so validation, hashing and storage all
         // work on the same values.
         var input = draft with
@@ -754,7 +754,7 @@ public sealed class MySqlExpenseService : IExpenseService
     /// </summary>
     private async Task<ExpenseSaveResult> Write(Guid operationId, object request, Func<DbConnection, DbTransaction, Access, CancellationToken, Task<ExpenseSaveResult>> mutate, CancellationToken ct)
     {
-        if (operationId == Guid.Empty) return new(ExpenseSaveStatus.Invalid, "A operação não possui um identificador válido.", null, null);
+        if (operationId == Guid.Empty) return new(ExpenseSaveStatus.ValidationFailed, "A operação não possui um identificador válido.", null, null);
         // The hash covers the whole request object, so any changed field makes a reused operation
         // id a conflict.
         var hash = Hash(request);
@@ -791,9 +791,9 @@ public sealed class MySqlExpenseService : IExpenseService
             await tx.CommitAsync(ct);
             return result;
         }
-        catch (ExpenseAccessException ex) { return new(ExpenseSaveStatus.AccessDenied, ex.Message, null, null); }
+        catch (ExpenseAccessException ex) { return new(ExpenseSaveStatus.NotAuthorized, ex.Message, null, null); }
         catch (ExpenseConflictException ex) { return new(ExpenseSaveStatus.Conflict, ex.Message, null, null); }
-        catch (ExpenseRuleException ex) { return new(ExpenseSaveStatus.Invalid, ex.Message, null, null); }
+        catch (ExpenseRuleException ex) { return new(ExpenseSaveStatus.ValidationFailed, ex.Message, null, null); }
     }
     /// <summary>
     /// Runs inside the caller's transaction, so the audit row commits or rolls back together with

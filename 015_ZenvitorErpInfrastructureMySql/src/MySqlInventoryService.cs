@@ -177,7 +177,7 @@ FROM sub_unidades s JOIN unidades u ON u.ID=s.UNIDADE_ID WHERE s.ID=@id AND s.UN
             if (warehouse.PriceOriginId is null or <=0) warehouse.PriceOriginId=null;
             // Selling-price valuation needs a real price origin; the warehouse id is not used in
             // its place.
-            if (preparation.Valuation==InventoryValuation.CurrentSellingPrice && warehouse.PriceOriginId is null)
+            if (preparation.Valuation==InventoryValuation.SellingPrice && warehouse.PriceOriginId is null)
                 throw new InventoryRuleException("O armazém não tem origem de preços válida (OrigemStock). Configure-a no Administrador antes de valorizar por PVP; não foi usado o ID do armazém como alternativa.");
             await ValidateTypes(cn, tx, preparation.PositiveDocumentTypeId, preparation.NegativeDocumentTypeId, cancellationToken);
             var at = InventoryPolicy.SnapshotTime(preparation.SnapshotAt);
@@ -279,7 +279,7 @@ FROM sub_unidades s JOIN unidades u ON u.ID=s.UNIDADE_ID WHERE s.ID=@id AND s.UN
                     new { id = command.InventoryId, positive = positive == 1, hash = header.SnapshotSha256, type = positive == 1 ? header.PositiveDocumentTypeId : header.NegativeDocumentTypeId }, tx, cancellationToken));
             // With no differences the count is certified directly; otherwise it waits on the
             // adjustments. Stock is not changed here.
-            var state = directions.Length == 0 ? InventoryState.Certified : InventoryState.AdjustmentPending;
+            var state = directions.Length == 0 ? InventoryState.ClosedNoDifferences : InventoryState.ClosedPendingAdjustments;
             await cn.ExecuteAsync(Cmd("UPDATE zenvitor_inventories SET state=@state,row_version=row_version+1,closed_at_utc=UTC_TIMESTAMP(6),updated_at_utc=UTC_TIMESTAMP(6) WHERE id=@id",
                 new { state, id = command.InventoryId }, tx, cancellationToken));
             return new Mutation(command.InventoryId, header.RowVersion + 1, new { header.State }, new { State = state, PendingAdjustments = directions.Length, StockChanged = false });
@@ -382,7 +382,7 @@ FROM sub_unidades s JOIN unidades u ON u.ID=s.UNIDADE_ID WHERE s.ID=@id AND s.UN
         catch (InventoryConflictException) { return new InventoryResult(InventoryResultStatus.Conflict, "O inventário ou uma linha foi alterado por outro posto. Actualize antes de guardar."); }
         catch (InventoryRuleException ex) { return Invalid(ex.Message); }
         catch (OverflowException) { return Invalid("Um valor excede a precisão permitida no inventário."); }
-        catch (DbException) { return new InventoryResult(InventoryResultStatus.Failed, "Não foi possível guardar o inventário. Confirme os acessos e as migrations no Administrador. Não repita com outro identificador de operação."); }
+        catch (DbException) { return new InventoryResult(InventoryResultStatus.Unavailable, "Não foi possível guardar o inventário. Confirme os acessos e as migrations no Administrador. Não repita com outro identificador de operação."); }
     }
 
     /// <summary>
@@ -390,7 +390,7 @@ FROM sub_unidades s JOIN unidades u ON u.ID=s.UNIDADE_ID WHERE s.ID=@id AND s.UN
     /// </summary>
     internal static CommandDefinition Cmd(string sql, object? p, DbTransaction? tx, CancellationToken token)
         => new(sql, p, transaction: tx, commandTimeout: 120, cancellationToken: token);
-    internal static InventoryResult Invalid(string text) => new(InventoryResultStatus.Invalid, text);
+    internal static InventoryResult Invalid(string text) => new(InventoryResultStatus.ValidationFailed, text);
 
     /// <summary>
     /// Locks the header row FOR UPDATE in the caller's transaction. An unknown id, or one from
