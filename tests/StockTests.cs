@@ -1,7 +1,11 @@
+using System.Diagnostics;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
 using Dapper;
 using Zenvitor.Erp.Administrator;
 using Zenvitor.Erp.Application.Operations;
 using Zenvitor.Erp.Infrastructure.MySql;
+using Zenvitor.Migration.Core;
 
 namespace Zenvitor.Tests;
 
@@ -54,5 +58,56 @@ INSERT IGNORE INTO armazens(id,ARMAZEM) VALUES(1,'Armazém Central');
         var documents = new MySqlDocumentOperationsService(db.Connections, true, identity.GetProfileAsync);
         var drafts = await new InventoryAdjustmentDraftService(service, documents).CreateAsync(after.Header.Id, after.Header.RowVersion);
         Assert.True(drafts.Status == InventoryResultStatus.Saved, drafts.Message);
+    }
+
+    /// <summary>
+    /// The cloud database is a second database with the ERP model (inventarios, inventario_linhas),
+    /// reached through the stand-in (stubs/InventoryCloudStandIn) on this machine's non-loopback
+    /// address with a certificate of its own CA; a cloud user with a password reads and writes it.
+    /// </summary>
+    [Fact]
+    public async Task Inventory_is_published_to_the_cloud_and_its_remote_count_read_back_and_applied()
+    {
+        var inventories = await InventoriesAsync();
+        var prepared = await inventories.PrepareAsync(new() { Name = "Cloud", WarehouseId = 1, StockFilter = InventoryStockFilter.Positive });
+        var cloudDb = db.Target with { Database = db.Target.Database + "_cloud" };
+        await new AccessMySqlMigrationService().InitializeNewDatabaseAsync(cloudDb, null);
+        var (user, password, key) = ("zc" + Guid.NewGuid().ToString("N")[..12], Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"));
+        await using var root = await db.OpenRootAsync();
+        await root.ExecuteAsync($"CREATE USER '{user}'@'%' IDENTIFIED BY '{password}'; GRANT ALL ON `{cloudDb.Database}`.* TO '{user}'@'%'");
+        var caFile = Path.GetTempFileName();
+        using var standIn = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Zenvitor.Stubs.InventoryCloudStandIn"),
+            ["--mysql", $"{db.Target.Host}:{db.Target.Port}", "--database", cloudDb.Database, "--user", user, "--password", password, "--company", "EMP-1", "--api-key", key, "--ca", caFile])
+            { RedirectStandardOutput = true, RedirectStandardInput = true })!;
+        try
+        {
+            var endpoint = JsonDocument.Parse(await standIn.StandardOutput.ReadLineAsync() ?? "{}").RootElement;
+            var host = endpoint.GetProperty("DatabaseHost").GetString()!;
+            var settings = new InventoryCloudSettings { DiscoveryEndpoint = endpoint.GetProperty("DiscoveryEndpoint").GetString()!, ExpectedApiHost = host,
+                CompanyPublicId = "EMP-1", CompanyTaxId = TestDatabase.TaxNumber, ApiKeyHeaderName = "X-Api-Key", ApiKeySecretReference = "cloud",
+                AllowedDatabaseHosts = [host], SslCa = caFile, DatabasePort = endpoint.GetProperty("DatabasePort").GetUInt32() };
+            // The desktop's transport trusts the machine's CAs; here the client trusts the stand-in's CA.
+            var http = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false, SslOptions = { CertificateChainPolicy = new()
+                { TrustMode = X509ChainTrustMode.CustomRootTrust, RevocationMode = X509RevocationMode.NoCheck, CustomTrustStore = { X509CertificateLoader.LoadCertificateFromFile(caFile) } } } });
+            var cloud = new MySqlInventoryCloudService(inventories, new LegacyInventoryCloudTransport(_ => Task.FromResult<InventoryCloudSettings?>(settings),
+                (reference, _) => Task.FromResult<string?>(reference == "cloud" ? key : null), http));
+            Assert.True((await cloud.GetStatusAsync()).Configured);
+
+            var exported = await cloud.ExportAsync(prepared.Id!.Value, prepared.RowVersion!.Value, Guid.NewGuid());
+            Assert.True(exported.Status == InventoryResultStatus.Saved, exported.Message);
+            await using (var remote = await new AdministrationConnection(cloudDb).OpenAsync())
+                await remote.ExecuteAsync("UPDATE inventario_linhas SET contagem=9,contado=1");
+            var preview = await cloud.PreviewImportAsync(prepared.Id.Value);
+            Assert.True(preview.CanMerge, string.Join(" ", preview.Warnings));
+            var merged = await cloud.MergeAsync(preview, Guid.NewGuid());
+            Assert.True(merged.Status == InventoryResultStatus.Saved, merged.Message);
+            var line = (await inventories.GetAsync(prepared.Id.Value))!.Lines.Single();
+            Assert.Equal(("A1", 9m, -1m, -5m), (line.ArticleCode, line.CountedQuantity, line.Difference, line.DifferenceValue));
+        }
+        finally
+        {
+            standIn.Kill();
+            await root.ExecuteAsync($"DROP USER '{user}'@'%'; DROP DATABASE `{cloudDb.Database}`");
+        }
     }
 }
