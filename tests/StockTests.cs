@@ -110,4 +110,24 @@ INSERT IGNORE INTO armazens(id,ARMAZEM) VALUES(1,'Armazém Central');
             await root.ExecuteAsync($"DROP USER '{user}'@'%'; DROP DATABASE `{cloudDb.Database}`");
         }
     }
+
+    [Fact]
+    public async Task Asset_is_created_with_its_owner_and_takes_meter_readings_and_a_maintenance()
+    {
+        await using (var cn = await db.OpenRootAsync())
+            await cn.ExecuteAsync("INSERT IGNORE INTO clientes(ID,CODIGO,NOME,ClienteAnulado) VALUES(10,'C10','Transportes Lda',0)");
+        var assets = new MySqlAssetService(db.Connections, true);
+        Assert.Equal("Transportes Lda", (await assets.GetOwnersAsync("Transp")).Single().Name);
+        var saved = await assets.SaveAssetAsync(new() { Code = "V-01", Name = "Carrinha", Registration = "LD-12-34-AB", OwnerEntityId = 10 }, null);
+        Assert.True(saved.Status == AssetSaveStatus.Saved, saved.Message);
+        var id = saved.Id!.Value;
+        var at = DateTime.Today.AddHours(8);
+        Assert.Equal(AssetSaveStatus.Saved, (await assets.AddMeterReadingAsync(id, new() { Kind = AssetMeterKind.Kilometres, OccurredAt = at, Value = 1000 })).Status);
+        var lower = await assets.AddMeterReadingAsync(id, new() { Kind = AssetMeterKind.Kilometres, OccurredAt = at.AddHours(1), Value = 900 });
+        Assert.Equal(AssetSaveStatus.ValidationFailed, lower.Status);
+        var maintenance = await assets.AddMaintenanceAsync(id, new() { OccurredAt = at.AddHours(2), Subject = "Revisão", Note = "Óleo e filtros", NextDueKilometres = 11000 });
+        Assert.True(maintenance.Status == AssetSaveStatus.Saved, maintenance.Message);
+        var asset = (await assets.GetAssetAsync(id))!;
+        Assert.Equal(("Transportes Lda", 1000m, 11000m), (asset.OwnerName, asset.CurrentKilometres, asset.NextDueKilometres));
+    }
 }
