@@ -9,30 +9,49 @@ using Zenvitor.Migration.Core;
 
 namespace Zenvitor.Tests;
 
-/// <summary>Inventories, adjustment drafts and the inventory cloud, built as the desktop builds them.</summary>
-public sealed class StockTests(TestDatabase db) : IClassFixture<TestDatabase>
+/// <summary>
+/// A company with three stocked articles in warehouse 1 (A1 stock 10 below its minimum 20, A2 none,
+/// A3 -2), inventory adjustment types AIP/AIN, an expense type DSP with the rubric RUB-AGUA, a tax
+/// and an owner entity; the administrator's profile gets every permission, as the Administrator grants them.
+/// </summary>
+public sealed class StockDatabase : IAsyncLifetime
 {
-    /// <summary>Three stocked articles in the company's warehouse 1 (stock 10, 0 and -2) and the adjustment document types.</summary>
-    private async Task<MySqlInventoryService> InventoriesAsync()
+    public TestDatabase Db { get; } = new();
+
+    public async Task InitializeAsync()
     {
-        await using var cn = await db.OpenRootAsync();
-        await cn.ExecuteAsync("""
-INSERT IGNORE INTO produtos_embalagem(ID,NOME,QuantPorUnidade) VALUES(1,'UN',1);
-INSERT IGNORE INTO produtos(ID,CODIGO,NOME,UnidadeBase,MOVIMENTA_STOCK,STOCK_MIN) VALUES(1,'A1','Arroz',1,1,20),(2,'A2','Feijão',1,1,0),(3,'A3','Óleo',1,1,0);
-INSERT IGNORE INTO produtos_stock(ID,P_CODIGO,SUB_UNIDADE_ID,QUANT,MOVIMENTO_ID,DATA) VALUES(1,'A1',1,10,1,'2025-01-01'),(2,'A3',1,-2,1,'2025-01-01');
-INSERT IGNORE INTO produtos_precos(ID,P_CODIGO,SUB_UNIDADE_ID,DATA,FOB,CIF) VALUES(1,'A1',1,'2025-01-01',5,6),(2,'A2',1,'2025-01-01',3,3),(3,'A3',1,'2025-01-01',7,7);
-INSERT IGNORE INTO facturas_tipo(ID,TIPO,DESCRICAO,MOVIMENTO_ID,Inventario,STOCK,contacorrente,Devolucao,NivelAutorizacao) VALUES(90,'AIP','Acerto positivo',-7,1,1,0,0,0),(91,'AIN','Acerto negativo',2,1,1,0,0,0);
-INSERT IGNORE INTO facturas_numerador(ID,TIPODOC,ANO,ARMAZEMID,POR_ARMAZEM) VALUES(90,90,@year,0,0),(91,91,@year,0,0);
-INSERT IGNORE INTO armazens(id,ARMAZEM) VALUES(1,'Armazém Central');
+        await Db.InitializeAsync();
+        await using (var cn = await Db.OpenRootAsync())
+            await cn.ExecuteAsync("""
+INSERT INTO armazens(id,ARMAZEM) VALUES(1,'Armazém Central');
+INSERT INTO produtos_embalagem(ID,NOME,QuantPorUnidade) VALUES(1,'UN',1);
+INSERT INTO produtos_tipo(ID,TIPO,COD_Permissao) VALUES(1,'Mercadoria',0),(5,'Despesa',1);
+INSERT INTO produtos(ID,CODIGO,NOME,TIPO_ID,UnidadeBase,MOVIMENTA_STOCK,STOCK_MIN,NivelAutorizacao) VALUES(1,'A1','Arroz',1,1,1,20,0),(2,'A2','Feijão',1,1,1,0,0),(3,'A3','Óleo',1,1,1,0,0),(20,'RUB-AGUA','Água',5,1,0,0,0);
+INSERT INTO produtos_stock(ID,P_CODIGO,SUB_UNIDADE_ID,QUANT,MOVIMENTO_ID,DATA) VALUES(1,'A1',1,10,1,'2025-01-01'),(2,'A3',1,-2,1,'2025-01-01');
+INSERT INTO produtos_precos(ID,P_CODIGO,SUB_UNIDADE_ID,DATA,FOB,CIF) VALUES(1,'A1',1,'2025-01-01',5,6),(2,'A2',1,'2025-01-01',3,3),(3,'A3',1,'2025-01-01',7,7);
+INSERT INTO facturas_tipo(ID,TIPO,DESCRICAO,MOVIMENTO_ID,Inventario,STOCK,contacorrente,Devolucao,NivelAutorizacao,COD_Permissao,DocLiquidacao,FINANCEIRO_TIPO_ID) VALUES
+  (90,'AIP','Acerto positivo',-7,1,1,0,0,0,0,0,0),(91,'AIN','Acerto negativo',2,1,1,0,0,0,0,0,0),(95,'DSP','Despesa',0,0,0,0,0,0,1,0,-1);
+INSERT INTO facturas_numerador(ID,TIPODOC,ANO,ARMAZEMID,POR_ARMAZEM) VALUES(90,90,@year,0,0),(91,91,@year,0,0);
+INSERT INTO facturas_iva_isencao(ID,Codigo,Taxa,Motivo) VALUES(1,'NOR',14,'IVA 14 %');
+INSERT INTO clientes(ID,CODIGO,NOME,NIF,ClienteAnulado) VALUES(10,'C10','Transportes Lda','5000000010',0);
+INSERT INTO navegador(CODIGO,CHAVE,NOME,MODULO,PAI) VALUES('TD','TesourariaDespesas','Despesas','Tesouraria','Tesouraria');
 """, new { year = DateTime.Today.Year });
-        // Every permission to the administrator's profile, as the Administrator grants them.
-        var admin = await OperatorAdministration.SignInAsync(db.Target, TestDatabase.AdminLogin, TestDatabase.AdminPin);
+        var admin = await OperatorAdministration.SignInAsync(Db.Target, TestDatabase.AdminLogin, TestDatabase.AdminPin);
         var permissions = await admin.ReadPermissionsAsync(1);
         await admin.SaveProfileAsync(permissions, permissions.Profile.Name, permissions.Profile.Description,
             permissions.Assigned.Concat(permissions.Available).Select(p => p.Key).ToHashSet(StringComparer.OrdinalIgnoreCase));
-        var identity = await db.SignInAsync();
-        return new MySqlInventoryService(db.Connections, true, identity.GetProfileAsync);
     }
+
+    public Task DisposeAsync() => Db.DisposeAsync();
+}
+
+/// <summary>Inventories and the cloud, adjustment drafts, assets, expenses and purchase planning, built as the desktop builds them.</summary>
+public sealed class StockTests(StockDatabase data) : IClassFixture<StockDatabase>
+{
+    private readonly TestDatabase db = data.Db;
+
+    private async Task<MySqlInventoryService> InventoriesAsync() =>
+        new(db.Connections, true, (await db.SignInAsync()).GetProfileAsync);
 
     [Fact]
     public async Task Inventory_is_prepared_with_a_stock_filter_counted_previewed_and_closed()
@@ -114,8 +133,6 @@ INSERT IGNORE INTO armazens(id,ARMAZEM) VALUES(1,'Armazém Central');
     [Fact]
     public async Task Asset_is_created_with_its_owner_and_takes_meter_readings_and_a_maintenance()
     {
-        await using (var cn = await db.OpenRootAsync())
-            await cn.ExecuteAsync("INSERT IGNORE INTO clientes(ID,CODIGO,NOME,ClienteAnulado) VALUES(10,'C10','Transportes Lda',0)");
         var assets = new MySqlAssetService(db.Connections, true);
         Assert.Equal("Transportes Lda", (await assets.GetOwnersAsync("Transp")).Single().Name);
         var saved = await assets.SaveAssetAsync(new() { Code = "V-01", Name = "Carrinha", Registration = "LD-12-34-AB", OwnerEntityId = 10 }, null);
@@ -129,5 +146,34 @@ INSERT IGNORE INTO armazens(id,ARMAZEM) VALUES(1,'Armazém Central');
         Assert.True(maintenance.Status == AssetSaveStatus.Saved, maintenance.Message);
         var asset = (await assets.GetAssetAsync(id))!;
         Assert.Equal(("Transportes Lda", 1000m, 11000m), (asset.OwnerName, asset.CurrentKilometres, asset.NextDueKilometres));
+    }
+
+    [Fact]
+    public async Task Expenses_are_configured_previewed_saved_with_an_attachment_listed_and_cancelled()
+    {
+        var expenses = new MySqlExpenseService(db.Connections, true, (await db.SignInAsync()).GetProfileAsync);
+        var catalog = await expenses.GetExpenseCatalogAsync();
+        Assert.Equal(["DSP"], catalog.DocumentTypes.Select(t => t.Code));
+        var configured = await expenses.SaveExpenseConfigurationAsync(catalog.Configuration with { DocumentTypeId = 95, RubricCode = "RUB-AGUA" }, null, Guid.NewGuid());
+        Assert.True(configured.Status == ExpenseSaveStatus.Saved, configured.Message);
+        Assert.Equal(("RUB-AGUA", 1L), ((await expenses.GetExpenseCatalogAsync()).Configuration.RubricCode, configured.Version!.Value));
+
+        var pdf = "%PDF-1.4 factura"u8.ToArray();
+        var draft = new ExpenseDraft { DocumentTypeId = 95, SourceDocumentNumber = "FT 1/2025", SupplierName = "Águas Lda", SupplierTaxId = "5000000099",
+            WarehouseId = 1, CurrencyCode = "AOA", WithholdingAmount = 5,
+            Lines = [new() { RubricCode = "RUB-AGUA", Description = "Água", TaxDefinitionId = 1, NetAmount = 100, TaxAmount = 14, TotalAmount = 114 }],
+            Attachment = new() { FileName = "ft.pdf", MediaType = "application/pdf", Content = pdf } };
+        var preview = await expenses.PreviewExpenseAsync(draft);
+        Assert.Empty(preview.Errors);
+        Assert.Equal((114m, 109m), (preview.TotalAmount, preview.PayableAmount));
+        var saved = await expenses.SaveExpenseAsync(null, null, draft);
+        Assert.True(saved.Status == ExpenseSaveStatus.Saved, saved.Message);
+        Assert.Equal(pdf, await expenses.GetExpenseAttachmentAsync(saved.Id!.Value));
+        Assert.Equal("Águas Lda", (await expenses.GetExpensesAsync(new())).Rows.Single().Supplier);
+
+        var cancelled = await expenses.CancelExpenseAsync(saved.Id.Value, saved.Version!.Value, "Duplicada", Guid.NewGuid());
+        Assert.True(cancelled.Status == ExpenseSaveStatus.Saved, cancelled.Message);
+        Assert.Empty((await expenses.GetExpensesAsync(new())).Rows);
+        Assert.Equal("Cancelled", (await expenses.GetExpenseAsync(ExpenseKey.Internal(saved.Id.Value)))!.State);
     }
 }

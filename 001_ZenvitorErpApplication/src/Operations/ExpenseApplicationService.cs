@@ -45,6 +45,6 @@ public sealed record ExpenseFilter
     /// </summary>
     public bool IncludeLegacy { get; init; } = true;
     public bool IncludeCancelled { get; init; }
-    public int Page { get; init; } = 1;
+    public int Page { get; init; }
     public int PageSize { get; init; } = 100;
 }

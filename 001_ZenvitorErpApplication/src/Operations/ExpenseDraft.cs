@@ -35,6 +35,6 @@ public sealed record ExpenseDraft
     /// </summary>
     public IReadOnlyList<ExpenseLineDraft> Lines { get; init; } = Array.Empty<ExpenseLineDraft>();
     public ExpenseAttachment? Attachment { get; init; }
-    public string RecognitionSourceSha256 { get; init; } = "";
+    public string? RecognitionSourceSha256 { get; init; }
     public bool RecognizedDataReviewed { get; init; }
 }
