@@ -12,7 +12,7 @@ namespace Zenvitor.Tests;
 /// <summary>
 /// A company with three stocked articles in warehouse 1 (A1 stock 10 below its minimum 20, A2 none,
 /// A3 -2), inventory adjustment types AIP/AIN, an expense type DSP with the rubric RUB-AGUA, a tax
-/// and an owner entity; the administrator's profile gets every permission, as the Administrator grants them.
+/// an owner entity, and this month's sales of A1, A2 and A3 for 700, 200 and 100; the administrator's profile gets every permission, as the Administrator grants them.
 /// </summary>
 public sealed class StockDatabase : IAsyncLifetime
 {
@@ -26,16 +26,19 @@ public sealed class StockDatabase : IAsyncLifetime
 INSERT INTO armazens(id,ARMAZEM) VALUES(1,'Armazém Central');
 INSERT INTO produtos_embalagem(ID,NOME,QuantPorUnidade) VALUES(1,'UN',1);
 INSERT INTO produtos_tipo(ID,TIPO,COD_Permissao) VALUES(1,'Mercadoria',0),(5,'Despesa',1);
-INSERT INTO produtos(ID,CODIGO,NOME,TIPO_ID,UnidadeBase,MOVIMENTA_STOCK,STOCK_MIN,NivelAutorizacao) VALUES(1,'A1','Arroz',1,1,1,20,0),(2,'A2','Feijão',1,1,1,0,0),(3,'A3','Óleo',1,1,1,0,0),(20,'RUB-AGUA','Água',5,1,0,0,0);
+INSERT INTO produtos(ID,CODIGO,NOME,TIPO_ID,UnidadeBase,MOVIMENTA_STOCK,STOCK_MIN,STOCK_IDEAL,NivelAutorizacao) VALUES(1,'A1','Arroz',1,1,1,20,30,0),(2,'A2','Feijão',1,1,1,0,0,0),(3,'A3','Óleo',1,1,1,0,0,0),(20,'RUB-AGUA','Água',5,1,0,0,0,0);
 INSERT INTO produtos_stock(ID,P_CODIGO,SUB_UNIDADE_ID,QUANT,MOVIMENTO_ID,DATA) VALUES(1,'A1',1,10,1,'2025-01-01'),(2,'A3',1,-2,1,'2025-01-01');
 INSERT INTO produtos_precos(ID,P_CODIGO,SUB_UNIDADE_ID,DATA,FOB,CIF) VALUES(1,'A1',1,'2025-01-01',5,6),(2,'A2',1,'2025-01-01',3,3),(3,'A3',1,'2025-01-01',7,7);
 INSERT INTO facturas_tipo(ID,TIPO,DESCRICAO,MOVIMENTO_ID,Inventario,STOCK,contacorrente,Devolucao,NivelAutorizacao,COD_Permissao,DocLiquidacao,FINANCEIRO_TIPO_ID) VALUES
   (90,'AIP','Acerto positivo',-7,1,1,0,0,0,0,0,0),(91,'AIN','Acerto negativo',2,1,1,0,0,0,0,0,0),(95,'DSP','Despesa',0,0,0,0,0,0,1,0,-1);
+INSERT INTO facturas_tipo(ID,TIPO,DESCRICAO,SAFTSourceDocuments,SAFTInvoiceType) VALUES(1,'FT','Factura','SalesInvoices','FT');
+INSERT INTO facturas(ID,TIPO_ID,DATA,SUB_UNIDADE_ID,MOEDA_CODIGO,ANULADA) VALUES(1,1,@today,1,'AOA',0);
+INSERT INTO facturas_itens(ID,FACTURA_ID,P_CODIGO,QUANT,QuantCaixa,TOTAL_ITEM,ArmazemID) VALUES(1,1,'A1',7,1,700,1),(2,1,'A2',2,1,200,1),(3,1,'A3',1,1,100,1);
 INSERT INTO facturas_numerador(ID,TIPODOC,ANO,ARMAZEMID,POR_ARMAZEM) VALUES(90,90,@year,0,0),(91,91,@year,0,0);
 INSERT INTO facturas_iva_isencao(ID,Codigo,Taxa,Motivo) VALUES(1,'NOR',14,'IVA 14 %');
 INSERT INTO clientes(ID,CODIGO,NOME,NIF,ClienteAnulado) VALUES(10,'C10','Transportes Lda','5000000010',0);
 INSERT INTO navegador(CODIGO,CHAVE,NOME,MODULO,PAI) VALUES('TD','TesourariaDespesas','Despesas','Tesouraria','Tesouraria');
-""", new { year = DateTime.Today.Year });
+""", new { year = DateTime.Today.Year, today = DateTime.Today });
         var admin = await OperatorAdministration.SignInAsync(Db.Target, TestDatabase.AdminLogin, TestDatabase.AdminPin);
         var permissions = await admin.ReadPermissionsAsync(1);
         await admin.SaveProfileAsync(permissions, permissions.Profile.Name, permissions.Profile.Description,
@@ -175,5 +178,19 @@ public sealed class StockTests(StockDatabase data) : IClassFixture<StockDatabase
         Assert.True(cancelled.Status == ExpenseSaveStatus.Saved, cancelled.Message);
         Assert.Empty((await expenses.GetExpensesAsync(new())).Rows);
         Assert.Equal("Cancelled", (await expenses.GetExpenseAsync(ExpenseKey.Internal(saved.Id.Value)))!.State);
+    }
+
+    [Fact]
+    public async Task Purchase_planning_suggests_by_each_replenishment_rule_with_abc_classes()
+    {
+        var planning = new MySqlPurchasePlanningService(db.Connections);
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        async Task<PurchasePlan> Plan(ReplenishmentRule rule) =>
+            await planning.BuildAsync(new(new(today.Year, today.Month, 1), today, today.AddYears(-1), 1, rule, 30, false, false));
+        var minimum = await Plan(ReplenishmentRule.Minimum);
+        Assert.Equal([10m, 0m, 2m], minimum.Items.OrderBy(i => i.Code).Select(i => i.Suggested));
+        Assert.Equal([PurchaseAbcClass.A, PurchaseAbcClass.A, PurchaseAbcClass.B], minimum.Abc.OrderBy(i => i.Code).Select(i => i.Class));
+        Assert.Equal([20m, 0m, 2m], (await Plan(ReplenishmentRule.Ideal)).Items.OrderBy(i => i.Code).Select(i => i.Suggested));
+        Assert.Equal([0m, 2m, 3m], (await Plan(ReplenishmentRule.SalesCoverage)).Items.OrderBy(i => i.Code).Select(i => i.Suggested));
     }
 }
