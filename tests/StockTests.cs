@@ -10,9 +10,10 @@ using Zenvitor.Migration.Core;
 namespace Zenvitor.Tests;
 
 /// <summary>
-/// A company with three stocked articles in warehouse 1 (A1 stock 10 below its minimum 20, A2 none,
-/// A3 -2), inventory adjustment types AIP/AIN, an expense type DSP with the rubric RUB-AGUA, a tax
-/// an owner entity, and this month's sales of A1, A2 and A3 for 700, 200 and 100; the administrator's profile gets every permission, as the Administrator grants them.
+/// A company with three stocked articles in warehouse 1 (A1 stock 10, minimum 20, ideal 30; A2 none;
+/// A3 -2), inventory adjustment types AIP/AIN with series, an expense type DSP with the rubric
+/// RUB-AGUA, a tax, an owner entity, and this month's sales of A1, A2 and A3 for 700, 200 and 100.
+/// The administrator's profile gets every permission, as the Administrator grants them.
 /// </summary>
 public sealed class StockDatabase : IAsyncLifetime
 {
@@ -57,7 +58,7 @@ public sealed class StockTests(StockDatabase data) : IClassFixture<StockDatabase
         new(db.Connections, true, (await db.SignInAsync()).GetProfileAsync);
 
     [Fact]
-    public async Task Inventory_is_prepared_with_a_stock_filter_counted_previewed_and_closed()
+    public async Task Inventory_is_prepared_with_a_stock_filter_counted_previewed_closed_and_turned_into_adjustment_drafts()
     {
         var service = await InventoriesAsync();
         var prepared = await service.PrepareAsync(new() { Name = "Contagem", WarehouseId = 1, StockFilter = InventoryStockFilter.NonZero, PositiveDocumentTypeId = 90, NegativeDocumentTypeId = 91 });
@@ -71,15 +72,17 @@ public sealed class StockTests(StockDatabase data) : IClassFixture<StockDatabase
         var preview = (await service.GetAdjustmentPreviewAsync(detail.Header.Id))!;
         Assert.Equal((2m, 14m), (preview.Positive.Single().Quantity, preview.Positive.Single().Value));
         Assert.Equal((2m, 10m), (preview.Negative.Single().Quantity, preview.Negative.Single().Value));
+        var identity = await db.SignInAsync();
+        var drafts = new InventoryAdjustmentDraftService(service, new MySqlDocumentOperationsService(db.Connections, true, identity.GetProfileAsync));
+        Assert.Equal(InventoryResultStatus.ValidationFailed, (await drafts.CreateAsync(detail.Header.Id, saved.RowVersion!.Value)).Status);
         var closed = await service.CloseAsync(new(detail.Header.Id, saved.RowVersion!.Value, Guid.NewGuid()));
         Assert.True(closed.Status == InventoryResultStatus.Saved, closed.Message);
         var after = (await service.GetAsync(detail.Header.Id))!;
         Assert.Equal(InventoryState.ClosedPendingAdjustments, after.Header.State);
         Assert.Equal(2, after.AdjustmentLinks.Count);
-        var identity = await db.SignInAsync();
-        var documents = new MySqlDocumentOperationsService(db.Connections, true, identity.GetProfileAsync);
-        var drafts = await new InventoryAdjustmentDraftService(service, documents).CreateAsync(after.Header.Id, after.Header.RowVersion);
-        Assert.True(drafts.Status == InventoryResultStatus.Saved, drafts.Message);
+        var created = await drafts.CreateAsync(after.Header.Id, after.Header.RowVersion);
+        Assert.True(created.Status == InventoryResultStatus.Saved, created.Message);
+        Assert.Equal(created.DraftIds.Order(), (await service.GetAsync(detail.Header.Id))!.AdjustmentLinks.Select(l => l.DraftDocumentId!.Value).Order());
     }
 
     /// <summary>
@@ -98,7 +101,7 @@ public sealed class StockTests(StockDatabase data) : IClassFixture<StockDatabase
         await using var root = await db.OpenRootAsync();
         await root.ExecuteAsync($"CREATE USER '{user}'@'%' IDENTIFIED BY '{password}'; GRANT ALL ON `{cloudDb.Database}`.* TO '{user}'@'%'");
         var caFile = Path.GetTempFileName();
-        using var standIn = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Zenvitor.Stubs.InventoryCloudStandIn"),
+        using var standIn = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Zenvitor.Stubs.InventoryCloudStandIn" + (OperatingSystem.IsWindows() ? ".exe" : "")),
             ["--mysql", $"{db.Target.Host}:{db.Target.Port}", "--database", cloudDb.Database, "--user", user, "--password", password, "--company", "EMP-1", "--api-key", key, "--ca", caFile])
             { RedirectStandardOutput = true, RedirectStandardInput = true })!;
         try
