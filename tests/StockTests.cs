@@ -132,6 +132,7 @@ public sealed class StockTests(StockDatabase data) : IClassFixture<StockDatabase
         finally
         {
             standIn.Kill();
+            File.Delete(caFile);
             await root.ExecuteAsync($"DROP USER '{user}'@'%'; DROP DATABASE `{cloudDb.Database}`");
         }
     }
