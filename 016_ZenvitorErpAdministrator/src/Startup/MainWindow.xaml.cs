@@ -34,11 +34,13 @@ namespace Zenvitor.Erp.Administrator.Startup
     }
 
     /// <summary>
-    /// Only a port is passed to TryStartLocalAsync, and the host is not a parameter there.
+    /// Only a port is passed to StartLocalMySql, and the host is not a parameter there.
     /// </summary>
     public interface IAdministratorMySqlStartupHost
     {
         Task<AdministratorMySqlProbeResult> ProbeAsync(string host, int port, CancellationToken cancellationToken);
-        Task<AdministratorMySqlStartResult> TryStartLocalAsync(int port, CancellationToken cancellationToken);
+        /// <summary>True when a start of the local server is already under way.</summary>
+        bool HasAdministratorSignal();
+        AdministratorMySqlStartAttemptKind StartLocalMySql(int port);
     }
 }
