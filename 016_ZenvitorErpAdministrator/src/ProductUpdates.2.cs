@@ -20,7 +20,10 @@ internal static class ProductUpdates
     internal const string Pharmacy = "zenvitor-pos-farmacia";
     internal const string Admin = "zenvitor-administrador";
     internal const string Sync = "zenvitor-erp-web-sync";
-    private const string BaseUrl = "https://updates.example/downloads/produtos/";
+    internal const string Setting = "ZENVITOR_UPDATES_URL";
+    /// <summary>The catalogue's folder: a placeholder address, unless the setting (an environment variable) names one.</summary>
+    private static string BaseUrl => Environment.GetEnvironmentVariable(Setting) is { Length: > 0 } configured
+        ? configured.TrimEnd('/') + "/" : "https://updates.example/downloads/produtos/";
     private const string AdminExe = "Zenvitor.SystemAdmin.exe";
     private const string KdsExe = "KDS\\Zenvitor KDS.exe";
     private const string MiniExe = "Zenvitor POS Mini.exe";
