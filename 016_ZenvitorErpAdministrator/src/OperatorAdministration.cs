@@ -382,7 +382,7 @@ internal sealed class OperatorAdministration
 
     internal static string CheckText(string? value, int limit, string caption, bool required = true)
     {
-        var result = value.Trim();
+        var result = value?.Trim() ?? "";
         if (required && result.Length == 0 || result.Length > limit || result.Any(char.IsControl))
         {
             throw new InvalidOperationException($"Verifique o campo {caption}. Limite de {limit} caracteres.");
