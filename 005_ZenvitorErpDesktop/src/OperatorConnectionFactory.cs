@@ -64,11 +64,7 @@ public static class OperatorConnectionFactory
 #else
             null, cloudService, adjustmentDrafts, null, null,
 #endif
-#if AREA_HOTEL
             new MySqlHotelService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
-#else
-            null,
-#endif
 #if AREA_HR
             new MySqlHumanResourcesService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
 #else
@@ -83,13 +79,11 @@ public static class OperatorConnectionFactory
             null)
         {
 #endif
-#if AREA_TREASURY
             Treasury = new MySqlTreasuryService(connectionFactory, profile.AllowEntityEditing,
                 identity.GetProfileAsync),
             // Accounting is intentionally independent of operational entity edits.
             Accounting = new MySqlAccountingService(connectionFactory, profile.AllowAccountingEditing ?? profile.AllowEntityEditing,
                 identity.GetProfileAsync)
-#endif
         };
     }
 

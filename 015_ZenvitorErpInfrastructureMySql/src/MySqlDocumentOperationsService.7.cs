@@ -1,14 +1,12 @@
 using System.Data;
 using Dapper;
 using Zenvitor.Erp.Application.Operations;
-using Zenvitor.Erp.Security.Security;
-using Zenvitor.Erp.Security.Localization;
 
 namespace Zenvitor.Erp.Infrastructure.MySql;
 
 public sealed partial class MySqlDocumentOperationsService : IDocumentOperationsService
 {
-    public async Task<IReadOnlyList<DocumentTypeOption>> GetCreationTypesAsync(
+    public async Task<IReadOnlyList<DocumentTypeOption>> GetTransformationTargetsAsync(
         IReadOnlyList<DocumentKey> sources,
         CancellationToken cancellationToken = default)
     {
@@ -41,7 +39,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
                 return Array.Empty<DocumentTypeOption>();
             }
 
-            var document = await ReadDocument(connection, transaction, sourceKey, false, cancellationToken);
+            var document = await FindAsync(sourceKey, connection, transaction, false, cancellationToken);
             // A source tied to a hotel stay blocks every option.
             if (document is null || document.Header.HotelReceptionStayId is not null)
             {
@@ -62,10 +60,10 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
         // allows nothing empties the list.
         var options = targetTypes.Where(
             targetType => documents.All(
-                document => LegacyDocumentAccessPolicy.CanConvertIsolated(
+                document => AllowsTarget(
                     document,
                     targetType,
-                    catalogs))).ToArray();
+                    catalogs.Types))).ToArray();
         await transaction.CommitAsync(cancellationToken);
         return options;
     }
