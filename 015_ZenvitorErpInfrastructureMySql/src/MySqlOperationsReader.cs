@@ -13,9 +13,7 @@ public sealed class MySqlOperationsReader(
     Func<CancellationToken,Task<Application.Operations.OperatorProfile?>>? operatorProvider = null)
     : IOperationsReader
     ,IEntityEditor,IEntityHistoryService, IArticleEditor, IArticleMovementsReader, IFamilyCatalogService
-#if AREA_STOCK
     ,IAssetOperationsService
-#endif
     , IFinancialRubricService
 {
     /// <summary>
@@ -91,7 +89,6 @@ public sealed class MySqlOperationsReader(
     public Task<EntityHistorySaveResult> AddHistoryAsync(int entityId,EntityHistoryDraft draft,CancellationToken cancellationToken=default)
         =>new MySqlEntityHistoryService(factory,editingEnabled).AddHistoryAsync(entityId,draft,cancellationToken);
 
-#if AREA_STOCK
     public bool CanEditAssets=>editingEnabled;
     public Task<IReadOnlyList<AssetRecord>> GetAssetsAsync(string? search,CancellationToken cancellationToken=default)
         =>new MySqlAssetService(factory,editingEnabled).GetAssetsAsync(search,cancellationToken);
@@ -109,8 +106,6 @@ public sealed class MySqlOperationsReader(
         =>new MySqlAssetService(factory,editingEnabled).GetMaintenanceAsync(assetId,cancellationToken);
     public Task<AssetSaveResult> AddMaintenanceAsync(int assetId,AssetMaintenanceDraft draft,CancellationToken cancellationToken=default)
         =>new MySqlAssetService(factory,editingEnabled).AddMaintenanceAsync(assetId,draft,cancellationToken);
-
-#endif
 
     /// <summary>Escapes characters with special meaning in `LIKE` and adds wildcards only on search ends.</summary>
     public static string SearchPattern(string search)
