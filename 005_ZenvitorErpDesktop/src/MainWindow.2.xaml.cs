@@ -243,11 +243,9 @@ public partial class MainWindow : Window
         DocumentDeliveriesView view => view.IsSaving,
         DocumentReturnsView view => view.IsSaving,
 #endif
-#if AREA_STOCK
         InventoryDetailView view => view.IsSaving,
         AssetDetailView view => view.IsSaving,
         ExpensesView view => view.IsSaving,
-#endif
 #if AREA_ARTICLES
         ArticleDetailView view => view.IsSaving,
         EntityDetailView entity => entity.ViewModel.IsSaving

@@ -447,7 +447,6 @@ public partial class MainWindow : Window
                 "Veículos e equipamentos");
             return;
         }
-#if AREA_STOCK
         var catalog = new AssetCatalogView(service);
         var contextVersion = ViewModel.ContextVersion;
         // Open requests from a catalog created under an earlier ViewModel.ContextVersion are
@@ -460,10 +459,8 @@ public partial class MainWindow : Window
         await ViewModel.OpenDetailTabAsync(
             "Assets", "Veículos e equipamentos", "Box", catalog,
             () => true, catalog.Dispose, catalog.RefreshAsync);
-#endif
     }
 
-#if AREA_STOCK
     async Task OpenAssetAsync(IAssetOperationsService service, int? id)
     {
         var contextVersion = ViewModel.ContextVersion;
@@ -501,7 +498,6 @@ public partial class MainWindow : Window
             key, id is null ? "Novo equipamento" : "Equipamento · " + id, "Box",
             detail, detail.ConfirmClose, detail.Dispose, detail.RequestRefreshAsync);
     }
-#endif
 
     private void FocusMasterSearch(object sender, EventArgs e)
     {

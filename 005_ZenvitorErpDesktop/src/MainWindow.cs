@@ -2,9 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Zenvitor.Erp.Application.Operations;
 using Zenvitor.Erp.Desktop.Controls;
-#if AREA_STOCK
-using Zenvitor.Erp.Desktop.Recognition;
-#endif
+//TMP using Zenvitor.Erp.Desktop.Recognition;
 using Zenvitor.Erp.Desktop.ViewModels;
 using Zenvitor.Erp.Infrastructure.Configuration;
 
@@ -81,7 +79,7 @@ public partial class MainWindow : Window
             return true;
         }
 #endif
-#if AREA_STOCK && AREA_DOCUMENTS && AREA_ARTICLES
+#if AREA_DOCUMENTS && AREA_ARTICLES
         if (target == "Expenses" && _operatorConnection?.Expenses is { } expenses)
         {
             ExpensesView view = new(expenses, new WindowsExpenseDocumentReader());
@@ -94,7 +92,6 @@ public partial class MainWindow : Window
             return true;
         }
 #endif
-#if AREA_STOCK
         if (target == "PurchasePlanning" && _operatorConnection?.PurchasePlanning is { } planning)
         {
             PurchasePlanningView view = new(planning);
@@ -104,7 +101,6 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#endif
 #if AREA_HR
         if (target == "RH" && _operatorConnection?.HumanResources is { } hr)
         {
@@ -184,7 +180,7 @@ public partial class MainWindow : Window
             return true;
         }
 #endif
-#if AREA_STOCK && AREA_DOCUMENTS
+#if AREA_DOCUMENTS
         if (target == "Inventories" && _operatorConnection?.Inventory is { } inventory)
         {
             InventoryCatalogView view = new(inventory, _operatorConnection.Cloud);
@@ -436,7 +432,7 @@ public partial class MainWindow : Window
 
 #endif
 
-#if AREA_STOCK && AREA_DOCUMENTS
+#if AREA_DOCUMENTS
     private async Task OpenInventoryAsync(IInventoryService service, long? id)
     {
         // Only a saved inventory can match an open tab. A new one (null id) always gets a fresh

@@ -33,18 +33,13 @@ public static class OperatorConnectionFactory
 #else
         IDocumentOperationsService? documents = null;
 #endif
-#if AREA_STOCK
         var inventory = new MySqlInventoryService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync);
         // The cloud profile and secrets are passed as delegates, so they load when the transport
         // invokes them, not here.
         var cloud = new LegacyInventoryCloudTransport(ct => InventoryCloudProfile.LoadAsync(profile, ct),
             (reference, ct) => secrets.GetAsync(reference, ct).AsTask());
         var cloudService = new MySqlInventoryCloudService(inventory, cloud);
-#else
-        IInventoryService? inventory = null;
-        IInventoryCloudService? cloudService = null;
-#endif
-#if AREA_STOCK && AREA_DOCUMENTS
+#if AREA_DOCUMENTS
         var adjustmentDrafts = new InventoryAdjustmentDraftService(inventory, documents);
 #else
         IInventoryAdjustmentDraftService? adjustmentDrafts = null;
@@ -70,15 +65,10 @@ public static class OperatorConnectionFactory
 #else
             null,
 #endif
-#if AREA_STOCK
             new MySqlPurchasePlanningService(connectionFactory))
         {
             Expenses = new MySqlExpenseService(connectionFactory, profile.AllowEntityEditing,
                 identity.GetProfileAsync),
-#else
-            null)
-        {
-#endif
             Treasury = new MySqlTreasuryService(connectionFactory, profile.AllowEntityEditing,
                 identity.GetProfileAsync),
             // Accounting is intentionally independent of operational entity edits.

@@ -273,7 +273,7 @@ public partial class AssetDetailView : System.Windows.Controls.UserControl, IDis
             // over the meter and due summaries, so the header stays filled even if the reload
             // fails. A missing RowVersion becomes 0, which keeps Edit disabled until a reload
             // supplies one.
-            if (result.Status != AssetSaveStatus.Success)
+            if (result.Status != AssetSaveStatus.Saved)
                 return; var confirmedId = result.Id ?? AssetId; if (confirmedId is not > 0) { AssetStatus.Text = "Gravação confirmada. Actualize o catálogo para identificar a ficha."; return; } AssetId = confirmedId; _record = new AssetRecord { Id = confirmedId.Value, Code = draft.Code, Name = draft.Name, Kind = draft.Kind, Registration = draft.Registration, Manufacturer = draft.Manufacturer, Model = draft.Model, SerialNumber = draft.SerialNumber,
                 OwnerEntityId = draft.OwnerEntityId, OwnerName = (OwnerInput.SelectedItem as EntityCatalogOption)?.Name ?? "", Location = draft.Location, IsActive = draft.IsActive, RowVersion = result.RowVersion ?? 0, CurrentHours = _record?.CurrentHours, CurrentKilometres = _record?.CurrentKilometres, NextDueDate = _record?.NextDueDate, NextDueHours = _record?.NextDueHours, NextDueKilometres = _record?.NextDueKilometres };
             // The reload is asked not to reset fields because ResetData runs right after it. The
@@ -304,7 +304,7 @@ public partial class AssetDetailView : System.Windows.Controls.UserControl, IDis
             if (_disposed) return; ReadingStatus.Text = result.Message;
             // The reset comes before the reload so the next entry gets a new OperationId. Clearing
             // _metersLoaded forces the list to be queried again.
-            if (result.Status == AssetSaveStatus.Success) { ResetReading(); _metersLoaded = false; await LoadRecordAsync(false); await EnsureTabAsync(); if (_disposed) return; ReadingStatus.Text = result.Message; Saved?.Invoke(id, _record?.Name ?? NameInput.Text); }
+            if (result.Status == AssetSaveStatus.Saved) { ResetReading(); _metersLoaded = false; await LoadRecordAsync(false); await EnsureTabAsync(); if (_disposed) return; ReadingStatus.Text = result.Message; Saved?.Invoke(id, _record?.Name ?? NameInput.Text); }
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
         catch (Exception exception) when (exception is not OutOfMemoryException) { if (!_disposed) ReadingStatus.Text = "Não foi possível confirmar a leitura. Os valores foram mantidos; tente novamente."; }
@@ -334,7 +334,7 @@ public partial class AssetDetailView : System.Windows.Controls.UserControl, IDis
         {
             var result = await _service.AddMaintenanceAsync(id, draft, _lifetime.Token);
             if (_disposed) return; MaintenanceStatus.Text = result.Message;
-            if (result.Status == AssetSaveStatus.Success) { ResetMaintenance(); _maintenanceLoaded = false; await LoadRecordAsync(false); await EnsureTabAsync(); if (!_disposed) { MaintenanceStatus.Text = result.Message; Saved?.Invoke(id, _record?.Name ?? NameInput.Text); } }
+            if (result.Status == AssetSaveStatus.Saved) { ResetMaintenance(); _maintenanceLoaded = false; await LoadRecordAsync(false); await EnsureTabAsync(); if (!_disposed) { MaintenanceStatus.Text = result.Message; Saved?.Invoke(id, _record?.Name ?? NameInput.Text); } }
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
         catch (Exception exception) when (exception is not OutOfMemoryException) { if (!_disposed) MaintenanceStatus.Text = "Não foi possível confirmar a intervenção. Os campos foram mantidos; tente novamente."; }

@@ -322,18 +322,18 @@ public sealed class ExpenseDocumentRecognitionPanel : UserControl, IDisposable
     internal static string FieldLabel(ExpenseDocumentField field) => field switch
     {
         ExpenseDocumentField.SupplierName => "Entidade",
-        ExpenseDocumentField.SupplierNif => "NIF",
+        ExpenseDocumentField.TaxId => "NIF",
         ExpenseDocumentField.DocumentNumber => "Número do documento",
         ExpenseDocumentField.DocumentDate => "Data do documento",
         ExpenseDocumentField.DueDate => "Vencimento",
-        ExpenseDocumentField.SupplierAddress => "Morada",
-        ExpenseDocumentField.SupplierEmail => "E-mail",
-        ExpenseDocumentField.SupplierPhone => "Telefone",
-        ExpenseDocumentField.SupplierIban => "IBAN",
+        ExpenseDocumentField.Address => "Morada",
+        ExpenseDocumentField.Email => "E-mail",
+        ExpenseDocumentField.Phone => "Telefone",
+        ExpenseDocumentField.Iban => "IBAN",
         ExpenseDocumentField.Currency => "Moeda",
         ExpenseDocumentField.NetAmount => "Valor líquido",
         ExpenseDocumentField.TaxAmount => "Imposto declarado",
-        ExpenseDocumentField.Withholding => "Retenção",
+        ExpenseDocumentField.WithholdingAmount => "Retenção",
         ExpenseDocumentField.TotalAmount => "Total declarado",
         _ => field.ToString()
     };

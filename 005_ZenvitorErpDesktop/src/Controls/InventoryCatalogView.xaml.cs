@@ -7,7 +7,7 @@ public partial class InventoryCatalogView : UserControl,IDisposable
  DesktopShortcuts.SetAction(NewInventory,ShortcutAction.New);
 // _ready is set only after SelectedIndex=0, so the SelectionChanged it raises does not filter or
 // toggle buttons mid-construction.
-StateFilter.ItemsSource=new[]{new StateChoice(null,"Todos"),new(InventoryState.Open,"Em contagem"),new(InventoryState.ClosedPending,"Encerrado · ajustes pendentes"),new(InventoryState.ClosedViewed,"Encerrado sem diferenças")};StateFilter.SelectedIndex=0;_ready=true;Loaded+=async(_,__)=>{if(!_loaded)await RefreshAsync();};IsVisibleChanged+=async(_,__)=>{if(IsVisible&&!_loaded)await RefreshAsync();};UpdateState();}
+StateFilter.ItemsSource=new[]{new StateChoice(null,"Todos"),new(InventoryState.Counting,"Em contagem"),new(InventoryState.ClosedPendingAdjustments,"Encerrado · ajustes pendentes"),new(InventoryState.ClosedNoDifferences,"Encerrado sem diferenças")};StateFilter.SelectedIndex=0;_ready=true;Loaded+=async(_,__)=>{if(!_loaded)await RefreshAsync();};IsVisibleChanged+=async(_,__)=>{if(IsVisible&&!_loaded)await RefreshAsync();};UpdateState();}
  public event Action<long?>? OpenRequested;private sealed record StateChoice(InventoryState? State,string Label);
  /// <summary>
  /// Clearing _loaded first means a refresh skipped while hidden or busy runs again on the next

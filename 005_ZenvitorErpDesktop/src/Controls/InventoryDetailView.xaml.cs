@@ -67,7 +67,7 @@ public partial class InventoryDetailView : UserControl, IDisposable
         {
             new Choice<InventoryValuation>(InventoryValuation.AverageCost, "Preço de custo médio (PCM)"),
             new Choice<InventoryValuation>(InventoryValuation.LastCost, "Preço do último custo (PCU)"),
-            new Choice<InventoryValuation>(InventoryValuation.SalePrice, "Preço de venda (PVP)")
+            new Choice<InventoryValuation>(InventoryValuation.SellingPrice, "Preço de venda (PVP)")
         };
         CountingUnitInput.ItemsSource = new[]
         {
@@ -78,11 +78,11 @@ public partial class InventoryDetailView : UserControl, IDisposable
         StockFilterInput.ItemsSource = new[]
         {
             new Choice<InventoryStockFilter>(InventoryStockFilter.All, "Todos"),
-            new Choice<InventoryStockFilter>(InventoryStockFilter.WithStock, "Com stock"),
+            new Choice<InventoryStockFilter>(InventoryStockFilter.NonZero, "Com stock"),
             new Choice<InventoryStockFilter>(InventoryStockFilter.Positive, "Stock positivo"),
             new Choice<InventoryStockFilter>(InventoryStockFilter.Negative, "Stock negativo"),
-            new Choice<InventoryStockFilter>(InventoryStockFilter.Minimum, "Abaixo do mínimo"),
-            new Choice<InventoryStockFilter>(InventoryStockFilter.Ideal, "Abaixo do ideal")
+            new Choice<InventoryStockFilter>(InventoryStockFilter.BelowMinimum, "Abaixo do mínimo"),
+            new Choice<InventoryStockFilter>(InventoryStockFilter.BelowIdeal, "Abaixo do ideal")
         };
         LineStateFilter.ItemsSource = new[]
         {
@@ -263,8 +263,8 @@ public partial class InventoryDetailView : UserControl, IDisposable
             if (!_disposed) AdjustmentNotice.Text =
                 "Não foi possível actualizar os acertos. Actualize a ficha antes de continuar.";
         }
-        // Any state other than Prepared gets the closed-inventory text.
-        InventoryStatus.Text = detail.Header.State == InventoryState.Prepared
+        // Any state other than Counting gets the closed-inventory text.
+        InventoryStatus.Text = detail.Header.State == InventoryState.Counting
             ? "Contagens por preencher são diferentes de zero. Guarde antes de conferir ou encerrar."
             : "Inventário encerrado. As contagens estão preservadas; os acertos permanecem separados da emissão e do stock.";
     }
@@ -427,7 +427,7 @@ public partial class InventoryDetailView : UserControl, IDisposable
                 var result = await _service.PrepareAsync(draft, _lifetime.Token);
                 if (_disposed) return;
                 InventoryStatus.Text = result.Message;
-                if (result.Status == InventoryResultStatus.Success && result.Id is > 0)
+                if (result.Status == InventoryResultStatus.Saved && result.Id is > 0)
                 {
                     InventoryId = result.Id;
                     // The preparation identifier is renewed before the reload, so a later new
@@ -444,7 +444,7 @@ public partial class InventoryDetailView : UserControl, IDisposable
 
         // CommitCounts must run before the changed rows are collected, or the value in the cell
         // being edited is left out of the save.
-        if (_detail?.Header.State != InventoryState.Prepared || !CommitCounts()) return;
+        if (_detail?.Header.State != InventoryState.Counting || !CommitCounts()) return;
         var edits = _counts.Where(row => row.IsChanged).Select(row => row.Edit()).ToArray();
         // The typed text produced no net change, for example a value retyped to its saved value.
         // The grid dirty flag is cleared so the buttons settle.
@@ -462,7 +462,7 @@ public partial class InventoryDetailView : UserControl, IDisposable
             var result = await _service.SaveCountsAsync(command, _lifetime.Token);
             if (_disposed) return;
             InventoryStatus.Text = result.Message;
-            if (result.Status == InventoryResultStatus.Success)
+            if (result.Status == InventoryResultStatus.Saved)
             {
                 await ReloadDetailCoreAsync(InventoryId.Value);
                 // The reload replaces the status with its state text, so the save message is shown
@@ -490,7 +490,7 @@ public partial class InventoryDetailView : UserControl, IDisposable
 
     async Task FinishAsync()
     {
-        if (_busy || _detail is null || InventoryId is null || _detail.Header.State != InventoryState.Prepared ||
+        if (_busy || _detail is null || InventoryId is null || _detail.Header.State != InventoryState.Counting ||
             !_service.CanEdit) return;
         if (HasUnsavedChanges)
         {
@@ -513,7 +513,7 @@ public partial class InventoryDetailView : UserControl, IDisposable
             var result = await _service.CloseAsync(command, _lifetime.Token);
             if (_disposed) return;
             InventoryStatus.Text = result.Message;
-            if (result.Status == InventoryResultStatus.Success)
+            if (result.Status == InventoryResultStatus.Saved)
             {
                 // The close identifier is renewed only after success, so a failed close is retried
                 // with the same one.
@@ -563,7 +563,7 @@ public partial class InventoryDetailView : UserControl, IDisposable
     async void ExportCloudClick(object sender, RoutedEventArgs e)
     {
         if (_busy || _detail is null || InventoryId is null || _cloud is null ||
-            _detail.Header.State != InventoryState.Prepared || !CanUseSavedCounts() || !_service.CanEdit) return;
+            _detail.Header.State != InventoryState.Counting || !CanUseSavedCounts() || !_service.CanEdit) return;
         if (ZenvitorMessageBox.Show(Window.GetWindow(this),
                 $"Publicar o inventário local {_detail.Header.Code}, do armazém {_detail.Header.Warehouse}, no serviço de contagem configurado?",
                 "Contagem cloud", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
@@ -574,7 +574,7 @@ public partial class InventoryDetailView : UserControl, IDisposable
             if (_disposed) return;
             InventoryStatus.Text = result.Message;
             CloudStatus.Text = result.Message;
-            if (result.Status == InventoryResultStatus.Success)
+            if (result.Status == InventoryResultStatus.Saved)
             {
                 _exportOperation = Guid.NewGuid();
                 // Clearing the legacy code also fires LegacyCloudCodeChanged, which drops any
@@ -641,16 +641,16 @@ public partial class InventoryDetailView : UserControl, IDisposable
     /// <returns>A task that completes when the apply operation has been handled.</returns>
     public async Task ApplyCloudPreviewAsync()
     {
-        // Applying requires a preview that allows merging, the confirmation tick, a Prepared
+        // Applying requires a preview that allows merging, the confirmation tick, a Counting
         // inventory and no unsaved input.
-        if (_busy || _detail?.Header.State != InventoryState.Prepared || _cloudPreview is not { CanMerge: true } preview ||
+        if (_busy || _detail?.Header.State != InventoryState.Counting || _cloudPreview is not { CanMerge: true } preview ||
             ConfirmCloudMerge.IsChecked != true || !CanUseSavedCounts() || !_service.CanEdit) return;
         await BusyAsync(async () =>
         {
             var result = await _cloud!.MergeAsync(preview, _mergeOperation, _lifetime.Token);
             if (_disposed) return;
             InventoryStatus.Text = result.Message;
-            if (result.Status == InventoryResultStatus.Success)
+            if (result.Status == InventoryResultStatus.Saved)
             {
                 await ReloadDetailCoreAsync(InventoryId!.Value);
                 InventoryStatus.Text = result.Message;
@@ -718,7 +718,7 @@ public partial class InventoryDetailView : UserControl, IDisposable
         // prepared is true while no inventory exists yet, that is while the preparation wizard is
         // active.
         var prepared = InventoryId is null;
-        var counting = _detail?.Header.State == InventoryState.Prepared;
+        var counting = _detail?.Header.State == InventoryState.Counting;
         PreparationEditor.IsEnabled = PreparationFilters.IsEnabled = prepared && _service.CanEdit && !_busy;
         PreparationFilters.Visibility = prepared ? Visibility.Visible : Visibility.Collapsed;
         CountTab.IsEnabled = CloudTab.IsEnabled = ResultsTab.IsEnabled = InventoryId is not null;
@@ -743,7 +743,7 @@ public partial class InventoryDetailView : UserControl, IDisposable
         // Drafts can be created only for a closed inventory whose adjustment preview loaded.
         CreateAdjustmentDrafts.IsEnabled = !_busy && !HasUnsavedChanges &&
             _service.CanEdit && _adjustments is not null &&
-            _detail?.Header.State == InventoryState.Closed && _adjustment is not null;
+            _detail?.Header.State == InventoryState.ClosedPendingAdjustments && _adjustment is not null;
     }
 
     void CountChanged(object? sender, PropertyChangedEventArgs e)
@@ -765,7 +765,7 @@ public partial class InventoryDetailView : UserControl, IDisposable
     void CountBeginningEdit(object? sender, DataGridBeginningEditEventArgs e)
     {
         // Edits are also refused here as a guard alongside CountRows.IsReadOnly.
-        if (_busy || _detail?.Header.State != InventoryState.Prepared || !_service.CanEdit) e.Cancel = true;
+        if (_busy || _detail?.Header.State != InventoryState.Counting || !_service.CanEdit) e.Cancel = true;
     }
 
     /// <summary>
@@ -837,7 +837,7 @@ public partial class InventoryDetailView : UserControl, IDisposable
             foreach (var id in ids.Take(10)) OpenDocumentRequested?.Invoke(DocumentKey.Draft(id));
             // On partial failure, the drafts already created stay open and the message says the
             // rest can be resumed.
-            var message = result.Message + (ids.Length > 0 && result.Status != InventoryResultStatus.Success
+            var message = result.Message + (ids.Length > 0 && result.Status != InventoryResultStatus.Saved
                 ? " Os rascunhos já criados foram disponibilizados para conferência. A preparação restante pode ser retomada sem os duplicar."
                 : "");
             // A reload failure is reported in the same message, so the creation result is not
@@ -845,7 +845,7 @@ public partial class InventoryDetailView : UserControl, IDisposable
             try
             {
                 await ReloadDetailCoreAsync(InventoryId.Value);
-                if (ids.Length > 0 || result.Status == InventoryResultStatus.Success) Saved?.Invoke(InventoryId.Value, DisplayName);
+                if (ids.Length > 0 || result.Status == InventoryResultStatus.Saved) Saved?.Invoke(InventoryId.Value, DisplayName);
             }
             catch (Exception exception) when (exception is not OutOfMemoryException)
             {
@@ -997,6 +997,8 @@ public partial class InventoryDetailView : UserControl, IDisposable
         // saved detail it is built from.
         if (_disposed || !PrintInventory.IsEnabled ||
             _detail is not { } detail) return;
+        // The count sheet prints through the documents' report printing (issue 8 [documents]).
+#if AREA_DOCUMENTS
         ReportPrinting.Preview(Window.GetWindow(this), PrintStore,
             "Folha de contagem",
             report => AddCountSheet(report, detail));
@@ -1022,6 +1024,7 @@ public partial class InventoryDetailView : UserControl, IDisposable
         ReportPrinting.AddTable(report,
             ["Código", "Descrição", "Lote", "Unidade", "Stock", "Grosso", "Retalho"], rows,
             [0.13, 0.25, 0.13, 0.10, 0.13, 0.13, 0.13], 4);
+#endif
     }
 
     static string CountText(decimal? value) =>

@@ -36,9 +36,9 @@ public partial class PurchasePlanningView : UserControl, IDisposable
         PurchasesFrom.SelectedDate = today.AddMonths(-6);
         Rule.ItemsSource = new[]
         {
-            new Choice<ReplenishmentRule>(ReplenishmentRule.MinimumStock, "Atingir o stock mínimo"),
-            new Choice<ReplenishmentRule>(ReplenishmentRule.IdealStock, "Atingir o stock ideal"),
-            new Choice<ReplenishmentRule>(ReplenishmentRule.HistoricalSales, "Cobrir as vendas do período")
+            new Choice<ReplenishmentRule>(ReplenishmentRule.Minimum, "Atingir o stock mínimo"),
+            new Choice<ReplenishmentRule>(ReplenishmentRule.Ideal, "Atingir o stock ideal"),
+            new Choice<ReplenishmentRule>(ReplenishmentRule.SalesCoverage, "Cobrir as vendas do período")
         };
         // Index 2 is "Cobrir as vendas do período", the default rule.
         Rule.SelectedIndex = 2;
