@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Zenvitor.Erp.Application.Operations;
 using Zenvitor.Erp.Desktop.Controls;
-//TMP using Zenvitor.Erp.Desktop.Recognition;
+using Zenvitor.Erp.Desktop.Recognition;
 using Zenvitor.Erp.Desktop.ViewModels;
 using Zenvitor.Erp.Infrastructure.Configuration;
 
@@ -84,7 +84,16 @@ public partial class MainWindow : Window
         {
             ExpensesView view = new(expenses, new WindowsExpenseDocumentReader());
             view.OpenDocumentRequested += key => _ = Dispatcher.InvokeAsync(() => OpenDocumentEditorAsync(_operatorConnection!.Documents, key));
-            view.ArticleRequested += id => _ = Dispatcher.InvokeAsync(() => OpenArticleAsync(_operatorConnection!.Articles, id));
+            // A rubric's article is read as a master record and opened from the reader it was read
+            // from, while the context and this tab are still current.
+            view.ArticleRequested += id => _ = Dispatcher.InvokeAsync(async () =>
+            {
+                if (ViewModel.Reader is not { } reader) return;
+                var row = await reader.GetMasterRecordAsync(MasterKind.Articles, id);
+                bool IsViewOpen() => version == ViewModel.ContextVersion && ViewModel.Tabs.Any(tab => tab.DetailContent == view);
+                if (row is not null && IsViewOpen() && ReferenceEquals(reader, ViewModel.Reader))
+                    await OpenArticleAsync(reader, row, IsViewOpen);
+            });
             await ViewModel.OpenDetailTabAsync(target, "Lançamento de despesas", "Treasury", view,
                 view.ConfirmClose,
                 view.Dispose,
