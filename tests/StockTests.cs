@@ -87,10 +87,11 @@ public sealed class StockTests(StockDatabase data) : IClassFixture<StockDatabase
 
     /// <summary>
     /// The cloud database is a second database with the ERP model (inventarios, inventario_linhas),
-    /// reached through the stand-in (stubs/InventoryCloudStandIn) on this machine's non-loopback
-    /// address with a certificate of its own CA; a cloud user with a password reads and writes it.
+    /// reached through the stand-in (stubs/InventoryCloudStandIn), run inside the test host's network
+    /// namespace that tools/test.sh makes, on that host's address with a certificate of its own CA;
+    /// it reaches the tests' server by its Unix socket. A cloud user with a password reads and writes it.
     /// </summary>
-    [Fact]
+    [CloudFact]
     public async Task Inventory_is_published_to_the_cloud_and_its_remote_count_read_back_and_applied()
     {
         var inventories = await InventoriesAsync();
@@ -101,8 +102,8 @@ public sealed class StockTests(StockDatabase data) : IClassFixture<StockDatabase
         await using var root = await db.OpenRootAsync();
         await root.ExecuteAsync($"CREATE USER '{user}'@'%' IDENTIFIED BY '{password}'; GRANT ALL ON `{cloudDb.Database}`.* TO '{user}'@'%'");
         var caFile = Path.GetTempFileName();
-        using var standIn = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Zenvitor.Stubs.InventoryCloudStandIn" + (OperatingSystem.IsWindows() ? ".exe" : "")),
-            ["--mysql", $"{db.Target.Host}:{db.Target.Port}", "--database", cloudDb.Database, "--user", user, "--password", password, "--company", "EMP-1", "--api-key", key, "--ca", caFile])
+        using var standIn = Process.Start(new ProcessStartInfo("ip", ["netns", "exec", CloudFactAttribute.Namespace!, "dotnet", Path.Combine(AppContext.BaseDirectory, "Zenvitor.Stubs.InventoryCloudStandIn.dll"),
+            "--address", CloudFactAttribute.Host!, "--mysql", CloudFactAttribute.MySqlSocket!, "--database", cloudDb.Database, "--user", user, "--password", password, "--company", "EMP-1", "--api-key", key, "--ca", caFile])
             { RedirectStandardOutput = true, RedirectStandardInput = true })!;
         try
         {
@@ -196,5 +197,18 @@ public sealed class StockTests(StockDatabase data) : IClassFixture<StockDatabase
         Assert.Equal([PurchaseAbcClass.A, PurchaseAbcClass.A, PurchaseAbcClass.B], minimum.Abc.OrderBy(i => i.Code).Select(i => i.Class));
         Assert.Equal([20m, 0m, 2m], (await Plan(ReplenishmentRule.Ideal)).Items.OrderBy(i => i.Code).Select(i => i.Suggested));
         Assert.Equal([0m, 2m, 3m], (await Plan(ReplenishmentRule.SalesCoverage)).Items.OrderBy(i => i.Code).Select(i => i.Suggested));
+    }
+}
+
+/// <summary>Runs only where tools/test.sh made the cloud's test host (a network namespace) and named the MySQL socket.</summary>
+public sealed class CloudFactAttribute : FactAttribute
+{
+    public static readonly string? Namespace = Environment.GetEnvironmentVariable("ZENVITOR_TEST_CLOUD_NETNS"),
+        Host = Environment.GetEnvironmentVariable("ZENVITOR_TEST_CLOUD_HOST"), MySqlSocket = Environment.GetEnvironmentVariable("ZENVITOR_TEST_MYSQL_SOCKET");
+
+    public CloudFactAttribute()
+    {
+        if (string.IsNullOrEmpty(Namespace) || string.IsNullOrEmpty(Host) || string.IsNullOrEmpty(MySqlSocket))
+            Skip = "No cloud test host: tools/test.sh makes it (a network namespace, as root with iproute2) and sets ZENVITOR_TEST_CLOUD_NETNS, ZENVITOR_TEST_CLOUD_HOST and ZENVITOR_TEST_MYSQL_SOCKET.";
     }
 }

@@ -2,23 +2,24 @@
 // 015 LegacyInventoryCloudTransport reaches in two steps. (1) An HTTPS discovery endpoint: GET
 // /api/inventory/discovery?companyID=…[&version=…] with the API key in a header; it answers 200 with
 // {"DB_HOST","DB_DATABASE","DB_USERNAME","DB_PASSWORD"} for the right company and key, 401 otherwise.
-// (2) The cloud's MySQL server, on a host that is not loopback: a port on this machine's first
-// non-loopback IPv4 address (or --address) that passes each connection on to a real MySQL server
-// (--mysql, e.g. the tests' server) holding the cloud database (inventarios, inventario_linhas).
+// (2) The cloud's MySQL server, on a host that is not loopback: a port on --address, the address of
+// a test host (the tests run it in a network namespace of their own, see tools/test.sh), that passes
+// each connection on to a real MySQL server through its Unix socket (--mysql, e.g. the tests'
+// server; a socket reaches it from inside the namespace) holding the cloud database (inventarios,
+// inventario_linhas).
 // The port speaks MySQL with TLS only: it forwards the greeting and the client's TLS request, then
 // ends the client's TLS with its own certificate and opens TLS to the MySQL server behind it.
 // Both endpoints present a certificate for that address, issued by a CA made at start and written
 // to --ca (PEM); the transport's settings name the address (ExpectedApiHost, AllowedDatabaseHosts)
 // and that file (SslCa). On start it prints one JSON line: {"DiscoveryEndpoint","DatabaseHost",
 // "DatabasePort","SslCa"}; it runs until stdin closes or the process is stopped.
-//   --mysql HOST:PORT --database DB --user U --password P --company ID --api-key KEY --ca FILE
-//   [--header X-Api-Key] [--address IP]
+//   --address IP --mysql SOCKET --database DB --user U --password P --company ID --api-key KEY
+//   --ca FILE [--header X-Api-Key]
 using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
-using System.Net.NetworkInformation;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
@@ -28,12 +29,8 @@ using System.Text.Json;
 
 var options = args.Chunk(2).Where(pair => pair.Length == 2).ToDictionary(pair => pair[0].TrimStart('-'), pair => pair[1]);
 string Option(string name) => options.TryGetValue(name, out var value) ? value : throw new ArgumentException("--" + name + " em falta.");
-var address = options.TryGetValue("address", out var given) ? IPAddress.Parse(given)
-    : NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up)
-        .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
-        .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a))
-      ?? throw new InvalidOperationException("Esta máquina não tem um endereço IPv4 fora do loopback.");
-var mysql = Option("mysql").Split(':');
+var address = IPAddress.Parse(Option("address"));
+var mysql = new UnixDomainSocketEndPoint(Option("mysql"));
 
 // The CA and the certificate of the address, both made now.
 var now = DateTimeOffset.UtcNow;
@@ -75,14 +72,15 @@ await app.StopAsync();
 async Task Relay(TcpClient client)
 {
     using var _ = client;
-    using var server = new TcpClient();
+    using var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
     try
     {
-        await server.ConnectAsync(mysql[0], int.Parse(mysql[1]));
-        await Packet(server.GetStream(), client.GetStream());
-        await Packet(client.GetStream(), server.GetStream());
-        await using var toServer = new SslStream(server.GetStream(), false, (_, _, _, _) => true);
-        await toServer.AuthenticateAsClientAsync(mysql[0]);
+        await socket.ConnectAsync(mysql);
+        var server = new NetworkStream(socket);
+        await Packet(server, client.GetStream());
+        await Packet(client.GetStream(), server);
+        await using var toServer = new SslStream(server, false, (_, _, _, _) => true);
+        await toServer.AuthenticateAsClientAsync("localhost");
         await using var toClient = new SslStream(client.GetStream());
         await toClient.AuthenticateAsServerAsync(certificate);
         await Task.WhenAny(toClient.CopyToAsync(toServer), toServer.CopyToAsync(toClient));
