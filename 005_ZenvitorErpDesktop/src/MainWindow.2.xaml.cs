@@ -253,9 +253,7 @@ public partial class MainWindow : Window
         EntityDetailView entity => entity.ViewModel.IsSaving
             || Descendants<EntityHistoryView>(entity).Any(history => history.IsSaving),
 #endif
-#if AREA_HOTEL
         HotelOperationsView view => view.IsSaving,
-#endif
 #if AREA_TREASURY
         RubricDetailView view => view.IsSaving,
 #endif
@@ -461,7 +459,7 @@ public partial class MainWindow : Window
     }
 #endif
 
-#if AREA_TREASURY && AREA_DOCUMENTS && AREA_HOTEL
+#if AREA_TREASURY && AREA_DOCUMENTS
     private async Task PrepareTreasuryNoteAsync(string kind, int? origin, int version)
     {
         if (version != ViewModel.ContextVersion ||

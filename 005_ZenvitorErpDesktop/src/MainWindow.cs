@@ -116,7 +116,7 @@ public partial class MainWindow : Window
             return true;
         }
 #endif
-#if AREA_HOTEL && AREA_DOCUMENTS
+#if AREA_DOCUMENTS
         if (target == "Hotelaria" && _operatorConnection?.Hotel is { } hotel)
         {
             HotelOperationsView view = new(hotel, ViewModel.Source) { PrintStore = ActivePrintStore };
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
             view.InvoiceRequested += async invoiceNumber =>
             {
                 IDocumentOperationsService documents = _operatorConnection.Documents;
-                await OpenDocumentEditorAsync(documents, DocumentKey.CommittedInvoice(invoiceNumber));
+                await OpenDocumentEditorAsync(documents, DocumentKey.Legacy(invoiceNumber));
             };
             view.ReceptionDraftRequested += async key =>
             {
@@ -139,7 +139,7 @@ public partial class MainWindow : Window
                 await OpenDocumentEditorAsync(documents, DocumentKey.Draft(key));
             };
             await ViewModel.OpenDetailTabAsync(target, "Hotelaria", "Hotel", view,
-                () => version == ViewModel.ContextVersion && !view.IsBusy,
+                () => version == ViewModel.ContextVersion && !view.IsSaving,
                 view.Dispose,
                 view.RefreshAsync);
             return true;
@@ -197,6 +197,28 @@ public partial class MainWindow : Window
         }
 #endif
         return false;
+    }
+
+    /// <summary>
+    /// Hands the reception to the legacy program only if the bill still matches the reviewed
+    /// preview. Any mismatch throws HotelOperationException with a user-facing message, and nothing
+    /// is opened.
+    /// </summary>
+    private async Task OpenLegacyReceptionAsync(HotelReceptionPreview reviewed, OperationalCompanyProfile company, CancellationToken token)
+    {
+        // The company must still be the active one, with its hotel service. An authenticated
+        // profile is also required because its Id is passed to the issuer.
+        if (!ReferenceEquals(_activeCompany, company) || _operatorConnection?.Hotel is not { } hotel
+            || await _operatorConnection.Operators.GetProfileAsync(token) is not { } actor)
+            throw new HotelOperationException("Autentique o operador para emitir no VB6.");
+        // Re-reads the preview instead of trusting the reviewed one, because the stay's bill
+        // may have changed while the user was looking at it.
+        var current = await hotel.GetReceptionPreviewAsync(reviewed.Stay.Id, reviewed.BillingEntityId, token);
+        if (!current.CanPrepare || current.Snapshot != reviewed.Snapshot)
+            throw new HotelOperationException("A conta mudou. Volte a abrir o fecho e confira o total.");
+        // Checked again because the awaits above leave time for the active company to change.
+        if (!ReferenceEquals(_activeCompany, company)) throw new HotelOperationException("A empresa activa mudou.");
+        await new LegacyHotelReceptionIssuer(company.Profile).OpenAsync(current, actor.Id, token);
     }
 
 #if AREA_DOCUMENTS

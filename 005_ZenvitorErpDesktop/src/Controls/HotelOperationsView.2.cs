@@ -7,17 +7,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using Zenvitor.Erp.Application.Commercial;
 using Zenvitor.Erp.Application.Operations;
-using Zenvitor.Erp.Application.Printing;
-using Zenvitor.Erp.Desktop.Views;
-using Zenvitor.Erp.Desktop.Services;
 
 namespace Zenvitor.Erp.Desktop.Controls;
 
 internal sealed partial class HotelOperationsView : UserControl, IDisposable
 {
-    private Task EditStay(HotelStay? original, HotelRoom? room = null, DateTime? date = null, bool block = false)
+    private Task EditStay(HotelStay? original = null, HotelRoom? room = null, DateTime? date = null, bool block = false)
     {
         // Ignored while the board is missing, still loading or already saving, so no second form
         // or save can start.
@@ -32,7 +28,7 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
         // Only an in-house stay that is neither locked nor billed qualifies. original is known
         // non-null here once the status test passes.
         var canMove = !block && _board.Access.Move
-            && original?.Status == HotelStayStatus.InHouse && original.Locked == false && original.Billed == false;
+            && original?.Status == HotelStayStatus.CheckedIn && original.Locked == false && original.Billed == false;
         // && binds tighter than ||, so this returns when a new stay cannot be saved, or when the
         // user can neither save, move nor view stays, lists or accounts. Any other case opens the
         // form, read-only if needed.
@@ -51,43 +47,31 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
         };
         var form = new HotelForm(Owner, original is null ? block ? "Bloquear quarto" : "Nova reserva"
             : block ? $"Bloqueio #{value.Id}" : $"Ficha de reserva · Fólio #{value.Id}");
+        var editor = new StayEditor { view = this, board = _board, original = original, value = value, block = block, form = form };
         if (!block)
         {
             form.UseReservationLayout();
             form.UseSection(HotelReservationSection.Identity);
             form.Row("Reserva", OperationsUi.Text(value.ReservationId > 0 ? $"#{value.ReservationId}" : "Nova", 14), null);
         }
-        // Rooms flagged Blocked are excluded, so a stay in such a room opens with no room selected
-        // and must pick one before saving.
-        var rooms = _board.Rooms.Where(item => !item.Blocked).ToArray();
-        var roomChoice = form.Choice("Quarto", rooms, rooms.FirstOrDefault(item => item.Id == value.RoomId), "Display");
+        var rooms = _board.Rooms.Where(editor.CanPick).ToArray();
+        var roomChoice = editor.roomBox = form.Choice("Quarto", rooms, rooms.FirstOrDefault(editor.IsCurrentRoom), "Display");
         if (!block)
         {
             form.Row("Estado", OperationsUi.Text(value.StatusName, 14),
-                value.Status == HotelStayStatus.InHouse ? "#DCF5E4" : "#E8F1F8");
+                value.Status == HotelStayStatus.CheckedIn ? "#DCF5E4" : "#E8F1F8");
             form.UseSection(HotelReservationSection.Dates);
         }
-        var arrival = form.Date("Check-in", value.CheckIn);
-        var departure = form.Date("Check-out", value.CheckOut);
-        HotelEntitySearch? guest = null, company = null;
-        HotelStayDurationEditor? durationEditor = null;
-        TextBox? adults = null;
-        TextBox? children = null;
-        TextBox? price = null;
-        TextBox? reference = null;
-        ComboBox? tariff = null;
-        ComboBox? tier = null;
-        DatePicker? confirmed = null;
-        CheckBox? transfer = null, bed = null;
-        Func<Task>? refreshAccountSummary = null;
+        var arrival = editor.arrival = form.Date("Check-in", value.CheckIn);
+        var departure = editor.departure = form.Date("Check-out", value.CheckOut);
         if (!block)
         {
-            confirmed = form.Date("Confirmação", value.Confirmation);
+            editor.confirmed = form.Date("Confirmação", value.Confirmation);
             form.UseSection(HotelReservationSection.Occupancy);
-            durationEditor = new HotelStayDurationEditor(arrival, departure, canSave || canMove);
-            form.Row("Noites", durationEditor, null);
-            adults = form.Input("Adultos", value.Adults, 2);
-            children = form.Input("Crianças", value.Children, 2);
+            editor.durationEditor = new HotelStayDurationEditor(arrival, departure, canSave || canMove);
+            form.Row("Noites", editor.durationEditor, null);
+            editor.adults = form.Input("Adultos", value.Adults, 2);
+            editor.children = form.Input("Crianças", value.Children, 2);
             form.UseSection(HotelReservationSection.Rate);
             // "Sem tarifa" is always the first entry with Id 0. Board tariffs with Id 0 are
             // dropped so that Id is not listed twice.
@@ -96,86 +80,63 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
             // Otherwise, or when there is none, the stay's own tariff is preselected.
             var defaultTariff = original is null
                 ? tariffs.FirstOrDefault(item => item.Name.Equals("NORMAL", StringComparison.OrdinalIgnoreCase)) : null;
-            tariff = form.Choice("Tarifa", tariffs, defaultTariff ?? tariffs.FirstOrDefault(item => item.Id == value.TariffId), "");
-            tier = form.Choice("Escalão de preço", new[] { 1, 2, 3 }, value.PriceTier, "");
-            price = form.Input("Diária base", value.NightlyRate, 24);
-            transfer = form.Check("Transfer", value.Transfer);
-            bed = form.Check("Cama extra", value.ExtraBed);
+            var tariff = editor.tariff = form.Choice("Tarifa", tariffs, defaultTariff ?? tariffs.FirstOrDefault(editor.IsCurrentTariff), "");
+            var tier = editor.tier = form.Choice("Escalão de preço", new[] { 1, 2, 3 }, value.PriceTier, "");
+            var price = editor.price = form.Input("Diária base", value.NightlyRate, 24);
+            editor.transfer = form.Check("Transfer", value.Transfer);
+            editor.bed = form.Check("Cama extra", value.ExtraBed);
             form.UseSection(HotelReservationSection.Finance);
-            var dailyRate = OperationsUi.Text(string.Empty, 13);
-            var lodging = OperationsUi.Text(string.Empty, 13);
-            var dailyVat = OperationsUi.Text(string.Empty, 13);
-            var dailyGross = OperationsUi.Text(string.Empty, 13);
+            var rates = new StayRatePreview { editor = editor };
+            var dailyRate = rates.dailyRate = OperationsUi.Text(string.Empty, 13);
+            var lodging = rates.lodging = OperationsUi.Text(string.Empty, 13);
+            var dailyVat = rates.dailyVat = OperationsUi.Text(string.Empty, 13);
+            var dailyGross = rates.dailyGross = OperationsUi.Text(string.Empty, 13);
             form.Row("Diária", dailyRate, null);
             form.Row("IVA por diária", dailyVat, null);
             form.Row("Diária com IVA", dailyGross, null);
             form.Row("Alojamento", lodging, null);
-            TextBox? account = null;
             if (original is not null && _board.Access.ViewAccounts)
             {
-                var extras = OperationsUi.Text(string.Empty, 13);
+                var account = new StayAccountPreview { rates = rates };
+                var extras = account.extras = OperationsUi.Text(string.Empty, 13);
                 extras.Text = "A carregar…";
-                var tourism = OperationsUi.Text(string.Empty, 13);
-                var credits = OperationsUi.Text(string.Empty, 13);
-                var balance = OperationsUi.Text(string.Empty, 17);
+                var tourism = account.tourism = OperationsUi.Text(string.Empty, 13);
+                var credits = account.credits = OperationsUi.Text(string.Empty, 13);
+                var balance = account.balance = OperationsUi.Text(string.Empty, 17);
                 balance.FontWeight = FontWeights.SemiBold;
                 form.Row("Consumos", extras, "#FCECEF");
                 form.Row("Taxa de turismo", tourism, null);
                 form.Row("Créditos", credits, "#EEF2F6");
                 form.Row("Saldo da conta", balance, "#DCF5E4");
-                var recent = new StackPanel();
+                var recent = account.recent = new StackPanel();
                 form.Row("Últimos consumos", recent, null);
-                // The summary is fetched when the form loads. The text updates go through the
-                // owner's dispatcher so the controls are touched on the UI thread.
-                refreshAccountSummary = async () =>
-                {
-                    var summary = await _service.AccountSummaryAsync(original.Id);
-                    Owner.Dispatcher.Invoke(() =>
-                    {
-                        extras.Text = summary.Extras.ToString("N2");
-                        tourism.Text = summary.Tourism.ToString("N2");
-                        credits.Text = summary.Credits.ToString("N2");
-                        balance.Text = summary.Balance.ToString("N2");
-                        recent.Children.Clear();
-                        // An empty consumption list still shows a single placeholder line.
-                        var lines = summary.Recent.Count != 0
-                            ? summary.Recent.Select(line => $"{line.Date:dd/MM}  {line.Description}  ·  {line.Amount:N2}")
-                            : Enumerable.Repeat("Sem consumos registados.", 1);
-                        foreach (var line in lines)
-                            recent.Children.Add(OperationsUi.Text(line, 12,
-                                OperationsUi.Muted, wrap: true));
-                    });
-                };
-                form.Loaded += async (_, _) => await refreshAccountSummary();
+                // The summary is fetched when the form loads.
+                editor.refreshAccountSummary = account.RefreshAsync;
+                form.Loaded += editor.RefreshAccount;
             }
-            // The rate is not computed on screen. Changing room, tariff, tier, dates or base rate
-            // only shows a notice that the save will calculate it. The room notice appears only
-            // when the choice differs from the stay's current room.
-            roomChoice.SelectionChanged += (_, _) =>
-            {
-                if ((roomChoice.SelectedItem as HotelRoom)?.Id is { } roomId && roomId != value.RoomId)
-                    form.StatusText = "O tarifário e a diária serão calculados ao gravar.";
-            };
-            tariff.SelectionChanged += (_, _) => form.StatusText = "O tarifário e a diária serão calculados ao gravar.";
-            tier.SelectionChanged += (_, _) => form.StatusText = "O tarifário e a diária serão calculados ao gravar.";
-            arrival.SelectedDateChanged += (_, _) => form.StatusText = "O tarifário e a diária serão calculados ao gravar.";
-            departure.SelectedDateChanged += (_, _) => form.StatusText = "O tarifário e a diária serão calculados ao gravar.";
-            price.TextChanged += (_, _) => form.StatusText = "O tarifário e a diária serão calculados ao gravar.";
+            // Room, tariff and tier set the base rate from the board's prices; the dates and the
+            // base rate redraw the rate preview.
+            roomChoice.SelectionChanged += editor.RoomChanged;
+            tariff.SelectionChanged += editor.TariffChanged;
+            tier.SelectionChanged += editor.TierChanged;
+            arrival.SelectedDateChanged += rates.ArrivalChanged;
+            departure.SelectedDateChanged += rates.DepartureChanged;
+            price.TextChanged += rates.PriceChanged;
             if (original is null)
-                form.StatusText = "O tarifário e a diária serão calculados ao gravar.";
+                editor.UpdatePrice();
+            rates.Update();
             form.UseSection(HotelReservationSection.Guest);
-            guest = new HotelEntitySearch(form, _service, "Hóspede", value.Guest, value.GuestId, canSave);
-            company = new HotelEntitySearch(form, _service, "Empresa", value.Company, value.CompanyId, canSave);
+            var guest = editor.guest = new HotelEntitySearch(form, _service, "Hóspede", value.Guest, value.GuestId, canSave);
+            var company = editor.company = new HotelEntitySearch(form, _service, "Empresa", value.Company, value.CompanyId, canSave);
             form.Row("Hóspede", guest, null);
             form.Row("Empresa", company, null);
         }
-        var notes = form.Input(block ? "Motivo" : "Observações", value.Notes, 4000, true);
+        editor.notes = form.Input(block ? "Motivo" : "Observações", value.Notes, 4000, true);
         if (!block)
-            reference = form.Input("Referência", value.Reference, 30);
-        Func<HotelReservationDetailsInput?>? readReservationDetails = null;
+            editor.reference = form.Input("Referência", value.Reference, 30);
         // The extra reservation fields are offered and saved only when a new stay is created.
         if (!block && original is null)
-            readReservationDetails = ReservationFields(form, value.ReservationDetails);
+            editor.readReservationDetails = ReservationFields(form, value.ReservationDetails);
         if (!block && original is not null)
         {
             form.Row("Origem", OperationsUi.Text(value.Origin, 13), null);
@@ -192,30 +153,26 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
         if (original is not null)
         {
             if (!block && _board.Access.ViewAccounts)
-                form.Action("Conta e consumos", () => _ = ShowCharges(value, Owner));
-            // An account can be closed only for a departed stay whose check-out is today or
+                form.Action("Conta e consumos", editor.OpenCharges);
+            // An account can be closed only for a checked-out stay whose check-out is today or
             // earlier and that is neither billed nor locked.
-            if (!block && _board.Access.CloseAccounts && value.Status == HotelStayStatus.Departed
+            if (!block && _board.Access.CloseAccounts && value.Status == HotelStayStatus.CheckedOut
                 && value.CheckOut <= HotelCalendar.Today && !value.Billed && !value.Locked)
-                form.Action("Fechar conta", () => _ = CheckoutAsync(value));
+                form.Action("Fechar conta", editor.OpenReception);
             if (value.InvoiceId > 0)
-                form.Action($"Documento #{value.InvoiceId}",
-                    () => _commercial?.Open(value.InvoiceId));
+                form.Action($"Documento #{value.InvoiceId}", editor.OpenInvoice);
             if (!block && _board.Access.Print && CanPrintVoucher(value))
-                form.Action("Imprimir voucher", () => _ = PrintVoucherAsync(value));
+                form.Action("Imprimir voucher", editor.PrintVoucher);
             if (_board.Access.ViewStays)
-                form.Action("Histórico", () => _ = ShowHistory(value, Owner));
+                form.Action("Histórico", editor.OpenHistory);
         }
         // The in-house path wins over canSave. Every field but check-out is read-only, and saving
-        // sends the new departure and the notes to MoveInHouseAsync. A cleared check-out falls
-        // back to the stay's current one.
+        // moves the check-out alone.
         if (canMove)
         {
-            var current = original!;
+            var current = new CheckOutEditor { editor = editor, current = original };
             form.SetReadOnlyExcept(departure);
-            var checkOut = current.CheckOut;
-            form.Submit(() => { }, error => SaveAsync(ct => _service.MoveInHouseAsync(current, departure.SelectedDate ?? checkOut,
-                    notes.Text, ct), "Reserva actualizada.", error), "Guardar", ShortcutAction.Save);
+            form.Submit(current.Apply, current.Save, "Guardar", ShortcutAction.Save);
             return Task.CompletedTask;
         }
         if (!canSave)
@@ -223,103 +180,7 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
             form.ShowReadOnly();
             return Task.CompletedTask;
         }
-        form.Submit(() => { }, error => SaveAsync(async ct =>
-        {
-            var start = HotelForm.SelectedDate(arrival, "Indique o check-in.");
-            var end = HotelForm.SelectedDate(departure, "Indique o check-out.");
-            // At least one night is required: check-out on the check-in date is rejected.
-            if (end <= start)
-                throw new ArgumentException("O check-out deve ser posterior ao check-in.");
-            if (end.Date > DateTime.MaxValue.Date)
-                throw new ArgumentException("O check-out excede o intervalo suportado pelo calendário operacional.");
-            if (block)
-            {
-                var selected = HotelForm.Selected<HotelRoom>(roomChoice, "Seleccione um quarto.");
-                value.RoomId = selected.Id;
-                value.CheckIn = start;
-                value.CheckOut = end;
-                value.Notes = notes.Text.Trim();
-                // The block reason must have at least three characters after trimming.
-                if (value.Notes.Length < 3) throw new ArgumentException("Indique o motivo do bloqueio.");
-                await (original is null ? _service.AddBlockAsync(value, ct) : _service.UpdateBlockAsync(value, ct));
-                return;
-            }
-            // The hotel currency falls back to the Angola code when the board has none.
-            var currency = _board.HotelCurrency?.Code ?? HotelCurrencyInfo.Angola.Code;
-            var amount = ParseMoney(HotelForm.RequiredText(price!, "Diária base"), "Diária base", currency);
-            HotelGuestSelection? hotelGuest = guest!.SelectedId is { } guestId
-                ? new(guestId, guest.Text) : null;
-            HotelCompanySelection? hotelCompany;
-            if (company!.SelectedId is { } companyId)
-                hotelCompany = new(companyId, company.Text);
-            else
-            {
-                // Typed company text with no search match is kept as a name-only company with a
-                // null id. Blank text means no company.
-                var companyName = company.Text;
-                hotelCompany = string.IsNullOrWhiteSpace(companyName)
-                    ? null : new HotelCompanySelection(null, companyName);
-            }
-            var tariffId = HotelForm.Selected<HotelTariff>(tariff!, "Seleccione uma tarifa.").Id;
-            // Only a change to a real tariff on an existing stay asks for confirmation, because it
-            // reprices the nightly rate and the dated charges. Declining aborts the whole save
-            // through OperationCanceledException.
-            if (original is not null && tariffId > 0 && tariffId != value.TariffId
-                && !Owner.Confirm("Alterar tarifa",
-                    "A alteração da tarifa recalcula o valor da diária e todos os consumos por data.", "Recalcular"))
-            {
-                throw new OperationCanceledException();
-            }
-            var voidInvoice = false;
-            // On a folio with an issued document, changes to fiscal fields are refused outright.
-            // Any other change requires the user to agree to void the document, which is marked
-            // void before the stay is saved.
-            if (original?.InvoiceId > 0)
-            {
-                if (ChangedReservationFiscalField(value))
-                    throw new ArgumentException("O documento emitido do folio pertence a outro beneficiario: emita uma nota de credito antes de alterar o beneficiario, hospede ou identificacao fiscal.");
-                voidInvoice = Owner.AskYesNo("Fólio com documento",
-                    $"Este folio tem o documento #{original.InvoiceId} emitido. A actualizacao exige anular primeiro o documento; em seguida pode recalcular a estadia.", "Anular documento");
-                if (!voidInvoice)
-                    throw new OperationCanceledException();
-                _commercial?.MarkVoid(original.InvoiceId);
-            }
-            // A blank guest is stored as "Sem hóspede". The status is never changed here: existing
-            // stays keep theirs, and new ones start as Reserved.
-            var stay = new HotelStay
-            {
-                Id = original?.Id ?? 0,
-                RoomId = HotelForm.Selected<HotelRoom>(roomChoice, "Seleccione um quarto.").Id,
-                GuestId = hotelGuest?.Id,
-                Guest = hotelGuest?.Name ?? (guest.Text.Length == 0 ? "Sem hóspede" : guest.Text),
-                TariffId = tariffId,
-                TariffName = HotelForm.Selected<HotelTariff>(tariff!, "Seleccione uma tarifa.").Name,
-                TariffBlocked = HotelForm.Selected<HotelTariff>(tariff!, "Seleccione uma tarifa.").Blocked,
-                PriceTier = HotelForm.Selected<int>(tier!, "Seleccione um escalão."),
-                Room = roomChoice.SelectedItem is HotelRoom selectedRoom ? selectedRoom.Number : "",
-                CheckIn = start,
-                CheckOut = end,
-                Status = original?.Status ?? value.Status,
-                Adults = HotelForm.Integer(adults!, "Adultos"),
-                Children = HotelForm.Integer(children!, "Crianças"),
-                CompanyId = hotelCompany?.Id,
-                Company = hotelCompany?.Name ?? "",
-                NightlyRate = amount,
-                Transfer = transfer!.IsChecked == true,
-                ExtraBed = bed!.IsChecked == true,
-                Notes = notes.Text.Trim(),
-                Reference = reference!.Text.Trim(),
-            };
-            var savedId = await (original is null ? _service.AddStayAsync(stay, ct) : _service.UpdateStayAsync(stay, ct));
-            // The folio update is announced only when a document was voided and the save returned
-            // an id.
-            if (voidInvoice && savedId > 0 && original is not null)
-                await _service.AnnounceFolioUpdateAsync(original.InvoiceId, savedId, ct);
-            if (readReservationDetails is not null)
-                await _service.SaveReservationDetailsAsync(savedId, readReservationDetails(), ct);
-            // The confirmation date is saved on every save, including when it is cleared.
-            await _service.SaveConfirmationAsync(savedId, confirmed!.SelectedDate, ct);
-        }, original is null ? "Reserva criada." : "Fólio actualizado.", error), "Guardar", ShortcutAction.Save);
+        form.Submit(editor.Apply, editor.Save, "Guardar", ShortcutAction.Save);
         return Task.CompletedTask;
     }
 
@@ -347,14 +208,14 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
                 // A pending stay toggles between Reserved and Confirmed.
                 AddAction(menu, stay.Status == HotelStayStatus.Reserved ? "Confirmar reserva" : "Voltar a reservado",
                     () => _ = ChangeState(stay, stay.Status == HotelStayStatus.Reserved ? HotelStayStatus.Confirmed : HotelStayStatus.Reserved));
-                AddAction(menu, "Check-in", () => _ = ChangeState(stay, HotelStayStatus.InHouse));
+                AddAction(menu, "Check-in", () => _ = ChangeState(stay, HotelStayStatus.CheckedIn));
                 AddAction(menu, "Anular reserva", () => _ = ChangeState(stay, HotelStayStatus.Cancelled));
             }
-            if (board.Access.ChangeStatus && stay.Status == HotelStayStatus.InHouse)
-                AddAction(menu, "Check-out", () => _ = ChangeState(stay, HotelStayStatus.Departed));
+            if (board.Access.ChangeStatus && stay.Status == HotelStayStatus.CheckedIn)
+                AddAction(menu, "Check-out", () => _ = ChangeState(stay, HotelStayStatus.CheckedOut));
             // Offered to users with Move or Swap access. Swapping requires both rights and a
             // movable stay.
-            if ((board.Access.Move || board.Access.Swap) && (stay.CanMove || stay.Status == HotelStayStatus.InHouse))
+            if ((board.Access.Move || board.Access.Swap) && (stay.CanMove || stay.Status == HotelStayStatus.CheckedIn))
                 AddAction(menu, "Mover / ajustar datas", () => _ = PlaceStay(stay));
             if (board.Access.Move && board.Access.Swap && stay.CanMove)
                 AddAction(menu, "Trocar com outra reserva", () => _ = SwapStays(stay));
@@ -362,7 +223,7 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
         if (board.Access.ViewAccounts && stay.Status != HotelStayStatus.Blocked)
             AddAction(menu, "Conta do quarto", () => _ = ShowCharges(stay, Owner));
         if (board.Access.Transfers && board.Access.EditStay && stay.Status is not (HotelStayStatus.Blocked or HotelStayStatus.Cancelled))
-            AddAction(menu, "Novo transfer", () => _ = EditTransfer(null, stay));
+            AddAction(menu, "Novo transfer", () => _ = OpenTransferAsync(null, stay));
         return menu;
     }
 
@@ -373,7 +234,7 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
     private async Task ChangeState(HotelStay stay, HotelStayStatus state)
     {
         var action = stay.Status == HotelStayStatus.Blocked ? "Desbloquear" : HotelCalendar.Label(state);
-        if ((state == HotelStayStatus.Departed || state == HotelStayStatus.Cancelled)
+        if ((state == HotelStayStatus.CheckedOut || state == HotelStayStatus.Cancelled)
             && !Confirm($"{action} o fólio #{stay.Id} no quarto {stay.RoomNumber}?", action))
             return;
         await SaveAsync(ct => _service.SetStatusAsync(stay, state, ct), $"Fólio #{stay.Id} actualizado.");
@@ -383,7 +244,7 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
     {
         if (_board is null) return;
         var form = new HotelForm(Owner, $"Mover reserva · Fólio #{stay.Id}");
-        var inHouse = stay.Status == HotelStayStatus.InHouse;
+        var inHouse = stay.Status == HotelStayStatus.CheckedIn;
         // In-house stays may only go to rooms that can host, others to rooms that can be reserved.
         // The current room is always listed so it stays preselected.
         var rooms = _board.Rooms.Where(room => (inHouse ? room.CanHost : room.CanReserve) || room.Id == stay.RoomId).ToArray();
@@ -441,52 +302,34 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
     {
         if (_board is null || _loading || IsSaving || original is null && !_board.Access.AddRoom) return Task.CompletedTask;
         var current = original ?? new HotelRoom();
+        var editor = new RoomEditor { view = this, original = original, current = current };
         var form = new HotelForm(Owner, original is null ? "Novo quarto" : "Quarto " + original.Number);
-        var number = form.Input("Número", current.Number, 20);
-        var group = form.Input("Grupo", current.GroupName, 50);
+        editor.number = form.Input("Número", current.Number, 20);
+        editor.group = form.Input("Grupo", current.GroupName, 50);
         var roomTypes = _board.RoomTypes;
-        var type = form.Choice("Tipologia", roomTypes, roomTypes.FirstOrDefault(row => row.Id == current.TypeId), "Name");
+        var type = editor.type = form.Choice("Tipologia", roomTypes, roomTypes.FirstOrDefault(editor.IsCurrentType), "Name");
         // "Sem estado" with Id 0 always leads the list; board states with Id 0 are dropped to
         // avoid a duplicate.
         var states = new[] { new HotelRoomState(0, "Sem estado", false, false, false) }.Concat(_board.RoomStates.Where(row => row.Id != 0)).ToArray();
-        var state = form.Choice("Estado físico", states, states.FirstOrDefault(row => row.Id == current.StateId), "Name");
-        var beds = form.Input("Camas", current.Beds, 2);
-        var adults = form.Input("Adultos", current.Adults, 2);
-        var children = form.Input("Crianças", current.Children, 2);
-        var price1 = form.Input("PVP 1", current.Price1, 24);
-        var price2 = form.Input("PVP 2", current.Price2, 24);
-        var price3 = form.Input("PVP 3", current.Price3, 24);
-        var phone = form.Input("Telefone", current.Phone, 25);
-        var rubric = form.Input("Rubrica", current.Rubric, 20);
-        var notes = form.Input("Observações", current.Notes, 4000, true);
+        editor.state = form.Choice("Estado físico", states, states.FirstOrDefault(editor.IsCurrentState), "Name");
+        editor.beds = form.Input("Camas", current.Beds, 2);
+        editor.adults = form.Input("Adultos", current.Adults, 2);
+        editor.children = form.Input("Crianças", current.Children, 2);
+        editor.price1 = form.Input("PVP 1", current.Price1, 24);
+        editor.price2 = form.Input("PVP 2", current.Price2, 24);
+        editor.price3 = form.Input("PVP 3", current.Price3, 24);
+        editor.phone = form.Input("Telefone", current.Phone, 25);
+        editor.rubric = form.Input("Rubrica", current.Rubric, 20);
+        editor.notes = form.Input("Observações", current.Notes, 4000, true);
         form.Row("Limpeza", OperationsUi.Text(current.LastCleaned is { } time ? $"{current.Cleaning} · {time:dd/MM/yyyy HH:mm}" : "Sem registo de limpeza", 13), null);
         if (original is not null && !_board.Access.EditRoom)
         {
             form.ShowReadOnly();
             return Task.CompletedTask;
         }
-        // Picking a type that IsLodging accepts resets the physical state to the board's ready
-        // state.
-        type.SelectionChanged += (_, _) =>
-        {
-            if ((type.SelectedItem as HotelRoomType)?.Id is { } typeId && IsLodging(typeId))
-                state.SelectedItem = states.FirstOrDefault(row => row.Id == _board.ReadyRoomStateId);
-        };
-        form.Submit(() => { }, error => SaveAsync(async ct =>
-        {
-            var selectedType = HotelForm.Selected<HotelRoomType>(type, "Seleccione uma tipologia.");
-            var selectedState = HotelForm.SelectedOrNull<HotelRoomState>(state);
-            // Only PVP 1 is required. The cleaning status and time are carried over unchanged.
-            var room = new HotelRoom(current.Id, HotelForm.RequiredText(number, "Número"), group.Text,
-                selectedType.Id, HotelForm.Integer(beds, "Camas"), HotelForm.Integer(adults, "Adultos"), HotelForm.Integer(children, "Crianças"),
-                ParseMoney(HotelForm.RequiredText(price1, "PVP 1"), "PVP 1"), ParseMoney(price2.Text, "PVP 2"), ParseMoney(price3.Text, "PVP 3"),
-                selectedType.Name, selectedType.Color, false, 0, notes.Text.Trim(), phone.Text.Trim(), rubric.Text.Trim(), _board.HotelCurrency?.Code ?? HotelCurrencyInfo.Angola.Code,
-                current.Cleaning, current.LastCleaned, selectedState?.Id, selectedState?.Name ?? "");
-            if (original is null)
-                await _service.AddRoomAsync(room, ct);
-            else
-                await _service.UpdateRoomAsync(room, ct);
-        }, original is null ? "Quarto criado." : "Quarto actualizado.", error), "Guardar", ShortcutAction.Save);
+        // Picking a type fills in its beds, adults and children.
+        type.SelectionChanged += editor.TypeChanged;
+        form.Submit(editor.Apply, editor.Save, "Guardar", ShortcutAction.Save);
         return Task.CompletedTask;
     }
 

@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.Windows.Input;
 using Microsoft.Win32;
 using Zenvitor.Erp.Application.Operations;
-using Zenvitor.Erp.Desktop.Dialogs;
 
 namespace Zenvitor.Erp.Desktop.Controls;
 
@@ -28,17 +27,17 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
         OperationsUi.Column(grid, "Estado", nameof(HotelTransfer.State), width: 100);
         if (board.Access.EditStay)
         {
-            tools.Children.Add(DesktopShortcuts.WithShortcut(Button("Novo transfer", async () => await EditTransfer(), primary: true), ShortcutAction.New));
+            tools.Children.Add(DesktopShortcuts.WithShortcut(Button("Novo transfer", async () => await OpenTransferAsync(null, null), primary: true), ShortcutAction.New));
             tools.Children.Add(DesktopShortcuts.WithShortcut(Button("Editar", async () =>
             {
-                if (grid.SelectedItem is HotelTransfer transfer) await EditTransfer(transfer);
+                if (grid.SelectedItem is HotelTransfer transfer) await OpenTransferAsync(transfer, null);
             }), ShortcutAction.Edit));
             tools.Children.Add(Button("Concluir", async () =>
             {
                 if (grid.SelectedItem is HotelTransfer transfer && !transfer.Completed)
                     await SaveAsync(ct => _service.SaveTransferAsync(transfer with { Completed = true }, transfer, ct), "Transfer concluído.");
             }));
-            grid.MouseDoubleClick += async (_, e) => { if (e.OriginalSource is DependencyObject source && SourceRow(source) is HotelTransfer transfer) await EditTransfer(transfer); };
+            grid.MouseDoubleClick += async (_, e) => { if (e.OriginalSource is DependencyObject source && SourceRow(source) is HotelTransfer transfer) await OpenTransferAsync(transfer, null); };
         }
         var search = _search.Text.Trim();
         grid.ItemsSource = board.Transfers.Where(row => Matches(search, row.Guest, row.Room, row.Origin, row.Destination)).ToArray();
@@ -50,16 +49,16 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
         var today = HotelCalendar.Today;
         var inHouse = board.TodayStays.Where(static stay => stay.Status == HotelStayStatus.CheckedIn).ToArray();
         var liveRooms = board.Rooms.Where(static room => room.CanReserve || room.CanHost).Select(static room => room.Id).ToHashSet();
-        var todayArrivals = board.TodayStays.Where(stay => stay.Status == HotelStayStatus.Booked && stay.CheckIn == today).ToArray();
+        var todayArrivals = board.TodayStays.Where(stay => stay.IsPending && stay.CheckIn == today).ToArray();
         var todayDepartures = inHouse.Where(stay => stay.CheckOut == today).ToArray();
         var blockedToday = board.TodayStays.Where(stay => stay.Status == HotelStayStatus.Blocked && stay.CheckIn <= today && stay.CheckOut > today)
             .Select(static stay => stay.RoomId).ToHashSet();
         var occupiedToday = inHouse.Select(static stay => stay.RoomId).ToHashSet();
-        var unavailable = board.TodayStays.Where(stay => (stay.Status is HotelStayStatus.Booked or HotelStayStatus.Blocked) && stay.CheckIn <= today && stay.CheckOut > today)
+        var unavailable = board.TodayStays.Where(stay => (stay.IsPending || stay.Status == HotelStayStatus.Blocked) && stay.CheckIn <= today && stay.CheckOut > today)
             .Select(static stay => stay.RoomId).ToHashSet();
         unavailable.UnionWith(occupiedToday);
         int NightsInPeriod(HotelStay stay) => Math.Max(0, ((stay.CheckOut < _end ? stay.CheckOut : _end) - (stay.CheckIn > _start ? stay.CheckIn : _start)).Days);
-        var nightly = board.Stays.Where(static stay => stay.Status is not HotelStayStatus.Cancelled and not HotelStayStatus.NoShow)
+        var nightly = board.Stays.Where(static stay => stay.Status is not HotelStayStatus.Cancelled and not HotelStayStatus.Blocked)
             .Select(stay => (Stay: stay, Nights: NightsInPeriod(stay))).ToArray();
         var roomNightsSold = nightly.Sum(static item => item.Nights);
         var accommodationSales = nightly.Sum(static item => item.Stay.NightlyRate * item.Nights);
@@ -69,23 +68,24 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
         var availableRoomNights = liveRooms.Count * (_end - _start).Days - blockedRoomNights;
         Dictionary<int, string> roomTypes = board.Rooms.ToDictionary(static room => room.Id, static room => room.TypeName);
         var wrap = new WrapPanel { Margin = new Thickness(0, 8, 0, 8) };
-        Card("Ocupação hoje", liveRooms.Count == 0 ? "—" : ((decimal)occupiedToday.Count(liveRooms.Contains) / liveRooms.Count).ToString("P1", OperationsUi.Culture));
-        Card("Disponíveis hoje", liveRooms.Count(id => !unavailable.Contains(id)).ToString());
-        Card("Bloqueados hoje", blockedToday.Count.ToString());
-        Card("Hóspedes em casa", inHouse.Sum(static stay => stay.Adults + stay.Children).ToString());
-        Card("Chegadas e saídas previstas", $"{todayArrivals.Length} / {todayDepartures.Length}");
-        Card("Alojamento previsto · sem impostos", accommodationSales.ToString("N2", OperationsUi.Culture));
-        Card("Diária média (ADR)", roomNightsSold == 0 ? "—" : (accommodationSales / roomNightsSold).ToString("N2", OperationsUi.Culture));
-        Card("Receita por quarto disponível (RevPAR)", availableRoomNights == 0 ? "—" : (accommodationSales / availableRoomNights).ToString("N2", OperationsUi.Culture));
+        var summary = new SummaryContext { view = this, wrap = wrap };
+        summary.Card("Ocupação hoje", liveRooms.Count == 0 ? "—" : ((decimal)occupiedToday.Count(liveRooms.Contains) / liveRooms.Count).ToString("P1", OperationsUi.Culture));
+        summary.Card("Disponíveis hoje", liveRooms.Count(id => !unavailable.Contains(id)).ToString());
+        summary.Card("Bloqueados hoje", blockedToday.Count.ToString());
+        summary.Card("Hóspedes em casa", inHouse.Sum(static stay => stay.Adults + stay.Children).ToString());
+        summary.Card("Chegadas e saídas previstas", $"{todayArrivals.Length} / {todayDepartures.Length}");
+        summary.Card("Alojamento previsto · sem impostos", accommodationSales.ToString("N2", OperationsUi.Culture));
+        summary.Card("Diária média (ADR)", roomNightsSold == 0 ? "—" : (accommodationSales / roomNightsSold).ToString("N2", OperationsUi.Culture));
+        summary.Card("Receita por quarto disponível (RevPAR)", availableRoomNights == 0 ? "—" : (accommodationSales / availableRoomNights).ToString("N2", OperationsUi.Culture));
 
         var panel = new StackPanel();
         panel.Children.Add(wrap);
         panel.Children.Add(OperationsUi.Text($"Operação de {today:dd/MM/yyyy}", 18));
         panel.Children.Add(OperationsUi.Text($"{inHouse.Count(stay => stay.CheckOut < today)} check-outs em atraso  ·  { board.Rooms.Count(static room => room.NeedsCleaning) } quartos por limpar", 14));
         var columns = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
-        var operations = new StackPanel { MinWidth = 325, Margin = new Thickness(0, 0, 28, 0) };
-        OperationLists("Check-ins seguintes", todayArrivals);
-        OperationLists("Check-outs seguintes", todayDepartures);
+        var operations = summary.operations = new StackPanel { MinWidth = 325, Margin = new Thickness(0, 0, 28, 0) };
+        summary.Section("Check-ins seguintes", todayArrivals);
+        summary.Section("Check-outs seguintes", todayDepartures);
         columns.Children.Add(operations);
         var map = new StackPanel();
         map.Children.Add(OperationsUi.Text("Alojamento por tipologia no período", 18));
@@ -96,6 +96,7 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
         return new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
+#if AREA_DOCUMENTS
     private void PrintStays(HotelStay[] stays)
     {
         if (_disposed || _loading || _board?.Access.Print != true) return;
@@ -114,6 +115,7 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
                 $"#{stay.Id}  {stay.RoomNumber}  {stay.CheckIn:dd/MM/yyyy} – {stay.CheckOut:dd/MM/yyyy}  {stay.StatusName}  {stay.Guest}"));
         }
     }
+#endif
 
     private void ExportStays(HotelStay[] stays)
     {

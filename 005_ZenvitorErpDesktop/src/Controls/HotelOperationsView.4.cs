@@ -23,7 +23,7 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
         toolbar.Children.Add(OperationsUi.Text(board.Access.Move ? "Arraste para mover. Use a margem direita do bloco para ajustar a saída." : "Cada bloco vai da entrada até à véspera da saída.", 12));
 
         var legend = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
-        foreach (var status in Enum.GetValues<HotelStayStatus>().Where(value => value != HotelStayStatus.Block))
+        foreach (var status in Enum.GetValues<HotelStayStatus>().Where(value => value != HotelStayStatus.Cancelled))
             legend.Children.Add(new Border { Background = StayColor(status), CornerRadius = new CornerRadius(4), Margin = new Thickness(0, 0, 6, 0), Padding = new Thickness(8, 3, 8, 3), Child = OperationsUi.Text(HotelCalendar.Label(status), 12, Brushes.White) });
 
         var panel = new DockPanel();
@@ -74,9 +74,9 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
 
         // byRoom holds only the stays that pass the filters and is what gets drawn. allByRoom
         // ignores the filters, so stays hidden by a filter still count for the free-room filter
-        // and for drop checks. Blocks are left out of both.
-        var byRoom = FilterStays(board).Where(stay => stay.Status != HotelStayStatus.Block).ToLookup(stay => stay.RoomId);
-        var allByRoom = board.Stays.Where(stay => stay.Status != HotelStayStatus.Block).ToLookup(stay => stay.RoomId);
+        // and for drop checks. Cancelled stays are left out of both.
+        var byRoom = FilterStays(board).Where(stay => stay.Status != HotelStayStatus.Cancelled).ToLookup(stay => stay.RoomId);
+        var allByRoom = board.Stays.Where(stay => stay.Status != HotelStayStatus.Cancelled).ToLookup(stay => stay.RoomId);
         var types = board.RoomTypes.ToDictionary(type => type.Id);
         var typeId = (_type.SelectedItem as HotelRoomType)?.Id ?? 0;
         var term = _search.Text.Trim();
@@ -135,7 +135,7 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
                 // A swap is confirmed first and then a room change for a checked-in guest.
                 // Cancelling either one saves nothing.
                 if (target is not null && !Confirm($"Trocar as posições dos fólios #{stay.Original.Id} e #{target.Original.Id}, conservando as noites de cada reserva?", "Trocar reservas")) return;
-                if (stay.Original.Status == HotelStayStatus.Checkin && stay.RoomId != stay.Original.RoomId && !Confirm($"Mudar o hóspede para {room.Number} a partir de hoje?", "Mudar quarto em check-in")) return;
+                if (stay.Original.Status == HotelStayStatus.CheckedIn && stay.RoomId != stay.Original.RoomId && !Confirm($"Mudar o hóspede para {room.Number} a partir de hoje?", "Mudar quarto em check-in")) return;
                 await SaveAsync(ct => _service.MoveAsync(stay, target, ct), target is null ? "Reserva actualizada." : "Reservas trocadas.");
             };
             foreach (var (stay, lane) in lanes) track.Children.Add(StayBar(board, room, stay, lane, track));
@@ -187,7 +187,7 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
         var resizing = false;
         // A checked-in stay can be dragged even when CanMove is false, as long as it is neither
         // locked nor billed.
-        var canDrag = board.Access.Move && (stay.CanMove || stay.Status == HotelStayStatus.Checkin && !stay.Locked && !stay.Billed);
+        var canDrag = board.Access.Move && (stay.CanMove || stay.Status == HotelStayStatus.CheckedIn && !stay.Locked && !stay.Billed);
         // A press within 9 px of the right edge resizes only when the real check-out is visible.
         // Otherwise the edge of the bar is just the clipped end of the map.
         bar.PreviewMouseLeftButtonDown += (_, e) => { if (!canDrag) return; press = e.GetPosition(track); resizing = stay.CheckOut <= _end && e.GetPosition(bar).X >= bar.Width - 9; };

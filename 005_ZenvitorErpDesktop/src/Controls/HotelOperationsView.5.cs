@@ -25,7 +25,7 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
         if (x < 0 || x >= track.ActualWidth) return null;
         DateTime day = DayAt(x);
         var stay = drag.Stay;
-        bool active = stay.Status == HotelStayStatus.Hosting;
+        bool active = stay.Status == HotelStayStatus.CheckedIn;
         if (drag.Resize)
         {
             // Resizing keeps room and check-in, and the hovered day becomes the last night. With a
@@ -87,7 +87,7 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
     {
         // Both moved stays are ignored, since their current positions are being vacated.
         bool busy(IEnumerable<HotelStay> stays, HotelPlacement candidate) => stays.Any(other =>
-            other.Id != first.Stay.Id && other.Id != second?.Stay.Id
+            other.Id != first.Original.Id && other.Id != second?.Original.Id
             && other.RoomId == candidate.RoomId
             && HotelCalendar.Overlaps(candidate.CheckIn, candidate.CheckOut, other.CheckIn, other.CheckOut));
         // The first placement is checked against the stays passed in. The second is checked
@@ -96,7 +96,7 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
         if (second is { } other)
         {
             // Two placements in the same room must also not overlap each other.
-            if (busy(board.Stays.Where(stay => stay.Status != HotelStayStatus.Checkout), other) || first.RoomId == other.RoomId
+            if (busy(board.Stays.Where(stay => stay.Status != HotelStayStatus.CheckedOut), other) || first.RoomId == other.RoomId
                 && HotelCalendar.Overlaps(first.CheckIn, first.CheckOut, other.CheckIn, other.CheckOut))
             {
                 return null;
@@ -136,10 +136,10 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
     static Brush StayColor(HotelStayStatus status) => OperationsUi.Brush(status switch
     {
         HotelStayStatus.Reserved => "#285683",
-        HotelStayStatus.Expected => "#8A5506",
-        HotelStayStatus.Hosting => "#08766B",
-        HotelStayStatus.Upgraded => "#8B3354",
-        HotelStayStatus.Downgraded => "#663F86",
+        HotelStayStatus.Confirmed => "#8A5506",
+        HotelStayStatus.CheckedIn => "#08766B",
+        HotelStayStatus.CheckedOut => "#8B3354",
+        HotelStayStatus.Invoiced => "#663F86",
         HotelStayStatus.Blocked => "#4C5360",
         _ => "#606E75"
     });
@@ -166,7 +166,7 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
             {
                 var client = ClientLookup(form, false);
                 if (client == null) return;
-                nextEntity = client.EntityId;
+                nextEntity = client.Id;
                 form.Close();
             });
             DockPanel.SetDock(change, Dock.Right);
@@ -177,20 +177,20 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
             var grid = ReadOnlyGrid();
             grid.MaxHeight = 245;
             grid.MinHeight = 110;
-            OperationsUi.Column(grid, "Tipo", nameof(HotelFinancialEntryPreview.Category), width: 165);
-            OperationsUi.Column(grid, "Descrição", nameof(HotelFinancialEntryPreview.Description), width: 220);
-            OperationsUi.Column(grid, "Documento", nameof(HotelFinancialEntryPreview.Document), width: 85);
-            OperationsUi.Column(grid, "Valor", nameof(HotelFinancialEntryPreview.Amount), right: true, width: 112, format: "N2");
+            OperationsUi.Column(grid, "Tipo", nameof(HotelReceptionEntry.Category), width: 165);
+            OperationsUi.Column(grid, "Descrição", nameof(HotelReceptionEntry.Description), width: 220);
+            OperationsUi.Column(grid, "Documento", nameof(HotelReceptionEntry.Document), width: 85);
+            OperationsUi.Column(grid, "Valor", nameof(HotelReceptionEntry.Amount), numeric: true, width: 112, format: "N2");
             grid.ItemsSource = preview.Entries;
             form.Row("Movimentos", grid);
-            form.Row("Total do documento", OperationsUi.Text(Currency(preview.InvoiceTotal)));
-            form.Row("Adiantamentos pagos", OperationsUi.Text(Currency(preview.Advances)));
+            form.Row("Total do documento", OperationsUi.Text(Money(preview.InvoiceTotal)));
+            form.Row("Adiantamentos pagos", OperationsUi.Text(Money(preview.Advances)));
             // Shown only when non-zero.
             if (preview.OtherCredits != 0)
             {
-                form.Row("Outros créditos", OperationsUi.Text(Currency(preview.OtherCredits)));
+                form.Row("Outros créditos", OperationsUi.Text(Money(preview.OtherCredits)));
             }
-            var balance = OperationsUi.Text(Currency(preview.ToReceive), 18);
+            var balance = OperationsUi.Text(Money(preview.ToReceive), 18);
             balance.FontWeight = FontWeights.SemiBold;
             form.Row("Saldo a receber", balance);
             foreach (var issue in preview.BlockingIssues)
@@ -239,14 +239,14 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
                     {
                         opening = true;
                         var refreshed = await _service.GetReceptionPreviewAsync(stay.Id, billingEntityId, _lifetime.Token);
-                        if (refreshed.Closed)
+                        var settlement = await _service.FindReceptionSettlementAsync(preview, _lifetime.Token);
+                        if (settlement is { Settled: true })
                         {
-                            // Closed alone is not enough. The form closes only once an invoice or
-                            // delivery note id is visible, and the invoice id wins when both
-                            // exist.
-                            if (refreshed.Issued.InvoiceId > 0 || refreshed.Issued.DeliveryNoteId > 0)
+                            // Settled alone is not enough. The form closes only once the issued
+                            // document's id is visible.
+                            if (settlement.DocumentId > 0)
                             {
-                                issuedId = refreshed.Issued.InvoiceId > 0 ? refreshed.Issued.InvoiceId : refreshed.Issued.DeliveryNoteId;
+                                issuedId = settlement.DocumentId;
                                 form.Close();
                                 return;
                             }
@@ -255,7 +255,7 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
                             return;
                         }
                         var state = new StringBuilder("A emissão ainda não foi confirmada. ");
-                        state.Append(refreshed.ToReceivePending
+                        state.Append(settlement is not null
                             ? "O documento existe, mas o saldo ainda está por receber. Conclua a liquidação no VB6 e valide novamente; a operação continua aberta."
                             : "O documento ainda não ficou registado; confirme o estado real no VB6 e valide de novo, nada foi alterado.");
                         foreach (var issue in refreshed.BlockingIssues)
@@ -280,11 +280,11 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
             {
                 form.Submit(() => { }, async error =>
                 {
-                    // draftId starts at 0 and then holds the returned draft, so later submissions
-                    // from the same form pass that draft back.
-                    var result = await _service.PrepareCheckoutAsync(stay.Id, draftId, billingEntityId, _lifetime.Token);
+                    // The draft is prepared from the reviewed snapshot; a repeat with the same
+                    // snapshot returns the same draft.
+                    var result = await _service.PrepareReceptionDraftAsync(stay.Id, preview.Snapshot, billingEntityId, _lifetime.Token);
                     if (_disposed) return false;
-                    draftId = result.DraftId;
+                    draftId = result;
                     return true;
                 }, preview.DraftId.HasValue ? "Abrir ou actualizar rascunho" : "Preparar rascunho", ShortcutAction.Save);
             }
@@ -324,10 +324,10 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
     /// Printing still works for locked or billed stays; only editing requires neither.
     /// </summary>
     static bool CanEditReservationMetadata(HotelStay stay) =>
-        !stay.Locked && !stay.Billed && stay.Status is not (HotelStayStatus.Checkout or HotelStayStatus.Blocked);
+        !stay.Locked && !stay.Billed && stay.Status is not (HotelStayStatus.CheckedOut or HotelStayStatus.Blocked);
 
     static bool CanPrintVoucher(HotelStay stay) =>
-        stay.Status is not (HotelStayStatus.Checkout or HotelStayStatus.Blocked);
+        stay.Status is not (HotelStayStatus.CheckedOut or HotelStayStatus.Blocked);
 
     void EditReservationMetadata(HotelStay stay)
     {
@@ -349,28 +349,24 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
 
     Func<HotelReservationDetails> ReservationFields(HotelForm form, HotelReservationDetails current)
     {
+        var editor = new ReservationDetailsEditor { current = current, agencyId = current.AgencyId };
         var channels = Enum.GetValues<HotelBookingChannel>()
             .Select(channel => new ChannelFilter(channel, HotelReservationDetails.ChannelName(channel))).ToArray();
-        var channel = form.Choice("Origem da reserva", channels,
-            channels.Single(option => option.Channel == current.Channel), nameof(ChannelFilter.Name));
-        var reference = form.Input("Referência da origem", current.OriginReference, 100);
-        var number = form.Input("Número do voucher", current.VoucherNumber, 50);
-        var value = form.Input("Valor do voucher", current.VoucherValue, 24);
-        var agencyName = OperationsUi.Text(current.Agency, 13);
+        editor.channel = form.Choice("Origem da reserva", channels,
+            channels.Single(editor.IsCurrentChannel), nameof(ChannelFilter.Name));
+        editor.reference = form.Input("Referência da origem", current.OriginReference, 100);
+        editor.number = form.Input("Número do voucher", current.VoucherNumber, 50);
+        editor.value = form.Input("Valor do voucher", current.VoucherValue, 24);
+        var agencyName = editor.agencyName = OperationsUi.Text(current.Agency, 13);
         var agencyRow = new DockPanel();
-        int? agencyId = current.AgencyId;
         var find = OperationsUi.Button(form, "Pesquisar", () =>
         {
             var agency = ClientLookup(form, true);
             if (agency == null) return;
-            agencyId = agency.EntityId;
+            editor.agencyId = agency.Id ?? 0;
             agencyName.Text = agency.Name;
         });
-        var clear = OperationsUi.Button(form, "Limpar", () =>
-        {
-            agencyId = null;
-            agencyName.Text = "";
-        });
+        var clear = OperationsUi.Button(form, "Limpar", editor.ClearAgency);
         // Right-docked children stack from the edge in the order added. Limpar is outermost,
         // Pesquisar sits next to it, and the name fills the rest.
         DockPanel.SetDock(clear, Dock.Right);
@@ -379,9 +375,7 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
         agencyRow.Children.Add(find);
         agencyRow.Children.Add(agencyName);
         form.Row("Agência / intermediário", agencyRow);
-        // The agency name is kept only with an id, so a cleared agency saves an empty name.
-        return () => new HotelReservationDetails(channel.Value!.Channel, reference.Text, number.Text, value.Value,
-            agencyId, agencyId.HasValue ? agencyName.Text : "");
+        return editor.ReadDetails;
     }
 
     async Task PrintVoucherAsync(HotelStay stay)
@@ -502,5 +496,5 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
     /// Loaded can fire again when the view re-enters the tree. Only the first time fetches the
     /// board.
     /// </summary>
-    async void Loaded(object s, RoutedEventArgs e) { if (_board == null) await RefreshAsync(); }
+    async void ViewLoaded(object s, RoutedEventArgs e) { if (_board == null) await RefreshAsync(); }
 }

@@ -51,7 +51,7 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
         /// <summary>
         /// Same half-open interval as IsOccupied, but only for guests actually InHouse.
         /// </summary>
-        internal bool IsInside(HotelStay stay) => stay.Status == HotelStayStatus.InHouse && stay.CheckIn <= today && today < stay.CheckOut;
+        internal bool IsInside(HotelStay stay) => stay.Status == HotelStayStatus.CheckedIn && stay.CheckIn <= today && today < stay.CheckOut;
 
         /// <summary>
         /// Any non-cancelled stay covering today counts, not just InHouse ones. The check-out day
@@ -65,7 +65,7 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
         /// </summary>
         internal (HotelStay Stay, int Nights) ToRow(HotelStay stay) => (stay, ((stay.CheckOut < view._end ? stay.CheckOut : view._end) - (stay.CheckIn > view._start ? stay.CheckIn : view._start)).Days);
 
-        internal bool IsLive(HotelStay stay) => stay.Status == HotelStayStatus.InHouse && liveRooms.Contains(stay.RoomId);
+        internal bool IsLive(HotelStay stay) => stay.Status == HotelStayStatus.CheckedIn && liveRooms.Contains(stay.RoomId);
 
         internal IEnumerable<(int RoomId, int Day)> OccupiedDays(HotelStay stay)
         {

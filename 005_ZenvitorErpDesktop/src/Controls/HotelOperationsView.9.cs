@@ -22,8 +22,8 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
         // with one passenger.
         var current = original ?? new HotelTransfer(0, 0, "", "", forStay?.CheckIn ?? _start, null, "", "", 1, 0, 0m, false);
         var form = new HotelForm(Owner, original is null ? "Novo transfer" : $"Transfer #{current.Id}");
-        // Cancelled and no-show stays cannot receive transfers.
-        var stays = _board.Stays.Where(stay => stay.Status is not (HotelStayStatus.Cancelled or HotelStayStatus.NoShow)).ToArray();
+        // Cancelled stays and room blocks cannot receive transfers.
+        var stays = _board.Stays.Where(stay => stay.Status is not (HotelStayStatus.Cancelled or HotelStayStatus.Blocked)).ToArray();
         ComboBox? stayBox = null;
         // The stay is fixed when editing or when opened from a stay. Only a new, unlinked transfer
         // offers a choice.

@@ -48,7 +48,9 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
     private ScrollViewer? _mapScroll;
 
     public bool IsSaving { get; private set; }
+#if AREA_DOCUMENTS
     internal DocumentPrintStore? PrintStore { get; init; }
+#endif
     public event Action<int>? InvoiceRequested;
     public event Action<long>? ReceptionDraftRequested;
 

@@ -2,6 +2,7 @@
 
 using System.Windows;
 using System.Windows.Controls;
+using Zenvitor.Erp.Desktop.Controls;
 using Zenvitor.Erp.Application.Operations;
 
 namespace Zenvitor.Erp.Desktop.Windows;
@@ -94,7 +95,7 @@ internal sealed class HotelAccountWindow : Window
         {
             AddButton("Registar débito", () => EditEntry(HotelAccountEntryKind.Debit));
             var tourism = AddButton("Contribuição turística",
-                () => EditEntry(HotelAccountEntryKind.TourismContribution));
+                () => EditEntry(HotelAccountEntryKind.Tourism));
             // The tourism contribution is enabled only when the stay is checked out, the check-out
             // date is not in the future, there are eligible nights, and no contribution has been
             // posted yet.
@@ -150,11 +151,11 @@ internal sealed class HotelAccountWindow : Window
         var title = kind switch
         {
             HotelAccountEntryKind.Credit => "Crédito na conta de hospedagem",
-            HotelAccountEntryKind.TourismContribution => "Contribuição Especial para o Turismo · Angola",
+            HotelAccountEntryKind.Tourism => "Contribuição Especial para o Turismo · Angola",
             _ => "Débito na conta de hospedagem"
         };
         var form = new HotelForm(this, title);
-        var tourism = kind == HotelAccountEntryKind.TourismContribution;
+        var tourism = kind == HotelAccountEntryKind.Tourism;
         var credit = kind == HotelAccountEntryKind.Credit;
         // The tourism contribution is always dated on the check-out day. A debit entered after
         // check-out defaults to the check-out day. A credit defaults to today.
