@@ -15,18 +15,18 @@ internal sealed partial class HotelOperationsView
     {
         var tools = Tools();
         var grid = ReadOnlyGrid();
-        OperationsUi.Column(grid, "Fólio", nameof(HotelStay.Id), numeric: true, width: 72);
-        OperationsUi.Column(grid, "Reserva", nameof(HotelStay.ReservationId), numeric: true, width: 80);
+        OperationsUi.Column(grid, "Fólio", nameof(HotelStay.Id), number: true, width: 72);
+        OperationsUi.Column(grid, "Reserva", nameof(HotelStay.ReservationId), number: true, width: 80);
         OperationsUi.Column(grid, "Quarto", nameof(HotelStay.RoomNumber), width: 86);
         OperationsUi.Column(grid, "Check-in", nameof(HotelStay.CheckIn), width: 100, format: "dd/MM/yyyy");
         OperationsUi.Column(grid, "Check-out", nameof(HotelStay.CheckOut), width: 100, format: "dd/MM/yyyy");
-        OperationsUi.Column(grid, "Noites", nameof(HotelStay.Nights), numeric: true, width: 70);
+        OperationsUi.Column(grid, "Noites", nameof(HotelStay.Nights), number: true, width: 70);
         OperationsUi.Column(grid, "Estado", nameof(HotelStay.StatusName), width: 110);
         OperationsUi.Column(grid, "Hóspede", nameof(HotelStay.Guest), width: 180);
         OperationsUi.Column(grid, "Empresa", nameof(HotelStay.Company), width: 160);
         OperationsUi.Column(grid, "Origem", nameof(HotelStay.Origin), width: 130);
-        OperationsUi.Column(grid, "Diária", nameof(HotelStay.NightlyRate), numeric: true, width: 100, format: "N2");
-        OperationsUi.Column(grid, "Alojamento", nameof(HotelStay.Accommodation), numeric: true, width: 110, format: "N2");
+        OperationsUi.Column(grid, "Diária", nameof(HotelStay.NightlyRate), number: true, width: 100, format: "N2");
+        OperationsUi.Column(grid, "Alojamento", nameof(HotelStay.Accommodation), number: true, width: 110, format: "N2");
         // Room blocks carry no account.
         var stays = FilterStays(board).Where(stay => !accounts || stay.Status != HotelStayStatus.Blocked).ToArray();
         grid.ItemsSource = stays;
@@ -64,10 +64,10 @@ internal sealed partial class HotelOperationsView
         OperationsUi.Column(grid, "Última limpeza", nameof(HotelRoom.LastCleaned), width: 130, format: "dd/MM/yyyy HH:mm");
         if (!cleaning)
         {
-            OperationsUi.Column(grid, "Camas", nameof(HotelRoom.Beds), numeric: true, width: 70);
-            OperationsUi.Column(grid, "Adultos", nameof(HotelRoom.Adults), numeric: true, width: 70);
-            OperationsUi.Column(grid, "Crianças", nameof(HotelRoom.Children), numeric: true, width: 80);
-            OperationsUi.Column(grid, "PVP 1", nameof(HotelRoom.Price1), numeric: true, width: 100, format: "N2");
+            OperationsUi.Column(grid, "Camas", nameof(HotelRoom.Beds), number: true, width: 70);
+            OperationsUi.Column(grid, "Adultos", nameof(HotelRoom.Adults), number: true, width: 70);
+            OperationsUi.Column(grid, "Crianças", nameof(HotelRoom.Children), number: true, width: 80);
+            OperationsUi.Column(grid, "PVP 1", nameof(HotelRoom.Price1), number: true, width: 100, format: "N2");
             if (board.Access.AddRoom) tools.Children.Add(DesktopShortcuts.WithShortcut(Button("Novo quarto", async () => await AddRoom(), true), ShortcutAction.New));
             tools.Children.Add(DesktopShortcuts.WithShortcut(Button("Ficha", async () => await EditSelectedRoom(grid)), ShortcutAction.Edit));
             grid.MouseDoubleClick += EditClickedRoom;
@@ -85,18 +85,18 @@ internal sealed partial class HotelOperationsView
         var catalog = new CatalogTab { view = this, board = board, tabs = new TabControl(), types = ReadOnlyGrid(), rates = ReadOnlyGrid(), prices = ReadOnlyGrid(), states = ReadOnlyGrid() };
         OperationsUi.Column(catalog.types, "Designação", nameof(HotelRoomType.Name), width: 200);
         OperationsUi.Column(catalog.types, "Abreviatura", nameof(HotelRoomType.Abbreviation), width: 110);
-        OperationsUi.Column(catalog.types, "Adultos", nameof(HotelRoomType.Adults), numeric: true, width: 80);
-        OperationsUi.Column(catalog.types, "Crianças", nameof(HotelRoomType.Children), numeric: true, width: 80);
-        OperationsUi.Column(catalog.types, "Camas", nameof(HotelRoomType.Beds), numeric: true, width: 80);
+        OperationsUi.Column(catalog.types, "Adultos", nameof(HotelRoomType.Adults), number: true, width: 80);
+        OperationsUi.Column(catalog.types, "Crianças", nameof(HotelRoomType.Children), number: true, width: 80);
+        OperationsUi.Column(catalog.types, "Camas", nameof(HotelRoomType.Beds), number: true, width: 80);
         catalog.types.ItemsSource = board.RoomTypes;
         OperationsUi.Column(catalog.rates, "Designação", nameof(HotelTariff.Name), width: 200);
         OperationsUi.Column(catalog.rates, "Descrição", nameof(HotelTariff.Description), width: 320);
         catalog.rates.ItemsSource = board.Tariffs;
         OperationsUi.Column(catalog.prices, "Tipologia", nameof(HotelPrice.TypeName), width: 180);
         OperationsUi.Column(catalog.prices, "Tarifa", nameof(HotelPrice.TariffName), width: 160);
-        OperationsUi.Column(catalog.prices, "PVP 1", nameof(HotelPrice.Price1), numeric: true, width: 110, format: "N2");
-        OperationsUi.Column(catalog.prices, "PVP 2", nameof(HotelPrice.Price2), numeric: true, width: 110, format: "N2");
-        OperationsUi.Column(catalog.prices, "PVP 3", nameof(HotelPrice.Price3), numeric: true, width: 110, format: "N2");
+        OperationsUi.Column(catalog.prices, "PVP 1", nameof(HotelPrice.Price1), number: true, width: 110, format: "N2");
+        OperationsUi.Column(catalog.prices, "PVP 2", nameof(HotelPrice.Price2), number: true, width: 110, format: "N2");
+        OperationsUi.Column(catalog.prices, "PVP 3", nameof(HotelPrice.Price3), number: true, width: 110, format: "N2");
         catalog.prices.ItemsSource = board.Prices;
         OperationsUi.Column(catalog.states, "Designação", nameof(HotelRoomState.Name), width: 200);
         catalog.AddState("Permite reservar", nameof(HotelRoomState.CanReserve));
@@ -200,7 +200,7 @@ internal sealed partial class HotelOperationsView
             var grid = ReadOnlyGrid();
             grid.MaxHeight = 420;
             OperationsUi.Column(grid, "Data", nameof(HotelAudit.Occurred), width: 130, format: "dd/MM/yyyy HH:mm");
-            OperationsUi.Column(grid, "Fólio", nameof(HotelAudit.StayId), numeric: true, width: 65);
+            OperationsUi.Column(grid, "Fólio", nameof(HotelAudit.StayId), number: true, width: 65);
             OperationsUi.Column(grid, "Operador", nameof(HotelAudit.Actor), width: 110);
             OperationsUi.Column(grid, "Operação", nameof(HotelAudit.Action), width: 170);
             OperationsUi.Column(grid, "Detalhe", nameof(HotelAudit.Detail), width: 300);

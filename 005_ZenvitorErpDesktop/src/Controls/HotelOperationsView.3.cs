@@ -14,16 +14,16 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
     {
         var tools = Tools();
         var grid = ReadOnlyGrid();
-        OperationsUi.Column(grid, "Fólio", nameof(HotelTransfer.StayId), numeric: true, width: 72);
+        OperationsUi.Column(grid, "Fólio", nameof(HotelTransfer.StayId), number: true, width: 72);
         OperationsUi.Column(grid, "Quarto", nameof(HotelTransfer.Room), width: 86);
         OperationsUi.Column(grid, "Hóspede", nameof(HotelTransfer.Guest), width: 180);
         OperationsUi.Column(grid, "Data", nameof(HotelTransfer.Date), width: 108, format: "dd/MM/yyyy");
         OperationsUi.Column(grid, "Hora", nameof(HotelTransfer.Time), width: 72, format: "HH:mm");
         OperationsUi.Column(grid, "Origem", nameof(HotelTransfer.Origin), width: 140);
         OperationsUi.Column(grid, "Destino", nameof(HotelTransfer.Destination), width: 140);
-        OperationsUi.Column(grid, "Pax", nameof(HotelTransfer.Passengers), numeric: true, width: 63);
-        OperationsUi.Column(grid, "Bagagem", nameof(HotelTransfer.Bags), numeric: true, width: 86);
-        OperationsUi.Column(grid, "kg", nameof(HotelTransfer.Weight), numeric: true, width: 66, format: "N2");
+        OperationsUi.Column(grid, "Pax", nameof(HotelTransfer.Passengers), number: true, width: 63);
+        OperationsUi.Column(grid, "Bagagem", nameof(HotelTransfer.Bags), number: true, width: 86);
+        OperationsUi.Column(grid, "kg", nameof(HotelTransfer.Weight), number: true, width: 66, format: "N2");
         OperationsUi.Column(grid, "Estado", nameof(HotelTransfer.State), width: 100);
         if (board.Access.EditStay)
         {

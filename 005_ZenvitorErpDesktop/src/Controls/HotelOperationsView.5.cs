@@ -180,7 +180,7 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
             OperationsUi.Column(grid, "Tipo", nameof(HotelReceptionEntry.Category), width: 165);
             OperationsUi.Column(grid, "Descrição", nameof(HotelReceptionEntry.Description), width: 220);
             OperationsUi.Column(grid, "Documento", nameof(HotelReceptionEntry.Document), width: 85);
-            OperationsUi.Column(grid, "Valor", nameof(HotelReceptionEntry.Amount), numeric: true, width: 112, format: "N2");
+            OperationsUi.Column(grid, "Valor", nameof(HotelReceptionEntry.Amount), number: true, width: 112, format: "N2");
             grid.ItemsSource = preview.Entries;
             form.Row("Movimentos", grid);
             form.Row("Total do documento", OperationsUi.Text(Money(preview.InvoiceTotal)));

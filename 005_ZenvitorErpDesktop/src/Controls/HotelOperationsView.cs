@@ -33,7 +33,7 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
     private readonly ComboBox _state = new() { MinHeight = 32, DisplayMemberPath = nameof(StatusFilter.Name) };
     private readonly ComboBox _origin = new() { MinHeight = 32, DisplayMemberPath = nameof(ChannelFilter.Name) };
     private readonly CheckBox _free = new() { Content = "Só quartos livres", VerticalAlignment = VerticalAlignment.Center };
-    private readonly TextBlock _status = OperationsUi.Text();
+    private readonly TextBlock _status = OperationsUi.Text("");
     private HotelBoard? _board;
     private DateTime _start;
     private DateTime _end;

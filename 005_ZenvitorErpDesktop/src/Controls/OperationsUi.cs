@@ -76,7 +76,7 @@ internal static class OperationsUi
         return button;
     }
 
-    public static TextBlock Text(string text = "", double size = 14, Brush? color = null) => new()
+    public static TextBlock Text(string text, double size = 14, Brush? color = null) => new()
     {
         Text = text,
         FontSize = size,
@@ -116,19 +116,19 @@ internal static class OperationsUi
         return grid;
     }
 
-    public static void Column(DataGrid grid, string title, string path, bool numeric = false,
+    public static void Column(DataGrid grid, string title, string path, bool number = false,
         bool readOnly = true, double width = 120, string? format = null)
     {
         var style = new Style(typeof(TextBlock));
         style.Setters.Add(new Setter(TextBlock.PaddingProperty, new Thickness(8, 3, 8, 3)));
-        if (numeric)
+        if (number)
         {
             style.Setters.Add(new Setter(TextBlock.TextAlignmentProperty, TextAlignment.Right));
         }
 
         var editingStyle = new Style(typeof(TextBox));
         editingStyle.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty,
-            numeric ? HorizontalAlignment.Right : HorizontalAlignment.Left));
+            number ? HorizontalAlignment.Right : HorizontalAlignment.Left));
 
         grid.Columns.Add(new DataGridTextColumn
         {
