@@ -238,11 +238,9 @@ public partial class MainWindow : Window
     /// </summary>
     private bool HasSavingOperations() => ViewModel.Tabs.Any(tab => tab.DetailContent switch
     {
-#if AREA_DOCUMENTS
         DocumentDetailView view => view.IsSaving,
         DocumentDeliveriesView view => view.IsSaving,
         DocumentReturnsView view => view.IsSaving,
-#endif
 #if AREA_STOCK
         InventoryDetailView view => view.IsSaving,
         AssetDetailView view => view.IsSaving,
@@ -461,7 +459,7 @@ public partial class MainWindow : Window
     }
 #endif
 
-#if AREA_TREASURY && AREA_DOCUMENTS && AREA_HOTEL
+#if AREA_TREASURY && AREA_HOTEL
     private async Task PrepareTreasuryNoteAsync(string kind, int? origin, int version)
     {
         if (version != ViewModel.ContextVersion ||

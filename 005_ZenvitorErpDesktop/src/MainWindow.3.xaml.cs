@@ -355,11 +355,9 @@ public partial class MainWindow : Window
         {
             // Without document operations on the operator connection, a document row falls through
             // to the generic record view in the last branch.
-#if AREA_DOCUMENTS
             await OpenDocumentEditorAsync(
                 documentOperations, DocumentKey.Legacy(
                     Convert.ToInt32(selected.Row["ID"], CultureInfo.InvariantCulture)));
-#endif
         }
         else if (ViewModel.CurrentKind is MasterKind.Entities or MasterKind.Suppliers or MasterKind.Customers or MasterKind.ThirdParties)
         {

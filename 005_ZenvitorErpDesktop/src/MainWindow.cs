@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<bool> TryNavigateOperationsAsync(string target)
     {
-#if AREA_TREASURY && AREA_DOCUMENTS
+#if AREA_TREASURY
         if (target == "Accounting")
         {
             var accounting = _operatorConnection?.Accounting;
@@ -56,7 +56,7 @@ public partial class MainWindow : Window
             await OpenNewFinancialRubricAsync();
             return true;
         }
-#if AREA_TREASURY && AREA_DOCUMENTS
+#if AREA_TREASURY
         if (target == "Treasury" && _operatorConnection?.Treasury is { } treasury)
         {
             TreasuryView view = new(treasury)
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
             return true;
         }
 #endif
-#if AREA_STOCK && AREA_DOCUMENTS && AREA_ARTICLES
+#if AREA_STOCK && AREA_ARTICLES
         if (target == "Expenses" && _operatorConnection?.Expenses is { } expenses)
         {
             ExpensesView view = new(expenses, new WindowsExpenseDocumentReader());
@@ -116,7 +116,7 @@ public partial class MainWindow : Window
             return true;
         }
 #endif
-#if AREA_HOTEL && AREA_DOCUMENTS
+#if AREA_HOTEL
         if (target == "Hotelaria" && _operatorConnection?.Hotel is { } hotel)
         {
             HotelOperationsView view = new(hotel, ViewModel.Source) { PrintStore = ActivePrintStore };
@@ -145,7 +145,6 @@ public partial class MainWindow : Window
             return true;
         }
 #endif
-#if AREA_DOCUMENTS
         // The type pattern binds before &&, so both targets require the Documents service.
         if (target is "Documents" or "NewDocument" && _operatorConnection?.Documents is { } documents)
         {
@@ -183,8 +182,7 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#endif
-#if AREA_STOCK && AREA_DOCUMENTS
+#if AREA_STOCK
         if (target == "Inventories" && _operatorConnection?.Inventory is { } inventory)
         {
             InventoryCatalogView view = new(inventory, _operatorConnection.Cloud);
@@ -199,7 +197,6 @@ public partial class MainWindow : Window
         return false;
     }
 
-#if AREA_DOCUMENTS
     /// <summary>
     /// A null key creates a new document. Before opening, it checks that the connection can edit
     /// drafts and that at least one creatable series exists.
@@ -328,6 +325,7 @@ public partial class MainWindow : Window
                 await ViewModel.NavigateToAsync("Documents");
             }
         };
+#if AREA_STOCK
         view.EquipmentRequested += async eventLine =>
         {
             // This service is the view model's reader as an asset service, not the document
@@ -339,6 +337,8 @@ public partial class MainWindow : Window
             }
             await OpenAssetAsync(service, eventLine);
         };
+#endif
+#if AREA_ARTICLES
         view.ArticleShortcutRequested += async shortcut =>
         {
             if (version == ViewModel.ContextVersion)
@@ -346,6 +346,7 @@ public partial class MainWindow : Window
                 await OpenDocumentArticleShortcutAsync(view, shortcut);
             }
         };
+#endif
         view.CloseRequested += (_, _) =>
         {
             if (version == ViewModel.ContextVersion)
@@ -363,6 +364,17 @@ public partial class MainWindow : Window
             view.Dispose,
             view.RequestRefreshAsync);
     }
+    /// <summary>
+    /// "Novo documento" ▸ type in the billing menu: a new draft of that type.
+    /// </summary>
+    private async Task CreateDocumentDraftAsync(DocumentTypeOption type)
+    {
+        if (_operatorConnection?.Documents is { } documents)
+        {
+            await OpenDocumentEditorAsync(documents, null, type.Id);
+        }
+    }
+
     private async Task OpenDeliveriesAsync(
         IDocumentDeliveryService service,
         DocumentKey document)
@@ -434,9 +446,8 @@ public partial class MainWindow : Window
         }
     }
 
-#endif
 
-#if AREA_STOCK && AREA_DOCUMENTS
+#if AREA_STOCK
     private async Task OpenInventoryAsync(IInventoryService service, long? id)
     {
         // Only a saved inventory can match an open tab. A new one (null id) always gets a fresh

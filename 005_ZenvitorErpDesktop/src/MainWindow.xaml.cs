@@ -150,7 +150,7 @@ public partial class MainWindow : Window
 
 #endif
 
-#if AREA_DOCUMENTS && AREA_ARTICLES
+#if AREA_ARTICLES
     private async Task OpenDocumentArticleShortcutAsync(DocumentDetailView source, DocumentArticleShortcut shortcut)
     {
         var expectedVersion = ViewModel.ContextVersion;
@@ -354,9 +354,7 @@ public partial class MainWindow : Window
                         Header = type.DisplayName,
                         Padding = new Thickness(12, 7, 12, 7)
                     };
-#if AREA_DOCUMENTS
                     item.Click += async (_, _) => await CreateDocumentDraftAsync(type);
-#endif
                     groupMenu.Items.Add(item);
                 }
 
@@ -427,10 +425,8 @@ public partial class MainWindow : Window
         menu.IsOpen = true;
     }
 
-#if AREA_DOCUMENTS
     private DocumentPrintStore? ActivePrintStore =>
         _activeCompany is { } company ? DocumentPrintStore.ForCompany(company) : null;
-#endif
 
     private MenuItem CreatePrintManagerMenuItem()
     {
@@ -472,10 +468,8 @@ public partial class MainWindow : Window
                 : Array.Empty<DocumentTypeOption>();
             if (ownerVersion == ViewModel.ContextVersion)
             {
-#if AREA_DOCUMENTS
                 new DocumentPrintManagerWindow(this, DocumentPrintStore.ForCompany(company), company.DisplayName, types)
                     .ShowDialog();
-#endif
             }
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)

@@ -27,12 +27,8 @@ public static class OperatorConnectionFactory
         var options = await ConnectionOptionsAsync(profile, secrets, token);
         var connectionFactory = new MySqlConnectionFactory(options);
         var identity = new MySqlLegacyOperatorService(connectionFactory);
-#if AREA_DOCUMENTS
         var documents = new MySqlDocumentOperationsService(connectionFactory, profile.AllowEntityEditing,
             identity.GetProfileAsync);
-#else
-        IDocumentOperationsService? documents = null;
-#endif
 #if AREA_STOCK
         var inventory = new MySqlInventoryService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync);
         // The cloud profile and secrets are passed as delegates, so they load when the transport
@@ -44,7 +40,7 @@ public static class OperatorConnectionFactory
         IInventoryService? inventory = null;
         IInventoryCloudService? cloudService = null;
 #endif
-#if AREA_STOCK && AREA_DOCUMENTS
+#if AREA_STOCK
         var adjustmentDrafts = new InventoryAdjustmentDraftService(inventory, documents);
 #else
         IInventoryAdjustmentDraftService? adjustmentDrafts = null;
@@ -56,14 +52,10 @@ public static class OperatorConnectionFactory
             identity,
             documents,
             inventory,
-#if AREA_DOCUMENTS
             new MySqlBillingSummaryReader(connectionFactory, identity.GetProfileAsync), cloudService,
             adjustmentDrafts,
             new MySqlDocumentDeliveryService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
             new MySqlDocumentReturnService(connectionFactory, documents, profile.AllowEntityEditing, identity.GetProfileAsync),
-#else
-            null, cloudService, adjustmentDrafts, null, null,
-#endif
             new MySqlHotelService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
 #if AREA_HR
             new MySqlHumanResourcesService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),

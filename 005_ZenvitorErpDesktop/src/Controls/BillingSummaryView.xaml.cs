@@ -208,7 +208,7 @@ public partial class BillingSummaryView : UserControl, IDisposable
         Search = DocumentSearch.Text,
         IncludeVoided = IncludeVoided.IsChecked == true,
         OnlyOutstanding = OnlyOutstanding.IsChecked == true,
-        Source = HistoricalSource.IsChecked != true ? BillingSource.Draft
+        Source = HistoricalSource.IsChecked != true ? BillingSource.Drafts
             : DraftSource.IsChecked == true ? BillingSource.All : BillingSource.Historical,
         Module = (ModuleFilter.SelectedItem as Choice<BillingModule>)?.Value ?? BillingModule.All
     };
@@ -244,7 +244,7 @@ public partial class BillingSummaryView : UserControl, IDisposable
         PaidMetric.Text = Money(row?.Paid);
         OutstandingMetric.Text = Money(row?.Outstanding);
         TaxMetric.Text = Money(row?.Tax);
-        TaxMetricLabel.Text = row?.Source == BillingSource.Draft ? "Prévia do imposto" : "Imposto registado";
+        TaxMetricLabel.Text = row?.Source == BillingSource.Drafts ? "Prévia do imposto" : "Imposto registado";
     }
 
     private static string Money(decimal? value) => value?.ToString("N2", Culture) ?? "—";

@@ -269,13 +269,7 @@ public sealed partial class DocumentCatalogView : UserControl, IDisposable
         _status.Text = "A consultar…";
         try
         {
-            DocumentPage page = await _service.SearchDocumentsAsync(new DocumentSearchFilter
-            {
-                Search = _search.Text.Trim(), DateFrom = _from.SelectedDate, DateTo = _to.SelectedDate,
-                DocumentTypeId = _type.SelectedValue as int?, WarehouseId = _warehouse.SelectedValue as int?, CurrencyCode = _currency.SelectedValue as string, EntityId = _entityId,
-                IncludeLegacy = _issued.IsChecked == true, IncludeDrafts = _drafts.IsChecked == true, IncludeVoided = _voided.IsChecked == true,
-                Page = _page, PageSize = 100
-            }, _lifetime.Token);
+            DocumentPage page = await _service.SearchDocumentsAsync(Filter() with { Page = _page, PageSize = 100 }, _lifetime.Token);
             if (_disposed || revision != _revision) return;
             // A new view is built on every search, so grouping has to be reapplied to it.
             _grid.ItemsSource = new ListCollectionView(page.Items.ToList());
@@ -292,6 +286,56 @@ public sealed partial class DocumentCatalogView : UserControl, IDisposable
             // Errors from searches that were already superseded are not shown.
             if (!_disposed && revision == _revision) _status.Text = "Não foi possível consultar. Reveja os filtros e a ligação.";
         }
+    }
+
+    /// <summary>
+    /// The filters as they stand on screen, without a page: the search and the series summary
+    /// select the same documents.
+    /// </summary>
+    public DocumentSearchFilter Filter() => new()
+    {
+        Search = _search.Text.Trim(), DateFrom = _from.SelectedDate, DateTo = _to.SelectedDate,
+        DocumentTypeId = _type.SelectedValue as int?, WarehouseId = _warehouse.SelectedValue as int?, CurrencyCode = _currency.SelectedValue as string, EntityId = _entityId,
+        IncludeLegacy = _issued.IsChecked == true, IncludeDrafts = _drafts.IsChecked == true, IncludeVoided = _voided.IsChecked == true
+    };
+
+    private void ChooseEntity()
+    {
+        OperationsPicker<DocumentEntityOption> picker = new(Window.GetWindow(this), "Escolher entidade", _service.SearchEntitiesAsync,
+            ("Código", nameof(DocumentEntityOption.Code), false),
+            ("Nome", nameof(DocumentEntityOption.Name), false),
+            ("NIF", nameof(DocumentEntityOption.TaxId), false));
+        if (picker.ShowDialog() != true || picker.Selected is not { } entity) return;
+        _entityId = entity.Id;
+        _entity.Text = entity.Name;
+    }
+
+    /// <summary>
+    /// One row per document type and currency; currencies are never added together.
+    /// </summary>
+    public void ShowSeriesSummary(DocumentCatalogSummary summary)
+    {
+        if (_disposed) return;
+        Window window = new();
+        DocumentPrintWindows.Prepare(window, Window.GetWindow(this), "Resumo por série", 900, 520);
+        DockPanel root = new() { Margin = new Thickness(18) };
+        TextBlock total = OperationsUi.Text($"{summary.Documents:N0} documentos com os filtros actuais · os anulados contam mas não somam ao total", 13);
+        total.Margin = new Thickness(0, 0, 0, 10);
+        DockPanel.SetDock(total, Dock.Top);
+        root.Children.Add(total);
+        DataGrid grid = OperationsUi.Grid(window);
+        grid.IsReadOnly = true;
+        OperationsUi.Column(grid, "Tipo", nameof(DocumentCatalogSummaryRow.TypeCode), false, true, 90);
+        OperationsUi.Column(grid, "Designação", nameof(DocumentCatalogSummaryRow.TypeName), false, true, 260);
+        OperationsUi.Column(grid, "Moeda", nameof(DocumentCatalogSummaryRow.CurrencyCode), false, true, 80);
+        OperationsUi.Column(grid, "Documentos", nameof(DocumentCatalogSummaryRow.Documents), true, true, 105, "N0");
+        OperationsUi.Column(grid, "Rascunhos", nameof(DocumentCatalogSummaryRow.Drafts), true, true, 95, "N0");
+        OperationsUi.Column(grid, "Anulados", nameof(DocumentCatalogSummaryRow.Voided), true, true, 90, "N0");
+        OperationsUi.Column(grid, "Total", nameof(DocumentCatalogSummaryRow.Total), true, true, 150, "N2");
+        grid.ItemsSource = summary.Rows;
+        root.Children.Add(grid);
+        window.Content = root;
+        window.ShowDialog();
     }
 
     private void ApplyGrouping()

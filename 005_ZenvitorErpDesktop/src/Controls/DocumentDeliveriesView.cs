@@ -87,7 +87,7 @@ public sealed partial class DocumentDeliveriesView : UserControl, IDisposable {
             // Rows are cleared before the null check, so an unavailable document leaves no stale
             // lines. A null _summary also disables recording.
             DocumentDeliverySummary? s = await summaryTask; _summary = s; _rows.Clear(); DocumentDeliveryCatalogs catalogs = await catalogsTask;
-            if (s is null) { _notice.Text = "Documento indisponível."; return; } _title.Text = "Entregas · " + s.DocumentLabel; _notice.Text = "Facturado a: " + (s.Recipients.FirstOrDefault(r => r.Role == DeliveryRecipientRole.Billing)?.Name ?? "—") + "   ·   Entidade comercial: " + (s.Recipients.FirstOrDefault(r => r.Role == DeliveryRecipientRole.CommercialEntity)?.Name ?? "—") + "\n" + s.Notice + (s.Warnings.Count > 0 ? "\n" + string.Join("\n", s.Warnings) : "");
+            if (s is null) { _notice.Text = "Documento indisponível."; return; } _title.Text = "Entregas · " + s.DocumentLabel; _notice.Text = "Facturado a: " + (s.Recipients.FirstOrDefault(r => r.Role == DeliveryRecipientRole.BillingEntity)?.Name ?? "—") + "   ·   Entidade comercial: " + (s.Recipients.FirstOrDefault(r => r.Role == DeliveryRecipientRole.CommercialEntity)?.Name ?? "—") + "\n" + s.Notice + (s.Warnings.Count > 0 ? "\n" + string.Join("\n", s.Warnings) : "");
             // The property names must match DocumentDeliveryLine. A missing one throws, and the
             // catch below reports it as a load failure. Null values are stored as DBNull. Each
             // line starts with 0 to deliver.
@@ -162,13 +162,13 @@ public sealed partial class DocumentDeliveriesView : UserControl, IDisposable {
         // The command is marked pending before the call, so an exception or a lost reply leaves it
         // available for an identical retry.
         _pendingDelivery = command; _saving = true; UpdateEnabled();
-        // Only a TechnicalFailure keeps the command pending. In that case the Register button
+        // Only Unavailable (outcome unknown) keeps the command pending. In that case the Register button
         // resends exactly the same command, including its operation id. Any other status, such as
         // a rejection, releases it.
-        try { DocumentDeliveryResult result = await _service.RecordDeliveryAsync(command, _lifetime.Token); if (_disposed) return; if (result.Status != DocumentDeliveryStatus.TechnicalFailure) _pendingDelivery = null;
+        try { DocumentDeliveryResult result = await _service.RecordDeliveryAsync(command, _lifetime.Token); if (_disposed) return; if (result.Status != DocumentDeliveryStatus.Unavailable) _pendingDelivery = null;
             // Clearing the receiver fires TextChanged, which sets _dirty again after LoadAsync
             // reset it. That is why _dirty is cleared a second time here.
-            if (result.Status == DocumentDeliveryStatus.Recorded) { await LoadAsync(); _receiver.Clear(); _note.Clear(); _dirty = false; }
+            if (result.Status == DocumentDeliveryStatus.Saved) { await LoadAsync(); _receiver.Clear(); _note.Clear(); _dirty = false; }
             _status.Text = result.Message; }
         catch (OperationCanceledException) { return; } catch (Exception) { if (!_disposed) _status.Text = "Não foi possível confirmar a gravação. Repita com os mesmos dados para verificar o registo sem duplicar a entrega."; }
         finally { _saving = false; UpdateEnabled(); }
@@ -185,14 +185,22 @@ public sealed partial class DocumentDeliveriesView : UserControl, IDisposable {
         // existing pending reversal is reused as is. The reason box is disabled while it is
         // pending, so the reason cannot drift.
         string payload = $"{h.Id}|{_summary.RowVersion}|{reason}"; if (payload != _reversePayload) { _reverseOperation = Guid.NewGuid(); _reversePayload = payload; } DocumentDeliveryReverseCommand command = _pendingReversal ?? new(_key, h.Id, _summary.RowVersion, _summary.SourceSnapshotSha256, reason, _reverseOperation); _pendingReversal = command; _saving = true; UpdateEnabled();
-        try { DocumentDeliveryResult result = await _service.ReverseDeliveryAsync(command, _lifetime.Token); if (_disposed) return; if (result.Status != DocumentDeliveryStatus.TechnicalFailure) _pendingReversal = null;
+        try { DocumentDeliveryResult result = await _service.ReverseDeliveryAsync(command, _lifetime.Token); if (_disposed) return; if (result.Status != DocumentDeliveryStatus.Unavailable) _pendingReversal = null;
             // LoadAsync clears _dirty only on a successful load, so it is reset explicitly here.
-            if (result.Status == DocumentDeliveryStatus.Recorded) { await LoadAsync(); _reason.Clear(); _dirty = false; }
+            if (result.Status == DocumentDeliveryStatus.Saved) { await LoadAsync(); _reason.Clear(); _dirty = false; }
             _status.Text = result.Message; }
         catch (OperationCanceledException) { return; } catch (Exception) { if (!_disposed) _status.Text = "Não foi possível confirmar a anulação. Repita com o mesmo motivo para verificar o resultado."; }
         finally { _saving = false; UpdateEnabled(); }
     }
 
+    /// <summary>
+    /// Another client as the recipient: it joins the list of this document's recipients and is
+    /// selected, which also takes its address.
+    /// </summary>
+    private void ChooseRecipient() { if (_saving || HasPending || _summary?.CanRecord != true) return;
+        OperationsPicker<DocumentDeliveryRecipient> picker = new(Window.GetWindow(this), "Outra entidade", _service.SearchRecipientsAsync, ("Nome", nameof(DocumentDeliveryRecipient.Name), false), ("Morada", nameof(DocumentDeliveryRecipient.Address), false), ("Telefone", nameof(DocumentDeliveryRecipient.Phone), false));
+        if (picker.ShowDialog() != true || picker.Selected is not { } recipient) return;
+        _recipient.ItemsSource = ((IEnumerable<DocumentDeliveryRecipient>?)_recipient.ItemsSource ?? []).Append(recipient).ToArray(); _recipient.SelectedItem = recipient; }
     /// <summary>
     /// Closing is never allowed during a save. Without unsaved data or a pending operation, closing
     /// needs no prompt.

@@ -18,7 +18,7 @@ internal sealed class DocumentDesignColumnsWindow : Window
         TextAlignment.Left, TextAlignment.Center, TextAlignment.Right];
     private readonly ObservableCollection<ColumnRow> _rows;
     private readonly DataGrid _grid;
-    private readonly TextBlock _status = OperationsUi.Text();
+    private readonly TextBlock _status = OperationsUi.Text("");
 
     public PrintDesignColumn[]? Result { get; private set; }
 

@@ -178,7 +178,7 @@ internal static partial class DocumentDesignRenderer
         decimal? net = draft ? document.Preview?.Net : null;
         decimal? tax = draft ? document.Preview?.Tax : document.StoredTotals?.Tax;
         decimal? total = draft ? document.Preview?.Total : document.StoredTotals?.Total;
-        bool Taxed(DocumentLine line) => LineTax(line).HasValue && line.Kind == DocumentLineKind.Article;
+        bool Taxed(DocumentLine line) => LineTax(line).HasValue && line.Kind == DocumentLineKind.Item;
         string TaxGroup(IGrouping<decimal?, DocumentLine> group) =>
             $"{DocumentDesignRenderer.TaxRate(group.Key)}: {Format(group.Sum(LineTax))}";
         string[] TaxRow(IGrouping<decimal?, DocumentLine> group)

@@ -169,8 +169,8 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
         _badgeIcon.Kind = isCancelledByCreditNote ? "CancelledNC" : "Cancelled";
         // Red means cancelled or failed synchronization. Grey means read-only and not yet
         // generated. Green covers drafts and generated documents.
-        var accent = isCancelled || _document?.SynchronizationState == DocumentAgtState.Failed ? "#A61936" :
-            IsReadOnly && _document?.SynchronizationState != DocumentAgtState.Generated ? "#374753" : "#008348";
+        var accent = isCancelled || _document?.SynchronizationState == DocumentAgtState.Invalid ? "#A61936" :
+            IsReadOnly && _document?.SynchronizationState != DocumentAgtState.Validated ? "#374753" : "#008348";
         _badgeSurface.Background = OperationsUi.Brush(accent);
         _total.TextDecorations = _amounts["Total"].TextDecorations = isCancelled ? TextDecorations.Strikethrough : null;
     }
@@ -285,30 +285,7 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
             GlobalDiscountPercent = Number("GlobalDiscountPercent"), PricesIncludeTax = _included.IsChecked == true,
         };
         // Deleted rows stay in the table until accepted, so they are filtered out here.
-        var lines = _lines.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted).Select(r =>
-        {
-            var kind = Enum.Parse<DocumentLineKind>((string)r["Kind"]);
-            decimal Money(string column)
-            {
-                // Values that are not already decimals are parsed with the UI culture. All values
-                // are rounded to 6 places away from zero, so 1.2345675 becomes 1.234568.
-                var value = r[column] is decimal money ? money : decimal.Parse(r[column]?.ToString() ?? "", NumberStyles.Number, OperationsUi.Culture);
-                return Math.Round(value, 6, MidpointRounding.AwayFromZero);
-            }
-            decimal? NullableMoney(string column) =>
-                r[column] is System.DBNull ? null : Money(column);
-            int? Int(string column) => r[column] is System.DBNull ? null : Convert.ToInt32(r[column]);
-            // Text lines carry no SourceId.
-            return new DocumentLine(kind, kind == DocumentLineKind.Text ? null : Convert.ToInt32(r["SourceId"]),
-                (string)r["Code"], (string)r["Description"], (string)r["Unit"], Money("Quantity"),
-                Money("UnitPrice"), Money("DiscountPercent"), Money("WithholdingPercent"),
-                (string?)r["TaxDefinition"] is { Length: > 0 } tax ? tax : null,
-                (string?)r["Lot"] is { Length: > 0 } lot ? lot : null,
-                (string?)r["Serial"] is { Length: > 0 } serial ? serial : null,
-                (string?)r["Notes"] is { Length: > 0 } notes ? notes : null,
-                Int("WarehouseId"), NullableMoney("StoredLineTotal"),
-                NullableMoney("DiscountAmount")) with { Key = (Guid)r["Key"] };
-        }).ToArray();
+        var lines = _lines.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted).Select(RowLine).ToArray();
         header = header with
         {
             AddressDistrict = _text["AddressDistrict"].Text,
@@ -323,6 +300,40 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
             Header = CommercialHeader(header),
             Lines = lines,
             OperationId = _operation,
+        };
+    }
+
+    /// <summary>
+    /// A grid row as a draft line. The row holds what the grid edits; kind, article, unit id,
+    /// catalogue price and stored totals come from the line the row was added from.
+    /// </summary>
+    private DocumentLine RowLine(DataRow r)
+    {
+        decimal Money(string column)
+        {
+            // Values that are not already decimals are parsed with the UI culture. All values
+            // are rounded to 6 places away from zero, so 1.2345675 becomes 1.234568.
+            var value = r[column] is decimal money ? money : decimal.Parse(r[column]?.ToString() ?? "", NumberStyles.Number, OperationsUi.Culture);
+            return Math.Round(value, 6, MidpointRounding.AwayFromZero);
+        }
+        decimal? NullableMoney(string column) =>
+            r[column] is System.DBNull ? null : Money(column);
+        int? Int(string column) => r[column] is System.DBNull ? null : Convert.ToInt32(r[column]);
+        var line = _originalLines[(Guid)r["Key"]];
+        var tax = r["TaxDefinitionId"] as string is { Length: > 0 } id ? id : null;
+        return line with
+        {
+            Code = (string)r["Code"], Description = (string)r["Description"], Unit = (string)r["Unit"],
+            Quantity = Money("Quantity"), UnitPrice = Money("UnitPrice"),
+            DiscountPercent = Money("DiscountPercent"), WithholdingPercent = Money("WithholdingPercent"),
+            // A tax chosen in the grid previews at its catalogue rate.
+            TaxDefinitionId = tax,
+            PreviewTaxRate = tax == line.TaxDefinitionId ? line.PreviewTaxRate : _catalogs.Taxes.FirstOrDefault(option => option.Id == tax)?.Rate,
+            Lot = r["Lot"] as string ?? "", SerialNumber = r["SerialNumber"] as string ?? "", Notes = r["Notes"] as string ?? "",
+            WarehouseId = Int("WarehouseId"),
+            // Recalculate shows the computed discount amount on every line; only an amount the user
+            // entered is sent as the line's discount.
+            DiscountAmount = _discountAmountKeys.Contains(line.Key) ? NullableMoney("DiscountAmount") : null,
         };
     }
 

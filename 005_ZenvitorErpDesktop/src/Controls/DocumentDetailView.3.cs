@@ -28,9 +28,9 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
             // The view may have been disposed during the await, so the UI is left untouched.
             if (_disposed) return;
             _status.Text = result.Message;
-            if (result.Status == DocumentSaveStatus.Success && result.DraftId is long id)
+            if (result.Status == DocumentSaveStatus.Saved && result.DraftId is long id)
             {
-                _key = DocumentKey.Draft(id);
+                _key = Zenvitor.Erp.Application.Operations.DocumentKey.Draft(id);
                 await LoadSavedDocumentAsync(result);
                 Saved?.Invoke(_key.Value, $"{_header.TypeCode} · Rascunho {id}");
             }
@@ -118,7 +118,7 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
             }
             var number = CanEditCurrent ? _text["Number"].Text : _header.Number;
             var date = CanEditCurrent ? CurrentDocumentDate() : _header.Date;
-            _subtitle.Text = $"Tipo: {DisplayText(typeCode)} — {DisplayText(typeName)}\nSérie: {DisplayText(typeCode)}   ·   Número: {DisplayText(number)}   ·   Data: {date?.ToString("dd/MM/yyyy", OperationsUi.Culture) ?? "—"}";
+            _subtitle.Text = $"Tipo: {OrDash(typeCode)} — {OrDash(typeName)}\nSérie: {OrDash(typeCode)}   ·   Número: {OrDash(number)}   ·   Data: {date?.ToString("dd/MM/yyyy", OperationsUi.Culture) ?? "—"}";
             _subtitle.ToolTip = _subtitle.Text;
         }
         finally { _updatingHeading = false; }

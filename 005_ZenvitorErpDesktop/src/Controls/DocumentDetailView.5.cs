@@ -33,9 +33,9 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
         var draft = BuildDraft(true, false);
         // First throws if the selected row's key is not among the draft lines.
         var line = draft.Lines.First(l => l.Key == (Guid)row["Key"]);
-        if (line.Kind == DocumentLineKind.Text) return;
+        if (line.Kind != DocumentLineKind.Item) return;
         // The copy gets a new key and no LegacyLineId, so it is saved as a separate line and not
-        // as the original. Text lines are never duplicated.
+        // as the original. Only item lines are duplicated; a rounding line never is.
         AddRow(line with { Key = Guid.NewGuid(), LegacyLineId = null });
         Changed(false);
     }
@@ -168,7 +168,7 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
             }
             var type = _catalogs!.Types.FirstOrDefault(option => option.Id == document.Header.DocumentTypeId);
             // The printed record flag is set only when the document type is a purchase type.
-            var printData = new DocumentPrintDetails(issuer, RecordPrinted: type?.IsPurchase == true);
+            var printData = new DocumentPrintDetails(issuer, IsPurchase: type?.IsPurchase == true);
             if (pdf is { } asPdf)
             {
                 DocumentPrintWindows.TryPrint(Window.GetWindow(this), document, model, PrintDecimals(document.Header), asPdf, _companyKey, printData);
@@ -220,7 +220,7 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
         OperationsUi.Column(_originsGrid, "Data", nameof(DocumentOrigin.Date), wrap: true, width: 110, format: "d");
         OperationsUi.Column(_originsGrid, "Entidade", nameof(DocumentOrigin.EntityName), wrap: true, width: 300);
         OperationsUi.Column(_originsGrid, "Moeda", nameof(DocumentOrigin.CurrencyCode), wrap: true, width: 85);
-        OperationsUi.Column(_originsGrid, "Total", nameof(DocumentOrigin.Total), numeric: true, wrap: true, width: 125, format: "N2");
+        OperationsUi.Column(_originsGrid, "Total", nameof(DocumentOrigin.Total), number: true, wrap: true, width: 125, format: "N2");
         OperationsUi.Column(_originsGrid, "Estado", nameof(DocumentOrigin.Status), wrap: true, width: 120);
         _originsGrid.SelectionChanged += (_, _) => UpdateOriginActions();
         _originsGrid.MouseDoubleClick += (_, args) =>
@@ -276,12 +276,12 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
         _addOrigin.Visibility = _removeOrigin.Visibility = CanEditCurrent
             ? Visibility.Visible
             : Visibility.Collapsed;
-        // Only operational origins whose id is in ManualOriginIds can be removed.
+        // Only legacy origins whose id is in ManualOriginIds can be removed.
         _removeOrigin.IsEnabled = _originsGrid.SelectedItem is DocumentOrigin
         {
             Key:
             {
-                Storage: DocumentStorageKind.Operational
+                Storage: DocumentStorageKind.Legacy
             }
         } selected && _header.ManualOriginIds?.Contains((int)selected.Key.Id) == true;
     }
@@ -336,7 +336,7 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
             {
                 Key:
                 {
-                    Storage: DocumentStorageKind.Operational
+                    Storage: DocumentStorageKind.Legacy
                 }
             } origin
             || _header.ManualOriginIds?.Contains((int)origin.Key.Id) != true)

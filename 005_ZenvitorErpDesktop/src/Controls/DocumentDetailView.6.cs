@@ -18,7 +18,7 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
     {
         if (!CanEditCurrent || grid.SelectedItem is not DataRowView row ||
             !_originalLines.TryGetValue((Guid)row["Key"], out DocumentLine? selectedLine) ||
-            selectedLine.Kind == DocumentLineKind.Rounding) return;
+            selectedLine.Kind == DocumentLineKind.RoundingAdjustment) return;
         TextBox? edit = column.GetCellContent(row) as TextBox;
         // An uncommitted cell text takes priority. Otherwise the stored quantity is shown with up
         // to 8 decimals and no trailing zeros.
@@ -251,14 +251,14 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
             // cannot change while it is being enumerated. Every row key must exist in
             // _originalLines, or the indexer throws.
             foreach (DataRow row in _lines.Rows.Cast<DataRow>().Where(row =>
-                         _originalLines[(Guid)row["Key"]].Kind == DocumentLineKind.Rounding).ToArray())
+                         _originalLines[(Guid)row["Key"]].Kind == DocumentLineKind.RoundingAdjustment).ToArray())
             {
                 Guid key = (Guid)row["Key"];
                 _lines.Rows.Remove(row); _originalLines.Remove(key);
                 _lineErrors.Remove(key); _discountAmountKeys.Remove(key);
             }
             // Rounding lines marked as removed are not added back.
-            foreach (DocumentLine line in draft.Lines.Where(line => line.Kind == DocumentLineKind.Rounding && !line.IsRemoved))
+            foreach (DocumentLine line in draft.Lines.Where(line => line.Kind == DocumentLineKind.RoundingAdjustment && !line.IsRemoved))
                 AddRow(line);
         }
         finally { _loading = reenter; }
@@ -268,13 +268,13 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
     private DocumentDraft ReconcileRounding(DocumentDraft draft)
     {
         // Drafts with no rounding line skip the service entirely.
-        if (!draft.Lines.Any(line => line.Kind == DocumentLineKind.Rounding)) return draft;
+        if (!draft.Lines.Any(line => line.Kind == DocumentLineKind.RoundingAdjustment)) return draft;
         int decimals = _catalogs.CurrencyDecimals.GetValueOrDefault(draft.Header.CurrencyCode, 2);
         var result = new DocumentRoundingService().Reconcile(draft, _companyKey, "draft-preview-v1", decimals);
         // The grid and status change only when the recalculated rounding lines differ from the
         // current ones, in order or by SequenceEqual.
-        if (!result.Draft.Lines.Where(line => line.Kind == DocumentLineKind.Rounding)
-                .SequenceEqual(draft.Lines.Where(line => line.Kind == DocumentLineKind.Rounding)))
+        if (!result.Draft.Lines.Where(line => line.Kind == DocumentLineKind.RoundingAdjustment)
+                .SequenceEqual(draft.Lines.Where(line => line.Kind == DocumentLineKind.RoundingAdjustment)))
         {
             ReplaceRoundingRows(result.Draft);
             _status.Text = result.Message;
@@ -298,7 +298,7 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
         Guid? pointer = _quickPointerContext ? _quickLineKey : (_grid.SelectedItem as DataRowView)?["Key"] as Guid?;
         if (pointer is not { } lineKey
             || !_originalLines.TryGetValue(lineKey, out DocumentLine? line)
-            || line.Kind != DocumentLineKind.Article) return null;
+            || line.Kind != DocumentLineKind.Item) return null;
         DataRow? row = _lines.Rows.Cast<DataRow>().FirstOrDefault(r =>
             r.RowState != DataRowState.Deleted && (Guid)r["Key"] == lineKey);
         if (row is null) return null;

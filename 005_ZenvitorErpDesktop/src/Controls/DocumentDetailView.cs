@@ -95,7 +95,7 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
     private bool _resolvingPriceContext;
     private readonly TextBlock _priceNotice = OperationsUi.Text(
         "PVP 1, 2 e 3 são preços sem impostos. A lista de preços é independente do armazém do movimento.", 12);
-    private readonly List<(Grid, FrameworkElement, TextBlock, Viewbox, bool)> _amountLayouts = new();
+    private readonly List<(Grid Head, FrameworkElement Box, TextBlock Caption, Viewbox Value, bool Emphasis)> _amountLayouts = new();
     private bool _arrangingResponsive;
     private Guid? _quickLineKey;
     private bool _quickPointerContext;
@@ -112,7 +112,7 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
     /// Before a document is loaded, only the storage kind and the draft permission apply. The
     /// type's edit right is checked once a document exists.
     /// </summary>
-    public bool IsReadOnly => _key?.Storage == DocumentStorageKind.PhysicalLegacy
+    public bool IsReadOnly => _key?.Storage == DocumentStorageKind.Legacy
         || !_service.CanEditDrafts || _document is not null && !CurrentDocumentType().CanEdit;
     public event Action<DocumentKey, string>? Saved;
     public event Action<DocumentKey>? TransformRequested;

@@ -174,7 +174,7 @@ public sealed partial class DocumentDetailView
             // accepted drafts, which use the preserved preview.
             if (IsReadOnly)
             {
-                if (document?.Key.Storage == DocumentStorageKind.DraftAccepted)
+                if (document?.Key.Storage == DocumentStorageKind.Draft)
                     ApplyPreservedDraftPreview();
                 else
                 {

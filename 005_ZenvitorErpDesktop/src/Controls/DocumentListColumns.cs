@@ -65,7 +65,7 @@ internal static class DocumentListColumns
         foreach ((string property, object value, Brush color) in new (string, object, Brush)[]
         {
             ("AgtState", Application.Operations.DocumentAgtState.Validated, OperationsUi.Brush("#17633C")),
-            ("AgtState", Application.Operations.DocumentAgtState.Rejected, red),
+            ("AgtState", Application.Operations.DocumentAgtState.Invalid, red),
             ("IsCancelled", true, red)
         })
         {

@@ -47,7 +47,7 @@ sealed class DocumentPrintEditorWindow : Window
         // value in use must appear here.
         _paper = DocumentPrintWindows.Combo(this, papers, "Name"); _paper.SelectedItem = papers.Single(item => item.Paper == model.Paper);
         form.Children.Add(DocumentPrintWindows.Field("Formato do papel", _paper));
-        _orientation = DocumentPrintWindows.Combo(this, ["Vertical", "Horizontal"]); _orientation.SelectedIndex = model.Landscape ? 1 : 0; form.Children.Add(DocumentPrintWindows.Field("Orientação", _orientation));
+        _orientation = DocumentPrintWindows.Combo(this, (string[])["Vertical", "Horizontal"]); _orientation.SelectedIndex = model.Landscape ? 1 : 0; form.Children.Add(DocumentPrintWindows.Field("Orientação", _orientation));
         _width = Input(Format(model.WidthMm), 9); _length = Input(Format(model.LengthMm), 9);
         _widthField = DocumentPrintWindows.Field("Largura (mm)", _width); _lengthField = DocumentPrintWindows.Field("Comprimento (mm)", _length);
         form.Children.Add(_widthField); form.Children.Add(_lengthField); form.Children.Add(_size);
@@ -129,7 +129,7 @@ sealed class DocumentPrintEditorWindow : Window
             // button can still be enabled while Save and Test stay disabled.
             _configured = candidate;
             _size.Text = candidate.SizeLabel;
-            _preview.Content = DocumentPrintWindows.PreviewViewer(DocumentPrinting.CreateDocument(_example, candidate, _company, copies: 2, details: DocumentPrintDetails.Example));
+            _preview.Content = DocumentPrintWindows.PreviewViewer(DocumentPrinting.CreateDocument(_example, candidate, _company, moneyDecimals: 2, details: DocumentPrintDetails.Example));
             _valid = candidate; _status.Text = _readOnly ? "Pode duplicar este modelo para o personalizar." : string.Empty;
         }
         catch (InvalidOperationException error) { _preview.Content = null; _size.Text = string.Empty; _status.Text = error.Message; }
@@ -162,7 +162,7 @@ sealed class DocumentPrintEditorWindow : Window
             Key = DocumentKey.Draft(0),
             Header = new DocumentHeader { TypeCode = "FR", Number = "DEMO/001", Date = DateTime.Today, DueDate = DateTime.Today.AddDays(30), CurrencyCode = "AOA", EntityName = "Cliente de demonstração", EntityTaxId = "0000000000", Address = "Luanda", ExternalReference = "DEMO-001", Notes = $"Amostra de impressão · {company}" },
             Lines = lines,
-            Preview = new DocumentCalculationService().Calculate(new DocumentDraft { Header = new DocumentHeader { CurrencyCode = "AOA" }, Lines = lines }, company)
+            Preview = new DocumentCalculationService().Calculate(new DocumentDraft { Header = new DocumentHeader { CurrencyCode = "AOA" }, Lines = lines }, company, "draft-preview-v1")
         };
     }
 }

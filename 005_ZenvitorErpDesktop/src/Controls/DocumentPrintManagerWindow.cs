@@ -41,7 +41,7 @@ internal sealed class DocumentPrintManagerWindow : Window
         var panel = new StackPanel();
         panel.Children.Add(OperationsUi.Text("Modelo predefinido", 18));
         _type = DocumentPrintWindows.Combo(this,
-        [
+        (TypeChoice[])[
             new(0, "Todos os tipos (geral)"),
             .. types.Where(item => item.Id > 0).OrderBy(item => item.DisplayName).Select(item => new TypeChoice(item.Id, item.DisplayName))
         ], nameof(TypeChoice.Name));

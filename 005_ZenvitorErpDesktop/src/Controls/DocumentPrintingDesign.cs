@@ -31,7 +31,7 @@ internal static partial class DocumentPrinting
 
     public static FlowDocument Render(CommercialDocument document, DocumentPrintTemplate model, int moneyDecimals, Thickness? printablePadding = null, Size? printedPage = null)
     {
-        var draft = document.Key.Storage == DocumentStorageKind.LocalDraft;
+        var draft = document.Key.Storage == DocumentStorageKind.Draft;
         var page = CreatePage(model, printablePadding, printedPage);
         var width = page.PageWidth - page.PagePadding.Left - page.PagePadding.Right;
         // When the usable width is under 110 mm (receipt rolls), lines are stacked as paragraphs

@@ -61,13 +61,13 @@ public sealed class DocumentReturnsView : UserControl, IDisposable
     /// <summary>
     /// At most one of these three requests is pending at a time, and each starts and other actions
     /// stay disabled while one is set. A pending request is stored when sent and resent unchanged,
-    /// with the same operation id, until the service answers with anything other than Retryable. It
+    /// with the same operation id, until the service answers with anything other than Unavailable. It
     /// also stays set when the call throws an unexpected error, which is why the error message asks
     /// to repeat the same action.
     /// </summary>
     private DocumentReturnPrepareCommand? _pendingPrepare;
-    private (long Id, long Revision, Guid Operation)? _pendingDraft;
-    private (long Id, long Revision, string Reason, Guid Operation)? _pendingCancel;
+    private (long Id, long RowVersion, Guid Operation)? _pendingDraft;
+    private (long Id, long RowVersion, string Reason, Guid Operation)? _pendingCancel;
     /// <summary>
     /// Replaced whenever any preparation input changes, on reload and on clearing. A repeated
     /// Prepare with unchanged input reuses the id, and a changed request never carries an id
@@ -393,7 +393,7 @@ public sealed class DocumentReturnsView : UserControl, IDisposable
             _pendingPrepare = request;
             var result = await _service.PrepareAsync(request, _lifetime.Token);
             if (_disposed) return;
-            if (result.Status == DocumentSaveStatus.Succeeded)
+            if (result.Status == DocumentSaveStatus.Saved)
             {
                 _pendingPrepare = null;
                 // The status message is written after the reload so the service's result replaces
@@ -401,7 +401,7 @@ public sealed class DocumentReturnsView : UserControl, IDisposable
                 // becomes the selected row.
                 await ReloadCoreAsync(result.ProposalId);
             }
-            else if (result.Status != DocumentSaveStatus.Retryable)
+            else if (result.Status != DocumentSaveStatus.Unavailable)
             {
                 _pendingPrepare = null;
             }
@@ -415,7 +415,7 @@ public sealed class DocumentReturnsView : UserControl, IDisposable
         // reloads the view, and ReloadCoreAsync clears the quantities, reason, date and target.
         if (_disposed || _busy || !_service.CanPrepareReturns || _preparationDirty || _pendingPrepare is not null || _pendingCancel is not null) return;
         var selected = Selected;
-        if (_pendingDraft is null && (selected is null || selected.State != DocumentReturnState.Created)) return;
+        if (_pendingDraft is null && (selected is null || selected.State != DocumentReturnState.Prepared)) return;
         await BusyAsync(async () =>
         {
             // A pending request is resent as stored, whatever is selected now. The proposals grid
@@ -428,7 +428,7 @@ public sealed class DocumentReturnsView : UserControl, IDisposable
             // non-successful status.
             if (result.DraftId is > 0)
                 _knownDrafts[request.Id] = result.DraftId.Value;
-            if (result.Status == DocumentSaveStatus.Succeeded)
+            if (result.Status == DocumentSaveStatus.Saved)
             {
                 _pendingDraft = null;
                 await ReloadCoreAsync(result.ProposalId ?? request.Id);
@@ -437,11 +437,11 @@ public sealed class DocumentReturnsView : UserControl, IDisposable
                 if (result.DraftId is { } draftId)
                     OpenDocumentRequested?.Invoke(DocumentKey.Draft(draftId));
             }
-            else if (result.Status != DocumentSaveStatus.Retryable)
+            else if (result.Status != DocumentSaveStatus.Unavailable)
             {
                 _pendingDraft = null;
             }
-            _status.Text = result.Message + (result.Status != DocumentSaveStatus.Succeeded && result.DraftId is > 0 ? " O rascunho já conhecido pode ser aberto; repita esta acção para concluir a ligação à proposta." : "");
+            _status.Text = result.Message + (result.Status != DocumentSaveStatus.Saved && result.DraftId is > 0 ? " O rascunho já conhecido pode ser aberto; repita esta acção para concluir a ligação à proposta." : "");
         }, "A criar o rascunho da nota de crédito…");
     }
 
@@ -456,7 +456,7 @@ public sealed class DocumentReturnsView : UserControl, IDisposable
     {
         if (_disposed || _busy || !_service.CanPrepareReturns || _preparationDirty || _pendingPrepare is not null || _pendingDraft is not null) return;
         var selected = Selected;
-        if (_pendingCancel is null && (selected is null || selected.State != DocumentReturnState.Created || selected.DraftId is not null)) return;
+        if (_pendingCancel is null && (selected is null || selected.State != DocumentReturnState.Prepared || selected.DraftId is not null)) return;
         await BusyAsync(async () =>
         {
             // Checked before the request is stored, so a missing reason leaves nothing pending. A
@@ -468,13 +468,13 @@ public sealed class DocumentReturnsView : UserControl, IDisposable
             _pendingCancel = request;
             var result = await _service.CancelAsync(request.Id, request.RowVersion, request.Reason, request.Operation, _lifetime.Token);
             if (_disposed) return;
-            if (result.Status == DocumentSaveStatus.Succeeded)
+            if (result.Status == DocumentSaveStatus.Saved)
             {
                 _pendingCancel = null;
                 _cancelReasons.Remove(request.Id);
                 await ReloadCoreAsync(result.ProposalId ?? request.Id);
             }
-            else if (result.Status != DocumentSaveStatus.Retryable)
+            else if (result.Status != DocumentSaveStatus.Unavailable)
             {
                 _pendingCancel = null;
             }
@@ -499,7 +499,7 @@ public sealed class DocumentReturnsView : UserControl, IDisposable
             _cancelReason.Text = selected is null ? "" : _cancelReasons.GetValueOrDefault(selected.Id, "");
             _proposalLines.ItemsSource = selected?.Lines ?? Array.Empty<DocumentReturnProposalLine>();
             _proposalNotice.Text = selected is null ? "Seleccione uma proposta." : string.Join("\n", new[] {
-                selected.State == DocumentReturnState.Created
+                selected.State == DocumentReturnState.Prepared
                     ? "Proposta reservada. Pode criar um rascunho ou cancelar antes de o criar."
                     : selected.State == DocumentReturnState.DraftCreated
                         ? "Rascunho criado. Os valores e a ligação à proposta estão preservados; não foi emitida uma nota de crédito."
@@ -555,9 +555,9 @@ public sealed class DocumentReturnsView : UserControl, IDisposable
         // away from the proposal being retried.
         _proposals.IsEnabled = unlocked && !HasPending;
         var selected = Selected;
-        _create.IsEnabled = editable && !_preparationDirty && (_pendingDraft is not null || selected?.State == DocumentReturnState.Created) && _pendingPrepare is null && _pendingCancel is null;
+        _create.IsEnabled = editable && !_preparationDirty && (_pendingDraft is not null || selected?.State == DocumentReturnState.Prepared) && _pendingPrepare is null && _pendingCancel is null;
         _create.Content = _pendingDraft is null ? "Criar rascunho de NC" : "Repetir criação de rascunho";
-        _cancel.IsEnabled = editable && !_preparationDirty && (_pendingCancel is not null || (selected?.State == DocumentReturnState.Created && selected.DraftId is null)) && _pendingPrepare is null && _pendingDraft is null;
+        _cancel.IsEnabled = editable && !_preparationDirty && (_pendingCancel is not null || (selected?.State == DocumentReturnState.Prepared && selected.DraftId is null)) && _pendingPrepare is null && _pendingDraft is null;
         _cancel.Content = _pendingCancel is null ? "Cancelar proposta" : "Repetir cancelamento";
         // Locked during a pending cancel because the retry resends the stored reason.
         _cancelReason.IsEnabled = _cancel.IsEnabled && _pendingCancel is null;
@@ -589,11 +589,11 @@ public sealed class DocumentReturnsView : UserControl, IDisposable
         public string Reason => Model.CreditReason;
         public long? DraftId => Model.DraftId;
         /// <summary>
-        /// Any state other than Created or DraftCreated is shown as cancelled.
+        /// Any state other than Prepared or DraftCreated is shown as cancelled.
         /// </summary>
         public string StateText => Model.State switch
         {
-            DocumentReturnState.Created => "Preparada · reservada",
+            DocumentReturnState.Prepared => "Preparada · reservada",
             DocumentReturnState.DraftCreated => "Rascunho criado",
             _ => "Cancelada"
         };

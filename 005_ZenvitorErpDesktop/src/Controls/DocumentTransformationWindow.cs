@@ -29,6 +29,86 @@ public sealed class DocumentTransformationWindow : Window
     private int? _entityId;
     public IReadOnlyList<long> CreatedDraftIds { get; private set; } = [];
 
+    public DocumentTransformationWindow(Window owner, IDocumentOperationsService service, IReadOnlyList<DocumentKey> sources)
+    {
+        _service = service;
+        _sourceKeys = sources;
+        DocumentPrintWindows.Prepare(this, owner, "Transformar documentos", 1100, 720);
+        var root = new DockPanel { Margin = new Thickness(18) };
+        Content = root;
+        var intro = OperationsUi.Text("Cria rascunhos do tipo de destino a partir das origens; as origens não são alteradas.", 13);
+        intro.Margin = new Thickness(0, 0, 0, 10);
+        DockPanel.SetDock(intro, Dock.Top);
+        root.Children.Add(intro);
+
+        var footer = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };
+        var buttons = new StackPanel { Orientation = WOrientation.Horizontal };
+        var cancel = OperationsUi.Button(this, "Cancelar", Close);
+        cancel.IsCancel = true;
+        _confirm = OperationsUi.Button(this, "Criar rascunhos", async () => await TransformAsync(), true);
+        _confirm.IsEnabled = false;
+        buttons.Children.Add(cancel);
+        buttons.Children.Add(_confirm);
+        DockPanel.SetDock(buttons, Dock.Right);
+        footer.Children.Add(buttons);
+        _status = OperationsUi.Text("A carregar as origens…", 13);
+        footer.Children.Add(_status);
+        DockPanel.SetDock(footer, Dock.Bottom);
+        root.Children.Add(footer);
+
+        var options = new StackPanel { Width = 320, Margin = new Thickness(0, 0, 14, 0) };
+        _target = Combo(); _warehouse = Combo(); _project = Combo();
+        _date = new DatePicker { SelectedDate = DateTime.Today, Height = 34 };
+        _due = new DatePicker { Height = 34 };
+        options.Children.Add(OperationsUi.Field("Tipo de destino *", _target, 300));
+        options.Children.Add(OperationsUi.Field("Data *", _date, 300));
+        options.Children.Add(OperationsUi.Field("Vencimento", _due, 300));
+        options.Children.Add(OperationsUi.Field("Armazém", _warehouse, 300));
+        options.Children.Add(OperationsUi.Field("Projecto", _project, 300));
+        _separate = Option("Um rascunho por documento de origem", true);
+        _projects = Option("Separar por projecto", true);
+        _salespeople = Option("Separar por vendedor", true);
+        _currentPrices = Option("Usar os preços actuais", false);
+        _remaining = Option("Apenas quantidades pendentes", false);
+        _exclude = Option("Excluir linhas já transformadas", true);
+        foreach (var option in new[] { _separate, _projects, _salespeople, _currentPrices, _remaining, _exclude }) options.Children.Add(option);
+        _preview = OperationsUi.Text("", 13);
+        _preview.Margin = new Thickness(0, 8, 0, 0);
+        options.Children.Add(_preview);
+        DockPanel.SetDock(options, Dock.Left);
+        root.Children.Add(new ScrollViewer { Content = options, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+
+        // Exclude comes first: it is the only column the operator edits.
+        _lines = new DataTable();
+        _lines.Columns.Add("Exclude", typeof(bool));
+        _lines.Columns.Add("Source", typeof(string));
+        _lines.Columns.Add("Key", typeof(Guid));
+        _lines.Columns.Add("Code", typeof(string));
+        _lines.Columns.Add("Description", typeof(string));
+        _lines.Columns.Add("Quantity", typeof(decimal));
+        _lines.Columns.Add("UnitPrice", typeof(decimal));
+        _lines.ColumnChanged += (_, _) => Preview();
+        _sourceGrid = OperationsUi.Grid(this);
+        _sourceGrid.IsReadOnly = false;
+        _sourceGrid.Columns.Add(new DataGridCheckBoxColumn
+        {
+            Header = "Excluir", Width = 70,
+            Binding = new System.Windows.Data.Binding("Exclude") { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged }
+        });
+        OperationsUi.Column(_sourceGrid, "Origem", "Source", false, true, 140);
+        OperationsUi.Column(_sourceGrid, "Artigo", "Code", false, true, 110);
+        OperationsUi.Column(_sourceGrid, "Designação", "Description", false, true, 280);
+        OperationsUi.Column(_sourceGrid, "Quantidade", "Quantity", true, true, 110, "N3");
+        OperationsUi.Column(_sourceGrid, "Preço", "UnitPrice", true, true, 120, "N4");
+        _sourceGrid.ItemsSource = _lines.DefaultView;
+        root.Children.Add(_sourceGrid);
+
+        // A transformation being sent keeps the window open; closing during the load cancels it.
+        Closing += (_, args) => args.Cancel = _busy && !IsEnabled;
+        Closed += (_, _) => { _disposed = true; _lifetime.Cancel(); _lifetime.Dispose(); };
+        Loaded += async (_, _) => await LoadAsync();
+    }
+
     ComboBox Combo()
     {
         var box = new ComboBox { Style = (Style)FindResource("AssetCombo"), DisplayMemberPath = "DisplayName", SelectedValuePath = "Id" };

@@ -117,10 +117,14 @@ internal static class OperationsUi
     }
 
     public static void Column(DataGrid grid, string title, string path, bool number = false,
-        bool readOnly = true, double width = 120, string? format = null)
+        bool readOnly = true, double width = 120, string? format = null, bool wrap = false)
     {
         var style = new Style(typeof(TextBlock));
         style.Setters.Add(new Setter(TextBlock.PaddingProperty, new Thickness(8, 3, 8, 3)));
+        if (wrap)
+        {
+            style.Setters.Add(new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap));
+        }
         if (number)
         {
             style.Setters.Add(new Setter(TextBlock.TextAlignmentProperty, TextAlignment.Right));

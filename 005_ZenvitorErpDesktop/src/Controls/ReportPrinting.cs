@@ -14,8 +14,8 @@ internal static class ReportPrinting
         try
         {
             var settings = store?.Read() ?? new DocumentPrintSettings();
-            var reports = settings.Templates.Where(model => model.Paper is DocumentPaper.A4 or DocumentPaper.Portrait).ToArray();
-            // If no A4 or portrait template exists, indexing throws. The catch then shows the
+            var reports = settings.Templates.Where(model => model.Paper is DocumentPaper.A4 or DocumentPaper.A5).ToArray();
+            // If no A4 or A5 template exists, indexing throws. The catch then shows the
             // generic message.
             var selected = reports.FirstOrDefault(model => model.Id == settings.GeneralDefault) ?? reports[0];
             DocumentPrintWindows.Preview(owner, "Pré-visualizar · " + title, "ReportPreview", "Zenvitor ERP · " + title, reports, selected,
