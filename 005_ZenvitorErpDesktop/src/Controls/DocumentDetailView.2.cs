@@ -168,7 +168,7 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
         _badgeIcon.Visibility = isCancelled ? Visibility.Visible : Visibility.Collapsed;
         _badgeIcon.Kind = isCancelledByCreditNote ? "CancelledNC" : "Cancelled";
         // Red means cancelled or failed synchronization. Grey means read-only and not yet
-        // generated. Green covers drafts and generated documents.
+        // validated. Green covers drafts and validated documents.
         var accent = isCancelled || _document?.SynchronizationState == DocumentAgtState.Invalid ? "#A61936" :
             IsReadOnly && _document?.SynchronizationState != DocumentAgtState.Validated ? "#374753" : "#008348";
         _badgeSurface.Background = OperationsUi.Brush(accent);

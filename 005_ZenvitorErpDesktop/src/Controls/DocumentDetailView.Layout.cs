@@ -308,7 +308,6 @@ public sealed partial class DocumentDetailView
                     }
                     finally { _lineEditSync = false; }
                 }
-                _status.Text = result.Message;
             }
             catch (Exception exception) when (exception is InvalidOperationException or FormatException or InvalidCastException)
             {
