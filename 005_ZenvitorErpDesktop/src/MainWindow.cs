@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<bool> TryNavigateOperationsAsync(string target)
     {
-#if AREA_TREASURY && AREA_DOCUMENTS
+#if AREA_TREASURY
         if (target == "Accounting")
         {
             var accounting = _operatorConnection?.Accounting;
@@ -56,7 +56,7 @@ public partial class MainWindow : Window
             await OpenNewFinancialRubricAsync();
             return true;
         }
-#if AREA_TREASURY && AREA_DOCUMENTS
+#if AREA_TREASURY
         if (target == "Treasury" && _operatorConnection?.Treasury is { } treasury)
         {
             TreasuryView view = new(treasury)
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
             return true;
         }
 #endif
-#if AREA_STOCK && AREA_DOCUMENTS && AREA_ARTICLES
+#if AREA_STOCK && AREA_ARTICLES
         if (target == "Expenses" && _operatorConnection?.Expenses is { } expenses)
         {
             ExpensesView view = new(expenses, new WindowsExpenseDocumentReader());
@@ -116,7 +116,6 @@ public partial class MainWindow : Window
             return true;
         }
 #endif
-#if AREA_DOCUMENTS
         if (target == "Hotelaria" && _operatorConnection?.Hotel is { } hotel)
         {
             HotelOperationsView view = new(hotel, ViewModel.Source) { PrintStore = ActivePrintStore };
@@ -144,8 +143,6 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#endif
-#if AREA_DOCUMENTS
         // The type pattern binds before &&, so both targets require the Documents service.
         if (target is "Documents" or "NewDocument" && _operatorConnection?.Documents is { } documents)
         {
@@ -183,8 +180,7 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#endif
-#if AREA_STOCK && AREA_DOCUMENTS
+#if AREA_STOCK
         if (target == "Inventories" && _operatorConnection?.Inventory is { } inventory)
         {
             InventoryCatalogView view = new(inventory, _operatorConnection.Cloud);
@@ -221,7 +217,6 @@ public partial class MainWindow : Window
         await new LegacyHotelReceptionIssuer(company.Profile).OpenAsync(current, actor.Id, token);
     }
 
-#if AREA_DOCUMENTS
     /// <summary>
     /// A null key creates a new document. Before opening, it checks that the connection can edit
     /// drafts and that at least one creatable series exists.
@@ -350,6 +345,7 @@ public partial class MainWindow : Window
                 await ViewModel.NavigateToAsync("Documents");
             }
         };
+#if AREA_STOCK
         view.EquipmentRequested += async eventLine =>
         {
             // This service is the view model's reader as an asset service, not the document
@@ -361,6 +357,8 @@ public partial class MainWindow : Window
             }
             await OpenAssetAsync(service, eventLine);
         };
+#endif
+#if AREA_ARTICLES
         view.ArticleShortcutRequested += async shortcut =>
         {
             if (version == ViewModel.ContextVersion)
@@ -368,6 +366,7 @@ public partial class MainWindow : Window
                 await OpenDocumentArticleShortcutAsync(view, shortcut);
             }
         };
+#endif
         view.CloseRequested += (_, _) =>
         {
             if (version == ViewModel.ContextVersion)
@@ -385,6 +384,17 @@ public partial class MainWindow : Window
             view.Dispose,
             view.RequestRefreshAsync);
     }
+    /// <summary>
+    /// "Novo documento" ▸ type in the billing menu: a new draft of that type.
+    /// </summary>
+    private async Task CreateDocumentDraftAsync(DocumentTypeOption type)
+    {
+        if (_operatorConnection?.Documents is { } documents)
+        {
+            await OpenDocumentEditorAsync(documents, null, type.Id);
+        }
+    }
+
     private async Task OpenDeliveriesAsync(
         IDocumentDeliveryService service,
         DocumentKey document)
@@ -456,9 +466,8 @@ public partial class MainWindow : Window
         }
     }
 
-#endif
 
-#if AREA_STOCK && AREA_DOCUMENTS
+#if AREA_STOCK
     private async Task OpenInventoryAsync(IInventoryService service, long? id)
     {
         // Only a saved inventory can match an open tab. A new one (null id) always gets a fresh

@@ -42,9 +42,7 @@ internal sealed partial class HotelOperationsView
         }
         if (board.Access.AddStay) tools.Children.Add(DesktopShortcuts.WithShortcut(Button("Nova reserva", async () => await EditStay(), true), ShortcutAction.New));
         tools.Children.Add(DesktopShortcuts.WithShortcut(Button("Ficha", open.edit), ShortcutAction.Edit));
-#if AREA_DOCUMENTS
         if (board.Access.Print) tools.Children.Add(Button("Imprimir", () => PrintStays(stays)));
-#endif
         tools.Children.Add(Button("Exportar CSV", () => ExportStays(stays)));
         return WithTools(tools, grid);
     }

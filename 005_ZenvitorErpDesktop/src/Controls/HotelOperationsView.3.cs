@@ -96,7 +96,6 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
         return new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
-#if AREA_DOCUMENTS
     private void PrintStays(HotelStay[] stays)
     {
         if (_disposed || _loading || _board?.Access.Print != true) return;
@@ -115,7 +114,6 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
                 $"#{stay.Id}  {stay.RoomNumber}  {stay.CheckIn:dd/MM/yyyy} – {stay.CheckOut:dd/MM/yyyy}  {stay.StatusName}  {stay.Guest}"));
         }
     }
-#endif
 
     private void ExportStays(HotelStay[] stays)
     {
