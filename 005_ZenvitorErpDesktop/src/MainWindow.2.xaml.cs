@@ -238,11 +238,9 @@ public partial class MainWindow : Window
     /// </summary>
     private bool HasSavingOperations() => ViewModel.Tabs.Any(tab => tab.DetailContent switch
     {
-#if AREA_DOCUMENTS
         DocumentDetailView view => view.IsSaving,
         DocumentDeliveriesView view => view.IsSaving,
         DocumentReturnsView view => view.IsSaving,
-#endif
 #if AREA_STOCK
         InventoryDetailView view => view.IsSaving,
         AssetDetailView view => view.IsSaving,
@@ -253,9 +251,7 @@ public partial class MainWindow : Window
         EntityDetailView entity => entity.ViewModel.IsSaving
             || Descendants<EntityHistoryView>(entity).Any(history => history.IsSaving),
 #endif
-#if AREA_HOTEL
         HotelOperationsView view => view.IsSaving,
-#endif
 #if AREA_TREASURY
         RubricDetailView view => view.IsSaving,
 #endif
@@ -461,7 +457,7 @@ public partial class MainWindow : Window
     }
 #endif
 
-#if AREA_TREASURY && AREA_DOCUMENTS && AREA_HOTEL
+#if AREA_TREASURY
     private async Task PrepareTreasuryNoteAsync(string kind, int? origin, int version)
     {
         if (version != ViewModel.ContextVersion ||
