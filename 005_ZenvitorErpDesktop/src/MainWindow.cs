@@ -17,7 +17,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<bool> TryNavigateOperationsAsync(string target)
     {
-#if AREA_TREASURY && AREA_DOCUMENTS
+#if AREA_TREASURY
         if (target == "Accounting")
         {
             var accounting = _operatorConnection?.Accounting;
@@ -54,7 +54,7 @@ public partial class MainWindow : Window
             await OpenNewFinancialRubricAsync();
             return true;
         }
-#if AREA_TREASURY && AREA_DOCUMENTS
+#if AREA_TREASURY
         if (target == "Treasury" && _operatorConnection?.Treasury is { } treasury)
         {
             TreasuryView view = new(treasury)
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
             return true;
         }
 #endif
-#if AREA_DOCUMENTS && AREA_ARTICLES
+#if AREA_ARTICLES
         if (target == "Expenses" && _operatorConnection?.Expenses is { } expenses)
         {
             ExpensesView view = new(expenses, new WindowsExpenseDocumentReader());
@@ -121,7 +121,6 @@ public partial class MainWindow : Window
             return true;
         }
 #endif
-#if AREA_HOTEL && AREA_DOCUMENTS
         if (target == "Hotelaria" && _operatorConnection?.Hotel is { } hotel)
         {
             HotelOperationsView view = new(hotel, ViewModel.Source) { PrintStore = ActivePrintStore };
@@ -136,7 +135,7 @@ public partial class MainWindow : Window
             view.InvoiceRequested += async invoiceNumber =>
             {
                 IDocumentOperationsService documents = _operatorConnection.Documents;
-                await OpenDocumentEditorAsync(documents, DocumentKey.CommittedInvoice(invoiceNumber));
+                await OpenDocumentEditorAsync(documents, DocumentKey.Legacy(invoiceNumber));
             };
             view.ReceptionDraftRequested += async key =>
             {
@@ -144,13 +143,11 @@ public partial class MainWindow : Window
                 await OpenDocumentEditorAsync(documents, DocumentKey.Draft(key));
             };
             await ViewModel.OpenDetailTabAsync(target, "Hotelaria", "Hotel", view,
-                () => version == ViewModel.ContextVersion && !view.IsBusy,
+                () => version == ViewModel.ContextVersion && !view.IsSaving,
                 view.Dispose,
                 view.RefreshAsync);
             return true;
         }
-#endif
-#if AREA_DOCUMENTS
         // The type pattern binds before &&, so both targets require the Documents service.
         if (target is "Documents" or "NewDocument" && _operatorConnection?.Documents is { } documents)
         {
@@ -188,8 +185,6 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#endif
-#if AREA_DOCUMENTS
         if (target == "Inventories" && _operatorConnection?.Inventory is { } inventory)
         {
             InventoryCatalogView view = new(inventory, _operatorConnection.Cloud);
@@ -200,11 +195,31 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#endif
         return false;
     }
 
-#if AREA_DOCUMENTS
+    /// <summary>
+    /// Hands the reception to the legacy program only if the bill still matches the reviewed
+    /// preview. Any mismatch throws HotelOperationException with a user-facing message, and nothing
+    /// is opened.
+    /// </summary>
+    private async Task OpenLegacyReceptionAsync(HotelReceptionPreview reviewed, OperationalCompanyProfile company, CancellationToken token)
+    {
+        // The company must still be the active one, with its hotel service. An authenticated
+        // profile is also required because its Id is passed to the issuer.
+        if (!ReferenceEquals(_activeCompany, company) || _operatorConnection?.Hotel is not { } hotel
+            || await _operatorConnection.Operators.GetProfileAsync(token) is not { } actor)
+            throw new HotelOperationException("Autentique o operador para emitir no VB6.");
+        // Re-reads the preview instead of trusting the reviewed one, because the stay's bill
+        // may have changed while the user was looking at it.
+        var current = await hotel.GetReceptionPreviewAsync(reviewed.Stay.Id, reviewed.BillingEntityId, token);
+        if (!current.CanPrepare || current.Snapshot != reviewed.Snapshot)
+            throw new HotelOperationException("A conta mudou. Volte a abrir o fecho e confira o total.");
+        // Checked again because the awaits above leave time for the active company to change.
+        if (!ReferenceEquals(_activeCompany, company)) throw new HotelOperationException("A empresa activa mudou.");
+        await new LegacyHotelReceptionIssuer(company.Profile).OpenAsync(current, actor.Id, token);
+    }
+
     /// <summary>
     /// A null key creates a new document. Before opening, it checks that the connection can edit
     /// drafts and that at least one creatable series exists.
@@ -344,6 +359,7 @@ public partial class MainWindow : Window
             }
             await OpenAssetAsync(service, eventLine);
         };
+#if AREA_ARTICLES
         view.ArticleShortcutRequested += async shortcut =>
         {
             if (version == ViewModel.ContextVersion)
@@ -351,6 +367,7 @@ public partial class MainWindow : Window
                 await OpenDocumentArticleShortcutAsync(view, shortcut);
             }
         };
+#endif
         view.CloseRequested += (_, _) =>
         {
             if (version == ViewModel.ContextVersion)
@@ -368,6 +385,17 @@ public partial class MainWindow : Window
             view.Dispose,
             view.RequestRefreshAsync);
     }
+    /// <summary>
+    /// "Novo documento" ▸ type in the billing menu: a new draft of that type.
+    /// </summary>
+    private async Task CreateDocumentDraftAsync(DocumentTypeOption type)
+    {
+        if (_operatorConnection?.Documents is { } documents)
+        {
+            await OpenDocumentEditorAsync(documents, null, type.Id);
+        }
+    }
+
     private async Task OpenDeliveriesAsync(
         IDocumentDeliveryService service,
         DocumentKey document)
@@ -439,9 +467,7 @@ public partial class MainWindow : Window
         }
     }
 
-#endif
 
-#if AREA_DOCUMENTS
     private async Task OpenInventoryAsync(IInventoryService service, long? id)
     {
         // Only a saved inventory can match an open tab. A new one (null id) always gets a fresh
@@ -496,8 +522,6 @@ public partial class MainWindow : Window
             id is null ? "Preparar inventário" : "Inventário · " + id,
             "Box", view, view.ConfirmClose, view.Dispose, view.RequestRefreshAsync);
     }
-
-#endif
 
     /// <summary>
     /// Sets up the window before any operator is verified. The profile is cleared, so the menu

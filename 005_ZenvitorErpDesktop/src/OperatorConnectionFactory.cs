@@ -27,23 +27,15 @@ public static class OperatorConnectionFactory
         var options = await ConnectionOptionsAsync(profile, secrets, token);
         var connectionFactory = new MySqlConnectionFactory(options);
         var identity = new MySqlLegacyOperatorService(connectionFactory);
-#if AREA_DOCUMENTS
         var documents = new MySqlDocumentOperationsService(connectionFactory, profile.AllowEntityEditing,
             identity.GetProfileAsync);
-#else
-        IDocumentOperationsService? documents = null;
-#endif
         var inventory = new MySqlInventoryService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync);
         // The cloud profile and secrets are passed as delegates, so they load when the transport
         // invokes them, not here.
         var cloud = new LegacyInventoryCloudTransport(ct => InventoryCloudProfile.LoadAsync(profile, ct),
             (reference, ct) => secrets.GetAsync(reference, ct).AsTask());
         var cloudService = new MySqlInventoryCloudService(inventory, cloud);
-#if AREA_DOCUMENTS
         var adjustmentDrafts = new InventoryAdjustmentDraftService(inventory, documents);
-#else
-        IInventoryAdjustmentDraftService? adjustmentDrafts = null;
-#endif
         // Accounting inherits AllowEntityEditing only when AllowAccountingEditing is null. An
         // explicit false stays false even when entity editing is allowed.
         return new(
@@ -51,14 +43,10 @@ public static class OperatorConnectionFactory
             identity,
             documents,
             inventory,
-#if AREA_DOCUMENTS
             new MySqlBillingSummaryReader(connectionFactory, identity.GetProfileAsync), cloudService,
             adjustmentDrafts,
             new MySqlDocumentDeliveryService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
             new MySqlDocumentReturnService(connectionFactory, documents, profile.AllowEntityEditing, identity.GetProfileAsync),
-#else
-            null, cloudService, adjustmentDrafts, null, null,
-#endif
             new MySqlHotelService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
 #if AREA_HR
             new MySqlHumanResourcesService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),

@@ -997,8 +997,6 @@ public partial class InventoryDetailView : UserControl, IDisposable
         // saved detail it is built from.
         if (_disposed || !PrintInventory.IsEnabled ||
             _detail is not { } detail) return;
-        // The count sheet prints through the documents' report printing (issue 8 [documents]).
-#if AREA_DOCUMENTS
         ReportPrinting.Preview(Window.GetWindow(this), PrintStore,
             "Folha de contagem",
             report => AddCountSheet(report, detail));
@@ -1024,7 +1022,6 @@ public partial class InventoryDetailView : UserControl, IDisposable
         ReportPrinting.AddTable(report,
             ["Código", "Descrição", "Lote", "Unidade", "Stock", "Grosso", "Retalho"], rows,
             [0.13, 0.25, 0.13, 0.10, 0.13, 0.13, 0.13], 4);
-#endif
     }
 
     static string CountText(decimal? value) =>
