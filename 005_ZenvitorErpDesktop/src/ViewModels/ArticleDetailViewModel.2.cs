@@ -222,6 +222,8 @@ public sealed partial class ArticlePriceEditor : INotifyPropertyChanged
         _list = row.PriceListId is { } chosen ? listed.FirstOrDefault(option => option.Id == chosen) : null;
     }
     public int? RowId => _original.RowId;
+    // A row read from the store carries its id; a row added in this session has none yet.
+    public bool IsExisting => _original.RowId is not null;
     public bool IsPriceReadOnly => !_owner.CanEditPrices;
     // A stored row keeps its list, lot and colour; only its prices can change.
     public bool IsContextReadOnly => IsExisting || IsPriceReadOnly;
