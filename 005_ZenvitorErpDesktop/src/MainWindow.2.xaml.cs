@@ -256,9 +256,7 @@ public partial class MainWindow : Window
 #if AREA_HOTEL
         HotelOperationsView view => view.IsSaving,
 #endif
-#if AREA_TREASURY
         RubricDetailView view => view.IsSaving,
-#endif
         _ => false
     });
 
@@ -417,12 +415,9 @@ public partial class MainWindow : Window
                 "A criação de rubricas não está disponível nesta ligação. Confirme o acesso no Administrador.");
             return;
         }
-#if AREA_TREASURY
         await OpenFinancialRubricAsync(ViewModel.Reader, service, null);
-#endif
     }
 
-#if AREA_TREASURY
     private async Task OpenFinancialRubricAsync(
         IOperationsReader reader, IFinancialRubricService service, int? id)
     {
@@ -459,9 +454,8 @@ public partial class MainWindow : Window
             view.Dispose,
             view.RequestRefreshAsync);
     }
-#endif
 
-#if AREA_TREASURY && AREA_DOCUMENTS && AREA_HOTEL
+#if AREA_DOCUMENTS
     private async Task PrepareTreasuryNoteAsync(string kind, int? origin, int version)
     {
         if (version != ViewModel.ContextVersion ||

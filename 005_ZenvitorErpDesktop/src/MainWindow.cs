@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<bool> TryNavigateOperationsAsync(string target)
     {
-#if AREA_TREASURY && AREA_DOCUMENTS
+#if AREA_DOCUMENTS
         if (target == "Accounting")
         {
             var accounting = _operatorConnection?.Accounting;
@@ -56,23 +56,13 @@ public partial class MainWindow : Window
             await OpenNewFinancialRubricAsync();
             return true;
         }
-#if AREA_TREASURY && AREA_DOCUMENTS
+#if AREA_DOCUMENTS
         if (target == "Treasury" && _operatorConnection?.Treasury is { } treasury)
         {
             TreasuryView view = new(treasury)
             {
-                OpenDocumentAsync = async id => await OpenDocumentEditorAsync(_operatorConnection!.Documents, DocumentKey.Committed(id, $"Documento {id}")),
-                PrepareNoteAsync = async (thirdParty, assetId) =>
-                {
-                    await OpenDocumentEditorAsync(_operatorConnection!.Documents, null);
-                    // If the editor did not open (read-only connection, no valid series), the
-                    // active tab is not a document view and no credit adjustment is prepared.
-                    if (ViewModel.ActiveTab?.DetailContent is not DocumentDetailView document)
-                    {
-                        return;
-                    }
-                    await document.PrepareCreditAdjustmentAsync(thirdParty, assetId);
-                },
+                OpenDocumentAsync = async id => await OpenDocumentEditorAsync(_operatorConnection!.Documents, DocumentKey.Legacy(id)),
+                PrepareNoteAsync = (kind, origin) => PrepareTreasuryNoteAsync(kind, origin, version),
             };
             await ViewModel.OpenDetailTabAsync(target, "Tesouraria", "Treasury", view,
                 () => !view.IsBusy,

@@ -93,9 +93,7 @@ public partial class MainWindow : Window
             ViewModel.ReportNavigationError("");
             if (kind == FinancialRubricKind.FinancialRubric)
             {
-#if AREA_TREASURY
                 await OpenFinancialRubricAsync(reader, rubricQuery, id);
-#endif
                 return;
             }
         }
@@ -202,9 +200,7 @@ public partial class MainWindow : Window
                     }
                     if (kind == FinancialRubricKind.FinancialRubric)
                     {
-#if AREA_TREASURY
                         await OpenFinancialRubricAsync(reader, movementRubricQuery, article.Id);
-#endif
                         return;
                     }
                 }

@@ -175,7 +175,7 @@ internal sealed class AccountingView : System.Windows.Controls.UserControl
         {
             // Only reacts to a user change. Refreshes from code set _refreshing, and nothing shows
             // without read permission. A new month restarts the document history at page 1.
-            if (_refreshing || !_access.Allows(AccountingPermission.Read)) return;
+            if (_refreshing || !_access.Allows(AccountingPermission.View)) return;
             Status("");
             Refresh();
             await RefreshHistoryAsync(true);
@@ -201,8 +201,8 @@ internal sealed class AccountingView : System.Windows.Controls.UserControl
         {
             new(AccountingOperation.Sale, "Registar uma venda"),
             new(AccountingOperation.Expense, "Registar uma despesa"),
-            new(AccountingOperation.ReceiveFromCustomer, "Receber de um cliente"),
-            new(AccountingOperation.PayToSupplier, "Pagar a um fornecedor"),
+            new(AccountingOperation.Receipt, "Receber de um cliente"),
+            new(AccountingOperation.Payment, "Pagar a um fornecedor"),
             new(AccountingOperation.Transfer, "Transferir entre caixa e banco"),
             new(AccountingOperation.Manual, "Lançamento manual")
         }, "Name");
@@ -486,7 +486,7 @@ internal sealed class AccountingView : System.Windows.Controls.UserControl
             $"{row.State} · Diário {row.Entry.Journal}{(row.Entry.CostCenter.Length > 0 ? " · " + row.Entry.CostCenter : "")}{(row.Entry.ReversalOf is int original ? $" · Estorno do lançamento {original}" : "")} · Total a débito e a crédito: {Amount(row.Entry.Lines.Sum(line => line.Debit))} {_book.Currency}";
         // Only unconfirmed entries can be confirmed or discarded. Discarding uses the Prepare
         // permission, not Confirm.
-        _confirm.IsEnabled = row is { Entry.Confirmed: false } && _access.Allows(AccountingPermission.Confirm);
+        _confirm.IsEnabled = row is { Entry.Confirmed: false } && _access.Allows(AccountingPermission.Post);
         _discard.IsEnabled = row is { Entry.Confirmed: false } && _access.Allows(AccountingPermission.Prepare);
         // Compares against the state label, so reversal entries and entries already reversed can
         // never be reversed again.
@@ -598,7 +598,7 @@ internal sealed class AccountingView : System.Windows.Controls.UserControl
         // IsBusy blocks RefreshAsync and RunAsync from starting while a read or write is in
         // flight.
         IsBusy = busy;
-        var allowed = _access.Allows(AccountingPermission.Read);
+        var allowed = _access.Allows(AccountingPermission.View);
         _tabs.IsEnabled = !busy && allowed;
         // Hidden rather than collapsed, so the layout keeps its size when the user may not read.
         // Month and year stay usable so another year can be tried.
@@ -708,7 +708,7 @@ internal sealed class AccountingView : System.Windows.Controls.UserControl
         var transfer = operation == AccountingOperation.Transfer;
         // Transfers have no party. The command then gets an empty string.
         var party = transfer ? null : form.Input(manual ? "Entidade (opcional)"
-            : operation is AccountingOperation.Sale or AccountingOperation.ReceiveFromCustomer ? "Cliente" : "Fornecedor", "", 100);
+            : operation is AccountingOperation.Sale or AccountingOperation.Receipt ? "Cliente" : "Fornecedor", "", 100);
         string[] centers = ["Sem centro de custo", .. _book.CostCenters];
         var center = form.Choice("Centro de custo", centers, centers.First(), "");
         // Index 0 is the "Sem centro de custo" placeholder, sent as an empty centre.
@@ -1040,7 +1040,7 @@ internal sealed class AccountingView : System.Windows.Controls.UserControl
 
     private async Task RefreshHistoryAsync(bool resetPage = false)
     {
-        if (_historyTab?.IsSelected != true || _service is null || !_access.Allows(AccountingPermission.Read) ||
+        if (_historyTab?.IsSelected != true || _service is null || !_access.Allows(AccountingPermission.View) ||
             _historyGrid is null || _historyBack is null || _historyNext is null)
             return;
         if (resetPage) _historyPage = 0;

@@ -52,7 +52,7 @@ internal sealed partial class TreasuryView
             {
                 var banks = await _service.GetBanksAsync(_token);
                 var picker = new HotelForm(Owner, "Seleccionar banco");
-                var choice = picker.Choice("Banco", banks, label: "Label");
+                var choice = picker.Choice("Banco", banks, null, "Label");
                 TreasuryBank? selection = null;
                 // The picker only validates the choice. The bank form opens after the picker has
                 // closed.

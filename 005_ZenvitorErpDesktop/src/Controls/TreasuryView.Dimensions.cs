@@ -15,7 +15,7 @@ internal sealed partial class TreasuryView
         {
             // New entries take their kind from the button. Editing keeps the kind of the selected
             // row.
-            Button(pane.Actions, "Nova rubrica", () => EditDimension(TreasuryDimensionKind.ExpenseClass, null), true,
+            Button(pane.Actions, "Nova rubrica", () => EditDimension(TreasuryDimensionKind.Rubric, null), true,
                 ShortcutAction.New);
             Button(pane.Actions, "Novo centro de custo", () => EditDimension(TreasuryDimensionKind.CostCenter, null),
                 false, ShortcutAction.Insert);
@@ -51,6 +51,6 @@ internal sealed partial class TreasuryView
     /// Any kind other than ExpenseClass is named a cost centre.
     /// </summary>
     private static string DimensionName(TreasuryDimensionKind kind)
-        => kind == TreasuryDimensionKind.ExpenseClass ? "Rubrica" : "Centro de custo";
+        => kind == TreasuryDimensionKind.Rubric ? "Rubrica" : "Centro de custo";
     private sealed record DimensionRow(TreasuryDimension Dimension, string Type);
 }

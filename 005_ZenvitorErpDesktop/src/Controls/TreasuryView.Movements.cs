@@ -51,7 +51,7 @@ internal sealed partial class TreasuryView
         var kinds = Enum.GetValues<TreasuryOperationKind>()
             .Select(x => new Choice<TreasuryOperationKind>(x, Label(x))).ToArray();
         var selection = new HotelForm(Owner, "Novo lançamento");
-        var type = selection.Choice("Tipo", kinds, kinds[0]);
+        var type = selection.Choice("Tipo", kinds, kinds[0], "Name");
         TreasuryOperationKind kind = default;
         if (!selection.Edit(() => kind = HotelForm.Selected<Choice<TreasuryOperationKind>>(type, "Seleccione uma operação.").Value, "Continuar"))
             return;
@@ -67,17 +67,17 @@ internal sealed partial class TreasuryView
         var form = new HotelForm(Owner, Label(kind));
         var date = form.Date("Data", Today);
         var external = kind switch { TreasuryOperationKind.Deposit => "Número do talão",
-            TreasuryOperationKind.CardBatch => "Referência do fecho TPA", _ => "Referência" };
+            TreasuryOperationKind.TerminalClose => "Referência do fecho TPA", _ => "Referência" };
         var reference = form.Input(external, "", 100);
         var description = form.Input("Descrição", document is null ? "" : "Liquidação de " + document.Number, 145);
-        // Transfer kinds need both accounts. Payment and Outflow need only a source. Every other
+        // Transfer kinds need both accounts. Payment and Expense need only a source. Every other
         // kind needs only a destination.
-        var transfer = kind is TreasuryOperationKind.AccountTransfer or TreasuryOperationKind.Exchange
-            or TreasuryOperationKind.Deposit or TreasuryOperationKind.CardBatch;
-        var outgoing = kind is TreasuryOperationKind.Payment or TreasuryOperationKind.Outflow;
+        var transfer = kind is TreasuryOperationKind.Transfer or TreasuryOperationKind.Exchange
+            or TreasuryOperationKind.Deposit or TreasuryOperationKind.TerminalClose;
+        var outgoing = kind is TreasuryOperationKind.Payment or TreasuryOperationKind.Expense;
         var sourceCandidates = _accounts.AsEnumerable();
         var destinationCandidates = _accounts.AsEnumerable();
-        if (kind is TreasuryOperationKind.Deposit or TreasuryOperationKind.CardBatch)
+        if (kind is TreasuryOperationKind.Deposit or TreasuryOperationKind.TerminalClose)
         {
             // Kinds are tested as flags, so an account that is both cash and bank can be chosen on
             // either side.
@@ -92,15 +92,15 @@ internal sealed partial class TreasuryView
             destinationCandidates = destinationCandidates.Where(x => SameCurrency(x.Currency, document.Currency));
             form.Row("Documento", OperationsUi.Text($"{document.Number} · Pendente {Money(document.Pending)} {document.Currency}", 14));
         }
-        var source = transfer || outgoing ? form.Choice("Conta de origem", sourceCandidates.ToArray(), label: "Label") : null;
+        var source = transfer || outgoing ? form.Choice("Conta de origem", sourceCandidates.ToArray(), null, "Label") : null;
         var destination = transfer || !outgoing
-            ? form.Choice("Conta de destino", destinationCandidates.ToArray(), label: "Label") : null;
+            ? form.Choice("Conta de destino", destinationCandidates.ToArray(), null, "Label") : null;
         // The amount defaults to the pending value. A pending value of 1500.5 is shown as 1500.5,
         // with no padding.
         var amount = form.Input(transfer ? "Montante de origem" : "Montante", document?.Pending.ToString("0.####", OperationsUi.Culture) ?? "", 25);
         var rate = kind == TreasuryOperationKind.Exchange ? form.Input("Taxa · destino por origem", "", 20) : null;
         // Only non-transfer postings carry an expense class and a cost centre.
-        var rubric = transfer ? null : DimensionChoice(form, TreasuryDimensionKind.ExpenseClass);
+        var rubric = transfer ? null : DimensionChoice(form, TreasuryDimensionKind.Rubric);
         var center = transfer ? null : DimensionChoice(form, TreasuryDimensionKind.CostCenter);
         TreasuryPosting? request = null;
         long? result = null;
@@ -141,7 +141,7 @@ internal sealed partial class TreasuryView
         // null.
         var choices = new[] { new TreasuryDimension(0, kind, "Sem classificação", "") }
             .Concat(_dimensions.Where(x => x.Kind == kind)).ToArray();
-        return form.Choice(kind == TreasuryDimensionKind.ExpenseClass ? "Rubrica" : "Centro de custo", choices, choices[0], "Name");
+        return form.Choice(kind == TreasuryDimensionKind.Rubric ? "Rubrica" : "Centro de custo", choices, choices[0], "Name");
     }
 
     private static int? DimensionId(ComboBox? selector)

@@ -233,14 +233,14 @@ internal sealed partial class TreasuryView : UserControl, IDisposable
     /// </summary>
     private static string Label(TreasuryOperationKind kind) => kind switch
     {
-        TreasuryOperationKind.AccountTransfer => "Transferência",
+        TreasuryOperationKind.Transfer => "Transferência",
         TreasuryOperationKind.Exchange => "Operação cambial",
         TreasuryOperationKind.Deposit => "Talão de depósito",
-        TreasuryOperationKind.CardBatch => "Fecho de Multi-Caixa",
+        TreasuryOperationKind.TerminalClose => "Fecho de Multi-Caixa",
         TreasuryOperationKind.Receipt => "Recibo interno",
         TreasuryOperationKind.Payment => "Nota de pagamento",
-        TreasuryOperationKind.Inflow => "Entrada",
-        TreasuryOperationKind.Outflow => "Saída",
+        TreasuryOperationKind.Income => "Entrada",
+        TreasuryOperationKind.Expense => "Saída",
         _ => "Estorno"
     };
 
