@@ -159,6 +159,31 @@ public sealed class TreasuryTests(TestDatabase db) : IClassFixture<TestDatabase>
     }
 
     [Fact]
+    public async Task Sales_indicators_sum_the_sales_invoices_of_a_month_or_a_whole_year()
+    {
+        await TestOperators.SeedDocumentsAsync(db);
+        await using (var cn = await db.OpenRootAsync())
+            await cn.ExecuteAsync("""
+                UPDATE facturas_tipo SET NivelAutorizacao=1;
+                INSERT IGNORE INTO facturas (ID,TIPO_ID,NUMERO,NrDOCUMENTO,DATA,C_Nome,MOEDA_CODIGO,TOTAL,total_IVA,TOTAL_PAGO,ANULADA,LANCADA)
+                  VALUES (3,1,2,'2026/2','2026-07-15','Consumidor final','AOA',250,0,0,0,1);
+                """);
+        // The document-type keys of the new types, granted to the administrator's profile as the Administrator does.
+        var admin = await OperatorAdministration.SignInAsync(db.Target, TestDatabase.AdminLogin, TestDatabase.AdminPin);
+        var permissions = await admin.ReadPermissionsAsync(1);
+        await admin.SaveProfileAsync(permissions, permissions.Profile.Name, permissions.Profile.Description,
+            permissions.Assigned.Concat(permissions.Available).Select(p => p.Key).ToHashSet(StringComparer.OrdinalIgnoreCase));
+        var billing = new MySqlBillingSummaryReader(db.Connections, (await db.SignInAsync()).GetProfileAsync);
+
+        // March holds FT 2026/1; the supplier invoice of the same month is a purchase and stays out.
+        var month = Assert.Single((await billing.GetManagementIndicatorsAsync(new(2026, 3))).Sales);
+        var year = await billing.GetManagementIndicatorsAsync(new(2026, null));
+        Assert.Equal(("AOA", 500m, 1L), (month.Currency, month.Total!.Value, month.Documents));
+        Assert.Equal((750m, 2L), year.Sales.Select(s => (s.Total!.Value, s.Documents)).Single());
+        Assert.Equal([2026], year.AvailableYears);
+    }
+
+    [Fact]
     public async Task A_financial_rubric_is_saved_with_its_budget_a_stale_edit_conflicts_and_another_year_is_budgeted()
     {
         await using (var cn = await db.OpenRootAsync())
