@@ -238,11 +238,9 @@ public partial class MainWindow : Window
     /// </summary>
     private bool HasSavingOperations() => ViewModel.Tabs.Any(tab => tab.DetailContent switch
     {
-#if AREA_DOCUMENTS
         DocumentDetailView view => view.IsSaving,
         DocumentDeliveriesView view => view.IsSaving,
         DocumentReturnsView view => view.IsSaving,
-#endif
 #if AREA_STOCK
         InventoryDetailView view => view.IsSaving,
         AssetDetailView view => view.IsSaving,
@@ -455,7 +453,6 @@ public partial class MainWindow : Window
             view.RequestRefreshAsync);
     }
 
-#if AREA_DOCUMENTS
     private async Task PrepareTreasuryNoteAsync(string kind, int? origin, int version)
     {
         if (version != ViewModel.ContextVersion ||
@@ -490,5 +487,4 @@ public partial class MainWindow : Window
             version == ViewModel.ContextVersion)
             await OpenDocumentEditorAsync(documents, null, selected.Id, original?.Header);
     }
-#endif
 }
