@@ -485,7 +485,7 @@ internal sealed class AccountingView : System.Windows.Controls.UserControl
         _entrySummary.Text = row is null ? "Este mês ainda não tem lançamentos." :
             $"{row.State} · Diário {row.Entry.Journal}{(row.Entry.CostCenter.Length > 0 ? " · " + row.Entry.CostCenter : "")}{(row.Entry.ReversalOf is int original ? $" · Estorno do lançamento {original}" : "")} · Total a débito e a crédito: {Amount(row.Entry.Lines.Sum(line => line.Debit))} {_book.Currency}";
         // Only unconfirmed entries can be confirmed or discarded. Discarding uses the Prepare
-        // permission, not Confirm.
+        // permission, not Post.
         _confirm.IsEnabled = row is { Entry.Confirmed: false } && _access.Allows(AccountingPermission.Post);
         _discard.IsEnabled = row is { Entry.Confirmed: false } && _access.Allows(AccountingPermission.Prepare);
         // Compares against the state label, so reversal entries and entries already reversed can
