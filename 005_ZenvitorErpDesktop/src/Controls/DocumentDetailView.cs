@@ -100,6 +100,11 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
     private Guid? _quickLineKey;
     private bool _quickPointerContext;
     public DocumentKey? DocumentKey => _key;
+    /// <summary>
+    /// The editor is its own view model and data context; the article shortcuts check that the view
+    /// still holds it before they report back.
+    /// </summary>
+    public DocumentDetailView ViewModel => this;
     public bool HasUnsavedChanges => _dirty;
     public bool IsSaving => _saving;
     /// <summary>
@@ -132,6 +137,7 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
             Source = new Uri("/Zenvitor.Erp.Desktop;component/Controls/DocumentEditorStyles.xaml", UriKind.Relative)
         });
         Background = OperationsUi.Brush("#F6F7FA"); FontFamily = new FontFamily("Segoe UI");
+        DataContext = ViewModel;
         (_grid, _save, _add, _remove) = CreateLayout();
         // Loaded can fire again when the control is re-parented. The flag limits the automatic
         // load to the first time.
