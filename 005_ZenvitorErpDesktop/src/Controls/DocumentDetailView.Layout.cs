@@ -101,10 +101,13 @@ public sealed partial class DocumentDetailView
         Cell(prices, 2, panel => Input(panel, "Desconto global %", "GlobalDiscountPercent", 120));
         Cell(prices, 3, panel => Input(panel, "Transporte", "Freight", 120));
         Cell(prices, 4, panel => Input(panel, "Outros encargos", "OtherCharges", 120));
-        var assignment = Row(1, 1, 1);
+        var assignment = Row(1, 1, 1, 0.8);
         Cell(assignment, 0, panel => Combo(panel, "Projecto", "ProjectId"));
         Cell(assignment, 1, panel => Combo(panel, "Vendedor", "SalespersonId"));
         Cell(assignment, 2, panel => Combo(panel, "Equipamento", "AssetId"));
+        var equipment = ActionButton("Abrir equipamento", "Box", () => { if (Id("AssetId") is { } asset) EquipmentRequested?.Invoke(asset); });
+        equipment.VerticalAlignment = VerticalAlignment.Bottom;
+        Cell(assignment, 3, panel => panel.Children.Add(equipment));
         _included.Checked += (_, _) => Changed();
         _included.Unchecked += (_, _) => Changed();
         _priceNotice.Margin = new Thickness(0, 0, 0, 12);
