@@ -251,9 +251,7 @@ public partial class MainWindow : Window
         EntityDetailView entity => entity.ViewModel.IsSaving
             || Descendants<EntityHistoryView>(entity).Any(history => history.IsSaving),
 #endif
-#if AREA_HOTEL
         HotelOperationsView view => view.IsSaving,
-#endif
 #if AREA_TREASURY
         RubricDetailView view => view.IsSaving,
 #endif
@@ -459,7 +457,7 @@ public partial class MainWindow : Window
     }
 #endif
 
-#if AREA_TREASURY && AREA_HOTEL
+#if AREA_TREASURY
     private async Task PrepareTreasuryNoteAsync(string kind, int? origin, int version)
     {
         if (version != ViewModel.ContextVersion ||
