@@ -250,9 +250,7 @@ public partial class MainWindow : Window
             || Descendants<EntityHistoryView>(entity).Any(history => history.IsSaving),
 #endif
         HotelOperationsView view => view.IsSaving,
-#if AREA_TREASURY
         RubricDetailView view => view.IsSaving,
-#endif
         _ => false
     });
 
@@ -411,12 +409,9 @@ public partial class MainWindow : Window
                 "A criação de rubricas não está disponível nesta ligação. Confirme o acesso no Administrador.");
             return;
         }
-#if AREA_TREASURY
         await OpenFinancialRubricAsync(ViewModel.Reader, service, null);
-#endif
     }
 
-#if AREA_TREASURY
     private async Task OpenFinancialRubricAsync(
         IOperationsReader reader, IFinancialRubricService service, int? id)
     {
@@ -453,9 +448,7 @@ public partial class MainWindow : Window
             view.Dispose,
             view.RequestRefreshAsync);
     }
-#endif
 
-#if AREA_TREASURY
     private async Task PrepareTreasuryNoteAsync(string kind, int? origin, int version)
     {
         if (version != ViewModel.ContextVersion ||
@@ -490,5 +483,4 @@ public partial class MainWindow : Window
             version == ViewModel.ContextVersion)
             await OpenDocumentEditorAsync(documents, null, selected.Id, original?.Header);
     }
-#endif
 }
