@@ -104,7 +104,7 @@ public partial class ArticleDetailView : UserControl, IDisposable
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
-        await _viewModel.LoadAsync(_cancellationToken);
+        await _viewModel.RefreshAsync(_cancellationToken);
     }
 
     private void ProposalChanged(object sender, SelectionChangedEventArgs e)

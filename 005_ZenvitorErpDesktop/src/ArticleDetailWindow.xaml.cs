@@ -37,7 +37,7 @@ public partial class ArticleDetailWindow : Window
             }
         };
         Closed += (_, _) => View.Dispose();
-        WindowPlacement.Attach(this, "ArticleDetail", startMaximized: false);
+        WindowPlacement.Attach(this, "ArticleDetail", positionOnly: false);
     }
 
     public ArticleDetailView View { get; }

@@ -50,7 +50,7 @@ public sealed class EntityDetailWindow : Window
         // A refused confirmation cancels the close, so Closed and the view's disposal do not run.
         Closing += (_, e) => e.Cancel = !_view.ConfirmClose();
         Closed += (_, _) => _view.Dispose();
-        WindowPlacement.Attach(this, "EntityDetail", startMaximized: false);
+        WindowPlacement.Attach(this, "EntityDetail", positionOnly: false);
     }
 
     /// <summary>View model of the hosted card.</summary>

@@ -248,11 +248,9 @@ public partial class MainWindow : Window
         AssetDetailView view => view.IsSaving,
         ExpensesView view => view.IsSaving,
 #endif
-#if AREA_ARTICLES
         ArticleDetailView view => view.IsSaving,
         EntityDetailView entity => entity.ViewModel.IsSaving
             || Descendants<EntityHistoryView>(entity).Any(history => history.IsSaving),
-#endif
 #if AREA_HOTEL
         HotelOperationsView view => view.IsSaving,
 #endif

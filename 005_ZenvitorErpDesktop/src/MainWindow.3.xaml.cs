@@ -255,11 +255,9 @@ public partial class MainWindow : Window
                 // inside the master workspace when no tab is selected. A save in an entity detail
                 // is narrowed to that view's save scope.
                 var scope = selectedTab?.DetailContent as DependencyObject ?? MasterWorkspace;
-#if AREA_ARTICLES
                 if (ShortcutPreferences.Current.Find(ShortcutKey.Read(e)) == ShortcutAction.Save &&
                     scope is EntityDetailView entityDetail)
                     scope = entityDetail.SaveShortcutScope;
-#endif
                 // While busy, Handled stays unset and the key continues to other handlers.
                 if (!ViewModel.IsBusy)
                     e.Handled = DesktopShortcuts.TryHandleButtons(scope, e);
@@ -346,9 +344,7 @@ public partial class MainWindow : Window
             return;
         if (ViewModel.CurrentKind == MasterKind.Articles)
         {
-#if AREA_ARTICLES
             await OpenArticleAsync(ViewModel.Reader, selected.Row);
-#endif
         }
         else if (ViewModel.CurrentKind == MasterKind.Documents &&
             _operatorConnection?.Documents is { } documentOperations)
@@ -363,7 +359,6 @@ public partial class MainWindow : Window
         }
         else if (ViewModel.CurrentKind is MasterKind.Entities or MasterKind.Suppliers or MasterKind.Customers or MasterKind.ThirdParties)
         {
-#if AREA_ARTICLES
             // The key holds the raw ID and not the kind. A given ID opens one shared tab whether
             // it was reached from Entities, Suppliers, Customers or ThirdParties.
             var key = "Record:Entity:" + selected.Row["ID"];
@@ -390,11 +385,9 @@ public partial class MainWindow : Window
             await ViewModel.OpenDetailTabAsync(key, "Entidade · " + detail.ViewModel.EntityName, "Users",
                 detail, detail.ConfirmClose, () => detail.ViewModel.PropertyChanged -= rename,
                 detail.RequestRefreshAsync);
-#endif
         }
         else
         {
-#if AREA_ARTICLES
             var kind = ViewModel.CurrentKind;
             var id = Convert.ToInt32(selected.Row["ID"], CultureInfo.InvariantCulture);
             var key = "Record:" + kind + ":" + id;
@@ -413,7 +406,6 @@ public partial class MainWindow : Window
             await ViewModel.OpenDetailTabAsync(key, detail.Heading + " · " + detail.RecordName,
                 detail.RecordIcon, detail, () => true, detail.Dispose,
                 detail.RequestRefreshAsync);
-#endif
         }
     }
 

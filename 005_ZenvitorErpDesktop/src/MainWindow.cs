@@ -81,7 +81,7 @@ public partial class MainWindow : Window
             return true;
         }
 #endif
-#if AREA_STOCK && AREA_DOCUMENTS && AREA_ARTICLES
+#if AREA_STOCK && AREA_DOCUMENTS
         if (target == "Expenses" && _operatorConnection?.Expenses is { } expenses)
         {
             ExpensesView view = new(expenses, new WindowsExpenseDocumentReader());

@@ -51,12 +51,9 @@ public partial class MainWindow : Window
             return;
         }
 
-#if AREA_ARTICLES
         await OpenArticleAsync(reader, null);
-#endif
     }
 
-#if AREA_ARTICLES
     private async Task OpenArticleAsync(IOperationsReader reader, System.Data.DataRow? row, Func<bool>? canNavigate = null)
     {
         var expectedVersion = ViewModel.ContextVersion;
@@ -148,9 +145,7 @@ public partial class MainWindow : Window
             (canNavigate?.Invoke() ?? true);
     }
 
-#endif
-
-#if AREA_DOCUMENTS && AREA_ARTICLES
+#if AREA_DOCUMENTS
     private async Task OpenDocumentArticleShortcutAsync(DocumentDetailView source, DocumentArticleShortcut shortcut)
     {
         var expectedVersion = ViewModel.ContextVersion;
@@ -256,7 +251,6 @@ public partial class MainWindow : Window
 
 #endif
 
-#if AREA_ARTICLES
     private async Task OpenArticleMovementsAsync(
         IOperationsReader reader,
         IArticleMovementsReader service,
@@ -286,7 +280,81 @@ public partial class MainWindow : Window
             view, static () => true, view.Dispose, view.RequestRefreshAsync);
     }
 
+    /// <summary>
+    /// Opens a document of the article statement in the document editor of the operator
+    /// connection.
+    /// </summary>
+    private Task OpenMovementDocumentAsync(DocumentKey document)
+    {
+#if AREA_DOCUMENTS
+        if (_operatorConnection?.Documents is { } documents)
+        {
+            return OpenDocumentEditorAsync(documents, document);
+        }
 #endif
+        ViewModel.ReportNavigationError("Os documentos não estão disponíveis nesta ligação.");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The statement's "Ficha do artigo": opens the card of that article, while the statement
+    /// still belongs to the current connection.
+    /// </summary>
+    private async Task OpenArticleMovementsForIdAsync(IArticleMovementsReader service, int id)
+    {
+        var expectedVersion = ViewModel.ContextVersion;
+        var reader = ViewModel.Reader;
+        if (reader is null || !ReferenceEquals(reader, service))
+        {
+            return;
+        }
+
+        try
+        {
+            var row = await reader.GetMasterRecordAsync(MasterKind.Articles, id);
+            if (expectedVersion != ViewModel.ContextVersion)
+            {
+                return;
+            }
+            if (row is null)
+            {
+                ViewModel.ReportNavigationError("A ficha do artigo deixou de estar disponível.");
+                return;
+            }
+            await OpenArticleAsync(reader, row, () => expectedVersion == ViewModel.ContextVersion);
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            if (expectedVersion == ViewModel.ContextVersion)
+            {
+                ViewModel.ReportNavigationError("Não foi possível abrir o artigo. Confirme a ligação e as permissões de consulta.");
+            }
+        }
+    }
+
+    /// <summary>
+    /// The article card's search: shows the article list with the card's code in its search box,
+    /// selected so that typing replaces it. Cards opened from the list start at their first
+    /// section; the card passes no section (None).
+    /// </summary>
+    private async Task OpenArticleSearchAsync(IOperationsReader reader, DocumentArticleQuickAccess target,
+        Func<bool>? canNavigate, string? search)
+    {
+        if (!ReferenceEquals(reader, ViewModel.Reader) || canNavigate?.Invoke() == false)
+        {
+            return;
+        }
+
+        var expectedVersion = ViewModel.ContextVersion;
+        await ViewModel.NavigateToAsync(nameof(MasterKind.Articles));
+        if (expectedVersion == ViewModel.ContextVersion && ViewModel.IsArticleList)
+        {
+            ViewModel.Search = search ?? "";
+            FocusMasterSearch(this, EventArgs.Empty);
+        }
+    }
+
+
 
     private async Task ShowBillingMenuAsync(FrameworkElement anchor)
     {

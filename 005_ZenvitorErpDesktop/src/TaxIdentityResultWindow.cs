@@ -59,9 +59,9 @@ public sealed class TaxIdentityResultWindow : Window
         {
             TaxIdentityLookupStatus.Found => "Registo localizado",
             TaxIdentityLookupStatus.NotFound => "Registo não localizado",
-            TaxIdentityLookupStatus.VatNotConfirmed => "Sem confirmação de IVA intra-UE",
-            TaxIdentityLookupStatus.Unsupported => "País sem serviço de consulta",
-            TaxIdentityLookupStatus.Invalid => "Verifique a origem e o número",
+            TaxIdentityLookupStatus.NotRegisteredForEuVat => "Sem confirmação de IVA intra-UE",
+            TaxIdentityLookupStatus.UnsupportedCountry => "País sem serviço de consulta",
+            TaxIdentityLookupStatus.InvalidInput => "Verifique a origem e o número",
             _ => "Consulta indisponível"
         };
         content.Children.Add(new TextBlock

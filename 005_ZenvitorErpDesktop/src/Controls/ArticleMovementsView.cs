@@ -430,7 +430,7 @@ public sealed class ArticleMovementsView : UserControl, IDisposable
         // drops the selected item.
         int warehouse = (_warehouse.SelectedItem as ArticleMovementOption)?.Id ?? 0;
         int documentType = (_type.SelectedItem as ArticleMovementOption)?.Id ?? 0;
-        ArticleMovementUnit unit = (_unit.SelectedItem as ArticleMovementUnitOption)?.Kind ?? ArticleMovementUnit.Base;
+        ArticleMovementUnit unit = (_unit.SelectedItem as ArticleMovementUnitOption)?.Kind ?? ArticleMovementUnit.RecordedBase;
         // This suppresses FilterChanged while the lists are rebuilt, so repopulating does not mark
         // the filters dirty or cancel the running query.
         _populating = true;
@@ -529,7 +529,7 @@ public sealed class ArticleMovementsView : UserControl, IDisposable
             _from.SelectedDate = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
             _to.SelectedDate = DateTime.Today;
             _warehouse.SelectedIndex = _type.SelectedIndex = 0;
-            _unit.SelectedItem = _unit.Items.OfType<ArticleMovementUnitOption>().FirstOrDefault(row => row.Kind == ArticleMovementUnit.Base);
+            _unit.SelectedItem = _unit.Items.OfType<ArticleMovementUnitOption>().FirstOrDefault(row => row.Kind == ArticleMovementUnit.RecordedBase);
             _lot.Clear(); _color.Clear(); _search.Clear(); _voided.IsChecked = false;
         }
         finally { _populating = false; }

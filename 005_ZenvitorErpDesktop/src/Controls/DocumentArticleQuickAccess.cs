@@ -9,6 +9,7 @@ public enum DocumentArticleQuickAccess
     Movements = 1,
     Prices = 2,
     Purchases = 3,
+    None = 4,
 }
 
 /// <summary>A document line's article, captured for one of the quick accesses.</summary>
