@@ -86,6 +86,12 @@ public sealed class DesktopShellTests(TestDatabase db) : IClassFixture<TestDatab
         Assert.Equal(("A005", "Artigo 005"), (article!["Código"], article["Designação"]));
         Assert.Equal(("Entidade 008", "Cliente / Terceiro"), (customer!["Nome"], customer["Tipo"]));
         Assert.Null(await reader.GetMasterRecordAsync(MasterKind.Customers, 7));
+        Assert.Null(await reader.GetMasterRecordAsync(MasterKind.Suppliers, 8));
+        // Every other kind reads its own table by key; record 12 is a customer, supplier and third party.
+        foreach (var (kind, name) in new[] { (MasterKind.Entities, "Entidade 012"), (MasterKind.Suppliers, "Entidade 012"),
+                     (MasterKind.ThirdParties, "Entidade 012"), (MasterKind.Warehouses, "Armazém 012"),
+                     (MasterKind.Families, "Família 012"), (MasterKind.Brands, "Marca 012") })
+            Assert.Equal(name, (await reader.GetMasterRecordAsync(kind, 12))!["Nome"]);
         Assert.NotNull(await reader.GetMasterRecordAsync(MasterKind.Documents, 100));
         Assert.Null(await reader.GetMasterRecordAsync(MasterKind.Documents, 125));
     }

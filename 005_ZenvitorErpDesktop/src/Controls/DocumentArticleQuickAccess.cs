@@ -9,6 +9,7 @@ public enum DocumentArticleQuickAccess
     Movements = 1,
     Prices = 2,
     Purchases = 3,
+    // No section: the card as it opens.
     None = 4,
 }
 
