@@ -145,7 +145,6 @@ public partial class MainWindow : Window
             (canNavigate?.Invoke() ?? true);
     }
 
-#if AREA_DOCUMENTS
     private async Task OpenDocumentArticleShortcutAsync(DocumentDetailView source, DocumentArticleShortcut shortcut)
     {
         var expectedVersion = ViewModel.ContextVersion;
@@ -249,8 +248,6 @@ public partial class MainWindow : Window
         }
     }
 
-#endif
-
     private async Task OpenArticleMovementsAsync(
         IOperationsReader reader,
         IArticleMovementsReader service,
@@ -286,12 +283,10 @@ public partial class MainWindow : Window
     /// </summary>
     private Task OpenMovementDocumentAsync(DocumentKey document)
     {
-#if AREA_DOCUMENTS
         if (_operatorConnection?.Documents is { } documents)
         {
             return OpenDocumentEditorAsync(documents, document);
         }
-#endif
         ViewModel.ReportNavigationError("Os documentos não estão disponíveis nesta ligação.");
         return Task.CompletedTask;
     }
@@ -422,9 +417,7 @@ public partial class MainWindow : Window
                         Header = type.DisplayName,
                         Padding = new Thickness(12, 7, 12, 7)
                     };
-#if AREA_DOCUMENTS
                     item.Click += async (_, _) => await CreateDocumentDraftAsync(type);
-#endif
                     groupMenu.Items.Add(item);
                 }
 
@@ -495,10 +488,8 @@ public partial class MainWindow : Window
         menu.IsOpen = true;
     }
 
-#if AREA_DOCUMENTS
     private DocumentPrintStore? ActivePrintStore =>
         _activeCompany is { } company ? DocumentPrintStore.ForCompany(company) : null;
-#endif
 
     private MenuItem CreatePrintManagerMenuItem()
     {
@@ -540,10 +531,8 @@ public partial class MainWindow : Window
                 : Array.Empty<DocumentTypeOption>();
             if (ownerVersion == ViewModel.ContextVersion)
             {
-#if AREA_DOCUMENTS
                 new DocumentPrintManagerWindow(this, DocumentPrintStore.ForCompany(company), company.DisplayName, types)
                     .ShowDialog();
-#endif
             }
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
