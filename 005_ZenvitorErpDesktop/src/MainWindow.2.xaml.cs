@@ -249,9 +249,7 @@ public partial class MainWindow : Window
         ArticleDetailView view => view.IsSaving,
         EntityDetailView entity => entity.ViewModel.IsSaving
             || Descendants<EntityHistoryView>(entity).Any(history => history.IsSaving),
-#if AREA_HOTEL
         HotelOperationsView view => view.IsSaving,
-#endif
 #if AREA_TREASURY
         RubricDetailView view => view.IsSaving,
 #endif
@@ -457,7 +455,7 @@ public partial class MainWindow : Window
     }
 #endif
 
-#if AREA_TREASURY && AREA_HOTEL
+#if AREA_TREASURY
     private async Task PrepareTreasuryNoteAsync(string kind, int? origin, int version)
     {
         if (version != ViewModel.ContextVersion ||
