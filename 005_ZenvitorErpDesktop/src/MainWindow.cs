@@ -67,7 +67,7 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#if AREA_STOCK && AREA_ARTICLES
+#if AREA_STOCK
         if (target == "Expenses" && _operatorConnection?.Expenses is { } expenses)
         {
             ExpensesView view = new(expenses, new WindowsExpenseDocumentReader());
@@ -344,7 +344,6 @@ public partial class MainWindow : Window
             await OpenAssetAsync(service, eventLine);
         };
 #endif
-#if AREA_ARTICLES
         view.ArticleShortcutRequested += async shortcut =>
         {
             if (version == ViewModel.ContextVersion)
@@ -352,7 +351,6 @@ public partial class MainWindow : Window
                 await OpenDocumentArticleShortcutAsync(view, shortcut);
             }
         };
-#endif
         view.CloseRequested += (_, _) =>
         {
             if (version == ViewModel.ContextVersion)
