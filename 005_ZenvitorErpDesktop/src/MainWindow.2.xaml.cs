@@ -244,11 +244,9 @@ public partial class MainWindow : Window
         InventoryDetailView view => view.IsSaving,
         AssetDetailView view => view.IsSaving,
         ExpensesView view => view.IsSaving,
-#if AREA_ARTICLES
         ArticleDetailView view => view.IsSaving,
         EntityDetailView entity => entity.ViewModel.IsSaving
             || Descendants<EntityHistoryView>(entity).Any(history => history.IsSaving),
-#endif
         HotelOperationsView view => view.IsSaving,
         RubricDetailView view => view.IsSaving,
         _ => false

@@ -65,7 +65,6 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#if AREA_ARTICLES
         if (target == "Expenses" && _operatorConnection?.Expenses is { } expenses)
         {
             ExpensesView view = new(expenses, new WindowsExpenseDocumentReader());
@@ -86,7 +85,6 @@ public partial class MainWindow : Window
                 view.RequestRefreshAsync);
             return true;
         }
-#endif
         if (target == "PurchasePlanning" && _operatorConnection?.PurchasePlanning is { } planning)
         {
             PurchasePlanningView view = new(planning);
@@ -345,7 +343,6 @@ public partial class MainWindow : Window
             }
             await OpenAssetAsync(service, eventLine);
         };
-#if AREA_ARTICLES
         view.ArticleShortcutRequested += async shortcut =>
         {
             if (version == ViewModel.ContextVersion)
@@ -353,7 +350,6 @@ public partial class MainWindow : Window
                 await OpenDocumentArticleShortcutAsync(view, shortcut);
             }
         };
-#endif
         view.CloseRequested += (_, _) =>
         {
             if (version == ViewModel.ContextVersion)
