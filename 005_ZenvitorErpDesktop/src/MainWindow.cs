@@ -105,7 +105,6 @@ public partial class MainWindow : Window
             return true;
         }
 #endif
-#if AREA_HR
         if (target == "RH" && _operatorConnection?.HumanResources is { } hr)
         {
             HumanResourcesView view = new(hr);
@@ -115,7 +114,6 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#endif
 #if AREA_HOTEL && AREA_DOCUMENTS
         if (target == "Hotelaria" && _operatorConnection?.Hotel is { } hotel)
         {

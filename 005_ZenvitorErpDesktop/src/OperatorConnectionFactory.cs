@@ -65,11 +65,7 @@ public static class OperatorConnectionFactory
             null, cloudService, adjustmentDrafts, null, null,
 #endif
             new MySqlHotelService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
-#if AREA_HR
             new MySqlHumanResourcesService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
-#else
-            null,
-#endif
 #if AREA_STOCK
             new MySqlPurchasePlanningService(connectionFactory))
         {

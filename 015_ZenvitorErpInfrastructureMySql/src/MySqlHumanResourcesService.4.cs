@@ -90,13 +90,7 @@ FROM matched GROUP BY RuleId,Scope,Currency,Percent ORDER BY RuleId,Currency
     {
         var value = search.Trim();
         // The trimmed search is capped at 120 characters before the pattern is built.
-#if AREA_DESKTOP
         return MySqlOperationsReader.SearchPattern(value[..Math.Min(value.Length, 120)]);
-#else
-        // MySqlOperationsReader is out of the build until issue 7 [desktop]; this is its
-        // SearchPattern, which escapes '!', '%' and '_' with '!' and adds wildcards at both ends.
-        return "%" + value[..Math.Min(value.Length, 120)].Trim().Replace("!", "!!").Replace("%", "!%").Replace("_", "!_") + "%";
-#endif
     }
 
     private static HrContract BuildOperationalContract(

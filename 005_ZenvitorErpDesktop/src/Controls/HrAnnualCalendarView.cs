@@ -561,7 +561,7 @@ public sealed class HrAnnualCalendarView : UserControl, IDisposable
         try
         {
             HrAnnualCalendarReport.Show(Window.GetWindow(this),
-                _data.Kind == HrCalendarKind.Vacations ? "Mapa anual de férias" : "Alterações mensais · calendário anual",
+                _data.Kind == HrCalendarKind.Vacation ? "Mapa anual de férias" : "Alterações mensais · calendário anual",
                 Year, VisibleEvents, ColorByDepartment, pdf);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)

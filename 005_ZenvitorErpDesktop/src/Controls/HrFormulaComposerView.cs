@@ -44,13 +44,13 @@ public sealed class HrFormulaComposerView : UserControl
         new(HrFormulaOperation.Subtract, "− Subtrair"),
         new(HrFormulaOperation.Multiply, "× Multiplicar"),
         new(HrFormulaOperation.Divide, "÷ Dividir"),
-        new(HrFormulaOperation.ApplyPercentage, "Aplicar %"),
-        new(HrFormulaOperation.AddPercentage, "+ Percentagem"),
-        new(HrFormulaOperation.SubtractPercentage, "− Percentagem")
+        new(HrFormulaOperation.PercentOf, "Aplicar %"),
+        new(HrFormulaOperation.AddPercent, "+ Percentagem"),
+        new(HrFormulaOperation.SubtractPercent, "− Percentagem")
     };
     private readonly ObservableCollection<Choice<HrFormulaOperandKind>> _kinds = new()
     {
-        new(HrFormulaOperandKind.Number, "Número"),
+        new(HrFormulaOperandKind.Constant, "Número"),
         new(HrFormulaOperandKind.Variable, "Variável"),
         new(HrFormulaOperandKind.Rubric, "Outra rubrica")
     };
@@ -59,8 +59,8 @@ public sealed class HrFormulaComposerView : UserControl
     private readonly TextBlock _initialResult = OperationsUi.Text("—", 18, Brushes.White);
     private readonly TextBlock _unitResult = OperationsUi.Text("—", 21, Brushes.White);
     private readonly TextBlock _totalResult = OperationsUi.Text("—", 21, Brushes.White);
-    private readonly TextBlock _message = OperationsUi.Text();
-    private readonly TextBlock _detail = OperationsUi.Text();
+    private readonly TextBlock _message = OperationsUi.Text("");
+    private readonly TextBlock _detail = OperationsUi.Text("");
     private readonly Dictionary<TextBox, string> _focusValues = [];
     private readonly string _originalSignature;
     /// <summary>
@@ -669,7 +669,7 @@ public sealed class HrFormulaComposerView : UserControl
         public string ConstantText { get => _constantText; set { if (_constantText == value) return; _constantText = value; Notify(); _changed(); } }
         public Choice<string>? Variable { get => _variable; set { if (_variable == value) return; _variable = value; Notify(); _changed(); } }
         public Choice<long>? Rubric { get => _rubric; set { if (_rubric == value) return; _rubric = value; Notify(); _changed(); } }
-        public bool IsConstant => Kind?.Value == HrFormulaOperandKind.Number;
+        public bool IsConstant => Kind?.Value == HrFormulaOperandKind.Constant;
         public bool IsVariable => Kind?.Value == HrFormulaOperandKind.Variable;
         public bool IsRubric => Kind?.Value == HrFormulaOperandKind.Rubric;
         public string BeforeText { get; private set; }
@@ -696,7 +696,7 @@ public sealed class HrFormulaComposerView : UserControl
             if (Operation is null || Kind is null) throw new HrException($"Parcela {index}: seleccione a operação e a origem.");
             HrFormulaOperand operand = Kind.Value switch
             {
-                HrFormulaOperandKind.Number => TryNumber(ConstantText, out decimal value) ? new(HrFormulaOperandKind.Number) { Constant = value } : throw new HrException($"Parcela {index}: introduza um número válido, sem separadores de milhar."),
+                HrFormulaOperandKind.Constant => TryNumber(ConstantText, out decimal value) ? new(HrFormulaOperandKind.Constant) { Constant = value } : throw new HrException($"Parcela {index}: introduza um número válido, sem separadores de milhar."),
                 HrFormulaOperandKind.Variable => Variable is { } variable ? new(HrFormulaOperandKind.Variable) { Variable = variable.Value } : throw new HrException($"Parcela {index}: seleccione uma variável."),
                 HrFormulaOperandKind.Rubric => Rubric is { } rubric ? new(HrFormulaOperandKind.Rubric) { RubricId = rubric.Value } : throw new HrException($"Parcela {index}: seleccione a outra rubrica."),
                 _ => throw new HrException($"Parcela {index}: a origem está indisponível.")

@@ -138,7 +138,7 @@ public sealed partial class HrLegacyEmployeeImportWindow : Window
     public HrLegacySellerPolicy SellerPolicy
     {
         // Falls back to the strictest policy when nothing is selected in the combo box.
-        get => (_sellerPolicy.SelectedItem as PolicyChoice)?.Value ?? HrLegacySellerPolicy.RequireExisting;
+        get => (_sellerPolicy.SelectedItem as PolicyChoice)?.Value ?? HrLegacySellerPolicy.RequireValid;
         // Ignored during an import so that every record in a run uses the same policy. Undefined
         // enum values are also ignored.
         set { if (!IsImporting && Enum.IsDefined(value)) _sellerPolicy.SelectedValue = value; }
@@ -194,9 +194,9 @@ public sealed partial class HrLegacyEmployeeImportWindow : Window
         _selectionControls.Children.Add(selectionActions);
         PolicyChoice[] policies =
         [
-            new(HrLegacySellerPolicy.RequireExisting, "Validar associações de vendedor", "Uma referência de vendedor inválida impede a importação dessa ficha. As restantes fichas podem ser importadas."),
-            new(HrLegacySellerPolicy.ImportWithoutInvalidSeller, "Ignorar erros de associação", "Uma associação de vendedor inválida importa a ficha sem vendedor e gera um aviso. Outros erros continuam a impedir a importação."),
-            new(HrLegacySellerPolicy.CreateMissingIfAllowed, "Criar vendedor se não localizar", "Permite criar o vendedor em falta, com autorização de criação de entidades. Não resolve associações ambíguas ou já utilizadas por outro funcionário.")
+            new(HrLegacySellerPolicy.RequireValid, "Validar associações de vendedor", "Uma referência de vendedor inválida impede a importação dessa ficha. As restantes fichas podem ser importadas."),
+            new(HrLegacySellerPolicy.IgnoreAssociationErrors, "Ignorar erros de associação", "Uma associação de vendedor inválida importa a ficha sem vendedor e gera um aviso. Outros erros continuam a impedir a importação."),
+            new(HrLegacySellerPolicy.CreateIfMissing, "Criar vendedor se não localizar", "Permite criar o vendedor em falta, com autorização de criação de entidades. Não resolve associações ambíguas ou já utilizadas por outro funcionário.")
         ];
         _sellerPolicy = new ComboBox { Style = (Style)FindResource("AssetCombo"), DisplayMemberPath = nameof(PolicyChoice.Label), SelectedValuePath = nameof(PolicyChoice.Value), ItemsSource = policies, SelectedIndex = 0, MinWidth = 300 };
         AutomationProperties.SetName(_sellerPolicy, "Tratamento da associação ao vendedor");

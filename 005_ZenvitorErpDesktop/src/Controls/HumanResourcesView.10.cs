@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Zenvitor.Erp.Application.Operations;
-using Zenvitor.Erp.Desktop.Localization;
 using Zenvitor.Fiscal.Angola;
 
 namespace Zenvitor.Erp.Desktop.Controls;
@@ -15,7 +14,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
     }
 
     private HrPayslip SelectedSlip()
-        => Selected<PayslipRow>(Grid, "Seleccione um funcionário na folha.").Value;
+        => Selected<PayslipRow>(PayrollGrid, "Seleccione um funcionário na folha.").Value;
 
     private void ShowMonth()
     {
@@ -27,18 +26,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         // Expects at most one payment per employee, because ToDictionary throws on a duplicate
         // EmployeeId.
         Dictionary<long, HrPayment> payments = _period?.Payments.ToDictionary(item => item.EmployeeId) ?? new();
-        Grid.ItemsSource = slips.Select(item =>
-        {
-            HrPayment? payment = payments.GetValueOrDefault(item.EmployeeId);
-            // Checked in order: a draft preview outranks a voided period, which outranks the
-            // employee's payment state.
-            string status = _draft is not null && !closed ? "Prévia"
-                : _period?.Status == HrPeriodStatus.Voided ? "Anulado"
-                : payment is { Reversed: false } ? "Pago"
-                : payment?.Reversed == true ? "Estornado"
-                : "Pendente";
-            return new PayslipRow(item, status, DateText(payment?.Date), payment?.Reference ?? "");
-        }).ToArray();
+        PayrollGrid.ItemsSource = slips.Select(new PayslipRowState { payments = payments, closed = closed, owner = new() { gnv = this } }.ToRow).ToArray();
         // Nets are summed per currency, never across currencies: nets of 100 and 50 in Kz and 20
         // in USD give two entries, one for Kz and one for USD.
         var totals = string.Join(" · ", slips.GroupBy(item => item.Currency)
@@ -77,18 +65,6 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         return Task.CompletedTask;
     }
 
-    private async Task EditDraftAsync(DataGrid grid)
-    {
-        if (!EditIrpsDraft(Selected<HrIrpsDraft>(grid, "Seleccione um rascunho de IRPS."), _access.EditSettings)) return;
-        await ReloadAsync();
-    }
-
-    private async Task EditEmployeesAsync()
-    {
-        if (!EditIrpsDraft(null, true)) return;
-        await ReloadAsync();
-    }
-
     private async Task ShowDeadlinesAsync()
     {
         var holidays = await _service.ListAsync<HrHoliday>(null, null, null, _token);
@@ -102,8 +78,8 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         {
             if (choice.SelectedItem is not IrpsScenario scenario) return;
             note.Text = scenario.AmountLabel + ". " + scenario.Condition;
-            salary.IsEnabled = scenario.Case == IrpsCase.MonthlySalary;
-            useDraft.IsEnabled = scenario.Case == IrpsCase.MonthlyTable && draft?.MonthlyBrackets.Count > 0;
+            salary.IsEnabled = scenario.Case == IrpsCase.HolidayOrChristmasBonus;
+            useDraft.IsEnabled = scenario.Case == IrpsCase.MonthlyEmployment && draft?.MonthlyBrackets.Count > 0;
             // Clearing the box on every scenario change keeps draft brackets from carrying over to
             // a case they do not apply to.
             useDraft.IsChecked = false;

@@ -24,13 +24,14 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         await Run(LoadAsync);
     }
 
+    private async Task LoadAsync(){_period=await _service.GetPeriodAsync(CurrentRun(),_token);ShowMonth();}
     private async Task CalculateAsync()
     {
         // Reloading first makes the closed-status check below use the current period.
         await LoadAsync();
         if(_period?.Status==HrPeriodStatus.Closed) throw new HrException("Este processamento já está fechado. Consulte a folha guardada.");
-        _draft=await _service.PreviewAsync(PayrollRequest(),_token);
-        Summary(); if(_draft.Issues.Count>0) ShowIssues();
+        _draft=await _service.PreviewAsync(CurrentRun(),_token);
+        ShowMonth(); if(_draft.Issues.Count>0) ShowIssues();
     }
     private async Task CloseAsync()
     {
@@ -42,29 +43,31 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         if(Confirm(Owner,$"Fechar {label.ToLowerInvariant()} de {_draft.RunDate:dd/MM/yyyy} para {_draft.Slips.Count} funcionários?")){
             // The draft's fingerprint goes with a freshly built request; clearing the draft
             // afterwards means another close needs a new preview.
-            await _service.CloseAsync(PayrollRequest(),_draft.Fingerprint,_token);_draft=null;await LoadAsync();Status("Folha fechada.");
+            await _service.CloseAsync(CurrentRun(),_draft.Fingerprint,_token);_draft=null;await LoadAsync();Status("Folha fechada.");
         }
     }
     private async Task ReconcileAsync()
     {
-        var report=await _service.ReconcileAsync(PayrollRequest(),_token);
+        var report=await _service.ReconcileAsync(CurrentRun(),_token);
         // Lines whose status is neither of these texts are counted in neither total.
         var rejected=report.Lines.Count(item=>item.Status=="Diferença");
         var matched=report.Lines.Count(item=>item.Status=="Conforme");
         Status($"{report.LegacyRecords} registos VB6 · {matched} valores conformes · {rejected} diferenças · {report.Issues.Count} pendências");
         var (panel,actions,grid)=Pane(("N.º","EmployeeCode",92),("Funcionário","EmployeeName",200),("Indicador","Metric",132),("VB6","Legacy",115),("C#","Current",115),("Diferença","Difference",115),("Estado","Status",132));
-        grid.ItemsSource=report.Lines;Action(actions,"Exportar comparação",()=>ExportText(AppPath.UserExport("comparacao-folha-vb6.csv"),ToCsv(report.Lines)));
-        Action(actions,"Pendências",()=>Info(string.Join(Environment.NewLine,report.Issues)),report.Issues.Count>0);
+        var state=new ReconciliationState{result=report,owner=new(){gnv=this}};
+        grid.ItemsSource=report.Lines;Action(actions,"Exportar comparação",state.ExportCsv);
+        Action(actions,"Pendências",state.ShowIssues,report.Issues.Count>0);
         NewWindow("Conferência da folha com o VB6",panel,980).ShowDialog();
     }
     private async Task EditPaymentAsync(bool add)
     {
-        if(await EditPaymentAsync(CurrentPayment(),add)) await LoadAsync();
+        if(await EditPaymentAsync(SelectedSlip(),add)) await LoadAsync();
     }
     private async Task VoidRunAsync()
     {
         var period=ClosedPeriod();var dialog=new HotelForm(Owner,$"Anular folha de {period.Month:MM/yyyy}");var reason=dialog.Input("Motivo","",255,true);
-        // The reason is trimmed, and the view reloads only when the submission succeeds.
-        if(SubmitOperation(dialog,()=>reason.Text.Trim(),cancellation=>_service.VoidAsync(period.Id,reason.Text.Trim(),Context(),cancellation),"Anular folha")) await LoadAsync();
+        var state=new VoidPeriodState{reason=reason,period=period,owner=new(){gnv=this}};
+        // The reason is required and trimmed, and the view reloads only when the submission succeeds.
+        if(SubmitOperation(dialog,state.ReadReason,state.VoidAsync,"Anular folha")) await LoadAsync();
     }
 }

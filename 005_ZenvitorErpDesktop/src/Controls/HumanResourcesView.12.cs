@@ -1,14 +1,15 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Zenvitor.Erp.Application.Interfaces;
 using Zenvitor.Erp.Application.Operations;
-using Zenvitor.Erp.Desktop.Services;
 
 namespace Zenvitor.Erp.Desktop.Controls;
 
 internal sealed partial class HumanResourcesView : UserControl, IDisposable
 {
+    /// <summary>The view that the payroll states below act on.</summary>
+    private sealed class aac { public HumanResourcesView gnv = null!; }
+
     private sealed class PayslipRowState
     {
         public Dictionary<long, HrPayment> payments;
@@ -20,7 +21,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         /// all as voided, and only after that does the payment decide paid, reversed or pending (no
         /// payment entry for the employee means pending).
         /// </summary>
-        internal PayslipRow ToRow(HrPayslip item) { HrPayment payment = payments.GetValueOrDefault(item.EmployeeId); return new(item, owner.gnv._draft is not null && !closed ? "Prévia" : owner.gnv._period?.Status == HrPeriodStatus.Void ? "Anulado" : payment is not null && !payment.Reversed ? "Pago" : payment is { Reversed: true } ? "Estornado" : "Pendente", DateText(payment?.Date), payment?.Reference ?? ""); }
+        internal PayslipRow ToRow(HrPayslip item) { HrPayment payment = payments.GetValueOrDefault(item.EmployeeId); return new(item, owner.gnv._draft is not null && !closed ? "Prévia" : owner.gnv._period?.Status == HrPeriodStatus.Voided ? "Anulado" : payment is not null && !payment.Reversed ? "Pago" : payment is { Reversed: true } ? "Estornado" : "Pendente", DateText(payment?.Date), payment?.Reference ?? ""); }
     }
 
     private sealed class DraftKindFilter
@@ -105,6 +106,8 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         internal HrEmployee SelectedEmployee() { return Selected<HrEmployee>(grid, "Seleccione um funcionário."); }
 
         internal Task OpenSelectedAsync() { return view.Run(gqo); }
+
+        private Task gqo() { return view.EditEmploymentClicked(); }
 
         internal void OnSearchChanged(object sender, TextChangedEventArgs e) { ApplyFilter(); }
 

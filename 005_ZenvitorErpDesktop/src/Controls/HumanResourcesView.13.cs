@@ -7,10 +7,12 @@ using Zenvitor.Erp.Application.Operations;
 
 internal sealed partial class HumanResourcesView : UserControl, IDisposable
 {
+    private HrEmployee RequiredEmployee() => Selected<HrEmployee>(_employeeGrid, "Seleccione um funcionário.");
+
     private async Task EditEmploymentClicked()
     {
         // The list is reloaded only when EditEmployee reports a saved change.
-        if (EditEmployee(RequiredEmployee(), access.EditEmployees))
+        if (EditEmployee(RequiredEmployee(), _access!.EditEmployees))
         {
             await ReloadDataAsync();
         }

@@ -6,7 +6,7 @@ namespace Zenvitor.Erp.Desktop.Controls;
 
 internal sealed partial class HumanResourcesView : UserControl, IDisposable
 {
-    private async Task Dependents(DataGrid grid, HrEmployee employee)
+    private void Dependents(DataGrid grid, HrEmployee employee, WrapPanel toolbar, bool editable)
     {
         Window dialogOwner = Window.GetWindow(this);
         async Task Add(HrDependent? existing)
@@ -24,56 +24,17 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         }
         async void AddDependent() => await InDialog(dialogOwner, () => Add(null));
         async void EditDependent() => await InDialog(dialogOwner, () => Add(Selected<HrDependent>(grid, "Seleccione um dependente.")));
+        Action(toolbar, "Adicionar", AddDependent, editable, true, ShortcutAction.Insert);
+        Action(toolbar, "Editar", EditDependent, editable, false, ShortcutAction.Edit);
     }
 
-    private async Task<bool> EmployeeEditor(HrEmployee? existing, List<HrBankAccount>? banks, string? photoUrl = null, bool canChangeSeller = true)
+    /// <summary>
+    /// Wires the contract actions and returns the tab loader, which lists every contract with its
+    /// state.
+    /// </summary>
+    private Func<Task> Contracts(DataGrid grid, CheckBox alerts, WrapPanel toolbar, HrAccess access)
     {
-        HrEmployee value = existing ?? new("", "", Pay(_print, "início do vínculo")); _current = existing;
-        HotelForm dialog = new(Owner, existing is null ? "Novo empregado" : existing.Name);
-        TextBox code = dialog.Input("Número", value.Code, 10), name = dialog.Input("Nome", value.Name, 150), department = dialog.Input("Departamento", value.Department, 80);
-        TextBox tax = dialog.Input("NIF", value.TaxId, 15), identity = dialog.Input("Documento", value.IdentityNumber, 30), social = dialog.Input("Segurança social", value.SocialSecurityNumber, 30), phone = dialog.Input("Contacto", value.Phone, 30), email = dialog.Input("Email", value.Email, 120), address = dialog.Input("Morada", value.Address, 255);
-        DatePicker birth = dialog.Date("Nascimento", PickerDate(value.BirthDate));
-        CheckBox active = dialog.Check("Activo", value.Active);
-        int? seller = value.SellerId;
-        TextBlock sellerLabel = dialog.ReadOnly("Vendedor", SellerLabel(seller));
-        // The seller link is cleared only in this local copy; it is saved only if the dialog is
-        // confirmed.
-        Button remove = dialog.Button("Remover vínculo", () => { seller = null; sellerLabel.Text = "Sem vínculo"; });
-        remove.IsEnabled = canChangeSeller;
-        if (!Editor(dialog, () => value with
-        {
-            Code = dialog.ReadField(code, () => HotelForm.RequiredText(code, "número")),
-            Name = dialog.ReadField(name, () => HotelForm.RequiredText(name, "nome completo")),
-            Department = department.Text.Trim(),
-            TaxId = tax.Text.Trim(),
-            IdentityNumber = identity.Text.Trim(),
-            BirthDate = OptionalDate(birth),
-            SocialSecurityNumber = social.Text.Trim(),
-            Phone = phone.Text.Trim(),
-            Email = email.Text.Trim(),
-            Address = address.Text.Trim(),
-            SellerId = seller,
-            Active = active.IsChecked == true,
-        }))
-            return false;
-        if (existing is null)
-        {
-            // Banks supplied by the caller are used with no default IBAN and "Nenhum" as the
-            // method. A null or empty list makes the user go through BankSetup instead.
-            HrBankSetup setup = banks?.Count > 0 ? new(banks, null, "Nenhum") : await BankSetup();
-            await _service.CreateAsync(value, banks, setup.DefaultIban, setup.Method, photoUrl); await LoadAndShow(code.Text); return true;
-        }
-        await _service.UpdateAsync(value);
-        await LoadAndShow(code.Text); return true;
-    }
-
-    private async Task Contracts(DataGrid grid, CheckBox alerts, HrEmployee employee)
-    {
-        IReadOnlyList<HrContract> pending = await _service.ListContractsAsync(employee.Id, _token);
-        // An open-ended contract shows its progress in place of an end date. The last column shows
-        // the termination date, else the notice date, else the status text.
-        DisplayRow<HrContract>[] items = pending.Select(value => new DisplayRow<HrContract>(value, ContractId(value.Id), value.Start.Display, value.End?.Display ?? $"Indeterminado · {value.Progress.PercentCompleted}% em {value.Progress.ExperienceDays} dias", (value.TerminationDate ?? value.NoticeDate)?.Display ?? value.Status, ContractId(value.Id))).ToArray();
-        HrAccess access = await _service.GetAccessAsync(_token);
+        DisplayRow<HrContract>[] items = [];
 
         void RefreshAlerts()
         { grid.ItemsSource = items.Where(row => alerts.IsChecked != true || row.Status == "A terminar").ToArray(); }
@@ -110,6 +71,28 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         // Both events are needed so that checking and unchecking each re-apply the filter.
         alerts.Checked += (_, _) => RefreshAlerts();
         alerts.Unchecked += (_, _) => RefreshAlerts();
-        grid.ItemsSource = items;
+        Action(toolbar, "Novo contrato", () => _ = Run(AddContract), access.EditEmployees, true, ShortcutAction.New);
+        Action(toolbar, "Abrir contrato", () => _ = Run(EditContract), true, false, ShortcutAction.None);
+        Action(toolbar, "Renovar", () => _ = Run(RenewContract), access.EditEmployees, false, ShortcutAction.None);
+        Action(toolbar, "Registar cessação", () => _ = Run(TerminateContract), access.EditEmployees, false, ShortcutAction.None);
+        return async () =>
+        {
+            var contracts = await _service.ListAsync<HrContract>(token: _token);
+            var types = (await _service.ListAsync<HrContractType>(token: _token)).ToDictionary(item => item.Id);
+            var today = PayrollCalculation.Today;
+            items = contracts
+                .Select(item => new DisplayRow<HrContract>(item, EmployeeName(item.EmployeeId),
+                    item.TerminationDate is { } ended && ended < today ? "Cessado" :
+                    (item.EffectiveEnd is { } forcedEnd && forcedEnd < today ? "Terminado" :
+                        (item.Start > today ? "Futuro" :
+                            (item.EffectiveEnd is not { } activeEnd ? "Em vigor" :
+                                activeEnd.DayNumber - today.DayNumber <=
+                                types.GetValueOrDefault(item.TypeId)?.ExpiryAlertDays ? "A terminar" : "Em vigor"))),
+                    decimal.Zero, 0))
+                .OrderBy(row => row.Employee)
+                .ThenByDescending(row => row.Value.Start)
+                .ToArray();
+            RefreshAlerts();
+        };
     }
 }

@@ -3,54 +3,43 @@ using System.Windows;
 using System.Windows.Controls;
 using Zenvitor.Erp.Application.Configuration;
 using Zenvitor.Erp.Application.Operations;
-using Zenvitor.Erp.Infrastructure.Operations;
-using Zenvitor.Erp.Desktop.Shell;
 
 namespace Zenvitor.Erp.Desktop.Controls;
 
 internal sealed partial class HumanResourcesView
 {
-    private sealed partial class aas
+    /// <summary>
+    /// Opens a contract in the form that aav reads back. A renewal is saved through RenewAsync
+    /// against the contract it follows; the result is true only after a save.
+    /// </summary>
+    private async Task<bool> ContractEditor(HrContract? existing, HrContract? previous, bool editable)
     {
-        internal async void OnOvertimeRubric()
-        {
-            await grz.Run(gsa ?? (gsa = gsk));
-        }
-
-        internal async void OnCommissionRubric()
-        {
-            await grz.Run(gsb ?? (gsb = gsm));
-        }
-
-        internal async void OnTerminationReport()
-        {
-            await grz.Run(gsc ?? (gsc = gso));
-        }
-
-        internal async void OnCurrentSituationReport()
-        {
-            await grz.Run(gsd ?? (gsd = gsq));
-        }
-
-        internal async Task LoadContracts()
-        {
-            var contracts = await grz._service.ListAsync<HrContract>(token: grz._token);
-            var types = (await grz._service.ListAsync<HrContractType>(token: grz._token)).ToDictionary(item => item.Id);
-            var today = PayrollCalculation.Today;
-            items = contracts
-                .Select(item => new DisplayRow<HrContract>(item, grz.EmployeeName(item.EmployeeId),
-                    item.TerminationDate is { } ended && ended < today ? "Cessado" :
-                    (item.EffectiveEnd is { } forcedEnd && forcedEnd < today ? "Terminado" :
-                        (item.Start > today ? "Futuro" :
-                            (item.EffectiveEnd is not { } activeEnd ? "Em vigor" :
-                                activeEnd.DayNumber - today.DayNumber <=
-                                types.GetValueOrDefault(item.TypeId)?.ExpiryAlertDays ? "A terminar" : "Em vigor"))),
-                    decimal.Zero, 0))
-                .OrderBy(row => row.Employee)
-                .ThenByDescending(row => row.Value.Start)
-                .ToArray();
-            gse();
-        }
+        IReadOnlyList<HrRubric> rubrics = await _service.ListAsync<HrRubric>(token: _token);
+        IReadOnlyList<HrContractType> types = await _service.ListAsync<HrContractType>(token: _token);
+        HotelForm form = new(Owner, existing is null ? "Novo contrato" : previous is null ? "Contrato · " + EmployeeName(existing.EmployeeId) : "Renovação do contrato");
+        aav c = new() { value = existing ?? new HrContract(0, 0, Month, null, "", 0m, "AOA"), rubrics = rubrics, form = form, view = this, previous = previous };
+        form.AddTab("Vínculo");
+        c.worker = PickEmployee(form, c.value.EmployeeId);
+        c.type = form.Choice("Tipo de contrato", types, types.FirstOrDefault(c.IsContractType), nameof(HrContractType.Name));
+        c.start = form.Date("Início", PickerDate(c.value.Start)); c.end = form.Date("Fim", PickerDate(c.value.End));
+        c.role = form.Input("Função", c.value.Role, 120); c.category = form.Input("Categoria", c.value.Category, 120); c.place = form.Input("Local de trabalho", c.value.Workplace, 120);
+        c.notice = form.Date("Data de aviso prévio", PickerDate(c.value.NoticeDate));
+        form.AddTab("Remuneração e horário");
+        c.salary = form.Input("Vencimento base", c.value.MonthlySalary); c.currency = form.Input("Moeda", c.value.Currency, 3);
+        c.week = form.Input("Horas por dia útil", c.value.WeekdayHours); c.saturday = form.Input("Horas ao sábado", c.value.SaturdayHours); c.sunday = form.Input("Horas ao domingo", c.value.SundayHours);
+        Option<HrHourlyMethod>[] methods = [new(HrHourlyMethod.Annual52, "Anual (52 semanas)"), new(HrHourlyMethod.MonthlySchedule, "Horas do mês"), new(HrHourlyMethod.Fixed, "Valor hora fixo")];
+        c.hourlyMode = form.Choice("Valor hora", methods, methods.FirstOrDefault(c.IsHourlyMethod), "Label");
+        c.hourly = form.Input("Valor hora fixo", c.value.FixedHourlyRate); c.extra = form.Input("Multiplicador extra", c.value.OvertimeFactor);
+        c.attendance = form.Check("Exige registo de ponto", c.value.RequiresAttendance); c.weekly = form.Check("Adiantamento semanal", c.value.WeeklyAdvance);
+        c.irt = form.Check("Retém IRT", c.value.WithholdIrt); c.inss = form.Check("Retém INSS", c.value.WithholdInss);
+        c.holidayDays = form.Input("Dias de férias", c.value.VacationDays); c.family = form.Input("Abono por dependente", c.value.FamilyAllowance); c.age = form.Input("Idade limite de dependência", c.value.DependentAgeLimit);
+        c.payment = form.Input("Modo de pagamento", c.value.PaymentMethod, 60); c.bank = form.Input("Conta bancária", c.value.BankAccount, 120);
+        form.AddTab("Rubricas");
+        c.overtime = PickOptionalRubric(form, "Horas extra", rubrics, c.value.OvertimeRubricId); c.commission = PickOptionalRubric(form, "Comissão", rubrics, c.value.CommissionRubricId); c.familyRubric = PickOptionalRubric(form, "Abono de família", rubrics, c.value.FamilyRubricId);
+        c.recurring = form.Input("Rubricas recorrentes (código;quantidade;valor;mês)", string.Join(Environment.NewLine, c.value.Recurring.Select(c.FormatRecurring)), 4000, true);
+        c.benefitInputs = [.. new[] { HrRunKind.Supplements, HrRunKind.VacationPay, HrRunKind.Thirteenth, HrRunKind.Fourteenth, HrRunKind.Termination }.Select(c.BenefitInput)];
+        if (!editable) { form.ShowReadOnly(); return false; }
+        return Editor(form, c.BuildContract, previous is null ? null : (renewal, token) => _service.RenewAsync(previous, renewal, token));
     }
 
     private sealed class TerminationEdit
@@ -170,7 +159,7 @@ internal sealed partial class HumanResourcesView
             HrBenefit hrBenefit = value.Benefits.FirstOrDefault((HrBenefit item) => item.Kind == kind);
             string label = RunKinds.Single((Option<HrRunKind> item) => item.Value == kind).Label;
             return (kind, hrBenefit, PickOptionalRubric(form, label, rubrics, hrBenefit?.RubricId),
-                form.Input(kind == HrRunKind.FixedBenefit ? "Compensação fixa" : "Percentagem base", kind == HrRunKind.FixedBenefit ? hrBenefit?.FixedValue ?? decimal.Zero : hrBenefit?.BasePercent ?? decimal.Zero, 24, false));
+                form.Input(kind == HrRunKind.Termination ? "Compensação fixa" : "Percentagem base", kind == HrRunKind.Termination ? hrBenefit?.FixedValue ?? decimal.Zero : hrBenefit?.BasePercent ?? decimal.Zero, 24, false));
         }
 
         internal decimal ReadDecimal(TextBox input, string path)
@@ -224,7 +213,7 @@ internal sealed partial class HumanResourcesView
                 MigrationReview = OptionalDate(end).HasValue ? "" : value.MigrationReview,
                 NoticeDate = OptionalDate(notice),
                 WeeklyAdvance = weekly.IsChecked == true,
-                Benefits = benefitInputs.Where(zi.gfz.gix).Select(gtq).ToArray()
+                Benefits = benefitInputs.Where(gix).Select(gtq).ToArray()
             };
         }
 
@@ -251,6 +240,25 @@ internal sealed partial class HumanResourcesView
         internal IReadOnlyList<HrRecurringRubric> ReadRecurringRubrics()
         {
             return ReadRecurring(recurring.Text, rubrics);
+        }
+
+        /// <summary>A rubric line kept from the contract keeps its legacy flags; only its amounts change.</summary>
+        private HrRecurringRubric gtp(HrRecurringRubric item)
+        {
+            return value.Recurring.FirstOrDefault(old => old.RubricId == item.RubricId && old.Month == item.Month) is { } old ? old with { Quantity = item.Quantity, Value = item.Value } : item;
+        }
+
+        /// <summary>Only benefits with a rubric chosen are kept.</summary>
+        private static bool gix((HrRunKind, HrBenefit, ComboBox Rubric, TextBox) item)
+        {
+            return RubricId(item.Rubric) is not null;
+        }
+
+        /// <summary>The termination benefit is a fixed compensation; the others a percentage of the base salary.</summary>
+        private HrBenefit gtq((HrRunKind Kind, HrBenefit Existing, ComboBox Rubric, TextBox Value) item)
+        {
+            HrBenefit benefit = (item.Existing ?? new HrBenefit(item.Kind, 0, 0m)) with { RubricId = RubricId(item.Rubric)!.Value };
+            return item.Kind == HrRunKind.Termination ? benefit with { FixedValue = ReadDecimal(item.Value, "compensação fixa") } : benefit with { BasePercent = ReadDecimal(item.Value, "percentagem base") };
         }
     }
 }

@@ -58,12 +58,12 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         {
             throw new HrException("Não tem acesso de leitura ao ficheiro seleccionado.", exception);
         }
-        var preview = await _service.ImportFiscalPoliciesAsync(policies, token: _token);
+        var preview = await _service.ImportFiscalPoliciesAsync(policies, false, _token);
         if (!PreviewFiscalPolicies(preview)) return;
         var result = await _service.ImportFiscalPoliciesAsync(policies, true, _token);
         _draft = null;
         await reload();
-        Status($"Tabelas de IRT importadas: {result.Count(entry => entry.Status == HrFiscalPolicyImportStatus.Ready)}. Já existentes: {result.Count(entry => entry.Status == HrFiscalPolicyImportStatus.Unchanged)}.");
+        Status($"Tabelas de IRT importadas: {result.Count(entry => entry.Status == HrFiscalPolicyImportStatus.New)}. Já existentes: {result.Count(entry => entry.Status == HrFiscalPolicyImportStatus.Existing)}.");
     }
 
     private bool PreviewFiscalPolicies(
@@ -84,11 +84,11 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
             ("Excesso de", "Bracket.ExcessOver", 105));
         grid.ItemsSource = preview.SelectMany(entry => entry.Policy.Brackets.Select(bracket =>
         {
-            var status = entry.Status == HrFiscalPolicyImportStatus.Ready ? (copyYear is not null ? "A copiar" : "A importar")
-                : entry.Status == HrFiscalPolicyImportStatus.Unchanged ? "Já existe" : "Vigência em conflito";
+            var status = entry.Status == HrFiscalPolicyImportStatus.New ? (copyYear is not null ? "A copiar" : "A importar")
+                : entry.Status == HrFiscalPolicyImportStatus.Existing ? "Já existe" : "Vigência em conflito";
             return new FiscalPreviewRow(entry.Policy, bracket, status);
         })).ToArray();
-        var ready = preview.Count(entry => entry.Status == HrFiscalPolicyImportStatus.Ready);
+        var ready = preview.Count(entry => entry.Status == HrFiscalPolicyImportStatus.New);
         var conflicts = preview.Count(entry => entry.Status == HrFiscalPolicyImportStatus.Conflict);
         var summary = copyYear is { } targetYear
             ? $"{ready} tabelas de {targetYear - 1} para {targetYear}. Confirme se os escalões continuam em vigor."
@@ -131,17 +131,17 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         DockPanel.SetDock(note, Dock.Top);
         host.Children.Insert(1, note);
 
-        Action(actions, "Novo rascunho", () => { if (EditIrpsDraft(null, true)) Status("Rascunho de IRPS guardado."); }, access.EditSettings);
-        Action(actions, access.EditSettings ? "Editar" : "Consultar", () => { if (grid.SelectedItem is HrIrpsDraft draft && EditIrpsDraft(draft, access.EditSettings)) Status("Rascunho de IRPS actualizado."); }, true, false);
+        Action(actions, "Novo rascunho", () => { if (EditIrpsDraft(null, true)) { _ = Run(Reload); Status("Rascunho de IRPS guardado."); } }, access.EditSettings);
+        Action(actions, access.EditSettings ? "Editar" : "Consultar", () => { if (grid.SelectedItem is HrIrpsDraft draft && EditIrpsDraft(draft, access.EditSettings)) { _ = Run(Reload); Status("Rascunho de IRPS actualizado."); } }, true, false);
         Action(actions, "Simular rendimento", () => { if (grid.SelectedItem is HrIrpsDraft draft) ShowIrpsEstimate(draft); }, true, false);
         Action(actions, "Deduções sociais", ShowIrpsDeductions, true, false);
-        Action(actions, "Prazos", () => ShowIrpsDeadlines(null), true, false);
+        Action(actions, "Prazos", () => _ = Run(ShowDeadlinesAsync), true, false);
 
         return (new TabItem { Header = "IRPS · Preparação", Content = host }, Reload);
 
         async Task Reload()
         {
-            var drafts = await _service.GetIrpsDraftsAsync(_token);
+            var drafts = await _service.ListAsync<HrIrpsDraft>(token: _token);
             grid.ItemsSource = drafts.ToArray();
         }
     }
@@ -201,7 +201,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         return text;
     }
 
-    private void ShowIrpsEstimate(HrIrpsDraft draft)
+    private void ShowIrpsEstimate(HrIrpsDraft? draft)
     {
         var form = new HotelForm(Owner, "Simulação de rendimentos · IRPS");
         form.AddTab("Enquadramento e cálculo");
@@ -216,37 +216,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         var result = IrpsNote("");
         form.Row("Resultado · simulação", result);
         form.Row("Fonte", IrpsNote("AGT · apresentação sobre o IRPS, págs. 6, 7 e 9. AO-IRPS-estudo-2026-12-10"));
-        void updateScenario()
-        {
-            note.Text = choice.SelectedItem is IrpsScenario scenario && scenario.AllowanceDeadline is { } deadline
-                ? $"Até {DateText(deadline)} · isento até {Money(scenario.TaxExemption)} Kz; a parte acima do limite é tributável. Metade desse excedente entra na remuneração sujeita a imposto."
-                : "";
-        }
-        updateScenario();
-        choice.SelectionChanged += (_, _) => updateScenario();
-        amount.TextChanged += (_, _) => result.Text = "";
-        salary.TextChanged += (_, _) => result.Text = "";
-        date.SelectedDateChanged += (_, _) => result.Text = "";
-        useDraft.Checked += (_, _) => result.Text = "";
-        useDraft.Unchecked += (_, _) => result.Text = "";
-        form.Action("Calcular", () =>
-        {
-            try
-            {
-                var tax = IrpsPreview.EstimateAnnualTax(
-                    Number(amount.Text, "montante"),
-                    draft.MonthlyBrackets,
-                    useDraft.IsChecked == true,
-                    Number(salary.Text, "salário-base"),
-                    choice.SelectedItem as IrpsScenario ?? scenarios[0],
-                    OptionalDate(date));
-                result.Text = $"{Money(tax)} Kz de IRPS anual estimado.";
-            }
-            catch (Exception exception) when (exception is HrException or ArgumentOutOfRangeException or InvalidOperationException)
-            {
-                result.Text = exception.Message;
-            }
-        }, ShortcutAction.None);
+        form.Action("Calcular", WireIrpsPreview(choice, note, salary, useDraft, draft, result, amount, date), ShortcutAction.None);
         form.Action("Fechar", form.Close, ShortcutAction.None);
         form.ShowDialog();
     }
@@ -296,7 +266,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         var income = form.Date("Período do rendimento", PickerDate(Month));
         var retained = form.Date("Período de retenção", PickerDate(Month));
         var payment = form.Date("Pagamento do rendimento", PickerDate(Month));
-        var end = form.Date("Fim do processamento");
+        var end = form.Date("Fim do processamento", null);
         IReadOnlyList<IrpsDeadline> rows = Array.Empty<IrpsDeadline>();
         if (!form.Edit(() => rows = IrpsPreview.Deadlines(
             Date(income, "período do rendimento"),

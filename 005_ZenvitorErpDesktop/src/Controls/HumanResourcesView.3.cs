@@ -37,7 +37,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
             ("Data pagamento", "PaymentDate", 119),
             ("Referência", "PaymentReference", 126)
         ]);
-        var (panel, actions, _) = Pane([.. columns]);
+        var (panel, actions, grid) = Pane([.. columns]);
         ComboBox kinds = new()
         {
             ItemsSource = RunKinds,
@@ -52,19 +52,20 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         headline.Margin = new Thickness(0, 1, 0, 9);
         DockPanel.SetDock(headline, Dock.Top);
         panel.Children.Insert(1, headline);
-        // Changing the run kind reloads tab 2.
-        kinds.SelectionChanged += (_, _) => _ = LoadTabAsync(2);
-        Action(actions, "Calcular folha", () => _ = RunPayrollAsync(),
+        Kinds = kinds; PayrollGrid = grid; Headline = headline;
+        // Changing the run kind drops the draft and period and reloads the payroll.
+        kinds.SelectionChanged += OnSelectionReset;
+        Action(actions, "Calcular folha", () => _ = Run(CalculateAsync),
             access.Payroll, true);
-        Action(actions, "Pendências", () => ShowIssues(), access.Payroll);
-        Action(actions, "Fechar folha", () => _ = ClosePayrollAsync(), access.ClosePayroll,
-            action: ShortcutAction.Confirm);
-        Action(actions, "Detalhe do recibo", () => ShowSelectedSlip(), access.Payroll);
-        Action(actions, "Registar pagamento", () => _ = EditSelectedPaymentAsync(false),
+        Action(actions, "Pendências", () => _ = Run(ShowIssuesAsync), access.Payroll);
+        Action(actions, "Fechar folha", () => _ = Run(CloseAsync), access.ClosePayroll,
+            shortcut: ShortcutAction.Confirm);
+        Action(actions, "Detalhe do recibo", () => _ = Run(ShowPayslipAsync), access.Payroll);
+        Action(actions, "Registar pagamento", () => _ = Run(() => EditPaymentAsync(false)),
             access.RegisterPayments);
-        Action(actions, "Estornar pagamento", () => _ = EditSelectedPaymentAsync(true),
+        Action(actions, "Estornar pagamento", () => _ = Run(() => EditPaymentAsync(true)),
             access.RegisterPayments);
-        Action(actions, "Anular folha", () => _ = VoidPayrollAsync(), access.ClosePayroll);
+        Action(actions, "Anular folha", () => _ = Run(VoidRunAsync), access.ClosePayroll);
         Action(actions, "Mapa de pagamentos", () =>
         {
             // Without a loaded period, the export does nothing.
@@ -74,9 +75,9 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         {
             if (_period is { } period) ExportTaxes(period);
         }, access.Payroll);
-        Action(actions, "Conferir com VB6", () => _ = PreviewLegacyPayrollAsync(),
+        Action(actions, "Conferir com VB6", () => _ = Run(ReconcileAsync),
             access.Payroll);
-        Tab("Folha salarial", panel, () => LoadPayrollAsync());
+        Tab("Folha salarial", panel, LoadAsync);
     }
 
     private void ShowIssues()
@@ -128,7 +129,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         form.Row("Funcionário", OperationsUi.Text(slip.EmployeeName));
         form.Row("Líquido", OperationsUi.Text($"{Money(slip.Net)} {slip.Currency}"));
         DatePicker date = form.Date("Data", PickerDate(PayrollCalculation.Today));
-        TextBox reference = form.Input(reverse ? "Referência do estorno" : "Referência do pagamento");
+        TextBox reference = form.Input(reverse ? "Referência do estorno" : "Referência do pagamento", "");
         // SingleOrDefault throws if an employee has more than one payment in the period.
         HrPayment? existing = period.Payments.SingleOrDefault(item => item.EmployeeId == slip.EmployeeId);
         ComboBox? account = null;
@@ -172,18 +173,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         SaveCsv($"pagamentos-{period.RunDate ?? period.Month:yyyy-MM-dd}-{(int)period.Kind}.csv",
             ["Período", "Número", "Funcionário", "Modo", "IBAN/conta", "Moeda", "Líquido", "Estado",
              "Data", "Referência", "Movimento", "Estorno"],
-            period.Slips.Select(item =>
-            {
-                // Employees without a payment entry fall back to the slip's own date, reference
-                // and reversed movement. The Movimento column stays empty for them.
-                payments.TryGetValue(item.EmployeeId, out HrPayment? payment);
-                return new[] { period.Month.ToString("yyyy-MM"), item.EmployeeCode,
-                    item.EmployeeName, payment?.AccountLabel ?? "", item.PaymentAccount,
-                    item.Currency, CsvMoney(item.Net), item.PaymentStatus.ToString(),
-                    (payment?.PaymentDate ?? item.PaymentDate)?.ToString("yyyy-MM-dd") ?? "",
-                    payment?.PaymentReference ?? item.PaymentReference, payment?.BankMovementId?.ToString() ?? "",
-                    (payment?.ReversedMovementId ?? item.ReversedMovementId)?.ToString() ?? "" };
-            }));
+            period.Slips.Select(new PaymentExportState { payments = payments, period = period }.ToCsvRow));
     }
 
     private void ExportTaxes(HrPayrollPeriod period)
@@ -261,13 +251,9 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         Window window = NewWindow($"Recibo de vencimento · {slip.EmployeeName} · {Month:MM/yyyy}", panel, 980);
         // Printing reuses the on-screen summary text. The closed flag picks a receipt or preview
         // title.
-        Action(actions, "Imprimir recibo", () => PrintPayslip(slip, details.Text, closed), true);
-        Action(actions, "Comissões", () => ShowCollection($"Comissões · {slip.EmployeeName}",
-            slip.Commissions, nameof(HrPayrollCommission.EmployeeCode),
-            nameof(HrPayrollCommission.EmployeeName), nameof(HrPayrollCommission.Role),
-            nameof(HrPayrollCommission.GrossBase), nameof(HrPayrollCommission.Percentage),
-            nameof(HrPayrollCommission.Amount), nameof(HrPayrollCommission.Document),
-            nameof(HrPayrollCommission.Product)), slip.Commissions.Count > 0);
+        PayslipWindowState state = new() { window = window, view = this, slip = slip, details = details, closed = closed };
+        Action(actions, "Imprimir recibo", state.PrintFromDialog, true);
+        Action(actions, "Comissões", state.ShowCommissions, slip.Commissions.Count > 0);
         window.ShowDialog();
     }
 
@@ -313,27 +299,26 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
             ToolTip = "Número, nome ou NIF"
         };
         actions.Children.Add(search);
-        // Filters the last loaded employee list, treating null as empty. The lazy Where is re-run
-        // by the grid on each enumeration.
-        search.TextChanged += (_, _) => grid.ItemsSource = (_employees ?? []).Where(item =>
-            Contains(item.Name, search.Text) || Contains(item.Code, search.Text) ||
-            Contains(item.TaxId, search.Text));
-        Action(actions, "Novo", () => _ = EditEmployeeAsync(), access.EditEmployees, true,
+        // Filters the last loaded employee list; the selection is what the actions below read.
+        aam list = new() { search = search, grid = grid, view = this, access = access };
+        _employeeGrid = grid;
+        search.TextChanged += list.OnSearchChanged;
+        Action(actions, "Novo", () => _ = Run(AddEmploymentClicked), access.EditEmployees, true,
             ShortcutAction.New);
-        Action(actions, "Ficha individual", () => _ = EditEmployeeAsync(SelectedEmployee()),
+        Action(actions, "Ficha individual", list.OpenSelected,
             true, false, ShortcutAction.Edit);
-        Action(actions, "Agregado familiar", () => _ = EditFamilyAsync(),
+        Action(actions, "Agregado familiar", () => _ = Run(list.FamilyAsync),
             true);
-        Action(actions, "Importar fichas VB6", () => _ = ImportLegacyEmployeesAsync(),
+        Action(actions, "Importar fichas VB6", () => _ = Run(ImportLegacyEmployeesClicked),
             access.EditEmployees);
-        Action(actions, "Histórico laboral / antiguidade", () => _ = ShowSeniorityAsync(),
+        Action(actions, "Histórico laboral / antiguidade", () => _ = Run(ShowEmploymentHistoryAsync),
             true);
-        Action(actions, "Contratos VB6", () => _ = LoadContractsAsync(), true);
-        Action(actions, "Folha histórica VB6", () => _ = LoadHistoricalPayrollAsync(),
+        Action(actions, "Contratos VB6", () => _ = Run(ShowLegacyContractsAsync), true);
+        Action(actions, "Folha histórica VB6", () => _ = Run(ShowLegacyPayrollAsync),
             access.Payroll);
-        Action(actions, "Comissão do vendedor", () => _ = LoadSellerCommissionsAsync(),
+        Action(actions, "Comissão do vendedor", () => _ = Run(ShowSellerCommissionsAsync),
             access.Payroll);
-        grid.MouseDoubleClick += (_, _) => _ = EditEmployeeAsync(grid.SelectedItem as HrEmployee);
-        Tab("Funcionários", panel, () => LoadEmployeesAsync());
+        grid.MouseDoubleClick += list.OnGridDoubleClick;
+        Tab("Funcionários", panel, list.RefreshAsync);
     }
 }

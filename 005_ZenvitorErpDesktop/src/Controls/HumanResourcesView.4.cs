@@ -108,8 +108,8 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         OperationsUi.Column(periods, "Início", nameof(HrEmploymentHistoryPeriod.Start), false, true, 110, "dd/MM/yyyy");
         OperationsUi.Column(periods, "Fim", nameof(HrEmploymentHistoryPeriod.End), false, true, 110, "dd/MM/yyyy");
         OperationsUi.Column(periods, "Cessação", nameof(HrEmploymentHistoryPeriod.TerminationDate), false, true, 110, "dd/MM/yyyy");
-        OperationsUi.Column(periods, "Vínculo", nameof(HrEmploymentHistoryPeriod.Current), false, true, 90);
-        OperationsUi.Column(periods, "Contado", nameof(HrEmploymentHistoryPeriod.Included), false, true, 85);
+        OperationsUi.Column(periods, "Vínculo", "Current", false, true, 90);
+        OperationsUi.Column(periods, "Contado", "Included", false, true, 85);
         OperationsUi.Column(periods, "Observação", nameof(HrEmploymentHistoryPeriod.Message), false, true, 330);
         OperationsUi.Column(periods, "Início original", nameof(HrEmploymentHistoryPeriod.RawStart), false, true, 160);
         OperationsUi.Column(periods, "Admissão original", nameof(HrEmploymentHistoryPeriod.RawHiring), false, true, 160);
@@ -145,9 +145,9 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         DataGrid rows = OperationsUi.Grid(this);
         rows.IsReadOnly = true;
         rows.FontWeight = FontWeights.Normal;
-        OperationsUi.Column(rows, "Início contado", nameof(HrEmploymentSegment.Start), false, true, 180, "dd/MM/yyyy");
-        OperationsUi.Column(rows, "Fim contado", nameof(HrEmploymentSegment.End), false, true, 180, "dd/MM/yyyy");
-        OperationsUi.Column(rows, "Dias de vínculo", nameof(HrEmploymentSegment.Days), true, true, 180, "N0");
+        OperationsUi.Column(rows, "Início contado", nameof(HrEmploymentInterval.Start), false, true, 180, "dd/MM/yyyy");
+        OperationsUi.Column(rows, "Fim contado", nameof(HrEmploymentInterval.End), false, true, 180, "dd/MM/yyyy");
+        OperationsUi.Column(rows, "Dias de vínculo", nameof(HrEmploymentInterval.Days), true, true, 180, "N0");
         rows.ItemsSource = history.Intervals;
         original.Children.Add(rows);
         tabs.Items.Add(new TabItem { Header = "Períodos contados", Content = original });
@@ -159,9 +159,9 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         OperationsUi.Column(absences, "Data", nameof(HrEmploymentAbsence.Date), false, true, 110, "dd/MM/yyyy");
         OperationsUi.Column(absences, "Quantidade de origem", nameof(HrEmploymentAbsence.Quantity), true, true, 155, "0.###");
         OperationsUi.Column(absences, "Unidade", nameof(HrEmploymentAbsence.Unit), false, true, 95);
-        OperationsUi.Column(absences, "Injustificada", nameof(HrEmploymentAbsence.Unjustified), false, true, 110);
+        OperationsUi.Column(absences, "Injustificada", "Unjustified", false, true, 110);
         OperationsUi.Column(absences, "Dias descontados", nameof(HrEmploymentAbsence.DeductedDays), true, true, 145, "0.###");
-        OperationsUi.Column(absences, "Contada", nameof(HrEmploymentAbsence.Included), false, true, 85);
+        OperationsUi.Column(absences, "Contada", "Included", false, true, 85);
         OperationsUi.Column(absences, "Fonte", nameof(HrEmploymentAbsence.Source), false, true, 180);
         OperationsUi.Column(absences, "Observação", nameof(HrEmploymentAbsence.Message), false, true, 330);
         absences.ItemsSource = history.Absences.Select(absence => new
@@ -218,7 +218,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
             form.Row("Referência VB6", OperationsUi.Text("#" + legacyId, 14));
         }
 
-        long? seller = item.SellerId;
+        int? seller = item.SellerId;
         WrapPanel sellerLine = new();
         TextBlock sellerLabel = OperationsUi.Text(!seller.HasValue ? "Sem vínculo" : $"Ficha #{seller}", 14);
         sellerLabel.Margin = new Thickness(0, 0, 8, 0);
@@ -243,7 +243,18 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         }
         // Built lazily, so it reads the controls and the possibly cleared `seller` at the moment
         // Editor asks for the value.
-        return Editor(form, () => new HrEmployee(item.Id, item.LegacyId, code.Text, name.Text, department.Text, PickDate(birth), tax.Text, identity.Text, social.Text, phone.Text, email.Text, seller, address.Text, active.IsChecked == true));
+        return Editor(form, () => item with { Code = code.Text, Name = name.Text, Department = department.Text, BirthDate = OptionalDate(birth), TaxId = tax.Text, IdentityNumber = identity.Text, SocialSecurityNumber = social.Text, Phone = phone.Text, Email = email.Text, SellerId = seller, Address = address.Text, Active = active.IsChecked == true });
+
+        // Looks the seller up among the ERP's employee and third-party records.
+        void PickerSeller()
+        {
+            HotelForm picker = new(form, "Pesquisar vendedor");
+            TextBox search = picker.Input("Código ou nome", "", 120);
+            ComboBox found = picker.Choice("Vendedor", Array.Empty<EntityCatalogOption>(), null, nameof(EntityCatalogOption.Name));
+            picker.Action("Pesquisar", () => _ = InDialog(picker, async () => found.ItemsSource = await _service.FindSellersAsync(search.Text, _token)));
+            if (!picker.Edit(() => seller = HotelForm.Selected<EntityCatalogOption>(found, "Seleccione um vendedor.").Id)) return;
+            sellerLabel.Text = $"Ficha #{seller}";
+        }
     }
 
     private async Task FamilyAsync(HrEmployee employee, bool editable)
@@ -254,24 +265,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
             Pane(("Nome", nameof(HrDependent.Name), 220), ("Parentesco", nameof(HrDependent.Relationship), 130), ("Nascimento", nameof(HrDependent.BirthDate), 125), ("Elegível", nameof(HrDependent.Eligible), 100));
         grid.ItemsSource = rows;
         Window window = NewWindow("Agregado familiar · " + employee.Name, panel, 720);
-        Action(toolbar, "Adicionar", () =>
-        {
-            HrDependent? item = EditDependent(null);
-            if (item is not null)
-            {
-                _service.SaveAsync(item, _token).Wait(_token);
-            }
-        }, editable, true, ShortcutAction.Insert);
-        Action(toolbar, "Editar", () =>
-        {
-            // Does nothing when no row is selected.
-            HrDependent? item = Selected<HrDependent>(grid);
-            HrDependent? updated = item is null ? null : EditDependent(item);
-            if (updated is not null)
-            {
-                _service.SaveAsync(updated, _token).Wait(_token);
-            }
-        }, editable, false, ShortcutAction.Edit);
+        Dependents(grid, employee, toolbar, editable);
         window.ShowDialog();
     }
 
@@ -281,24 +275,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
             Pane(("Funcionário", "Employee", 210), ("Função", "Value.Role", 185), ("Início", "Value.Start", 105), ("Fim efectivo", "Value.EffectiveEnd", 115), ("Estado", "Status", 150), ("Vencimento", "Value.MonthlySalary", 115), ("Moeda", "Value.Currency", 75));
         CheckBox alerts = new() { Content = "A terminar", Margin = new Thickness(0, 7, 10, 0) };
         toolbar.Children.Add(alerts);
-        // Empty until the tab loader fills it. The filter handlers read whichever list is current.
-        IReadOnlyList<DisplayRow<HrContract>> all = Array.Empty<DisplayRow<HrContract>>();
-        // Keeps contracts whose effective end is on or before today plus 30 days, so ones that
-        // have already ended are also shown. Contracts with no effective end never appear.
-        alerts.Checked += (_, _) => grid.ItemsSource = all.Where(row => row.Value.EffectiveEnd is { } date && date <= DateOnly.FromDateTime(DateTime.Today.AddDays(30)));
-        alerts.Unchecked += (_, _) => grid.ItemsSource = all;
-        Action(toolbar, "Novo contrato", () => ContractEditor(null).Wait(_token), access.EditEmployees, true, ShortcutAction.New);
-        Action(toolbar, "Abrir contrato", () => { if (grid.SelectedItem is DisplayRow<HrContract> row) ContractEditor(row.Value, null, false).Wait(_token); }, true, false, ShortcutAction.None);
-        // Renewal creates a new record (Id 0) that copies employee, seller, start, hours, role,
-        // salary and currency, with no end. The source contract is passed alongside.
-        Action(toolbar, "Renovar", () => { if (grid.SelectedItem is DisplayRow<HrContract> row) ContractEditor(new(0, row.Value.EmployeeId, row.Value.SellerId, row.Value.Start, null, row.Value.ContractedHours, row.Value.Role, row.Value.MonthlySalary, row.Value.Currency, null), row.Value).Wait(_token); }, access.EditEmployees, false, ShortcutAction.None);
-        // Cessation reuses the contract's Id and sets its end to today.
-        Action(toolbar, "Registar cessação", () => { if (grid.SelectedItem is DisplayRow<HrContract> row) ContractEditor(new(row.Value.Id, row.Value.EmployeeId, row.Value.SellerId, row.Value.Start, (DateOnly?)DateOnly.FromDateTime(DateTime.Today), row.Value.ContractedHours, row.Value.Role, row.Value.MonthlySalary, row.Value.Currency, "Cessação registada"), row.Value).Wait(_token); }, access.EditEmployees, false, ShortcutAction.None);
-        // Runs on every tab load and replaces `all`, which the filter handlers capture. Unticking
-        // the box first leaves no stale filter. The explicit assignment covers the case where the
-        // box was already unticked and no Unchecked event fires. ToDictionary throws if two
-        // employees share an Id. Contracts whose employee is not listed show as "#" plus the id.
-        Tab("Contratos", panel, async () => { HrEmployee[] employees = (await _service.ListAsync<HrEmployee>(null, null, null, _token)).ToArray(); Dictionary<long, HrEmployee> names = employees.ToDictionary(item => item.Id); IReadOnlyList<HrContract> rows = await _service.ListAsync<HrContract>(null, null, null, _token); all = rows.Select(row => new DisplayRow<HrContract>(row, names.TryGetValue(row.EmployeeId, out HrEmployee? employee) ? employee.Name : "#" + row.EmployeeId, row.ContractedHours + " h", row.MonthlySalary?.ToString("C2", OperationsUi.Culture), row.MonthlySalary is null ? null : "Salário pago", row.Status)).ToArray(); alerts.IsChecked = false; grid.ItemsSource = all; });
+        Tab("Contratos", panel, Contracts(grid, alerts, toolbar, access));
     }
 
     private ComboBox PickEmployee(HotelForm form, long id)

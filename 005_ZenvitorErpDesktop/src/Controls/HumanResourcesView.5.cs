@@ -36,7 +36,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
 
     private async Task<bool> EditRubricAsync(HrRubric? existing, bool editable)
     {
-        IReadOnlyList<HrRubric> catalog = await _service.ListAsync<HrRubric>(cancellationToken: _token);
+        IReadOnlyList<HrRubric> catalog = await _service.ListAsync<HrRubric>(token: _token);
         (HotelForm form, Func<HrRubric> getValue, ContentControl preview) = CreateRubricEditor(existing, editable, catalog);
         // A read-only rubric still leaves the formula preview usable. It returns false because
         // nothing was saved.
@@ -118,7 +118,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         void SyncSimulation()
         {
             // The fixed value is validated only while it is enabled. An unparsable value only
-            // shows a warning; it is rejected on save by Dec.
+            // shows a warning; it is rejected on save by DecimalValue.
             bool validFixedValue = fixedEnabled.IsChecked != true || decimal.TryParse(fixedValue.Text.Trim(), NumberStyles.Number, OperationsUi.Culture, out _);
             warning.Text = validFixedValue ? "" : "Indique um valor próprio numérico.";
             warning.Visibility = validFixedValue ? Visibility.Collapsed : Visibility.Visible;
@@ -133,7 +133,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         SyncSimulation();
         form.AddTab("Processamentos");
         WrapPanel runSelection = new();
-        (HrRunKind Run, CheckBox Box)[] processes = RunKinds.Select(option => (option.Value, new CheckBox { Content = option.Label, IsChecked = value.ProcessingKinds.Count == 0 || value.ProcessingKinds.Contains(option.Value) })).ToArray();
+        (HrRunKind Run, CheckBox Box)[] processes = RunKinds.Select(option => (option.Value, new CheckBox { Content = option.Label, IsChecked = value.RunKinds.Count == 0 || value.RunKinds.Contains(option.Value) })).ToArray();
         foreach ((HrRunKind _, CheckBox box) in processes) runSelection.Children.Add(box);
         form.Row("Processamentos", runSelection, null);
         // The form stays 24 pixels narrower than the work area and no taller than its own
@@ -148,14 +148,14 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
             if (fixedEnabled.IsChecked == true && fixedValue.Text.Trim().Length == 0) throw new HrException("Indique o valor próprio da rubrica.");
             // When the fixed value is unchecked, any text left in its box is ignored and
             // FixedValue becomes null.
-            HrRubric edited = value with { Code = code.Text, Name = name.Text, Kind = ((Option<HrRubricKind>)kind.SelectedItem).Value, Active = active.IsChecked == true, AppliesIrt = irt.IsChecked == true, AppliesInss = inss.IsChecked == true, FixedValue = fixedEnabled.IsChecked == true ? Dec(fixedValue, "valor próprio da rubrica") : null, IrtExemption = Dec(exemption, "isenção mensal de IRT"), ProcessingKinds = selectedRuns };
+            HrRubric edited = value with { Code = code.Text, Name = name.Text, Kind = ((Option<HrRubricKind>)kind.SelectedItem).Value, Active = active.IsChecked == true, AppliesIrt = irt.IsChecked == true, AppliesInss = inss.IsChecked == true, FixedValue = fixedEnabled.IsChecked == true ? HotelForm.DecimalValue(fixedValue, "valor próprio da rubrica") : null, IrtExemption = HotelForm.DecimalValue(exemption, "isenção mensal de IRT"), RunKinds = selectedRuns };
             // Composition mode clears the expression, and expression mode clears the grid steps,
             // so only one of them is saved. Both keep the legacy steps as they are.
-            if (mode.SelectedItem is Option<RubricFormulaMode> selectedMode && selectedMode.Value == RubricFormulaMode.Composition) return edited with { Formula = "", FormulaSteps = composer.Composition().ToArray(), LegacyFormula = edited.LegacyFormula.ToArray() };
+            if (mode.SelectedItem is Option<RubricFormulaMode> selectedMode && selectedMode.Value == RubricFormulaMode.Composition) return edited with { Formula = "", FormulaSteps = composer.CaptureSteps().ToArray(), LegacyFormula = edited.LegacyFormula.ToArray() };
             // Legacy mode returns the rubric with its formula fields untouched, so the preserved
             // origin definition and any existing expression or steps are saved unchanged.
             if (mode.SelectedItem is Option<RubricFormulaMode> preservedLegacy && preservedLegacy.Value == RubricFormulaMode.Legacy) return edited;
-            return edited with { Formula = expression.Text, FormulaSteps = Array.Empty<HrFormulaElement>(), LegacyFormula = edited.LegacyFormula.ToArray() };
+            return edited with { Formula = expression.Text, FormulaSteps = Array.Empty<HrFormulaStep>(), LegacyFormula = edited.LegacyFormula.ToArray() };
         }, simulation);
     }
 
@@ -192,13 +192,27 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         // only when it is selected.
         Tab("Parâmetros", content, async () => { foreach (Func<Task> load in loaders.Values) await load(); });
 
-        void AddOperation<T>(string title, Func<T, bool, Task<bool>> edit, params (string Header, string Column, double Width)[] columns)
+        void AddOperation<T>(string title, Func<T, bool, Task<bool>> edit, params (string Header, string Column, double Width)[] columns) where T : HrRecord
         {
-            DataGrid grid = Operation(title, edit, columns);
+            (DockPanel grid, Func<Task> reload) = Operation(title, edit, columns);
             TabItem tab = new() { Header = title, Content = grid };
-            loaders.Add(tab, () => grid.ReloadAsync());
+            loaders.Add(tab, reload);
             tabs.Items.Add(tab);
         }
+    }
+
+    /// <summary>
+    /// A settings list of T with its add and edit actions; an edit that saves reloads the list.
+    /// </summary>
+    private (DockPanel Panel, Func<Task> Reload) Operation<T>(string title, Func<T, bool, Task<bool>> edit, (string Header, string Column, double Width)[] columns) where T : HrRecord
+    {
+        var (panel, actions, grid) = Pane(columns);
+        bool editable = _access?.EditSettings == true;
+        async Task Reload() => grid.ItemsSource = await _service.ListAsync<T>(token: _token);
+        async Task Open(T? item) { if (await edit(item!, editable)) await Reload(); }
+        Action(actions, "Adicionar", () => _ = Run(() => Open(null)), editable, true, ShortcutAction.New);
+        Action(actions, editable ? "Editar" : "Consultar", () => _ = Run(() => Open(Selected<T>(grid, "Seleccione um registo em " + title + "."))), true, false, ShortcutAction.Edit);
+        return (panel, Reload);
     }
 
     private async Task ImportLegacyEmployeeDataAsync(Func<string, bool>? confirm = null, Action<string, IReadOnlyList<HrLegacyMigrationIssue>>? displayIssues = null)
@@ -251,7 +265,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
 
         void ShowIssues(string title, IReadOnlyList<HrLegacyMigrationIssue> issues)
         {
-            if (displayIssues is null) MigrationIssues(Owner, title, issues);
+            if (displayIssues is null) ShowLegacyIssues(title, issues, null);
             else displayIssues(title, issues);
         }
     }

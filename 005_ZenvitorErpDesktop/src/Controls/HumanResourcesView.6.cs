@@ -106,8 +106,8 @@ internal sealed partial class HumanResourcesView
             if (fields.Length != 5)
                 throw new HrException("Cada escalão de IRT deve ter cinco campos.");
             return new HrBracket(
-                Money(fields[0]),
-                fields[1].Length == 0 ? null : Money(fields[1]),
+                ParseBracketLimit(fields[0]),
+                fields[1].Length == 0 ? null : ParseBracketLimit(fields[1]),
                 Number(fields[2], "parcela fixa"),
                 Number(fields[3], "taxa"),
                 Number(fields[4], "excesso de"));
@@ -126,24 +126,16 @@ internal sealed partial class HumanResourcesView
             ("Horas", "Hours", 80),
             ("Justificação", "Justification", 120),
             ("Observação", "Value.Notes", 210));
-        Action(actions, "Registar ponto", () => EditPoint(null),
+        var points = new PointTab { grid = grid, view = this };
+        Action(actions, "Registar ponto", points.OnAdd,
             access.EditTime, true, ShortcutAction.New);
-        Action(actions, "Editar ponto", () => EditPoint(SelectedAttendance),
+        Action(actions, "Editar ponto", points.OnEdit,
             access.EditTime, false, ShortcutAction.Edit);
-        Action(actions, "Cancelar ponto",
-            () => AsyncAction(() => ChangeCancellationAsync(
-                SelectedAttendance, "ponto",
-                (e, r) => _service.CancelAttendanceAsync(e.Id, r, _token))),
+        Action(actions, "Cancelar ponto", points.OnCancel,
             access.EditTime);
-        Action(actions, "Importar CSV", () => AsyncAction(ImportPointAsync),
+        Action(actions, "Importar CSV", points.OnImport,
             access.EditTime);
-        Tab("Ponto", panel, async () =>
-        {
-            var employeeId = OptionValue(EmployeeFilter);
-            var status = OptionValue(AttendanceStatusFilter);
-            grid.ItemsSource = await _service.ListAttendanceAsync(
-                employeeId, Month, status, _token);
-        });
+        Tab("Ponto", panel, points.LoadAsync);
     }
 
     private bool EditPoint(HrAttendance? existing)
@@ -157,7 +149,7 @@ internal sealed partial class HumanResourcesView
     {
         // The default shift of 08:00 to 17:00 with a 60-minute break gives 8 worked hours.
         var value = existing ?? new HrAttendance(
-            0, Month, HrAttendanceKind.Present, new TimeOnly(8, 0),
+            0, Month, HrAttendanceKind.Presence, new TimeOnly(8, 0),
             new TimeOnly(17, 0), 60, "", false);
         var form = new HotelForm(
             Owner, existing is null ? "Registar ponto" : "Editar ponto");
@@ -166,7 +158,7 @@ internal sealed partial class HumanResourcesView
         // Single throws if a stored kind is missing from PointOptions, so the array must list
         // every HrAttendanceKind a record can have.
         var status = form.Choice("Estado", PointOptions,
-            PointOptions.Single(item => item.Value == value.Kind), "Label");
+            PointOptions.Single(item => item.Value == value.Status), "Label");
         var unjustified = new CheckBox
         {
             Content = OperationsUi.Text("Ausência injustificada (descontar na antiguidade)", 13),
@@ -186,25 +178,25 @@ internal sealed partial class HumanResourcesView
         var note = form.Input("Observação", value.Notes, 255, true);
         status.SelectionChanged += (_, _) =>
             unjustified.IsEnabled =
-                ((Option<HrAttendanceKind>)status.SelectedItem).Value != HrAttendanceKind.Present;
+                ((Option<HrAttendanceKind>)status.SelectedItem).Value != HrAttendanceKind.Presence;
         // The handler does not run for the initial selection, so the checkbox state is set once
         // here.
         unjustified.IsEnabled =
-            ((Option<HrAttendanceKind>)status.SelectedItem).Value != HrAttendanceKind.Present;
+            ((Option<HrAttendanceKind>)status.SelectedItem).Value != HrAttendanceKind.Presence;
         // This runs on save. For absences the entry and exit text is neither parsed nor validated,
         // and the result has null times and a zero break.
         return (form, () => new HrAttendance(
             HotelForm.Selected<HrEmployee>(worker, "Seleccione um funcionário.").Id,
             Date(date, "data"),
             ((Option<HrAttendanceKind>)status.SelectedItem).Value,
-            ((Option<HrAttendanceKind>)status.SelectedItem).Value == HrAttendanceKind.Present
+            ((Option<HrAttendanceKind>)status.SelectedItem).Value == HrAttendanceKind.Presence
                 ? ReadTime(entry.Text)
                 : null,
-            ((Option<HrAttendanceKind>)status.SelectedItem).Value == HrAttendanceKind.Present
+            ((Option<HrAttendanceKind>)status.SelectedItem).Value == HrAttendanceKind.Presence
                 ? ReadTime(exit.Text)
                 : null,
-            ((Option<HrAttendanceKind>)status.SelectedItem).Value == HrAttendanceKind.Present
-                ? IntegerValue(pause, "pausa")
+            ((Option<HrAttendanceKind>)status.SelectedItem).Value == HrAttendanceKind.Presence
+                ? HotelForm.Integer(pause, "pausa")
                 : 0,
             note.Text.Trim(),
             unjustified.IsChecked ?? false));
@@ -279,7 +271,7 @@ internal sealed partial class HumanResourcesView
                 // Imported rows are always presences that are not marked unjustified, with a fixed
                 // note. Absences can only be recorded through the editor.
                 rows.Add(new HrAttendance(
-                    employee.Id, day, HrAttendanceKind.Present,
+                    employee.Id, day, HrAttendanceKind.Presence,
                     ReadTime(fields[2]), ReadTime(fields[3]), pause,
                     "Importação CSV", false));
             }
@@ -361,7 +353,7 @@ internal sealed partial class HumanResourcesView
         var date = form.Date("Data", PickerDate(value.Date));
         // Rubrics are loaded before the form opens, and inactive ones cannot be chosen.
         var rubricsReference = await _service.ListAsync<HrRubric>(
-            cancellationToken: _token);
+            token: _token);
         var rubrics = rubricsReference.Where(item => item.Active)
             .Select(item => new Option<long>(
                 item.Id, item.Code + " · " + item.Name))
@@ -388,22 +380,20 @@ internal sealed partial class HumanResourcesView
         });
     }
 
-    private readonly record struct Option<T>(T Value, string Label);
-
     private static readonly Option<HrRunKind>[] RunKinds =
     [
         new (HrRunKind.Monthly, "Vencimento mensal"),
         new (HrRunKind.Weekly, "Adiantamento semanal"),
-        new (HrRunKind.Subsidy, "Subsídios"),
-        new (HrRunKind.HolidaySubsidy, "Subsídio de férias"),
-        new (HrRunKind.ThirteenthMonth, "13.º"),
-        new (HrRunKind.YearEnd, "14.º"),
-        new (HrRunKind.TerminalSettlement, "Fim de contrato")
+        new (HrRunKind.Supplements, "Subsídios"),
+        new (HrRunKind.VacationPay, "Subsídio de férias"),
+        new (HrRunKind.Thirteenth, "13.º"),
+        new (HrRunKind.Fourteenth, "14.º"),
+        new (HrRunKind.Termination, "Fim de contrato")
     ];
 
     private static readonly Option<HrAttendanceKind>[] PointOptions =
     [
-        new (HrAttendanceKind.Present, "Presença"),
+        new (HrAttendanceKind.Presence, "Presença"),
         new (HrAttendanceKind.PaidAbsence, "Falta remunerada"),
         new (HrAttendanceKind.UnpaidAbsence, "Falta não remunerada")
     ];

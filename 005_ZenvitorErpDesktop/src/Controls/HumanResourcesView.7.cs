@@ -49,7 +49,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
     {
         /// <summary>Rótulo descritivo e acessível da ausência injustificada.</summary>
         public string Justification =>
-            Value.Status == HrAttendanceKind.Absent && !Value.Cancelled &&
+            Value.Status == HrAttendanceKind.UnpaidAbsence && !Value.Cancelled &&
                 Value.IsUnjustified
                 ? "Injustificada"
                 : "—";

@@ -95,67 +95,6 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         }
     }
 
-    private sealed class PointEditor
-    {
-        public HrAttendance value;
-        public ComboBox status;
-        public TextBox entry;
-        public TextBox exit;
-        public TextBox pause;
-        public CheckBox unjustified;
-        public ComboBox worker;
-        public DatePicker date;
-        public TextBox note;
-
-        internal bool MatchesStatus(Option<HrAttendanceKind> item)
-        {
-            return item.Value == value.Status;
-        }
-
-        internal void UpdateFields()
-        {
-            HrAttendanceKind kind = ((Option<HrAttendanceKind>)status.SelectedItem).Value;
-            bool isWork;
-            // Time and break fields are editable only for Work; every other status leaves them
-            // disabled.
-            exit.IsEnabled = isWork = pause.IsEnabled = kind == HrAttendanceKind.Work;
-            entry.IsEnabled = isWork;
-            // Unjustified applies only to Absence, so it is also unchecked for other statuses and
-            // a stale tick cannot survive a status change.
-            unjustified.IsEnabled = kind == HrAttendanceKind.Absence;
-            if (!unjustified.IsEnabled)
-                unjustified.IsChecked = false;
-        }
-
-        internal void OnStatusChanged(object sender, SelectionChangedEventArgs e)
-        {
-            UpdateFields();
-        }
-
-        internal HrAttendance Read()
-        {
-            HrAttendanceKind value = ((Option<HrAttendanceKind>)status.SelectedItem).Value;
-            bool flag = value == HrAttendanceKind.Work;
-            HrAttendance hrAttendance = this.value with
-            {
-                EmployeeId = HotelForm.Selected<HrEmployee>(worker, "Seleccione um funcionário.").Id,
-                Date = HumanResourcesView.Date(date, "data do turno"),
-                Status = value
-            };
-            // Non-work statuses store null entry and exit and a zero break, so text left in
-            // disabled fields is ignored.
-            hrAttendance.Entry = flag ? new TimeOnly?(HumanResourcesView.ReadTime(entry.Text)) : new TimeOnly?();
-            hrAttendance.Exit = flag ? new TimeOnly?(HumanResourcesView.ReadTime(exit.Text)) : new TimeOnly?();
-            hrAttendance.BreakMinutes = flag ? HotelForm.Integer(pause, "pausa") : 0;
-            hrAttendance.Notes = note.Text.Trim();
-            // Saving from the editor always clears Cancelled; cancelling is done only through the
-            // Cancel action.
-            hrAttendance.Cancelled = false;
-            hrAttendance.IsUnjustified = value == HrAttendanceKind.Absence && unjustified.IsChecked.GetValueOrDefault();
-            return hrAttendance;
-        }
-    }
-
     private sealed partial class FiscalPolicyTab
     {
         public ComboBox years;

@@ -7,6 +7,13 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
 {
     private sealed partial class FiscalPolicyCommands
     {
+        public HumanResourcesView glg;
+        public Func<int> gln;
+        public Func<Task> glr;
+        public DataGrid grid;
+        public HrAccess access;
+        public ComboBox years;
+
         internal async void NewPolicy() => await glg.Run(async () =>
         {
             if (glg.EditFiscalPolicy(null, true, new DateOnly(gln(), 1, 1))) await glr();
@@ -26,7 +33,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         internal async void DownloadFiscalPolicyTemplate() => await glg.Run(() =>
         {
             glg.SaveCsv("modelo-tabelas-irt.csv",
-                [.. HrFiscalPolicyCsv.Headers]);
+                [.. HrFiscalPolicyCsv.Headers], []);
             return Task.CompletedTask;
         });
 
@@ -69,25 +76,5 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
             catch (HrException error) { showError(error.Message); return false; }
             catch (OperationCanceledException) when (view._token.IsCancellationRequested) { return false; }
         }
-    }
-
-    private sealed partial class IrpsDraftCommands
-    {
-        public DataGrid grid;
-        public HumanResourcesView view;
-        public HrAccess access;
-
-        internal async Task LoadIrpsDrafts()
-        {
-            var drafts = await view._service.ListAsync<HrIrpsDraft>(token: view._token);
-            // Newest planned start date first.
-            grid.ItemsSource = drafts.OrderByDescending(draft => draft.PlannedFrom).ToArray();
-        }
-
-        internal async void NewIrpsDraft() => await view.Run(gmw);
-
-        internal async void AddIrpsScenario() => await view.Run(gmy);
-
-        internal void EditIrpsDraft() => view.ShowIrpsEstimate(grid.SelectedItem as HrIrpsDraft);
     }
 }

@@ -26,6 +26,8 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
     private readonly Dictionary<TabItem,Func<Task>>_loaders=new();
     private readonly List<HrAnnualCalendarView>_calendars=new();
     private IReadOnlyList<HrEmployee>_employees=Array.Empty<HrEmployee>(); private HrAccess? _access; private HrPayrollDraft? _draft; private HrPayrollPeriod? _period;
+    // Built with the employee and payroll tabs; the handlers read the selection and run kind here.
+    private DataGrid _employeeGrid=null!,PayrollGrid=null!; private ComboBox Kinds=null!; private TextBlock Headline=null!;
     /// <summary>
     /// Busy is true while this view or any calendar is working. The setter only changes this view's
     /// flag.
@@ -165,7 +167,6 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
     private string EmployeeName(long id)=>_employees.FirstOrDefault(item=>item.Id==id)?.Name??$"#{id}";
     private IEnumerable<HrEmployee> EmployeeChoices()=>_employees.OrderBy(item=>item.Name);
     private static string Money(decimal value)=>value.ToString("N2",OperationsUi.Culture);
-    private static DateOnly Date(DatePicker control,string name)=>OptionalDate(control)??throw new HrException("Indique a data em "+name+".");
     private static DateOnly? OptionalDate(DatePicker control)=>control.SelectedDate is{}date?DateOnly.FromDateTime(date):null;
     private static DateTime? PickerDate(DateOnly? date)=>date?.ToDateTime(TimeOnly.MinValue);
     private static string DateText(DateOnly? date)=>date?.ToString("dd/MM/yyyy",OperationsUi.Culture)??"";
@@ -198,21 +199,18 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         var commands=body.actions;var grid=body.grid;var yearLabel=OperationsUi.Text("Ano",13);yearLabel.Margin=new(0,0,6,5);commands.Children.Add(yearLabel);
         var years=new ComboBox{Width=95,MinHeight=34,Margin=new(0,0,12,5)};
         AutomationProperties.SetName(years,"Ano das tabelas de IRT");commands.Children.Add(years);
-        // The closures below share this variable, and fill replaces it, so a year change always
-        // filters the latest list.
-        var policies=Array.Empty<HrFiscalPolicy>() as IReadOnlyList<HrFiscalPolicy>;
-        years.SelectionChanged+=(_,_)=>FillFiscal((years.SelectedItem as int?)??default,policies,grid);
-        Action(commands,"Adicionar",()=>{if(years.SelectedItem is not int year)throw new HrException("Seleccione o ano da tabela.");EditFiscal(new HrFiscalPolicy(0,"AO",default,year,HrIrtGroup.SalaryEarner,decimal.Zero,decimal.Zero,"","",true),policies);},access.EditSettings,primary:true);
-        Action(commands,access.EditSettings?"Editar":"Consultar",()=>EditFiscal(Selected<HrFiscalPolicy>(grid,"Seleccione a tabela fiscal.")with{Version=0},policies),true);
-        Action(commands,"Copiar ano anterior",()=>{if(years.SelectedItem is not int year)throw new HrException("Seleccione o ano a criar.");CopyFiscal(year);},access.EditSettings);
-        Action(commands,"Importar da AGT",()=>ImportAgtFiscalPolicyAsync((years.SelectedItem as int?)??onlineDefaultYear(),year=>SelectYear(years,year),async()=>fill(await _service.ListFiscalPoliciesAsync(_token))),access.EditSettings);
-        Action(commands,"Importar tabela de IRT",()=>{},access.EditSettings,shortcut:ShortcutAction.None);
-        Action(commands,"Guardar modelo CSV",()=>{},access.EditSettings,shortcut:ShortcutAction.None);
-        // The tab loader only refilters the cached policies. It never calls the service.
-        return (new TabItem{Header="IRT e INSS",Content=body.root},async()=>FillFiscal((years.SelectedItem as int?)??default,policies,grid));
-        // Keeps the chosen year when it still exists, otherwise picks the newest. With tables for
-        // 2024 and 2025 and 2023 chosen, 2025 is selected.
-        void fill(IReadOnlyList<HrFiscalPolicy>ready){policies=ready;var chosen=years.SelectedItem as int?;years.ItemsSource=policies.Select(item=>item.Year).Distinct().OrderByDescending(item=>item);years.SelectedItem=chosen is null||!policies.Any(item=>item.Year==chosen)?policies.Max(item=>item.Year):chosen;FillFiscal((int)years.SelectedItem,policies,grid);}
+        // The year, list and commands are kept by FiscalPolicyTab and FiscalPolicyCommands; the
+        // tab loader reads the tables from the service.
+        var tab=new FiscalPolicyTab{years=years,grid=grid,view=this,access=access,policies=Array.Empty<HrFiscalPolicy>()};
+        var fiscal=new FiscalPolicyCommands{glg=this,gln=tab.SelectedYear,glr=tab.ReloadAsync,grid=grid,access=access,years=years};
+        years.SelectionChanged+=tab.OnYearChanged;
+        Action(commands,"Adicionar",fiscal.NewPolicy,access.EditSettings,primary:true);
+        Action(commands,access.EditSettings?"Editar":"Consultar",fiscal.EditPolicy,true);
+        Action(commands,"Copiar ano anterior",fiscal.CopyFiscalPolicies,access.EditSettings);
+        Action(commands,"Importar da AGT",fiscal.ImportAgtFiscalPolicy,access.EditSettings);
+        Action(commands,"Importar tabela de IRT",fiscal.ImportFiscalPolicies,access.EditSettings,shortcut:ShortcutAction.None);
+        Action(commands,"Guardar modelo CSV",fiscal.DownloadFiscalPolicyTemplate,access.EditSettings,shortcut:ShortcutAction.None);
+        return (new TabItem{Header="IRT e INSS",Content=body.root},tab.ReloadAsync);
     }
 
     /// <summary>
@@ -225,15 +223,11 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         var yearInput=form.Input("Ano",selectedYear,4,false);
         var source=form.Input("PDF oficial (opcional)","",2048,false);
         form.Row("Publicação",OperationsUi.Text("O ERP consulta o Portal do Contribuinte pelo ano indicado. Se precisar, indique a ligação HTTPS do diploma publicado.",13));
-        int year=selectedYear;
-        form.Submit(()=>year=int.TryParse(yearInput.Text,out year)?year:throw new HrException("Indique o ano da tabela a importar."),async _ =>
-        {
-            var policies=await _service.ImportFiscalPoliciesAsync(new[]{new HrFiscalPolicy(0,"AO",default,year,HrIrtGroup.SalaryEarner,decimal.Zero,decimal.Zero,"","",true)});if(policies.Count!=1)throw new HrException("A AGT não devolveu uma tabela única.");
-            form.Tag=policies[0];
-            return true;
-        },"Consultar AGT");
-        // The tag is set only when the lookup returned exactly one table. Closing the form
-        // otherwise leaves everything unchanged.
+        var import=new FiscalPolicyImport{year=selectedYear,yearInput=yearInput,view=this,source=source,form=form};
+        form.Submit(import.ValidateYear,import.ImportAsync,"Consultar AGT");
+        int year=import.year;
+        // The tag is set only when the official table was read. Closing the form otherwise leaves
+        // everything unchanged.
         if(form.Tag is not HrFiscalPolicy table)return;
         var report=await _service.ImportFiscalPoliciesAsync((IReadOnlyList<HrFiscalPolicy>)new[]{table},false,_token);
         if(!PreviewFiscalPolicies(report))return;
