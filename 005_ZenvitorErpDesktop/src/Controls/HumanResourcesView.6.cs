@@ -184,7 +184,8 @@ internal sealed partial class HumanResourcesView
         unjustified.IsEnabled =
             ((Option<HrAttendanceKind>)status.SelectedItem).Value != HrAttendanceKind.Presence;
         // This runs on save. For absences the entry and exit text is neither parsed nor validated,
-        // and the result has null times and a zero break.
+        // and the result has null times and a zero break. The record keeps its id and version, and
+        // saving from the editor leaves it not cancelled.
         return (form, () => new HrAttendance(
             HotelForm.Selected<HrEmployee>(worker, "Seleccione um funcionário.").Id,
             Date(date, "data"),
@@ -199,7 +200,7 @@ internal sealed partial class HumanResourcesView
                 ? HotelForm.Integer(pause, "pausa")
                 : 0,
             note.Text.Trim(),
-            unjustified.IsChecked ?? false));
+            false) { Id = value.Id, Version = value.Version, IsUnjustified = unjustified.IsChecked ?? false });
     }
 
     private async Task ImportPointAsync()
