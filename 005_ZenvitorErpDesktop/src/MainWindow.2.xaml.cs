@@ -238,11 +238,9 @@ public partial class MainWindow : Window
     /// </summary>
     private bool HasSavingOperations() => ViewModel.Tabs.Any(tab => tab.DetailContent switch
     {
-#if AREA_DOCUMENTS
         DocumentDetailView view => view.IsSaving,
         DocumentDeliveriesView view => view.IsSaving,
         DocumentReturnsView view => view.IsSaving,
-#endif
 #if AREA_STOCK
         InventoryDetailView view => view.IsSaving,
         AssetDetailView view => view.IsSaving,
@@ -253,12 +251,8 @@ public partial class MainWindow : Window
         EntityDetailView entity => entity.ViewModel.IsSaving
             || Descendants<EntityHistoryView>(entity).Any(history => history.IsSaving),
 #endif
-#if AREA_HOTEL
         HotelOperationsView view => view.IsSaving,
-#endif
-#if AREA_TREASURY
         RubricDetailView view => view.IsSaving,
-#endif
         _ => false
     });
 
@@ -417,12 +411,9 @@ public partial class MainWindow : Window
                 "A criação de rubricas não está disponível nesta ligação. Confirme o acesso no Administrador.");
             return;
         }
-#if AREA_TREASURY
         await OpenFinancialRubricAsync(ViewModel.Reader, service, null);
-#endif
     }
 
-#if AREA_TREASURY
     private async Task OpenFinancialRubricAsync(
         IOperationsReader reader, IFinancialRubricService service, int? id)
     {
@@ -459,9 +450,7 @@ public partial class MainWindow : Window
             view.Dispose,
             view.RequestRefreshAsync);
     }
-#endif
 
-#if AREA_TREASURY && AREA_DOCUMENTS && AREA_HOTEL
     private async Task PrepareTreasuryNoteAsync(string kind, int? origin, int version)
     {
         if (version != ViewModel.ContextVersion ||
@@ -496,5 +485,4 @@ public partial class MainWindow : Window
             version == ViewModel.ContextVersion)
             await OpenDocumentEditorAsync(documents, null, selected.Id, original?.Header);
     }
-#endif
 }

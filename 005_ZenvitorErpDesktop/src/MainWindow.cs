@@ -19,7 +19,6 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<bool> TryNavigateOperationsAsync(string target)
     {
-#if AREA_TREASURY && AREA_DOCUMENTS
         if (target == "Accounting")
         {
             var accounting = _operatorConnection?.Accounting;
@@ -42,7 +41,6 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#endif
         // Captured before any await. The Hotelaria close predicate and the catalog summary handler
         // compare against it to detect a context change.
         int version = ViewModel.ContextVersion;
@@ -56,23 +54,12 @@ public partial class MainWindow : Window
             await OpenNewFinancialRubricAsync();
             return true;
         }
-#if AREA_TREASURY && AREA_DOCUMENTS
         if (target == "Treasury" && _operatorConnection?.Treasury is { } treasury)
         {
             TreasuryView view = new(treasury)
             {
-                OpenDocumentAsync = async id => await OpenDocumentEditorAsync(_operatorConnection!.Documents, DocumentKey.Committed(id, $"Documento {id}")),
-                PrepareNoteAsync = async (thirdParty, assetId) =>
-                {
-                    await OpenDocumentEditorAsync(_operatorConnection!.Documents, null);
-                    // If the editor did not open (read-only connection, no valid series), the
-                    // active tab is not a document view and no credit adjustment is prepared.
-                    if (ViewModel.ActiveTab?.DetailContent is not DocumentDetailView document)
-                    {
-                        return;
-                    }
-                    await document.PrepareCreditAdjustmentAsync(thirdParty, assetId);
-                },
+                OpenDocumentAsync = async id => await OpenDocumentEditorAsync(_operatorConnection!.Documents, DocumentKey.Legacy(id)),
+                PrepareNoteAsync = (kind, origin) => PrepareTreasuryNoteAsync(kind, origin, version),
             };
             await ViewModel.OpenDetailTabAsync(target, "Tesouraria", "Treasury", view,
                 () => !view.IsBusy,
@@ -80,8 +67,7 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#endif
-#if AREA_STOCK && AREA_DOCUMENTS && AREA_ARTICLES
+#if AREA_STOCK && AREA_ARTICLES
         if (target == "Expenses" && _operatorConnection?.Expenses is { } expenses)
         {
             ExpensesView view = new(expenses, new WindowsExpenseDocumentReader());
@@ -114,7 +100,6 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#if AREA_HOTEL && AREA_DOCUMENTS
         if (target == "Hotelaria" && _operatorConnection?.Hotel is { } hotel)
         {
             HotelOperationsView view = new(hotel, ViewModel.Source) { PrintStore = ActivePrintStore };
@@ -129,7 +114,7 @@ public partial class MainWindow : Window
             view.InvoiceRequested += async invoiceNumber =>
             {
                 IDocumentOperationsService documents = _operatorConnection.Documents;
-                await OpenDocumentEditorAsync(documents, DocumentKey.CommittedInvoice(invoiceNumber));
+                await OpenDocumentEditorAsync(documents, DocumentKey.Legacy(invoiceNumber));
             };
             view.ReceptionDraftRequested += async key =>
             {
@@ -137,13 +122,11 @@ public partial class MainWindow : Window
                 await OpenDocumentEditorAsync(documents, DocumentKey.Draft(key));
             };
             await ViewModel.OpenDetailTabAsync(target, "Hotelaria", "Hotel", view,
-                () => version == ViewModel.ContextVersion && !view.IsBusy,
+                () => version == ViewModel.ContextVersion && !view.IsSaving,
                 view.Dispose,
                 view.RefreshAsync);
             return true;
         }
-#endif
-#if AREA_DOCUMENTS
         // The type pattern binds before &&, so both targets require the Documents service.
         if (target is "Documents" or "NewDocument" && _operatorConnection?.Documents is { } documents)
         {
@@ -181,8 +164,7 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#endif
-#if AREA_STOCK && AREA_DOCUMENTS
+#if AREA_STOCK
         if (target == "Inventories" && _operatorConnection?.Inventory is { } inventory)
         {
             InventoryCatalogView view = new(inventory, _operatorConnection.Cloud);
@@ -197,7 +179,28 @@ public partial class MainWindow : Window
         return false;
     }
 
-#if AREA_DOCUMENTS
+    /// <summary>
+    /// Hands the reception to the legacy program only if the bill still matches the reviewed
+    /// preview. Any mismatch throws HotelOperationException with a user-facing message, and nothing
+    /// is opened.
+    /// </summary>
+    private async Task OpenLegacyReceptionAsync(HotelReceptionPreview reviewed, OperationalCompanyProfile company, CancellationToken token)
+    {
+        // The company must still be the active one, with its hotel service. An authenticated
+        // profile is also required because its Id is passed to the issuer.
+        if (!ReferenceEquals(_activeCompany, company) || _operatorConnection?.Hotel is not { } hotel
+            || await _operatorConnection.Operators.GetProfileAsync(token) is not { } actor)
+            throw new HotelOperationException("Autentique o operador para emitir no VB6.");
+        // Re-reads the preview instead of trusting the reviewed one, because the stay's bill
+        // may have changed while the user was looking at it.
+        var current = await hotel.GetReceptionPreviewAsync(reviewed.Stay.Id, reviewed.BillingEntityId, token);
+        if (!current.CanPrepare || current.Snapshot != reviewed.Snapshot)
+            throw new HotelOperationException("A conta mudou. Volte a abrir o fecho e confira o total.");
+        // Checked again because the awaits above leave time for the active company to change.
+        if (!ReferenceEquals(_activeCompany, company)) throw new HotelOperationException("A empresa activa mudou.");
+        await new LegacyHotelReceptionIssuer(company.Profile).OpenAsync(current, actor.Id, token);
+    }
+
     /// <summary>
     /// A null key creates a new document. Before opening, it checks that the connection can edit
     /// drafts and that at least one creatable series exists.
@@ -326,6 +329,7 @@ public partial class MainWindow : Window
                 await ViewModel.NavigateToAsync("Documents");
             }
         };
+#if AREA_STOCK
         view.EquipmentRequested += async eventLine =>
         {
             // This service is the view model's reader as an asset service, not the document
@@ -337,6 +341,8 @@ public partial class MainWindow : Window
             }
             await OpenAssetAsync(service, eventLine);
         };
+#endif
+#if AREA_ARTICLES
         view.ArticleShortcutRequested += async shortcut =>
         {
             if (version == ViewModel.ContextVersion)
@@ -344,6 +350,7 @@ public partial class MainWindow : Window
                 await OpenDocumentArticleShortcutAsync(view, shortcut);
             }
         };
+#endif
         view.CloseRequested += (_, _) =>
         {
             if (version == ViewModel.ContextVersion)
@@ -361,6 +368,17 @@ public partial class MainWindow : Window
             view.Dispose,
             view.RequestRefreshAsync);
     }
+    /// <summary>
+    /// "Novo documento" ▸ type in the billing menu: a new draft of that type.
+    /// </summary>
+    private async Task CreateDocumentDraftAsync(DocumentTypeOption type)
+    {
+        if (_operatorConnection?.Documents is { } documents)
+        {
+            await OpenDocumentEditorAsync(documents, null, type.Id);
+        }
+    }
+
     private async Task OpenDeliveriesAsync(
         IDocumentDeliveryService service,
         DocumentKey document)
@@ -432,9 +450,8 @@ public partial class MainWindow : Window
         }
     }
 
-#endif
 
-#if AREA_STOCK && AREA_DOCUMENTS
+#if AREA_STOCK
     private async Task OpenInventoryAsync(IInventoryService service, long? id)
     {
         // Only a saved inventory can match an open tab. A new one (null id) always gets a fresh
