@@ -91,7 +91,6 @@ public partial class MainWindow : Window
             return true;
         }
 #endif
-#if AREA_HR
         if (target == "RH" && _operatorConnection?.HumanResources is { } hr)
         {
             HumanResourcesView view = new(hr);
@@ -101,7 +100,6 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#endif
         if (target == "Hotelaria" && _operatorConnection?.Hotel is { } hotel)
         {
             HotelOperationsView view = new(hotel, ViewModel.Source) { PrintStore = ActivePrintStore };

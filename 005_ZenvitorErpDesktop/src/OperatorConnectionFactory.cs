@@ -57,11 +57,7 @@ public static class OperatorConnectionFactory
             new MySqlDocumentDeliveryService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
             new MySqlDocumentReturnService(connectionFactory, documents, profile.AllowEntityEditing, identity.GetProfileAsync),
             new MySqlHotelService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
-#if AREA_HR
             new MySqlHumanResourcesService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
-#else
-            null,
-#endif
 #if AREA_STOCK
             new MySqlPurchasePlanningService(connectionFactory))
         {
