@@ -94,7 +94,6 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#if AREA_HR
         if (target == "RH" && _operatorConnection?.HumanResources is { } hr)
         {
             HumanResourcesView view = new(hr);
@@ -104,7 +103,6 @@ public partial class MainWindow : Window
                 view.RefreshAsync);
             return true;
         }
-#endif
         if (target == "Hotelaria" && _operatorConnection?.Hotel is { } hotel)
         {
             HotelOperationsView view = new(hotel, ViewModel.Source) { PrintStore = ActivePrintStore };

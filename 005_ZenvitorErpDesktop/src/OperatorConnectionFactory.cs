@@ -48,11 +48,7 @@ public static class OperatorConnectionFactory
             new MySqlDocumentDeliveryService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
             new MySqlDocumentReturnService(connectionFactory, documents, profile.AllowEntityEditing, identity.GetProfileAsync),
             new MySqlHotelService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
-#if AREA_HR
             new MySqlHumanResourcesService(connectionFactory, profile.AllowEntityEditing, identity.GetProfileAsync),
-#else
-            null,
-#endif
             new MySqlPurchasePlanningService(connectionFactory))
         {
             Expenses = new MySqlExpenseService(connectionFactory, profile.AllowEntityEditing,
