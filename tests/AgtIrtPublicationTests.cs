@@ -27,9 +27,9 @@ public sealed class AgtIrtPublicationTests
     }
 
     /// <summary>One page, Helvetica with WinAnsi encoding, one text line per row.</summary>
-    private static byte[] Pdf()
+    internal static byte[] Pdf(params string[] lines)
     {
-        string[] lines = ["Diário da República", "Lei n.º 14/2025", "Aprova o Orçamento Geral do Estado para o exercício económico de 2026",
+        if (lines.Length == 0) lines = ["Diário da República", "Lei n.º 14/2025", "Aprova o Orçamento Geral do Estado para o exercício económico de 2026",
             "A presente lei entra em vigor a 1 de Janeiro de 2026.", "Tabela de IRT do grupo A",
             "1º Escalão", "Acima de 0 até 150 000 Parcela Fixa 0 Excesso de 0",
             "2º Escalão", "Acima de 150 000 até 200 000 Parcela Fixa 12 500 16% Excesso de 150 000",
