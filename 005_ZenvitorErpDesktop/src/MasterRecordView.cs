@@ -13,7 +13,7 @@ namespace Zenvitor.Erp.Desktop;
 /// </summary>
 public sealed class MasterRecordView : UserControl, IDisposable
 {
-    private static readonly CultureInfo Culture = CultureInfo.GetCultureInfo("pt-AO");
+    private static readonly CultureInfo Culture = OperationsUi.Culture;
     private static readonly string[] IdentityColumns = ["ID", "Código", "Nome", "Designação", "NIF", "EAN", "Tipo", "Número", "Data", "Entidade", "Estado"];
     private static readonly string[] ContactColumns = ["Telefone", "Email", "Morada", "Bairro", "Empresa"];
 
