@@ -239,16 +239,16 @@ public partial class MainWindow : Window
     private bool HasSavingOperations() => ViewModel.Tabs.Any(tab => tab.DetailContent switch
     {
         DocumentDetailView view => view.IsSaving,
+        InventoryDetailView view => view.IsSaving,
         DocumentDeliveriesView view => view.IsSaving,
         DocumentReturnsView view => view.IsSaving,
-        InventoryDetailView view => view.IsSaving,
         AssetDetailView view => view.IsSaving,
-        ExpensesView view => view.IsSaving,
         ArticleDetailView view => view.IsSaving,
-        EntityDetailView entity => entity.ViewModel.IsSaving
-            || Descendants<EntityHistoryView>(entity).Any(history => history.IsSaving),
         HotelOperationsView view => view.IsSaving,
         RubricDetailView view => view.IsSaving,
+        ExpensesView view => view.IsSaving,
+        EntityDetailView entity => entity.ViewModel.IsSaving
+            || Descendants<EntityHistoryView>(entity).Any(history => history.IsSaving),
         _ => false
     });
 
