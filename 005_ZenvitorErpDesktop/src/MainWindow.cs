@@ -447,7 +447,6 @@ public partial class MainWindow : Window
         }
     }
 
-
     private async Task OpenInventoryAsync(IInventoryService service, long? id)
     {
         // Only a saved inventory can match an open tab. A new one (null id) always gets a fresh

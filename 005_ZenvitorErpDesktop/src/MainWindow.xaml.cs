@@ -345,8 +345,6 @@ public partial class MainWindow : Window
         }
     }
 
-
-
     private async Task ShowBillingMenuAsync(FrameworkElement anchor)
     {
         var expectedVersion = ViewModel.ContextVersion;
