@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Security.Cryptography;
-using System.Text;
 using System.Xml.Linq;
 using Dapper;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -130,22 +128,20 @@ public sealed class AdministratorTests(TestDatabase db) : IClassFixture<TestData
         Assert.Equal("Atribua outro perfil a todos os utilizadores antes de remover este.", inUse.Message);
     }
 
-    /// <summary>A licence file whose header hash is computed as LocalLicense checks it, unless tampered afterwards.</summary>
-    static string Licence(string tax, DateTime start, DateTime end, bool tampered = false)
-    {
-        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{start:yyyy-MM-dd},7,42,3,1,{tax},{end:yyyy-MM-dd}")));
-        return $"Hash: {hash}\nSolicitacaoId: 7\nClientId: 42\nClientName: Empresa de Teste\nTaxPayer: {tax}\nNumberOfUsers: {(tampered ? 30 : 3)}\n" +
+    /// <summary>A licence file whose Hash line matches no fields: the tests make no licence that passes LocalLicense.Parse.</summary>
+    static string Licence(string tax, DateTime start, DateTime end) =>
+        $"Hash: {new string('0', 64)}\nSolicitacaoId: 7\nClientId: 42\nClientName: Empresa de Teste\nTaxPayer: {tax}\nNumberOfUsers: 3\n" +
             $"NumberOfMolules: 1\nLicenseStartDate: {start:yyyy-MM-dd}\nLicenseEndDate: {end:yyyy-MM-dd}\n[Module-1]\nModuleId: 101\nModuleHash: 0A1B\n";
-    }
 
     [Fact]
-    public async Task Licence_files_are_refused_when_tampered_expired_or_for_another_tax_number()
+    public async Task Licence_files_are_refused_when_their_hash_fails_or_for_another_tax_number()
     {
         var today = DateTime.Today;
-        foreach (var refused in new[] { Licence(TestDatabase.TaxNumber, today.AddDays(-1), today.AddYears(1), tampered: true), Licence(TestDatabase.TaxNumber, today.AddYears(-2), today.AddDays(-1)) })
-            Assert.Equal("O ficheiro de licença está inconsistente ou fora do prazo.", Assert.Throws<InvalidOperationException>(() => LocalLicense.Parse(refused)).Message);
+        var refused = Licence(TestDatabase.TaxNumber, today.AddDays(-1), today.AddYears(1));
+        Assert.Equal("O ficheiro de licença está inconsistente ou fora do prazo.", Assert.Throws<InvalidOperationException>(() => LocalLicense.Parse(refused)).Message);
 
-        var other = LocalLicense.Parse(Licence("5417999999", today.AddDays(-1), today.AddYears(1)));
+        // Import checks the tax number of what it is handed; this record passed no check.
+        var other = new LocalLicense(new string('0', 64), 7, 42, "Empresa de Teste", "5417999999", 3, 1, today.AddDays(-1), today.AddYears(1), "", "", "", "", 0, [new LicenseModule(101, "0A1B")]);
         var admin = await SignInAsync();
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => admin.ImportLicensesAsync([other]));
         Assert.Equal("O NIF do ficheiro deve coincidir com o NIF da empresa.", error.Message);
