@@ -15,9 +15,9 @@ public sealed class AdministratorTests(TestDatabase db) : IClassFixture<TestData
     Task<OperatorAdministration> SignInAsync() => OperatorAdministration.SignInAsync(db.Target, TestDatabase.AdminLogin, TestDatabase.AdminPin);
 
     /// <summary>A stand-in from stubs/ (copied beside the tests), started on a free loopback port, and its base address.</summary>
-    internal static (Process Server, string Address) StandIn(string name)
+    internal static (Process Server, string Address) StandIn(string name, params string[] args)
     {
-        var server = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Zenvitor.Stubs." + name + (OperatingSystem.IsWindows() ? ".exe" : "")))
+        var server = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Zenvitor.Stubs." + name + (OperatingSystem.IsWindows() ? ".exe" : "")), args)
             { RedirectStandardOutput = true })!;
         return (server, server.StandardOutput.ReadLine()!);
     }

@@ -64,9 +64,7 @@ public sealed class TaxIdentityLookupTests : IDisposable
             Angola = new[] { new { Nif = "5417000009", Name = "Comércio Geral, Lda", Address = "Rua Direita 1", Locality = "Luanda", Province = "Luanda", Country = "Angola", Phone = "", Email = "" } },
             EuVat = new[] { new { CountryCode = "PT", Number = "501964843", Name = "Fornecedor SA", Address = "Lisboa" } }
         }));
-        var exe = Path.Combine(AppContext.BaseDirectory, "Zenvitor.Stubs.TaxRegistryStandIn" + (OperatingSystem.IsWindows() ? ".exe" : ""));
-        register = Process.Start(new ProcessStartInfo(exe, ["--data", data]) { RedirectStandardOutput = true })!;
-        var address = register.StandardOutput.ReadLine();
+        (register, var address) = AdministratorTests.StandIn("TaxRegistryStandIn", "--data", data);
         var settings = Path.Combine(folder, "tax-identity-lookup.json");
         File.WriteAllText(settings, JsonSerializer.Serialize(new { AngolaRegisterAddress = address + "ao/", EuVatRegisterAddress = address + "vies/" }));
         lookup = new TaxIdentityLookupService(settings);
