@@ -9,23 +9,16 @@
 //   POST /pairing/{code}/complete  409: nothing was approved
 //   GET  /ativar?codigo=…          a text page saying that approval is refused
 // Point the Administrator at it: ZENVITOR_MYZENVITOR_URL=http://127.0.0.1:PORT/
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 
-var port = args.SkipWhile(arg => arg != "--port").Skip(1).FirstOrDefault() is { } given ? int.Parse(given) : FreePort();
-var listener = new HttpListener();
-listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-listener.Start();
-Console.WriteLine($"http://127.0.0.1:{port}/");
-Console.Out.Flush();
+var (listener, address) = StandInHttp.Listen(args);
 var issued = new HashSet<string>();
 while (true)
 {
     var context = await listener.GetContextAsync();
     var request = context.Request;
-    var path = (request.Url?.AbsolutePath ?? "").Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
+    var path = StandInHttp.Path(request);
     (int Status, object? Body, string? Text) reply = (request.HttpMethod, path) switch
     {
         ("POST", ["pairing"]) => (200, Start(), null),
@@ -35,24 +28,13 @@ while (true)
         ("GET", ["ativar"]) => (200, null, "Portal de substituição: os pedidos de autorização são sempre recusados."),
         _ => (404, new { message = "Não encontrado." }, null)
     };
-    context.Response.StatusCode = reply.Status;
-    context.Response.ContentType = reply.Text is null ? "application/json; charset=utf-8" : "text/plain; charset=utf-8";
-    await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply.Text ?? JsonSerializer.Serialize(reply.Body)));
-    context.Response.Close();
+    await StandInHttp.ReplyAsync(context.Response, reply.Status, reply.Text is null ? "application/json; charset=utf-8" : "text/plain; charset=utf-8",
+        Encoding.UTF8.GetBytes(reply.Text ?? JsonSerializer.Serialize(reply.Body)));
 }
 
 object Start()
 {
     var code = $"{Random.Shared.Next(1000, 10000)}-{Random.Shared.Next(1000, 10000)}";
     issued.Add(code);
-    return new { verification = $"http://127.0.0.1:{port}/ativar?codigo={code}", code, expiresIn = 600, interval = 5 };
-}
-
-static int FreePort()
-{
-    var probe = new TcpListener(IPAddress.Loopback, 0);
-    probe.Start();
-    var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-    probe.Stop();
-    return port;
+    return new { verification = $"{address}ativar?codigo={code}", code, expiresIn = 600, interval = 5 };
 }

@@ -9,23 +9,16 @@
 //   "Country":"…","Phone":"…","Email":"…"}], "EuVat":[{"CountryCode":"PT","Number":"…","Name":"…","Address":"…"}]}
 // Point the workstation's tax-identity-lookup.json at it:
 //   {"AngolaRegisterAddress":"http://127.0.0.1:PORT/ao/","EuVatRegisterAddress":"http://127.0.0.1:PORT/vies/"}
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 
 var dataPath = Option("--data") ?? throw new ArgumentException("Usar --data ficheiro.json [--port N].");
 var data = JsonSerializer.Deserialize<Registers>(File.ReadAllText(dataPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new Registers();
-var port = Option("--port") is { } given ? int.Parse(given) : FreePort();
-var listener = new HttpListener();
-listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-listener.Start();
-Console.WriteLine($"http://127.0.0.1:{port}/");
-Console.Out.Flush();
+var (listener, _) = StandInHttp.Listen(args);
 while (true)
 {
     var context = await listener.GetContextAsync();
-    var path = (context.Request.Url?.AbsolutePath ?? "").Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
+    var path = StandInHttp.Path(context.Request);
     object? reply = null;
     if (path is ["ao", var nif])
         reply = data.Angola.FirstOrDefault(entry => entry.Nif == nif);
@@ -33,23 +26,11 @@ while (true)
         reply = data.EuVat.FirstOrDefault(entry => entry.CountryCode == country && entry.Number == number) is { } vat
             ? new { isValid = true, name = vat.Name, address = vat.Address }
             : new { isValid = false, name = "---", address = "---" };
-    context.Response.StatusCode = reply is null ? 404 : 200;
-    var body = Encoding.UTF8.GetBytes(reply is null ? "{}" : JsonSerializer.Serialize(reply));
-    context.Response.ContentType = "application/json; charset=utf-8";
-    await context.Response.OutputStream.WriteAsync(body);
-    context.Response.Close();
+    await StandInHttp.ReplyAsync(context.Response, reply is null ? 404 : 200, "application/json; charset=utf-8",
+        Encoding.UTF8.GetBytes(reply is null ? "{}" : JsonSerializer.Serialize(reply)));
 }
 
 string? Option(string name) => args.SkipWhile(arg => arg != name).Skip(1).FirstOrDefault();
-
-static int FreePort()
-{
-    var probe = new TcpListener(IPAddress.Loopback, 0);
-    probe.Start();
-    var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-    probe.Stop();
-    return port;
-}
 
 sealed record Registers
 {

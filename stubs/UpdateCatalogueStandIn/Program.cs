@@ -9,13 +9,10 @@
 //   GET /updates.json         the catalogue (schema 1: slug, version, filename, sha256, size, channel, notes)
 //   GET /{slug}/{filename}    the package
 // Point the Administrator at it: ZENVITOR_UPDATES_URL=http://127.0.0.1:PORT/
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
-var port = args.SkipWhile(arg => arg != "--port").Skip(1).FirstOrDefault() is { } given ? int.Parse(given) : FreePort();
 var packages = new[]
 {
     ("zenvitor-erp-csharp", "99.0.0", "ZenvitorErpCSharp-99.0.0.exe", Build("MZ"u8)),
@@ -27,21 +24,15 @@ var catalogue = JsonSerializer.Serialize(new
     packages = packages.Select(p => new { slug = p.Item1, version = p.Item2, filename = p.Item3,
         sha256 = Convert.ToHexString(SHA256.HashData(p.Item4)).ToLowerInvariant(), size = p.Item4.Length, channel = "stable", notes = "Pacote de substituição." })
 });
-var listener = new HttpListener();
-listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-listener.Start();
-Console.WriteLine($"http://127.0.0.1:{port}/");
-Console.Out.Flush();
+var (listener, _) = StandInHttp.Listen(args);
 while (true)
 {
     var context = await listener.GetContextAsync();
-    var path = (context.Request.Url?.AbsolutePath ?? "").Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
+    var path = StandInHttp.Path(context.Request);
     var body = path is ["updates.json"] ? Encoding.UTF8.GetBytes(catalogue)
         : path is [var slug, var file] ? packages.FirstOrDefault(p => p.Item1 == slug && p.Item3 == file).Item4 : null;
-    context.Response.StatusCode = body is null ? 404 : 200;
-    context.Response.ContentType = path is ["updates.json"] ? "application/json; charset=utf-8" : "application/octet-stream";
-    await context.Response.OutputStream.WriteAsync(body ?? []);
-    context.Response.Close();
+    await StandInHttp.ReplyAsync(context.Response, body is null ? 404 : 200,
+        path is ["updates.json"] ? "application/json; charset=utf-8" : "application/octet-stream", body ?? []);
 }
 
 static byte[] Build(ReadOnlySpan<byte> header)
@@ -49,13 +40,4 @@ static byte[] Build(ReadOnlySpan<byte> header)
     var bytes = new byte[4096];
     header.CopyTo(bytes);
     return bytes;
-}
-
-static int FreePort()
-{
-    var probe = new TcpListener(IPAddress.Loopback, 0);
-    probe.Start();
-    var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-    probe.Stop();
-    return port;
 }
