@@ -41,9 +41,7 @@ public sealed class HotelDatabase : IAsyncLifetime
         var permissions = await admin.ReadPermissionsAsync(1);
         await admin.SaveProfileAsync(permissions, permissions.Profile.Name, permissions.Profile.Description,
             permissions.Available.Select(p => p.Key).ToHashSet(StringComparer.OrdinalIgnoreCase));
-        await admin.SaveProfileAsync(await admin.ReadPermissionsAsync(null), "Vendas", "", new HashSet<string>());
-        var profile = (await admin.ProfilesAsync()).Single(p => p.Name == "Vendas").Id;
-        await admin.SaveUserAsync(null, new UserRow(0, "Vendedor", "VENDAS", "", "", profile, 1, 0, 0, 1, false, false, 0), "4321", null, []);
+        await TestOperators.CreateAsync(Db, "VENDAS");
     }
 
     public Task DisposeAsync() => Db.DisposeAsync();
