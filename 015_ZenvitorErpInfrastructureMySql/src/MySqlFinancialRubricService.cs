@@ -168,7 +168,7 @@ public sealed partial class MySqlFinancialRubricService(IDbConnectionFactory fac
             var grant = await ReadGrant(cn, null, false, cancellationToken);
             RequireView(grant);
             await using var tx = await cn.BeginTransactionAsync(IsolationLevel.RepeatableRead, cancellationToken);
-            var retry = await cn.QuerySingleOrDefaultAsync<AuditRetry>(Cmd("SELECT request_sha256 RequestHash,after_json SnapshotJson FROM zenvitor_financial_rubric_audit WHERE operation_id=@operation", new { operation }, tx, cancellationToken));
+            var retry = await cn.QuerySingleOrDefaultAsync<AuditRetry>(Cmd("SELECT request_sha256 RequestHash,after_json SnapshotJson FROM zenvitor_article_audit WHERE operation_id=@operation", new { operation }, tx, cancellationToken));
             if (retry is not null)
             {
                 if (retry.RequestHash != requestHash) return new(FinancialRubricSaveStatus.ValidationFailed, "A identificação desta operação já foi utilizada com outros dados. Reabra a ficha.");
@@ -201,7 +201,7 @@ public sealed partial class MySqlFinancialRubricService(IDbConnectionFactory fac
             var stored = await ReadHeader(cn, tx, id, true, grant, cancellationToken) ?? throw new RubricRuleException("A rubrica gravada não pôde ser relida. A transacção foi revertida.");
             var year = budget?.Year ?? original?.Budget.Year ?? DateTime.Today.Year;
             var snapshot = Snapshot(stored, await ReadBudget(cn, tx, id, values.Code, year, false, cancellationToken), grant);
-            await cn.ExecuteAsync(Cmd("INSERT INTO zenvitor_financial_rubric_audit(operation_id,article_id,action,request_sha256,before_json,after_json,actor_operator_id,actor_login,terminal,recorded_at_utc)\nVALUES(@operation,@id,@action,@requestHash,@before,@after,@actorId,@login,@terminal,UTC_TIMESTAMP(6))",
+            await cn.ExecuteAsync(Cmd("INSERT INTO zenvitor_article_audit(operation_id,article_id,action,request_sha256,before_json,after_json,actor_operator_id,actor_login,terminal,recorded_at_utc)\nVALUES(@operation,@id,@action,@requestHash,@before,@after,@actorId,@login,@terminal,UTC_TIMESTAMP(6))",
                 new { operation, id, action = current is null ? "create" : "update", requestHash, before = original is null ? null : JsonSerializer.Serialize(original), after = JsonSerializer.Serialize(snapshot), actorId = grant.Actor.Id, login = Limit(grant.Actor.Login, 50), terminal = Limit(Environment.MachineName, 128) }, tx, cancellationToken));
             // Once the commit is sent its outcome may be unknown; cancellation no longer applies.
             committed = true;

@@ -65,8 +65,8 @@ CREATE TABLE zenvitor_article_id_allocator (
   PRIMARY KEY (allocator_key)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_0900_ai_ci;
 
--- One row per committed article save; operation_id makes a repeated save of the same operation
--- find its earlier outcome.
+-- One row per committed article or financial rubric save (a rubric is an article); operation_id
+-- makes a repeated save of the same operation find its earlier outcome.
 CREATE TABLE zenvitor_article_audit (
   id BIGINT NOT NULL AUTO_INCREMENT,
   operation_id VARCHAR(36) NOT NULL,

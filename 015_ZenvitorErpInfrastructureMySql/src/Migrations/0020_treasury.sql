@@ -79,21 +79,3 @@ CREATE TABLE zenvitor_financial_rubric_budget_versions (
   PRIMARY KEY (article_id, budget_year)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_0900_ai_ci;
 
--- One row per committed financial rubric save; operation_id makes a repeated save of the same
--- operation find its earlier outcome.
-CREATE TABLE zenvitor_financial_rubric_audit (
-  id BIGINT NOT NULL AUTO_INCREMENT,
-  operation_id VARCHAR(36) NOT NULL,
-  article_id INT NOT NULL,
-  action VARCHAR(16) NOT NULL,
-  request_sha256 CHAR(64) NOT NULL,
-  before_json LONGTEXT NULL,
-  after_json LONGTEXT NOT NULL,
-  actor_operator_id INT NOT NULL,
-  actor_login VARCHAR(50) NOT NULL,
-  terminal VARCHAR(128) NOT NULL,
-  recorded_at_utc DATETIME(6) NOT NULL,
-  PRIMARY KEY (id),
-  UNIQUE KEY ux_financial_rubric_audit_operation (operation_id),
-  KEY ix_financial_rubric_audit_article (article_id)
-) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_0900_ai_ci;
