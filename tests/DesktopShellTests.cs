@@ -20,9 +20,10 @@ public sealed class DesktopShellTests(TestDatabase db) : IClassFixture<TestDatab
     }
 
     /// <summary>
-    /// 120 rows of each master, names numbered 001-120; entities are customers when even, suppliers
-    /// every third, third parties every fourth. Documents: 70 of type 1 and 50 of type 2 (both FT,
-    /// the second granted by a DOCID-scoped key) and 10 of type 3, whose key has an unreadable scope.
+    /// 120 rows of each master, names numbered 001-120 (warehouse 1 is the platform's own); entities
+    /// are customers when even, suppliers every third, third parties every fourth. Documents: 70 of
+    /// type 1 and 50 of type 2 (both FT, the second granted by a DOCID-scoped key) and 10 of type 3,
+    /// whose key has an unreadable scope.
     /// </summary>
     private async Task SeedAsync()
     {
@@ -33,7 +34,7 @@ public sealed class DesktopShellTests(TestDatabase db) : IClassFixture<TestDatab
             INSERT INTO produtos (ID,CODIGO,NOME,GRUPO_ID,MARCA_ID) {Rows("n")}SELECT i,CONCAT('A',LPAD(i,3,'0')),CONCAT('Artigo ',LPAD(i,3,'0')),1+i%3,1+i%4 FROM s;
             INSERT INTO clientes (ID,CODIGO,NOME,TIPO_CLIENTE,TIPO_FORNECEDOR,TIPO_TERCEIRO) {Rows("n")}
                 SELECT i,CONCAT('C',i),CONCAT('Entidade ',LPAD(i,3,'0')),i%2=0,i%3=0,i%4=0 FROM s;
-            INSERT INTO armazens (id,ARMAZEM) {Rows("n")}SELECT i,CONCAT('Armazém ',LPAD(i,3,'0')) FROM s;
+            INSERT INTO armazens (id,ARMAZEM) {Rows("n")}SELECT i,CONCAT('Armazém ',LPAD(i,3,'0')) FROM s WHERE i>1;
             INSERT INTO produtos_grupos (ID,NOME) {Rows("n")}SELECT i,CONCAT('Família ',LPAD(i,3,'0')) FROM s;
             INSERT INTO produtos_marcas (ID,NOME) {Rows("n")}SELECT i,CONCAT('Marca ',LPAD(i,3,'0')) FROM s;
             INSERT INTO facturas_tipo (ID,TIPO,DESCRICAO,SAFTSourceDocuments,NivelAutorizacao) VALUES

@@ -25,7 +25,6 @@ public sealed class DocumentsDatabase : IAsyncLifetime
             await cn.ExecuteAsync("""
                 UPDATE unidades SET M_Morada='Rua do Comércio 1',M_Telefone='222000111',M_Email='geral@empresa.ao' WHERE ID=1;
                 UPDATE sub_unidades SET OrigemStock=1 WHERE ID=1;
-                INSERT INTO armazens (id,ARMAZEM) VALUES (1,'Armazém Central');
                 INSERT INTO facturas_iva_isencao (ID,Codigo,Taxa,Motivo) VALUES (1,'NOR',14,'IVA 14 %');
                 INSERT INTO produtos_tipo (ID,TIPO,IVA_ID) VALUES (1,'Mercadoria',1);
                 INSERT INTO medidas (ID,CODIGO,DESCRICAO) VALUES (1,'UN','Unidade');
@@ -101,6 +100,14 @@ public sealed class DocumentsTests(DocumentsDatabase data) : IClassFixture<Docum
         Assert.Equal(("FT", 3L, 1L, 342m + 570m), (ft.TypeCode, ft.Documents, ft.Voided, ft.Total));
         // The second FT type is granted by a key scoped DOCID=4.
         Assert.Contains((await s.Documents.GetCatalogsAsync()).Types, t => t.Id == 4 && t.CanView);
+    }
+
+    [Fact]
+    public async Task The_editor_catalogues_of_a_provisioned_platform_offer_its_warehouse()
+    {
+        var s = await SignInAsync();
+        var warehouse = Assert.Single((await s.Documents.GetCatalogsAsync()).Warehouses);
+        Assert.Equal((1, "Armazém Central"), (warehouse.Id, warehouse.Name));
     }
 
     [Fact]

@@ -30,7 +30,6 @@ public sealed class HotelDatabase : IAsyncLifetime
             INSERT INTO produtos_tipo(ID,TIPO,IVA_ID) VALUES (1,'Serviços',1),(2,'Isentos',2);
             INSERT INTO produtos(ID,CODIGO,NOME,TIPO_ID,DESCONTINUADO) VALUES (1,'APA','Alojamento',1,0),(2,'TUR','Contribuição turística',2,0),(3,'BAR','Bar',1,0);
             INSERT INTO htdespesastipo(id,descricao,rubrica,pvp_un,cd,origem,stk_controlar) VALUES (1,'Bar','BAR',5,'D',0,0),(2,'Contribuição turística','TUR',0,'D',0,0);
-            INSERT INTO armazens(id,ARMAZEM) VALUES (1,'Armazém Central');
             INSERT INTO facturas_tipo(ID,TIPO,DESCRICAO,SAFTInvoiceType,SAFTSourceDocuments,LiquidacaoObrigatoria,IVA,ModuloVendas,ModuloCompras,TIPO_CLIENTE,TIPO_FORNECEDOR,NivelAutorizacao,FINANCEIRO_TIPO_ID,ArmazemOrigem)
               VALUES (50,'FR','Factura/Recibo de Recepção','FR','SalesInvoices',1,1,1,0,1,0,1,1,1);
             INSERT INTO facturas_numerador(ID,TIPODOC,ANO,ARMAZEMID,POR_ARMAZEM) VALUES (1,50,@year,0,0);

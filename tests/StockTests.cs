@@ -24,7 +24,6 @@ public sealed class StockDatabase : IAsyncLifetime
         await Db.InitializeAsync();
         await using (var cn = await Db.OpenRootAsync())
             await cn.ExecuteAsync("""
-INSERT INTO armazens(id,ARMAZEM) VALUES(1,'Armazém Central');
 INSERT INTO produtos_embalagem(ID,NOME,QuantPorUnidade) VALUES(1,'UN',1);
 INSERT INTO produtos_tipo(ID,TIPO,COD_Permissao) VALUES(1,'Mercadoria',0),(5,'Despesa',1);
 INSERT INTO produtos(ID,CODIGO,NOME,TIPO_ID,UnidadeBase,MOVIMENTA_STOCK,STOCK_MIN,STOCK_IDEAL,NivelAutorizacao) VALUES(1,'A1','Arroz',1,1,1,20,30,0),(2,'A2','Feijão',1,1,1,0,0,0),(3,'A3','Óleo',1,1,1,0,0,0),(20,'RUB-AGUA','Água',5,1,0,0,0,0);

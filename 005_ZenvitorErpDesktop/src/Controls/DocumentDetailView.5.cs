@@ -300,6 +300,7 @@ public sealed partial class DocumentDetailView : UserControl, IDisposable
                 Search = search,
                 IncludeDrafts = false,
                 IncludeVoided = false,
+                Page = 0,
                 PageSize = 100
             }, token)).Items,
             ("Tipo", nameof(DocumentListItem.TypeCode), false),
