@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Xml.Linq;
+using System.Xml.Schema;
 using Dapper;
 using Microsoft.Extensions.Logging.Abstractions;
 using Zenvitor.Erp.Administrator;
@@ -179,7 +180,7 @@ public sealed class AdministratorTests(TestDatabase db) : IClassFixture<TestData
     {
         await using var cn = await db.OpenRootAsync();
         await cn.ExecuteAsync("INSERT INTO facturas_tipo (ID,TIPO,DESCRICAO,SAFTInvoiceType,SAFTSourceDocuments,SAFTSourceBilling) VALUES (@Id,@Code,@Code,@Code,@Source,@Billing)",
-            new[] { (11, "FR", "SalesInvoices"), (12, "OR", "WorkingDocuments"), (13, "RC", "") }.Select(t => new { Id = t.Item1, Code = t.Item2, Source = t.Item3, Billing = "P" }));
+            new[] { (11, "FR", "SalesInvoices"), (12, "OR", "WorkingDocuments"), (13, "RC", ""), (14, "GR", "MovementOfGoods"), (15, "FT", "PurchaseInvoices") }.Select(t => new { Id = t.Item1, Code = t.Item2, Source = t.Item3, Billing = "P" }));
         await cn.ExecuteAsync("INSERT INTO facturas_iva_isencao (ID,Codigo,Taxa,Texto) VALUES (@Id,@Code,@Rate,@Text)", new { Id = 1, Code = "IVA14", Rate = 14m, Text = "NOR" });
         await cn.ExecuteAsync("INSERT INTO produtos_tipo (ID,TIPO,SAFTProductType,IVA_ID) VALUES (@Id,@Name,@Fiscal,@Tax)", new { Id = 1, Name = "Mercadoria", Fiscal = "P", Tax = 1 });
         await cn.ExecuteAsync("INSERT INTO produtos (ID,CODIGO,NOME,TIPO_ID) VALUES (@Id,@Code,@Name,@Type)", new { Id = 1, Code = "A1", Name = "Arroz", Type = 1 });
@@ -188,23 +189,31 @@ public sealed class AdministratorTests(TestDatabase db) : IClassFixture<TestData
             INSERT INTO facturas (ID,TIPO_ID,NUMERO,DATA,HORA,SUB_UNIDADE_ID,UTILIZADOR_ID,TOTAL,total_IVA,HASH,MOEDA_CODIGO)
             VALUES (@Id,@Type,@Number,@Date,@Date,@Warehouse,@User,@Total,@Vat,@Hash,@Currency)
             """, new[] { (101, 12, "2026-03-02", 228m, 28m, ""), (102, 11, "2026-03-05", 114m, 14m, "assinatura"), (103, 13, "2026-03-09", 114m, 0m, ""),
-                (104, 11, "2026-04-01", 114m, 14m, "assinatura") }
+                (104, 11, "2026-04-01", 114m, 14m, "assinatura"), (105, 14, "2026-03-03", 228m, 28m, ""), (106, 15, "2026-03-04", 114m, 14m, "") }
             .Select(d => new { Id = d.Item1, Type = d.Item2, Number = d.Item1 == 104 ? 2 : 1, Date = DateTime.Parse(d.Item3), Warehouse = 1, User = 1, Total = d.Item4, Vat = d.Item5, Hash = d.Item6, Currency = "AOA" }));
         await cn.ExecuteAsync("""
             INSERT INTO facturas_itens (ID,FACTURA_ID,P_CODIGO,QUANT,PUN,IVA_ID,IVA_Valor,TOTAL_ITEM,ImprimirEmDoc)
             VALUES (@Id,@Document,@Code,@Quantity,@Price,@Tax,@Vat,@Total,@Printed)
-            """, new[] { (1001, 101, 2m, 28m), (1002, 102, 1m, 14m), (1004, 104, 1m, 14m) }
+            """, new[] { (1001, 101, 2m, 28m), (1002, 102, 1m, 14m), (1004, 104, 1m, 14m), (1005, 105, 2m, 28m), (1006, 106, 1m, 14m) }
             .Select(l => new { Id = l.Item1, Document = l.Item2, Code = "A1", Quantity = l.Item3, Price = 100m, Tax = 1, Vat = l.Item4, Total = l.Item3 * 100, Printed = 1 }));
         await cn.ExecuteAsync("INSERT INTO recibos (ID,ReciboID,FACTURA_ID,DATA,VALOR,PAGAMENTO_ID) VALUES (@Id,@Receipt,@Document,@Date,@Amount,@Method)",
             new { Id = 1, Receipt = 103, Document = 102, Date = new DateTime(2026, 3, 9), Amount = 114m, Method = 1 });
+        await cn.ExecuteAsync("UPDATE facturas SET CLIENTE_ID=@Id,C_NIF=@Tax,C_Nome=@Name WHERE ID=106", new { Id = 7, Tax = "5000000007", Name = "Fornecedor" });
 
         var admin = await SignInAsync();
-        var snapshot = await MySqlReader.LoadAsync(admin, new Options { UnitId = 1, Start = new(2026, 3, 1), End = new(2026, 3, 31) });
-        Assert.Equal(["FR FR12026/1", "OR OR12026/1", "RC RC12026/1"], snapshot.Documents.Select(d => d.Number));
+        var snapshot = await MySqlReader.LoadAsync(admin, new Options { UnitId = 1, Start = new(2026, 3, 1), End = new(2026, 3, 31), Mode = "Q" });
+        Assert.Equal(["FR FR12026/1", "GR GR12026/1", "OR OR12026/1", "RC RC12026/1", "FT FT12026/1"], snapshot.Documents.Select(d => d.Number));
         Assert.Equal((100m, 14m, "999999999", 100m), (snapshot.Documents[0].Net, snapshot.Documents[0].Vat, snapshot.Documents[0].Party.TaxId, snapshot.Documents[0].Lines.Single().Amount));
-        Assert.Equal(("FR FR12026/1", 114m), (snapshot.Documents[2].Payments.Single().Number, snapshot.Documents[2].Payments.Single().Amount));
-        var xml = XmlExport.Build(snapshot).Root!;
-        Assert.Equal(["SalesInvoices", "WorkingDocuments", "Payments"], xml.Element(xml.Name.Namespace + "SourceDocuments")!.Elements().Select(e => e.Name.LocalName));
+        Assert.Equal(("FR FR12026/1", 114m), (snapshot.Documents[3].Payments.Single().Number, snapshot.Documents[3].Payments.Single().Amount));
+        var file = XmlExport.Build(snapshot);
+        var schemas = new XmlSchemaSet();
+        schemas.Add(null, Path.Combine(AppContext.BaseDirectory, "SAFTAO1.01_01.xsd"));
+        var errors = new List<string>();
+        file.Validate(schemas, (_, e) => errors.Add(e.Message));
+        Assert.Empty(errors);
+        var xml = file.Root!;
+        Assert.Equal(["SalesInvoices", "MovementOfGoods", "WorkingDocuments", "Payments", "PurchaseInvoices"],
+            xml.Element(xml.Name.Namespace + "SourceDocuments")!.Elements().Select(e => e.Name.LocalName));
         Assert.Equal(TestDatabase.TaxNumber, xml.Descendants(xml.Name.Namespace + "TaxRegistrationNumber").Single().Value);
 
         await cn.ExecuteAsync("UPDATE facturas SET HASH=@Hash WHERE ID=@Id", new { Hash = "", Id = 102 });
