@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Win32;
 using Zenvitor.Erp.Administrator.Saft;
 using Zenvitor.Erp.Administrator.Startup;
+using Zenvitor.Erp.Application.Operations;
 using Zenvitor.Erp.Infrastructure.Configuration;
 using Zenvitor.Erp.Infrastructure.MySql;
 using Zenvitor.Migration.Core;
@@ -19,9 +20,11 @@ internal sealed class MainWindow : Window
 {
     private readonly TextBox host = new() { Text = "127.0.0.1" }, port = new() { Text = "3306" }, database = new(), user = new() { Text = "root" },
         login = new(), companyName = new(), taxNumber = new(), warehouseName = new(), currency = new() { Text = "AOA" }, administratorName = new(),
-        pinChange = new(), reference = new(), profileName = new(), profileDescription = new(), permissionFilter = new(),
-        postUser = new(), postName = new(), warehouseId = new();
-    private readonly PasswordBox password = new(), pin = new(), postPassword = new();
+        reference = new(), profileName = new(), profileDescription = new(), permissionFilter = new(),
+        postUser = new(), postName = new(), warehouseId = new(), cloudDestination = new(), cloudEndpoint = new(), cloudApiHost = new(), cloudCompany = new(),
+        cloudTaxId = new(), cloudHeader = new(), cloudPrefix = new(), cloudHosts = new(), cloudHostOverride = new(), cloudSslCa = new(),
+        cloudPort = new() { Text = "3306" }, cloudDays = new() { Text = "1" }, cloudVersion = new();
+    private readonly PasswordBox password = new(), pin = new(), postPassword = new(), pinChange = new(), cloudKey = new();
     private readonly CheckBox postCanEdit = new() { Content = "Pode editar entidades" }, postDefault = new() { Content = "Empresa principal do posto", IsChecked = true };
     private readonly ComboBox area = new() { ItemsSource = OperatorAdministration.ConfigurationAreas, SelectedIndex = 0 },
         units = new() { DisplayMemberPath = "NOME", SelectedValuePath = "ID" }, mode = new() { ItemsSource = new[] { "F", "Q" }, SelectedIndex = 0 },
@@ -59,9 +62,15 @@ internal sealed class MainWindow : Window
                 Do("Aplicar migrações", async () => { connectionGrid.ItemsSource = await Runner().ApplyAsync(); status.Text = "Migrações aplicadas."; })),
             Row(Field("Empresa", companyName), Field("NIF", taxNumber), Field("Armazém", warehouseName), Field("Moeda", currency),
                 Field("Nome do administrador", administratorName),
-                Do("Nova plataforma (login e PIN acima)", async () => status.Text = "Plataforma criada: modelo " + await PlatformProvisioning.InitializeAsync(Target(),
-                    new NewPlatform(companyName.Text, taxNumber.Text, warehouseName.Text, currency.Text, administratorName.Text, login.Text), pin.Password,
-                    new Progress<MigrationProgress>(progress => status.Text = progress.Message))))));
+                Do("Nova plataforma (login e PIN acima)", async () =>
+                {
+                    var model = await PlatformProvisioning.InitializeAsync(Target(),
+                        new NewPlatform(companyName.Text, taxNumber.Text, warehouseName.Text, currency.Text, administratorName.Text, login.Text), pin.Password,
+                        new Progress<MigrationProgress>(progress => status.Text = progress.Message));
+                    // The runner's remaining migrations too, so the desktop finds its tables.
+                    connectionGrid.ItemsSource = await new SqlMigrationRunner(new AdministrationConnection(Target()), NullLogger<SqlMigrationRunner>.Instance).ApplyAsync();
+                    status.Text = "Plataforma criada e pronta para o ERP: modelo " + model + ", migrações aplicadas.";
+                }))));
         tabs.Items.Add(Tab("Utilizadores", users, Row(Do("Actualizar", ReadUsersAsync),
             Do("Novo", () =>
             {
@@ -96,7 +105,9 @@ internal sealed class MainWindow : Window
             Do("Gravar perfil", async () =>
             {
                 await Session.SaveProfileAsync(permissions ?? throw new InvalidOperationException("Abra um perfil."), profileName.Text, profileDescription.Text, tree!.GrantedKeys());
-                profiles.ItemsSource = await Session.ProfilesAsync(); status.Text = "Perfil gravado.";
+                var list = await Session.ProfilesAsync(); profiles.ItemsSource = list;
+                // Read again, since a save compares with the profile as read.
+                await OpenPermissionsAsync(list.Single(row => row.Name == profileName.Text.Trim()).Id); status.Text = "Perfil gravado.";
             }),
             Do("Remover perfil", async () =>
             {
@@ -109,7 +120,12 @@ internal sealed class MainWindow : Window
             Do("Testar", async () => status.Text = $"Ligação válida: {await PostProfiles.TestAsync(PostTarget())} operadores."),
             Do("Gravar", async () => { await PostProfiles.SaveAsync(PostTarget(), postName.Text, postCanEdit.IsChecked == true, postDefault.IsChecked == true); await ReadPostsAsync(); }),
             Do("Ler", ReadPostsAsync),
-            Do("Remover seleccionado", async () => { await PostProfiles.RemoveAsync(companies[Index(posts)]); await ReadPostsAsync(); }))));
+            Do("Remover seleccionado", async () => { await PostProfiles.RemoveAsync(companies[Index(posts)]); await ReadPostsAsync(); })),
+            Row(Field("Cloud: destino", cloudDestination), Field("Endpoint de descoberta", cloudEndpoint), Field("Host da API", cloudApiHost),
+                Field("ID público da empresa", cloudCompany), Field("NIF da empresa", cloudTaxId), Field("Cabeçalho da chave", cloudHeader),
+                Field("Prefixo da chave", cloudPrefix), Field("Chave da API", cloudKey), Field("Hosts de base aprovados (vírgulas)", cloudHosts),
+                Field("Host em vez de localhost", cloudHostOverride), Field("CA (ficheiro)", cloudSslCa), Field("Porta da base", cloudPort),
+                Field("Dias de contagem", cloudDays), Field("Versão do cliente", cloudVersion), Do("Gravar ligação cloud", SaveCloudAsync))));
         tabs.Items.Add(Tab("Actualizações", products, Row(Do("Consultar", ReadProductsAsync), Do("Descarregar e instalar seleccionado", async () =>
         {
             var product = installed[Index(products)];
@@ -160,8 +176,21 @@ internal sealed class MainWindow : Window
         var input = Selected<UserRow>(users);
         var original = userOriginals.GetValueOrDefault(input.Id);
         var additional = await Session.AdditionalProfilesAsync(original?.Id);
-        await Session.SaveUserAsync(original, input, pinChange.Text.Length == 0 ? null : pinChange.Text, additional, additional ?? []);
+        await Session.SaveUserAsync(original, input, pinChange.Password.Length == 0 ? null : pinChange.Password, additional, additional ?? []);
         pinChange.Clear(); await ReadUsersAsync(); status.Text = "Utilizador gravado.";
+    }
+
+    private async Task SaveCloudAsync()
+    {
+        await PostProfiles.SaveCloudAsync(new InventoryCloudSettings
+        {
+            DestinationId = cloudDestination.Text.Trim(), DiscoveryEndpoint = cloudEndpoint.Text.Trim(), ExpectedApiHost = cloudApiHost.Text.Trim(),
+            CompanyPublicId = cloudCompany.Text.Trim(), CompanyTaxId = cloudTaxId.Text.Trim(), ApiKeyHeaderName = cloudHeader.Text.Trim(), ApiKeyPrefix = cloudPrefix.Text,
+            AllowedDatabaseHosts = cloudHosts.Text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+            DatabaseHostOverride = cloudHostOverride.Text.Trim(), SslCa = cloudSslCa.Text.Trim(), DatabasePort = uint.Parse(cloudPort.Text),
+            CountWindowDays = int.Parse(cloudDays.Text), ClientVersion = cloudVersion.Text.Trim()
+        }, cloudKey.Password);
+        cloudKey.Clear(); status.Text = "Ligação cloud gravada.";
     }
 
     private async Task ReadConfigurationAsync()

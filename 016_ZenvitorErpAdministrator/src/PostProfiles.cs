@@ -15,6 +15,7 @@ internal static class PostProfiles
   internal static string DirectoryPath => OperationalConnectionProfile.ProfileDirectory;
   private static string DefaultPath => Path.Combine(DirectoryPath, "operational-profile.json");
   private static string CatalogPath => Path.Combine(DirectoryPath, "operational-companies.json");
+  private static string CloudPath => Path.Combine(DirectoryPath, "inventory-cloud.json");
   private static readonly JsonSerializerOptions Json = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
 
   internal static async Task<int> TestAsync(MigrationTarget target)
@@ -121,6 +122,19 @@ internal static class PostProfiles
         await WriteAsync(DefaultPath, candidate);
       }
     }
+  }
+
+  /// <summary>
+  /// The inventory cloud settings the desktop reads (003 InventoryCloudProfile), with the API key
+  /// stored, as the database password is, before the file that names it. Each save uses a new reference.
+  /// </summary>
+  internal static async Task SaveCloudAsync(InventoryCloudSettings settings, string apiKey)
+  {
+    Directory.CreateDirectory(DirectoryPath);
+    var secretReference = "admin.inventory-cloud." + Guid.NewGuid().ToString("N");
+    await new DpapiSecretStore(Path.Combine(DirectoryPath, "Secrets"), DataProtectionScope.CurrentUser)
+      .SetAsync(secretReference, apiKey);
+    await WriteAsync(CloudPath, settings with { ApiKeySecretReference = secretReference });
   }
 
   internal static async Task RemoveAsync(OperationalCompanyProfile company)
