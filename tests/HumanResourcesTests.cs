@@ -107,6 +107,21 @@ public sealed class HumanResourcesTests(TestDatabase db) : IClassFixture<TestDat
     }
 
     [Fact]
+    public async Task A_second_point_for_an_employee_on_one_day_is_refused_until_the_first_is_cancelled()
+    {
+        var (id, _) = await HireAsync("P02");
+        var day = new HrAttendance(id, new(2026, 4, 6), HrAttendanceKind.Presence, new(8, 0), new(12, 0), 0, "");
+        await _hr.ImportAttendanceAsync([day]);
+        var twice = await Assert.ThrowsAsync<HrException>(() => _hr.ImportAttendanceAsync([day with { Entry = new(13, 0), Exit = new(17, 0) }]));
+        Assert.Equal("Já existe um ponto deste funcionário neste dia.", twice.Message);
+        await Assert.ThrowsAsync<HrException>(() => _hr.SaveAsync(day with { Status = HrAttendanceKind.PaidAbsence, Entry = null, Exit = null }));
+        await _hr.SaveAsync((await _hr.ListAsync<HrAttendance>(id)).Single() with { Cancelled = true });
+        await _hr.SaveAsync(day);
+
+        Assert.Equal([true, false], (await _hr.ListAsync<HrAttendance>(id)).Select(item => item.Cancelled));
+    }
+
+    [Fact]
     public async Task Vacations_on_the_year_calendar_are_added_moved_and_deleted_without_overlaps()
     {
         var (id, _) = await HireAsync("V01");

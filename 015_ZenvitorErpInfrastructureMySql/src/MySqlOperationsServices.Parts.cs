@@ -26,9 +26,10 @@ Require(ValidDate(point.Date)&&Enum.IsDefined(point.Status)&&point.Notes.Length<
 if(point.Cancelled)return;
 Require((await Load<HrContract>(db,tx,point.EmployeeId,point.Date,point.Date,token)).Count>0,"O ponto está fora da vigência do contrato.");
 Require(!(await Load<HrVacation>(db,tx,point.EmployeeId,point.Date,point.Date,token)).Any(item=>item.Status==HrVacationStatus.Approved),"Há férias aprovadas nesta data.");
-if(point.Status!=HrAttendanceKind.Presence)return;
 // Loads the day before and after because overnight shifts can reach into a neighbouring date.
 var neighbouring=await Load<HrAttendance>(db,tx,point.EmployeeId,point.Date.AddDays(-1),point.Date.AddDays(1),token);
+Require(!neighbouring.Any(item=>((HrRecord)item).Id!=((HrRecord)point).Id&&!item.Cancelled&&item.Date==point.Date),"Já existe um ponto deste funcionário neste dia.");
+if(point.Status!=HrAttendanceKind.Presence)return;
 var interval=Shift(point);
 // Only entries on other dates are compared. Strict comparisons let one shift end exactly when the
 // next starts.
