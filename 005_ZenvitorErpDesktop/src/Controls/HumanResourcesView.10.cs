@@ -111,7 +111,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
                 string tax = value.Tax.HasValue ? Money(value.Tax.Value) + " Kz" : "por apurar";
                 result.Text = $"Base: {Money(value.Basis)} Kz · Imposto: {tax}. {value.Description}";
             }
-            catch (HrException error) { result.Text = error.Message; }
+            catch (Exception error) when (error is HrException or HotelOperationException) { result.Text = error.Message; }
             catch (ArgumentOutOfRangeException) { result.Text = "Indique montantes válidos, até duas casas decimais."; }
         };
     }

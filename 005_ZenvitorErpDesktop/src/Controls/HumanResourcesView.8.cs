@@ -140,6 +140,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
             // appearing twice.
             years.ItemsSource = policies.Select(policy => policy.Year).Append(PayrollCalculation.Today.Year).Distinct().OrderDescending().ToArray();
             years.SelectedItem = selected;
+            ShowPolicies();
         }
     }
 }
