@@ -58,7 +58,7 @@ WHERE q.Deleted=0 ORDER BY q.Nome,q.Numero,q.ID
             var states = await Rows<HotelRoomState>(connection, tx, "SELECT ID AS Id,COALESCE(Descricao,'') AS Name,COALESCE(PermiteReserva,0)<>0 AS CanReserve,COALESCE(PermiteAlojar,0)<>0 AS CanHost,COALESCE(PermiteFacturar,0)<>0 AS CanInvoice FROM htquartosestado ORDER BY Name,Id", null, token);
             var tariffs = await Rows<HotelTariff>(connection, tx, "SELECT ID AS Id,COALESCE(Nome,'') AS Name,COALESCE(Descricao,'') AS Description FROM htepocas ORDER BY Name,Id", null, token);
             var prices = await Rows<HotelPrice>(connection, tx, """
-SELECT p.QuartoTipoID AS TypeId,p.EpocaID AS TariffId,COALESCE(t.Descricao,'') AS TypeName,
+SELECT p.QuartoTipoID AS TypeId,p.EpocaID AS TariffId,CASE WHEN p.QuartoTipoID=0 THEN 'Todas as tipologias' ELSE COALESCE(t.Descricao,'') END AS TypeName,
   COALESCE(e.Nome,'') AS TariffName,CAST(COALESCE(p.PVP1,0) AS DECIMAL(18,6)) AS Price1,
   CAST(COALESCE(p.PVP2,0) AS DECIMAL(18,6)) AS Price2,CAST(COALESCE(p.PVP3,0) AS DECIMAL(18,6)) AS Price3
 FROM htquartostiposprecos p LEFT JOIN htquartostipo t ON t.ID=p.QuartoTipoID LEFT JOIN htepocas e ON e.ID=p.EpocaID ORDER BY TypeName,TariffName,TypeId,TariffId

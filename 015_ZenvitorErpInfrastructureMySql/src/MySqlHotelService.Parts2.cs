@@ -142,7 +142,7 @@ SELECT ID AS Id,COALESCE(Descricao,'') AS Name,COALESCE(PermiteReserva,0)<>0 AS 
 				// lock.
 				await Rows<int>(connection,tx,"SELECT ID FROM htquartostiposprecos WHERE QuartoTipoID=@TypeId AND EpocaID=@TariffId FOR UPDATE",value,token);
 				Require(Enumerable.SingleOrDefault(await Rows<HotelPrice>(connection,tx,"""
-SELECT p.QuartoTipoID AS TypeId,p.EpocaID AS TariffId,COALESCE(t.Descricao,'') AS TypeName,
+SELECT p.QuartoTipoID AS TypeId,p.EpocaID AS TariffId,CASE WHEN p.QuartoTipoID=0 THEN 'Todas as tipologias' ELSE COALESCE(t.Descricao,'') END AS TypeName,
   COALESCE(e.Nome,'') AS TariffName,CAST(COALESCE(p.PVP1,0) AS DECIMAL(18,6)) AS Price1,
   CAST(COALESCE(p.PVP2,0) AS DECIMAL(18,6)) AS Price2,CAST(COALESCE(p.PVP3,0) AS DECIMAL(18,6)) AS Price3
 FROM htquartostiposprecos p LEFT JOIN htquartostipo t ON t.ID=p.QuartoTipoID LEFT JOIN htepocas e ON e.ID=p.EpocaID WHERE p.QuartoTipoID=@TypeId AND p.EpocaID=@TariffId

@@ -27,8 +27,8 @@ internal sealed partial class HotelOperationsView
         OperationsUi.Column(grid, "Origem", nameof(HotelStay.Origin), width: 130);
         OperationsUi.Column(grid, "Diária", nameof(HotelStay.NightlyRate), number: true, width: 100, format: "N2");
         OperationsUi.Column(grid, "Alojamento", nameof(HotelStay.Accommodation), number: true, width: 110, format: "N2");
-        // Room blocks carry no account.
-        var stays = FilterStays(board).Where(stay => !accounts || stay.Status != HotelStayStatus.Blocked).ToArray();
+        // Room blocks and cancelled folios carry no account.
+        var stays = FilterStays(board).Where(stay => !accounts || stay.Status is not (HotelStayStatus.Cancelled or HotelStayStatus.Blocked)).ToArray();
         grid.ItemsSource = stays;
         var open = new RowClick();
         open.edit = accounts
