@@ -84,6 +84,15 @@ public sealed class ArticlesTests(TestDatabase db) : IClassFixture<TestDatabase>
     }
 
     [Fact]
+    public async Task An_article_without_a_type_row_opens_as_an_article_and_a_missing_one_is_not_found()
+    {
+        await using (var cn = await db.OpenRootAsync())
+            await cn.ExecuteAsync("INSERT INTO produtos (ID,CODIGO,NOME,TIPO_ID) VALUES (810,'T001','Sem tipo',NULL),(811,'T002','Tipo apagado',99)");
+        Assert.Equal((FinancialRubricKind.Article, FinancialRubricKind.Article, FinancialRubricKind.NotFound),
+            (await reader.GetRubricKindAsync(810), await reader.GetRubricKindAsync(811), await reader.GetRubricKindAsync(809)));
+    }
+
+    [Fact]
     public async Task Families_are_created_renamed_and_deleted_only_when_empty()
     {
         var family = await reader.SaveFamilyAsync(null, null, "Bebidas", "");

@@ -27,10 +27,10 @@ public sealed partial class MySqlFinancialRubricService(IDbConnectionFactory fac
         var cn = await factory.OpenConnectionAsync(cancellationToken);
         try
         {
-            // 0 means no type, 2 a treasury type and 1 any other type. The result is cast straight
-            // to FinancialRubricKind, so these numbers must match its values.
+            // 2 means a treasury type and 1 any other type or none (a missing article gives no row).
+            // The result is cast straight to FinancialRubricKind, so these numbers must match its values.
             const string readKind = """
-                SELECT CASE WHEN t.ID IS NULL THEN 0 WHEN t.COD_Permissao=1 THEN 2 ELSE 1 END
+                SELECT CASE WHEN t.COD_Permissao=1 THEN 2 ELSE 1 END
                   FROM produtos p LEFT JOIN produtos_tipo t ON t.ID=p.TIPO_ID WHERE p.ID=@id
                 """;
             var value = await cn.ExecuteScalarAsync<int?>(Cmd(readKind, new { id = articleId }, null, cancellationToken));
