@@ -105,6 +105,10 @@ public partial class ArticleDetailView : UserControl, IDisposable
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         await _viewModel.RefreshAsync(_cancellationToken);
+        // SectionChanged skips a section chosen before the load (a document line's purchases), so
+        // the purchases tab loads here when it is the visible tab.
+        if (SectionTabs.SelectedIndex == 1)
+            await _viewModel.LoadPurchasesAsync(_cancellationToken);
     }
 
     private void ProposalChanged(object sender, SelectionChangedEventArgs e)

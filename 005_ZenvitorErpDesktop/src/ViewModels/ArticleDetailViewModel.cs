@@ -347,6 +347,7 @@ public sealed class ArticleDetailViewModel : INotifyPropertyChanged
     public string EditDesignation { get => EditField(nameof(ArticleEditValues.Designation)).Text; set => EditField(nameof(ArticleEditValues.Designation)).Text = value; }
     public string EditPreparationTime { get => EditField(nameof(ArticleEditValues.PreparationTime)).Text; set => EditField(nameof(ArticleEditValues.PreparationTime)).Text = value; }
     public bool IsCodeReadOnly => !CanEditFields || !IsNew;
+    public IEnumerable<object> ClassificationItems => IsEditing ? EditClassification : Classification;
     public IEnumerable<object> BarcodeItems => IsEditing ? EditBarcodes : Barcodes;
     public IEnumerable<object> CommercialItems => IsEditing ? EditCommercial : Commercial;
     public IEnumerable<object> MeasurementItems => IsEditing ? EditMeasurements : Measurements;

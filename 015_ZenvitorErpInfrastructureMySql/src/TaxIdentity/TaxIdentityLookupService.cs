@@ -9,7 +9,8 @@ namespace Zenvitor.Erp.Infrastructure.MySql.TaxIdentity;
 /// <summary>
 /// Looks a tax number up in the register of its country: Angola's taxpayer register (AO) and, for
 /// Portugal (PT), the EU VAT register. The registers are outside services; their addresses come from
-/// tax-identity-lookup.json in the workstation's connection folder, which the Administrator writes.
+/// tax-identity-lookup.json in the workstation's connection folder, written by hand (nothing in the
+/// product writes it; its two settings are the properties of <see cref="Settings"/>).
 /// Nothing is written to the record.
 /// </summary>
 public sealed class TaxIdentityLookupService : ITaxIdentityLookupService
@@ -31,7 +32,7 @@ public sealed class TaxIdentityLookupService : ITaxIdentityLookupService
 
     public TaxIdentityLookupService(string settingsPath, HttpClient? httpClient = null) { this.settingsPath = settingsPath; http = httpClient ?? DefaultHttp; }
 
-    /// <summary>The settings file is read at each lookup, so a change by the Administrator applies without a restart.</summary>
+    /// <summary>The settings file is read at each lookup, so a change to it applies without a restart.</summary>
     public static TaxIdentityLookupService CreateDefault() => new(DefaultSettingsPath);
 
     public async Task<TaxIdentityLookupResult> LookupAsync(string countryCode, string nif, CancellationToken cancellationToken = default)
