@@ -9,13 +9,15 @@ namespace Zenvitor.Erp.Infrastructure.Configuration;
 /// </summary>
 public static class InventoryCloudProfile
 {
+    /// <summary>inventory-cloud.json in the workstation's connection folder.</summary>
+    public static string FilePath => Path.Combine(OperationalConnectionProfile.ProfileDirectory, "inventory-cloud.json");
+
     /// <summary>Null when the cloud is not configured on this workstation.</summary>
     public static async Task<InventoryCloudSettings?> LoadAsync(OperationalConnectionProfile profile,
         CancellationToken cancellationToken = default)
     {
-        var path = Path.Combine(OperationalConnectionProfile.ProfileDirectory, "inventory-cloud.json");
-        if (!File.Exists(path)) return null;
-        await using var stream = File.OpenRead(path);
+        if (!File.Exists(FilePath)) return null;
+        await using var stream = File.OpenRead(FilePath);
         return await JsonSerializer.DeserializeAsync<InventoryCloudSettings>(stream,
             new JsonSerializerOptions { PropertyNameCaseInsensitive = true }, cancellationToken);
     }

@@ -23,12 +23,13 @@ public static class LocalMySqlInstance
     private static string Root => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Zenvitor", "MySQL8");
 
+    private static string Config => Path.Combine(Root, "my.ini");
+
     /// <summary>The bin\mysqld.exe of the basedir that the instance's my.ini names; null without one.</summary>
     public static string? Mysqld()
     {
-        var config = Path.Combine(Root, "my.ini");
-        if (!File.Exists(config)) return null;
-        var basedir = File.ReadLines(config).Select(line => line.Split('=', 2)).Where(pair => pair.Length == 2 &&
+        if (!File.Exists(Config)) return null;
+        var basedir = File.ReadLines(Config).Select(line => line.Split('=', 2)).Where(pair => pair.Length == 2 &&
             pair[0].Trim().Equals("basedir", StringComparison.OrdinalIgnoreCase)).Select(pair => pair[1].Trim().Trim('"')).FirstOrDefault();
         return basedir is null ? null : Path.Combine(basedir, "bin", "mysqld.exe");
     }
@@ -40,8 +41,7 @@ public static class LocalMySqlInstance
     public static LocalMySqlStartOutcome Start(int port)
     {
         var instance = Path.Combine(Root, "instance.json");
-        var config = Path.Combine(Root, "my.ini");
-        if (!File.Exists(instance) || !File.Exists(config)) return LocalMySqlStartOutcome.NotConfigured;
+        if (!File.Exists(instance) || !File.Exists(Config)) return LocalMySqlStartOutcome.NotConfigured;
         using (var document = JsonDocument.Parse(File.ReadAllText(instance)))
         {
             var data = document.RootElement;
@@ -54,7 +54,7 @@ public static class LocalMySqlInstance
         try
         {
             var start = new ProcessStartInfo(mysqld) { UseShellExecute = false, CreateNoWindow = true };
-            start.ArgumentList.Add("--defaults-file=" + config);
+            start.ArgumentList.Add("--defaults-file=" + Config);
             Process.Start(start)?.Dispose();
             return LocalMySqlStartOutcome.Started;
         }

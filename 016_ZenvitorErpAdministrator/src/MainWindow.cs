@@ -68,7 +68,7 @@ internal sealed class MainWindow : Window
                         new NewPlatform(companyName.Text, taxNumber.Text, warehouseName.Text, currency.Text, administratorName.Text, login.Text), pin.Password,
                         new Progress<MigrationProgress>(progress => status.Text = progress.Message));
                     // The runner's remaining migrations too, so the desktop finds its tables.
-                    connectionGrid.ItemsSource = await new SqlMigrationRunner(new AdministrationConnection(Target()), NullLogger<SqlMigrationRunner>.Instance).ApplyAsync();
+                    connectionGrid.ItemsSource = await Runner(Target()).ApplyAsync();
                     status.Text = "Plataforma criada e pronta para o ERP: modelo " + model + ", migrações aplicadas.";
                 }))));
         tabs.Items.Add(Tab("Utilizadores", users, Row(Do("Actualizar", ReadUsersAsync),
@@ -160,8 +160,10 @@ internal sealed class MainWindow : Window
     private SqlMigrationRunner Runner()
     {
         _ = Session;
-        return new(new AdministrationConnection(signedTarget!), NullLogger<SqlMigrationRunner>.Instance);
+        return Runner(signedTarget!);
     }
+
+    private static SqlMigrationRunner Runner(MigrationTarget target) => new(new AdministrationConnection(target), NullLogger<SqlMigrationRunner>.Instance);
 
     private async Task ReadUsersAsync()
     {

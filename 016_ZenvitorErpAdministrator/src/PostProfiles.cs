@@ -15,7 +15,7 @@ internal static class PostProfiles
   internal static string DirectoryPath => OperationalConnectionProfile.ProfileDirectory;
   private static string DefaultPath => Path.Combine(DirectoryPath, "operational-profile.json");
   private static string CatalogPath => Path.Combine(DirectoryPath, "operational-companies.json");
-  private static string CloudPath => Path.Combine(DirectoryPath, "inventory-cloud.json");
+  private static DpapiSecretStore SecretStore() => new(Path.Combine(DirectoryPath, "Secrets"), DataProtectionScope.CurrentUser);
   private static readonly JsonSerializerOptions Json = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
 
   internal static async Task<int> TestAsync(MigrationTarget target)
@@ -107,8 +107,7 @@ internal static class PostProfiles
     OperationalCompanyCatalog.Validate(companies, active);
     // The secret is stored before any profile file, so no written profile refers to a secret that
     // is missing. Each save uses a new reference.
-    await new DpapiSecretStore(Path.Combine(DirectoryPath, "Secrets"), DataProtectionScope.CurrentUser)
-      .SetAsync(secretReference, target.Password);
+    await SecretStore().SetAsync(secretReference, target.Password);
     // On first save only the default profile is written, not the catalog.
     if (current is null)
     {
@@ -132,9 +131,8 @@ internal static class PostProfiles
   {
     Directory.CreateDirectory(DirectoryPath);
     var secretReference = "admin.inventory-cloud." + Guid.NewGuid().ToString("N");
-    await new DpapiSecretStore(Path.Combine(DirectoryPath, "Secrets"), DataProtectionScope.CurrentUser)
-      .SetAsync(secretReference, apiKey);
-    await WriteAsync(CloudPath, settings with { ApiKeySecretReference = secretReference });
+    await SecretStore().SetAsync(secretReference, apiKey);
+    await WriteAsync(InventoryCloudProfile.FilePath, settings with { ApiKeySecretReference = secretReference });
   }
 
   internal static async Task RemoveAsync(OperationalCompanyProfile company)
