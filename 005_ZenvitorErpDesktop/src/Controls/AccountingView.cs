@@ -275,7 +275,7 @@ internal sealed class AccountingView : System.Windows.Controls.UserControl
         summary.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
         summary.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
         var result = SummaryCard("Resultado antes de impostos", _result, _resultBreakdown,
-            "Ver balancete", () => { _statementAccount.SelectedIndex = 0; _tabs.SelectedIndex = 1; });
+            "Ver balancete", () => { _statementAccount.SelectedIndex = 0; _tabs.SelectedIndex = _historyTab is null ? 1 : 2; });
         result.Margin = new System.Windows.Thickness(0, 0, 6, 0);
         summary.Children.Add(result);
         var vat = SummaryCard("IVA do mês · prévia", _vat, _vatBreakdown,
@@ -284,7 +284,7 @@ internal sealed class AccountingView : System.Windows.Controls.UserControl
                 // Selects the single VAT-only choice, which RefreshStatement shows as a trial
                 // balance of VAT accounts.
                 _statementAccount.SelectedItem = _statementAccount.Items.OfType<StatementChoice>().Single(choice => choice.VatOnly);
-                _tabs.SelectedIndex = 1;
+                _tabs.SelectedIndex = _historyTab is null ? 1 : 2;
             });
         vat.Margin = new System.Windows.Thickness(6, 0, 0, 0);
         System.Windows.Controls.Grid.SetColumn(vat, 1);
