@@ -30,7 +30,7 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
         {
             // Resizing keeps room and check-in, and the hovered day becomes the last night. With a
             // check-in on the 10th, hovering the 12th gives a check-out on the 13th, three nights.
-            return stay.RoomId != room.Id
+            return stay.RoomId != room.Id || day < stay.CheckIn
                 ? null
                 : ValidateDrop(board, existing, new HotelPlacement(stay, room.Id, stay.CheckIn, day.AddDays(1)), null);
         }
