@@ -14,6 +14,7 @@ public static class OperationalDocumentData
     private const string NumericNumberFlag = "__ZenvitorDocNumericNumber";
     private static readonly CultureInfo Culture = CultureInfo.GetCultureInfo("pt-AO");
     private static readonly CompareInfo Compare = Culture.CompareInfo;
+    private static readonly NumberFormatInfo CommaDecimal = new() { NumberDecimalSeparator = ",", NumberGroupSeparator = "." };
 
     public static string? Column(DataTable table, string name) => table.Columns.Cast<DataColumn>()
         .FirstOrDefault(column => column.ColumnName.Equals(name, StringComparison.OrdinalIgnoreCase))?.ColumnName;
@@ -170,9 +171,9 @@ public static class OperationalDocumentData
         if (value is null || value is DBNull) return null;
         if (value is decimal known) return known;
         var text = Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
-        // The last separator decides the culture. "1.234,56" is read with pt-AO and "1,234.56"
-        // with the invariant culture, and both give 1234.56.
-        var culture = text.LastIndexOf(',') > text.LastIndexOf('.') ? Culture : CultureInfo.InvariantCulture;
+        // The last separator decides the format. "1.234,56" is read with comma decimal and dot
+        // grouping and "1,234.56" with the invariant culture, and both give 1234.56.
+        var culture = text.LastIndexOf(',') > text.LastIndexOf('.') ? CommaDecimal : NumberFormatInfo.InvariantInfo;
         return decimal.TryParse(text, NumberStyles.Number, culture, out var number) ? number : null;
     }
 }
