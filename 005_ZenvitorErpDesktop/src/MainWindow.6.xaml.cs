@@ -32,13 +32,15 @@ public partial class MainWindow : Window
         if (!CanOpenOperationalData())
             return;
 
+        var version = ViewModel.ContextVersion;
         var reader = ViewModel.Reader;
         if (reader is not null)
         {
             DataRow? row = await reader.GetMasterRecordAsync(MasterKind.Articles, id);
             // The context can change while the row is being fetched, so the check is repeated
             // before the tab opens.
-            if (CanOpenOperationalData() && row is not null)
+            if (CanOpenOperationalData() && row is not null && version == ViewModel.ContextVersion &&
+                ReferenceEquals(reader, ViewModel.Reader))
                 await OpenArticleAsync(reader, row, CanOpenOperationalData);
         }
     }
