@@ -534,7 +534,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IDisposable
             var number = value("Número");
             var date = value("Data");
             // A date that does not parse is shown as read.
-            if (DateTime.TryParse(date, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed))
+            if (DateTime.TryParse(date, CultureInfo.GetCultureInfo("pt-AO"), DateTimeStyles.None, out var parsed))
                 date = parsed.ToString("dd/MM/yyyy");
             var title = string.IsNullOrWhiteSpace(type) ? "Documento " + number : type + " " + number;
             Activities.Add(new ShellRow(title, "File", date, "Documents"));
