@@ -35,10 +35,10 @@ public sealed class DatabaseTests(TestDatabase db) : IClassFixture<TestDatabase>
     }
 
     [Fact]
-    public async Task Discovery_lists_the_company_by_its_tax_number()
+    public async Task Discovery_lists_the_company_by_its_name()
     {
         var companies = await new MySqlCompanyDiscovery(new MySqlConnectionFactory(db.Options("information_schema"))).ListAsync();
-        Assert.Contains(new MySqlCompany(db.Target.Database, TestDatabase.TaxNumber), companies);
+        Assert.Contains(new MySqlCompany(db.Target.Database, "Empresa de Teste"), companies);
     }
 
     [Fact]

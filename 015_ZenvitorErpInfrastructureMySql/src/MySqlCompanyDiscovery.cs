@@ -42,7 +42,7 @@ public sealed class MySqlCompanyDiscovery
             // query throws and the whole listing fails.
             var name = await connection.ExecuteScalarAsync<string?>(new CommandDefinition(
                 $"SELECT `value` FROM `{database}`.`application_settings` WHERE `key` = @key;",
-                new { key = "company.nif" },
+                new { key = "company.name" },
                 cancellationToken: token)).ConfigureAwait(false);
 
             // A missing, null or blank setting falls back to the schema name, so Name is never

@@ -1,7 +1,7 @@
--- Company settings. Company discovery reads company.nif; it follows the company row (lowest ID),
+-- Company settings. Company discovery reads company.name; it follows the company row (lowest ID),
 -- which provisioning inserts only after this script has run.
 CREATE SQL SECURITY INVOKER VIEW application_settings (`key`, `value`) AS
-SELECT 'company.nif', (SELECT NIF FROM empresas ORDER BY ID LIMIT 1);
+SELECT 'company.name', (SELECT NOME FROM empresas ORDER BY ID LIMIT 1);
 
 CREATE TABLE zenvitor_app_verions (
   id INT NOT NULL AUTO_INCREMENT,
