@@ -68,8 +68,8 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
     };
 
     /// <summary>
-    /// Builds a lookup from each destination to its origins. Every origin is keyed as Legacy
-    /// storage. A destination with no origins gives an empty sequence, not an error.
+    /// Builds a lookup from each destination to its origins. Every origin is keyed by the
+    /// storage its link reports. A destination with no origins gives an empty sequence, not an error.
     /// </summary>
     internal static async Task<ILookup<DocumentKey, DocumentOrigin>> ReadOriginsAsync(
         DbConnection connection,
@@ -184,7 +184,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
 
         void RecordOriginLink(DocumentStorageKind destinationStorage, OriginLink row, bool automatic)
         {
-            var key = (new DocumentKey(destinationStorage, row.DestinationId), new DocumentKey(DocumentStorageKind.Legacy, row.SourceId));
+            var key = (new DocumentKey(destinationStorage, row.DestinationId), new DocumentKey((DocumentStorageKind)row.SourceStorage, row.SourceId));
             // Automatic is sticky. Automatic then manual stays true, and manual then automatic
             // becomes true.
             links[key] = automatic || links.GetValueOrDefault(key);
