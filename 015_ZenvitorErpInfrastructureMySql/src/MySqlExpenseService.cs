@@ -628,7 +628,7 @@ public sealed class MySqlExpenseService : IExpenseService
         {
             var current = id is { } currentId ? await ReadOwn(cn, tx, currentId, access, true, ct) : null;
             if (id is not null && current?.Version != originalVersion) throw new ExpenseConflictException("A despesa foi alterada noutro posto. Actualize antes de guardar.");
-            if (current is null ? !access.Add : !current.CanEdit) throw new ExpenseAccessException("O operador não tem permissão para criar ou alterar esta despesa.");
+            if (current is null ? !(CanEditExpenses && access.Add) : !current.CanEdit) throw new ExpenseAccessException("O operador não tem permissão para criar ou alterar esta despesa.");
             if (current is not null && current.State != "Registered") throw new ExpenseRuleException("Uma despesa anulada permanece apenas de consulta.");
             var catalog = await Catalog(cn, tx, access, ct);
             var calculation = ExpenseCalculationService.Calculate(input);
@@ -705,7 +705,7 @@ public sealed class MySqlExpenseService : IExpenseService
         long? originalVersion, Guid operationId, CancellationToken cancellationToken = default)
         => Write(operationId, new { Action = "Configuration", originalVersion, configuration }, async (cn, tx, access, ct) =>
     {
-        if (!access.Edit) throw new ExpenseAccessException("O operador não tem permissão para alterar a configuração base de despesas.");
+        if (!CanEditExpenses || !access.Edit) throw new ExpenseAccessException("O operador não tem permissão para alterar a configuração base de despesas.");
         var current = await cn.QuerySingleOrDefaultAsync<ConfigurationRow>(Cmd("SELECT row_version Version,payload_json Payload FROM zenvitor_expense_configuration WHERE company_id=@company FOR UPDATE",
             new { company = access.CompanyId }, tx, ct));
         // A missing row matches only a null original version, which is the create case.
@@ -732,7 +732,7 @@ public sealed class MySqlExpenseService : IExpenseService
         CancellationToken cancellationToken = default)
         => Write(operationId, new { Action = "ResetConfiguration", originalVersion }, async (cn, tx, access, ct) =>
     {
-        if (!access.Edit) throw new ExpenseAccessException("O operador não tem permissão para repor a configuração base.");
+        if (!CanEditExpenses || !access.Edit) throw new ExpenseAccessException("O operador não tem permissão para repor a configuração base.");
         var current = await cn.QuerySingleOrDefaultAsync<ConfigurationRow>(Cmd("SELECT row_version Version,payload_json Payload FROM zenvitor_expense_configuration WHERE company_id=@company FOR UPDATE",
             new { company = access.CompanyId }, tx, ct));
         // Reset needs an existing row at the expected version. Afterwards the catalogue proposes
