@@ -33,9 +33,9 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
                 // range has an overlapping one. The allowance comes from the last of these in load
                 // order.
                 var limit = contracts.Last(item => (item.End is not { } end || end >= first) && last >= item.Start).VacationDays;
-                // Approved bookings plus this one, clipped to the year, count Monday to Saturday
+                // Other approved bookings plus this one, clipped to the year, count Monday to Saturday
                 // without holidays. Monday to the next Monday with no holiday gives 7 days.
-                var days = existing.Where(item => item.Status == HrVacationStatus.Approved).Append(vacation).Sum(item =>
+                var days = existing.Where(item => item.Status == HrVacationStatus.Approved && item.Id != vacation.Id).Append(vacation).Sum(item =>
                     PayrollCalculation.Days(Max(first, item.Start), Min(last, item.End)).Count(day => day.DayOfWeek is >= DayOfWeek.Monday and <= DayOfWeek.Saturday && !holidays.Contains(day)));
                 Require(days <= limit, $"As férias excedem o limite anual do contrato em {year} ({days}/{limit} dias úteis).");
             }
