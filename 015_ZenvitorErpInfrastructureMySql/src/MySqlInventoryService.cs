@@ -508,14 +508,15 @@ ORDER BY p.CODIGO,COALESCE(k.lot,''),COALESCE(k.color,''),p.ID LIMIT @maximum
             var wholesaleFactor = row.WholesaleFactor;
             var retailFactor = row.RetailFactor;
             // Quantity and unit factors are turned into per-stock-unit values by dividing by
-            // StockFactor, and costs by multiplying, all rounded to 10 places away from zero.
-            // Example: StockFactor 12, base stock 30, wholesale factor 24 and average cost 0.5
-            // give 2.5 stock units, a wholesale factor of 2 and a cost of 6.
+            // StockFactor, and costs and the selling price by multiplying, all rounded to 10 places
+            // away from zero. Example: StockFactor 12, base stock 30, wholesale factor 24 and
+            // average cost 0.5 give 2.5 stock units, a wholesale factor of 2 and a cost of 6.
             row.SnapshotQuantity = Math.Round(row.SnapshotQuantity / row.StockFactor, 10, MidpointRounding.AwayFromZero);
             row.WholesaleFactor = Math.Round(row.WholesaleFactor / row.StockFactor, 10, MidpointRounding.AwayFromZero);
             row.RetailFactor = Math.Round(row.RetailFactor / row.StockFactor, 10, MidpointRounding.AwayFromZero);
             row.AverageCost = row.AverageCost is null ? null : Math.Round(row.AverageCost.Value * row.StockFactor, 10, MidpointRounding.AwayFromZero);
             row.LastCost = row.LastCost is null ? null : Math.Round(row.LastCost.Value * row.StockFactor, 10, MidpointRounding.AwayFromZero);
+            row.SellingPrice = row.SellingPrice is null ? null : Math.Round(row.SellingPrice.Value * row.StockFactor, 10, MidpointRounding.AwayFromZero);
             // A factor of 0 from the query marks a unit that could not be resolved and is rejected
             // here.
             if (row.WholesaleFactor <= 0 || row.RetailFactor <= 0 || row.WholesaleFactor > 9999999999.99999999m || row.RetailFactor > 9999999999.99999999m)
