@@ -181,6 +181,14 @@ public sealed class DocumentsTests(DocumentsDatabase data) : IClassFixture<Docum
         var draft = (await s.Documents.GetDocumentAsync(DocumentKey.Draft(Assert.Single(result.DraftIds))))!;
         Assert.Equal(("FT", 2m, 570m), (draft.Header.TypeCode, Assert.Single(draft.Lines).Quantity, draft.Preview.Total));
         Assert.True(Assert.Single(draft.Origins) is { IsAutomatic: true } origin && origin.Key == source.Key);
+
+        // A proforma still in draft is the origin of the invoice made from it.
+        var saved = await s.Documents.SaveDraftAsync(Draft() with { Header = Draft().Header with { DocumentTypeId = 2, TypeCode = "PP" } }, null);
+        var proforma = (await s.Documents.GetDocumentAsync(DocumentKey.Draft(saved.DraftId!.Value)))!;
+        var fromDraft = await s.Documents.TransformAsync(new DocumentTransformationRequest { TargetTypeId = 1, Sources = [new(proforma.Key, proforma.RowVersion, proforma.SnapshotSha256, [])] });
+        Assert.True(fromDraft.Status == DocumentSaveStatus.Saved, fromDraft.Message);
+        var invoice = (await s.Documents.GetDocumentAsync(DocumentKey.Draft(Assert.Single(fromDraft.DraftIds))))!;
+        Assert.Equal(proforma.Key, Assert.Single(invoice.Origins).Key);
     }
 
     [Fact]

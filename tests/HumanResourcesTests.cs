@@ -124,7 +124,7 @@ public sealed class HumanResourcesTests(TestDatabase db) : IClassFixture<TestDat
     [Fact]
     public async Task Vacations_on_the_year_calendar_are_added_moved_and_deleted_without_overlaps()
     {
-        var (id, _) = await HireAsync("V01");
+        var (id, _) = await HireAsync("V01", contract: contract => contract with { VacationDays = 6 });
         await _hr.SaveAsync(new HrHoliday(new(2026, 8, 4), "Feriado de teste"));
         await _hr.SaveAsync(new HrVacation(id, new(2026, 8, 3), new(2026, 8, 7), HrVacationStatus.Approved, ""));
         await Assert.ThrowsAsync<HrException>(() => _hr.SaveAsync(new HrVacation(id, new(2026, 8, 7), new(2026, 8, 10), HrVacationStatus.Planned, "")));
@@ -139,7 +139,11 @@ public sealed class HumanResourcesTests(TestDatabase db) : IClassFixture<TestDat
         var after = (await _hr.GetYearCalendarAsync(2026, HrCalendarKind.Vacation)).Events[1];
         Assert.Equal((planned, new DateOnly(2026, 9, 14), new DateOnly(2026, 9, 15)), (after.Id, after.Start, after.End));
         await _hr.DeleteCalendarEventAsync(HrCalendarKind.Vacation, after.Id, after.Version);
-        Assert.Single((await _hr.GetYearCalendarAsync(2026, HrCalendarKind.Vacation)).Events);
+        var approved = Assert.Single((await _hr.GetYearCalendarAsync(2026, HrCalendarKind.Vacation)).Events);
+
+        // Moving the approved 4 days to a week of 5 counts 5 of the 6 days, not its old days as well.
+        await _hr.MoveCalendarEventAsync(HrCalendarKind.Vacation, approved.Id, approved.Version, new(2026, 8, 10));
+        Assert.Equal(new DateOnly(2026, 8, 10), (await _hr.GetYearCalendarAsync(2026, HrCalendarKind.Vacation)).Events.Single().Start);
     }
 
     [Fact]

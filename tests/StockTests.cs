@@ -24,11 +24,12 @@ public sealed class StockDatabase : IAsyncLifetime
         await Db.InitializeAsync();
         await using (var cn = await Db.OpenRootAsync())
             await cn.ExecuteAsync("""
-INSERT INTO produtos_embalagem(ID,NOME,QuantPorUnidade) VALUES(1,'UN',1);
+INSERT INTO produtos_embalagem(ID,NOME,QuantPorUnidade) VALUES(1,'UN',1),(2,'CX',12);
+UPDATE sub_unidades SET OrigemStock=1 WHERE ID=1;
 INSERT INTO produtos_tipo(ID,TIPO,COD_Permissao) VALUES(1,'Mercadoria',0),(5,'Despesa',1);
-INSERT INTO produtos(ID,CODIGO,NOME,TIPO_ID,UnidadeBase,MOVIMENTA_STOCK,STOCK_MIN,STOCK_IDEAL,NivelAutorizacao) VALUES(1,'A1','Arroz',1,1,1,20,30,0),(2,'A2','Feijão',1,1,1,0,0,0),(3,'A3','Óleo',1,1,1,0,0,0),(20,'RUB-AGUA','Água',5,1,0,0,0,0);
+INSERT INTO produtos(ID,CODIGO,NOME,TIPO_ID,UnidadeBase,MOVIMENTA_STOCK,STOCK_MIN,STOCK_IDEAL,NivelAutorizacao) VALUES(1,'A1','Arroz',1,1,1,20,30,0),(2,'A2','Feijão',1,1,1,0,0,0),(3,'A3','Óleo',1,1,1,0,0,0),(20,'RUB-AGUA','Água',5,1,0,0,0,0),(4,'A4','Sumo',1,2,0,0,0,0);
 INSERT INTO produtos_stock(ID,P_CODIGO,SUB_UNIDADE_ID,QUANT,MOVIMENTO_ID,DATA) VALUES(1,'A1',1,10,1,'2025-01-01'),(2,'A3',1,-2,1,'2025-01-01');
-INSERT INTO produtos_precos(ID,P_CODIGO,SUB_UNIDADE_ID,DATA,FOB,CIF) VALUES(1,'A1',1,'2025-01-01',5,6),(2,'A2',1,'2025-01-01',3,3),(3,'A3',1,'2025-01-01',7,7);
+INSERT INTO produtos_precos(ID,P_CODIGO,SUB_UNIDADE_ID,DATA,FOB,CIF,PVP_UNBase) VALUES(1,'A1',1,'2025-01-01',5,6,NULL),(2,'A2',1,'2025-01-01',3,3,NULL),(3,'A3',1,'2025-01-01',7,7,NULL),(4,'A4',1,'2025-01-01',1,1,2);
 INSERT INTO facturas_tipo(ID,TIPO,DESCRICAO,MOVIMENTO_ID,Inventario,STOCK,contacorrente,Devolucao,NivelAutorizacao,COD_Permissao,DocLiquidacao,FINANCEIRO_TIPO_ID) VALUES
   (90,'AIP','Acerto positivo',-7,1,1,0,0,0,0,0,0),(91,'AIN','Acerto negativo',2,1,1,0,0,0,0,0,0),(95,'DSP','Despesa',0,0,0,0,0,0,1,0,-1);
 INSERT INTO facturas_tipo(ID,TIPO,DESCRICAO,SAFTSourceDocuments,SAFTInvoiceType) VALUES(1,'FT','Factura','SalesInvoices','FT');
@@ -82,6 +83,11 @@ public sealed class StockTests(StockDatabase data) : IClassFixture<StockDatabase
         var created = await drafts.CreateAsync(after.Header.Id, after.Header.RowVersion);
         Assert.True(created.Status == InventoryResultStatus.Saved, created.Message);
         Assert.Equal(created.DraftIds.Order(), (await service.GetAsync(detail.Header.Id))!.AdjustmentLinks.Select(l => l.DraftDocumentId!.Value).Order());
+
+        // A4 is counted in boxes of 12 and priced per unit: a box is valued at 12 × 2.
+        var boxed = await service.PrepareAsync(new() { Name = "PVP", WarehouseId = 1, Valuation = InventoryValuation.SellingPrice, StockArticlesOnly = false, ArticleIds = [4] });
+        Assert.True(boxed.Status == InventoryResultStatus.Saved, boxed.Message);
+        Assert.Equal(24m, (await service.GetAsync(boxed.Id!.Value))!.Lines.Single().ValuationPrice);
     }
 
     /// <summary>
@@ -182,6 +188,11 @@ public sealed class StockTests(StockDatabase data) : IClassFixture<StockDatabase
         Assert.True(cancelled.Status == ExpenseSaveStatus.Saved, cancelled.Message);
         Assert.Empty((await expenses.GetExpensesAsync(new())).Rows);
         Assert.Equal("Cancelled", (await expenses.GetExpenseAsync(ExpenseKey.Internal(saved.Id.Value)))!.State);
+
+        // A connection without editing saves no expense and no configuration.
+        var readOnly = new MySqlExpenseService(db.Connections, false, (await db.SignInAsync()).GetProfileAsync);
+        Assert.Equal(ExpenseSaveStatus.NotAuthorized, (await readOnly.SaveExpenseAsync(null, null, draft with { OperationId = Guid.NewGuid() })).Status);
+        Assert.Equal(ExpenseSaveStatus.NotAuthorized, (await readOnly.SaveExpenseConfigurationAsync(catalog.Configuration, 1, Guid.NewGuid())).Status);
     }
 
     [Fact]
