@@ -5,11 +5,12 @@ using Zenvitor.Erp.Application.Operations;
 using Dapper;
 namespace Zenvitor.Erp.Infrastructure.MySql;
 // Out of the build (see the project file). It holds, moved here unchanged:
-// - the second copy of the new-document defaults, from .4 (the one built is in .DefaultValues);
+// - the second copy of the new-document defaults, from .OriginsAndReception (the one built is in
+//   .DefaultValues);
 // - the first bodies of save, duplicate, transformation targets and transform, and the draft
-//   validation they share, from .5. They stand on about thirty types that exist nowhere in the
-//   tree; .5 now holds bodies of these jobs on the types that exist, targets are .7's and
-//   validation is .9's.
+//   validation they share, from .SaveDuplicateTransform. They stand on about thirty types that
+//   exist nowhere in the tree; .SaveDuplicateTransform now holds bodies of these jobs on the types
+//   that exist, targets are .TransformationTargets' and validation is .DraftValidation's.
 public sealed partial class MySqlDocumentOperationsService : IDocumentOperationsService
 {
     public async Task<DocumentNewDefaults> GetNewDocumentDefaultsAsync(

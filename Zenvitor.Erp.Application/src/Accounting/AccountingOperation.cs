@@ -1,14 +1,6 @@
 namespace Zenvitor.Erp.Application.Accounting;
 
-/// <summary>Operações financeiras que geram lançamento.</summary>
-public enum AccountingOperation
-{
-    /// <summary>
-    /// Sale is zero, so an unset AccountingOperation reads as Sale.
-    /// </summary>
-    Sale,
-    Purchase,
-    CustomerReceipt,
-    SupplierPayment,
-    StockRegularisation
-}
+/// <summary>
+/// Sale is the zero member, so an unset operation reads as Sale.
+/// </summary>
+public enum AccountingOperation { Sale, Expense, Receipt, Payment, Transfer, Manual }

@@ -1,60 +1,70 @@
-using System.Diagnostics.CodeAnalysis;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 namespace Zenvitor.Erp.Application.Operations;
 
-public readonly record struct ExpenseKey(ExpenseStorageKind Storage, long Id)
-{
-    public static ExpenseKey Internal(long id) => new(ExpenseStorageKind.Internal, id);
-    /// <summary>
-    /// The int widens to long; keys compare on Storage too, so equal ids from both stores stay
-    /// distinct.
-    /// </summary>
-    public static ExpenseKey Legacy(int id) => new(ExpenseStorageKind.Legacy, id);
-}
-
-public sealed record ExpenseOption(
-    int? Id,
-    string Code,
-    string Name)
-{
-    /// <summary>
-    /// Parameterless form: Id is null and every string is empty, not null.
-    /// </summary>
-    public ExpenseOption() : this(null, "", "")
-    {
-    }
-
-    public string DisplayName => Name;
-
-    public string TaxId { get; init; } = "";
-
-    public string TaxCountryCode { get; init; } = "";
-    public string Address { get; init; } = "";
-    public string Email { get; init; } = "";
-    public string Phone { get; init; } = "";
-}
-
-public sealed record ExpenseDocumentType(
-    int Id,
+public sealed record ExpenseRubric(
     string Code,
     string Name,
-    bool RequiresSettlement,
-    int FinancialDirection)
+    int ArticleId)
 {
-    public ExpenseDocumentType() : this(0, "", "", false, 0)
+    /// <summary>
+    /// Gives empty Code and Name and ArticleId 0 instead of null strings.
+    /// </summary>
+    public ExpenseRubric() : this("", "", 0)
     {
     }
 }
 
-public sealed record ExpenseTaxOption(
-    int Id,
-    string Code,
-    string Name,
-    decimal? Rate)
+public sealed record ExpenseBaseConfiguration
 {
-    public ExpenseTaxOption() : this(0, "", "", null)
-    {
-    }
+    public long? Version { get; init; }
+    public int? DocumentTypeId { get; init; }
+    public int? WarehouseId { get; init; }
+    public string RubricCode { get; init; } = "";
+    public int? TaxDefinitionId { get; init; }
+    public int? CostCentreId { get; init; }
+    public int? ProjectId { get; init; }
+    public string CurrencyCode { get; init; } = "";
+    public string Notes { get; init; } = "";
+}
+
+public sealed record ExpenseCatalog
+{
+    public bool CanCreate { get; init; }
+    public bool CanEdit { get; init; }
+    public bool CanCancel { get; init; }
+    public bool CanConfigure { get; init; }
+    public IReadOnlyList<ExpenseDocumentType> DocumentTypes { get; init; } = [];
+    public IReadOnlyList<ExpenseRubric> Rubrics { get; init; } = [];
+    public IReadOnlyList<ExpenseTaxOption> Taxes { get; init; } = [];
+    public IReadOnlyList<ExpenseOption> Warehouses { get; init; } = [];
+    public IReadOnlyList<ExpenseOption> CostCentres { get; init; } = [];
+    public IReadOnlyList<ExpenseOption> Projects { get; init; } = [];
+    public IReadOnlyList<ExpenseOption> Currencies { get; init; } = [];
+    public IReadOnlyList<ExpenseOption> Entities { get; init; } = [];
+    /// <summary>
+    /// Defaults to an empty configuration, so callers need no null check unless one is assigned.
+    /// </summary>
+    public ExpenseBaseConfiguration Configuration { get; init; } = new ExpenseBaseConfiguration();
+    public string CompanyCurrencyCode { get; init; } = "";
+    public IReadOnlyList<string> Warnings { get; init; } = [];
+}
+
+public sealed record ExpenseAttachment
+{
+    /// <summary>
+    /// The limit is 20 * 1024 * 1024 = 20,971,520 bytes (20 MiB). This record does not check
+    /// Content or Length against it.
+    /// </summary>
+    public const int MaximumContentBytes = 20 * 1024 * 1024;
+
+    public string FileName { get; init; } = "";
+    public string MediaType { get; init; } = "";
+    public string Sha256 { get; init; } = "";
+    public long Length { get; init; }
+
+    /// <summary>
+    /// System.Text.Json neither writes nor reads Content, so serialized attachments carry only the
+    /// metadata, and Content stays null after deserialization.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public byte[]? Content { get; init; }
 }
