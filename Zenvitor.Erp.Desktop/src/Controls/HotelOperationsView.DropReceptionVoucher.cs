@@ -472,7 +472,7 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
     /// Spans two months either side of today, and the +1 includes the end day. With months of 31,
     /// 28, 31 and 30 days, that is 120 days apart, shown as 121.
     /// </summary>
-    void Shift30() { var today = HotelCalendar.Today; var start = today.AddMonths(-2); SetPeriod(start, (today.AddMonths(2) - start).Days + 1); }
+    void ShowFourMonths() { var today = HotelCalendar.Today; var start = today.AddMonths(-2); SetPeriod(start, (today.AddMonths(2) - start).Days + 1); }
     async void RefreshClick() => await RefreshAsync();
     void ViewKey(object s, KeyEventArgs e)
     {
@@ -488,7 +488,7 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
     void StateChanged(object s, SelectionChangedEventArgs e) => Render();
     void OriginChanged(object s, SelectionChangedEventArgs e) => Render();
     void HighlightUnassignedChanged(object s, RoutedEventArgs e) => Render();
-    void HighlightLowPriyChanged(object s, RoutedEventArgs e) => Render();
+    void HighlightLowPriorityChanged(object s, RoutedEventArgs e) => Render();
     void SearchChanged(object s, TextChangedEventArgs e) => Render();
     void DateSelectionChanged(object s, SelectionChangedEventArgs e) => IndicatePeriod();
     void DateTextChanged(object s, SelectionChangedEventArgs e) => IndicatePeriod();

@@ -172,26 +172,23 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
 
         internal void UpdatePrice()
         {
-            int tier;
-            if ((roomBox!.SelectedItem is HotelRoom selected) && (this.tier!.SelectedItem is int value))
+            if ((roomBox!.SelectedItem is HotelRoom selected) && (tier!.SelectedItem is int priceTier))
             {
-                tier = value;
                 int tariffId = (this.tariff!.SelectedItem as HotelTariff)?.Id ?? 0;
                 // The price comes from the board row for this room type and tariff. If there is
                 // none, it comes from the type-0 row for the same tariff. If that is missing too,
                 // it falls back to the room's own PVP for the tier. Any tier other than 2 or 3
                 // uses Price1. With no tariff selected, only rows with TariffId 0 can match.
-                HotelPrice? obj = Enumerable.FirstOrDefault(board!.Prices, (HotelPrice row) => row.TypeId == selected.TypeId && row.TariffId == tariffId) ?? Enumerable.FirstOrDefault(board.Prices, (HotelPrice row) => row.TypeId == 0 && row.TariffId == tariffId);
-                decimal num = obj?.ForTier(tier) ?? tier switch
+                HotelPrice? boardPrice = Enumerable.FirstOrDefault(board!.Prices, (HotelPrice row) => row.TypeId == selected.TypeId && row.TariffId == tariffId) ?? Enumerable.FirstOrDefault(board.Prices, (HotelPrice row) => row.TypeId == 0 && row.TariffId == tariffId);
+                decimal nightlyRate = boardPrice?.ForTier(priceTier) ?? priceTier switch
                 {
                     2 => selected.Price2, 
                     3 => selected.Price3, 
                     _ => selected.Price1, 
                 };
-                decimal num2 = num;
                 // Up to six decimals, with trailing zeros dropped. For example, 85.50 shows as
                 // 85,5 in the UI culture.
-                price!.Text = num2.ToString("0.######", OperationsUi.Culture);
+                price!.Text = nightlyRate.ToString("0.######", OperationsUi.Culture);
             }
         }
 
@@ -245,11 +242,11 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
 
         internal void Apply()
         {
-            HotelRoom hotelRoom = Zenvitor.Erp.Desktop.Controls.HotelForm.Selected<HotelRoom>(roomBox!, "Seleccione um quarto.");
-            DateTime dateTime = Zenvitor.Erp.Desktop.Controls.HotelForm.SelectedDate(arrival!, "Indique o check-in.");
-            DateTime dateTime2 = Zenvitor.Erp.Desktop.Controls.HotelForm.SelectedDate(departure!, "Indique o check-out.");
+            HotelRoom room = Zenvitor.Erp.Desktop.Controls.HotelForm.Selected<HotelRoom>(roomBox!, "Seleccione um quarto.");
+            DateTime checkIn = Zenvitor.Erp.Desktop.Controls.HotelForm.SelectedDate(arrival!, "Indique o check-in.");
+            DateTime checkOut = Zenvitor.Erp.Desktop.Controls.HotelForm.SelectedDate(departure!, "Indique o check-out.");
             // Check-out on the same day as check-in is rejected. A stay needs at least one night.
-            if (dateTime2 <= dateTime)
+            if (checkOut <= checkIn)
             {
                 throw new HotelOperationException("O check-out deve ser posterior ao check-in.");
             }
@@ -265,7 +262,7 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
                 throw new HotelOperationException("Indique o hóspede ou a empresa.");
             }
             // Room, dates and notes apply to both blocks and reservations.
-            value = value! with { RoomId = hotelRoom.Id, CheckIn = dateTime, CheckOut = dateTime2, Notes = notes!.Text.Trim() };
+            value = value! with { RoomId = room.Id, CheckIn = checkIn, CheckOut = checkOut, Notes = notes!.Text.Trim() };
             // Guest, occupancy and price fields are written only for reservations. A block keeps
             // whatever values the stay already had.
             if (!block)
@@ -281,9 +278,8 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
 
         internal Task<bool> Save(Action<string> error)
         {
-            HotelOperationsView hotelOperationsView = view!;
             // The save delegate is created once and reused on later saves.
-            return hotelOperationsView.SaveAsync(saveStay ?? (saveStay = SaveStay), block ? "Bloqueio guardado." : "Reserva guardada.", error);
+            return view!.SaveAsync(saveStay ?? (saveStay = SaveStay), block ? "Bloqueio guardado." : "Reserva guardada.", error);
         }
 
         internal Task SaveStay(CancellationToken ct)
@@ -325,32 +321,32 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
                 return;
             }
             // Nights are whole days between the dates. For example, the 10th to the 13th gives 3.
-            int num = (departure - arrival).Days;
+            int nights = (departure - arrival).Days;
             dailyRate.Text = Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money(result);
             // The account's figures apply only while the form still shows the saved room, nightly
             // rate and dates exactly. Any unsaved edit makes the preview fall back to the plain
             // base amount.
-            bool flag = account != null && account.Stay.RoomId == (editor.roomBox!.SelectedItem as HotelRoom)?.Id && account.Stay.NightlyRate == result && account.Stay.CheckIn == arrival && account.Stay.CheckOut == departure;
+            bool savedStayShown = account != null && account.Stay.RoomId == (editor.roomBox!.SelectedItem as HotelRoom)?.Id && account.Stay.NightlyRate == result && account.Stay.CheckIn == arrival && account.Stay.CheckOut == departure;
             // Without a matching account with known VAT, lodging is nights times rate, marked as
             // base. For example, 3 nights at 80 shows 240 (base).
-            lodging.Text = (flag && account!.LodgingVatKnown) ? Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money(account!.Lodging) : (Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money((decimal)num * result) + " (base)");
-            if (!flag || !account!.LodgingVatKnown)
+            lodging.Text = (savedStayShown && account!.LodgingVatKnown) ? Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money(account!.Lodging) : (Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money(nights * result) + " (base)");
+            if (!savedStayShown || !account!.LodgingVatKnown)
             {
                 return;
             }
             // At most two lodging lines are taken, which is enough to tell whether exactly one
             // exists. VAT and gross per night are shown only for a single non-voided lodging line.
             // Otherwise they stay as dashes.
-            HotelAccountLine[] array = Enumerable.ToArray(Enumerable.Take(Enumerable.Where(account!.Lines, (HotelAccountLine line) => line.IsLodging && !line.Voided), 2));
-            if (array.Length == 1)
+            HotelAccountLine[] lodgingLines = Enumerable.ToArray(Enumerable.Take(Enumerable.Where(account!.Lines, (HotelAccountLine line) => line.IsLodging && !line.Voided), 2));
+            if (lodgingLines.Length == 1)
             {
-                HotelAccountLine hotelAccountLine = array[0];
+                HotelAccountLine lodgingLine = lodgingLines[0];
                 // VAT is charged on the unit price after discount. For example, 100 with a 10%
                 // discount at 6% VAT gives 90 × 0.06 = 5.40, and a gross of 95.40. Only the VAT
                 // figure goes through HotelTourismPolicy.Money.
-                decimal num2 = HotelTourismPolicy.Money(hotelAccountLine.UnitPrice * (1m - hotelAccountLine.DiscountPercent / 100m) * hotelAccountLine.VatRate / 100m);
-                dailyVat.Text = Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money(num2);
-                dailyGross.Text = Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money(hotelAccountLine.UnitPrice * (1m - hotelAccountLine.DiscountPercent / 100m) + num2);
+                decimal vatPerNight = HotelTourismPolicy.Money(lodgingLine.UnitPrice * (1m - lodgingLine.DiscountPercent / 100m) * lodgingLine.VatRate / 100m);
+                dailyVat.Text = Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money(vatPerNight);
+                dailyGross.Text = Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money(lodgingLine.UnitPrice * (1m - lodgingLine.DiscountPercent / 100m) + vatPerNight);
             }
         }
 
@@ -388,10 +384,10 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
         {
             try
             {
-                HotelAccount hotelAccount = await rates!.editor!.view!._service.GetAccountAsync(rates.editor.original!.Id, rates.editor.view._lifetime.Token);
+                HotelAccount account = await rates!.editor!.view!._service.GetAccountAsync(rates.editor.original!.Id, rates.editor.view._lifetime.Token);
                 // The account is stored before the visibility check, so the rate preview can
                 // compare against it later.
-                rates.account = hotelAccount;
+                rates.account = account;
                 // After the await the view may be disposed or the form closed. In that case no
                 // controls are touched.
                 if (rates.editor.view._disposed || !rates.editor.form!.IsVisible)
@@ -400,20 +396,20 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
                 }
                 // Extras are debit lines that are neither voided, lodging nor tourism. The same
                 // set feeds the count and the recent list.
-                HotelAccountLine[] array = Enumerable.ToArray(Enumerable.Where(rates.account.Lines, (HotelAccountLine line) => !line.Voided && !line.IsLodging && !line.IsTourism && line.Direction == "D"));
-                extras!.Text = $"{Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money(rates.account.Extras)} · {array.Length} movimento(s)";
+                HotelAccountLine[] extraLines = Enumerable.ToArray(Enumerable.Where(rates.account.Lines, (HotelAccountLine line) => !line.Voided && !line.IsLodging && !line.IsTourism && line.Direction == "D"));
+                extras!.Text = $"{Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money(rates.account.Extras)} · {extraLines.Length} movimento(s)";
                 tourism!.Text = Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money(rates.account.TourismCharges);
                 credits!.Text = Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money(rates.account.Credits);
                 balance!.Text = Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money(rates.account.Balance) + (rates.account.LodgingVatKnown ? "" : " + IVA por apurar");
                 recent!.Children.Clear();
                 // The last three lines of that set, with the last listed shown first.
-                HotelAccountLine[] array2 = Enumerable.Take(Enumerable.Reverse(array), 3).ToArray();
-                for (int i = 0; i < array2.Length; i++)
+                HotelAccountLine[] recentLines = Enumerable.Take(Enumerable.Reverse(extraLines), 3).ToArray();
+                for (int i = 0; i < recentLines.Length; i++)
                 {
-                    HotelAccountLine hotelAccountLine = array2[i];
-                    recent!.Children.Add(OperationsUi.Text($"{hotelAccountLine.Date:dd/MM} · {hotelAccountLine.Description} · {Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money(hotelAccountLine.Debit)}", 12.0));
+                    HotelAccountLine line = recentLines[i];
+                    recent!.Children.Add(OperationsUi.Text($"{line.Date:dd/MM} · {line.Description} · {Zenvitor.Erp.Desktop.Controls.HotelOperationsView.Money(line.Debit)}", 12.0));
                 }
-                if (array.Length == 0)
+                if (extraLines.Length == 0)
                 {
                     recent.Children.Add(OperationsUi.Text("Sem consumos registados", 12.0));
                 }
@@ -457,15 +453,14 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
             {
                 return Task.FromResult(result: true);
             }
-            HotelOperationsView hotelOperationsView = editor!.view!;
-            return hotelOperationsView.SaveAsync(moveCheckOut ?? (moveCheckOut = MoveCheckOut), "Data de saída actualizada.", report);
+            return editor!.view!.SaveAsync(moveCheckOut ?? (moveCheckOut = MoveCheckOut), "Data de saída actualizada.", report);
         }
 
         internal Task MoveCheckOut(CancellationToken ct)
         {
             // Only the check-out moves. Room and check-in stay as they were, and no second
             // placement is passed.
-            return editor!.view!._service.MoveAsync(new HotelPlacement(current!, current!.RoomId, current!.CheckIn, checkOut), (HotelPlacement?)null, ct);
+            return editor!.view!._service.MoveAsync(new HotelPlacement(current!, current!.RoomId, current!.CheckIn, checkOut), null, ct);
         }
     }
 
@@ -535,8 +530,7 @@ internal sealed partial class HotelOperationsView : UserControl, IDisposable
 
         internal Task<bool> Save(Action<string> error)
         {
-            HotelOperationsView hotelOperationsView = view!;
-            return hotelOperationsView.SaveAsync(saveRoom ?? (saveRoom = SaveRoom), "Quarto guardado.", error);
+            return view!.SaveAsync(saveRoom ?? (saveRoom = SaveRoom), "Quarto guardado.", error);
         }
     }
 }

@@ -9,7 +9,7 @@ namespace Zenvitor.Erp.Desktop.Controls;
 internal sealed partial class HumanResourcesView
 {
     /// <summary>
-    /// Opens a contract in the form that aav reads back. A renewal is saved through RenewAsync
+    /// Opens a contract in the form that ContractForm reads back. A renewal is saved through RenewAsync
     /// against the contract it follows; the result is true only after a save.
     /// </summary>
     private async Task<bool> ContractEditor(HrContract? existing, HrContract? previous, bool editable)
@@ -17,7 +17,7 @@ internal sealed partial class HumanResourcesView
         IReadOnlyList<HrRubric> rubrics = await _service.ListAsync<HrRubric>(token: _token);
         IReadOnlyList<HrContractType> types = await _service.ListAsync<HrContractType>(token: _token);
         HotelForm form = new(Owner, existing is null ? "Novo contrato" : previous is null ? "Contrato · " + EmployeeName(existing.EmployeeId) : "Renovação do contrato");
-        aav c = new() { value = existing ?? new HrContract(0, 0, Month, null, "", 0m, "AOA"), rubrics = rubrics, form = form, view = this, previous = previous };
+        ContractForm c = new() { value = existing ?? new HrContract(0, 0, Month, null, "", 0m, "AOA"), rubrics = rubrics, form = form, view = this, previous = previous };
         form.AddTab("Vínculo");
         c.worker = PickEmployee(form, c.value.EmployeeId);
         c.type = form.Choice("Tipo de contrato", types, types.FirstOrDefault(c.IsContractType), nameof(HrContractType.Name));
@@ -63,7 +63,7 @@ internal sealed partial class HumanResourcesView
         }
     }
 
-    private sealed partial class aav
+    private sealed partial class ContractForm
     {
         public HrContract value;
 
@@ -207,13 +207,13 @@ internal sealed partial class HumanResourcesView
                 OvertimeRubricId = RubricId(overtime),
                 CommissionRubricId = RubricId(commission),
                 FamilyRubricId = RubricId(familyRubric),
-                Recurring = form.ReadField(recurring, ReadRecurringRubrics).Select(gtp).ToArray(),
+                Recurring = form.ReadField(recurring, ReadRecurringRubrics).Select(KeepLegacyFlags).ToArray(),
                 PaymentMethod = payment.Text.Trim(),
                 BankAccount = bank.Text.Trim(),
                 MigrationReview = OptionalDate(end).HasValue ? "" : value.MigrationReview,
                 NoticeDate = OptionalDate(notice),
                 WeeklyAdvance = weekly.IsChecked == true,
-                Benefits = benefitInputs.Where(gix).Select(gtq).ToArray()
+                Benefits = benefitInputs.Where(HasRubric).Select(ToBenefit).ToArray()
             };
         }
 
@@ -243,19 +243,19 @@ internal sealed partial class HumanResourcesView
         }
 
         /// <summary>A rubric line kept from the contract keeps its legacy flags; only its amounts change.</summary>
-        private HrRecurringRubric gtp(HrRecurringRubric item)
+        private HrRecurringRubric KeepLegacyFlags(HrRecurringRubric item)
         {
             return value.Recurring.FirstOrDefault(old => old.RubricId == item.RubricId && old.Month == item.Month) is { } old ? old with { Quantity = item.Quantity, Value = item.Value } : item;
         }
 
         /// <summary>Only benefits with a rubric chosen are kept.</summary>
-        private static bool gix((HrRunKind, HrBenefit, ComboBox Rubric, TextBox) item)
+        private static bool HasRubric((HrRunKind, HrBenefit, ComboBox Rubric, TextBox) item)
         {
             return RubricId(item.Rubric) is not null;
         }
 
         /// <summary>The termination benefit is a fixed compensation; the others a percentage of the base salary.</summary>
-        private HrBenefit gtq((HrRunKind Kind, HrBenefit Existing, ComboBox Rubric, TextBox Value) item)
+        private HrBenefit ToBenefit((HrRunKind Kind, HrBenefit Existing, ComboBox Rubric, TextBox Value) item)
         {
             HrBenefit benefit = (item.Existing ?? new HrBenefit(item.Kind, 0, 0m)) with { RubricId = RubricId(item.Rubric)!.Value };
             return item.Kind == HrRunKind.Termination ? benefit with { FixedValue = ReadDecimal(item.Value, "compensação fixa") } : benefit with { BasePercent = ReadDecimal(item.Value, "percentagem base") };

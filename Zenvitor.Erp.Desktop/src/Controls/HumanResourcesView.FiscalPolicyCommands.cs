@@ -7,32 +7,32 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
 {
     private sealed partial class FiscalPolicyCommands
     {
-        public HumanResourcesView glg;
-        public Func<int> gln;
-        public Func<Task> glr;
+        public HumanResourcesView view;
+        public Func<int> selectedYear;
+        public Func<Task> reload;
         public DataGrid grid;
         public HrAccess access;
         public ComboBox years;
 
-        internal async void NewPolicy() => await glg.Run(async () =>
+        internal async void NewPolicy() => await view.Run(async () =>
         {
-            if (glg.EditFiscalPolicy(null, true, new DateOnly(gln(), 1, 1))) await glr();
+            if (view.EditFiscalPolicy(null, true, new DateOnly(selectedYear(), 1, 1))) await reload();
         });
 
-        internal async void EditPolicy() => await glg.Run(async () =>
+        internal async void EditPolicy() => await view.Run(async () =>
         {
-            if (glg.EditFiscalPolicy(Selected<HrFiscalPolicy>(grid, "Seleccione uma tabela."), access.EditSettings)) await glr();
+            if (view.EditFiscalPolicy(Selected<HrFiscalPolicy>(grid, "Seleccione uma tabela."), access.EditSettings)) await reload();
         });
 
-        internal async void CopyFiscalPolicies() => await glg.Run(() => glg.CopyFiscalPoliciesAsync(gln(), glr));
+        internal async void CopyFiscalPolicies() => await view.Run(() => view.CopyFiscalPoliciesAsync(selectedYear(), reload));
 
-        internal async void ImportAgtFiscalPolicy() => await glg.Run(() => glg.ImportAgtFiscalPolicyAsync(gln(), SelectYear, glr));
+        internal async void ImportAgtFiscalPolicy() => await view.Run(() => view.ImportAgtFiscalPolicyAsync(selectedYear(), SelectYear, reload));
 
-        internal async void ImportFiscalPolicies() => await glg.Run(() => glg.ImportFiscalPoliciesAsync(glr));
+        internal async void ImportFiscalPolicies() => await view.Run(() => view.ImportFiscalPoliciesAsync(reload));
 
-        internal async void DownloadFiscalPolicyTemplate() => await glg.Run(() =>
+        internal async void DownloadFiscalPolicyTemplate() => await view.Run(() =>
         {
-            glg.SaveCsv("modelo-tabelas-irt.csv",
+            view.SaveCsv("modelo-tabelas-irt.csv",
                 [.. HrFiscalPolicyCsv.Headers], []);
             return Task.CompletedTask;
         });

@@ -300,7 +300,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         };
         actions.Children.Add(search);
         // Filters the last loaded employee list; the selection is what the actions below read.
-        aam list = new() { search = search, grid = grid, view = this, access = access };
+        EmployeeList list = new() { search = search, grid = grid, view = this, access = access };
         _employeeGrid = grid;
         search.TextChanged += list.OnSearchChanged;
         Action(actions, "Novo", () => _ = Run(AddEmploymentClicked), access.EditEmployees, true,

@@ -54,7 +54,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         var matched=report.Lines.Count(item=>item.Status=="Conforme");
         Status($"{report.LegacyRecords} registos VB6 · {matched} valores conformes · {rejected} diferenças · {report.Issues.Count} pendências");
         var (panel,actions,grid)=Pane(("N.º","EmployeeCode",92),("Funcionário","EmployeeName",200),("Indicador","Metric",132),("VB6","Legacy",115),("C#","Current",115),("Diferença","Difference",115),("Estado","Status",132));
-        var state=new ReconciliationState{result=report,owner=new(){gnv=this}};
+        var state=new ReconciliationState{result=report,owner=new(){view=this}};
         grid.ItemsSource=report.Lines;Action(actions,"Exportar comparação",state.ExportCsv);
         Action(actions,"Pendências",state.ShowIssues,report.Issues.Count>0);
         NewWindow("Conferência da folha com o VB6",panel,980).ShowDialog();
@@ -66,7 +66,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
     private async Task VoidRunAsync()
     {
         var period=ClosedPeriod();var dialog=new HotelForm(Owner,$"Anular folha de {period.Month:MM/yyyy}");var reason=dialog.Input("Motivo","",255,true);
-        var state=new VoidPeriodState{reason=reason,period=period,owner=new(){gnv=this}};
+        var state=new VoidPeriodState{reason=reason,period=period,owner=new(){view=this}};
         // The reason is required and trimmed, and the view reloads only when the submission succeeds.
         if(SubmitOperation(dialog,state.ReadReason,state.VoidAsync,"Anular folha")) await LoadAsync();
     }

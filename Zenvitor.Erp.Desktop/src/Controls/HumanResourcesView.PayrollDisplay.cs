@@ -26,7 +26,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         // Expects at most one payment per employee, because ToDictionary throws on a duplicate
         // EmployeeId.
         Dictionary<long, HrPayment> payments = _period?.Payments.ToDictionary(item => item.EmployeeId) ?? new();
-        PayrollGrid.ItemsSource = slips.Select(new PayslipRowState { payments = payments, closed = closed, owner = new() { gnv = this } }.ToRow).ToArray();
+        PayrollGrid.ItemsSource = slips.Select(new PayslipRowState { payments = payments, closed = closed, owner = new() { view = this } }.ToRow).ToArray();
         // Nets are summed per currency, never across currencies: nets of 100 and 50 in Kz and 20
         // in USD give two entries, one for Kz and one for USD.
         var totals = string.Join(" · ", slips.GroupBy(item => item.Currency)

@@ -8,20 +8,20 @@ namespace Zenvitor.Erp.Desktop.Controls;
 internal sealed partial class HumanResourcesView : UserControl, IDisposable
 {
     /// <summary>The view that the payroll states below act on.</summary>
-    private sealed class aac { public HumanResourcesView gnv = null!; }
+    private sealed class ViewHolder { public HumanResourcesView view = null!; }
 
     private sealed class PayslipRowState
     {
         public Dictionary<long, HrPayment> payments;
         public bool closed;
-        public aac owner;
+        public ViewHolder owner;
 
         /// <summary>
         /// Status precedence: an open draft shows every row as preview, then a void period marks
         /// all as voided, and only after that does the payment decide paid, reversed or pending (no
         /// payment entry for the employee means pending).
         /// </summary>
-        internal PayslipRow ToRow(HrPayslip item) { HrPayment payment = payments.GetValueOrDefault(item.EmployeeId); return new(item, owner.gnv._draft is not null && !closed ? "Prévia" : owner.gnv._period?.Status == HrPeriodStatus.Voided ? "Anulado" : payment is not null && !payment.Reversed ? "Pago" : payment is { Reversed: true } ? "Estornado" : "Pendente", DateText(payment?.Date), payment?.Reference ?? ""); }
+        internal PayslipRow ToRow(HrPayslip item) { HrPayment payment = payments.GetValueOrDefault(item.EmployeeId); return new(item, owner.view._draft is not null && !closed ? "Prévia" : owner.view._period?.Status == HrPeriodStatus.Voided ? "Anulado" : payment is not null && !payment.Reversed ? "Pago" : payment is { Reversed: true } ? "Estornado" : "Pendente", DateText(payment?.Date), payment?.Reference ?? ""); }
     }
 
     private sealed class DraftKindFilter
@@ -35,26 +35,26 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
     {
         public TextBox reason;
         public HrPayrollPeriod period;
-        public aac owner;
+        public ViewHolder owner;
 
         internal string ReadReason() { return HotelForm.RequiredText(reason, "motivo"); }
 
-        internal Task VoidAsync(string text) { return owner.gnv._service.VoidAsync(period.Id, text, owner.gnv._token); }
+        internal Task VoidAsync(string text) { return owner.view._service.VoidAsync(period.Id, text, owner.view._token); }
     }
 
     private sealed class ReconciliationState
     {
         public HrReconciliation result;
-        public aac owner;
+        public ViewHolder owner;
 
         /// <summary>
         /// The file name carries the run date and the run kind as its integer value. A missing
         /// legacy, current or difference value becomes an empty cell, not zero.
         /// </summary>
-        internal void ExportCsv() { owner.gnv.SaveCsv($"conferencia-vb6-{result.Run.Date:yyyy-MM-dd}-{(int)result.Run.Kind}.csv", new[] { "Número", "Funcionário", "Indicador", "VB6", "C#", "Diferença", "Estado" },
+        internal void ExportCsv() { owner.view.SaveCsv($"conferencia-vb6-{result.Run.Date:yyyy-MM-dd}-{(int)result.Run.Kind}.csv", new[] { "Número", "Funcionário", "Indicador", "VB6", "C#", "Diferença", "Estado" },
                 result.Lines.Select(line => new[] { line.EmployeeCode, line.EmployeeName, line.Metric, line.Legacy is decimal legacy ? CsvMoney(legacy) : "", line.Current is decimal current ? CsvMoney(current) : "", line.Difference is decimal difference ? CsvMoney(difference) : "", line.Status })); }
 
-        internal void ShowIssues() { owner.gnv.ShowGrid("Pendências de conferência", result.Issues, ("Funcionário", nameof(HrPayrollIssue.Employee), 210d), ("Ocorrência", nameof(HrPayrollIssue.Message), 620d)); }
+        internal void ShowIssues() { owner.view.ShowGrid("Pendências de conferência", result.Issues, ("Funcionário", nameof(HrPayrollIssue.Employee), 210d), ("Ocorrência", nameof(HrPayrollIssue.Message), 620d)); }
     }
 
     private sealed class PaymentExportState
@@ -90,7 +90,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
                     ("Base", nameof(HrCommission.SalesBase), 125d), ("Valor", nameof(HrCommission.Amount), 125d)); }
     }
 
-    private sealed partial class aam
+    private sealed partial class EmployeeList
     {
         public TextBox search;
         public DataGrid grid;
@@ -105,9 +105,9 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
 
         internal HrEmployee SelectedEmployee() { return Selected<HrEmployee>(grid, "Seleccione um funcionário."); }
 
-        internal Task OpenSelectedAsync() { return view.Run(gqo); }
+        internal Task OpenSelectedAsync() { return view.Run(EditEmployment); }
 
-        private Task gqo() { return view.EditEmploymentClicked(); }
+        private Task EditEmployment() { return view.EditEmploymentClicked(); }
 
         internal void OnSearchChanged(object sender, TextChangedEventArgs e) { ApplyFilter(); }
 

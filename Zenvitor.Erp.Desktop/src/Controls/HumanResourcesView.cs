@@ -202,7 +202,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         // The year, list and commands are kept by FiscalPolicyTab and FiscalPolicyCommands; the
         // tab loader reads the tables from the service.
         var tab=new FiscalPolicyTab{years=years,grid=grid,view=this,access=access,policies=Array.Empty<HrFiscalPolicy>()};
-        var fiscal=new FiscalPolicyCommands{glg=this,gln=tab.SelectedYear,glr=tab.ReloadAsync,grid=grid,access=access,years=years};
+        var fiscal=new FiscalPolicyCommands{view=this,selectedYear=tab.SelectedYear,reload=tab.ReloadAsync,grid=grid,access=access,years=years};
         years.SelectionChanged+=tab.OnYearChanged;
         Action(commands,"Adicionar",fiscal.NewPolicy,access.EditSettings,primary:true);
         Action(commands,access.EditSettings?"Editar":"Consultar",fiscal.EditPolicy,true);
