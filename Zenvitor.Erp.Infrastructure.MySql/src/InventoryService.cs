@@ -54,11 +54,11 @@ internal static class InventoryPolicy
     internal static string Snapshot(int warehouse,DateTime at,IReadOnlyList<InventoryLine> lines,object sources=null)=>Sha(new{warehouse,at,policy="inventory-physical-stock-v3",sources,lines=lines.Select(l=>new{l.ArticleId,l.ArticleCode,l.Description,l.Barcode,l.Lot,l.Color,l.StockUnit,l.WholesaleUnit,l.RetailUnit,l.WholesaleFactor,l.RetailFactor,l.StockBaseFactor,l.WholesaleBaseFactor,l.RetailBaseFactor,l.BaseSnapshotQuantity,l.SnapshotQuantity,l.AverageCost,l.LastCost,l.SellingPrice,l.ValuationPrice,l.HasValuationPrice,l.TracksStock})});
     internal static decimal CloudStock(InventoryLine line,InventoryCountingUnit unit)
     {
-        var factor=unit==InventoryCountingUnit.Wholesale?line.WholesaleBaseFactor:unit==InventoryCountingUnit.Retail?line.RetailBaseFactor:line.StockBaseFactor;
-        var factor1=unit==InventoryCountingUnit.Wholesale?line.WholesaleFactor:unit==InventoryCountingUnit.Retail?line.RetailFactor:1;
+        var baseFactor=unit==InventoryCountingUnit.Wholesale?line.WholesaleBaseFactor:unit==InventoryCountingUnit.Retail?line.RetailBaseFactor:line.StockBaseFactor;
+        var unitFactor=unit==InventoryCountingUnit.Wholesale?line.WholesaleFactor:unit==InventoryCountingUnit.Retail?line.RetailFactor:1;
         // Expected stock in the counting unit prefers the base quantity. For example, base 24 with
         // factor 12 gives 2.
-        return decimal.Round(line.BaseSnapshotQuantity is not null && factor is > 0 ? line.BaseSnapshotQuantity.Value/factor.Value : line.SnapshotQuantity/factor1,10,MidpointRounding.AwayFromZero);
+        return decimal.Round(line.BaseSnapshotQuantity is not null && baseFactor is > 0 ? line.BaseSnapshotQuantity.Value/baseFactor.Value : line.SnapshotQuantity/unitFactor,10,MidpointRounding.AwayFromZero);
     }
     internal static DateTime SnapshotTime(DateTime value)
     {

@@ -212,15 +212,15 @@ public sealed partial class MySqlAccountingService : IAccountingService
     {
         CommandDefinition Command(string sql, object args) => new(sql, args, tx, cancellationToken: token);
         public Task<int> ExecuteAsync(string sql, object args) => db.ExecuteAsync(Command(sql, args));
-        public Task<T?> FirstAsync<T>(string sql, object args) => db.QuerySingleOrDefaultAsync<T>(Command(sql, args));
+        public Task<T?> SingleOrDefaultAsync<T>(string sql, object args) => db.QuerySingleOrDefaultAsync<T>(Command(sql, args));
         Task<IEnumerable<T>> RowsAsync<T>(string sql, object args) => db.QueryAsync<T>(Command(sql, args));
         static DateTime SqlDate(DateOnly date) => date.ToDateTime(TimeOnly.MinValue);
         public async Task<CurrencyRow> CurrencyAsync()
         {
             // A company-specific book row wins over the currency of the company unit.
-            var book = await FirstAsync<CurrencyRow>("SELECT currency Currency,currency_decimals Decimals FROM zenvitor_accounting_book WHERE company_id=@company", new { company });
+            var book = await SingleOrDefaultAsync<CurrencyRow>("SELECT currency Currency,currency_decimals Decimals FROM zenvitor_accounting_book WHERE company_id=@company", new { company });
             if (book is not null) return book;
-            var row = await FirstAsync<CurrencyRow>("SELECT UPPER(TRIM(u.MOEDA_CODIGO)) Currency,CAST(m.Decimais AS SIGNED) Decimals\nFROM unidades u JOIN moedas m ON m.CODIGO=u.MOEDA_CODIGO WHERE u.ID=@company", new { company });
+            var row = await SingleOrDefaultAsync<CurrencyRow>("SELECT UPPER(TRIM(u.MOEDA_CODIGO)) Currency,CAST(m.Decimais AS SIGNED) Decimals\nFROM unidades u JOIN moedas m ON m.CODIGO=u.MOEDA_CODIGO WHERE u.ID=@company", new { company });
             // The codes AKZ and KZ are stored as AOA.
             if (row?.Currency is "AKZ" or "KZ") row.Currency = "AOA";
             // The fallback currency must be three ASCII letters with 0 to 4 decimals.

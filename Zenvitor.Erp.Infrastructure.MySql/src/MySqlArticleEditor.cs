@@ -361,8 +361,8 @@ public sealed partial class MySqlArticleEditor : IArticleEditor
             var changed=new Dictionary<string,object?>();
             // In each tuple the second item is the requested price and the third the stored one. A
             // new row has no stored row, so all three requested prices are validated and written.
-            foreach(var(name,oldValue,newValue)in new[]{("PVP_UNBase",price.Price1,old?.Price1),("PVP_UNCompra",price.Price2,old?.Price2),("PVP_UNVenda",price.Price3,old?.Price3)})
-            {if(old!=null&&oldValue==newValue)continue;if(ValidateStorage(metadata[$"produtos_precos.{name}"],oldValue,name)is string error)return error;changed[name]=oldValue;}
+            foreach(var(name,requested,stored)in new[]{("PVP_UNBase",price.Price1,old?.Price1),("PVP_UNCompra",price.Price2,old?.Price2),("PVP_UNVenda",price.Price3,old?.Price3)})
+            {if(old!=null&&requested==stored)continue;if(ValidateStorage(metadata[$"produtos_precos.{name}"],requested,name)is string error)return error;changed[name]=requested;}
             if(price.RowId is null)
             {
                 // The form omits the legacy numeric table key; MySQL allocates it.

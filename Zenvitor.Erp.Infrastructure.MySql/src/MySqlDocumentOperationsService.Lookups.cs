@@ -81,7 +81,7 @@ public sealed partial class MySqlDocumentOperationsService:IDocumentOperationsSe
     }
     public async Task<IReadOnlyList<DocumentEntityOption>> SearchEntitiesAsync(string? search,CancellationToken cancellationToken=default)
     {
-        Search(search);
+        ValidateSearch(search);
         await using var cn=await _factory.OpenConnectionAsync(cancellationToken);
         // The query lists only active customers with an id above zero and a non-blank name.
         // CondPag and ModoPag become ids only when they are purely numeric with up to 2 and 5
@@ -100,7 +100,7 @@ public sealed partial class MySqlDocumentOperationsService:IDocumentOperationsSe
         =>SearchArticlesAsync(search,warehouseId,priceTier,null,false,cancellationToken);
     public async Task<IReadOnlyList<DocumentArticleOption>> SearchArticlesAsync(string? search,int? warehouseId,int priceTier,int? priceListId,bool pricesIncludeTax,CancellationToken cancellationToken=default)
     {
-        Search(search);
+        ValidateSearch(search);
         // This accepts 0 to 6, but Articles maps 0 to 1 and rejects 4 to 6, so only 0 to 3 return
         // rows; 4 to 6 fail only after the connection is open and the price context has been
         // resolved.
@@ -139,7 +139,7 @@ public sealed partial class MySqlDocumentOperationsService:IDocumentOperationsSe
         var id=await cn.ExecuteScalarAsync<int?>(new CommandDefinition("SELECT OrigemStock FROM sub_unidades WHERE ID=@id;",new{id=warehouse},tx,cancellationToken:ct));
         // Null, zero and negative OrigemStock values all count as unconfigured; the warehouse id
         // is never used as the list instead.
-        return id is > 0?new((int?)id,""):new(null,"O armazém não tem uma origem de preços válida (OrigemStock). Confirme esta configuração no Administrador; não foi usado o ID do armazém como preço alternativo.");
+        return id is > 0?new(id,""):new(null,"O armazém não tem uma origem de preços válida (OrigemStock). Confirme esta configuração no Administrador; não foi usado o ID do armazém como preço alternativo.");
     }
     private static async Task<IReadOnlyList<DocumentArticleOption>> Articles(DbConnection cn,DbTransaction? tx,string? search,int? warehouse,int tier,CancellationToken ct,string color="",string lot="",int? priceList=null,bool pricesIncludeTax=false)
     {
@@ -169,7 +169,7 @@ public sealed partial class MySqlDocumentOperationsService:IDocumentOperationsSe
     }
     public async Task<IReadOnlyList<DocumentDraftListItem>> GetDraftsAsync(string? search,CancellationToken cancellationToken=default)
     {
-        Search(search);
+        ValidateSearch(search);
         await using var cn=await _factory.OpenConnectionAsync(cancellationToken);
         await using var tx=await cn.BeginTransactionAsync(IsolationLevel.RepeatableRead,cancellationToken);
         var visibleTypeIds=await ReadVisibleDocumentTypesAsync(cn,tx,cancellationToken);

@@ -7,7 +7,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
  /// and the checked multiply cannot overflow. A null date on either side skips the range check.
  /// </summary>
  public async Task<DocumentPage> SearchDocumentsAsync(DocumentSearchFilter filter,CancellationToken cancellationToken=default)
- { ArgumentNullException.ThrowIfNull(filter); Search(filter.Search); if(filter.Page<0 || filter.Page>1000000 || filter.PageSize is <1 or>200 || filter.DateFrom>filter.DateTo) throw new ArgumentException("Intervalo ou página inválidos.");
+ { ArgumentNullException.ThrowIfNull(filter); ValidateSearch(filter.Search); if(filter.Page<0 || filter.Page>1000000 || filter.PageSize is <1 or>200 || filter.DateFrom>filter.DateTo) throw new ArgumentException("Intervalo ou página inválidos.");
    var parts=CatalogParts(filter);
    // When neither source is requested, the method returns an empty page without opening a
    // connection.
@@ -49,7 +49,7 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
    return new DocumentListItem(keys[index],row.Date,row.TypeCode,row.TypeName,row.Number??"",row.EntityName,row.EntityTaxId,row.CurrencyCode,row.Total,row.State){
     CommercialEntityName=row.CommercialEntityName,Origins=origins[keys[index]].ToArray(),
     IsCancelledByCreditNote=row.Storage==0&&creditNoted.Contains(row.Id),
-    IsElectronicInvoice=status.Item3,AgtState=status.Item1,AgtMessage=status.Item2};}).ToArray(),total,filter.Page,filter.PageSize); }
+    IsElectronicInvoice=status.ElectronicInvoice,AgtState=status.State,AgtMessage=status.Message};}).ToArray(),total,filter.Page,filter.PageSize); }
  /// <summary>
  /// The catalogue's sources for a filter: recorded documents, drafts, both or neither.
  /// </summary>
@@ -86,7 +86,7 @@ FROM zenvitor_document_drafts d LEFT JOIN facturas_tipo t ON t.ID=d.document_typ
  /// types as SearchDocumentsAsync, by type and currency; the page is ignored.
  /// </summary>
  public async Task<DocumentCatalogSummary> GetCatalogSummaryAsync(DocumentSearchFilter filter,CancellationToken cancellationToken=default)
- { ArgumentNullException.ThrowIfNull(filter); Search(filter.Search); if(filter.DateFrom>filter.DateTo) throw new ArgumentException("Intervalo inválido.");
+ { ArgumentNullException.ThrowIfNull(filter); ValidateSearch(filter.Search); if(filter.DateFrom>filter.DateTo) throw new ArgumentException("Intervalo inválido.");
    var parts=CatalogParts(filter);
    if(parts.Count==0) return new(Array.Empty<DocumentCatalogSummaryRow>(),0);
    var source="("+string.Join(" UNION ALL ",parts)+") documents";
@@ -151,5 +151,5 @@ LEFT JOIN sub_unidades source ON source.ID=origins.Id ORDER BY Name,origins.Id;"
  /// <summary>
  /// A null search is rejected, while an empty search is allowed.
  /// </summary>
- private static void Search(string search){ if(search is null || search.Length>150) throw new ArgumentException("A pesquisa admite até 150 caracteres."); }
+ private static void ValidateSearch(string search){ if(search is null || search.Length>150) throw new ArgumentException("A pesquisa admite até 150 caracteres."); }
 }

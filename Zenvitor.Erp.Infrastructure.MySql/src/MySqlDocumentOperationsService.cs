@@ -255,7 +255,6 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
                 id => id,
                 _ => ((DocumentAgtState?)
                         DocumentAgtState.Unavailable,
-                        (string)
                         "A ligação não disponibiliza os campos de sincronização do documento.",
                     false));
         }
@@ -279,22 +278,22 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
 
         // The response text is used only for electronic documents. Otherwise it is empty, so state
         // 1 gives Synchronized and any other state gives a null state and null message.
-        var p = electronic
+        var response = electronic
             ? row.Response ?? ""
             : "";
         // Splits at the first colon. For example " I : NIF inválido " gives decision "I" and text
         // "NIF inválido". Only exact "V" or "I" are recognised; anything else gives Pending with a
         // null message.
-        var colon = p.IndexOf(':');
+        var colon = response.IndexOf(':');
         if (colon < 0)
             return row.SyncState == 1
                 ? (DocumentAgtState.Synchronized,
                     "Documento sincronizado.")
                 : default;
 
-        var decision = p[..colon].Trim();
-        var text = p[(colon + 1)..].Trim();
-        var (state, message) = decision switch
+        var decision = response[..colon].Trim();
+        var text = response[(colon + 1)..].Trim();
+        return decision switch
         {
             "V" => (DocumentAgtState.Validated,
                 string.IsNullOrEmpty(text)
@@ -306,7 +305,6 @@ public sealed partial class MySqlDocumentOperationsService : IDocumentOperations
                     : text),
             _ => (DocumentAgtState.Pending, null),
         };
-        return (state, message);
     }
 
     private static DocumentHeader WithCommercial(

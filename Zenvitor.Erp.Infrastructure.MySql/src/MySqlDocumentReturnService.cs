@@ -176,10 +176,10 @@ public sealed partial class MySqlDocumentReturnService : IDocumentReturnService
         // hyphenated "D" form, so only the draft built from the proposal can be created.
         if(draft.Id==0&&!string.Equals(draft.OperationId.ToString("D"),row.DraftOperationId,StringComparison.Ordinal))throw new ArgumentException("Crie a nota de crédito a partir da proposta para preservar as reservas e impedir duplicações.");
         var expected=JsonSerializer.Deserialize<DocumentDraft>(row.DraftJson,Json)??throw new ArgumentException("O snapshot da devolução está incompleto.");
-        var documentType=expected.Lines.Select(l=>l.ReturnSourceDocumentId).Distinct().SingleOrDefault();
+        var sourceDocumentId=expected.Lines.Select(l=>l.ReturnSourceDocumentId).Distinct().SingleOrDefault();
         // The permission is checked against the source document's current type. An empty login
         // skips the login comparison inside Permission.
-        if(actorId is not > 0||documentType is not > 0||!await Permission(cn,tx,actorId.Value,"",await CurrentType(cn,tx,documentType.Value,cancellationToken),cancellationToken))throw new ArgumentException("O perfil actual não tem permissão para gerir devoluções deste tipo de documento.");
+        if(actorId is not > 0||sourceDocumentId is not > 0||!await Permission(cn,tx,actorId.Value,"",await CurrentType(cn,tx,sourceDocumentId.Value,cancellationToken),cancellationToken))throw new ArgumentException("O perfil actual não tem permissão para gerir devoluções deste tipo de documento.");
         // Both sides pass through Canonical and a JSON round-trip, so the comparison ignores the
         // fields Canonical resets and any property order.
         using var left=JsonDocument.Parse(JsonSerializer.Serialize(Canonical(expected),Json));using var right=JsonDocument.Parse(JsonSerializer.Serialize(Canonical(draft),Json));

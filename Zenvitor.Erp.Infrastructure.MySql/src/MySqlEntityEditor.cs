@@ -39,7 +39,7 @@ FROM pagamentos_modo WHERE ID>=0 AND TRIM(COALESCE(TIPO,''))<>'' ORDER BY TIPO,I
 """;
         using var reader = await connection.QueryMultipleAsync(new CommandDefinition(
             sql, transaction: transaction, cancellationToken: cancellationToken));
-        var catalogs = new EntityEditCatalogs {
+        return new EntityEditCatalogs {
             Countries = (await reader.ReadAsync<EntityCatalogOption>()).AsList(),
             Provinces = (await reader.ReadAsync<EntityCatalogOption>()).AsList(),
             Localities = (await reader.ReadAsync<EntityCatalogOption>()).AsList(),
@@ -51,7 +51,6 @@ FROM pagamentos_modo WHERE ID>=0 AND TRIM(COALESCE(TIPO,''))<>'' ORDER BY TIPO,I
                 new(2, "2", "PVP 2", null), new(3, "3", "PVP 3", null),
             ],
         };
-        return catalogs;
     }
 
     internal static async Task<EntityEditValues?> ReadValuesAsync(

@@ -50,41 +50,41 @@ public sealed partial class MySqlHumanResourcesService
                     _ => null
                 },
                 StringComparer.OrdinalIgnoreCase);
-            var row_data = new LegacyRow(raw);
+            var archivedContract = new LegacyRow(raw);
             // A zero idFuncionario or id in the archive counts as not filled in. A non-zero value
             // must match the sheet row. The sheet must always name a positive employee.
             if (row.LegacyEmployeeId is { } sheetEmployeeId and > 0
-                && row_data.Int("idFuncionario") is var contractEmployeeId
+                && archivedContract.Int("idFuncionario") is var contractEmployeeId
                 && (contractEmployeeId == 0 || contractEmployeeId == sheetEmployeeId)
-                && row_data.Int("id") is var legacyContractId
+                && archivedContract.Int("id") is var legacyContractId
                 && (legacyContractId == 0 || legacyContractId == row.SourceId))
             {
                 var period = new HrEmploymentHistoryPeriod(
                     row.SourceId,
-                    LaborStart(row_data),
-                    row_data.Day("DataFim"),
-                    row_data.Day("DataDemissao"),
+                    LaborStart(archivedContract),
+                    archivedContract.Day("DataFim"),
+                    archivedContract.Day("DataDemissao"),
                     false,
                     "VB6")
                 {
-                    RawStart = row_data.Raw("DataInicio"),
-                    RawHiring = row_data.Raw("DataContratacao"),
-                    RawEnd = row_data.Raw("DataFim"),
-                    RawTermination = row_data.Raw("DataDemissao"),
-                    HasInvalidDates = row_data.HasInvalidDate("DataInicio")
-                        || row_data.Raw("DataInicio").Length == 0 && row_data.HasInvalidDate("DataContratacao")
-                        || row_data.HasInvalidDate("DataFim")
-                        || row_data.HasInvalidDate("DataDemissao"),
-                    ChangedAt = LaborChangedAt(row_data.Raw("DataAlteracao")),
-                    WeekdayHours = row_data.OptionalValue("HorasDia"),
-                    SaturdayHours = row_data.OptionalValue("HorasSabado"),
-                    SundayHours = row_data.OptionalValue("HorasDomingo")
+                    RawStart = archivedContract.Raw("DataInicio"),
+                    RawHiring = archivedContract.Raw("DataContratacao"),
+                    RawEnd = archivedContract.Raw("DataFim"),
+                    RawTermination = archivedContract.Raw("DataDemissao"),
+                    HasInvalidDates = archivedContract.HasInvalidDate("DataInicio")
+                        || archivedContract.Raw("DataInicio").Length == 0 && archivedContract.HasInvalidDate("DataContratacao")
+                        || archivedContract.HasInvalidDate("DataFim")
+                        || archivedContract.HasInvalidDate("DataDemissao"),
+                    ChangedAt = LaborChangedAt(archivedContract.Raw("DataAlteracao")),
+                    WeekdayHours = archivedContract.OptionalValue("HorasDia"),
+                    SaturdayHours = archivedContract.OptionalValue("HorasSabado"),
+                    SundayHours = archivedContract.OptionalValue("HorasDomingo")
                 };
 
                 return new LaborContractSnapshot(
                     row.SourceId,
                     sheetEmployeeId,
-                    Positive(row_data.Int("idTipoContrato")),
+                    Positive(archivedContract.Int("idTipoContrato")),
                     period);
             }
         }

@@ -19,7 +19,7 @@ public sealed partial class MySqlHumanResourcesService : IHumanResourcesService
         // No eligible employees means no queries and zero counts.
         if (eligible.Count == 0) return new([], [], issues, 0, 0, 0);
         int[] ids = eligible.Keys.ToArray();
-        var ldt = await LegacyRows(db, tx, """
+        var contractRows = await LegacyRows(db, tx, """
 SELECT c.id,c.idFuncionario,c.idTipoContrato,CAST(c.DataInicio AS CHAR) DataInicio,
     CAST(c.DataContratacao AS CHAR) DataContratacao,CAST(c.DataFim AS CHAR) DataFim,
     CAST(c.DataDemissao AS CHAR) DataDemissao,CAST(c.DataAlteracao AS CHAR) DataAlteracao,
@@ -29,7 +29,7 @@ LEFT JOIN rhcontratos t ON t.id=c.idTipoContrato
 WHERE c.id>0 AND c.idFuncionario IN @ids ORDER BY c.idFuncionario,c.id
 """, token, new { ids });
         List<LaborContractSnapshot> contracts = [];
-        foreach (var group in ldt.GroupBy(row => row.Int("idFuncionario")))
+        foreach (var group in contractRows.GroupBy(row => row.Int("idFuncionario")))
         {
             LegacyRow[] rows = group.ToArray();
             int actual = rows.Select(row => row.Int("idContratoActual")).FirstOrDefault();

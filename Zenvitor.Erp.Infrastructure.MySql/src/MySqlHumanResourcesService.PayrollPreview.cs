@@ -31,7 +31,7 @@ SELECT id AS Id,period_month AS Month,CAST(status AS SIGNED) AS Status,data AS D
 FROM zenvitor_hr_periods WHERE status=1 AND period_month BETWEEN @first AND @month ORDER BY id
 """, new { first = SqlDate(new DateOnly(month.Year, 1, 1)), month = SqlDate(month) }, token);
         var priorRuns = periods.Where(row => row.Month.Year == month.Year).SelectMany(row =>
-                 (JsonSerializer.Deserialize<HrPayslip[]>(row.Data, Json) ?? Array.Empty<HrPayslip>()).Select(slip => new HrPriorRun((HrRunKind)(int)row.Kind, DateOnly.FromDateTime(row.Month), slip)))
+                 (JsonSerializer.Deserialize<HrPayslip[]>(row.Data, Json) ?? Array.Empty<HrPayslip>()).Select(slip => new HrPriorRun((HrRunKind)row.Kind, DateOnly.FromDateTime(row.Month), slip)))
              .ToLookup(item => item.Slip.EmployeeId);
         var attendances = (await Load<HrAttendance>(db, tx, null, month, monthEnd, token)).ToLookup(item => item.EmployeeId);
         var vacations = (await Load<HrVacation>(db, tx, null, month, monthEnd, token)).ToLookup(item => item.EmployeeId);
@@ -93,7 +93,7 @@ SELECT COUNT(*) FROM rhprocessamentos WHERE Anulado=0 AND
                     var commissionEnd = contract.EffectiveEnd is { } contractEnd && contractEnd < monthEnd ? contractEnd : monthEnd;
                     var selectedRows = await Commissions(db, tx, employee.SellerId.Value, commissionStart, commissionEnd.AddDays(1), token);
                     Require(selectedRows.All(item => string.Equals(item.Currency, contract.Currency, StringComparison.OrdinalIgnoreCase)), "Há vendas em moeda diferente do contrato. Confira os objectivos e a moeda do processamento.");
-                    Require(selectedRows.All(item => { var v = item.Percent; return v > 0 && v <= 100; }), "Há um objectivo de vendedor com taxa de comissão inválida.");
+                    Require(selectedRows.All(item => item.Percent is > 0 and <= 100), "Há um objectivo de vendedor com taxa de comissão inválida.");
                     commissions.AddRange(selectedRows.Select(item => item with { ContractId = contract.Id }));
                 }
                 var legacyPayroll = employee.LegacyId is { } legacyRunKey && recordedRuns?.GetValueOrDefault(legacyRunKey) is { } legacyRun ? legacyRun : null;

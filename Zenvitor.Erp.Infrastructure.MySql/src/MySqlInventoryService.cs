@@ -295,12 +295,12 @@ FROM sub_unidades s JOIN unidades u ON u.ID=s.UNIDADE_ID WHERE s.ID=@id AND s.UN
         var detail = await GetAsync(id, cancellationToken);
         if (detail is null) return null;
         var counted = detail.Lines.Where(l => l.IsCounted && l.Difference != 0).ToArray();
-        // These checks guarantee that cut only receives lines with non-null Difference and
+        // These checks guarantee that ToAdjustmentLine only receives lines with non-null Difference and
         // DifferenceValue.
         if (counted.Any(l => !l.HasValuationPrice)) throw new InventoryRuleException("Não é possível valorizar os acertos: há linhas sem preço de valorização no snapshot.");
         if (counted.Any(l => !l.TracksStock)) throw new InventoryRuleException("Há artigos sem controlo de stock; reveja o âmbito antes de preparar acertos.");
         return new InventoryAdjustmentPreview(id, detail.Header.Code, detail.Header.WarehouseId, detail.Header.Warehouse, detail.Currency, detail.Header.RowVersion,
-            counted.Where(l => l.Difference > 0).Select(cut).ToArray(), counted.Where(l => l.Difference < 0).Select(cut).ToArray(),
+            counted.Where(l => l.Difference > 0).Select(ToAdjustmentLine).ToArray(), counted.Where(l => l.Difference < 0).Select(ToAdjustmentLine).ToArray(),
             detail.PositiveDocumentTypeId, detail.NegativeDocumentTypeId, detail.SnapshotSha256,
             "Pré-visualização de acertos. Não emite documentos nem altera stock.");
     }
@@ -489,9 +489,9 @@ ORDER BY p.CODIGO,COALESCE(k.lot,''),COALESCE(k.color,''),p.ID LIMIT @maximum
             warehouse = warehouse.Id,
             priceOrigin = warehouse.PriceOriginId, at,
             includeDiscontinued = p.IncludeDiscontinued, stockOnly = p.StockArticlesOnly, family = p.FamilyId, subfamily = p.SubfamilyId, category = p.CategoryId, articleType = p.ArticleTypeId,
-            filterIds = p.ArticleIds.Count > 0, ids = p.ArticleIds.Count == 0 ? new[] { -1 } : p.ArticleIds.ToArray(), document = p.SourceDocumentId, stockFilter = (int)p.StockFilter, maximum = 20_001
+            filterIds = p.ArticleIds.Count > 0, ids = p.ArticleIds.Count == 0 ? new[] { -1 } : p.ArticleIds.ToArray(), document = p.SourceDocumentId, stockFilter = (int)p.StockFilter, maximum = InventoryPolicy.MaximumLines + 1
         }, tx, token))).AsList();
-        if (rows.Count > 20_000) throw new InventoryRuleException("O inventário ultrapassa 20.000 linhas. Restrinja os filtros ou separe a preparação.");
+        if (rows.Count > InventoryPolicy.MaximumLines) throw new InventoryRuleException("O inventário ultrapassa 20.000 linhas. Restrinja os filtros ou separe a preparação.");
         // SKU keys are compared case-insensitively and joined with a NUL separator so code, lot
         // and colour cannot run together. Any duplicate rejects the whole preparation.
         if (rows.GroupBy(r => r.ArticleCode + "\0" + r.Lot + "\0" + r.Color, StringComparer.OrdinalIgnoreCase).Any(static g => g.Count() > 1))
@@ -521,7 +521,7 @@ ORDER BY p.CODIGO,COALESCE(k.lot,''),COALESCE(k.color,''),p.ID LIMIT @maximum
             // here.
             if (row.WholesaleFactor <= 0 || row.RetailFactor <= 0 || row.WholesaleFactor > 9999999999.99999999m || row.RetailFactor > 9999999999.99999999m)
                 throw new InventoryRuleException("Um artigo tem factores de unidade inválidos. Corrija a ficha antes de preparar o inventário.");
-            if (Math.Abs(row.SnapshotQuantity) > 9999999999.99999999m)
+            if (Math.Abs(row.SnapshotQuantity) > InventoryPolicy.MaximumQuantity)
                 throw new InventoryRuleException("Um stock excede a precisão permitida no snapshot.");
             // Over-long texts reject the preparation instead of being truncated.
             foreach ((var text, var limit) in new[] { (row.ArticleCode, 100), (row.Description, 255), (row.Barcode, 150), (row.Lot, 150), (row.Color, 150), (row.StockUnit, 80), (row.WholesaleUnit, 80), (row.RetailUnit, 80) })
@@ -552,7 +552,7 @@ ORDER BY p.CODIGO,COALESCE(k.lot,''),COALESCE(k.color,''),p.ID LIMIT @maximum
     /// Quantity and value are made absolute because the direction is carried by the list the line
     /// is placed in.
     /// </summary>
-    internal static InventoryAdjustmentLine cut(InventoryLine l) => new(l.Id,l.ArticleId,l.ArticleCode,l.Description,l.Lot,l.Color,l.StockUnit,Math.Abs(l.Difference!.Value),l.ValuationPrice,Math.Abs(l.DifferenceValue!.Value));
+    internal static InventoryAdjustmentLine ToAdjustmentLine(InventoryLine l) => new(l.Id,l.ArticleId,l.ArticleCode,l.Description,l.Lot,l.Color,l.StockUnit,Math.Abs(l.Difference!.Value),l.ValuationPrice,Math.Abs(l.DifferenceValue!.Value));
     internal sealed class Header
     {
         public long Id { get; set; } public int CompanyUnitId { get; set; } public string CompanyTaxId { get; set; } = ""; public string Currency { get; set; } = "";

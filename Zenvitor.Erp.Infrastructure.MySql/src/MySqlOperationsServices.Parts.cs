@@ -28,12 +28,12 @@ Require((await Load<HrContract>(db,tx,point.EmployeeId,point.Date,point.Date,tok
 Require(!(await Load<HrVacation>(db,tx,point.EmployeeId,point.Date,point.Date,token)).Any(item=>item.Status==HrVacationStatus.Approved),"Há férias aprovadas nesta data.");
 // Loads the day before and after because overnight shifts can reach into a neighbouring date.
 var neighbouring=await Load<HrAttendance>(db,tx,point.EmployeeId,point.Date.AddDays(-1),point.Date.AddDays(1),token);
-Require(!neighbouring.Any(item=>((HrRecord)item).Id!=((HrRecord)point).Id&&!item.Cancelled&&item.Date==point.Date),"Já existe um ponto deste funcionário neste dia.");
+Require(!neighbouring.Any(item=>item.Id!=point.Id&&!item.Cancelled&&item.Date==point.Date),"Já existe um ponto deste funcionário neste dia.");
 if(point.Status!=HrAttendanceKind.Presence)return;
 var interval=Shift(point);
 // Only entries on other dates are compared. Strict comparisons let one shift end exactly when the
 // next starts.
-Require(!neighbouring.Where(item=>((HrRecord)item).Id!=((HrRecord)point).Id&&!item.Cancelled&&item.Status==HrAttendanceKind.Presence&&item.Date!=point.Date).Select(Shift)
+Require(!neighbouring.Where(item=>item.Id!=point.Id&&!item.Cancelled&&item.Status==HrAttendanceKind.Presence&&item.Date!=point.Date).Select(Shift)
 .Any(other=>interval.Start<other.End&&interval.End>other.Start),"O turno cruza outro registo de ponto do mesmo funcionário.");
 }
 /// <summary>

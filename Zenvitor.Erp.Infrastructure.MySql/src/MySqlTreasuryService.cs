@@ -527,19 +527,19 @@ WHERE p.kind=@kind AND p.reference=@reference
                 posting.RubricId, posting.CostCenterId, null, posting.ExchangeRate, token);
             // The base currency comes from the operator's sub-unit. A blank code becomes null, and
             // RateToBase then uses a rate of 1.
-            var base_ = await Scalar<string?>(db, tx,
+            var baseCurrency = await Scalar<string?>(db, tx,
                 @"SELECT NULLIF(TRIM(s.MOEDA_CODIGO),'') FROM utilizador u JOIN sub_unidades s ON s.ID=u.SUBUNIDADE_ID WHERE u.ID=@Id",
                 new { actor.Id }, token);
             // Without a sub-unit base currency, an exchange treats its source currency as base.
             // RateToBase then returns 1, the base amount equals the posted amount, and only the
             // destination line carries a conversion rate.
-            if (exchange && string.IsNullOrWhiteSpace(base_)) base_ = source!.Currency;
+            if (exchange && string.IsNullOrWhiteSpace(baseCurrency)) baseCurrency = source!.Currency;
             // When the exchange lands in the base currency, the posted rate fixes the base value
             // directly instead of the configured average rates.
-            var destinationIsBase = exchange && Currency(destination!.Currency) == Currency(base_!);
+            var destinationIsBase = exchange && Currency(destination!.Currency) == Currency(baseCurrency!);
             var baseRate = destinationIsBase
                 ? decimal.Round(destinationAmount / posting.Amount, 8, MidpointRounding.AwayFromZero)
-                : await RateToBase(db, tx, (source ?? destination!).Currency, base_, token);
+                : await RateToBase(db, tx, (source ?? destination!).Currency, baseCurrency, token);
             // An 8-decimal rate can round to zero for very small ratios, and zero would break the
             // 1/@BaseRate written into contas_movimentos.
             Require(baseRate > 0, "A taxa de conversão é demasiado pequena para o lançamento.");
