@@ -178,14 +178,14 @@ internal static class PermissionCatalog
                 // separate nodes.
                 var typeLocation = familyLocation.Append("DocTipo;" + code + ";" + key,
                     text(row, "DESCRICAO") + " [" + label + "]", nextOrder++);
-                var prefix2 = "DocTipo;" + code + ";";
+                var typeKeyPrefix = "DocTipo;" + code + ";";
                 // The keys look like "DocTipo;FT;view;DocVendas". This returns 17, the number of
                 // document actions, so the subgroup nodes take orders from 17 on and sort after
                 // the actions.
-                int nextPermissionOrder = AddActions(entries, prefix2, ";" + key, DocumentActions, name, typeLocation);
+                int nextPermissionOrder = AddActions(entries, typeKeyPrefix, ";" + key, DocumentActions, name, typeLocation);
                 foreach (var group in DocumentSubgroups)
                 {
-                    AddActions(entries, prefix2, ";" + key, group.Actions, name,
+                    AddActions(entries, typeKeyPrefix, ";" + key, group.Actions, name,
                         typeLocation.Append(group.Key, group.Name, nextPermissionOrder++));
                 }
             }
@@ -263,20 +263,20 @@ internal static class PermissionCatalog
         // When no CODIGO is longer than one character but some CHAVE is, the columns are read
         // shifted by one place: CHAVE is the code, NOME the key, DESCRICAO the name and MODULO the
         // stored module.
-        bool producerText = !rows.Any(r => text(r, "CODIGO").Length > 1)
+        bool columnsShifted = !rows.Any(r => text(r, "CODIGO").Length > 1)
             && rows.Any(r => text(r, "CHAVE").Length > 1);
         var result = new Dictionary<string, NavigatorNode>(StringComparer.OrdinalIgnoreCase);
         foreach (var row in rows)
         {
-            string code = text(row, producerText ? "CHAVE" : "CODIGO");
-            string key = text(row, producerText ? "NOME" : "CHAVE");
+            string code = text(row, columnsShifted ? "CHAVE" : "CODIGO");
+            string key = text(row, columnsShifted ? "NOME" : "CHAVE");
             if (code.Length is < 1 or > 6 || key.Length == 0) continue;
-            string description = text(row, producerText ? "DESCRICAO" : "NOME");
+            string description = text(row, columnsShifted ? "DESCRICAO" : "NOME");
             // The first row for a key wins, in CODIGO,CHAVE order. Order is the insertion index,
             // so node orders run from 0 to Count-1. Other groups use navigator.Count + n so they
             // sort after every node.
             result.TryAdd(key, new(key, code, description.Length == 0 ? key : description,
-                text(row, "PAI"), text(row, "MODULO"), text(row, producerText ? "MODULO" : "PAI"), result.Count));
+                text(row, "PAI"), text(row, "MODULO"), text(row, columnsShifted ? "MODULO" : "PAI"), result.Count));
         }
 
         return result;

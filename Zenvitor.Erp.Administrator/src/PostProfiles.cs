@@ -40,8 +40,7 @@ internal static class PostProfiles
       CertificateAuthorityFile: target.CertificateAuthorityFile)));
     // The test passes only if the account can list login choices through the logical service, not
     // just open a connection.
-    var operators = await logical.ListLoginChoicesAsync();
-    return operators.Count;
+    return (await logical.ListLoginChoicesAsync()).Count;
   }
 
   /// <summary>
@@ -87,7 +86,7 @@ internal static class PostProfiles
     var match = companies.SingleOrDefault(item => SameDatabase(item.Profile, candidate));
     // "current" is a reserved id and is never kept. Any other id of the matching entry is reused
     // so the entry keeps its identity.
-    var original = match is not null && match.Id != "current"
+    var entryId = match is not null && match.Id != "current"
       ? match.Id
       : Guid.NewGuid().ToString("N");
     // Every entry for the same host, port, database and user is dropped, so repeated saves leave
@@ -99,7 +98,7 @@ internal static class PostProfiles
       // The old "current" entry stays in the list under a fresh id, freeing "current".
       companies[currentIndex] = companies[currentIndex] with { Id = Guid.NewGuid().ToString("N") };
     }
-    companies.Add(new(original, candidate));
+    companies.Add(new(entryId, candidate));
 
     // The default switches to the candidate only when there is none yet, when asked, or when it
     // already points to the same database.

@@ -57,8 +57,8 @@ internal sealed class InstalledProduct
       if (Slug == "zenvitor-erp-web-sync")
       {
         var tray = ProductUpdates.FileVersion(Path.Combine(Directory, "Sync", "Zenvitor.SyncAgent.Tray.exe"));
-        if (ProductUpdates.ParseVersion(Slug, tray) is { } traySafety
-          && traySafety < ProductUpdates.ParseVersion(Slug, version))
+        if (ProductUpdates.ParseVersion(Slug, tray) is { } trayVersion
+          && trayVersion < ProductUpdates.ParseVersion(Slug, version))
         {
           return tray;
         }

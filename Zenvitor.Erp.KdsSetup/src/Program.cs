@@ -127,7 +127,7 @@ internal static partial class Program
             // Exactly one KDS_CONFIG row is required. Zero rows or more than one are rejected.
             if ((bool)records.EOF)
                 throw new InvalidOperationException("A configuração CompanyID não existe na base KDS.");
-            var count = ReadField(records, "CompanyID");
+            var storedCompanyId = ReadField(records, "CompanyID");
             records.MoveNext();
             if (!(bool)records.EOF)
                 throw new InvalidOperationException("A base KDS contém mais de uma configuração de empresa.");
@@ -138,7 +138,7 @@ internal static partial class Program
                 // literal.
                 opened.Execute("UPDATE KDS_CONFIG SET CompanyID='" + company.Replace("'", "''") + "', UpdatedAt=Now()");
             }
-            else if (!count.Equals(company, StringComparison.OrdinalIgnoreCase))
+            else if (!storedCompanyId.Equals(company, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidOperationException("O CompanyID da base KDS existente é diferente do indicado. A base foi preservada.");
             }

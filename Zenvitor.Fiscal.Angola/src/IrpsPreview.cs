@@ -69,7 +69,7 @@ public static class IrpsPreview
             {
                 // SmallBusiness tests the gross turnover, not the 30% base. A value equal to the
                 // threshold still counts as exempt.
-                var exemption = kind == IrpsCase.MonthlyEmployment ? 150_000m : kind == IrpsCase.SmallBusiness ? AnnualSmallBusinessTurnover : 1_800_000m;
+                var exemption = kind == IrpsCase.MonthlyEmployment ? MonthlyExemption : kind == IrpsCase.SmallBusiness ? AnnualSmallBusinessTurnover : AnnualExemption;
                 return amount <= exemption
                     ? new IrpsEstimate(incomeBase, 0, "Abrangido pelo limiar de isenção da apresentação.")
                     : new IrpsEstimate(incomeBase, null, "Acima do limiar. O imposto depende da tabela e do enquadramento aplicáveis.");

@@ -279,7 +279,7 @@ internal static class Program
                             for (var row = 0; row < chunk.GetLength(1); row++)
                             {
                                 var cells = new AccessCell[
-                                    Convert.ToInt32(columns.Count)
+                                    columns.Count
                                 ];
                                 // Cells follow the recordset field order, which is the same order
                                 // used to build columns.

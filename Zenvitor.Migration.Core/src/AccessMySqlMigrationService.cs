@@ -94,7 +94,7 @@ public sealed class AccessMySqlMigrationService
         foreach (var source in manifest.Tables)
         {
             progress?.Report(new("validate", "A validar " + source.Name + "…", tables.Count, manifest.Tables.Count));
-            var issues = diagnostics.Count;
+            var diagnosticsBefore = diagnostics.Count;
             var target = schema?.Tables.FirstOrDefault(t => !MigrationMetadata.IsLedger(t) && t.Name.Equals(source.Name, StringComparison.OrdinalIgnoreCase));
             var columns = new List<TargetColumn>();
             var seen = new HashSet<(int, string)>();
@@ -117,7 +117,7 @@ public sealed class AccessMySqlMigrationService
                     await using var c = new MySqlCommand("SELECT COUNT(*) FROM " + MigrationMetadata.Q(target.Name), cn);
                     if (Convert.ToInt64(await c.ExecuteScalarAsync(token)) > 0) diagnostics.Add(new("TARGET_TABLE_NOT_EMPTY", MigrationSeverity.Error, "A tabela de destino já contém registos.", source.Name));
                 }
-                var check = target is not null && diagnostics.Count == issues;
+                var check = target is not null && diagnostics.Count == diagnosticsBefore;
                 var (_, money) = Summarize(source, Rows(RowsPath(export, source), source).Select(cells =>
                 {
                     for (var i = 0; check && i < cells.Length; i++)
@@ -130,8 +130,8 @@ public sealed class AccessMySqlMigrationService
                 totals.AddRange(money.Select(m => new MigrationFinancialTotal(source.Name, m.Key, m.Value.ToString())));
             }
             catch (MigrationValidationException ex) { diagnostics.Add(new(ex.Code, MigrationSeverity.Error, ex.Message, source.Name)); }
-            if (target is not null && diagnostics.Count == issues) mappings.Add(new(source, target, columns, RowsPath(export, source)));
-            tables.Add(new(source.Name, source.RowCount, target?.Name ?? "", target is null ? "Sem destino" : diagnostics.Count == issues ? "Pronta" : "Bloqueada"));
+            if (target is not null && diagnostics.Count == diagnosticsBefore) mappings.Add(new(source, target, columns, RowsPath(export, source)));
+            tables.Add(new(source.Name, source.RowCount, target?.Name ?? "", target is null ? "Sem destino" : diagnostics.Count == diagnosticsBefore ? "Pronta" : "Bloqueada"));
         }
         var canMigrate = schema is not null && manifest.Tables.Count > 0 && diagnostics.All(d => d.Severity != MigrationSeverity.Error);
         if (canMigrate) _prepared[runId] = (schema!.Hash, mappings);

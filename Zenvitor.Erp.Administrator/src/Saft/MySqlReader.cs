@@ -72,8 +72,8 @@ internal static class MySqlReader
         // A read-only repeatable-read transaction makes both queries see the same snapshot.
         await using var transaction = await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, true);
         var companies = Read(connection, transaction, "SELECT ID,NOME,NIF FROM unidades ORDER BY NOME,ID");
-        var units = Read(connection, transaction, "SELECT ID,UNIDADE_ID,NOME FROM sub_unidades WHERE UNIDADE_ID IS NOT NULL ORDER BY NOME,ID");
-        return (companies, units);
+        var warehouses = Read(connection, transaction, "SELECT ID,UNIDADE_ID,NOME FROM sub_unidades WHERE UNIDADE_ID IS NOT NULL ORDER BY NOME,ID");
+        return (companies, warehouses);
     }
 
     internal static async Task<Snapshot> LoadAsync(OperatorAdministration session, Options options)

@@ -82,12 +82,12 @@ public sealed partial class AdministratorMySqlStarter : IAdministratorMySqlStart
         await gate.WaitAsync(gateCancellation.Token).ConfigureAwait(false);
         try
         {
-            var ready = await _host.ProbeAsync(host, port, gateCancellation.Token).ConfigureAwait(false);
-            if (ready.IsReady)
+            var probe = await _host.ProbeAsync(host, port, gateCancellation.Token).ConfigureAwait(false);
+            if (probe.IsReady)
             {
                 return AdministratorMySqlStartResult.Ready();
             }
-            if (ready.OutcomeKind != AdministratorMySqlProbeOutcomeKind.Transient)
+            if (probe.OutcomeKind != AdministratorMySqlProbeOutcomeKind.Transient)
             {
                 return AdministratorMySqlStartResult.Fail(
                     AdministratorMySqlStartReasonCode.StartupProbeFailed,
@@ -121,8 +121,7 @@ public sealed partial class AdministratorMySqlStarter : IAdministratorMySqlStart
                     "MySQL could not be started locally; keep the ERP offline for administrator follow-up.");
             }
 
-            var ready2 = await WaitForReadyAsync(host, port, gateCancellation.Token).ConfigureAwait(false);
-            return ready2
+            return await WaitForReadyAsync(host, port, gateCancellation.Token).ConfigureAwait(false)
                 ? AdministratorMySqlStartResult.Ready()
                 : AdministratorMySqlStartResult.Fail(
                     AdministratorMySqlStartReasonCode.StartupTimedOut,

@@ -2,7 +2,7 @@
 namespace Zenvitor.Erp.Application.Operations;
 
 /// <summary>
-/// A-OPS-DEL-001-A.2 — Resultado de uma operação de entrega local.
+/// Resultado de uma operação de entrega local.
 /// </summary>
 public sealed record DocumentDeliveryResult(
     DocumentDeliveryStatus Status,
@@ -11,7 +11,7 @@ public sealed record DocumentDeliveryResult(
     long? RowVersion = null);
 
 /// <summary>
-/// A-OPS-DEL-001-C.2 — Destinatário de localização (armazém) normalizado.
+/// Destinatário de localização (armazém) normalizado.
 /// </summary>
 public sealed record DocumentDeliveryRecipient(
     DeliveryRecipientRole Role,
@@ -21,14 +21,14 @@ public sealed record DocumentDeliveryRecipient(
     string Phone = "");
 
 /// <summary>
-/// A-OPS-DEL-001-C.2 — Catálogos para o ecrã de entrega.
+/// Catálogos para o ecrã de entrega.
 /// </summary>
 public sealed record DocumentDeliveryCatalogs(
     IReadOnlyList<EntityCatalogOption> Warehouses,
     IReadOnlyList<DocumentDeliveryRecipient> Recipients);
 
 /// <summary>
-/// A-OPS-DEL-001-C.2 — Linha da grelha líquida de entregas do MOD.
+/// Linha da grelha líquida de entregas do MOD.
 /// Separa explicitamente quantidade do documento (nível da caixa) e quantidade base
 /// (nível de armazenamento: QUANT × QuantCaixa).
 /// </summary>

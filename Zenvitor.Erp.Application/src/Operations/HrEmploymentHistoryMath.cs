@@ -13,7 +13,7 @@ public static class HrEmploymentHistoryMath
     public static HrEmploymentHistoryResult Calculate(long employeeId, int legacyEmployeeId, DateOnly asOf, IReadOnlyList<HrEmploymentHistoryPeriod> source, IReadOnlyList<string>? warnings = null, IReadOnlyList<HrEmploymentAbsence>? absences = null)
     {
         var actualWarnings = new List<string>(warnings ?? []);
-        var excluded = new List<HrEmploymentHistoryPeriod>();
+        var periods = new List<HrEmploymentHistoryPeriod>();
         var intervals = new List<HrEmploymentInterval>();
         // Rows are records, so two versions with identical values would compare equal; reference
         // equality keeps each version distinct so only the unselected ones are marked.
@@ -49,7 +49,7 @@ public static class HrEmploymentHistoryMath
 
             if (reason.Length > 0)
             {
-                excluded.Add(row with { IsIncluded = false, Message = reason });
+                periods.Add(row with { IsIncluded = false, Message = reason });
                 // Replaced, voided and future rows are expected exclusions and raise no
                 // per-contract warning.
                 if (!replaced.Contains(row) && !row.IsVoided && !(row.Start > asOf)) actualWarnings.Add($"Contrato VB6 #{row.LegacyContractId}: {reason}");
@@ -64,7 +64,7 @@ public static class HrEmploymentHistoryMath
             intervals.Add(new(row.Start!.Value, effectiveEnd));
             // Every source row lands in this list, included or not; hour conversion later reads
             // IsIncluded from it.
-            excluded.Add(row with { IsIncluded = true, Message = "Incluído nos dias de vínculo acumulados." });
+            periods.Add(row with { IsIncluded = true, Message = "Incluído nos dias de vínculo acumulados." });
         }
 
         // Merge only overlap or the immediately following day. Continue from
@@ -77,8 +77,8 @@ public static class HrEmploymentHistoryMath
             else if (current.End > merged[^1].End) merged[^1] = merged[^1] with { End = current.End };
         }
 
-        var calculatedAbsences = CalculateAbsences(absences ?? [], asOf, excluded, merged, actualWarnings);
-        return new(employeeId, legacyEmployeeId, asOf, excluded, merged, [.. actualWarnings.Distinct(StringComparer.Ordinal)])
+        var calculatedAbsences = CalculateAbsences(absences ?? [], asOf, periods, merged, actualWarnings);
+        return new(employeeId, legacyEmployeeId, asOf, periods, merged, [.. actualWarnings.Distinct(StringComparer.Ordinal)])
         {
             Absences = calculatedAbsences
         };
@@ -86,7 +86,7 @@ public static class HrEmploymentHistoryMath
 
     private static IReadOnlyList<HrEmploymentAbsence> CalculateAbsences(IReadOnlyList<HrEmploymentAbsence> source, DateOnly asOf, IReadOnlyList<HrEmploymentHistoryPeriod> periods, IReadOnlyList<HrEmploymentInterval> intervals, List<string> warnings)
     {
-        var conflicted = new List<HrEmploymentAbsence>();
+        var outcomes = new List<HrEmploymentAbsence>();
         var deductedByDate = new Dictionary<DateOnly, decimal>();
         var comparable = new List<HrEmploymentAbsence>();
         // Copies of one absence are keyed by trimmed, case-insensitive source and id. Identical
@@ -98,7 +98,7 @@ public static class HrEmploymentHistoryMath
             {
                 var conflictMessage = "Existem versões divergentes da mesma ausência; o desconto fica por rever.";
                 warnings.Add($"{first.Source} #{first.SourceId}: {conflictMessage}");
-                conflicted.Add(first with { IsIncluded = false, DeductedDays = 0, Message = conflictMessage });
+                outcomes.Add(first with { IsIncluded = false, DeductedDays = 0, Message = conflictMessage });
             }
             else comparable.Add(first);
         }
@@ -147,7 +147,7 @@ public static class HrEmploymentHistoryMath
             // warning.
             if (status is not null)
             {
-                conflicted.Add(absence with { IsIncluded = false, DeductedDays = 0, Message = status });
+                outcomes.Add(absence with { IsIncluded = false, DeductedDays = 0, Message = status });
                 // Inconclusive records must never be silent in a salary calculation.
                 if (absence.IsUnjustified && !(absence.Date > asOf) && (!absence.Date.HasValue || intervals.Any(period => period.Start <= absence.Date && period.End >= absence.Date))) warnings.Add($"{absence.Source} #{absence.SourceId}: {status}");
                 continue;
@@ -161,12 +161,12 @@ public static class HrEmploymentHistoryMath
             deductedByDate[date] = deductedByDate.GetValueOrDefault(date) + deductibleDays;
             var repeated = days > availableDeduction;
             if (repeated) warnings.Add($"As faltas de {date:dd/MM/yyyy} foram somadas e limitadas a um dia de vínculo, sem duplicar a mesma data.");
-            conflicted.Add(absence with { IsIncluded = deductibleDays > 0, DeductedDays = deductibleDays, Message = repeated ? "Desconto limitado ao saldo de um dia na mesma data." : "Falta injustificada descontada nos dias de vínculo." });
+            outcomes.Add(absence with { IsIncluded = deductibleDays > 0, DeductedDays = deductibleDays, Message = repeated ? "Desconto limitado ao saldo de um dia na mesma data." : "Falta injustificada descontada nos dias de vínculo." });
         }
 
         // The result holds every absence outcome, deducted or not, in the same order used for
         // deduction.
-        return conflicted.OrderBy(item => item.Date).ThenBy(item => item.Source, StringComparer.Ordinal).ThenBy(item => item.SourceId).ToArray();
+        return outcomes.OrderBy(item => item.Date).ThenBy(item => item.Source, StringComparer.Ordinal).ThenBy(item => item.SourceId).ToArray();
     }
 
     /// <summary>

@@ -182,19 +182,19 @@ public static class PayrollCalculation
 
             if (includesBaseSalary)
             {
-                var securityContractDays = Days(start, end).Sum(day => ScheduledHours(contract, day, input.Holidays));
+                var scheduledHours = Days(start, end).Sum(day => ScheduledHours(contract, day, input.Holidays));
                 // In weekly runs, full attendance yields 1/run.Weeks of the monthly salary. For
                 // example, a 4-week run pays 0.25, scaled down by the unpaid hours in the week.
-                var companySecurityShare = weekly && securityContractDays > 0
-                    ? ((measured.ScheduledHours - measured.UnpaidHours) / securityContractDays) / run.Weeks
+                var salaryShare = weekly && scheduledHours > 0
+                    ? ((measured.ScheduledHours - measured.UnpaidHours) / scheduledHours) / run.Weeks
                     : attendanceShare;
                 // This applies only when a single segment spans the whole period. For example, 22
                 // process days at 8 h with 16 unpaid hours gives 1 − 16/176 ≈ 0.909, and the
                 // result is never below zero.
                 if (!weekly && contract.LegacyProcessDays is > 0 && contractStart == start && contractEnd == end)
-                    companySecurityShare = Math.Max(0m,
+                    salaryShare = Math.Max(0m,
                         1m - measured.UnpaidHours / (contract.LegacyProcessDays.Value * Math.Max(1m, contract.WeekdayHours)));
-                entries.Add((BaseSalary, companySecurityShare, Money(contract.MonthlySalary * companySecurityShare)));
+                entries.Add((BaseSalary, salaryShare, Money(contract.MonthlySalary * salaryShare)));
             }
             if (includesBaseSalary && measured.OvertimeHours > 0)
             {
@@ -284,12 +284,12 @@ public static class PayrollCalculation
             consumedAdjustments.Add(change.Id);
         }
 
-        var exemptionIds = entries.Where(entry => entry.rubric.Kind == HrRubricKind.Exemption)
+        var exemptions = entries.Where(entry => entry.rubric.Kind == HrRubricKind.Exemption)
             .Select(entry => entry.rubric).ToArray();
         // A single exemption rubric anywhere on the slip removes the IRT or INSS base from every
         // line.
-        var irtExempt = exemptionIds.Any(item => item.AppliesIrt);
-        var inssExempt = exemptionIds.Any(item => item.AppliesInss);
+        var irtExempt = exemptions.Any(item => item.AppliesIrt);
+        var inssExempt = exemptions.Any(item => item.AppliesInss);
         var lines = new List<HrPayrollLine>();
         // A rubric added with different tax overrides stays on separate lines.
         foreach (var group in entries.GroupBy(entry => (entry.rubric.Id, entry.rubric.AppliesIrt,
@@ -298,11 +298,11 @@ public static class PayrollCalculation
             var rubric = group.First().rubric;
             // BaseSalary is matched by reference; it is the static instance, not an entry from the
             // rubric table.
-            if (rubric == BaseSalary && exemptionIds.Any(item => item.ExemptsSalary)) continue;
-            var irtBase = group.Sum(entry => entry.amount);
-            lines.Add(new HrPayrollLine(rubric.Code, rubric.Name, group.Sum(entry => entry.quantity), irtBase,
-                rubric.AppliesIrt && !irtExempt ? Math.Max(0, irtBase - rubric.IrtExemption) : 0m,
-                rubric.AppliesInss && !inssExempt ? Math.Max(0, irtBase) : 0m));
+            if (rubric == BaseSalary && exemptions.Any(item => item.ExemptsSalary)) continue;
+            var amount = group.Sum(entry => entry.amount);
+            lines.Add(new HrPayrollLine(rubric.Code, rubric.Name, group.Sum(entry => entry.quantity), amount,
+                rubric.AppliesIrt && !irtExempt ? Math.Max(0, amount - rubric.IrtExemption) : 0m,
+                rubric.AppliesInss && !inssExempt ? Math.Max(0, amount) : 0m));
         }
         var earnings = lines.Where(line => line.Amount >= 0).Sum(line => line.Amount);
         var otherDeductions = -lines.Where(line => line.Amount < 0).Sum(line => line.Amount);
@@ -471,7 +471,7 @@ public static class PayrollCalculation
         var monthsWorked = Math.Max(0, (referenceDate.Year - employed.Year) * 12 + referenceDate.Month - employed.Month + 1);
         // This holds a month count: months since hire when hired this year, otherwise the month
         // number. For example, a March hire in September gives 7, and an earlier hire gives 9.
-        var monthlySalary = referenceDate.Year == employed.Year ? monthsWorked : referenceDate.Month;
+        var monthCount = referenceDate.Year == employed.Year ? monthsWorked : referenceDate.Month;
         var processDays = contract.LegacyProcessDays ?? 22;
         decimal result = operand switch
         {
@@ -484,8 +484,8 @@ public static class PayrollCalculation
             -10 => input.Employee.BirthDate is { } birth ? referenceDate.Year - birth.Year : 0,
             -11 => monthsWorked / 12,
             -12 => monthsWorked,
-            -13 => monthlySalary,
-            -14 => monthlySalary * processDays,
+            -13 => monthCount,
+            -14 => monthCount * processDays,
             -15 => input.History.Sum(item => item.AbsentDays),
             -16 => BusinessDays(new DateOnly(referenceDate.Year, 1, 1), new DateOnly(referenceDate.Year, 12, 31)),
             -17 => BusinessDays(run.Month, MonthEnd(run.Month)),

@@ -294,12 +294,11 @@ public static class PayrollFormulaComposition
 				results.Add(new HrFormulaStepResult(index + 1, current, operand, null, error, false));
 			}
 		}
-		var outcome = new HrFormulaEvaluationResult(initial, results.AsReadOnly())
+		return new HrFormulaEvaluationResult(initial, results.AsReadOnly())
 		{
 			Result = error.Length != 0 ? null : current.Value,
 			Error = error
 		};
-		return outcome;
 	}
 
 	private static HrFormulaEvaluationResult WithTotal(HrFormulaEvaluationResult result, decimal? quantity, decimal? factor)

@@ -124,7 +124,7 @@ public static class PurchasePlanner
 			// Only positive net values enter, so the total is never zero.
 			var currencyTotal = currencyGroup.Sum(row => row.NetValue!.Value);
 			decimal cumulative = 0;
-			foreach (var articleGroup in currencyGroup
+			foreach (var equalValueRows in currencyGroup
 				.GroupBy(row => row.NetValue!.Value)
 				.OrderByDescending(group => group.Key))
 			{
@@ -136,19 +136,19 @@ public static class PurchasePlanner
 					: share < 0.95m
 						? PurchaseAbcClass.B
 						: PurchaseAbcClass.C;
-				foreach (var row in articleGroup
+				foreach (var row in equalValueRows
 					.OrderBy(row => included[row.ArticleId].Code, StringComparer.OrdinalIgnoreCase)
 					.ThenBy(row => row.ArticleId))
 				{
 					var item = included[row.ArticleId];
-					cumulative += articleGroup.Key;
+					cumulative += equalValueRows.Key;
 					abcItems.Add(new PurchaseAbcItem(
 						item.ArticleId,
 						item.Code,
 						item.Description,
 						currencyGroup.Key,
-						articleGroup.Key,
-						articleGroup.Key / currencyTotal,
+						equalValueRows.Key,
+						equalValueRows.Key / currencyTotal,
 						cumulative / currencyTotal,
 						abcClass));
 				}

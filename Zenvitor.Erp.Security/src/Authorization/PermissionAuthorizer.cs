@@ -17,8 +17,6 @@ public sealed class PermissionAuthorizer : IPermissionAuthorizer
         // always already completed.
         cancellationToken.ThrowIfCancellationRequested();
 
-        var allowed = context.HasPermission(permissionCode);
-
-        return ValueTask.FromResult(allowed);
+        return ValueTask.FromResult(context.HasPermission(permissionCode));
     }
 }
