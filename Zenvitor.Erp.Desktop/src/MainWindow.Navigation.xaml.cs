@@ -335,7 +335,6 @@ public partial class MainWindow : Window
         // Document lists keep their selection in DocumentMaster, not in ViewModel.Selected.
         var selected = ViewModel.IsDocumentList ? DocumentMaster.SelectedRow : ViewModel.Selected;
         if (selected is null || ViewModel.IsBusy || ViewModel.Reader is null) return;
-        var contextVersion = ViewModel.ContextVersion;
         // A mouse event only opens a record when it started inside a DataGridRow, so a
         // double-click on a header or an empty area does not open the previously selected row.
         // Other event types skip this check.

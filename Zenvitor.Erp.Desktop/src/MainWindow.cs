@@ -116,13 +116,11 @@ public partial class MainWindow : Window
             }
             view.InvoiceRequested += async invoiceNumber =>
             {
-                IDocumentOperationsService documents = _operatorConnection.Documents;
-                await OpenDocumentEditorAsync(documents, DocumentKey.Legacy(invoiceNumber));
+                await OpenDocumentEditorAsync(_operatorConnection.Documents, DocumentKey.Legacy(invoiceNumber));
             };
             view.ReceptionDraftRequested += async key =>
             {
-                IDocumentOperationsService documents = _operatorConnection.Documents;
-                await OpenDocumentEditorAsync(documents, DocumentKey.Draft(key));
+                await OpenDocumentEditorAsync(_operatorConnection.Documents, DocumentKey.Draft(key));
             };
             await ViewModel.OpenDetailTabAsync(target, "Hotelaria", "Hotel", view,
                 () => version == ViewModel.ContextVersion && !view.IsSaving,

@@ -51,8 +51,7 @@ internal sealed class LocalMigrationServer
             }
         }
 
-        var text = await File.ReadAllTextAsync(instance);
-        using var document = JsonDocument.Parse(text);
+        using var document = JsonDocument.Parse(await File.ReadAllTextAsync(instance));
         var data = document.RootElement;
         // GetProperty throws when a key is missing. Only a finished, non-test install at this
         // exact root and version is accepted.

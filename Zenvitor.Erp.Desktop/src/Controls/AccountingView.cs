@@ -1062,7 +1062,7 @@ internal sealed class AccountingView : System.Windows.Controls.UserControl
             // checks 200 < 250, so "Seguinte" stays enabled. On page 2 it checks 300 < 250 and
             // becomes disabled. The product is computed as long so a large page number cannot
             // overflow.
-            _historyNext.IsEnabled = (_historyPage + 1) * 100L < page.Total;
+            _historyNext.IsEnabled = (_historyPage + 1L) * AccountingHistoryFilter.PageSize < page.Total;
             _historyInfo.Text = page.Total == 0 ? "Sem documentos deste tipo no período."
                 : $"{page.Total:N0} documentos · página {_historyPage + 1} · valores por moeda";
         }

@@ -94,17 +94,17 @@ public sealed partial class DocumentDetailView
                 };
             }
             UpdateCommercialProvenance();
-            ((ComboBox)_combos["Type"]).ItemsSource = EditorDocumentTypes();
-            ((ComboBox)_combos["WarehouseId"]).ItemsSource = _catalogs.Warehouses;
-            ((ComboBox)_combos["PriceListId"]).ItemsSource = AvailablePriceLists();
-            ((ComboBox)_combos["CurrencyCode"]).ItemsSource = _catalogs.Currencies;
-            ((ComboBox)_combos["CurrencyCode"]).DisplayMemberPath = "Code";
-            ((ComboBox)_combos["PaymentTermsId"]).ItemsSource = _catalogs.PaymentTerms;
-            ((ComboBox)_combos["PaymentMethodId"]).ItemsSource = _catalogs.PaymentMethods;
-            ((ComboBox)_combos["ProjectId"]).ItemsSource = _catalogs.Projects;
-            ((ComboBox)_combos["SalespersonId"]).ItemsSource = _catalogs.Salespeople;
-            ((ComboBox)_combos["AssetId"]).ItemsSource = _catalogs.Assets;
-            ((ComboBox)_combos["PriceTier"]).ItemsSource = PriceTierOptions(_header.PriceTier);
+            _combos["Type"].ItemsSource = EditorDocumentTypes();
+            _combos["WarehouseId"].ItemsSource = _catalogs.Warehouses;
+            _combos["PriceListId"].ItemsSource = AvailablePriceLists();
+            _combos["CurrencyCode"].ItemsSource = _catalogs.Currencies;
+            _combos["CurrencyCode"].DisplayMemberPath = "Code";
+            _combos["PaymentTermsId"].ItemsSource = _catalogs.PaymentTerms;
+            _combos["PaymentMethodId"].ItemsSource = _catalogs.PaymentMethods;
+            _combos["ProjectId"].ItemsSource = _catalogs.Projects;
+            _combos["SalespersonId"].ItemsSource = _catalogs.Salespeople;
+            _combos["AssetId"].ItemsSource = _catalogs.Assets;
+            _combos["PriceTier"].ItemsSource = PriceTierOptions(_header.PriceTier);
             // Each dictionary key must name a DocumentHeader property; an unknown key or a null
             // value leaves the box empty.
             foreach (var pair in _text)
@@ -112,10 +112,10 @@ public sealed partial class DocumentDetailView
                 var value = typeof(DocumentHeader).GetProperty(pair.Key)?.GetValue(_header);
                 pair.Value.Text = value is null ? "" : Convert.ToString(value, OperationsUi.Culture) ?? "";
             }
-            ((Selector)_combos["Type"]).SelectedValue = _header.DocumentTypeId;
+            _combos["Type"].SelectedValue = _header.DocumentTypeId;
             // "Type" is skipped here because its value was set just above from DocumentTypeId.
             foreach (var pair in _combos.Where(p => p.Key != "Type"))
-                ((Selector)pair.Value).SelectedValue =
+                pair.Value.SelectedValue =
                     typeof(DocumentHeader).GetProperty(pair.Key)?.GetValue(_header);
             foreach (var pair in _dates)
                 pair.Value.SelectedDate = typeof(DocumentHeader).GetProperty(pair.Key)

@@ -16,8 +16,8 @@ internal sealed record DocumentPrintTemplate(string Id, string Name)
     /// </summary>
     public static IReadOnlyList<DocumentPrintTemplate> Standard { get; } =
     [
-        WebBase(new DocumentPrintTemplate("a4", "Documento A4")),
-        WebBase(new DocumentPrintTemplate("a5", "Documento A5") { Paper = DocumentPaper.A5, MarginMm = 9 }),
+        WithDefaultDesign(new DocumentPrintTemplate("a4", "Documento A4")),
+        WithDefaultDesign(new DocumentPrintTemplate("a5", "Documento A5") { Paper = DocumentPaper.A5, MarginMm = 9 }),
         new DocumentPrintTemplate("roll58", "Talão 58 mm") { Paper = DocumentPaper.Roll58, LengthMm = 200, MarginMm = 2, FontPoints = 8, Monochrome = true },
         new DocumentPrintTemplate("roll72", "Talão 72 mm") { Paper = DocumentPaper.Roll72, LengthMm = 200, MarginMm = 3, FontPoints = 8, Monochrome = true },
         new DocumentPrintTemplate("roll80", "Talão 80 mm") { Paper = DocumentPaper.Roll80, LengthMm = 200, MarginMm = 3, FontPoints = 8, Monochrome = true }
@@ -76,7 +76,7 @@ internal sealed record DocumentPrintTemplate(string Id, string Name)
     /// The Design is built from the template before it is attached, so CreateDefault sees a model
     /// whose Design is null.
     /// </summary>
-    private static DocumentPrintTemplate WebBase(DocumentPrintTemplate model) =>
+    private static DocumentPrintTemplate WithDefaultDesign(DocumentPrintTemplate model) =>
         model with { Design = DocumentPrintDesign.CreateDefault(model) };
 
     public void Validate()

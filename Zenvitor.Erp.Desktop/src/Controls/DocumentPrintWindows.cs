@@ -34,7 +34,7 @@ internal static class DocumentPrintWindows
 
     public static FrameworkElement Field(string label, Control input)
     {
-        var field = (FrameworkElement)OperationsUi.Field(label, input);
+        var field = OperationsUi.Field(label, input);
         field.Margin = new Thickness(0, 10, 0, 0);
         AutomationProperties.SetName(input, label);
         return field;

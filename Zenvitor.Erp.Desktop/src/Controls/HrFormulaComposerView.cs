@@ -416,9 +416,9 @@ public sealed class HrFormulaComposerView : UserControl
         // VALOR from the samples is passed as the alternative chain start. If the own-value box
         // holds unparseable text, it is dropped, so a typing error never silently falls back to
         // VALOR. A blank box still allows it.
-        decimal? preview = samples.TryGetValue("VALOR", out decimal sampleInitial) ? sampleInitial : null;
-        if (!string.IsNullOrWhiteSpace(_initial.Text) && valor is null) preview = null;
-        var evaluated = PayrollFormulaComposition.PreviewRubric(ForSimulation(steps, valor), _catalog, preview, samples, quantity, factor);
+        decimal? valueSample = samples.TryGetValue("VALOR", out decimal sampleInitial) ? sampleInitial : null;
+        if (!string.IsNullOrWhiteSpace(_initial.Text) && valor is null) valueSample = null;
+        var evaluated = PayrollFormulaComposition.PreviewRubric(ForSimulation(steps, valor), _catalog, valueSample, samples, quantity, factor);
         var displayedSteps = new List<HrFormulaStepResult>();
         for (int i = 0; i < _rows.Count; i++)
         {
@@ -442,19 +442,18 @@ public sealed class HrFormulaComposerView : UserControl
         // An evaluator error takes precedence over the local capture error.
         string message = evaluated.Error.Length > 0 ? evaluated.Error : localError ?? "";
         // Invalid supporting samples or quantity/factor never manufacture a misleading total.
-        var preview2 = new HrFormulaEvaluationResult(evaluated.InitialValue, displayedSteps) {
+        LastPreview = new HrFormulaEvaluationResult(evaluated.InitialValue, displayedSteps) {
             Result = calculated ? evaluated.Result : null, Error = message, References = evaluated.References,
             Quantity = evaluated.Quantity, Factor = evaluated.Factor, Total = calculated && errors.Count == 0 ? evaluated.Total : null,
             RoundedTotal = calculated && errors.Count == 0 ? evaluated.RoundedTotal : null,
             TotalError = errors.Count > 0 ? string.Join(" ", errors) : evaluated.TotalError
         };
-        LastPreview = preview2;
         _initialResult.Text = Format(evaluated.InitialValue);
         _unitResult.Text = calculated ? Format(evaluated.Result) : "—";
         _totalResult.Text = calculated && errors.Count == 0 ? Format(evaluated.RoundedTotal) : "—";
         _unitResult.ToolTip = calculated ? evaluated.Result?.ToString("G29", OperationsUi.Culture) : message;
         // The tooltip carries the unrounded total, while the block shows the rounded one.
-        _totalResult.ToolTip = LastPreview.Total is { } total2 ? "Total antes do arredondamento: " + total2.ToString("G29", OperationsUi.Culture) : (message.Length > 0 ? message : LastPreview.TotalError);
+        _totalResult.ToolTip = LastPreview.Total is { } unroundedTotal ? "Total antes do arredondamento: " + unroundedTotal.ToString("G29", OperationsUi.Culture) : (message.Length > 0 ? message : LastPreview.TotalError);
         _referenceGrid.ItemsSource = evaluated.References;
         string computed = message.Length > 0 ? message : (errors.Count > 0 ? string.Join(" ", errors) : evaluated.TotalError);
         if (string.IsNullOrEmpty(computed)) computed = _rows.Count == 0 ? "Sem parcelas: mantém o valor unitário inicial; quantidade e factor só entram no total." : "Prévia calculada com as amostras indicadas. Os resultados são unitários até ao total final.";

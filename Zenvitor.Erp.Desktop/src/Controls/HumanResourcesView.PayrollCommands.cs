@@ -59,9 +59,9 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         Action(actions,"Pendências",state.ShowIssues,report.Issues.Count>0);
         NewWindow("Conferência da folha com o VB6",panel,980).ShowDialog();
     }
-    private async Task EditPaymentAsync(bool add)
+    private async Task EditPaymentAsync(bool reverse)
     {
-        if(await EditPaymentAsync(SelectedSlip(),add)) await LoadAsync();
+        if(await EditPaymentAsync(SelectedSlip(),reverse)) await LoadAsync();
     }
     private async Task VoidRunAsync()
     {

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Collections.Generic;
-using O=System.Windows.Controls;
 
 namespace Zenvitor.Erp.Desktop.Controls;
 
@@ -229,9 +228,9 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         // The tag is set only when the official table was read. Closing the form otherwise leaves
         // everything unchanged.
         if(form.Tag is not HrFiscalPolicy table)return;
-        var report=await _service.ImportFiscalPoliciesAsync((IReadOnlyList<HrFiscalPolicy>)new[]{table},false,_token);
+        var report=await _service.ImportFiscalPoliciesAsync([table],false,_token);
         if(!PreviewFiscalPolicies(report))return;
-        await _service.ImportFiscalPoliciesAsync((IReadOnlyList<HrFiscalPolicy>)new[]{table},true,_token);
+        await _service.ImportFiscalPoliciesAsync([table],true,_token);
         // The list is reloaded before the year is selected, so the imported year is already among
         // the choices.
         _draft=null;await reload();selectYear(year);

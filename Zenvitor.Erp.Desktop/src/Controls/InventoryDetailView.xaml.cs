@@ -715,18 +715,18 @@ public partial class InventoryDetailView : UserControl, IDisposable
     void UpdateState()
     {
         if (!_ready || _disposed) return;
-        // prepared is true while no inventory exists yet, that is while the preparation wizard is
+        // preparing is true while no inventory exists yet, that is while the preparation wizard is
         // active.
-        var prepared = InventoryId is null;
+        var preparing = InventoryId is null;
         var counting = _detail?.Header.State == InventoryState.Counting;
-        PreparationEditor.IsEnabled = PreparationFilters.IsEnabled = prepared && _service.CanEdit && !_busy;
-        PreparationFilters.Visibility = prepared ? Visibility.Visible : Visibility.Collapsed;
+        PreparationEditor.IsEnabled = PreparationFilters.IsEnabled = preparing && _service.CanEdit && !_busy;
+        PreparationFilters.Visibility = preparing ? Visibility.Visible : Visibility.Collapsed;
         CountTab.IsEnabled = CloudTab.IsEnabled = ResultsTab.IsEnabled = InventoryId is not null;
         CountRows.IsReadOnly = !_service.CanEdit || !counting || _busy;
-        SaveInventory.Content = prepared ? "Preparar inventário" : "Guardar contagens";
+        SaveInventory.Content = preparing ? "Preparar inventário" : "Guardar contagens";
         // During counting, Save is enabled only when something is unsaved. In preparation it stays
         // enabled, and ReadPreparation reports what is missing.
-        SaveInventory.IsEnabled = !_busy && _service.CanEdit && (prepared || counting && HasUnsavedChanges);
+        SaveInventory.IsEnabled = !_busy && _service.CanEdit && (preparing || counting && HasUnsavedChanges);
         CancelInventory.IsEnabled = !_busy && HasUnsavedChanges;
         ReloadInventory.IsEnabled = !_busy;
         PrintInventory.IsEnabled = !_busy && _detail is not null && !HasUnsavedChanges;

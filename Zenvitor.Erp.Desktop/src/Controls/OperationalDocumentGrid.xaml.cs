@@ -121,7 +121,7 @@ public partial class OperationalDocumentGrid : UserControl
                 var actual = OperationalDocumentData.Column(_projection, name);
                 if (actual is not null) groups.Add(new Choice(actual, name));
             }
-            if (hasDate) groups.Add(new Choice("__ZenvitorDocMonth", "Mês do documento"));
+            if (hasDate) groups.Add(new Choice(OperationalDocumentData.MonthKey, "Mês do documento"));
             GroupBy.ItemsSource = groups;
             GroupBy.SelectedItem = groups.FirstOrDefault(item => item.Value == previousGroup) ?? groups[0];
             var sort = new List<Choice>();
@@ -255,9 +255,9 @@ public partial class OperationalDocumentGrid : UserControl
         if (OperationalDocumentData.IsInternal(e.PropertyName)) { e.Cancel = true; return; }
         if (e.PropertyName.Equals("Data", StringComparison.OrdinalIgnoreCase) && e.Column is DataGridTextColumn date)
         {
-            // The column shows "__ZenvitorDocDate" instead of the raw value, and a null shows a
-            // dash.
-            date.Binding = new Binding("__ZenvitorDocDate") { StringFormat = "dd/MM/yyyy", ConverterCulture = Culture, TargetNullValue = "—" };
+            // The column shows OperationalDocumentData.DateKey instead of the raw value, and a null
+            // shows a dash.
+            date.Binding = new Binding(OperationalDocumentData.DateKey) { StringFormat = "dd/MM/yyyy", ConverterCulture = Culture, TargetNullValue = "—" };
             date.MinWidth = 115;
             return;
         }

@@ -48,7 +48,7 @@ internal sealed partial class TreasuryView
     }
 
     /// <summary>
-    /// Any kind other than ExpenseClass is named a cost centre.
+    /// Any kind other than Rubric is named a cost centre.
     /// </summary>
     private static string DimensionName(TreasuryDimensionKind kind)
         => kind == TreasuryDimensionKind.Rubric ? "Rubrica" : "Centro de custo";

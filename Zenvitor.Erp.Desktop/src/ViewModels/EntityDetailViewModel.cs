@@ -631,7 +631,7 @@ public sealed class EntityDetailViewModel : INotifyPropertyChanged
         _selectedTaxCountry = _originalTaxCountry;
         RefreshLocationOptions();
         // Only after the catalogs are loaded does a location warning replace the edit message.
-        if (_editCatalogsLoaded && LocationWarning() is { } ignore) _editMessage = ignore;
+        if (_editCatalogsLoaded && LocationWarning() is { } warning) _editMessage = warning;
     }
 
     private void RefreshLocationOptions()

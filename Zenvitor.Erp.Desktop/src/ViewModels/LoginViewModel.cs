@@ -130,10 +130,10 @@ public sealed class LoginViewModel : INotifyPropertyChanged, IDisposable
         {
             if (IsLoading) return "A carregar utilizadores…";
             if (_allUsers.Count == 0) return "Sem utilizadores disponíveis";
-            var visibility = Users.Count == _allUsers.Count
+            var countText = Users.Count == _allUsers.Count
                 ? $"{Users.Count} utilizadores disponíveis"
                 : $"{Users.Count} de {_allUsers.Count} utilizadores disponíveis";
-            return visibility + (_allUsers.Count >= 500 ? " · limite de 500" : "");
+            return countText + (_allUsers.Count >= 500 ? " · limite de 500" : "");
         }
     }
 

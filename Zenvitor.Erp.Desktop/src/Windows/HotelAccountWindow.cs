@@ -193,7 +193,7 @@ internal sealed class HotelAccountWindow : Window
                 var amount = _account.Tourism.Amount(pct);
                 var basis = _account.Tourism.Basis(pct);
                 summary.Text =
-                    $"{_account.Tourism.Nights} noite(s) · base {basis:N2} · CET {amount:N2} ({5m:0}%)";
+                    $"{_account.Tourism.Nights} noite(s) · base {basis:N2} · CET {amount:N2} ({HotelTourismPolicy.Rate:0}%)";
             }
             form.Submit(() =>
             {
