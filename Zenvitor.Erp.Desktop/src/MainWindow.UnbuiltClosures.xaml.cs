@@ -13,48 +13,48 @@ namespace Zenvitor.Erp.Desktop;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class bu
+    private sealed partial class OpenerScope
     {
         public async void OpenDocument(DocumentKey key)
         {
-            if (!bwu()) return;
-            var documents = bwt._operatorConnection?.Documents;
-            if (documents != null) await bwt.OpenDocumentEditorAsync(documents, key);
+            if (!IsCurrent()) return;
+            var documents = window._operatorConnection?.Documents;
+            if (documents != null) await window.OpenDocumentEditorAsync(documents, key);
         }
 
         public async void OpenInventory(long? id)
         {
-            if (!bwu()) return;
-            await bwt.OpenInventoryAsync(inventory, id);
+            if (!IsCurrent()) return;
+            await window.OpenInventoryAsync(inventory, id);
         }
 
         public async Task OpenLegacyDocumentAsync(int id)
         {
-            if (!bwu()) return;
-            var documents = bwt._operatorConnection?.Documents;
-            if (documents != null) await bwt.OpenDocumentEditorAsync(documents, DocumentKey.Legacy(id));
+            if (!IsCurrent()) return;
+            var documents = window._operatorConnection?.Documents;
+            if (documents != null) await window.OpenDocumentEditorAsync(documents, DocumentKey.Legacy(id));
         }
 
         public async void OpenSourceDocument(DocumentKey document)
         {
-            if (!bwu()) return;
-            var documents = bwt._operatorConnection?.Documents;
-            if (documents != null) await bwt.OpenDocumentEditorAsync(documents, document);
+            if (!IsCurrent()) return;
+            var documents = window._operatorConnection?.Documents;
+            if (documents != null) await window.OpenDocumentEditorAsync(documents, document);
         }
     }
     private sealed class AccountingScope
     {
         public int accountingContext;
         public AccountingView view;
-        public bu owner;
+        public OpenerScope owner;
 
         public async void OpenDocument(DocumentKey key)
         {
             // Ignores requests made after the context version has moved on from the one this scope
             // was created under.
-            if (accountingContext != owner.bwt.ViewModel.ContextVersion) return;
-            var documents = owner.bwt._operatorConnection?.Documents;
-            if (documents != null) await owner.bwt.OpenDocumentEditorAsync(documents, key);
+            if (accountingContext != owner.window.ViewModel.ContextVersion) return;
+            var documents = owner.window._operatorConnection?.Documents;
+            if (documents != null) await owner.window.OpenDocumentEditorAsync(documents, key);
         }
 
         public bool IsIdle() => !view.IsBusy;
@@ -68,29 +68,29 @@ public partial class MainWindow : Window
     private sealed class ExpensesScope
     {
         public ExpensesView view;
-        public bu owner;
+        public OpenerScope owner;
 
         public async void OpenCustomer(int id)
         {
-            var reader = owner.bwt.ViewModel.Reader;
-            if (!owner.bwu() || reader == null) return;
+            var reader = owner.window.ViewModel.Reader;
+            if (!owner.IsCurrent() || reader == null) return;
             var row = await reader.GetMasterRecordAsync(MasterKind.Customer, id);
             // After the await, the active company or reader may have changed. The row is opened
             // only against the same reader it was read from.
-            if (owner.bwu() && reader == owner.bwt.ViewModel.Reader && row != null)
-                await owner.bwt.OpenArticleAsync(reader, row, IsViewOpen);
+            if (owner.IsCurrent() && reader == owner.window.ViewModel.Reader && row != null)
+                await owner.window.OpenArticleAsync(reader, row, IsViewOpen);
         }
 
         public bool IsViewOpen()
         {
-            return owner.bwu() && owner.bwt.ViewModel.Tabs.Any(tab => tab.DetailContent == view);
+            return owner.IsCurrent() && owner.window.ViewModel.Tabs.Any(tab => tab.DetailContent == view);
         }
     }
     private sealed class HotelReceptionScope
     {
         public OperationalCompanyProfile company;
         public HotelOperationsView view;
-        public bu owner;
+        public OpenerScope owner;
 
         /// <summary>
         /// Issues the reception only if the bill still matches the reviewed preview. Any mismatch
@@ -100,8 +100,8 @@ public partial class MainWindow : Window
         {
             // The operator's hotel service must still be the one this scope captured. An
             // authenticated profile is also required because its Id is passed to the issuer.
-            if (!owner.bwu() || owner.bwt._operatorConnection?.Hotel != owner.hotel
-                || await owner.bwt._operatorConnection.Operators.GetProfileAsync(token) is not { } actor)
+            if (!owner.IsCurrent() || owner.window._operatorConnection?.Hotel != owner.hotel
+                || await owner.window._operatorConnection.Operators.GetProfileAsync(token) is not { } actor)
                 throw new HotelOperationException("Autentique o operador para emitir no VB6.");
             // Re-reads the preview instead of trusting the reviewed one, because the stay's bill
             // may have changed while the user was looking at it.
@@ -109,7 +109,7 @@ public partial class MainWindow : Window
             if (!current.CanPrepare || current.Snapshot != reviewed.Snapshot)
                 throw new HotelOperationException("A conta mudou. Volte a abrir o fecho e confira o total.");
             // Checked again because the awaits above leave time for the active company to change.
-            if (!owner.bwu()) throw new HotelOperationException("A empresa activa mudou.");
+            if (!owner.IsCurrent()) throw new HotelOperationException("A empresa activa mudou.");
             await new LegacyHotelReceptionIssuer(company.Profile).OpenAsync(current, actor.Id, token);
         }
 
@@ -201,7 +201,7 @@ public partial class MainWindow : Window
 
         public bool IsSourceTab(ShellTab tab) => tab.DetailContent == source;
     }
-    private sealed partial class cp
+    private sealed partial class ArticleMovementsScope
     {
         public int version;
         public MainWindow owner;
