@@ -22,7 +22,7 @@ public sealed partial class DocumentCatalogView : UserControl, IDisposable
     private readonly ComboBox _currency;
     private readonly ComboBox _warehouse;
     private readonly ComboBox _group;
-    private readonly CheckBox _issued = new() { Content = "Documentos históricos", IsChecked = true, Margin = new Thickness(0, 8, 18, 5) };
+    private readonly CheckBox _historical = new() { Content = "Documentos históricos", IsChecked = true, Margin = new Thickness(0, 8, 18, 5) };
     private readonly CheckBox _drafts = new() { Content = "Rascunhos", IsChecked = true, Margin = new Thickness(0, 8, 18, 5) };
     private readonly CheckBox _voided = new() { Content = "Incluir anulados", Margin = new Thickness(0, 8, 18, 5) };
     private readonly TextBlock _status = OperationsUi.Text("");
@@ -72,7 +72,7 @@ public sealed partial class DocumentCatalogView : UserControl, IDisposable
         filters.Children.Add(OperationsUi.Field("Moeda", _currency, 135));
         filters.Children.Add(OperationsUi.Field("Armazém", _warehouse, 210));
         WrapPanel check = new();
-        check.Children.Add(_issued); check.Children.Add(_drafts); check.Children.Add(_voided);
+        check.Children.Add(_historical); check.Children.Add(_drafts); check.Children.Add(_voided);
         check.Children.Add(OperationsUi.Button(this, "Escolher entidade", ChooseEntity));
         check.Children.Add(OperationsUi.Button(this, "Limpar entidade", () => { _entityId = null; _entity.Text = "Todas as entidades"; }));
         check.Children.Add(_entity); filters.Children.Add(check);
@@ -296,7 +296,7 @@ public sealed partial class DocumentCatalogView : UserControl, IDisposable
     {
         Search = _search.Text.Trim(), DateFrom = _from.SelectedDate, DateTo = _to.SelectedDate,
         DocumentTypeId = _type.SelectedValue as int?, WarehouseId = _warehouse.SelectedValue as int?, CurrencyCode = _currency.SelectedValue as string, EntityId = _entityId,
-        IncludeLegacy = _issued.IsChecked == true, IncludeDrafts = _drafts.IsChecked == true, IncludeVoided = _voided.IsChecked == true
+        IncludeLegacy = _historical.IsChecked == true, IncludeDrafts = _drafts.IsChecked == true, IncludeVoided = _voided.IsChecked == true
     };
 
     private void ChooseEntity()

@@ -543,13 +543,13 @@ public sealed class DocumentReturnsView : UserControl, IDisposable
     {
         var unlocked = !_disposed && !_busy;
         var editable = unlocked && _service.CanPrepareReturns;
-        var preview = editable && !HasPending && _availability?.CanPrepare == true;
-        _lines.IsReadOnly = !preview;
-        _date.IsEnabled = _reason.IsEnabled = _target.IsEnabled = preview;
-        _all.IsEnabled = _clear.IsEnabled = preview;
+        var canPrepare = editable && !HasPending && _availability?.CanPrepare == true;
+        _lines.IsReadOnly = !canPrepare;
+        _date.IsEnabled = _reason.IsEnabled = _target.IsEnabled = canPrepare;
+        _all.IsEnabled = _clear.IsEnabled = canPrepare;
         // A pending preparation can be retried even when the form is locked. `&&` binds before
         // `||` here.
-        _prepare.IsEnabled = editable && _pendingPrepare is not null || preview && _pendingDraft is null && _pendingCancel is null;
+        _prepare.IsEnabled = editable && _pendingPrepare is not null || canPrepare && _pendingDraft is null && _pendingCancel is null;
         _prepare.Content = _pendingPrepare is null ? "Preparar proposta" : "Repetir preparação";
         // The proposal list is locked while a request is pending, so the selection cannot move
         // away from the proposal being retried.

@@ -28,7 +28,7 @@ sealed partial class HotelOperationsView : UserControl, IDisposable
     {
         public Action edit = null!;
 
-        internal void OnMouseDown(object sender, MouseButtonEventArgs e)
+        internal void OnDoubleClick(object sender, MouseButtonEventArgs e)
         {
             if (e.OriginalSource is DependencyObject source && SourceRow(source) is not null) edit();
         }

@@ -34,7 +34,7 @@ internal sealed partial class HotelOperationsView
         open.edit = accounts
             ? () => { if (grid.SelectedItem is HotelStay stay) _ = ShowCharges(stay, Owner); }
             : () => { if (grid.SelectedItem is HotelStay stay) _ = EditStay(stay); };
-        grid.MouseDoubleClick += open.OnMouseDown;
+        grid.MouseDoubleClick += open.OnDoubleClick;
         if (accounts)
         {
             tools.Children.Add(Button("Conta do quarto", open.edit, true));

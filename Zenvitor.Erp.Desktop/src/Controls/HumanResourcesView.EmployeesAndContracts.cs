@@ -225,7 +225,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         sellerLine.Children.Add(sellerLabel);
         if (editable)
         {
-            sellerLine.Children.Add(OperationsUi.Button(form, "Pesquisar", PickerSeller));
+            sellerLine.Children.Add(OperationsUi.Button(form, "Pesquisar", PickSeller));
             sellerLine.Children.Add(OperationsUi.Button(form, "Remover", () =>
             {
                 // Clears the captured local that the factory below reads. The record changes only
@@ -246,7 +246,7 @@ internal sealed partial class HumanResourcesView : UserControl, IDisposable
         return Editor(form, () => item with { Code = code.Text, Name = name.Text, Department = department.Text, BirthDate = OptionalDate(birth), TaxId = tax.Text, IdentityNumber = identity.Text, SocialSecurityNumber = social.Text, Phone = phone.Text, Email = email.Text, SellerId = seller, Address = address.Text, Active = active.IsChecked == true });
 
         // Looks the seller up among the ERP's employee and third-party records.
-        void PickerSeller()
+        void PickSeller()
         {
             HotelForm picker = new(form, "Pesquisar vendedor");
             TextBox search = picker.Input("Código ou nome", "", 120);
