@@ -11,7 +11,6 @@
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Zenvitor.Erp.Application.Operations;
 #pragma warning disable MA0045, CA1031
