@@ -30,7 +30,7 @@ public sealed class DocumentsDatabase : IAsyncLifetime
                 INSERT INTO medidas (ID,CODIGO,DESCRICAO) VALUES (1,'UN','Unidade');
                 INSERT INTO produtos (ID,CODIGO,DESIGNACAO,TIPO_ID,MEDIDA_ID) VALUES (1,'A001','Cadeira',1,1),(2,'B002','Mesa de madeira',1,1);
                 INSERT INTO produtos_stocks (PRODUTO_ID,SUB_UNIDADE_ID,LOTE,STOCK) VALUES (1,1,'',10),(2,1,'',5);
-                INSERT INTO produtos_precos (PRODUTO_ID,SUB_UNIDADE_ID,PVP_UNBase) VALUES (1,1,100),(2,1,250);
+                INSERT INTO produtos_precos (PRODUTO_ID,SUB_UNIDADE_ID,PVP_UNBase) VALUES (1,1,100),(2,1,250),(1,2,120);
                 INSERT INTO clientes (ID,CODIGO,NOME,NIF,M_Morada,Moeda,ClienteAnulado) VALUES (1,'C001','Cliente Um','5000000001','Rua A','AOA',0),(2,'C002','Cliente Dois','5000000002','Rua B','AOA',0);
                 INSERT INTO facturas_tipo (ID,TIPO,DESCRICAO,SAFTInvoiceType,SAFTSourceDocuments,ModuloVendas,NivelAutorizacao,FINANCEIRO_TIPO_ID,Devolucao,idTipoDocNC,EntidadeFacturacao,TrasnformacaoTipoDocDestino) VALUES
                   (1,'FT','Factura','FT','SalesInvoices',1,1,1,0,3,1,NULL),(2,'PP','Proforma','PP','WorkingDocuments',1,1,0,0,NULL,NULL,1),
@@ -139,9 +139,11 @@ public sealed class DocumentsTests(DocumentsDatabase data) : IClassFixture<Docum
         var s = await SignInAsync();
         var byCode = Assert.Single(await s.Documents.SearchArticlesAsync("A001", 1));
         var byText = Assert.Single(await s.Documents.SearchArticlesAsync("madeira", 1, 1, null, true));
+        var fromList = Assert.Single(await s.Documents.SearchArticlesAsync("A001", 1, 1, 2, false));
 
         Assert.Equal(("Cadeira", 100m, "iva:1", 14m, "UN"), (byCode.Name, byCode.Price, byCode.TaxDefinitionId, byCode.TaxRate, byCode.Unit));
         Assert.Equal(("B002", 250m, 285m), (byText.Code, byText.NetPrice, byText.Price));
+        Assert.Equal((120m, 1), (fromList.Price, fromList.WarehouseId));
     }
 
     [Fact]

@@ -196,7 +196,7 @@ public sealed class HumanResourcesTests(TestDatabase db) : IClassFixture<TestDat
         await Sql("""
             INSERT INTO rhfuncionarios(id,Numero,Nome,NIF,DataNascimento,idContratoActual) VALUES (7,'VB7','Carlos Neto','5001','1990-02-03',70);
             INSERT INTO rhcontratos(id,Tipo,Descricao,Termo,Moeda,HorasDia,HorasSabado,HorasDomingo,DiasProcessamento,DiasAlertaFim,PeriodoExperiencia,
-                ProcessaIRT,ProcessaSSocial,GrupoIRT,RubHorasExtra) VALUES (3,'Indeterminado','Sem termo VB6','Termo Incerto','AOA',8,0,0,22,30,60,0,0,'','HEXTRA');
+                ProcessaIRT,ProcessaSSocial,GrupoIRT,RubHorasExtra) VALUES (3,'Indeterminado','Sem termo VB6','Termo Incerto','AOA',8,0,0,30,30,60,0,0,'','HEXTRA');
             INSERT INTO rhcontratosfuncionario(id,idFuncionario,idTipoContrato,DataInicio,DataFim,SalarioBase)
                 VALUES (69,7,3,'2018-01-01','2019-12-31',90000),(70,7,3,'2020-01-06',NULL,120000);
             INSERT INTO rh_rubricas(ID,RUBRICA,NOME,CD,FALTA,FERIAS,DescontosIRT,DescontosSS,ProcessaVencimento)
@@ -218,7 +218,7 @@ public sealed class HumanResourcesTests(TestDatabase db) : IClassFixture<TestDat
         Assert.Equal((1, 1, 1, 2, 1), (applied.ContractsCreated, applied.ContractTypesCreated, applied.RubricsCreated, applied.EmploymentHistoryCreated, applied.UnjustifiedAbsenceEvidenceCreated));
         var contract = (await _hr.ListAsync<HrContract>(id)).Single();
         var overtime = (await _hr.ListAsync<HrRubric>()).Single(item => item.Code == "HEXTRA");
-        Assert.Equal((new DateOnly(2020, 1, 6), 120000m, 70, overtime.Id), (contract.Start, contract.MonthlySalary, contract.LegacyId, contract.OvertimeRubricId));
+        Assert.Equal((new DateOnly(2020, 1, 6), 120000m, 70, overtime.Id, 22), (contract.Start, contract.MonthlySalary, contract.LegacyId, contract.OvertimeRubricId, contract.VacationDays));
         Assert.Equal((0, 1), ((await _hr.MigrateLegacyAsync(true)).ContractsCreated, (await _hr.MigrateLegacyAsync(false)).ExistingContracts));
 
         var history = await _hr.GetEmploymentHistoryAsync(id, new(2026, 1, 5));

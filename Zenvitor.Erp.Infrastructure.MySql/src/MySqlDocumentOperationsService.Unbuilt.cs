@@ -303,7 +303,7 @@ VALUES(@id,@actor,'SaveDocumentDraft','Gravação segura do rascunho',@details,J
             // A line with a transformation guard may only come from a confirmed manual pending
             // balance of quantities. Its quantity must be positive and no more than the source
             // balance.
-            if (guard is not null && (guard.TransformationMode != DocumentTransformationMode.ManualPendingBalance.ToString() || guard.PendingBalance != "Quantities" || guard.SourceKey == 0 || !guard.AllowReduceQuantity || line.Freight != 0 && line.OtherCharges != 0 || line.Quantity <= 0 || guard.SourceBalance < line.Quantity || !guard.SourceLineConfirmed)) throw new DocumentFailure(DocumentSaveStatus.ReferenceChanged, "A alteração da linha transformada excede o saldo ou muda encargos protegidos.");
+            if (guard is not null && (guard.TransformationMode != DocumentTransformationMode.ManualPendingBalance.ToString() || guard.PendingBalance != "Quantities" || guard.SourceKey == 0 || !guard.AllowReduceQuantity || line.Freight != 0 || line.OtherCharges != 0 || line.Quantity <= 0 || guard.SourceBalance < line.Quantity || !guard.SourceLineConfirmed)) throw new DocumentFailure(DocumentSaveStatus.ReferenceChanged, "A alteração da linha transformada excede o saldo ou muda encargos protegidos.");
         }
         if (catalogs.DocumentTypes.FirstOrDefault(item => item.Id == draft.Header.DocumentTypeId) is { Code: "1" } and { Category: "Sales" } sales)
         {

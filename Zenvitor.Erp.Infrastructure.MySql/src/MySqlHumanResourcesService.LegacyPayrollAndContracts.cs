@@ -204,7 +204,6 @@ FROM matched GROUP BY RuleId,Scope,Currency,Percent ORDER BY RuleId,Currency
             SaturdayHours = definition.Value("HorasSabado"),
             SundayHours = definition.Value("HorasDomingo"),
             LegacyProcessDays = Positive(definition.Int("DiasProcessamento")),
-            VacationDays = definition.Int("DiasProcessamento"),
             WithholdIrt = definition.Flag("ProcessaIRT"),
             WithholdInss = definition.Flag("ProcessaSSocial"),
             FiscalGroup = fiscalGroup,
